@@ -1,0 +1,9 @@
+namespace NodeRunner.Data.Audio;
+
+public interface IAudioGameDataReader
+{
+    /// <summary>
+    /// The file name travels with the data for error reporting.
+    /// </summary>
+    GameDataContent Read(byte[] data, string file);
+}
