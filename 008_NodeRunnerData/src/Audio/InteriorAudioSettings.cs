@@ -17,5 +17,5 @@ namespace NodeRunner.Data.Audio
         uint WallaSoundSet,
         uint Reflections,
         IReadOnlyList<uint> Rooms,
-        string File);
+        string File = "");
 }

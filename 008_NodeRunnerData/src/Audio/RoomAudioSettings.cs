@@ -9,4 +9,4 @@ public sealed record RoomAudioSettings(uint NameHash, uint Flags, uint RoomName,
     uint InteriorType, float ReverbSmall, float ReverbMedium, float ReverbLarge, uint RoomTone,
     uint RainType, float ExteriorAudibility, float RoomOcclusionDamping, float NonMarkedPortalOcclusion,
     float DistanceFromPortalForOcclusion, float DistanceFromPortalFadeDistance,
-    uint WeaponMetrics, uint WallaSoundSet, string File);
+    uint WeaponMetrics, uint WallaSoundSet, string File = "");

@@ -1,4 +1,5 @@
 using NodeRunner.Data.Hashing;
+using NodeRunner.Data.Models;
 
 namespace NodeRunner.Data.Scenarios;
 

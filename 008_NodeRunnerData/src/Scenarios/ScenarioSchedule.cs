@@ -48,7 +48,7 @@ public static class ScenarioSchedule
     /// </summary>
     public static float Probability(ScenarioPoint point, ScenarioSet scenarios)
         => point.Probability > 0
-            ? Math.Min(point.Probability, 100) / 100f
+            ? Math.Min((int)point.Probability, 100) / 100f
             : scenarios.TypeSpawnProbability(point.TypeHash);
 
     /// <summary>

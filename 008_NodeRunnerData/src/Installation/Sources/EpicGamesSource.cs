@@ -7,6 +7,12 @@ public sealed class EpicGamesSource : IInstallCandidateSource
 
     public EpicGamesSource(string manifestsFolder) => _manifestsFolder = manifestsFolder;
 
+    /// <summary>The launcher's own manifests folder, under the machine's program data.</summary>
+    public EpicGamesSource() : this(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Epic", "EpicGamesLauncher", "Data", "Manifests"))
+    {
+    }
+
     public string Name => "Epic Games";
 
     public IEnumerable<string> GetCandidateFolders()
