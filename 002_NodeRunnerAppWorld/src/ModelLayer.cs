@@ -305,7 +305,7 @@ internal sealed class ModelLayer : IDisposable
         _selectedSet.Clear();
         _selectedSet.UnionWith(selected);
 
-        renderer.Begin(ModelPass.Opaque);
+        renderer.Begin(ModelPass.Solid);
         for (int i = 0; i < _visible.Count; i++)
         {
             // Entities edited since the list was built are redescribed in place so moved objects

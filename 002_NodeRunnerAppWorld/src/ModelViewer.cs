@@ -344,7 +344,7 @@ internal sealed class ModelViewer : IDisposable
         {
             renderer.Wireframe = Shading == ViewerShading.Wireframe;
             renderer.Untextured = Shading == ViewerShading.Clay;
-            renderer.Begin(ModelPass.Opaque);
+            renderer.Begin(ModelPass.Solid);
             renderer.Draw(model, world, viewProjection, Vector3.One);
             if (Surroundings is { Count: > 0 } nearby && !capture)
             {
@@ -359,7 +359,7 @@ internal sealed class ModelViewer : IDisposable
             }
             // The opaque pass runs before the blended pass, so translucent parts blend over depth
             // that has already been written.
-            renderer.Begin(ModelPass.Blended);
+            renderer.Begin(ModelPass.Translucent);
             renderer.Draw(model, world, viewProjection, Vector3.One);
             // Edges add nothing in wireframe shading, which already draws the lines.
             if (Edges && Shading != ViewerShading.Wireframe)
@@ -368,7 +368,7 @@ internal sealed class ModelViewer : IDisposable
                 renderer.Wireframe = true;
                 renderer.Untextured = true;
                 renderer.VehiclePaint = null;
-                renderer.Begin(ModelPass.Opaque);
+                renderer.Begin(ModelPass.Solid);
                 renderer.Draw(model, world, viewProjection, new Vector3(0.06f));
             }
         }
@@ -384,13 +384,13 @@ internal sealed class ModelViewer : IDisposable
         if (ShowBounds) lines.AddBox(min, max, Matrix4x4.Identity, new Vector4(1, 0.75f, 0.2f, 0.9f));
 
         // Depth-tested, so the grid and the bounds go behind the model.
-        lines.Flush(viewProjection, _camera.Position, 0f, noDepthTest: false);
+        lines.Flush(viewProjection, _camera.Position, 0f, onTop: false);
         // The overlay over the top, never behind the model.
         if (OverlayEdges.Count > 0 && !capture)
         {
             foreach (var (start, end) in OverlayEdges)
                 lines.AddLine(start + offset, end + offset, OverlayColor);
-            lines.Flush(viewProjection, _camera.Position, 0f, noDepthTest: true);
+            lines.Flush(viewProjection, _camera.Position, 0f, onTop: true);
         }
     }
 

@@ -167,7 +167,7 @@ internal sealed class PreviewModel : IDisposable
 
             if(catalog is not null&&textureReader is not null)
             {
-                IReadOnlyList<string> shared=item.Kind is ViewerItem.ViewerKind.Vehicle
+                IReadOnlyList<string> shared=item.Kind is ViewerKind.Vehicle
                     ? SharedVehicleTextures.Select(n=>catalog.Locate(Joaat.Hash(n))).OfType<string>().ToArray()
                     : [];
 
@@ -329,4 +329,4 @@ internal sealed class PreviewModel : IDisposable
 }
 
 // Une texture résolue, avec la clé qui l'identifie.
-internal sealed record ResolvedTexture(TextureKey Key,TextureData Data);
+internal sealed record ResolvedTexture(TextureKey Key,TextureData? Data);

@@ -95,7 +95,7 @@ internal sealed class TextureResolver
                     if (isOnGpu?.Invoke(key) == true)
                     {
                         // Déjà sur le GPU : rien à relire (pixels = null).
-                        resolved[m][i] = new ResolvedTexture(key, pixels: null);
+                        resolved[m][i] = new ResolvedTexture(key, Data: null);
                         break;
                     }
                     // A dictionary that fails to read yields an empty map, so the search moves on

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using NodeRunner.App.Render;
 using NodeRunner.Data.Hashing;
 using NodeRunner.Data.Maps;
 using NodeRunner.Data.Models;

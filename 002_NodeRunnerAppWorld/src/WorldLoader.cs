@@ -316,7 +316,7 @@ sealed class WorldLoader : IDisposable
     public TimeSpan LoadDuration { get; private set; }
 
     public void Load(GameInstallation? game, MapSelection? selection,
-        IReadOnlySet<string>? hiddenScriptedMaps, string? saveFolder,
+        IReadOnlySet<string>? hiddenScriptedMaps = null, string? saveFolder = null,
         IReadOnlyList<string>? extraFolders = null)
     {
         _saveFolder = saveFolder;
@@ -517,7 +517,7 @@ sealed class WorldLoader : IDisposable
             {
                 // A file that cannot be read or parsed is recorded in errors and skipped; the
                 // other maps are still read.
-                maps[Path.GetFileName(file)] = ResourceFile.Read(File.ReadAllBytes(file)).Bytes;
+                maps[Path.GetFileName(file)] = ResourceFile.Read(File.ReadAllBytes(file)).Content;
             }
             catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
             {

@@ -2,7 +2,6 @@ using NodeRunner.Data.Models;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using Vortice.Direct3D11;
-using Vortice.DirectX;
 
 namespace NodeRunner.Render;
 
@@ -28,11 +27,11 @@ public sealed class GpuModel : IDisposable
         Parts        = parts;
 
         // Cached: the main-pass partition test runs per opaque part each frame.
-        HasTranslucentParts = parts.Any(p => p.BlendMode == MeshBlendMode.Alpha);
+        HasTranslucentParts = parts.Any(p => p.BlendMode == MeshBlendMode.Translucent);
         // Overlay requires every part to be alpha-blended; an empty parts array gives false here
         // even though All would return true on an empty sequence, so a model with no parts never
         // goes to the decal pass.
-        IsOverlay = parts.Length > 0 && parts.All(p => p.BlendMode == MeshBlendMode.Alpha);
+        IsOverlay = parts.Length > 0 && parts.All(p => p.BlendMode == MeshBlendMode.Translucent);
         // Water parts are tracked apart from alpha parts, so a water part counts toward neither
         // the translucent nor the overlay flag.
         HasWaterParts = parts.Any(p => p.BlendMode == MeshBlendMode.Water);

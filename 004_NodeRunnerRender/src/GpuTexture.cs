@@ -3,6 +3,7 @@ using System.Numerics;
 using NodeRunner.Data.Textures;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using TextureLayout = NodeRunner.Data.Textures.TextureLayout;
 
 namespace NodeRunner.Render;
 
@@ -102,7 +103,7 @@ public sealed class GpuTexture : IDisposable
             Width = 1,
             Height = 1,
             MipLevels = 1,
-            Format = TextureFormat.Rgba,
+            Format = TextureFormat.R8G8B8A8,
             Data = [r, g, b, a],
         };
         return Create(device, texture);
@@ -119,10 +120,10 @@ public sealed class GpuTexture : IDisposable
         TextureFormat.Bc4 => Format.BC4_UNorm,
         TextureFormat.Bc5 => Format.BC5_UNorm,
         TextureFormat.Bc7 => Format.BC7_UNorm,
-        TextureFormat.Bgra => Format.B8G8R8A8_UNorm,
-        TextureFormat.Bgrx => Format.B8G8R8X8_UNorm,
-        TextureFormat.Rgba => Format.R8G8B8A8_UNorm,
-        TextureFormat.Bgr5A1 => Format.B5G5R5A1_UNorm,
+        TextureFormat.B8G8R8A8 => Format.B8G8R8A8_UNorm,
+        TextureFormat.B8G8R8X8 => Format.B8G8R8X8_UNorm,
+        TextureFormat.R8G8B8A8 => Format.R8G8B8A8_UNorm,
+        TextureFormat.B5G5R5A1 => Format.B5G5R5A1_UNorm,
         TextureFormat.A8 => Format.A8_UNorm,
         _ => Format.Unknown,
     };

@@ -306,7 +306,7 @@ public sealed class GraphicsDevice : IDisposable
         Height = height;
         // All views onto the back buffer must be unbound and released before ResizeBuffers,
         // otherwise it fails.
-        Context.OMSetRenderTargets(null, null);
+        Context.OMSetRenderTargets((ID3D11RenderTargetView?)null, null);
         _backBufferView?.Dispose();
         _backBufferView = null;
         // The depth buffer and both copies are sized from Width and Height, so they are released

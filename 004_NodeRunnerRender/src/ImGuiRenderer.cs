@@ -109,7 +109,7 @@ float4 PS(PS_INPUT input) : SV_Target
 
         for (int n = 0; n < drawData.CmdListsCount; n++)
         {
-            ImDrawListPtr cmdList = drawData.CmdLists[n];
+            ImDrawListPtr cmdList = drawData.CmdListsRange[n];
             for (int i = 0; i < cmdList.CmdBuffer.Size; i++)
             {
                 ImDrawCmdPtr cmd = cmdList.CmdBuffer[i];
@@ -226,7 +226,7 @@ float4 PS(PS_INPUT input) : SV_Target
 
         for (int n = 0; n < drawData.CmdListsCount; n++)
         {
-            ImDrawListPtr cmdList = drawData.CmdLists[n];
+            ImDrawListPtr cmdList = drawData.CmdListsRange[n];
             int vtxBytes = cmdList.VtxBuffer.Size * sizeof(ImDrawVert);
             int idxBytes = cmdList.IdxBuffer.Size * sizeof(ushort);
             System.Runtime.CompilerServices.Unsafe.CopyBlockUnaligned(vbPtr, (void*)cmdList.VtxBuffer.Data, (uint)vtxBytes);

@@ -4,6 +4,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using NodeRunner.Data.Models;
 using NodeRunner.Data.Textures;
 
@@ -913,7 +914,7 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
             var tinted = terrain is null && mesh.TintTextureName is not null;
             ranges.Add(new PreparedModel.Range(
                 meshIndex, index, mesh.Indices.Length, vertex, mesh.BlendMode, mesh.Emission, terrain is not null,
-                terrain?.Mode ?? TerrainBlendMode.VertexColorOnly, mesh.VertexColored,
+                terrain?.Mode ?? TerrainBlendMode.VertexOnly, mesh.VertexColored,
                 VehiclePaints.SlotOf(mesh.DiffuseColor), tinted,
                 mesh.ClassicPrelit ? 2 : mesh.BakedLighting ? 1 : 0,
                 mesh.DarkeningDecal,
@@ -1335,7 +1336,7 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
 
             // Layers on a non-solid part are ignored, and the part uses its blend mode's shader
             // instead.
-            var layered = part.Layers is not null && part.BlendMode == MeshBlendMode.Solid;
+            var layered = part.Layers is not null && part.BlendMode == MeshBlendMode.Opaque;
             SetPixelShader(layered ? NormalsOutput ? _terrainNormalPixelShader : _terrainPixelShader
                 : part.BlendMode switch
                 {
@@ -1348,13 +1349,13 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
             // double-sided. StandardDepth is read here on each draw, while the depth states only
             // read it at construction.
             SetRasterizer(Wireframe ? _wireframeRasterizerState
-                : part.BlendMode == MeshBlendMode.Solid ? _rasterizerState
+                : part.BlendMode == MeshBlendMode.Opaque ? _rasterizerState
                 : isTranslucent && StandardDepth && DecalOffset ? _overlayRasterizerState
                 : _doubleSidedRasterizerState);
             var emission = part.Emission switch
             {
-                MeshEmission.Direct => 1f,
-                MeshEmission.ClassicLights => Lighting.NightLights,
+                MeshEmission.Always => 1f,
+                MeshEmission.Night => Lighting.NightLights,
                 _ => 0f,
             };
             // GTA IV .pso paints: slot colours in display space, multiplied into the mesh's working space.
@@ -1374,7 +1375,7 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
             // When textures are off, solid meshes use white. A missing texture falls back to white
             // for vertex-coloured or painted meshes, so their own colour shows. Other meshes fall
             // back to a grey, or a faint bluish grey (alpha 64) when translucent.
-            var texture = Untextured && part.BlendMode == MeshBlendMode.Solid
+            var texture = Untextured && part.BlendMode == MeshBlendMode.Opaque
                 ? _white
                 : part.Texture ?? (part.VertexColored || paintDiffuse ? _white
                     : isTranslucent ? _untexturedTranslucent : _untextured);
@@ -1383,11 +1384,11 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
                 var mask = part.Layers![3];
                 // The mask is used only when present and the mode reads it. Terrain.x then turns
                 // on the mask blend in PSTerrain.
-                var hasMask = mask is not null && part.TerrainMode != TerrainBlendMode.VertexColorOnly;
+                var hasMask = mask is not null && part.TerrainMode != TerrainBlendMode.VertexOnly;
                 SetMesh(emission, part.BakedLighting, false, part.Character,
                     new Vector4(hasMask ? 1 : 0,
-                        part.TerrainMode == TerrainBlendMode.PureMask ? 1 : 0,
-                        part.TerrainMode == TerrainBlendMode.VertexColorAndMask ? 1 : 0,
+                        part.TerrainMode == TerrainBlendMode.MaskOnly ? 1 : 0,
+                        part.TerrainMode == TerrainBlendMode.Layered ? 1 : 0,
                         part.Palette is not null ? 2 : 0));
                 for (var layer = 0; layer < 3; layer++)
                     _context.PSSetShaderResource((uint)(layer + 1), part.Layers![layer]?.View ?? texture.View);
@@ -1464,7 +1465,7 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
             });
             // These rules match Draw without wireframe. Translucent parts are nudged only with
             // standard depth; here that does not depend on DecalOffset.
-            SetRasterizer(part.BlendMode == MeshBlendMode.Solid ? _rasterizerState
+            SetRasterizer(part.BlendMode == MeshBlendMode.Opaque ? _rasterizerState
                 : part.BlendMode == MeshBlendMode.Translucent && StandardDepth ? _overlayRasterizerState
                 : _doubleSidedRasterizerState);
             SetColorTexture(part.Texture ?? _untextured);

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Vortice.Direct3D11;
 using NodeRunner.Data;
-using NodeRunner.Data.Archives;
 using NodeRunner.Data.Models;
 using NodeRunner.Data.Textures;
 

@@ -640,7 +640,7 @@ void main(uint3 id : SV_DispatchThreadID)
 			var used = new List<int>();
 
 			for (int p = 0; p < parts.Length; p++)
-				if (parts[p].BlendMode is MeshBlendMode.Opaque or MeshBlendMode.Transparent && !parts[p].Character && parts[p].IndexCount >= 3)
+				if (parts[p].BlendMode is MeshBlendMode.Opaque or MeshBlendMode.Translucent && !parts[p].Character && parts[p].IndexCount >= 3)
 					used.Add(p);
 
 			if (used.Count == 0)

@@ -78,7 +78,7 @@ namespace NodeRunner.Render
             if (_view is null) return;
             _context.OMSetRenderTargets(_view, null);
             _context.RSSetViewport(new Viewport(Width, Height));
-            _context.ClearRenderTargetView(_view, clearColor);
+            _context.ClearRenderTargetView(_view, new Color4(clearColor));
         }
 
         public void Present() => _swapChain.Present(0, PresentFlags.None);

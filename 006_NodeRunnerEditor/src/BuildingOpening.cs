@@ -55,7 +55,7 @@ public static class BuildingOpening
         DoorShape shape = DoorShape.Of(door, doorName);
         // A swinging door is shifted half its width along its hinge side; others are centred on
         // their box in X.
-        float x = shape.Kind == DoorKind.Swinging
+        float x = shape.Kind == DoorKind.Hinged
             ? -shape.Side * shape.Width * 0.5f
             : -(door.BoundsMin.X + door.BoundsMax.X) * 0.5f;
         // Y centres the door's box in depth on the portal plane, and Z lifts its box bottom onto
@@ -86,7 +86,7 @@ public static class BuildingOpening
         types
             .Where(t => t.Name != null && t.Archetype.Kind == ArchetypeKind.Base
                 && Doors.IsDoor(t.Name) && (t.Archetype.Flags & OpeningDoorTypeFlags) == OpeningDoorTypeFlags
-                && DoorShape.Of(t.Archetype, t.Name).Kind == DoorKind.Swinging
+                && DoorShape.Of(t.Archetype, t.Name).Kind == DoorKind.Hinged
                 // Between 1.9 and 2.8 m tall.
                 && t.Archetype.BoundsMax.Z - t.Archetype.BoundsMin.Z is > 1.9f and < 2.8f)
             .OrderBy(t => MathF.Abs(DoorShape.Of(t.Archetype, t.Name).Width - width))

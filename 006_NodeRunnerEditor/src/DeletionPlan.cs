@@ -154,6 +154,6 @@ public sealed class DeleteEdit(MapLibrary library, DeletionPlan plan, string des
     /// <summary>
     /// Undo and redo act on the same list, so redo after undo removes exactly what undo restored.
     /// </summary>
-    public void Undo() => library.SetDeleted(plan.Entities, false, structural: true);
-    public void Redo() => library.SetDeleted(plan.Entities, true, structural: true);
+    public void Undo() => library.SetDeleted(plan.Entities, false, countAsDeleted: true);
+    public void Redo() => library.SetDeleted(plan.Entities, true, countAsDeleted: true);
 }

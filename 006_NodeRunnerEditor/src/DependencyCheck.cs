@@ -81,9 +81,9 @@ public static class DependencyCheck
                 // count as resolved.
                 bool resolved = archetype.AssetType switch
                 {
-                    ArchetypeAssetType.StaticMesh => Shipped(archetype.AssetNameHash, ".ydr") || game.Drawable(archetype.AssetNameHash),
-                    ArchetypeAssetType.NestedMesh => Shipped(archetype.DrawableDictionaryHash, ".ydd") || game.DrawableDictionary(archetype.DrawableDictionaryHash),
-                    ArchetypeAssetType.FragMesh => Shipped(archetype.AssetNameHash, ".yft") || game.Fragment(archetype.AssetNameHash),
+                    ArchetypeAssetType.Drawable => Shipped(archetype.AssetNameHash, ".ydr") || game.Drawable(archetype.AssetNameHash),
+                    ArchetypeAssetType.DrawableDictionary => Shipped(archetype.DrawableDictionaryHash, ".ydd") || game.DrawableDictionary(archetype.DrawableDictionaryHash),
+                    ArchetypeAssetType.Fragment => Shipped(archetype.AssetNameHash, ".yft") || game.Fragment(archetype.AssetNameHash),
                     _ => true,
                 };
                 // The texture check runs only when the model resolved, so one archetype yields at
@@ -164,7 +164,7 @@ public static class DependencyCheck
         var manifest = ResourceExtras.Parse(lua);
         // DLC_ITYP_REQUEST entries are left out, and each path is checked once even when several
         // data types list it.
-        foreach (var (type, path) in manifest.DataFiles.Where(d => !d.DataType.Equals("DLC_ITYP_REQUEST", StringComparison.OrdinalIgnoreCase)).DistinctBy(d => d.Path, StringComparer.OrdinalIgnoreCase))
+        foreach (var (type, path) in manifest.DataFiles.Where(d => !d.Category.Equals("DLC_ITYP_REQUEST", StringComparison.OrdinalIgnoreCase)).DistinctBy(d => d.Path, StringComparer.OrdinalIgnoreCase))
             if (!Present(path))
                 issues.Add(new Issue(Kind.MissingDataFile, path));
         // Paths starting with '@' name files in another resource and are not looked for here.

@@ -51,7 +51,7 @@ public static class DoorCheck
             {
                 // Only entities at Full or Culled LOD are compared, so lower LOD copies of the
                 // same door are not reported.
-                if(ReferenceEquals(other, door) || other.IsDeleted || other.LodLevel is not (LodLevel.Full or LodLevel.Culled))
+                if(ReferenceEquals(other, door) || other.IsDeleted || other.LodLevel is not (LodLevel.Hd or LodLevel.OrphanHd))
                     continue;
                 // The reverse pair is checked first, so a pair met from both doors is reported
                 // once. Distance is measured in 3D even though the search around is 2D.

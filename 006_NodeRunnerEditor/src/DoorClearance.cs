@@ -46,7 +46,7 @@ public static class DoorClearance
     {
         // Only rotating doors at least ClosedSlab (0.2) wide are scanned. A transform that cannot
         // be inverted leaves the wanted range as it is.
-        if(shape.Kind != DoorShape.Sweep.Rotate || shape.Width < ClosedSlab || !Matrix4x4.Invert(transform, out var toDoor))
+        if(shape.Kind != DoorKind.Hinged || shape.Width < ClosedSlab || !Matrix4x4.Invert(transform, out var toDoor))
             return (minAngle, maxAngle);
         var triangles = Near(shape, toDoor, collisions);
         if(triangles.Count == 0)

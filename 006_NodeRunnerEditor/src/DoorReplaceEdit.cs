@@ -46,7 +46,7 @@ public sealed class DoorReplaceEdit : IEdit
         var shape = DoorShape.Of(to, toName);
         // The hinge side is read from the new door's shape, and the edge on that side is lined up
         // with the old model's.
-        var across = shape.Kind == DoorShape.Sweep.Rotate
+        var across = shape.Kind == DoorKind.Hinged
             ? shape.Side > 0 ? from.BoundsMin.X - to.BoundsMin.X : from.BoundsMax.X - to.BoundsMax.X
             : (from.BoundsMin.X + from.BoundsMax.X) / 2 - (to.BoundsMin.X + to.BoundsMax.X) / 2;
         var height = from.BoundsMin.Z - to.BoundsMin.Z;

@@ -76,8 +76,8 @@ public readonly record struct DoorShape(DoorKind Kind, float Width, float Height
         var limit = tuning is { RotationLimitAngle: > 0 } ? tuning.RotationLimitAngle : 90f;
         return tuning?.StdDoorRotDir switch
         {
-            DoorRotation.Right => (-limit, 0f),
-            DoorRotation.Left => (0f, limit),
+            DoorRotation.Negative => (-limit, 0f),
+            DoorRotation.Positive => (0f, limit),
             _ => (-limit, limit),
         };
     }

@@ -41,7 +41,7 @@ public static class Doors
         List<MapEntity> found = new();
         // Written as is, the pattern binds as LodLevel is (Full or Culled), so it reads the same
         // as a check for those two levels.
-        bool Live(MapEntity e) => !e.IsDeleted && e.LodLevel is LodLevel.Full or LodLevel.Culled && IsDoor(names(e.ArchetypeHash));
+        bool Live(MapEntity e) => !e.IsDeleted && e.LodLevel is LodLevel.Hd or LodLevel.OrphanHd && IsDoor(names(e.ArchetypeHash));
         bool Shows(MapEntity e) => Vector3.Clamp(e.Position, min, max) == e.Position;
         foreach(var near in library.EntitiesAround(center, reach))
         {

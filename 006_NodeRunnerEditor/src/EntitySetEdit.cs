@@ -5,7 +5,7 @@ using NodeRunner.Data.Maps;
 /// <summary>Create or rename one <see cref="InteriorEntitySet"/> on a named
 /// interior. Undo is exact either way: creating removes the set again, and
 /// renaming restores the old hash.</summary>
-public sealed class EntitySetEdit : IInteriorEdit
+public sealed class EntitySetEdit : IEdit, IInteriorEdit
 {
     readonly MapLibrary _library;
     readonly InteriorEntitySet? _created;

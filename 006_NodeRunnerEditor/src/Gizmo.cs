@@ -1,5 +1,4 @@
 using System.Numerics;
-using NodeRunner.Data.Game;
 using NodeRunner.Data.Maps;
 
 namespace NodeRunner.Editor;

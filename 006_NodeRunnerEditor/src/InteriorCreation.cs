@@ -111,7 +111,7 @@ public static class InteriorCreation
         };
         // Portal from room 1 to room 0; the corner order fixes which way its face points, so
         // reversing it turns the doorway round (see Turned).
-        var portal = new InteriorPortal(1, 0) { Corners = north };
+        var portal = new InteriorPortal(1, 0, 0) { Corners = north };
 
         return new Archetype
         {
@@ -135,7 +135,7 @@ public static class InteriorCreation
         // Nonzero and random: it is what a placed entity is found by afterwards.
         Guid = (uint)System.Random.Shared.Next(1, int.MaxValue),
         LodDistance = lodDistance,
-        LodLevel = LodLevel.None,
+        LodLevel = LodLevel.OrphanHd,
         IsInterior = true,
     };
 

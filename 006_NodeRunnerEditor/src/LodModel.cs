@@ -19,7 +19,7 @@ public static class LodModel
     public static bool Wanted(Data.Maps.Archetype? type)
     {
         var flat = type != null
-            && type.Kind != NodeRunner.Data.Maps.ArchetypeKind.Composite
+            && type.Kind != NodeRunner.Data.Maps.ArchetypeKind.Interior
             && !type.IsShadowOrReflectionProxy
             && type.AssetType is Data.Maps.ArchetypeAssetType.Drawable or Data.Maps.ArchetypeAssetType.Fragment;
         // Size is the box diagonal, not its height: a 6 by 6 by 6 box has a diagonal of about 10.4

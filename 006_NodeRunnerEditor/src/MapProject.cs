@@ -22,7 +22,7 @@ public sealed class MapProject
     public string Name { get; set; } = "";
 
     /// <summary>La version de la map.</summary>
-    public MapVersion MapVersion { get; set; } = MapVersion.Online;
+    public MapVersion MapVersion { get; set; } = MapVersion.Multiplayer;
 
     /// <summary>Le nom de la ressource.</summary>
     public string ResourceName { get; set; } = "noderunner_map";

@@ -378,7 +378,7 @@ public static class MloOccluders
             // Triangles past the end of the material list are treated as concrete.
             var kind = i / 3 < mesh.Materials.Count
                 ? materials.Surface(mesh.Materials[i / 3])
-                : CollisionSurface.Concrete;
+                : CollisionSurface.Building;
 
             if (kind == CollisionSurface.Water)
                 continue;

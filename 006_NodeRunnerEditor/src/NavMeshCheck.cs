@@ -35,7 +35,7 @@ public static class NavMeshCheck
     {
         if (archetype == null
             || (archetype.Flags & 0x20000000u) != 0
-            || archetype.AssetType == ArchetypeAssetType.EmptyLod)
+            || archetype.AssetType == ArchetypeAssetType.Assetless)
             return false;
 
         // With no box the tuple defaults to two zero vectors, the size is zero and the test fails,

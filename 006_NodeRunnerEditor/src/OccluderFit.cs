@@ -2,8 +2,6 @@ using NodeRunner.Data.Maps;
 
 namespace NodeRunner.Editor;
 
-public enum OccluderFitSource { Drawables, Collision, Empty, Unavailable }
-
 /// <summary>
 /// Boxes holds the fitted occluders; Source records where they came from, including the Empty and
 /// Unavailable cases.

@@ -9,4 +9,6 @@ public enum OccluderFitSource
     Walls,
     /// <summary>Neither: no closed space to fit to.</summary>
     NoClosedSpace,
+    /// <summary>Boxes fitted to the closed space the walls and flats enclose.</summary>
+    Faces,
 }

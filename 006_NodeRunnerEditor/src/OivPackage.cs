@@ -67,7 +67,7 @@ public sealed class OivPackage
 
             // The element text is the target path. Its last segment is taken after separators are
             // unified and a trailing one is removed, so "a/b/" gives "b".
-            string fileName = Path.GetFileName(element.Value.Trim().Replace('/', '\\').TrimEnd('\\'));
+            string fileName = Path.GetFileName(element.Value.Trim().Replace('\\', '/').TrimEnd('/'));
             // An add with no source or no file name falls through to the generic ignored line
             // below.
             if (kind == "add" && element.Attribute("source")?.Value is { Length: > 0 } source && fileName.Length > 0)

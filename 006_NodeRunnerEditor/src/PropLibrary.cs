@@ -189,7 +189,7 @@ public static class PropLibrary
                     Resource(".ydr", archetype.AssetNameHash);
                     Resource(".yft", archetype.AssetNameHash);
                 }
-                if (archetype.AssetType == AssetType.AssetTypeFragment || model?.EndsWith(".yft", StringComparison.OrdinalIgnoreCase) == true)
+                if (archetype.AssetType == AssetType.Fragment || model?.EndsWith(".yft", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     // A fragment's high-detail model is its name with "_hi" appended.
                     var name = model is null ? "" : Path.GetFileNameWithoutExtension(model);

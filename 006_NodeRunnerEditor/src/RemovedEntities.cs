@@ -43,7 +43,7 @@ public static class RemovedEntities
     /// High-detail child entities whose archetype is either unknown or has no physics
     /// dictionary, no drawable asset type and not flag 0x20000000.
     /// </summary>
-    public static bool IsScenery(MapEntity entity, Archetype? archetype) => entity.LodLevel == LodLevel.High
+    public static bool IsScenery(MapEntity entity, Archetype? archetype) => entity.LodLevel == LodLevel.Hd
         && entity.ParentIndex >= 0
         && (archetype is null
             || ((archetype.Flags & 0x20000000u) == 0

@@ -84,7 +84,7 @@ public sealed class MapEngineHost : IDisposable
     public void LoadGame(string folder, bool enhanced = false, bool multiplayerMap = true)
     {
         var game = new GameInstallation(folder,
-            enhanced ? GameEdition.Enhanced : GameEdition.Definitive, "host");
+            enhanced ? GameEdition.Enhanced : GameEdition.Legacy, "host");
         _loader.Load(game, new MapSelection(
             multiplayerMap ? MapVersion.Multiplayer : MapVersion.SinglePlayer));
     }
@@ -163,7 +163,7 @@ public sealed class MapEngineHost : IDisposable
     {
         _pick ??= new PickBuffer(_device, _context);
         // Pick buffer is created lazily and kept for later picks.
-        if (_layer.PickHit(_renderer, _pick!, viewProjection, width, height, x, y) is not (var hit, var point, _))
+        if (_layer.PickHit(_renderer, _pick!, viewProjection, width, height, x, y, null) is not (var hit, var point, _))
             return null;
         // A hit without a map can't be addressed by map and index, so it reports no pick.
         if (hit.Map is not { } map)

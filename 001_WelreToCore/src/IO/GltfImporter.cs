@@ -235,7 +235,7 @@ public static class GltfImporter
             if (p.TryGetProperty("extensions", out var pext) && pext.TryGetProperty("KHR_draco_mesh_compression", out _))
                 throw new NotSupportedException("This file uses Draco mesh compression. Re-export it without compression, or re-save it in Blender.");
 
-            float[] pos = ReadAccessor(c, posEl.GetInt32(), out int pc, out int pn);
+            float[] pos = ReadAccessor(c, posEl.GetInt32(), out int pn, out int pc);
             // UVs and colours are optional — a prim may have none, or only one.
             float[]? uv = null, col = null;
             int uvC = 0, colC = 0;
@@ -249,7 +249,7 @@ public static class GltfImporter
                 idx = new int[raw.Length];
                 for (int i = 0; i < raw.Length; i++) idx[i] = (int)raw[i];
             }
-            else { idx = Enumerable.Range(0, pn).ToArray(); }
+            else { idx = Enumerable.Range(0, pc).ToArray(); }
 
             // Triangle list: corner k → vertex idx[k]. GL_TRIANGLE_STRIP
             // alternates winding; GL_TRIANGLE_FAN winds about the first vertex.

@@ -12,7 +12,7 @@ public static class MeshOps
     /// <paramref name="only"/> restricts the candidate set (e.g. to the current selection).
     /// Returns the number of vertices removed.
     /// </summary>
-    public static int WeldByDistance(PolyMesh m, float tol, ISet<int>? only = null)
+    public static int WeldByDistance(PolyMesh m, float tol = 1e-4f, ISet<int>? only = null)
     {
         int n = m.Verts.Count;
         int inputCount = n;

@@ -12,4 +12,5 @@ public enum OpeningShape
     Gothic = 2, // lancet: peaked, rise = width*√3/2, apex at the top
     Segmental = 3, // rect + shallow circular-arc top
     Circle = 4, // ellipse inscribed in the rect
+    Rect = Rectangle,
 }

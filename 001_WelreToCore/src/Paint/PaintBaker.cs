@@ -131,7 +131,7 @@ public static class PaintBaker
                     var (tri, uv, fallback) = bvh.Surface(hit);
                     if (textures.TryGetValue(tri, out var tex) && tex != null)
                     {
-                        var c = TextureReader.Sample(tex, uv.X, uv.Y, srgb: true);
+                        var c = TextureReader.Sample(tex, uv.X, uv.Y);
                         r.Colour[t] = new Vector3(c.X, c.Y, c.Z);
                     }
                     else r.Colour[t] = new Vector3(fallback.X, fallback.Y, fallback.Z);

@@ -211,7 +211,7 @@ public sealed class ApiServer : IDisposable
 
             // The frame loop answers at its next Pump; a call held up there (an open dialog,
             // say) is given up after 120s so the caller doesn't wait forever.
-            if (!call.tcs.Task.Wait(System.TimeSpan.FromSeconds(120)))
+            if (!((System.IAsyncResult)call.tcs.Task).AsyncWaitHandle.WaitOne(System.TimeSpan.FromSeconds(120)))
             { Reply(s, 504, new { error = "Landenor is busy (a dialog is open?)" }); return; }
 
             if (call.tcs.Task.IsFaulted)

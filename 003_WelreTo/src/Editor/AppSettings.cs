@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WelreTo.Ui;
 namespace WelreTo.Editor;
 
 /// <summary>Persisted user preferences — remembered across launches.</summary>

@@ -3,7 +3,6 @@ using System.Numerics;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
 using WelreTo.Core.Scenes;
-using WelreTo.Extract;
 using WelreTo.Rendering;
 
 namespace WelreTo.Editor;

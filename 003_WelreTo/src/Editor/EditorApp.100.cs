@@ -7,16 +7,12 @@ using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using ImGuiNET;
-using WelreTo.App;
 using WelreTo.Core.Anim;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
-using WelreTo.Core.Portability;
 using WelreTo.Core.Scenes;
-using WelreTo.Render;
 using WelreTo.UI;
-using WelreTo.Core.Io;
 
 namespace WelreTo.Editor
 {
@@ -128,7 +124,6 @@ namespace WelreTo.Editor
 		{
 			return (m.Item1 == tripo.Model);
 		}
-		internal static System.Numerics.Vector3 WorldVertex(WelreTo.Core.Scenes.SceneObject o, int i) { return Vector3.Transform(o.Mesh.Verts[i], o.World); }
 		internal static System.Numerics.Vector3 WorldVertexOf(WelreTo.Core.Scenes.SceneObject o, int i) { return Vector3.Transform(o.Mesh.Verts[i], o.World); }
 		/// <summary>
 		/// Each 2.64-unit band of z is one step, clamped to 0..5. For example, z 6 gives
@@ -251,14 +246,6 @@ namespace WelreTo.Editor
 				if (f.Col1 is not null) foreach (Vector4 c in f.Col1) { g += c.Y; b += c.Z; n++; }
 			return $"{n} corners, sum G {g:0.0}, sum B {b:0.0}";
 		}
-		/// <summary>Median of the positive sampled frame times in ms, skipping the first n0 samples.</summary>
-		private double MedianFrameMs(int n0)
-		{
-			List<float> s = Enumerable.ToList(Enumerable.OrderBy(Enumerable.Where(Enumerable.Skip(stDts, n0), (float x) => x > 0), (float x) => x));
-			// With an even count this takes the upper middle sample, not the mean of the two. An
-			// empty list gives 0.
-			return s.Count > 0 ? s[s.Count / 2] * 1000 : 0;
-		}
 		/// <summary>The layer weights at the plane-mesh vertex nearest the given point.</summary>
 		private static System.Numerics.Vector4 GroundWeights(System.Numerics.Vector3 p, ref WelreTo.Editor.EditorApp.PlaneScope scope)
 		{
@@ -290,13 +277,6 @@ namespace WelreTo.Editor
 			// Assumes the viewport is at least 40px in each direction; otherwise the range turns
 			// negative and points can fall outside.
 			return new Vector2(view.vp.X + 20 + (float)rng.rnd.NextDouble() * (view.vp.W - 40), view.vp.Y + 20 + (float)rng.rnd.NextDouble() * (view.vp.H - 40));
-		}
-		/// <summary>Yields one frame at a time until the given wall-clock seconds have passed.</summary>
-		internal static IEnumerable<object> WaitSeconds(double sec)
-		{
-			// Uses wall-clock time, so a system clock change shortens or stretches the wait.
-			DateTime t = DateTime.Now;
-			while ((DateTime.Now - t).TotalSeconds < sec) yield return Frames(1);
 		}
 		// ------------------------------------------------------------------ assets
 		private sealed class AssetItem

@@ -368,38 +368,6 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         public Vector3 C, T, B, U, V;
         public int SourceObj;
     }
-    private struct CageBox
-    {
-        public Vector3 Centre;
-        public Vector3[] Axes;
-        public Vector3 Half;
-        /// <summary>
-        /// d is in box-relative units, so a component of ±1 reaches a face of the box. Point(0,0,0)
-        /// gives Centre, and Point(1,1,1) gives the corner at +Half along each axis. Axes must hold
-        /// three vectors.
-        /// </summary>
-        public Vector3 Point(Vector3 d) => Centre + Axes[0] * (d.X * Half.X) + Axes[1] * (d.Y * Half.Y) + Axes[2] * (d.Z * Half.Z);
-    }
-    private sealed class ScreenPts
-    {
-        public Matrix4x4 Wvp;
-        public float W, H;
-        public PolyMeshRef Mesh;
-        /// <summary>
-        /// Starts at -1 so an empty cache never matches a real object or version.
-        /// </summary>
-        public int ObjId = -1, Version = -1;
-        public Vector2[] P = Array.Empty<Vector2>();
-        public bool[] Ok = Array.Empty<bool>();
-    }
-    /// <summary>
-    /// Wraps a mesh object as a record struct so it can be compared by equality.
-    /// </summary>
-    private readonly record struct PolyMeshRef(object M);
-    /// <summary>
-    /// Enabled, Key and Help are optional and left null when not given.
-    /// </summary>
-    private sealed record Command(string Name, string Category, Action Run, Func<bool> Enabled = null, Func<string> Key = null, string Help = null);
     private sealed class SelState
     {
         public HashSet<int> Sel;

@@ -1,24 +1,9 @@
 using System.Net.Sockets;
 using System.Windows.Forms;
-using WelreTo.Core.Astro;
-using WelreTo.Core.Automation;
-using WelreTo.Core.Config;
-using WelreTo.Core.Extratipp;
-using WelreTo.Core.Files;
-using WelreTo.Core.Game;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Mesh.Modifiers;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scripting;
-using WelreTo.Core.Selection;
-using WelreTo.Core.Tipp;
-using WelreTo.Core.Network;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Gui;
-using WelreTo.Core.Text;
-using WelreTo.Core.MagicaVoxel;
-using WelreTo.Core.Rendering;
 
 namespace WelreTo.Editor;
 

@@ -3,14 +3,9 @@ using System.Numerics;
 using ImGuiNET;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Gta.Constraints;
 using WelreTo.Core.Gta.Forge;
-using WelreTo.Core.Gta.Ymap;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Mesh.IO;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scripting;
-using WelreTo.Gpu;
 using SharpDX.Direct3D11;
 
 namespace WelreTo.Editor;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using MapEngine;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Rendering;
 using WelreTo.Core.Scenes;
 
 namespace WelreTo.Editor

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Numerics;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Rendering;
 using WelreTo.Core.Scenes;
 using WelreTo.UI;
 using Keys = System.Windows.Forms.Keys;

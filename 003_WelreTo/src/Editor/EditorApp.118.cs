@@ -2,11 +2,9 @@ using System.Linq;
 using System.Numerics;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Engine;
 using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
-using WelreTo.Core.Renderer;
 using WelreTo.Core.Scenes;
 
 namespace WelreTo.Editor;

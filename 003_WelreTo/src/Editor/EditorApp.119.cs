@@ -7,7 +7,6 @@ using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
-using Winter.Core.Gui.Viewport;
 
 namespace WelreTo.Editor;
 

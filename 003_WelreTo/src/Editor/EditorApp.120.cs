@@ -3,9 +3,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using ImGuiNET;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Animation;
-using WelreTo.Core.Geometry;
-using WelreTo.Core.Platform;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 

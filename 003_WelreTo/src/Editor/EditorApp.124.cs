@@ -1,17 +1,10 @@
 using System.Net.Sockets;
 using System.Text.Json;
 using ImGuiNET;
-using MapEngine;
 using WelreTo.Core;
-using WelreTo.Core.Dynamics;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Narration;
-using WelreTo.Core.Naming;
 using WelreTo.Core.Paint;
-using WelreTo.Core.Writing;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Uv;
-using WelreTo.Editor.Ui;
 using WelreTo.Rendering;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;

@@ -6,9 +6,7 @@ using System.Windows.Forms;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Primitives;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.UI;
 using WelreTo.Rendering;
 
 namespace WelreTo.Editor;

@@ -1,19 +1,10 @@
 using System.Numerics;
 using System.Windows.Forms;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Animation;
-using WelreTo.Core.Bindings;
-using WelreTo.Core.Commands;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Io;
-using WelreTo.Core.Materials;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Native;
-using WelreTo.Core.Render;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Textures;
 using WelreTo.Core.Tools;
-using WelreTo.Core.Uv;
 using WelreTo.Rendering;
 using ImGuiNET;
 

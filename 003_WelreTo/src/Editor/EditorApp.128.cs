@@ -8,9 +8,7 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonHost
 {
-    const int PlayStepDown = 0,
-        PlayStepUp = 1,
-        PlayHandbrake = 2,
+    const int PlayHandbrake = 2,
         PlayReset = 3;
 
     // Films terrain painting on a real parking lot: the four layers, brush strokes on each, the vertex

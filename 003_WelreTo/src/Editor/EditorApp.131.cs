@@ -1,25 +1,10 @@
 using System.Numerics;
 using ImGuiNET;
-using WelreTo.Assets;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Materials;
-using WelreTo.Core.Materials.Core;
-using WelreTo.Core.Materials.Core.Glass;
-using WelreTo.Core.Materials.Core.Metals;
-using WelreTo.Core.Materials.Core.Plastics;
-using WelreTo.Core.Materials.Core.Silks;
-using WelreTo.Core.Materials.Core.Skins;
-using WelreTo.Core.Uv;
-using WelreTo.Core.Math;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Physics;
-using WelreTo.Core.Render;
-using WelreTo.Core.Runtime;
 using WelreTo.Core.Scenes;
-using WelreTo.Json;
 using WelreTo.UI;
-using Physics = WelreTo.Core.Physics;
 
 namespace WelreTo.Editor;
 

@@ -11,7 +11,6 @@ using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Forge;
 using WelreTo.Core.Gta.Game;
-using WelreTo.Core.Gta.Ymap;
 using WelreTo.Core.Gta.Map;
 using System.Collections.Generic;
 using System;

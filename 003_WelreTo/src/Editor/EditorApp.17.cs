@@ -3,15 +3,9 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using ImGuiNET;
 using WelreTo.Core.Anim;
-using WelreTo.Core.Io;
-using WelreTo.Core.Lib;
-using WelreTo.Core.Lib.Api;
-using WelreTo.Core.Mlo;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
-using WelreTo.Rendering.Shaders;
 using WelreTo.UI;
-using WelreTo.UI.Panels;
 using Gta = WelreTo.Core.Gta;
 using static WelreTo.Core.Nav.NativeMethods;
 

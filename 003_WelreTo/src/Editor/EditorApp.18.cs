@@ -6,7 +6,6 @@ using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Check;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Library;
-using WelreTo.Core.Modeling;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Tools;
 using WelreTo.UI;

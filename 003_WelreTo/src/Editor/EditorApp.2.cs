@@ -13,9 +13,7 @@ using WinForms = System.Windows.Forms;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Reflection;
-using WelreTo.Core.Io;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Gizmos;
 using WelreTo.Core.Modifiers;
 using System.Linq;
 using ImGuiNET;
@@ -25,7 +23,6 @@ using DriverType = SharpDX.Direct3D.DriverType;
 using FillMode = global::SharpDX.Direct3D11.FillMode;
 using FxCullMode = global::SharpDX.Direct3D11.CullMode;
 using Resource = SharpDX.Direct3D11.Resource;
-using WelreTo.Editor.Capturing;
 using WelreTo.Core.Addons;
 
 namespace WelreTo.Editor
@@ -35,8 +32,6 @@ namespace WelreTo.Editor
 		/// <summary>Fields too large to stream over the wire — only a summary.</summary>
 		private static readonly HashSet<string> BigFields = new(StringComparer.OrdinalIgnoreCase)
 		{ "Positions", "FN", "SU", "SV", "Materials", "PolyVertCounts", "Vertices", "Indices" };
-		/// <summary>Public SceneObject for addons.</summary>
-		public SceneObject Current => _current;
 
 		/// <summary>Assign named fields from a JSON object onto any object; returns set field names.</summary>
 		private static List<string> SetFields(object target, JsonObject? values)

@@ -13,7 +13,6 @@ using WelreTo.Core;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Render.Map;
 using WelreTo.UI;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;

@@ -8,17 +8,10 @@ using System.Runtime.InteropServices;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
-using WelreTo.Core.Graphics;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
-using WelreTo.Core.Plugins;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scripting;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Gta.Textures;
-using WelreTo.Core.Gta.Models;
-using WelreTo.Core.Gta.Col;
-using WelreTo.Core.Collaboration;
 using WelreTo.Core.Addons;
 
 namespace WelreTo.Editor;

@@ -1,18 +1,9 @@
 using System.Numerics;
 using ImGuiNET;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Assets;
-using WelreTo.Core.Audio;
-using WelreTo.Core.Gta.Formats;
 using WelreTo.Core.Gta.Game;
-using WelreTo.Core.Render;
-using WelreTo.Core.Scripting;
 using WelreTo.Core.Tools.Interior;
-using WelreTo.Importers;
 using WelreTo.UI;
-using WelreTo.UI.Popouts;
-using WelreTo.World;
-using Addon = WelreTo.Core.Addons.Addon;
 
 namespace WelreTo.Editor;
 

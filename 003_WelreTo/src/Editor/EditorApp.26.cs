@@ -13,26 +13,15 @@ using Buffer = SharpDX.Direct3D11.Buffer;
 using Device = SharpDX.Direct3D11.Device;
 using ImGuiNET;
 using WelreTo.Core;
-using WelreTo.Core.Components;
-using WelreTo.Core.Content;
-using WelreTo.Core.Documents;
-using WelreTo.Core.Math;
-using WelreTo.Core.Assets;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Tools;
 using WelreTo.Core.Tools.Interior;
-using WelreTo.Core.Tools.Terrain;
-using WelreTo.Core.Gta.Chunks;
 using WelreTo.Core.Gta.Export;
-using WelreTo.Core.Gta.Ide;
 using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Gta.Render;
-using WelreTo.Core.Gta.Vehicles;
 using Py = Python.Runtime.PythonEngine;
-using RiggedFigure = WelreTo.Core.Rigging.RiggedFigure;
 
 namespace WelreTo.Editor;
 

@@ -4,12 +4,9 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Formats;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Render;
-using WelreTo.Render.Hud;
 
 namespace WelreTo.Editor;
 

@@ -2,7 +2,6 @@ using System.Numerics;
 using ImGuiNET;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
-using WelreTo.Core.AI;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;

@@ -6,13 +6,10 @@ using System.Text.Json.Nodes;
 using ImGuiNET;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Commands;
-using WelreTo.Core.Gta.Entries;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Tools;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
-using WelreTo.Core.Scenes.Prefs;
 
 namespace WelreTo.Editor;
 

@@ -3,20 +3,14 @@ using System.Numerics;
 using System.Text.Json;
 using ImGuiNET;
 using SharpDX.Direct3D11;
-using WelreTo.Audio;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Animation;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Library;
-using WelreTo.Core.Math;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
-using WelreTo.Core.Python;
 using WelreTo.Core.Scenes;
-using WelreTo.Render;
 using WelreTo.UI;
-using WelreTo.Viewport;
 using static WelreTo.UI.Ui;
 
 namespace WelreTo.Editor

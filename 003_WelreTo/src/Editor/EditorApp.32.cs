@@ -11,19 +11,15 @@ using WelreTo.Core.Addons;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Game;
-using WelreTo.Core.Gta.Kits;
 using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Gta.Look;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
-using WelreTo.Core.Pipeline;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scenes.Tools;
 using WelreTo.Rendering;
 using WelreTo.UI;
 using static WelreTo.UI.Ui;
 
-using MapEngine;
 
 namespace WelreTo.Editor {
 

@@ -3,13 +3,7 @@ using ImGuiNET;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Gta;
-using WelreTo.Core.GtaAnim;
-using WelreTo.Core.GtaModel;
-using WelreTo.Core.GtaVfx;
-using WelreTo.Core.Model;
-using WelreTo.Core.Portable;
 using WelreTo.Core.Scenes;
-using WelreTo.Render;
 using WelreTo.UI;
 
 namespace WelreTo.Editor;

@@ -7,7 +7,6 @@ using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
-using WelreTo.UI.Gizmo;
 
 namespace WelreTo.Editor;
 

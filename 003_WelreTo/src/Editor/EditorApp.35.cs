@@ -6,14 +6,10 @@ using System.Numerics;
 using System.Windows.Forms;
 using ImGuiNET;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Collections;
-using WelreTo.Core.Documents;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Nodes;
-using WelreTo.Core.Rendering;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
@@ -47,29 +43,6 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     /// <summary>Material the next primitives use (picked from the Map tab).</summary>
     int selectedMaterial = 0;
 
-    public UndoStack? Undo { get; set; }
-    public Scene Scene = Scene.CreateDefault();
-    public SceneObject? Current => Scene.Current;
-
-    // Four views: Perspective, Top, Front, Side.
-    public readonly Viewport[] Viewports =
-    {
-        new() { Camera = new Camera { Yaw = 38f, Pitch = -26f }, Ortho = false, Wire = false, PlaneI = 0, Label = "Perspective", StatsOn = true  },
-        new() { Camera = new Camera(),                            Ortho = true,  PlaneI = 2, Label = "Top",         StatsOn = false },
-        new() { Camera = new Camera(),                            Ortho = true,  PlaneI = 0, Label = "Front",       StatsOn = false },
-        new() { Camera = new Camera(),                            Ortho = true,  PlaneI = 1, Label = "Side",        StatsOn = false },
-    };
-    public int ActiveViewport = 0;
-    public AppSettings Settings = new();
-
-    // Interior placements: scene object id -> the open interior and its entity.
-    readonly Dictionary<int, (OpenInterior Int, MloEntity Ent)> intEntOf = new();
-    // Editing handles for game-placed objects: scene object id -> map that owns its
-    // placement (so a move can be written back into that .ymap) and the placement itself.
-    readonly Dictionary<int, (MapDocument Doc, MapEntity Ent)> entOf = new();
-    readonly Dictionary<MapEntity, int> objOf = new();               // reverse, for the game header
-    readonly Dictionary<uint, ArchSlot> archSlots = new();           // per-model state, the source of truth
-    int placeGhost = -1;   // scene id of the preview while a game model arms the Place tool
 
     static readonly PolyMesh GpuOnlyStub = new();
 

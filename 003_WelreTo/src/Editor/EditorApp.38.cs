@@ -1,13 +1,8 @@
 using ImGuiNET;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Explorer;
-using WelreTo.Core.History;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Gta.Visual;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Rendering;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scripting;
 using WelreTo.UI;
 using Python.Runtime;
 using System;

@@ -1,15 +1,9 @@
 using System.Numerics;
 using ImGuiNET;
-using WelreTo.Addons;
-using WelreTo.Commands;
-using WelreTo.Core.Gta.Dff;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Gta.Txd;
-using WelreTo.Core.Io;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.IO;
 using WelreTo.Rendering;
 using WelreTo.UI;
 

@@ -4,24 +4,13 @@ using System.Numerics;
 using System.Text.RegularExpressions;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Audio;
 using WelreTo.Core.Gta.Game;
-using WelreTo.Core.Geometry;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Gta.Cars;
-using WelreTo.Core.Gta.Collision;
-using WelreTo.Core.Gta.Drawable;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Gta.Peds;
-using WelreTo.Core.Gta.Ytd;
-using WelreTo.Core.Importers;
-using WelreTo.Core.Lod;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scripting;
 using WelreTo.Rendering;
 using WelreTo.UI;
-using WelreTo.UI.Addons;
 
 namespace WelreTo.Editor;
 

@@ -11,8 +11,6 @@ using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.Nodes;
-using WelreTo.Editor.Python;
 using WelreTo.Rendering;
 using static ImGuiNET.ImGui;
 using ImVec2 = System.Numerics.Vector2;

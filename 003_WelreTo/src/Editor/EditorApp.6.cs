@@ -1,7 +1,6 @@
 using System.Numerics;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Snap;
 using WelreTo.Core.Mesh;
 using ImGuiNET;
 

@@ -10,7 +10,6 @@ using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
-using WelreTo.Editor.Commands;
 
 namespace WelreTo.Editor
 {

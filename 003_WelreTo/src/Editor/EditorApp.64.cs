@@ -2,13 +2,9 @@ using System.Numerics;
 using ImGuiNET;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Modifiers;
-using WelreTo.Core.Platform;
-using WelreTo.Core.Properties;
-using WelreTo.Core.Renders;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
-using WelreTo.Runtime;
 using Tools = WelreTo.Core.Tools;
 
 namespace WelreTo.Editor;

@@ -5,7 +5,6 @@ using WelreTo.Core.Addons;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Texturing;
 using WelreTo.UI;
 
 namespace WelreTo.Editor;

@@ -3,13 +3,8 @@ using System.Numerics;
 using ImGuiNET;
 using WelreTo;
 using WelreTo.Core;
-using WelreTo.Core.Rendering;
-using WelreTo.Core.Assets;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Scenes.Objects;
-using WelreTo.Platform;
 using WelreTo.UI;
-using SDLWindow = WelreTo.Platform.Window;
 
 namespace WelreTo.Editor;
 

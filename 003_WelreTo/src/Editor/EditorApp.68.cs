@@ -1,12 +1,11 @@
 using System.ComponentModel;
+using Num = System.Numerics;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Check;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Session;
-using WelreTo.Core.Session.Commands;
 using WelreTo.Core.Tools;
 using WelreTo.Rendering;
 using WelreTo.UI;

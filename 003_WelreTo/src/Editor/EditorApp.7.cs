@@ -6,14 +6,8 @@ using System.Numerics;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
-using WelreTo.Core.IO.Native;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Gta.Txd;
-using WelreTo.Core.Gta.Ide;
-using WelreTo.Core.Gta.Col;
-using WelreTo.Core.Gta.Dff;
-using WelreTo.Core.Gta.World;
 using WelreTo.Core.Addons;
 using OneClick = WelreTo.Core.Mesh.SolrotixOneClick;
 

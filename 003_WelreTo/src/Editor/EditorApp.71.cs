@@ -1,27 +1,12 @@
 using System.Numerics;
 using ImGuiNET;
 using WelreTo.Core;
-using WelreTo.Core.Bevel;
-using WelreTo.Core.Boolean;
-using WelreTo.Core.Composition;
-using WelreTo.Core.Converter;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Gta.Ai;
-using WelreTo.Core.Gta.Audit;
-using WelreTo.Core.Gta.Dat;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Library;
-using WelreTo.Core.Gta.Mlo;
-using WelreTo.Core.Gta.Model;
-using WelreTo.Core.Gta.Scan;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Ops;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Uv;
-using WelreTo.Editor.Forge;
-using WelreTo.Editor.Mlo;
-using WelreTo.Editor.Mode;
 using WelreTo.UI;
 
 namespace WelreTo.Editor;

@@ -5,7 +5,6 @@ using System.Numerics;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Rendering;
 using WelreTo.Core.Scenes;
 using WelreTo.UI;
 

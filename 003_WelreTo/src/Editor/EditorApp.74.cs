@@ -1,9 +1,7 @@
 using ImGuiNET;
-using WelreTo.Core.Gta.Rpf;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Util;
 using WelreTo.Rendering;
 using System.Numerics;
 

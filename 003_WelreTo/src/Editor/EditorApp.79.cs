@@ -2,8 +2,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using ImGuiNET;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Io;
-using WelreTo.Core.Materials;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
 using WelreTo.Core.Scenes;

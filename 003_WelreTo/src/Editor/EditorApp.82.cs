@@ -3,21 +3,13 @@ using System.Numerics;
 using ImGuiNET;
 using WelreTo.Core;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Diag;
-using WelreTo.Core.Scripting;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Anim;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Geom;
-using WelreTo.Core.Map;
-using WelreTo.Isolation;
-using WelreTo.Prefs;
 using WelreTo.Rendering;
-using WelreTo.Streaming;
 using WelreTo.UI;
 using Ui = WelreTo.UI.Ui;
-using P = WelreTo.Core.Map.Mloin.Polygon;
 
 namespace WelreTo.Editor;
 

@@ -10,15 +10,11 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using ImGuiNET;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Custom;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Tools;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.Tabs;
-using WelreTo.Editor.UI;
 using WelreTo.Rendering;
-using WelreTo.Rendering.D3D;
 using WelreTo.UI;
 using Vector4 = System.Numerics.Vector4;
 

@@ -1,16 +1,11 @@
 using ImGuiNET;
 using WelreTo.Core;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Platform.Windows;
-using WelreTo.Core.Reference;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Gta.Collision;
 using WelreTo.Core.Gta.Game;
-using WelreTo.Core.Gta.Manifest;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Splats;
 using WelreTo.Rendering;
-using WelreTo.Core.Scripting;
 using System.Drawing.Imaging;
 using System.Numerics;
 using D3D = SharpDX.Direct3D;

@@ -1,18 +1,14 @@
 using System.IO.Compression;
-using WelreTo.Core.Es2;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Gta.Meta;
 using WelreTo.Core.IO;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Paint;
-using WelreTo.Core.Scripting;
 using WelreTo.Rendering;
 using WelreTo.UI;
 using System.Text.Json;
-using MapEngine = WelreTo.Core.Gta.Map.MapEngine;
 using System.Windows.Forms;
 using ImGuiNET;
 using System.Numerics;
@@ -23,34 +19,18 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 {
     readonly SceneRenderer renderer;
     public Tool Tool = Tool.Select;
-    GameFiles? game;
     Task? gameTask;
     string? gameError;
-    MapWorldIndex? world;
     Task<(YmapInfo info, MapDocument doc, string path)>? mapLoadTask;
     int archLoading = 0;
-    const float NodeRow = 20f;
     bool paintMode = false;
     PaintTool paintTool = PaintTool.Brush;
-    public WelreTo.Core.Scenes.UndoStack Undo { get; set; }
 
     const float PlayStepUp = 0.45f;
     const float PlayStepDown = 0.6f;
     const float PlayFallBack = 60f;
 
-    public Scene Scene;
-    public readonly HashSet<int> Selected = new();
-    public readonly Viewport[] Viewports;
-    public int ActiveViewport;
-    public bool Maximized;
-    string status = "";
-    public AppSettings Settings;
-    readonly Dictionary<int, (MapDocument doc, MapEntity ent)> entOf = new();
-    public bool MapStream = false;
-    readonly Queue<YmapInfo> mapStreamQueue = new();
-    readonly List<(SceneObject o, TextureSet tex, int face, PaintLayer layer)> paintUndo = new();
     public static string[] SelfTestArgs = new string[0];
-    static string TripoFolder => StResult.Glb is { } f ? Path.Combine(f, "Downloads") : @"<StFolder>\Downloads";
     IEnumerable<object?> UndoMoveTest()
     {
         string gtaFolder = SelfTestArgs.ElementAtOrDefault(0);

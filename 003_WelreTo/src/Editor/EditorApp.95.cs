@@ -6,25 +6,15 @@ using System.Linq;
 using System.Numerics;
 using System.Windows.Forms;
 using ImGuiNET;
-using WelreTo.Art;
 using WelreTo.Core;
 using WelreTo.Core.Addons;
-using WelreTo.Core.GameData;
 using WelreTo.Core.Gta;
-using WelreTo.Core.Gta.Hash;
 using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Gta.Meta;
-using WelreTo.Core.Gta.Rpf;
-using WelreTo.Core.Gta.Streaming;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.Properties;
 using WelreTo.Rendering;
-using WelreTo.SharpDX.D3D11;
-using WelreTo.SharpDX.DXGI;
 using WelreTo.UI;
-using WinFormsUi;
 
 namespace WelreTo.Editor;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 using ImGuiNET;
-using WelreTo.Core.Formats;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;

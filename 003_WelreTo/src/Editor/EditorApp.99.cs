@@ -6,7 +6,6 @@ using ImGuiNET;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Game;
-using WelreTo.Core.Math;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
 using WelreTo.Core.Scenes;

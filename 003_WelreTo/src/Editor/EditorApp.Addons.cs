@@ -10,7 +10,6 @@ using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Util;
 using WelreTo.UI;
 using Python.Runtime;
 

@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelreTo.Core.Addons;
-using WelreTo.Core.Document;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.GameData;
-using WelreTo.Core.Io.Gta;
-using WelreTo.Core.Io.Gta.Native;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Mesh.Csg;
 using WelreTo.Core.Modifiers;
 
 namespace WelreTo.Editor;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.Tools;
 
 namespace WelreTo.Editor;
 

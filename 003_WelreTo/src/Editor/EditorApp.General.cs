@@ -4,7 +4,6 @@ using WelreTo.Core.Gta.Check;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Core.Utility;
 using WelreTo.UI;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@ using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Library;
-using WelreTo.Core.Gta.Ymap;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Tools;

@@ -1,6 +1,5 @@
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Map;
-using WelreTo.Core.Math;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;

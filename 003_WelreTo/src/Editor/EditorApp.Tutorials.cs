@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.UI;
-using WelreTo.Platforms.Windows.Window;
 using Vector4 = System.Numerics.Vector4;
 using Quaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
@@ -12,8 +10,6 @@ using WelreTo.Core.Gta.Forge;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
-using WelreTo.Core.Hashing;
-using WelreTo.Core.Logging;
 using WelreTo.Core.Gta;
 
 namespace WelreTo.Editor;

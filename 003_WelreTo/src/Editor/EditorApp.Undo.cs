@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Numerics;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
-using WelreTo.Editor.Tools;
 
 namespace WelreTo.Editor;
 

@@ -7,7 +7,6 @@ using WelreTo.Core.Anim;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Anim;
 using WelreTo.Core.Gta.Export;
-using WelreTo.Core.Gta.Runtime;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Modifiers;
 using WelreTo.Core.Scenes;
@@ -15,16 +14,11 @@ using WelreTo.Rendering;
 using WelreTo.UI;
 using System.Numerics;
 using System.Windows.Forms;
-using WelreTo.UI.Icons;
-using BF = WelreTo.Core.Modifiers.BooleanOp;
-using GM = WelreTo.Core.Mesh.Gizmo;
 using Im = ImGuiNET.ImGui;
 using V = System.Numerics.Vector4;
 using XY = System.Numerics.Vector2;
-using Mesh = WelreTo.Core.Mesh.EditMesh;
 using Mod = WelreTo.Core.Modifiers.Modifier;
 using Scene = WelreTo.Core.Scenes.Scene;
-using SFIO = WelreTo.Core.Scenes.SceneFileIO;
 
 namespace WelreTo.Editor;
 

@@ -2,7 +2,6 @@ using System.IO;
 using System.Numerics;
 using ImGuiNET;
 using WelreTo.Core.Gta.Export;
-using WelreTo.Core.Gta.Formats;
 using WelreTo.Core.Gta.Import;
 using WelreTo.Core.Paint;
 using WelreTo.Core.Scenes;

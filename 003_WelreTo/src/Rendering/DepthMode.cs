@@ -1,5 +1,6 @@
 using System.Numerics;
 using SharpDX.Direct3D11;
+using Buffer = SharpDX.Direct3D11.Buffer;
 
 namespace WelreTo.Rendering;
 

@@ -115,7 +115,7 @@ public sealed class OutlineRenderer : IDisposable
 
 		// The stamp pass writes no colour.
 		var noc = BlendStateDescription.Default();
-		noc.RenderTarget[0].RenderTargetWriteMask = ColorWriteMaskFlags.None;
+		noc.RenderTarget[0].RenderTargetWriteMask = 0;
 		noColour = new BlendState(device, noc);
 
 		var bs = BlendStateDescription.Default();

@@ -7,6 +7,8 @@ using SharpDX.DXGI;
 using WelreTo.Core.Gta.Look;
 using Buffer = SharpDX.Direct3D11.Buffer;
 using Device = SharpDX.Direct3D11.Device;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 
 namespace WelreTo.Rendering;
 

@@ -378,4 +378,17 @@ public sealed class SplatRenderer : IDisposable
         vs.Dispose(); ps.Dispose(); layout.Dispose(); cb.Dispose();
         blend.Dispose(); depthReadStd.Dispose(); depthReadRev.Dispose(); noCull.Dispose();
     }
+
+    /// <summary>The constant buffer of splat.hlsl, in the order of its cbuffer.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SplatVars
+    {
+        public Matrix4x4 WorldView;
+        public Matrix4x4 Proj;
+        public Vector4 Screen;
+        public Vector4 Look;
+        public Vector4 Look2;
+        public Vector4 CropMin;
+        public Vector4 CropMax;
+    }
 }

@@ -7,6 +7,9 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using SharpDX.Mathematics.Interop;
 using Buffer = SharpDX.Direct3D11.Buffer;
+using Rectangle = System.Drawing.Rectangle;
+using Message = System.Windows.Forms.Message;
+using Point = System.Drawing.Point;
 
 namespace WelreTo.UI;
 

@@ -179,7 +179,7 @@ float4 PSMain(PS_INPUT i) : SV_Target { return i.col * texture0.Sample(sampler0,
             byte* vp = (byte*)vbMap.DataPointer, ip = (byte*)ibMap.DataPointer;
             for (int n = 0; n < dd.CmdListsCount; n++)
             {
-                var cl = dd.CmdLists[n];
+                var cl = dd.CmdListsRange[n];
                 int vb2 = cl.VtxBuffer.Size * vtxSize, ib2 = cl.IdxBuffer.Size * 2;
                 System.Buffer.MemoryCopy((void*)cl.VtxBuffer.Data, vp, vb2, vb2);
                 System.Buffer.MemoryCopy((void*)cl.IdxBuffer.Data, ip, ib2, ib2);
@@ -220,7 +220,7 @@ float4 PSMain(PS_INPUT i) : SV_Target { return i.col * texture0.Sample(sampler0,
         int vo = 0, io = 0;
         for (int n = 0; n < dd.CmdListsCount; n++)
         {
-            var cl = dd.CmdLists[n];
+            var cl = dd.CmdListsRange[n];
             for (int c = 0; c < cl.CmdBuffer.Size; c++)
             {
                 var cmd = cl.CmdBuffer[c];

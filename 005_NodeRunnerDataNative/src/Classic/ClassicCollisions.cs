@@ -217,7 +217,7 @@ public static class ClassicCollisions
     /// </summary>
     public static CollisionSurface Surface(ClassicGame game, byte material)
     {
-        if (game == ClassicGame.Vc)
+        if (game == ClassicGame.ViceCity)
         {
             return material switch
             {

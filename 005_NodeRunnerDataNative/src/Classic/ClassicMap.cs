@@ -202,7 +202,7 @@ public sealed class ClassicMap
             main.LodFile = main;
 
         // Only GtaVc links streamed parts; for other games they are never read.
-        if (Game != ClassicGame.GtaVc)
+        if (Game != ClassicGame.ViceCity)
             return;
 
         //	Streamed parts take their LOD links from the main file.

@@ -343,8 +343,8 @@ public static class ClassicModels
                 Indices = indices.ToArray(),
                 DiffuseTextureName = mat.Texture,
                 DiffuseColor = mat.Color == Vector4.One ? null : mat.Color,
-                BlendMode = mat.Color.W < 1f ? MeshBlendMode.Blend
-                    : mat.Texture != null ? MeshBlendMode.Alpha : MeshBlendMode.Opaque,
+                BlendMode = mat.Color.W < 1f ? MeshBlendMode.Translucent
+                    : mat.Texture != null ? MeshBlendMode.Cutout : MeshBlendMode.Opaque,
             });
         }
         return meshes;

@@ -81,14 +81,14 @@ public sealed class ClassicScene {
                 float childLod = 0;
                 // On the smaller maps an orphan island LOD or other LOD model is drawn as a LOD
                 // with a child reach of its own.
-                if (small && level == LodLevel.Orphan && definition is not null) {
+                if (small && level == LodLevel.OrphanHd && definition is not null) {
                     if (definition.Name.StartsWith("IslandLOD", StringComparison.OrdinalIgnoreCase))
                         childLod = lodReach;
                     else if (ClassicDefinitions.IsLodName(definition.Name))
                         childLod = StandInNearDistance;
                     // Promoting to Medium makes LodDistance below use the LOD reach rather than
                     // the model's own draw distance.
-                    if (childLod > 0) level = LodLevel.Medium;
+                    if (childLod > 0) level = LodLevel.Lod;
                 }
                 var entity = new MapEntity {
                     ArchetypeHash = definition is null ? 0 : Joaat.Hash(definition.Name),
@@ -98,7 +98,7 @@ public sealed class ClassicScene {
                     ParentIndex = parent is null ? -1 : parentIndex - maps[parent],
                     Flags = parent is not null && !ReferenceEquals(parent, file)
                         ? LodInParentMap : 0,
-                    LodDistance = level == LodLevel.High || level == LodLevel.Orphan
+                    LodDistance = level == LodLevel.Hd || level == LodLevel.OrphanHd
                         ? definition?.DrawDistance ?? 0 : Math.Max(definition?.DrawDistance ?? 0, lodReach),
                     LodLevel = level,
                     ChildCount = childCount,
@@ -258,7 +258,7 @@ public sealed class ClassicScene {
             if (!dffByName.TryGetValue(definition.Name, out var source)
                 || files.ReadFile(source) is not { } data) return;
             try {
-                if (ClassicModels.ReadClump(data) is { } model) {
+                if (ClassicModels.ReadClump(data, Joaat.Hash(definition.Name)) is { } model) {
                     var center = (model.BoundsMin + model.BoundsMax) / 2;
                     measured.Add(new ClassicBounds(definition.Name,
                         model.BoundsMin, model.BoundsMax, center,
@@ -277,7 +277,7 @@ public sealed class ClassicScene {
 
     private static Archetype ToArchetype(ClassicModelDef model, ClassicBounds bounds) => new() {
         NameHash = Joaat.Hash(model.Name),
-        Kind = model.IsTimed ? ArchetypeKind.TimeArchetype : ArchetypeKind.BaseArchetype,
+        Kind = model.IsTimed ? ArchetypeKind.Time : ArchetypeKind.Base,
         TimeFlags = model.IsTimed ? Hours(model.TimeOn, model.TimeOff) : 0,
         BoundsMin = bounds.Min,
         BoundsMax = bounds.Max,
@@ -382,12 +382,12 @@ public sealed class ClassicScene {
         var levels = new (LodLevel, int)[total];
         for (var i = 0; i < total; i++) {
             var level = depth[i] switch {
-                0 when parents[i] >= 0 => LodLevel.High,
-                0 => LodLevel.Orphan,
-                1 => LodLevel.Medium,
-                2 => LodLevel.Low,
-                3 => LodLevel.VeryLow,
-                _ => LodLevel.Lowest,
+                0 when parents[i] >= 0 => LodLevel.Hd,
+                0 => LodLevel.OrphanHd,
+                1 => LodLevel.Lod,
+                2 => LodLevel.Slod1,
+                3 => LodLevel.Slod2,
+                _ => LodLevel.Slod3,
             };
             levels[i] = (level, children[i]);
         }

@@ -78,10 +78,10 @@ public static class ClassicTextures
         // Direct3D 9 donne la compression par FourCC, Direct3D 8 par numéro DXT ;
         // le reste est converti en BGRA.
         var format = platform == 9 && fourCc is Dxt1 or Dxt3 or Dxt5
-            ? fourCc == Dxt1 ? TextureFormat.BC1 : fourCc == Dxt3 ? TextureFormat.BC2 : TextureFormat.BC3
+            ? fourCc == Dxt1 ? TextureFormat.Bc1 : fourCc == Dxt3 ? TextureFormat.Bc2 : TextureFormat.Bc3
             : platform == 8 && depth is 1 or 3 or 5
-            ? depth == 1 ? TextureFormat.BC1 : depth == 3 ? TextureFormat.BC2 : TextureFormat.BC3
-            : TextureFormat.BGRA8;
+            ? depth == 1 ? TextureFormat.Bc1 : depth == 3 ? TextureFormat.Bc2 : TextureFormat.Bc3
+            : TextureFormat.B8G8R8A8;
 
         using var data = new MemoryStream();
         int kept = 0;

@@ -65,7 +65,7 @@ public static class ClassicWater
                 ReadGrid(
                     map,
                     bytes,
-                    game == ClassicGame.VictorVice
+                    game == ClassicGame.ViceCity
                         ? new Vector2(-2448f, -2048f)
                         : new Vector2(-2048f, -2048f));
         }
@@ -118,7 +118,7 @@ public static class ClassicWater
                     origin.X + x * Cell,
                     origin.Y + z * Cell,
                     origin.Y + (z + 1) * Cell,
-                    levels[level]));
+                    levels[level], WaterQuadShape.Rectangle));
             }
         }
 
@@ -189,13 +189,13 @@ public static class ClassicWater
         // The shape names the bounding-box corner that no point occupies; if all four are matched,
         // it is not a right triangle and null is returned.
         WaterQuadShape? shape = !Has(right, top)
-                ? WaterQuadShape.TriangleTop1
+                ? WaterQuadShape.WithoutNorthEast
                 : !Has(right, bottom)
-                    ? WaterQuadShape.TriangleTop2
+                    ? WaterQuadShape.WithoutSouthEast
                     : !Has(left, bottom)
-                        ? WaterQuadShape.TriangleTop3
+                        ? WaterQuadShape.WithoutSouthWest
                         : !Has(left, top)
-                            ? WaterQuadShape.TriangleTop4
+                            ? WaterQuadShape.WithoutNorthWest
                             : null;
         return shape.HasValue
             ? new WaterQuad(left, right, bottom, top, points[2].Z, shape.Value)

@@ -169,6 +169,75 @@ internal sealed partial class YbnBuilder
         return (o, boxMin, boxMax);
     }
 
+
+    /// <summary>
+    /// Écrit les enfants d'un composite et ses tables : pointeurs, matrices (deux copies), boîtes
+    /// placées, drapeaux (deux copies) et l'arbre BVH des enfants. Renvoie la boîte des enfants
+    /// placés ; sans enfant, celle donnée en entrée.
+    /// </summary>
+    private (System.Numerics.Vector3, System.Numerics.Vector3) WriteComposite(int o, XmlBound b)
+    {
+        int count = b.Children.Count;
+        if (count == 0)
+            return (b.BoxMin, b.BoxMax);
+
+        int childrenAt = Alloc(count * 8);
+        int transformsAt = Alloc(count * 64);
+        int lastTransformsAt = Alloc(count * 64);
+        int boxesAt = Alloc(count * 32);
+        int flagsAt = Alloc(count * 8);
+        int lastFlagsAt = Alloc(count * 8);
+
+        var boxes = new List<(System.Numerics.Vector3 Min, System.Numerics.Vector3 Max)>();
+        var min = new System.Numerics.Vector3(float.MaxValue);
+        var max = new System.Numerics.Vector3(float.MinValue);
+        for (int i = 0; i < count; i++)
+        {
+            XmlBound? child = b.Children[i];
+            var m = child?.Transform ?? System.Numerics.Matrix4x4.Identity;
+            var (lo, hi) = (System.Numerics.Vector3.Zero, System.Numerics.Vector3.Zero);
+            // A None child keeps a null pointer and an empty box, so the others keep their index.
+            if (child is not null)
+            {
+                var (block, childMin, childMax) = Write(child, isRoot: false);
+                U64(childrenAt + i * 8, Pointer(block));
+                (lo, hi) = TransformBox(childMin, childMax, m);
+                min = System.Numerics.Vector3.Min(min, lo);
+                max = System.Numerics.Vector3.Max(max, hi);
+            }
+            boxes.Add((lo, hi));
+
+            foreach (int at in new[] { transformsAt + i * 64, lastTransformsAt + i * 64 })
+            {
+                Vec4(at, new(m.M11, m.M12, m.M13), m.M14);
+                Vec4(at + 16, new(m.M21, m.M22, m.M23), m.M24);
+                Vec4(at + 32, new(m.M31, m.M32, m.M33), m.M34);
+                Vec4(at + 48, new(m.M41, m.M42, m.M43), m.M44);
+            }
+            Vec3(boxesAt + i * 32, lo);
+            Vec3(boxesAt + i * 32 + 16, hi);
+            foreach (int at in new[] { flagsAt + i * 8, lastFlagsAt + i * 8 })
+            {
+                U32(at, child?.Flags1 ?? 0);
+                U32(at + 4, child?.Flags2 ?? 0);
+            }
+        }
+        if (min.X > max.X)
+            (min, max) = (b.BoxMin, b.BoxMax);
+
+        U64(o + 0x70, Pointer(childrenAt));
+        U64(o + 0x78, Pointer(transformsAt));
+        U64(o + 0x80, Pointer(lastTransformsAt));
+        U64(o + 0x88, Pointer(boxesAt));
+        U64(o + 0x90, Pointer(flagsAt));
+        U64(o + 0x98, Pointer(lastFlagsAt));
+        U16(o + 0xA0, count);
+        U16(o + 0xA2, count);
+        // One child per leaf, in the children's own order, as BoundsFile rebuilds it.
+        var tree = BvhBuilder.Build(boxes, threshold: 1, reorder: false);
+        U64(o + 0xA8, Pointer(WriteTree(tree, min, max, tree.Nodes.Count)));
+        return (min, max);
+    }
     private (System.Numerics.Vector3, System.Numerics.Vector3) WriteGeometry(int o, XmlBound b)
     {
         var vertices = b.Vertices;
@@ -200,7 +269,7 @@ internal sealed partial class YbnBuilder
             {
                 XmlPolygon.Triangle => [poly.V1, poly.V2, poly.V3],
                 XmlPolygon.Sphere => [poly.V1],
-                XmlPolygon.Quad => [poly.V1, poly.V2, poly.V3, poly.V4],
+                XmlPolygon.Box => [poly.V1, poly.V2, poly.V3, poly.V4],
                 _ => [poly.V1, poly.V2],   // capsule, cylindre
             };
 
@@ -227,7 +296,7 @@ internal sealed partial class YbnBuilder
         // from that list.
         if (b.Type == BoundType.Geometry8 && polygons.Count > 0)
         {
-            tree = BvhBuilder.Build(boxes, leafSize: 4, preserveOrder: true);
+            tree = BvhBuilder.Build(boxes, threshold: 4, reorder: true);
 
             polygons = tree.Order.Select(i => b.Polygons[i]).ToList();
             boxes = tree.Order.Select(i => boxes[i]).ToList();
@@ -316,7 +385,7 @@ internal sealed partial class YbnBuilder
                     U16(at + 8, p.V2);
                     break;
 
-                case XmlPolygon.Quad:
+                case XmlPolygon.Box:
                     U16(at + 4, p.V1);
                     U16(at + 6, p.V2);
                     U16(at + 8, p.V3);
@@ -338,8 +407,8 @@ internal sealed partial class YbnBuilder
 
         for (int i = 0; i < b.Materials.Count; i++)
         {
-            U32(materialsAt + i * 8, b.Materials[i].Configuration);
-            U32(materialsAt + i * 8 + 4, b.Materials[i].Material);
+            U32(materialsAt + i * 8, b.Materials[i].Index);
+            U32(materialsAt + i * 8 + 4, b.Materials[i].Colour);
         }
 
         int materialsIndexAt = Alloc(polygons.Count);
@@ -559,7 +628,7 @@ internal sealed partial class YbnBuilder
                 radius = p.Radius;
                 break;
 
-            case XmlPolygon.Quad:
+            case XmlPolygon.Box:
                 var q = new[] { V(p.V1), V(p.V2), V(p.V3), V(p.V4) };
                 var middle = (q[0] + q[1] + q[2] + q[3]) * 0.25f;
                 points.AddRange(q);

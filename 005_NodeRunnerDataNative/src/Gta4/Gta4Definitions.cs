@@ -243,7 +243,7 @@ public sealed partial class Gta4Definitions
                     // clearing the shared list for the next room does not alter this one.
                     if (_part == Part.RoomObjects && _room is not null)
                     {
-                        _rooms.Add(_room.Value with { Objects = _roomObjects.ToArray() });
+                        _rooms.Add(_room with { Objects = _roomObjects.ToArray() });
                         _room = null;
                         _part = Part.Rooms;
                         return true;

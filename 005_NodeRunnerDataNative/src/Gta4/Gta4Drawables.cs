@@ -604,12 +604,12 @@ public static class Gta4Drawables
             DiffuseTextureName = render ? null : shader?.Diffuse,
             ShaderHash = name == null ? 0 : Joaat.Hash(name),
             DiffuseColor = PaintSlotOf(name) is var paint && paint > 0 ? new Vector4(2, paint, paint, 1) : null,
-            BlendMode = weights != null ? MeshBlendMode.Opaque : name != null && name.Contains("glass") ? MeshBlendMode.Transparent : BlendModeOf(preset),
-            Emission = preset?.Contains("emissive") == true ? preset.Contains("night") ? MeshEmission.Additive : MeshEmission.Emissive : MeshEmission.None,
+            BlendMode = weights != null ? MeshBlendMode.Opaque : name != null && name.Contains("glass") ? MeshBlendMode.Translucent : BlendModeOf(preset),
+            Emission = preset?.Contains("emissive") == true ? preset.Contains("night") ? MeshEmission.Night : MeshEmission.Always : MeshEmission.None,
             Terrain = weights == null ? null : new TerrainBlend
             {
                 LayerNames = [shader!.Layers[1], shader.Layers[2], shader.Layers[3]],
-                Mode = TerrainBlendMode.Full,
+                Mode = TerrainBlendMode.VertexOnly,
                 Weights = weights,
                 MaskTexCoords = new Vector2[count]
             }
@@ -629,7 +629,7 @@ public static class Gta4Drawables
     {
         null => MeshBlendMode.Opaque,
         _ when preset.Contains("cutout") || preset.Contains("trees") => MeshBlendMode.Cutout,
-        _ when preset.Contains("glass") || preset.Contains("decal") || preset.Contains("alpha") => MeshBlendMode.Transparent,
+        _ when preset.Contains("glass") || preset.Contains("decal") || preset.Contains("alpha") => MeshBlendMode.Translucent,
         _ => MeshBlendMode.Opaque
     };
 

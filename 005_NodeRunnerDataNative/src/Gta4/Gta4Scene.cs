@@ -171,7 +171,7 @@ public sealed class Gta4Scene
     private static Archetype ToArchetype(Gta4ModelDef model, bool fragment) => new()
     {
         NameHash = model.Hash,
-        Kind = model.IsTimed ? ArchetypeKind.Timed : ArchetypeKind.Base,
+        Kind = model.IsTimed ? ArchetypeKind.Time : ArchetypeKind.Base,
         TimeFlags = model.TimeFlags,
         BoundsMin = model.BoxMin,
         BoundsMax = model.BoxMax,
@@ -229,7 +229,7 @@ public sealed class Gta4Scene
             ArchetypeHash = o.ModelHash,
             Position = o.Position,
             StoredRotation = Quaternion.Conjugate(Normalized(o.Rotation)),
-            LodLevel = o.Lod switch { <= 0 => LodLevel.Unknown, 1 => LodLevel.High, _ => LodLevel.Medium },
+            LodLevel = o.Lod switch { <= 0 => LodLevel.OrphanHd, 1 => LodLevel.Lod, _ => LodLevel.Slod1 },
             ChildLodDistance = switchDistances[Math.Clamp(o.Lod, 0, 2)],
             InteriorRoom = roomOf[i],
             InteriorPortal = portalOf[i]
@@ -239,9 +239,9 @@ public sealed class Gta4Scene
         {
             NameHash = interior.Hash, Kind = ArchetypeKind.Interior,
             BoundsMin = boxMin, BoundsMax = boxMax, SphereCenter = center, SphereRadius = radius,
-            AssetType = ArchetypeAssetType.Interior, InteriorEntities = objects,
+            AssetType = ArchetypeAssetType.Assetless, InteriorEntities = objects,
             InteriorRooms = [.. interior.Rooms.Select((r, i) => new InteriorRoom(r.BoxMin, r.BoxMax) { Name = r.Name, TimecycleHash = r.TimecycleHash, SourceIndex = i })],
-            InteriorPortals = [.. interior.Portals.Select((p, i) => new InteriorPortal(p.RoomFrom, p.RoomTo) { Corners = p.Corners, SourceIndex = i })]
+            InteriorPortals = [.. interior.Portals.Select((p, i) => new InteriorPortal(p.RoomFrom, p.RoomTo, 0) { Corners = p.Corners, SourceIndex = i })]
         };
     }
 
@@ -361,7 +361,7 @@ public sealed class Gta4Scene
             int depth = level[i];
             // Depth 0 with a parent is a detail leaf, without one it is standalone; depth 4 and
             // deeper are all VeryLow.
-            LodLevel level2 = depth switch { 0 => lodParent[i] >= 0 ? LodLevel.Detail : LodLevel.Unknown, 1 => LodLevel.High, 2 => LodLevel.Medium, 3 => LodLevel.Low, _ => LodLevel.VeryLow };
+            LodLevel level2 = depth switch { 0 => lodParent[i] >= 0 ? LodLevel.Hd : LodLevel.OrphanHd, 1 => LodLevel.Lod, 2 => LodLevel.Slod1, 3 => LodLevel.Slod2, _ => LodLevel.Slod3 };
             result[i] = (level2, children[i]);
         }
 

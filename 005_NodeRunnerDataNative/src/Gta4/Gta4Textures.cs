@@ -78,7 +78,7 @@ public static class Gta4Textures
         int height = res.UShort(texture + TextureHeight);
         // The index is clamped to the buffer end and the count raised to at least one, so a
         // truncated header still reads one level.
-        int mipCount = Math.Max(1, res.Data[Math.Min(texture + TextureLevels, res.Data.Length - 1)]);
+        int mipCount = Math.Max(1, (int)res.Data[Math.Min(texture + TextureLevels, res.Data.Length - 1)]);
         int data = res.Pointer(texture + TextureData);
         if (format == TextureFormat.Unknown || width == 0 || height == 0 || data < 0)
         {
@@ -91,7 +91,7 @@ public static class Gta4Textures
         // leading whole levels.
         for (mips = 0; mips < mipCount; mips++)
         {
-            int mipLength = TextureLayout.Pitch(format, width >> mips, height >> mips).Length;
+            int mipLength = TextureLayout.Pitch(format, width >> mips, height >> mips).SlicePitch;
             // The sum is done in long so a large data offset cannot overflow past the check.
             if ((long)data + length + mipLength > res.Data.Length)
             {
@@ -121,14 +121,14 @@ public static class Gta4Textures
     /// formats below; any other value is unknown.</summary>
     private static TextureFormat Format(uint d3d) => d3d switch
     {
-        0x31545844 => TextureFormat.Dxt1,
-        0x33545844 => TextureFormat.Dxt3,
-        0x35545844 => TextureFormat.Dxt5,
-        0x15 => TextureFormat.Bgra8,        // A8R8G8B8
-        0x16 => TextureFormat.Bgrx8,        // X8R8G8B8
-        0x19 => TextureFormat.Bgr5A1,       // A1R5G5B5
+        0x31545844 => TextureFormat.Bc1,
+        0x33545844 => TextureFormat.Bc2,
+        0x35545844 => TextureFormat.Bc3,
+        0x15 => TextureFormat.B8G8R8A8,        // A8R8G8B8
+        0x16 => TextureFormat.B8G8R8X8,        // X8R8G8B8
+        0x19 => TextureFormat.B5G5R5A1,       // A1R5G5B5
         0x1C => TextureFormat.A8,           // A8
-        0x32 => TextureFormat.Gray8,        // L8
+        0x32 => TextureFormat.L8,        // L8
         _ => TextureFormat.Unknown
     };
 }

@@ -119,7 +119,7 @@ namespace NodeRunner.Data.Native.Gta4
                         name,
                         new System.Numerics.Vector3(r, g, b) / 255f,
                         name.Contains("poly", StringComparison.OrdinalIgnoreCase)
-                            ? VehicleFinish.Metallic : VehicleFinish.Normal));
+                            ? VehicleFinish.Metallic : VehicleFinish.Other, null));
                     continue;
                 }
                 // car3 = 3 couleurs, car4 = 4 ; le premier champ est le modèle.

@@ -64,7 +64,7 @@ namespace NodeRunner.Data.Native.Gta4
                 minY = MathF.Round(minY, 2); maxY = MathF.Round(maxY, 2);
                 if (!ok || maxX - minX < 0.01f || maxY - minY < 0.01f)
                     continue;
-                var pieces = new List<WaterQuad> { new(minX, maxX, minY, maxY, z) };
+                var pieces = new List<WaterQuad> { new(minX, maxX, minY, maxY, z, WaterQuadShape.Rectangle) };
                 // Only quads at the same height, within 0.01, are subtracted, so stacked water at
                 // other heights is kept as overlapping.
                 foreach (WaterQuad other in quads)

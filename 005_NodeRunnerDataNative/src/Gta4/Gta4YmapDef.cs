@@ -14,7 +14,7 @@ public sealed record Gta4ModelDef(
     Vector3 BoxMax,
     Vector3 SphereCenter,
     float SphereRadius,
-    string DrawableDictionary,
+    string? DrawableDictionary,
     bool IsTimed,
     uint TimeFlags = 0);
 

@@ -54,7 +54,7 @@ public sealed class DoorTuningReader : IDoorTuningReader
     /// Duplicates are neither merged nor checked, and a mapping may name a tuning that is not in
     /// the list.
     /// </summary>
-    public (IReadOnlyList<DoorTuning> Tunings, IReadOnlyList<(string Model, string Tuning)> Mappings) Read(
+    public (IReadOnlyList<DoorTuning> Tunings, IReadOnlyList<(string Name, string File)> Atlas) Read(
         byte[] data
     )
     {
@@ -130,8 +130,8 @@ public sealed class DoorTuningReader : IDoorTuningReader
         // matching the fallback in Rotation.
         string rotation = t.StdDoorRotDir switch
         {
-            DoorRotation.StdDoorOpenNegDir => "StdDoorOpenNegDir",
-            DoorRotation.StdDoorOpenPosDir => "StdDoorOpenPosDir",
+            DoorRotation.Negative => "StdDoorOpenNegDir",
+            DoorRotation.Positive => "StdDoorOpenPosDir",
             _ => "StdDoorOpenBothDir",
         };
 
@@ -253,9 +253,9 @@ public sealed class DoorTuningReader : IDoorTuningReader
     private static DoorRotation Rotation(XElement element) =>
         Value(element) switch
         {
-            "1" or "StdDoorOpenNegDir" => DoorRotation.StdDoorOpenNegDir,
-            "2" or "StdDoorOpenPosDir" => DoorRotation.StdDoorOpenPosDir,
-            _ => DoorRotation.StdDoorOpenBothDir,
+            "1" or "StdDoorOpenNegDir" => DoorRotation.Negative,
+            "2" or "StdDoorOpenPosDir" => DoorRotation.Positive,
+            _ => DoorRotation.Both,
         };
 
     /// <summary>

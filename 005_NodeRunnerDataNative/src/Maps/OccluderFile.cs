@@ -286,7 +286,7 @@ public sealed class OccluderFile : IOccluderReader, IOccluderWriter
 
         // Trailing bytes that do not make a whole triangle are cut: 14 index bytes give 4
         // triangles, 12 bytes.
-        var triangles = data[vertexBytes..].ToArray()[..(data.Length - vertexBytes) / 3 * 3];
+        var triangles = data[vertexBytes..].ToArray()[..((data.Length - vertexBytes) / 3 * 3)];
         if (triangles.Any(i => i >= vertices.Length))
         {
             throw new InvalidDataException("Maillage d'occlusion invalide (sommet hors liste).");

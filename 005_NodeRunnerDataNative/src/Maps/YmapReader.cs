@@ -229,7 +229,7 @@ public sealed class YmapReader : IMapDataReader
     /// indices of the kept entries are not renumbered.
     /// </summary>
     internal static IEnumerable<(int Offset, uint Kind)> EntityOffsets(MetaResource meta, int map)
-        => meta.ReadPointerArray(map + MapEntities).Where(static e => e.Kind is InteriorInstanceStructure or EntityStructure);
+        => meta.ReadPointerArray(map + MapEntities).Where(static e => e.Structure is InteriorInstanceStructure or EntityStructure);
 
     /// <summary>
     /// This reader is shared between top-level entities and interior contents. Room and portal

@@ -76,7 +76,7 @@ public sealed class YmapWriter : IMapDataWriter
         MetaDocument.StructureInfo? interiorInstance = null,
         Func<uint, NodeRunner.Data.Maps.Archetype>? archetypes = null)
     {
-        var document = MetaDocument.Read(source, mergeBlocks: false);
+        var document = MetaDocument.Read(source);
         var root = document.RootBlock;
         if (root < 0 || root >= document.Blocks.Count || document.Blocks[root].Structure != MapFormat.MapData)
         {
@@ -173,7 +173,7 @@ public sealed class YmapWriter : IMapDataWriter
         Func<uint, NodeRunner.Data.Maps.Archetype>? archetypes = null,
         IReadOnlyList<MetaDocument.StructureInfo>? borrowed = null)
     {
-        var document = MetaDocument.Read(template, mergeBlocks: false);
+        var document = MetaDocument.Read(template);
         var root = document.RootBlock;
         if (root < 0 || root >= document.Blocks.Count || document.Blocks[root].Structure != MapFormat.MapData)
         {
@@ -191,7 +191,7 @@ public sealed class YmapWriter : IMapDataWriter
         // template's entity pointer no longer resolves.
         var entityStructure = document.Blocks[
             MetaDocument.DecodePointer(BinaryPrimitives.ReadUInt64LittleEndian(mapData.AsSpan(EntityExtensions))).Block].Structure;
-        var savedDocument = map.SavedContent is { } saved ? MetaDocument.Read(saved, mergeBlocks: false) : null;
+        var savedDocument = map.SavedContent is { } saved ? MetaDocument.Read(saved) : null;
 
         // Borrowed descriptions are added only for arrays that hold something.
         var kept_spots = map.KeptCarGenerators.ToList();
@@ -357,7 +357,7 @@ public sealed class YmapWriter : IMapDataWriter
     public static MapFileContent LinkToParent(
         MapFileContent written, uint parentMap, IReadOnlyDictionary<int, int> parents)
     {
-        var document = MetaDocument.Read(written.Content, mergeBlocks: false);
+        var document = MetaDocument.Read(written.Content);
         var root = document.Blocks[document.RootBlock].Data;
         BinaryPrimitives.WriteUInt32LittleEndian(root.AsSpan(12), parentMap);
         var items = EntityItems(document, root);
@@ -385,7 +385,7 @@ public sealed class YmapWriter : IMapDataWriter
     public static MapFileContent SetChildren(
         MapFileContent written, IReadOnlyDictionary<int, (int FirstChild, float Distance)> children)
     {
-        var document = MetaDocument.Read(written.Content, mergeBlocks: false);
+        var document = MetaDocument.Read(written.Content);
         var items = EntityItems(document, document.Blocks[document.RootBlock].Data);
         foreach (var (file, link) in children)
         {
@@ -402,11 +402,11 @@ public sealed class YmapWriter : IMapDataWriter
 
     /// <summary>The placed-vehicle structure <see cref="Build"/> stores its spots in.</summary>
     public static MetaDocument.StructureInfo? CarGeneratorDescription(ReadOnlySpan<byte> source)
-        => MetaDocument.Read(source, mergeBlocks: false).FindStructure(MapFormat.CarGenerator);
+        => MetaDocument.Read(source).FindStructure(MapFormat.CarGenerator);
 
     /// <summary>The timecycle zone structure <see cref="Build"/> stores its zones in.</summary>
     public static MetaDocument.StructureInfo? TimecycleDescription(ReadOnlySpan<byte> source)
-        => MetaDocument.Read(source, mergeBlocks: false).FindStructure(MapFormat.Timecycle);
+        => MetaDocument.Read(source).FindStructure(MapFormat.Timecycle);
 
     /// <summary>
     /// Writes an interior's count of exit portals (portals with no room on
@@ -434,7 +434,7 @@ public sealed class YmapWriter : IMapDataWriter
     /// with interiors whose template has none, read off a game file.
     /// </summary>
     public static MetaDocument.StructureInfo? InteriorInstanceDescription(ReadOnlySpan<byte> source)
-        => MetaDocument.Read(source, mergeBlocks: false).FindStructure(MapFormat.EntityInterior);
+        => MetaDocument.Read(source).FindStructure(MapFormat.EntityInterior);
 
     /// <summary>Fills the fixed fields of a new entity item.</summary>
     internal static void WriteNewEntityFields(byte[] data, int o, MapEntity entity)
@@ -627,7 +627,7 @@ public sealed class YmapWriter : IMapDataWriter
                 if (document.FindStructure(MapFormat.EntityObject) is null)
                 {
                     var info = (gameTemplate is not null
-                            ? MetaDocument.Read(gameTemplate, mergeBlocks: false).FindStructure(MapFormat.EntityObject)
+                            ? MetaDocument.Read(gameTemplate).FindStructure(MapFormat.EntityObject)
                             : null)
                         ?? throw new InvalidDataException("Description des objets (CEntityDef) introuvable.");
                     document.Structures.Add(info);
@@ -747,7 +747,7 @@ public sealed class YmapWriter : IMapDataWriter
     /// </summary>
     static uint PointerArrayStructure(MetaDocument document, byte[]? gameTemplate)
     {
-        var game = gameTemplate is null ? null : MetaDocument.Read(gameTemplate, mergeBlocks: false);
+        var game = gameTemplate is null ? null : MetaDocument.Read(gameTemplate);
         if (game is null || game.RootBlock < 0 || game.RootBlock >= game.Blocks.Count)
         {
             throw new InvalidDataException(
@@ -1071,7 +1071,7 @@ public sealed class YmapWriter : IMapDataWriter
     /// <summary>Writes just the light arrays of a map file; everything else is the template's.</summary>
     public MapFileContent BuildLights(ReadOnlySpan<byte> template, MapData map, string name, MapExtents extents)
     {
-        var document = MetaDocument.Read(template, mergeBlocks: false);
+        var document = MetaDocument.Read(template);
         var root = document.RootBlock;
         if (root < 0 || root >= document.Blocks.Count || document.Blocks[root].Structure != MapFormat.MapData)
         {

@@ -208,7 +208,7 @@ public sealed class YtypReader : IMapTypesReader
             (int offset, uint structure) = entries[entry];
             if (structure == 0xCE501483)
             {
-                entities.Add(YmapReader.ReadEntity(meta, offset, inMlo: false, roomOfEntity[entry], portalOfEntity[entry], -1));
+                entities.Add(YmapReader.ReadEntity(meta, offset, isInterior: false, roomOfEntity[entry], portalOfEntity[entry], -1));
             }
         }
         // Checked after the loop, so an interior with no entity entries needs no CEntityDef
@@ -248,7 +248,7 @@ public sealed class YtypReader : IMapTypesReader
                     // A location array shorter than the entity list gives -1 to the entities past
                     // its end, e.g. 3 locations for 5 entities leaves entries 3 and 4 at -1.
                     int location = entry < locationCount ? (int)meta.Data.UInt32(locationStart + entry * 4) : -1;
-                    entities.Add(YmapReader.ReadEntity(meta, offset, inMlo: false, location, -1, -1));
+                    entities.Add(YmapReader.ReadEntity(meta, offset, isInterior: false, location, -1, -1));
                 }
             }
 

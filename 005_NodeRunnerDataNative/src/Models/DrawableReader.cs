@@ -1493,9 +1493,9 @@ public sealed class DrawableReader : IModelReader
                     .FirstOrDefault(n => n is not null),
             BlendMode = shader?.RenderBucket switch
             {
-                1 or 2 or 7 => MeshBlendMode.AlphaTest,
-                3 => MeshBlendMode.Alpha,
-                6 => MeshBlendMode.Additive,
+                1 or 2 or 7 => MeshBlendMode.Cutout,
+                3 => MeshBlendMode.Translucent,
+                6 => MeshBlendMode.Translucent,
                 _ => MeshBlendMode.Opaque
             },
             Emission = shader is null ? MeshEmission.None

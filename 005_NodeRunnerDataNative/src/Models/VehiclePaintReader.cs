@@ -38,7 +38,7 @@ public sealed partial class VehiclePaintReader : IVehiclePaintReader
         return list;
     }
 
-    public IReadOnlyList<(uint ModelHash, VehicleVariation Variation)> ReadVariations(byte[] data)
+    public IReadOnlyList<(uint Model, VehicleVariation Variation)> ReadVariations(byte[] data)
     {
         var list = new List<(uint, VehicleVariation)>();
         var root = Child(Parse(data), "variationData");

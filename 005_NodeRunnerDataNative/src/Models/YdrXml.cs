@@ -9,6 +9,7 @@ using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Collisions;
 using NodeRunner.Data.Native.Resources;
 using NodeRunner.Data.Native.Textures;
+using XmlText = NodeRunner.Data.Native.Resources.XmlText;
 
 namespace NodeRunner.Data.Native.Models;
 
@@ -173,7 +174,7 @@ public static class YdrXml
 
         if (e.Element("Bounds") is { } bounds)
         {
-            model.Bound = YbnXml.ReadBound(bounds, absolute: false);
+            model.Bound = YbnXml.ReadBound(bounds, isChild: false);
         }
 
         return model;

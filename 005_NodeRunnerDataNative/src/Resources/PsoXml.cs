@@ -365,7 +365,7 @@ public static class PsoXml
                 case Float2 or Float3 or Float4 or Float3a or Float4a:
                     // Float3a and Float4a both store three components, written into 16-byte slots.
                     int count = field.Type switch { Float2 => 2, Float4 => 4, _ => 3 };
-                    float[] v = MetaXml.Vector(element, count);
+                    float[] v = MetaXml.Vector(element, count, 0);
                     for (int i = 0; i < count; i++)
                     {
                         BinaryPrimitives.WriteSingleBigEndian(At(block, at + i * 4, 4), v[i]);
@@ -449,7 +449,7 @@ public static class PsoXml
                 return null;
             }
 
-            uint hash = MetaXml.Resolve(name, h => info.Values.Any(v => v.Hash == h));
+            uint hash = MetaXml.Resolve(name, h => info.Values.Any(v => v.Name == h));
             foreach ((uint candidate, int value) in info.Values)
             {
                 if (candidate == hash)

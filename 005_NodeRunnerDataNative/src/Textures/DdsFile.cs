@@ -92,13 +92,13 @@ public static class DdsFile
             // A8.
             format = bits switch
             {
-                16 when (pfFlags & RgbFlag) != 0 && mask0 == 0x7C00 && mask3 == 0x8000 => TextureFormat.A1R5G5B5,
+                16 when (pfFlags & RgbFlag) != 0 && mask0 == 0x7C00 && mask3 == 0x8000 => TextureFormat.B5G5R5A1,
                 8 when (pfFlags & AlphaOnlyFlag) != 0 => TextureFormat.A8,
                 8 when (pfFlags & LuminanceFlag) != 0 => TextureFormat.L8,
                 32 when (pfFlags & RgbFlag) != 0 && mask0 == 0x00FF0000 => mask3 == 0
-                    ? TextureFormat.X8R8G8B8
-                    : TextureFormat.A8R8G8B8,
-                32 when (pfFlags & RgbFlag) != 0 && mask0 == 0x000000FF => TextureFormat.A8B8G8R8,
+                    ? TextureFormat.B8G8R8X8
+                    : TextureFormat.B8G8R8A8,
+                32 when (pfFlags & RgbFlag) != 0 && mask0 == 0x000000FF => TextureFormat.R8G8B8A8,
                 _ => TextureFormat.Unknown,
             };
         }
@@ -110,13 +110,13 @@ public static class DdsFile
         // The header mip count is untrusted, so it is capped at a full chain down to 1x1; for
         // 512x256, 1 + log2(512) = 10 levels at most.
         mips = Math.Min(mips, 1 + (int)Math.Log2(Math.Max(width, height)));
-        long sizeOf(int w, int h) => (long)TextureLayout.Pitch(format, w, h).Bytes;
+        long sizeOf(int w, int h) => (long)TextureLayout.Pitch(format, w, h).SlicePitch;
         var payload = 0L;
         var expected = 0L;
         // The size check uses the top level size divided by four per level, which can undercount
         // small block-compressed levels whose blocks round up; the payload sum below uses the
         // exact per-level pitch.
-        var levelSize = (long)TextureLayout.Pitch(format, width, 1).Stride * height
+        var levelSize = (long)TextureLayout.Pitch(format, width, 1).Pitch * height
                         / (TextureLayout.IsBlockCompressed(format) ? 4 : 1);
         for (var lod = 0; lod < mips; lod++)
         {
@@ -158,7 +158,7 @@ public static class DdsFile
         var dx10   = format == TextureFormat.Bc7;
         var payload = 0;
         for (var lod = 0; lod < texture.MipLevels; lod++)
-            payload += (int)TextureLayout.Pitch(format, texture.Width >> lod, texture.Height >> lod).Bytes;
+            payload += (int)TextureLayout.Pitch(format, texture.Width >> lod, texture.Height >> lod).SlicePitch;
 
         var dataOffset = HeaderSize + (dx10 ? Dx10HeaderSize : 0);
         var dds        = new byte[dataOffset + payload];
@@ -176,7 +176,7 @@ public static class DdsFile
         U32(12, (uint)texture.Height);
         U32(16, (uint)texture.Width);
         var pitch = TextureLayout.Pitch(format, texture.Width, texture.Height);
-        U32(20, (uint)(compressed ? pitch.Bytes : pitch.Stride));
+        U32(20, (uint)(compressed ? pitch.SlicePitch : pitch.Pitch));
         U32(24, 1); // profondeur
         U32(28, (uint)texture.MipLevels);
         U32(76, 32); // taille de DDS_PIXELFORMAT
@@ -189,10 +189,10 @@ public static class DdsFile
             TextureFormat.Bc4      => ((uint)FourCcFlag,                                    FourCc("BC4U"), 0u,  0u,          0u,          0u,         0u),
             TextureFormat.Bc5      => ((uint)FourCcFlag,                                    FourCc("BC5U"), 0u,  0u,          0u,          0u,         0u),
             TextureFormat.Bc7      => ((uint)FourCcFlag,                                    FourCc("DX10"), 0u,  0u,          0u,          0u,         0u),
-            TextureFormat.A8R8G8B8 => (RgbFlag | 0x1,                                       0u,             32u, 0x00FF0000u, 0x0000FF00u, 0x000000FFu, 0xFF000000u),
-            TextureFormat.X8R8G8B8 => (RgbFlag,                                             0u,             32u, 0x00FF0000u, 0x0000FF00u, 0x000000FFu, 0u),
-            TextureFormat.A8B8G8R8 => (RgbFlag | 0x1,                                       0u,             32u, 0x000000FFu, 0x0000FF00u, 0x00FF0000u, 0xFF000000u),
-            TextureFormat.A1R5G5B5 => (RgbFlag | 0x1,                                       0u,             16u, 0x7C00u,     0x03E0u,     0x001Fu,     0x8000u),
+            TextureFormat.B8G8R8A8 => (RgbFlag | 0x1,                                       0u,             32u, 0x00FF0000u, 0x0000FF00u, 0x000000FFu, 0xFF000000u),
+            TextureFormat.B8G8R8X8 => (RgbFlag,                                             0u,             32u, 0x00FF0000u, 0x0000FF00u, 0x000000FFu, 0u),
+            TextureFormat.R8G8B8A8 => (RgbFlag | 0x1,                                       0u,             32u, 0x000000FFu, 0x0000FF00u, 0x00FF0000u, 0xFF000000u),
+            TextureFormat.B5G5R5A1 => (RgbFlag | 0x1,                                       0u,             16u, 0x7C00u,     0x03E0u,     0x001Fu,     0x8000u),
             TextureFormat.L8       => (LuminanceFlag,                                       0u,             8u,  0x000000FFu, 0u,          0u,         0u),
             TextureFormat.A8       => (AlphaOnlyFlag,                                       0u,             8u,  0u,          0u,          0u,         0x000000FFu),
             _                      => throw new InvalidDataException($"Format de texture {format} non pris en charge."),
@@ -230,17 +230,17 @@ public static class DdsFile
 
     private static TextureFormat FromDxgi(uint dxgi) => dxgi switch
     {
-        28 or 29                 => TextureFormat.A8B8G8R8,
+        28 or 29                 => TextureFormat.R8G8B8A8,
         70 or 71 or 72           => TextureFormat.Bc1,
         73 or 74 or 75           => TextureFormat.Bc2,
         76 or 77 or 78           => TextureFormat.Bc3,
         79 or 80                 => TextureFormat.Bc4,
         82 or 83                 => TextureFormat.Bc5,
-        86                       => TextureFormat.A1R5G5B5,
+        86                       => TextureFormat.B5G5R5A1,
         61                       => TextureFormat.L8,
         65                       => TextureFormat.A8,
-        87 or 91                 => TextureFormat.A8R8G8B8,
-        88 or 93                 => TextureFormat.X8R8G8B8,
+        87 or 91                 => TextureFormat.B8G8R8A8,
+        88 or 93                 => TextureFormat.B8G8R8X8,
         97 or 98 or 99           => TextureFormat.Bc7,
         _                        => TextureFormat.Unknown,
     };

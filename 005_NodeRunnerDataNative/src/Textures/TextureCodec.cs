@@ -22,7 +22,7 @@ public static class TextureCodec
 		// are written in order with no padding.
 		int capacity = 0;
 		for (int level = 0; level < levels; level++)
-			capacity += TextureLayout.Pitch(format, width >> level, height >> level).Length;
+			capacity += TextureLayout.Pitch(format, width >> level, height >> level).SlicePitch;
 		byte[] output = new byte[capacity];
 
 		int at = 0;
@@ -31,7 +31,7 @@ public static class TextureCodec
 		int h = height;
 		for (int level = 0; level < levels; level++)
 		{
-			int size = TextureLayout.Pitch(format, w, h).Length;
+			int size = TextureLayout.Pitch(format, w, h).SlicePitch;
 			EncodeLevel(pixels, w, h, format, output, at);
 			at += size;
 			// The last level is not halved, which saves one unused pass.
@@ -41,7 +41,113 @@ public static class TextureCodec
 		return output;
 	}
 
-	public static bool CanDecode(TextureFormat format) => format is not (TextureFormat.ASTC or TextureFormat.BC7);
+	public static bool CanDecode(TextureFormat format) => format is not TextureFormat.Bc7;
+
+	/// <summary>
+	/// The first level as tightly packed RGBA texels, four bytes each. Blocks or texels the data
+	/// stops short of stay transparent black.
+	/// </summary>
+	public static byte[] Decode(TextureData texture)
+	{
+		int w = texture.Width, h = texture.Height;
+		var format = texture.Format;
+		byte[] rgba = new byte[w * h * 4];
+		if (!TextureLayout.IsBlockCompressed(format))
+		{
+			for (int i = 0; i < w * h; i++)
+				DecodePixel(format, texture.Data, i, rgba.AsSpan(i * 4, 4));
+			return rgba;
+		}
+		if (!CanDecode(format))
+			throw new NotSupportedException($"{format} cannot be decoded.");
+
+		int blockBytes = format is TextureFormat.Bc1 or TextureFormat.Bc4 ? 8 : 16;
+		int bw = (w + 3) / 4;
+		int bh = (h + 3) / 4;
+		Span<byte> block = stackalloc byte[64];
+		for (int by = 0; by < bh; by++)
+			for (int bx = 0; bx < bw; bx++)
+			{
+				int at = (by * bw + bx) * blockBytes;
+				if (at + blockBytes > texture.Data.Length)
+					return rgba;
+				ReadOnlySpan<byte> b = texture.Data.AsSpan(at, blockBytes);
+				block.Clear();
+				for (int i = 0; i < 16; i++)
+					block[i * 4 + 3] = 255;
+				switch (format)
+				{
+					case TextureFormat.Bc1:
+						DecodeColor(b, block, threeColor: true);
+						break;
+					case TextureFormat.Bc2:
+					{
+						ulong alpha = BinaryPrimitives.ReadUInt64LittleEndian(b);
+						DecodeColor(b[8..], block, threeColor: false);
+						for (int i = 0; i < 16; i++)
+							block[i * 4 + 3] = (byte)(((alpha >> (4 * i)) & 15) * 17);
+						break;
+					}
+					case TextureFormat.Bc3:
+						DecodeColor(b[8..], block, threeColor: false);
+						DecodeChannel(b, block, 3);
+						break;
+					case TextureFormat.Bc4:
+						DecodeChannel(b, block, 0);
+						break;
+					case TextureFormat.Bc5:
+						DecodeChannel(b, block, 0);
+						DecodeChannel(b[8..], block, 1);
+						break;
+				}
+				for (int y = 0; y < 4 && by * 4 + y < h; y++)
+					for (int x = 0; x < 4 && bx * 4 + x < w; x++)
+						block.Slice((y * 4 + x) * 4, 4).CopyTo(rgba.AsSpan(((by * 4 + y) * w + bx * 4 + x) * 4));
+			}
+		return rgba;
+	}
+
+	/// <summary>
+	/// One BC7 block in mode 6: a single pair of RGBA endpoints, 7 bits and a parity bit per
+	/// channel, spanning the block's per-channel minimum and maximum, with sixteen 4-bit indices.
+	/// </summary>
+	static void EncodeBc7(ReadOnlySpan<byte> block, Span<byte> o)
+	{
+		Span<Vector4> px = stackalloc Vector4[16];
+		Vector4 min = new(255), max = Vector4.Zero;
+		for (int i = 0; i < 16; i++)
+		{
+			px[i] = new Vector4(block[i * 4], block[i * 4 + 1], block[i * 4 + 2], block[i * 4 + 3]);
+			min = Vector4.Min(min, px[i]);
+			max = Vector4.Max(max, px[i]);
+		}
+
+		var (q0, p0) = QuantizeBc7(min);
+		var (q1, p1) = QuantizeBc7(max);
+		Span<int> indices = stackalloc int[16];
+		Bc7Indices(px, q0, p0, q1, p1, indices);
+		// The first index is stored with its top bit left out, so it must be below 8: otherwise
+		// the endpoints swap and every index turns around.
+		if (indices[0] >= 8)
+		{
+			(q0, p0, q1, p1) = (q1, p1, q0, p0);
+			for (int i = 0; i < 16; i++)
+				indices[i] = 15 - indices[i];
+		}
+
+		var bits = new BitWriter(o);
+		bits.Write(1 << 6, 7);
+		for (int c = 0; c < 4; c++)
+		{
+			bits.Write(q0[c], 7);
+			bits.Write(q1[c], 7);
+		}
+		bits.Write(p0, 1);
+		bits.Write(p1, 1);
+		bits.Write(indices[0], 3);
+		for (int i = 1; i < 16; i++)
+			bits.Write(indices[i], 4);
+	}
 
 	/// <summary>
 	/// Each output texel averages a 2x2 source square; odd or 1-pixel edges clamp to the last row
@@ -91,13 +197,13 @@ public static class TextureCodec
 	{
 		if (!TextureLayout.IsBlockCompressed(format))
 		{
-			int pitch = TextureLayout.Pitch(format, 1, 1).Length;
+			int pitch = TextureLayout.Pitch(format, 1, 1).SlicePitch;
 			for (int i = 0; i < w * h; i++)
 				EncodePixel(format, src.AsSpan(i * 4, 4), dst.AsSpan(at + i * pitch, pitch));
 			return;
 		}
 
-		bool colorOnly = format is TextureFormat.DXT1 or TextureFormat.BC4;
+		bool colorOnly = format is TextureFormat.Bc1 or TextureFormat.Bc4;
 		// DXT1 and BC4 blocks are 8 bytes per 4x4 texels; the others carry two 8-byte halves.
 		int blockBytes = colorOnly ? 8 : 16;
 		int bw = (w + 3) / 4;
@@ -122,10 +228,10 @@ public static class TextureCodec
 				Span<byte> o = dst.AsSpan(at + (by * bw + bx) * blockBytes, blockBytes);
 				switch (format)
 				{
-					case TextureFormat.DXT1:
+					case TextureFormat.Bc1:
 						EncodeColor(block, o, punchThrough: true);
 						break;
-					case TextureFormat.DXT3:
+					case TextureFormat.Bc2:
 					{
 						ulong alpha = 0;
 						for (int i = 0; i < 16; i++)
@@ -134,18 +240,18 @@ public static class TextureCodec
 						EncodeColor(block, o[8..], punchThrough: false);
 						break;
 					}
-					case TextureFormat.DXT5:
+					case TextureFormat.Bc3:
 						EncodeChannel(block, 3, o);
 						EncodeColor(block, o[8..], punchThrough: false);
 						break;
-					case TextureFormat.BC4:
+					case TextureFormat.Bc4:
 						EncodeChannel(block, 0, o);
 						break;
-					case TextureFormat.BC5:
+					case TextureFormat.Bc5:
 						EncodeChannel(block, 0, o);
 						EncodeChannel(block, 1, o[8..]);
 						break;
-					case TextureFormat.BC7:
+					case TextureFormat.Bc7:
 						EncodeBc7(block, o);
 						break;
 				}
@@ -157,13 +263,13 @@ public static class TextureCodec
 	{
 		switch (format)
 		{
-			case TextureFormat.BGRA8 or TextureFormat.BGRA32:
-				o[0] = p[2]; o[1] = p[1]; o[2] = p[0]; o[3] = format == TextureFormat.BGRA32 ? (byte)255 : p[3];
+			case TextureFormat.B8G8R8A8 or TextureFormat.B8G8R8X8:
+				o[0] = p[2]; o[1] = p[1]; o[2] = p[0]; o[3] = format == TextureFormat.B8G8R8X8 ? (byte)255 : p[3];
 				break;
-			case TextureFormat.ABGR:
+			case TextureFormat.R8G8B8A8:
 				p.CopyTo(o);
 				break;
-			case TextureFormat.ARGB1555:
+			case TextureFormat.B5G5R5A1:
 			{
 				// Alpha keeps one bit set at 128 or more; colours are rounded to 5 bits each.
 				int packed = (p[3] >= 128 ? 0x8000 : 0) | (p[0] * 31 + 127) / 255 << 10
@@ -171,10 +277,10 @@ public static class TextureCodec
 				BinaryPrimitives.WriteUInt16LittleEndian(o, (ushort)packed);
 				break;
 			}
-			case TextureFormat.A:
+			case TextureFormat.A8:
 				o[0] = p[3];
 				break;
-			case TextureFormat.L:
+			case TextureFormat.L8:
 				// Integer luma weights that sum to 256, so white 255,255,255 gives exactly 255.
 				o[0] = (byte)((p[0] * 77 + p[1] * 150 + p[2] * 29 + 128) >> 8);
 				break;
@@ -183,7 +289,7 @@ public static class TextureCodec
 
 	static void DecodePixel(TextureFormat format, byte[] src, int i, Span<byte> o)
 	{
-		int pitch = TextureLayout.Pitch(format, 1, 1).Length;
+		int pitch = TextureLayout.Pitch(format, 1, 1).SlicePitch;
 		// Out-of-range texel indices leave the output untouched rather than reading past the
 		// source.
 		if ((i + 1) * pitch > src.Length)
@@ -192,13 +298,13 @@ public static class TextureCodec
 		Span<byte> p = src.AsSpan(i * pitch, pitch);
 		switch (format)
 		{
-			case TextureFormat.BGRA8 or TextureFormat.BGRA32:
-				o[0] = p[2]; o[1] = p[1]; o[2] = p[0]; o[3] = format == TextureFormat.BGRA32 ? (byte)255 : p[3];
+			case TextureFormat.B8G8R8A8 or TextureFormat.B8G8R8X8:
+				o[0] = p[2]; o[1] = p[1]; o[2] = p[0]; o[3] = format == TextureFormat.B8G8R8X8 ? (byte)255 : p[3];
 				break;
-			case TextureFormat.ABGR:
+			case TextureFormat.R8G8B8A8:
 				p.CopyTo(o);
 				break;
-			case TextureFormat.ARGB1555:
+			case TextureFormat.B5G5R5A1:
 			{
 				int packed = BinaryPrimitives.ReadUInt16LittleEndian(p);
 				o[0] = (byte)(((packed >> 10) & 0x1F) * 255 / 31);
@@ -207,11 +313,11 @@ public static class TextureCodec
 				o[3] = (packed & 0x8000) != 0 ? (byte)255 : (byte)0;
 				break;
 			}
-			case TextureFormat.A:
+			case TextureFormat.A8:
 				o[0] = o[1] = o[2] = 255;
 				o[3] = p[0];
 				break;
-			case TextureFormat.L:
+			case TextureFormat.L8:
 				o[0] = o[1] = o[2] = p[0];
 				o[3] = 255;
 				break;

@@ -74,7 +74,7 @@ internal static class YtdBuilder
             texture.U8(93, data.MipLevels);
             // The pixels are copied as given, so data.Data must already hold every mip level laid
             // out with the stride computed above.
-            builder.Pointer(texture, 112, builder.Add(data.Data, aligned: true), 0);
+            builder.Pointer(texture, 112, builder.Add(data.Data, graphics: true), 0);
         }
 
         return (dictionary, placed);
@@ -87,23 +87,23 @@ internal static class YtdBuilder
         // For block-compressed formats the pitch of a single row covers a four-texel-high band of
         // blocks, so dividing by four gives the per-texel-row figure the header stores. For
         // example, Dxt1 at width 256 has a 512-byte pitch and a stride of 128.
-        var stride = TextureLayout.Pitch(format, width, 1).bytesPerRow;
+        var stride = TextureLayout.Pitch(format, width, 1).Pitch;
         return TextureLayout.IsBlockCompressed(format) ? stride / 4 : stride;
     }
 
     internal static uint GameFormat(TextureFormat format) => format switch
     {
-        TextureFormat.Dxt1 => 0x31545844,
-        TextureFormat.Dxt3 => 0x33545844,
-        TextureFormat.Dxt5 => 0x35545844,
-        TextureFormat.Ati1 => 0x31495441,
-        TextureFormat.Ati2 => 0x32495441,
+        TextureFormat.Bc1 => 0x31545844,
+        TextureFormat.Bc2 => 0x33545844,
+        TextureFormat.Bc3 => 0x35545844,
+        TextureFormat.Bc4 => 0x31495441,
+        TextureFormat.Bc5 => 0x32495441,
         TextureFormat.Bc7 => 0x20374342,
-        TextureFormat.A8R8G8B8 => 21,
-        TextureFormat.X8R8G8B8 => 22,
-        TextureFormat.A1R5G5B5 => 25,
+        TextureFormat.B8G8R8A8 => 21,
+        TextureFormat.B8G8R8X8 => 22,
+        TextureFormat.B5G5R5A1 => 25,
         TextureFormat.A8 => 28,
-        TextureFormat.A8B8G8R8 => 32,
+        TextureFormat.R8G8B8A8 => 32,
         TextureFormat.L8 => 50,
         _ => throw new InvalidDataException($"Format de texture {format} non pris en charge."),
     };

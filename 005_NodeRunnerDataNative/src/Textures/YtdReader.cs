@@ -221,7 +221,7 @@ public sealed class YtdReader : ITextureReader
         if (name is null || pixels == 0 || format == TextureFormat.Unknown || width == 0 || height == 0) return null;
         var length = 0;
         for (var level = 0; level < levels; level++)
-            length += TextureLayout.Pitch(format, width >> level, height >> level).surfaceBytes;
+            length += TextureLayout.Pitch(format, width >> level, height >> level).SlicePitch;
         return Locate(res, name, width, height, levels, format, pixels, length, true);
     }
 
@@ -253,32 +253,32 @@ public sealed class YtdReader : ITextureReader
     // Codes de format Legacy : FourCC ou numéros Direct3D 9.
     private static TextureFormat Format(uint code) => code switch
     {
-        0x31545844 => TextureFormat.Dxt1,
-        0x33545844 => TextureFormat.Dxt3,
-        0x35545844 => TextureFormat.Dxt5,
-        0x31495441 => TextureFormat.Ati1,
-        0x32495441 => TextureFormat.Ati2,
+        0x31545844 => TextureFormat.Bc1,
+        0x33545844 => TextureFormat.Bc2,
+        0x35545844 => TextureFormat.Bc3,
+        0x31495441 => TextureFormat.Bc4,
+        0x32495441 => TextureFormat.Bc5,
         0x20374342 => TextureFormat.Bc7,
-        21 => TextureFormat.A8R8G8B8,
-        22 => TextureFormat.X8R8G8B8,
-        25 => TextureFormat.A1R5G5B5,
+        21 => TextureFormat.B8G8R8A8,
+        22 => TextureFormat.B8G8R8X8,
+        25 => TextureFormat.B5G5R5A1,
         28 => TextureFormat.A8,
-        32 => TextureFormat.A8B8G8R8,
+        32 => TextureFormat.R8G8B8A8,
         50 => TextureFormat.L8,
         _ => TextureFormat.Unknown,
     };
 
     internal static TextureFormat EnhancedFormatOf(byte code) => code switch
     {
-        71 or 72 => TextureFormat.Dxt1,
-        74 or 75 => TextureFormat.Dxt3,
-        77 or 78 => TextureFormat.Dxt5,
-        80 => TextureFormat.Ati1,
-        83 => TextureFormat.Ati2,
+        71 or 72 => TextureFormat.Bc1,
+        74 or 75 => TextureFormat.Bc2,
+        77 or 78 => TextureFormat.Bc3,
+        80 => TextureFormat.Bc4,
+        83 => TextureFormat.Bc5,
         98 or 99 => TextureFormat.Bc7,
-        87 or 91 => TextureFormat.A8R8G8B8,
-        28 or 29 => TextureFormat.A8B8G8R8,
-        86 => TextureFormat.A1R5G5B5,
+        87 or 91 => TextureFormat.B8G8R8A8,
+        28 or 29 => TextureFormat.R8G8B8A8,
+        86 => TextureFormat.B5G5R5A1,
         65 => TextureFormat.A8,
         61 => TextureFormat.L8,
         _ => TextureFormat.Unknown,

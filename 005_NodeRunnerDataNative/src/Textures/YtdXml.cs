@@ -5,6 +5,7 @@ using NodeRunner.Data.FileSystem;
 using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Resources;
 using NodeRunner.Data.Textures;
+using XmlText = NodeRunner.Data.Native.Resources.XmlText;
 
 namespace NodeRunner.Data.Native.Textures;
 
@@ -36,7 +37,7 @@ public static class YtdXml
         var resource = new ResourceData(data, ResourcePages.Size(header.SystemFlags)) { Enhanced = header.Version == 5 };
         var xml = new XmlText();
         var files = new List<(string Path, byte[] Data)>();
-        var textures = YtdReader.ReadWithSettings(resource);
+        var textures = YtdReader.ReadWithSettings(resource, 0);
         if (textures.Count == 0) xml.Empty("TextureDictionary");
         else
         {
@@ -99,10 +100,10 @@ public static class YtdXml
 
     private static string FormatName(TextureFormat format) => format switch
     {
-        TextureFormat.Dxt1 => "D3DFMT_DXT1", TextureFormat.Dxt3 => "D3DFMT_DXT3", TextureFormat.Dxt5 => "D3DFMT_DXT5",
-        TextureFormat.Ati1 => "D3DFMT_ATI1", TextureFormat.Ati2 => "D3DFMT_ATI2", TextureFormat.Bc7 => "D3DFMT_BC7",
-        TextureFormat.A8R8G8B8 => "D3DFMT_A8R8G8B8", TextureFormat.X8R8G8B8 => "D3DFMT_X8R8G8B8", TextureFormat.A8B8G8R8 => "D3DFMT_A8B8G8R8",
-        TextureFormat.A1R5G5B5 => "D3DFMT_A1R5G5B5", TextureFormat.A8 => "D3DFMT_A8", TextureFormat.L8 => "D3DFMT_L8",
+        TextureFormat.Bc1 => "D3DFMT_DXT1", TextureFormat.Bc2 => "D3DFMT_DXT3", TextureFormat.Bc3 => "D3DFMT_DXT5",
+        TextureFormat.Bc4 => "D3DFMT_ATI1", TextureFormat.Bc5 => "D3DFMT_ATI2", TextureFormat.Bc7 => "D3DFMT_BC7",
+        TextureFormat.B8G8R8A8 => "D3DFMT_A8R8G8B8", TextureFormat.B8G8R8X8 => "D3DFMT_X8R8G8B8", TextureFormat.R8G8B8A8 => "D3DFMT_A8B8G8R8",
+        TextureFormat.B5G5R5A1 => "D3DFMT_A1R5G5B5", TextureFormat.A8 => "D3DFMT_A8", TextureFormat.L8 => "D3DFMT_L8",
         _ => ""
     };
 

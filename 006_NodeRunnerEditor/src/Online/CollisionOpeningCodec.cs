@@ -30,7 +30,7 @@ internal sealed class CollisionOpeningCodec : EditCodec<CollisionOpeningEdit>
     {
         w.WriteList(edit.Openings, o =>
         {
-            w.Write(o.Name);
+            w.Write(o.Path);
             w.WriteList(o.Opening.Bottom, w.Write);
             w.WriteList(o.Opening.Normal, w.Write);
             w.Write(o.Opening.Width);

@@ -521,14 +521,14 @@ internal sealed class CollisionCodec : EditCodec<CollisionEdit>
         // Only the end state travels.
         w.WriteList(edit.After, a =>
         {
-            w.Write(a.Change.Path);
-            w.Write(a.Change.Polygon);
+            w.Write(a.Polygon.Path);
+            w.Write(a.Polygon.Polygon);
             w.Write(a.Item2);
             // A presence flag plus a placeholder byte encodes a nullable surface; the byte is
             // always written so the length is fixed, and it is ignored on read when the flag is
             // false.
-            w.Write(a.Surface is not null);
-            w.Write(a.Surface ?? (byte)0);
+            w.Write(a.Material is not null);
+            w.Write(a.Material ?? (byte)0);
         });
     }
 
@@ -555,8 +555,8 @@ internal sealed class CollisionFlagsCodec : EditCodec<CollisionFlagsEdit>
 
     protected override void Write(CollisionFlagsEdit edit, EditWriter w) => w.WriteList(edit.After, a =>
     {
-        w.Write(a.Change.Path);
-        w.Write(a.Change.Polygon);
+        w.Write(a.Polygon.Path);
+        w.Write(a.Polygon.Polygon);
         // Same scheme as surfaces: a flag and an always-written value, 0 when absent.
         w.Write(a.Flags is not null);
         w.Write(a.Flags ?? 0);

@@ -9,6 +9,29 @@ internal sealed class LodLightCodec : EditCodec<LodLightEdit>
 {
     public override string Tag => "lod-light";
 
+    protected override void Write(LodLightEdit edit, EditWriter w)
+    {
+        w.WriteMap(edit.Distant);
+        w.Write(edit.Index);
+        var light = edit.After.Light;
+        w.Write(light.Position);
+        w.Write(light.Rgbi);
+        // The details travel only when there is a LOD file holding them.
+        bool hasDetails = edit.Lod is not null && edit.After.Details is not null;
+        w.Write(hasDetails);
+        if (!hasDetails) return;
+        w.WriteMap(edit.Lod!);
+        var detail = edit.After.Details!.Value;
+        w.Write(detail.Direction);
+        w.Write(detail.Falloff);
+        w.Write(detail.FalloffExponent);
+        w.Write(detail.TimeAndStateFlags);
+        w.Write(detail.Hash);
+        w.Write(detail.ConeInnerAngle);
+        w.Write(detail.ConeOuterAngleOrCapExt);
+        w.Write(detail.CoronaIntensity);
+    }
+
     public override IEdit Apply(EditReader r, string description)
     {
         var map = r.ReadMap();

@@ -9,6 +9,20 @@ internal sealed class PathNodeAddCodec : EditCodec<PathNodeAddEdit>
 {
     public override string Tag => "path-node-add";
 
+    protected override void Write(PathNodeAddEdit edit, EditWriter w)
+    {
+        w.Write(edit.Position);
+        w.Write(edit.Pedestrian);
+        PathNodeCodecs.Write(w, edit.Values);
+        w.Write(edit.StreetName);
+        w.Write(edit.LinkedTo is not null);
+        if (edit.LinkedTo is not { } link) return;
+        w.Write(link.AreaId);
+        w.Write(link.NodeId);
+        w.Write((byte)edit.LanesForward);
+        w.Write((byte)edit.LanesBackward);
+    }
+
     /// <summary>
     /// The fields are read in the order position, intersection flag, values, script id, then the
     /// optional link.

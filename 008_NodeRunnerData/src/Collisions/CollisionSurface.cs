@@ -11,4 +11,11 @@ public enum CollisionSurface
     Water,
     Glass,
     Building,
+
+    // Surface classes of the classic games' collision materials (ClassicCollisions.Surface).
+    Hard,
+    Soft,
+    Wood,
+    Rubber,
+    None,
 }

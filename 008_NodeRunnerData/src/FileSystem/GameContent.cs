@@ -157,6 +157,9 @@ public sealed class GameContent
         return order.Select(n => winners[n]).ToList();
     }
 
+    /// <summary>Null when the path has no resource header.</summary>
+    public ResourceHeader? GetResourceHeader(string path) => _files.GetResourceHeader(path);
+
     /// <summary>Null when the file cannot be found.</summary>
     public byte[]? ReadFile(string path) => _files.FileExists(path) ? _files.ReadFile(path) : null;
 

@@ -8,4 +8,6 @@ public enum ClassicGame
     Gta3,
     ViceCity,
     SanAndreas,
+    /// <summary>The edition whose collision table ClassicCollisions.Surface tells apart.</summary>
+    Lcs,
 }

@@ -9,6 +9,7 @@ public enum MeshBlendMode
     Cutout = 1,
     Translucent = 2,
     Water = 3,
+    DecalHole = 4,
 }
 
 public enum MeshEmission

@@ -8,7 +8,7 @@ namespace NodeRunner.Data.Models;
 /// A clip's parts sample in order, and a later part's value for a bone replaces
 /// an earlier one's. The clip moves translations, rotations and scales only.
 /// </summary>
-public static class SkeletonAnimator
+public static partial class SkeletonAnimator
 {
     /// <summary>
     /// A bone that takes its rotation from another one: whatever the clip says

@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using CodeWalker.GameFiles;
 using WelreTo.Core.Gta.Export;
+using MetaXml = WelreTo.Core.Gta.Export.MetaXml;
 
 namespace WelreTo.Core.Gta.Anim;
 

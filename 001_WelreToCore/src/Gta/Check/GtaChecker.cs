@@ -430,7 +430,7 @@ public static class GtaChecker
         // Alpha counts only when a pixel is under 250, so near-opaque noise still gives DXT1.
         for (int i = 3; i < img.Pixels.Length; i += 4) if (img.Pixels[i] < 250) { alpha = true; break; }
         var fmt = alpha ? DdsFormat.Dxt5 : DdsFormat.Dxt1;
-        var dds = DdsEncoder.Encode(img, fmt, 1024, mipmaps: true);
+        var dds = DdsEncoder.Encode(img, fmt, 1024, mips: true);
         var backup = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + ".orig.dds");
         // The first backup is never overwritten, so repeat conversions keep the true original.
         if (!File.Exists(backup)) File.Copy(path, backup);

@@ -480,7 +480,7 @@ public static class CwXml
 			// Child vertices are written relative to the child's box centre, which is written as
 			// GeometryCenter.
 			x.Lines("Vertices", child.Verts.Select(v => { var r = v - gc; return $"{F(r.X)}, {F(r.Y)}, {F(r.Z)}"; }));
-			x.Lines("Polygons", child.Tris.Select(t => $"<Triangle m=\"{t.m}\" v1=\"{t.a}\" v2=\"{t.b}\" v3=\"{t.c}\" f1=\"0\" f2=\"0\" f3=\"0\" />"));
+			x.Lines("Polygons", child.Tris.Select(t => $"<Triangle m=\"{t.mat}\" v1=\"{t.a}\" v2=\"{t.b}\" v3=\"{t.c}\" f1=\"0\" f2=\"0\" f3=\"0\" />"));
 			x.Close("Item");
 		}
 		x.Close("Children");

@@ -2,7 +2,6 @@ using System.Numerics;
 using CodeWalker.GameFiles;
 using WelreTo.Core.Anim;
 using WelreTo.Core.Gta.Anim;
-using WelreTo.Core.Gta.Textures;
 using WelreTo.Core.Scenes;
 using WelreTo.Core.Tools.Modular;
 
@@ -32,7 +31,7 @@ public static class GtaExporter
     {
         // An object-level UV setup alone is enough; timeline keys are checked only when it is
         // absent.
-        if (o.Gta.Anim is { Kind: not GtaAnimKind.None })
+        if (o.Gta.Anim is { Kind: not UvAnimKind.None })
             return true;
         var t = scene?.Anim?.Track(o.Id);
         return t != null && Ch.Uv.Any(t.Has);
@@ -494,7 +493,7 @@ public static class GtaExporter
                 var gta = pm.First.Gta.Anim;
                 // Object-level UV setup is skipped when the timeline has already produced clips
                 // named with this model's "_uv_" prefix.
-                if (gta is { Kind: not GtaAnimKind.None } && !timelineClips.Any(k => k.Name.StartsWith(pm.Name + "_uv_")))
+                if (gta is { Kind: not UvAnimKind.None } && !timelineClips.Any(k => k.Name.StartsWith(pm.Name + "_uv_")))
                 {
                     var mats = pm.Model.Parts.Select(p => p.Material).DistinctBy(m => m.Id).ToList();
                     int mix = 0;

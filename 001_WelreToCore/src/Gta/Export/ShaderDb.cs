@@ -95,7 +95,7 @@ public static class ShaderDb
         if (byFile.TryGetValue(preset, out var v)) return v;
         // A bare shader name also works as a preset, taking the bucket of its first file or 0 when
         // it has none.
-        if (byName.TryGetValue(preset, out var d)) return (d, d.Files.Count > 0 ? d.Files[0].bucket : 0);
+        if (byName.TryGetValue(preset, out var d)) return (d, d.Files.Count > 0 ? d.Files[0].Type : 0);
         return null;
     }
 

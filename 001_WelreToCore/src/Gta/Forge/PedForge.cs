@@ -6,6 +6,7 @@ using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
+using MetaXml = CodeWalker.GameFiles.MetaXml;
 
 namespace WelreTo.Core.Gta.Forge;
 

@@ -761,9 +761,9 @@ public sealed class GameFiles
         string RoomAt(Vector3 p)
         {
             foreach (var r in res.Rooms.Skip(1))
-                if (p.X >= r.min.X && p.X <= r.max.X && p.Y >= r.min.Y && p.Y <= r.max.Y && p.Z >= r.min.Z && p.Z <= r.max.Z) return r.name;
+                if (p.X >= r.Min.X && p.X <= r.Max.X && p.Y >= r.Min.Y && p.Y <= r.Max.Y && p.Z >= r.Min.Z && p.Z <= r.Max.Z) return r.Name;
             // A point inside no room belongs to room 0, or to "" when the interior has no rooms.
-            return res.Rooms.Count > 0 ? res.Rooms[0].name : "";
+            return res.Rooms.Count > 0 ? res.Rooms[0].Name : "";
         }
         void AddEntity(MCEntityDef e, string room, string set)
         {
@@ -783,7 +783,7 @@ public sealed class GameFiles
         for (int j = 0; j < ents.Length; j++) AddEntity(ents[j], roomOf[j], "");
         for (int i = 1; i < res.Rooms.Count; i++)     // a room that holds props takes its bounds from them; the others keep the bounds the ytyp gives
         {
-            var roomName = res.Rooms[i].name;
+            var roomName = res.Rooms[i].Name;
             var e = res.Entities.Where(x => x.Room == roomName).ToList();
             if (e.Count == 0) continue;
             // Oriented corners, not just local extents: a rotated prop reaches outside its local half size.

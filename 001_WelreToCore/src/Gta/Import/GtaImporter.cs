@@ -15,6 +15,7 @@ using Vector2 = System.Numerics.Vector2;
 using Vector4 = System.Numerics.Vector4;
 using CVector3 = System.Numerics.Vector3;
 using Texture = CodeWalker.GameFiles.Texture;
+using MetaXml = WelreTo.Core.Gta.Export.MetaXml;
 
 namespace WelreTo.Core.Gta.Import;
 

@@ -165,7 +165,7 @@ public static class LibraryBuilder
                 foreach (var mesh in result.Meshes)
                 {
                     // Only meshes of type YMap are measured.
-                    if (mesh.GtaType != MeshType.YMap) continue;
+                    if (mesh.GtaType != Scenes.GtaObjectType.Drawable) continue;
                     var pm = mesh.Mesh;
                     foreach (var f in pm.Faces)
                     {

@@ -1,6 +1,5 @@
 using System.Numerics;
 using CodeWalker.GameFiles;
-using WelreTo.Core.Gta.Model;
 
 namespace WelreTo.Core.Gta.Map;
 

@@ -304,7 +304,7 @@ public static partial class InteriorFurnisher {
       // Turn it round, keeping its footprint where it was.
       float yaw = pl.Yaw + MathF.PI;
       var flipped = PropCatalogue.Footprint(pl.Position, Quaternion.CreateFromAxisAngle(Vector3.UnitZ, yaw), stat.BoxMin, stat.BoxMax);
-      var move = (fp.Min + fp.Max) / 2 - (flipped.Min + flipped.Max) / 2;
+      var move = (fp.mn + fp.mx) / 2 - (flipped.mn + flipped.mx) / 2;
       c.Placed[i] = pl with { Position = pl.Position + new Vector3(move, 0), Yaw = yaw };
       // No better for it — put it back.
       if (RoomCheck.Run(room, mn, mx, c.Placed, n => StatOf(n, cat, opt), opt.Profiles).Usable <= check.Usable) {
@@ -348,11 +348,11 @@ public static partial class InteriorFurnisher {
     var fp = PropCatalogue.Footprint(new Vector3(pos, 0f), Quaternion.CreateFromAxisAngle(Vector3.UnitZ, yaw), it.BoxMin, it.BoxMax);
     if (it.Flat) {
       // A flat piece may lie over others; only the doorways must stay clear.
-      if (!Free(fp.Min, fp.Max, mn, mx, busy.Take(room.Doors.Count).ToList())) return null;
+      if (!Free(fp.mn, fp.mx, mn, mx, busy.Take(room.Doors.Count).ToList())) return null;
     } else {
-      if (!Free(fp.Min, fp.Max, mn, mx, busy)) return null;
-      if (BlocksWindow(room, fp.Min, fp.Max, it.Max[2] - it.Min[2], false)) return null;
-      busy.Add((fp.Min - new Vector2(0.03f), fp.Max + new Vector2(0.03f)));
+      if (!Free(fp.mn, fp.mx, mn, mx, busy)) return null;
+      if (BlocksWindow(room, fp.mn, fp.mx, it.Max[2] - it.Min[2], false)) return null;
+      busy.Add((fp.mn - new Vector2(0.03f), fp.mx + new Vector2(0.03f)));
     }
     return new PropPlacement(it.Name, new Vector3(pos, room.Plan.FloorZ - it.Min[2]), yaw, room.Plan.Name);
   }
@@ -373,7 +373,7 @@ public static partial class InteriorFurnisher {
   static (Vector2 Min, Vector2 Max) Rotated(PropStat s, float yaw) {
     var rot = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, yaw);
     var fp = PropCatalogue.Footprint(Vector3.Zero, rot, s.BoxMin, s.BoxMax);
-    return (fp.Min, fp.Max);
+    return (fp.mn, fp.mx);
   }
 
   static bool Free(Vector2 a, Vector2 b, Vector2 mn, Vector2 mx, List<(Vector2, Vector2)> busy) {
@@ -470,8 +470,8 @@ public static partial class InteriorFurnisher {
       }
       if (stat == null || LeafSize(stat).Width > op.Width - 0.004f || op.Width - LeafSize(stat).Width > 0.12f) continue;
       var doorway = layout.Rooms.SelectMany(r => r.Doors)
-        .FirstOrDefault(x => Vector2.Distance(x.Point, new Vector2(op.X, op.Y)) < 0.01f);
-      var along = doorway.Width > 0f ? doorway.Along : Vector2.UnitX;
+        .FirstOrDefault(x => Vector2.Distance(x.pos, new Vector2(op.X, op.Y)) < 0.01f);
+      var along = doorway.width > 0f ? doorway.dir : Vector2.UnitX;
       bool wide = stat.Size.X >= stat.Size.Y;
       float yaw = MathF.Atan2(along.Y, along.X) - MathF.PI / 2 + (wide ? 0f : MathF.PI / 2);
       var (lo, hi) = Rotated(stat, yaw);

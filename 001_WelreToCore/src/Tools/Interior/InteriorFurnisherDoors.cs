@@ -74,7 +74,7 @@ public static partial class InteriorFurnisher {
         && o.Shape == Modifiers.OpeningShape.Rectangle).ToList()) {
       var at = new Vector2(op.X, op.Y);
       var rooms = lay.Rooms.Where(r => op.OnFloorOf(r.Plan)
-        && r.Doors.Any(d => Vector2.Distance(d.Point, at) < 0.05f)).ToList();
+        && r.Doors.Any(d => Vector2.Distance(d.pos, at) < 0.05f)).ToList();
       if (rooms.Count == 0)
         rooms = lay.Rooms.Where(r => op.OnFloorOf(r.Plan) && OnBorder(r, at)).ToList();
       bool shared = rooms.Count >= 2;
@@ -123,8 +123,8 @@ public static partial class InteriorFurnisher {
       var opAt = new Vector2(op.X, op.Y);
       foreach (var r in lay.Rooms.Where(r => op.OnFloorOf(r.Plan)))
         for (int i = 0; i < r.Doors.Count; i++)
-          if (Vector2.Distance(r.Doors[i].Point, at) < 0.05f)
-            r.Doors[i] = (opAt, r.Doors[i].Along, width);
+          if (Vector2.Distance(r.Doors[i].pos, at) < 0.05f)
+            r.Doors[i] = (opAt, r.Doors[i].dir, width);
     }
     return chosen;
   }
@@ -148,10 +148,10 @@ public static partial class InteriorFurnisher {
       if (op == null) { notes.Add(p.Archetype + ": no doorway"); continue; }
       var at = new Vector2(op.X, op.Y);
       float doorZ = op.FloorZ ?? floor0;
-      var rooms = lay.Rooms.Where(r => r.Doors.Any(d => Vector2.Distance(d.Point, at) < 0.05f)).ToList();
+      var rooms = lay.Rooms.Where(r => r.Doors.Any(d => Vector2.Distance(d.pos, at) < 0.05f)).ToList();
       bool shared = rooms.Count >= 2 || lay.Rooms.Count(r => OnBorder(r, at)) >= 2;
-      var line = rooms.SelectMany(r => r.Doors).FirstOrDefault(d => Vector2.Distance(d.Point, at) < 0.05f);
-      Vector2 along = line.Width > 0 ? line.Along : Vector2.UnitX;
+      var line = rooms.SelectMany(r => r.Doors).FirstOrDefault(d => Vector2.Distance(d.pos, at) < 0.05f);
+      Vector2 along = line.width > 0 ? line.dir : Vector2.UnitX;
       var side = new Vector2(-along.Y, along.X);
       var rot = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, p.Yaw);
       float minS = float.MaxValue, maxS = float.MinValue, minA = float.MaxValue, maxA = float.MinValue;

@@ -14,8 +14,8 @@ public sealed class LaidRoom
     public System.Numerics.Vector2 Min => Plan.Min;
     public System.Numerics.Vector2 Max => Plan.Max;
 
-    public readonly List<(Vector2 At, Vector2 InwardA, float Width)> Doors = new();
-    public readonly List<(Vector2 At, Vector2 Outward, float Width, float Sill, float Height)> Windows = new();
+    public readonly List<(Vector2 pos, Vector2 dir, float width)> Doors = new();
+    public readonly List<(Vector2 pos, Vector2 dir, float width, float sill, float top)> Windows = new();
 }
 
 public sealed class FloorSpec

@@ -1,4 +1,3 @@
-using WelreTo.Core.Building;
 using WelreTo.Core.Modifiers;
 using System.Numerics;
 using System.Text.RegularExpressions;
@@ -219,14 +218,14 @@ public static class InteriorTrim {
         var p = new Vector2(op.X, op.Y);
         // A room counts when one of its doors starts within 0.3 m of the opening on the same
         // floor.
-        return [.. lay.Rooms.Where(r => op.OnFloorOf(r.Plan) && r.Doors.Any(d => Vector2.Distance(d.A, p) < 0.3f))];
+        return [.. lay.Rooms.Where(r => op.OnFloorOf(r.Plan) && r.Doors.Any(d => Vector2.Distance(d.pos, p) < 0.3f))];
     }
 
     public static bool Inner(InteriorLayoutResult lay, PlanOpening op) {
         var p = new Vector2(op.X, op.Y);
         // An opening is inner only when at least two rooms on its floor meet there, which rules
         // out openings onto the outside.
-        return lay.Rooms.Count(r => op.OnFloorOf(r.Plan) && r.Doors.Any(d => Vector2.Distance(d.A, p) < 0.3f)) >= 2;
+        return lay.Rooms.Count(r => op.OnFloorOf(r.Plan) && r.Doors.Any(d => Vector2.Distance(d.pos, p) < 0.3f)) >= 2;
     }
 
     public static int TextureKind(int asked, float dirt, Vector3? colour, int seed) {

@@ -1,0 +1,134 @@
+namespace WelreTo.Core.Scenes;
+
+/// <summary>What an object becomes in the game's files.</summary>
+public enum GtaObjectType
+{
+    None = 0,
+    MapObject,
+    Model,
+    Drawable,
+    Collision,
+    Col = Collision,
+    CollisionGroup,
+    Colgroup = CollisionGroup,
+    CollisionOnly,
+    CollisionMesh,
+    CollisionBox,
+    CollisionBound,
+    CollisionFragment,
+    BoundComposite,
+    PropCollision,
+    TargetCollision,
+    MloRoom,
+    Room = MloRoom,
+    Portal,
+    MloPortal = Portal,
+    Light,
+    Lights,
+    Container,
+    Group,
+    Mesh,
+    Prop,
+    Props,
+    Interior,
+    InteriorShell,
+    Mlo,
+    MloEntity,
+    ArchetypeInstance,
+    Archetype,
+    BaseObject,
+    Building,
+    Static,
+    Object,
+    Door,
+    Ped,
+    Vehicle,
+    Car,
+    CarGenerator,
+    Cloth,
+    Decal,
+    Shape,
+    Composite,
+    InstancedCollection,
+    Map,
+    MapEntity,
+    MapPlacement,
+    IPL,
+    IplGroup,
+    Occluder,
+    Marker,
+    Locator,
+    Foxhole,
+    Empty,
+    Camera,
+    Zone,
+    ZoneEntry,
+    TimeCycle,
+    TimeCycleBox,
+    ReflectionBox,
+    Aabb,
+    Unknown,
+}
+
+/// <summary>How an object is placed in the exported map; Auto lets the exporter decide.</summary>
+public enum GtaRole
+{
+    Auto = 0,
+    Prop,
+    Door,
+    DoorLeaf,
+    Shell,
+    Exterior,
+    Ignore,
+    None,
+    KitAsset,
+    Piece,
+    Furniture,
+    Decoration,
+    Building,
+    Map,
+    MapEntity,
+    MapProp,
+    InteriorEntity,
+    JoinedRoot,
+    JoinedPart,
+    Light,
+    Lod,
+    Shadow,
+    Occlude,
+    Occluder,
+    Marker,
+    WarpTrigger,
+    Reference,
+    PedReference,
+    PedDonor,
+    Dummy,
+    Bone,
+}
+
+/// <summary>The game's light types; a spot light is drawn as a cone.</summary>
+public enum GtaLightKind
+{
+    Point = 0,
+    Spot = 1,
+    Cone = Spot,
+    Capsule = 2,
+}
+
+/// <summary>The collision a prop carries: none, its bounding box, its own mesh, or shoot-through.</summary>
+public enum GtaPropCollision
+{
+    None = 0,
+    Box,
+    Mesh,
+    ShootProp,
+}
+
+/// <summary>UV animation of an object: none, scrolling, or sprite-sheet frames.</summary>
+public enum UvAnimKind
+{
+    None = 0,
+    Scroll = 1,
+    Spritesheet = 2,
+    Sheet = Spritesheet,
+}

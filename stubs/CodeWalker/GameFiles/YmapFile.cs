@@ -1,0 +1,193 @@
+// Stand-in for CodeWalker's .ymap file (CodeWalker.GameFiles). The game's binary resource form
+// needs CodeWalker itself; this stand-in keeps a map as the game's CMapData XML text instead:
+// Save writes that text and Load reads it back (a binary resource is refused and said so).
+using System.Globalization;
+using System.Text;
+using System.Xml;
+using SharpDX;
+
+namespace CodeWalker.GameFiles;
+
+public class YmapFile : GameFile
+{
+    public CMapData _CMapData;
+    public YmapEntityDef[]? AllEntities, RootEntities;
+    public YmapCarGen[]? CarGenerators;
+    public YmapBoxOccluder[]? BoxOccluders;
+    public BoxOccluder[]? CBoxOccluders;
+    public YmapOccludeModel[]? OccludeModels;
+    public OccludeModel[]? COccludeModels;
+    public YmapDistantLODLights? DistantLODLights;
+    public YmapLODLights? LODLights;
+
+    public void AddEntity(YmapEntityDef e)
+    {
+        e.Ymap = this;
+        e.Index = AllEntities?.Length ?? 0;
+        AllEntities = (AllEntities ?? []).Append(e).ToArray();
+        if (e.MloParent == null) RootEntities = (RootEntities ?? []).Append(e).ToArray();
+    }
+
+    public bool RemoveEntity(YmapEntityDef e)
+    {
+        if (AllEntities == null || !AllEntities.Contains(e)) return false;
+        AllEntities = AllEntities.Where(x => x != e).ToArray();
+        RootEntities = RootEntities?.Where(x => x != e).ToArray();
+        for (int i = 0; i < AllEntities.Length; i++) AllEntities[i].Index = i;
+        return true;
+    }
+
+    public void AddCarGen(YmapCarGen g) { g.Ymap = this; CarGenerators = (CarGenerators ?? []).Append(g).ToArray(); }
+    public bool RemoveCarGen(YmapCarGen g) { if (CarGenerators?.Contains(g) != true) return false; CarGenerators = CarGenerators.Where(x => x != g).ToArray(); return true; }
+
+    public void AddBoxOccluder(YmapBoxOccluder b) { b.Ymap = this; BoxOccluders = (BoxOccluders ?? []).Append(b).ToArray(); }
+    public bool RemoveBoxOccluder(YmapBoxOccluder b) { if (BoxOccluders?.Contains(b) != true) return false; BoxOccluders = BoxOccluders.Where(x => x != b).ToArray(); return true; }
+
+    public void AddOccludeModel(YmapOccludeModel m) { m.Ymap = this; OccludeModels = (OccludeModels ?? []).Append(m).ToArray(); }
+    public bool RemoveOccludeModel(YmapOccludeModel m) { if (OccludeModels?.Contains(m) != true) return false; OccludeModels = OccludeModels.Where(x => x != m).ToArray(); return true; }
+
+    /// <summary>Reads a map kept as CMapData XML text; a binary resource cannot be read here.</summary>
+    public override void Load(byte[] data)
+    {
+        FromXml(MetaText.Root(data, ".ymap"));
+        Loaded = true;
+    }
+
+    static readonly CultureInfo ci = CultureInfo.InvariantCulture;
+    static float F(XmlNode? n, string attr = "value") => MetaText.F(n, attr);
+    static long L(XmlNode? n) => MetaText.L(n);
+    static Vector3 V3(XmlNode? n) => MetaText.V3(n);
+    static Vector4 V4(XmlNode? n) => MetaText.V4(n);
+    static MetaHash H(XmlNode? n) => MetaText.H(n);
+
+    void FromXml(XmlElement root)
+    {
+        if (root.Name != "CMapData") throw new InvalidDataException("Not map XML: " + root.Name);
+        var m = new CMapData
+        {
+            name = H(root["name"]), parent = H(root["parent"]),
+            flags = (uint)L(root["flags"]), contentFlags = (uint)L(root["contentFlags"]),
+            streamingExtentsMin = V3(root["streamingExtentsMin"]), streamingExtentsMax = V3(root["streamingExtentsMax"]),
+            entitiesExtentsMin = V3(root["entitiesExtentsMin"]), entitiesExtentsMax = V3(root["entitiesExtentsMax"]),
+        };
+        _CMapData = m;
+        var ents = new List<YmapEntityDef>();
+        foreach (XmlNode it in MetaText.Items(root["entities"]))
+        {
+            var d = MetaText.Entity(it);
+            var e = new YmapEntityDef(this, ents.Count, ref d) { IsMlo = it.Attributes?["type"]?.Value == "CMloInstanceDef" };
+            if (e.IsMlo) e.Orientation = new Quaternion(d.rotation.X, d.rotation.Y, d.rotation.Z, d.rotation.W);
+            ents.Add(e);
+        }
+        AllEntities = ents.ToArray();
+        RootEntities = AllEntities;
+
+        var gens = new List<YmapCarGen>();
+        foreach (XmlNode it in MetaText.Items(root["carGenerators"]))
+            gens.Add(new YmapCarGen(this, new CCarGen
+            {
+                position = V3(it["position"]), orientX = F(it["orientX"]), orientY = F(it["orientY"]),
+                perpendicularLength = F(it["perpendicularLength"]), carModel = H(it["carModel"]), flags = (uint)L(it["flags"]),
+                bodyColorRemap1 = (int)L(it["bodyColorRemap1"]), bodyColorRemap2 = (int)L(it["bodyColorRemap2"]),
+                bodyColorRemap3 = (int)L(it["bodyColorRemap3"]), bodyColorRemap4 = (int)L(it["bodyColorRemap4"]),
+                popGroup = H(it["popGroup"]), livery = (sbyte)L(it["livery"]),
+            }));
+        CarGenerators = gens.Count > 0 ? gens.ToArray() : null;
+
+        var boxes = new List<YmapBoxOccluder>();
+        foreach (XmlNode it in MetaText.Items(root["boxOccluders"]))
+            boxes.Add(new YmapBoxOccluder(this, new BoxOccluder
+            {
+                iCenterX = (short)L(it["iCenterX"]), iCenterY = (short)L(it["iCenterY"]), iCenterZ = (short)L(it["iCenterZ"]),
+                iCosZ = (short)L(it["iCosZ"]), iLength = (short)L(it["iLength"]), iWidth = (short)L(it["iWidth"]),
+                iHeight = (short)L(it["iHeight"]), iSinZ = (short)L(it["iSinZ"]),
+            }));
+        BoxOccluders = boxes.Count > 0 ? boxes.ToArray() : null;
+        CBoxOccluders = BoxOccluders?.Select(b => b._Box).ToArray();
+
+        var models = new List<YmapOccludeModel>();
+        foreach (XmlNode it in MetaText.Items(root["occludeModels"]))
+        {
+            var om = new YmapOccludeModel(this, new OccludeModel { flags = (uint)L(it["flags"]) });
+            var v = (it["verts"]?.InnerText ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => float.Parse(s, ci)).ToArray();
+            om.Vertices = Enumerable.Range(0, v.Length / 3).Select(k => new Vector3(v[k * 3], v[k * 3 + 1], v[k * 3 + 2])).ToArray();
+            om.Indices = (it["indices"]?.InnerText ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(s => byte.Parse(s, ci)).ToArray();
+            models.Add(om);
+        }
+        OccludeModels = models.Count > 0 ? models.ToArray() : null;
+        COccludeModels = OccludeModels?.Select(o => o._OccludeModel).ToArray();
+    }
+
+    /// <summary>Writes the map as CMapData XML text (the stand-in's form of a .ymap).</summary>
+    public override byte[] Save()
+    {
+        var sb = new StringBuilder();
+        var st = new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false), OmitXmlDeclaration = true };
+        using (var w = XmlWriter.Create(sb, st))
+        {
+            string N(MetaHash h) => h.Hash == 0 ? "" : h.ToString();
+            void Val(string tag, string v) { w.WriteStartElement(tag); w.WriteAttributeString("value", v); w.WriteEndElement(); }
+            void Vec(string tag, params (string, float)[] c) { w.WriteStartElement(tag); foreach (var (k, v) in c) w.WriteAttributeString(k, v.ToString("R", ci)); w.WriteEndElement(); }
+            void V3w(string tag, Vector3 v) => Vec(tag, ("x", v.X), ("y", v.Y), ("z", v.Z));
+            string S(float f) => f.ToString("R", ci);
+
+            var m = _CMapData;
+            w.WriteStartElement("CMapData");
+            w.WriteElementString("name", N(m.name));
+            w.WriteElementString("parent", N(m.parent));
+            Val("flags", m.flags.ToString(ci)); Val("contentFlags", m.contentFlags.ToString(ci));
+            V3w("streamingExtentsMin", m.streamingExtentsMin); V3w("streamingExtentsMax", m.streamingExtentsMax);
+            V3w("entitiesExtentsMin", m.entitiesExtentsMin); V3w("entitiesExtentsMax", m.entitiesExtentsMax);
+
+            w.WriteStartElement("entities");
+            foreach (var e in AllEntities ?? [])
+            {
+                MetaText.Entity(w, e._CEntityDef, e.IsMlo ? "CMloInstanceDef" : "CEntityDef");
+            }
+            w.WriteEndElement();
+
+            w.WriteStartElement("boxOccluders");
+            foreach (var b in BoxOccluders ?? [])
+            {
+                var o = b._Box;
+                w.WriteStartElement("Item");
+                Val("iCenterX", o.iCenterX.ToString(ci)); Val("iCenterY", o.iCenterY.ToString(ci)); Val("iCenterZ", o.iCenterZ.ToString(ci));
+                Val("iCosZ", o.iCosZ.ToString(ci)); Val("iLength", o.iLength.ToString(ci)); Val("iWidth", o.iWidth.ToString(ci));
+                Val("iHeight", o.iHeight.ToString(ci)); Val("iSinZ", o.iSinZ.ToString(ci));
+                w.WriteEndElement();
+            }
+            w.WriteEndElement();
+
+            w.WriteStartElement("occludeModels");
+            foreach (var om in OccludeModels ?? [])
+            {
+                w.WriteStartElement("Item");
+                Val("flags", om._OccludeModel.flags.ToString(ci));
+                w.WriteElementString("verts", string.Join(" ", (om.Vertices ?? []).SelectMany(v => new[] { S(v.X), S(v.Y), S(v.Z) })));
+                w.WriteElementString("indices", string.Join(" ", (om.Indices ?? []).Select(i => i.ToString(ci))));
+                w.WriteEndElement();
+            }
+            w.WriteEndElement();
+
+            w.WriteStartElement("carGenerators");
+            foreach (var g in CarGenerators ?? [])
+            {
+                var c = g._CCarGen;
+                w.WriteStartElement("Item");
+                V3w("position", c.position);
+                Val("orientX", S(c.orientX)); Val("orientY", S(c.orientY)); Val("perpendicularLength", S(c.perpendicularLength));
+                w.WriteElementString("carModel", N(c.carModel));
+                Val("flags", c.flags.ToString(ci));
+                Val("bodyColorRemap1", c.bodyColorRemap1.ToString(ci)); Val("bodyColorRemap2", c.bodyColorRemap2.ToString(ci));
+                Val("bodyColorRemap3", c.bodyColorRemap3.ToString(ci)); Val("bodyColorRemap4", c.bodyColorRemap4.ToString(ci));
+                w.WriteElementString("popGroup", N(c.popGroup));
+                Val("livery", c.livery.ToString(ci));
+                w.WriteEndElement();
+            }
+            w.WriteEndElement();
+            w.WriteEndElement();
+        }
+        return Encoding.UTF8.GetBytes(sb.ToString());
+    }
+}

@@ -1,0 +1,59 @@
+using System.Numerics;
+using NodeRunner.Data.FileSystem;
+using NodeRunner.Data.Hashing;
+using NodeRunner.Data.Maps;
+using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Resources;
+
+namespace NodeRunner.Data.Native.Tests;
+
+public class MapTests
+{
+    private const string Ymap = """
+        <CMapData>
+          <name>test_map</name>
+          <flags value="2" />
+          <entities>
+            <Item type="CEntityDef">
+              <archetypeName>prop_bench</archetypeName>
+              <position x="1" y="2" z="3" />
+              <rotation x="0" y="0" z="0" w="1" />
+              <scaleXY value="1" />
+              <scaleZ value="1" />
+              <parentIndex value="-1" />
+              <lodDist value="100" />
+            </Item>
+          </entities>
+        </CMapData>
+        """;
+
+    [Fact]
+    public void Ymap_ConvertedMapReadsWritesAndExportsBack()
+    {
+        var ymap = YmapXml.Convert(new XmlExport("test_map.ymap.xml", Ymap, _ => null!), MetaSchemas.Map());
+        var (header, content) = ResourceFile.Read(ymap);
+
+        var map = new YmapReader().Read(content);
+        var bench = Assert.Single(map.Entities);
+        Assert.Equal((Joaat.Hash("test_map"), 2u), (map.NameHash, map.Flags));
+        Assert.Equal((Joaat.Hash("prop_bench"), new Vector3(1, 2, 3), 100f), (bench.ArchetypeHash, bench.Position, bench.LodDistance));
+
+        bench.SetPlacement(new Vector3(5, 6, 7), Quaternion.Identity, Vector3.One);
+        var extents = new MapExtents(new(-95), new(105), new(5, 6, 7), new(5, 6, 7));
+        var written = new YmapWriter().Write(content, map, extents);
+        var moved = new YmapReader().Read(written.Content);
+        Assert.Equal(new Vector3(5, 6, 7), Assert.Single(moved.Entities).Position);
+        Assert.Equal(new Vector3(105), moved.StreamingExtentsMax);
+
+        var export = YmapXml.Export("test_map.ymap", content, header, h => h == bench.ArchetypeHash ? "prop_bench" : null!);
+        Assert.Contains("<archetypeName>prop_bench</archetypeName>", export.Text);
+        Assert.Equal(ymap, YmapXml.Convert(new XmlExport("test_map.ymap.xml", export.Text, _ => null!), MetaSchemas.Map()));
+    }
+
+    [Fact]
+    public void Ymap_WrongRootOrShortFileIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => YmapXml.Convert(new XmlExport("a.xml", "<CMapTypes />", _ => null!), MetaSchemas.Map()));
+        Assert.Throws<InvalidDataException>(() => new YmapReader().Read(new byte[20]));
+    }
+}

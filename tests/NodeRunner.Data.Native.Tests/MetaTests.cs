@@ -1,0 +1,47 @@
+using System.Xml.Linq;
+using NodeRunner.Data.Hashing;
+using NodeRunner.Data.Native.Resources;
+using static NodeRunner.Data.Native.Tests.MetaSchemas;
+
+namespace NodeRunner.Data.Native.Tests;
+
+public class MetaTests
+{
+    private static readonly MetaSchema Schema = Schema(Structure("TestItem", 48,
+        new("", 0, Float), new("value", 0, UInt), new("scale", 4, Float), new("name", 8, Hash),
+        new("points", 16, ArrayOf, 0), new("", 0, UByte), new("bytes", 32, Bytes, 5, 4)));
+
+    private static readonly Dictionary<uint, string> Names =
+        new[] { "value", "scale", "name", "points", "bytes", "prop_bench" }.ToDictionary(n => Joaat.Hash(n)).Append(new(MetaXml.LiteralHash("TestItem"), "TestItem")).ToDictionary();
+
+    private static byte[] Pages(string xml) => MetaXml.Build(XElement.Parse(xml), Schema).Write().Pages;
+
+    [Fact]
+    public void MetaXml_BuiltDocumentReadsBackAsSameXml()
+    {
+        var pages = Pages("""
+            <TestItem>
+              <value value="7" />
+              <scale value="1.5" />
+              <name>prop_bench</name>
+              <points>1 2.5 -3</points>
+              <bytes>0 1 255 7</bytes>
+            </TestItem>
+            """);
+
+        var xml = MetaXml.Write(MetaDocument.Read(pages), Names.GetValueOrDefault, Names.GetValueOrDefault);
+        var root = XElement.Parse(xml);
+        Assert.Equal("7", root.Element("value")!.Attribute("value")!.Value);
+        Assert.Equal("prop_bench", root.Element("name")!.Value);
+        Assert.Equal("1 2.5 -3", root.Element("points")!.Value);
+        Assert.Equal("0 1 255 7", root.Element("bytes")!.Value);
+        Assert.Equal(pages, Pages(xml));
+    }
+
+    [Fact]
+    public void Meta_UnknownStructureOrShortFileIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => Pages("<Unknown />"));
+        Assert.Throws<InvalidDataException>(() => MetaDocument.Read(new byte[16]));
+    }
+}

@@ -1,0 +1,123 @@
+using System.Numerics;
+using System.Xml;
+using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Import;
+using WelreTo.Core.Gta.Map;
+using WelreTo.Core.Mesh;
+using WelreTo.Core.Scenes;
+
+namespace WelreTo.Core.Tests;
+
+public class GtaExportTests
+{
+    static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "welreto_tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    static XmlDocument Xml(string path) { var d = new XmlDocument(); d.Load(path); return d; }
+
+    [Fact]
+    public void SceneExportsToTheGameXmlAndAMap()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "dock_test";
+        var mat = scene.AddMaterial("crate", new Vector3(0.6f, 0.4f, 0.2f));
+        scene.Add("crate", Primitives.Box(1, 1, 1, mat: mat.Id), new Vector3(2, 0, 0));
+        var dir = TempDir();
+
+        var rep = GtaExporter.Export(scene, dir, _ => null);
+
+        var xml = Path.Combine(dir, "dock_test_xml", "stream", "exterior");
+        var ydr = Xml(Path.Combine(xml, "dock_test_ext.ydr.xml"));
+        Assert.Equal("dock_test_ext", ydr.SelectSingleNode("/Drawable/Name")!.InnerText);
+        var sps = ydr.SelectSingleNode("/Drawable/ShaderGroup/Shaders/Item/FileName")!.InnerText;
+        Assert.NotNull(ShaderDb.FromPreset(sps));
+        // The box's 6 quads become 12 triangles in the geometry's index buffer.
+        var idx = ydr.SelectSingleNode("//Geometries/Item/IndexBuffer/Data")!.InnerText
+            .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(36, idx.Length);
+        Assert.True(File.Exists(Path.Combine(xml, "dock_test_ext_col.ybn.xml")));
+
+        var ytyp = Xml(Path.Combine(xml, "dock_test.ytyp.xml"));
+        var bbMin = (XmlElement)ytyp.SelectSingleNode("//archetypes/Item/bbMin")!;
+        Assert.Equal("1.5", bbMin.GetAttribute("x"));
+        Assert.Equal("dock_test_ext", ytyp.SelectSingleNode("//archetypes/Item/name")!.InnerText);
+
+        // The map placing the model is written and opens as a map document.
+        Assert.Contains(Path.Combine("stream", "exterior", "dock_test_exterior.ymap"), rep.Files);
+        Assert.Contains("fxmanifest.lua", rep.Files);
+        var map = MapDocument.LoadFile(Path.Combine(dir, "dock_test", "stream", "exterior", "dock_test_exterior.ymap"));
+        Assert.Equal("dock_test_ext", Assert.Single(map.Entities).Archetype);
+        Assert.Equal(1, rep.Entities);
+    }
+
+    [Fact]
+    public void ExportedXmlImportsBackAsMeshAndCollision()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "dock_test";
+        scene.Add("crate", Primitives.Box(1, 1, 1), new Vector3(2, 0, 0));
+        var dir = TempDir();
+        GtaExporter.Export(scene, dir, _ => null);
+        var xml = Path.Combine(dir, "dock_test_xml", "stream", "exterior");
+
+        var model = GtaImporter.Import(Path.Combine(xml, "dock_test_ext.ydr.xml"));
+        var m = Assert.Single(model.Meshes);
+        Assert.Equal(GtaObjectType.Drawable, m.GtaType);
+        Assert.Equal(8, m.Mesh.Verts.Count);              // the per-corner copies weld back into the box
+        Assert.Equal(12, m.Mesh.Faces.Count);
+        Assert.Equal((new Vector3(1.5f, -0.5f, 0), new Vector3(2.5f, 0.5f, 1)), m.Mesh.Bounds());
+        Assert.NotNull(ShaderDb.FromPreset(Assert.Single(model.Materials).Shader));
+
+        var col = GtaImporter.Import(Path.Combine(xml, "dock_test_ext_col.ybn.xml"));
+        Assert.Equal(GtaObjectType.Collision, Assert.Single(col.Meshes).GtaType);
+        Assert.Equal(12, col.Meshes[0].Mesh.Faces.Count);
+    }
+
+    [Fact]
+    public void ExportRefusesWithoutFolderOrGeometry()
+    {
+        var scene = new Scene();
+        Assert.Contains("Choose an output folder.", GtaExporter.Export(scene, "", _ => null).Errors);
+
+        var o = scene.Add("crate", Primitives.Box(1, 1, 1), Vector3.Zero);
+        o.Hidden = true;
+        var rep = GtaExporter.Export(scene, TempDir(), _ => null);
+        Assert.False(rep.Ok);
+        Assert.Contains(rep.Errors, e => e.StartsWith("Nothing to export"));
+    }
+
+    [Fact]
+    public void DdsBlocksKeepTheColoursAndAlphaOfTheImage()
+    {
+        // 4x4, left half red and opaque, right half blue and half transparent (BGRA pixels).
+        var img = new RgbaImage(4, 4);
+        for (int i = 0; i < 16; i++)
+        {
+            bool left = i % 4 < 2;
+            img.Pixels[i * 4] = (byte)(left ? 0 : 255);
+            img.Pixels[i * 4 + 2] = (byte)(left ? 255 : 0);
+            img.Pixels[i * 4 + 3] = (byte)(left ? 255 : 128);
+        }
+        var dds = DdsEncoder.Encode(img, DdsFormat.Dxt5, 1024, mips: false);
+        Assert.Equal(128 + 16, dds.Length);
+        var b = dds.AsSpan(128);
+        Assert.Equal(255, b[0]);                      // alpha endpoints: highest, lowest
+        Assert.Equal(128, b[1]);
+        ulong abits = 0;
+        for (int k = 0; k < 6; k++) abits |= (ulong)b[2 + k] << (8 * k);
+        ushort c0 = (ushort)(b[8] | b[9] << 8), c1 = (ushort)(b[10] | b[11] << 8);
+        uint cbits = BitConverter.ToUInt32(dds, 128 + 12);
+        Assert.True(c0 > c1);
+        for (int i = 0; i < 16; i++)
+        {
+            bool left = i % 4 < 2;
+            Assert.Equal(left ? 0ul : 1ul, (abits >> (i * 3)) & 7);
+            ushort c = ((cbits >> (i * 2)) & 3) == 0 ? c0 : c1;
+            Assert.Equal(left ? 0xF800 : 0x001F, c);
+        }
+    }
+}

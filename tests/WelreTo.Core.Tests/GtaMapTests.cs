@@ -1,0 +1,126 @@
+using System.Numerics;
+using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Map;
+using WelreTo.Core.Mesh;
+using WelreTo.Core.Scenes;
+
+namespace WelreTo.Core.Tests;
+
+public class GtaMapTests
+{
+    static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "welreto_tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void MapDocumentEditedSavedAndOpenedAgain()
+    {
+        var doc = MapDocument.New("Harbour_Props.ymap");
+        Assert.Equal("harbour_props", doc.Name);
+        var turn = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2);
+        doc.Add("Prop_Crate_01", new Vector3(10, 20, 5), turn, Vector3.One, lodDist: 500f);
+        var gone = doc.Add("prop_bin_01", new Vector3(-4, 0, 0), Quaternion.Identity, Vector3.One);
+        var gen = doc.AddCarGen(new Vector3(1, 2, 3), 0f);
+        gen.Model = "adder";
+        doc.Remove(gone);
+
+        var path = Path.Combine(TempDir(), "harbour_props.ymap");
+        File.WriteAllBytes(path, doc.Save());
+        Assert.False(doc.Modified);
+        // A unit cube round the crate (turned a quarter, so the same box), a cube of 3.5 round the
+        // car generator (half its 5 m length plus 1); streaming adds 500 (LOD) and 100 (car).
+        Assert.Equal(new Vector3(-2.5f, -1.5f, -0.5f), doc.EntitiesMin);
+        Assert.Equal(new Vector3(10.5f, 20.5f, 6.5f), doc.EntitiesMax);
+        Assert.Equal(-490.5f, doc.StreamingMin.X, 3);
+        Assert.Equal(505.5f, doc.StreamingMax.Z, 3);
+
+        var back = MapDocument.LoadFile(path);
+        var e = Assert.Single(back.Entities);
+        Assert.Equal("prop_crate_01", e.Archetype);
+        Assert.Equal(MapDocument.Hash("prop_crate_01"), e.ArchetypeHash);
+        Assert.Equal(new Vector3(10, 20, 5), e.Position);
+        Assert.Equal(500f, e.LodDist);
+        // The file keeps the conjugate; the document shows the rotation that was placed.
+        Assert.True(MathF.Abs(Quaternion.Dot(turn, e.Rotation)) > 0.9999f);
+        var g = Assert.Single(back.CarGens);
+        Assert.Equal("adder", g.Model);
+        Assert.Equal(new Vector3(1, 2, 3), g.Position);
+    }
+
+    [Fact]
+    public void NameOrHashTakesOnlyEightHexDigitsAsARawHash()
+    {
+        Assert.Equal(0xB779A091u, MapDocument.NameOrHash("adder"));
+        Assert.Equal(0xB779A091u, MapDocument.NameOrHash("0xB779A091"));
+        Assert.Equal(0xB779A091u, MapDocument.NameOrHash(" B779A091 "));
+        Assert.Equal(MapDocument.Hash("b779a09"), MapDocument.NameOrHash("B779A09"));
+        Assert.Equal(0u, MapDocument.NameOrHash(null));
+    }
+
+    [Fact]
+    public void OccluderOverTheBlockLimitIsSplitAndEmptyMapHasZeroExtents()
+    {
+        var doc = MapDocument.New("occ");
+        Assert.NotEmpty(doc.Save());
+        Assert.Equal(Vector3.Zero, doc.EntitiesMin);
+        Assert.Equal(Vector3.Zero, doc.StreamingMax);
+
+        // 100 separate triangles: 300 vertices, more than one block of 255 holds.
+        var verts = new List<Vector3>();
+        for (int i = 0; i < 300; i++) verts.Add(new Vector3(i, i % 3, 0));
+        doc.OccludeModels.Add(new MapOccludeModel { Vertices = verts.ToArray(), Triangles = Enumerable.Range(0, 300).ToArray() });
+        var path = Path.Combine(TempDir(), "occ.ymap");
+        File.WriteAllBytes(path, doc.Save());
+        Assert.Equal(2, doc.OccludeModels.Count);
+        Assert.All(doc.OccludeModels, m => Assert.True(m.Vertices.Length <= 255));
+        Assert.Equal(300, doc.OccludeModels.Sum(m => m.Triangles.Length));
+        Assert.Equal(2, MapDocument.LoadFile(path).OccludeModels.Count);
+
+        // A model with no whole triangle is dropped from the document.
+        doc.OccludeModels.Add(new MapOccludeModel { Vertices = new[] { Vector3.Zero, Vector3.One }, Triangles = new[] { 0, 1 } });
+        doc.Save();
+        Assert.Equal(2, doc.OccludeModels.Count);
+    }
+
+    [Fact]
+    public void MapFilesThatAreNotMapsAreRefused()
+    {
+        var dir = TempDir();
+        var xml = Path.Combine(dir, "types.ymap.xml");
+        File.WriteAllText(xml, "<CMapTypes><archetypes /></CMapTypes>");
+        Assert.Throws<InvalidDataException>(() => MapDocument.LoadFile(xml));
+    }
+
+    [Fact]
+    public void ExportedInteriorOpensEditsAndSavesAsAnMloDocument()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "shop_test";
+        scene.Add("room_a", Primitives.Room(4, 4, 3), Vector3.Zero, GtaObjectType.MloRoom);
+        scene.Add("room_b", Primitives.Room(4, 4, 3), new Vector3(4.2f, 0, 0), GtaObjectType.MloRoom);
+        scene.Add("shell", Primitives.Box(9, 5, 3.2f), new Vector3(2.1f, 0, -0.1f), GtaObjectType.Model);
+        var dir = TempDir();
+        GtaExporter.Export(scene, dir, _ => null);
+        var ytyp = File.ReadAllBytes(Path.Combine(dir, "shop_test", "stream", "mlo", "shop_test.ytyp"));
+        uint mlo = MapDocument.Hash("shop_test");
+
+        var doc = MloDocument.Load(ytyp, "shop_test.ytyp", mlo);
+        Assert.Equal(new[] { "limbo", "room_a001", "room_b001" }, doc.Rooms.Select(r => r.Label));
+        var turn = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, 0.5f);
+        var chair = doc.Add("Prop_Chair_01", new Vector3(4.5f, 0, 0.5f), turn, Vector3.One);
+        Assert.Equal(2, chair.Room);                     // the room holding its position
+        Assert.Equal(1, doc.Add("prop_bin", new Vector3(50, 0, 0), Quaternion.Identity, Vector3.One).Room);   // outside every room: room 1
+
+        var back = MloDocument.Load(doc.Save(), "shop_test.ytyp", mlo);
+        Assert.False(doc.Modified);
+        var c = Assert.Single(back.Entities, e => e.Archetype == "prop_chair_01");
+        Assert.Equal(2, c.Room);
+        Assert.Equal(new Vector3(4.5f, 0, 0.5f), c.Position);
+        Assert.True(MathF.Abs(Quaternion.Dot(turn, c.Rotation)) > 0.9999f);
+
+        Assert.Throws<InvalidDataException>(() => MloDocument.Load(ytyp, "shop_test.ytyp", mlo + 1));
+    }
+}

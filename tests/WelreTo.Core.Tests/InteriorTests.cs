@@ -1,0 +1,87 @@
+using System.Numerics;
+using WelreTo.Core.Tools.Interior;
+
+namespace WelreTo.Core.Tests;
+
+public class InteriorTests
+{
+    static PropStat Stat(string name, string type, Vector3 size, bool wall = true) => new()
+    {
+        Name = name, Type = type, Count = 10, Wall = wall ? 8 : 0,
+        Min = new[] { -size.X / 2, -size.Y / 2, 0f }, Max = new[] { size.X / 2, size.Y / 2, size.Z },
+    };
+
+    /// <summary>What the game's interiors would have taught: a few pieces per room type.</summary>
+    static PropCatalogue Catalogue()
+    {
+        var cat = new PropCatalogue();
+        void Add(string type, params PropStat[] s) => cat.ByType[type] = s.ToList();
+        Add("bedroom", Stat("v_res_d_bed_double", "bedroom", new(1.6f, 2.1f, 0.6f)), Stat("v_res_d_wardrobe", "bedroom", new(1.2f, 0.6f, 2f)),
+            Stat("v_res_d_dresser", "bedroom", new(1f, 0.5f, 0.9f)));
+        Add("kitchen", Stat("prop_fridge_01", "kitchen", new(0.7f, 0.7f, 1.8f)), Stat("prop_cooker_03", "kitchen", new(0.6f, 0.6f, 0.9f)),
+            Stat("v_res_kitchen_unit", "kitchen", new(1.2f, 0.6f, 0.9f)), Stat("prop_sink_02", "kitchen", new(0.8f, 0.6f, 0.9f)));
+        Add("bathroom", Stat("prop_toilet_01", "bathroom", new(0.4f, 0.7f, 0.8f)), Stat("prop_shower_01", "bathroom", new(0.9f, 0.9f, 2f)),
+            Stat("prop_sink_04", "bathroom", new(0.5f, 0.4f, 0.9f)));
+        Add("living", Stat("v_res_sofa_01", "living", new(2f, 0.9f, 0.8f)), Stat("v_res_coffee_table", "living", new(1f, 0.6f, 0.45f), false),
+            Stat("v_res_armchair_01", "living", new(0.8f, 0.8f, 0.9f)));
+        return cat;
+    }
+
+    [Fact]
+    public void PromptBecomesFurnishedRooms()
+    {
+        var brief = PromptParser.Parse("An apartment with two bedrooms, a kitchen, a bathroom and a living room.");
+        Assert.Equal(2, brief.Rooms.Count(r => r.Type == "bedroom"));
+        Assert.Contains(brief.Rooms, r => r.Type == "kitchen");
+        Assert.Contains(brief.Rooms, r => r.Type == "bathroom");
+
+        var layout = InteriorLayout.Build(brief, null, 3);
+        Assert.True(layout.Rooms.Count >= brief.Rooms.Count);
+        // Rooms do not overlap and every asked room is laid out.
+        var rooms = layout.Rooms.Where(r => r.Type != "stairs").ToList();
+        for (int i = 0; i < rooms.Count; i++)
+            for (int j = i + 1; j < rooms.Count; j++)
+            {
+                if (rooms[i].Plan.FloorZ != rooms[j].Plan.FloorZ) continue;
+                var lo = Vector2.Max(rooms[i].Min, rooms[j].Min); var hi = Vector2.Min(rooms[i].Max, rooms[j].Max);
+                Assert.True(hi.X - lo.X < 0.05f || hi.Y - lo.Y < 0.05f, $"{rooms[i].Plan.Name} overlaps {rooms[j].Plan.Name}");
+            }
+        Assert.All(brief.Rooms.GroupBy(r => r.Type), g => Assert.True(layout.Rooms.Count(r => r.Type == g.Key) >= g.Count()));
+        Assert.Contains(layout.Rooms, r => r.Doors.Count > 0);
+
+        var cat = Catalogue();
+        var notes = new List<string>();
+        var placed = InteriorFurnisher.Furnish(layout, cat, new InteriorFurnisher.Options { Seed = 3, Book = RoleBook.Build(cat), Profiles = new PropProfiles(), Doors = false }, notes);
+        Assert.NotEmpty(placed);
+        // Every bedroom gets its bed, and every room something.
+        Assert.All(layout.Rooms.Where(r => r.Type == "bedroom"), r => Assert.Contains(placed, p => p.Room == r.Plan.Name && p.Archetype == "v_res_d_bed_double"));
+        Assert.All(layout.Rooms.Where(r => r.Type is not ("hall" or "stairs")), r => Assert.Contains(placed, p => p.Room == r.Plan.Name));
+        // Every piece stands in the room it was placed for.
+        foreach (var p in placed)
+        {
+            var room = layout.Rooms.Single(r => r.Plan.Name == p.Room);
+            Assert.InRange(p.Position.X, room.Min.X, room.Max.X);
+            Assert.InRange(p.Position.Y, room.Min.Y, room.Max.Y);
+        }
+    }
+
+    [Fact]
+    public void RoomCheckFindsBlockedPieces()
+    {
+        var layout = InteriorLayout.Build(PromptParser.Parse("a bedroom"), new Vector2(4, 4), 1);
+        var room = layout.Rooms.First(r => r.Type == "bedroom");
+        var cat = Catalogue();
+        PropStat? Of(string n) => cat.ByType.Values.SelectMany(l => l).FirstOrDefault(s => s.Name == n);
+        var mid = (room.Min + room.Max) / 2;
+        var free = RoomCheck.Run(room, room.Min, room.Max, new[] { new PropPlacement("v_res_d_dresser", new Vector3(mid, 0), 0, room.Plan.Name) }, Of, null);
+        Assert.Equal(1, free.Usable);
+        Assert.True(free.Reachable > 0.9f);
+        // A wardrobe boxed in by four sofas cannot be reached.
+        var boxed = new List<PropPlacement> { new("v_res_d_wardrobe", new Vector3(mid, 0), 0, room.Plan.Name) };
+        foreach (var (dx, dy, yaw) in new[] { (0f, 1.1f, 0f), (0f, -1.1f, 0f), (1.4f, 0f, MathF.PI / 2), (-1.4f, 0f, MathF.PI / 2) })
+            boxed.Add(new("v_res_sofa_01", new Vector3(mid + new Vector2(dx, dy), 0), yaw, room.Plan.Name));
+        var check = RoomCheck.Run(room, room.Min, room.Max, boxed, Of, null);
+        Assert.Contains("v_res_d_wardrobe cannot be walked up to", check.Problems);
+        Assert.True(check.Score < free.Score);
+    }
+}
