@@ -192,13 +192,13 @@ internal sealed class PreviewModel : IDisposable
 
         // Part files are keyed by the hash of their name without extension, the same hash the
         // dictionary uses; two files with the same name make ToDictionary throw.
-        Dictionary<uint,string> files=ped.Parts.ToDictionary(p=>Joaat.Hash(Path.GetFileNameWithoutExtension(p)));
+        Dictionary<uint,string> files=ped.Parts.ToDictionary(p=>Joaat.Hash(Path.GetFileNameWithoutExtension(p.Replace('\\','/'))));
         Dictionary<uint,ModelData?> read=[];
 
         // La selection des textures d'un model se fait par leur nom, sans tenir compte de la casse.
         HashSet<string>? textures=ped.Textures.Count==0
             ? null
-            :ped.Textures.Select(t=>Path.GetFileNameWithoutExtension(t)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            :ped.Textures.Select(t=>Path.GetFileNameWithoutExtension(t.Replace('\\','/'))).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // The loader checks the shared dictionary first, then a per-call memo, and reads a part
         // file at most once even when it lacks the part, since null is memoised too.

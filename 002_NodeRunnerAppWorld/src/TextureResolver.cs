@@ -48,7 +48,7 @@ internal sealed class TextureResolver
         var namedForMesh = namedDictionaries is null
             ? null
             // Nom de fichier mis en minuscules avant le hash.
-            : namedDictionaries.GroupBy(p => Joaat.Hash(Path.GetFileNameWithoutExtension(p).ToLowerInvariant()))
+            : namedDictionaries.GroupBy(p => Joaat.Hash(Path.GetFileNameWithoutExtension(p.Replace('\\', '/')).ToLowerInvariant()))
                                 .ToDictionary(g => g.Key, g => g.First());
 
         // Hashes déjà cherchés sans succès dans ce modèle : les meshes suivants ne les recherchent pas.

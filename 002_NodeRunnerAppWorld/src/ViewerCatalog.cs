@@ -50,7 +50,7 @@ internal sealed partial class ViewerCatalog
 
         foreach (var file in models.FragmentFiles)
         {
-            var name = Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
+            var name = Path.GetFileNameWithoutExtension(file.Replace('\\', '/')).ToLowerInvariant();
             if (!VehicleArchive().IsMatch(file)) continue;
             // Skips "_hi" fragments so each vehicle is listed once under its base name.
             if (name.EndsWith("_hi", StringComparison.Ordinal)) continue;
@@ -132,7 +132,7 @@ internal sealed partial class ViewerCatalog
             // Only fragments inside vehicles.img count as vehicles for this game; the match needs
             // backslashes.
             if (!path.Contains(@"\vehicles.img\", StringComparison.OrdinalIgnoreCase)) continue;
-            var name = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
+            var name = Path.GetFileNameWithoutExtension(path.Replace('\\', '/')).ToLowerInvariant();
             var hash = Joaat.Hash(name);
             vehicles.Add(new ViewerItem(name, ViewerKind.Vehicle, new ModelLocation(path, hash, hash)));
         }

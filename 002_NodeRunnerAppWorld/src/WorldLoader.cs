@@ -577,7 +577,7 @@ sealed class WorldLoader : IDisposable
                     // the project overrides are listed.
                     if (!name.StartsWith("noderunner_project.rpf\\", StringComparison.OrdinalIgnoreCase))
                     {
-                        files.Add(Path.GetFileName(name));
+                        files.Add(Path.GetFileName(name.Replace('\\', '/')));
                     }
                 }
             }

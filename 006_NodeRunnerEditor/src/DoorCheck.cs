@@ -49,7 +49,7 @@ public static class DoorCheck
         foreach(var door in doors)
             foreach(var other in around(new(door.Position.X, door.Position.Y), SamePlace))
             {
-                // Only entities at Full or Culled LOD are compared, so lower LOD copies of the
+                // Only entities at Hd or OrphanHd LOD are compared, so lower LOD copies of the
                 // same door are not reported.
                 if(ReferenceEquals(other, door) || other.IsDeleted || other.LodLevel is not (LodLevel.Hd or LodLevel.OrphanHd))
                     continue;

@@ -39,7 +39,7 @@ public static class Doors
         // Shows then trims the result back to the box.
         var reach = Vector2.Distance(center, new Vector2(max.X, max.Y));
         List<MapEntity> found = new();
-        // Written as is, the pattern binds as LodLevel is (Full or Culled), so it reads the same
+        // Written as is, the pattern binds as LodLevel is (Hd or OrphanHd), so it reads the same
         // as a check for those two levels.
         bool Live(MapEntity e) => !e.IsDeleted && e.LodLevel is LodLevel.Hd or LodLevel.OrphanHd && IsDoor(names(e.ArchetypeHash));
         bool Shows(MapEntity e) => Vector3.Clamp(e.Position, min, max) == e.Position;

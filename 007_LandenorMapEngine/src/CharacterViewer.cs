@@ -122,7 +122,7 @@ public sealed class CharacterViewer : IDisposable
         // Started once and never reset; a later installation keeps the first walk's list.
         // Duplicate names keep the first path the walk returns.
         _files ??= Task.Run(() => content.EnumerateFiles(".ycd")
-            .Select(p => (Name: Path.GetFileNameWithoutExtension(p), Path: p))
+            .Select(p => (Name: Path.GetFileNameWithoutExtension(p.Replace('\\', '/')), Path: p))
             .DistinctBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
             .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
             .ToList());

@@ -108,16 +108,17 @@ public class WorldLoaderTests(GameFolder folder) : IClassFixture<GameFolder>
 
 public class ViewerCatalogTests
 {
+    // A catalog of files on disk, as when browsing a mods folder.
     [Fact]
     public void APedKeepsItsOutfitOnlyWithAModelDictionary()
     {
-        var withDictionary = ModelCatalog.FromFiles([], [@"peds\a_m_y_walker.ydd"], [@"peds\a_m_y_walker.yft"]);
-        var without = ModelCatalog.FromFiles([], [], [@"peds\a_m_y_walker.yft"]);
+        var withDictionary = ModelCatalog.FromFiles([], ["peds/a_m_y_walker.ydd"], ["peds/a_m_y_walker.yft"]);
+        var without = ModelCatalog.FromFiles([], [], ["peds/a_m_y_walker.yft"]);
 
         var dressed = ViewerCatalog.Ped(withDictionary, "a_m_y_walker", 3);
         var bare = ViewerCatalog.Ped(without, "a_m_y_walker", 3);
 
-        Assert.Equal((@"peds\a_m_y_walker.ydd", 3), (dressed.Location.Path, dressed.Ped!.Variant));
+        Assert.Equal(("peds/a_m_y_walker.ydd", 3), (dressed.Location.Path, dressed.Ped!.Variant));
         Assert.Equal(("", (int?)null), (bare.Location.Path, bare.Ped!.Variant));
     }
 }

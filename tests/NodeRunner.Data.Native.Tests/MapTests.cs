@@ -57,3 +57,48 @@ public class MapTests
         Assert.Throws<InvalidDataException>(() => new YmapReader().Read(new byte[20]));
     }
 }
+
+public class TypesTests
+{
+    private const string Ytyp = """
+        <CMapTypes>
+          <archetypes>
+            <Item type="CBaseArchetypeDef">
+              <lodDist value="150" />
+              <bbMin x="-1" y="-1" z="0" />
+              <bbMax x="1" y="1" z="2" />
+              <bsRadius value="2" />
+              <name>prop_bench</name>
+              <textureDictionary>prop_bench_txd</textureDictionary>
+              <assetType value="1" />
+              <assetName>prop_bench</assetName>
+            </Item>
+          </archetypes>
+          <name>test_types</name>
+        </CMapTypes>
+        """;
+
+    [Fact]
+    public void Ytyp_ConvertedTypesReadAndExportBack()
+    {
+        var ytyp = YtypXml.Convert(new XmlExport("test.ytyp.xml", Ytyp, _ => null!), MetaSchemas.Types());
+        var (header, content) = ResourceFile.Read(ytyp);
+
+        var types = new YtypReader().Read(content);
+        Assert.Equal(Joaat.Hash("test_types"), types.NameHash);
+        var bench = Assert.Single(types.Archetypes);
+        Assert.Equal((Joaat.Hash("prop_bench"), 150f, new Vector3(1, 1, 2)), (bench.NameHash, bench.LodDistance, bench.BoundsMax));
+        Assert.Equal(Joaat.Hash("prop_bench_txd"), bench.TextureDictionaryHash);
+
+        var export = YtypXml.Export("test.ytyp", content, header, _ => null!);
+        Assert.Equal(ytyp, YtypXml.Convert(new XmlExport("test.ytyp.xml", export.Text, _ => null!), MetaSchemas.Types()));
+    }
+
+    [Fact]
+    public void Ytyp_WrongRootOrMapFileIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => YtypXml.Convert(new XmlExport("a.xml", "<CMapData />", _ => null!), MetaSchemas.Types()));
+        var ymap = ResourceFile.Read(YmapXml.Convert(new XmlExport("a.xml", "<CMapData />", _ => null!), MetaSchemas.Map())).Content;
+        Assert.Throws<InvalidDataException>(() => new YtypReader().Read(ymap));
+    }
+}

@@ -56,4 +56,19 @@ internal static class MetaSchemas
             new("position", 32, Vector), new("rotation", 48, Quaternion), new("scaleXY", 64, Float),
             new("scaleZ", 68, Float), new("parentIndex", 72, SInt), new("lodDist", 76, Float),
             new("childLodDist", 80, Float), new("numChildren", 88, UInt)));
+
+    /// <summary>Map types with base archetypes, at the offsets the types reader takes.</summary>
+    public static MetaSchema Types() => Schema(
+        Structure("CMapTypes", 80, new("", 0, Pointer), new("archetypes", 0x18, ArrayOf, 0), new("name", 0x28, Hash)),
+        Structure("CBaseArchetypeDef", 144,
+            new("lodDist", 0x08, Float), new("flags", 0x0C, UInt), new("bbMin", 0x20, Vector), new("bbMax", 0x30, Vector),
+            new("bsCentre", 0x40, Vector), new("bsRadius", 0x50, Float), new("name", 0x58, Hash),
+            new("textureDictionary", 0x5C, Hash), new("assetType", 0x6C, SInt), new("assetName", 0x70, Hash)));
+
+    /// <summary>A scenario region with its own points and type names.</summary>
+    public static MetaSchema Scenarios() => Schema(
+        Structure("CScenarioPointRegion", 376, new("", 0, 0x05, -1, MetaXml.LiteralHash("CScenarioPoint")),
+            new("myPoints", 24, ArrayOf, 0), new("", 0, Hash), new("typeNames", 280, ArrayOf, 2)),
+        Structure("CScenarioPoint", 64, new("iType", 0x15, UByte), new("iProbability", 0x19, UByte),
+            new("flags", 0x24, UInt), new("vPositionAndDirection", 0x30, Quaternion)));
 }

@@ -1,5 +1,7 @@
 using System.Numerics;
 using WelreTo.Core.Gta.Check;
+using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 
@@ -54,5 +56,32 @@ public class GtaCheckerTests
         Assert.Equal(1024, scene.Gta.MaxTextureSize);
         Assert.Matches("^[a-z0-9_]+$", scene.Gta.ResourceName);
         Assert.Equal("Ready for GTA: no error found.", GtaChecker.Run(scene)[0].Message);
+    }
+
+    [Fact]
+    public void DdsWithoutMipmapsIsConvertedByItsFix()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "welreto_tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, "tile.dds");
+        File.WriteAllBytes(path, DdsEncoder.Encode(RgbaImage.Solid(8, 8, 200, 100, 50), DdsFormat.Dxt1, 1024, mips: false));
+        var scene = new Scene();
+        var mat = scene.AddMaterial("tile", new Vector3(0.5f));
+        mat.DiffuseTexture = path;
+        scene.Add("floor", Primitives.Box(1, 1, 1, mat: mat.Id), Vector3.Zero, GtaObjectType.Model);
+
+        var issue = Assert.Single(GtaChecker.Run(scene), i => i.Group == "Textures");
+        Assert.Contains("no mipmaps", issue.Message);
+        issue.Fix!();
+
+        Assert.DoesNotContain(GtaChecker.Run(scene), i => i.Group == "Textures");
+        Assert.True(File.Exists(Path.Combine(dir, "tile.orig.dds")));
+        Assert.True(TextureBank.DdsInfo(File.ReadAllBytes(path), out var w, out _, out var mips, out _));
+        Assert.Equal(8, w);
+        Assert.True(mips > 1);
+        // The converted file still holds the colour (DXT1 keeps 5/6/5 bits of it).
+        var img = TextureReader.Load(Path.Combine(dir, "tile.orig.dds"))!;
+        Assert.InRange(img.Pixels[0], 195, 205);
+        Assert.InRange(img.Pixels[1], 95, 105);
     }
 }

@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Xml;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Import;
+using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
@@ -93,13 +94,13 @@ public class GtaExportTests
     [Fact]
     public void DdsBlocksKeepTheColoursAndAlphaOfTheImage()
     {
-        // 4x4, left half red and opaque, right half blue and half transparent (BGRA pixels).
+        // 4x4, left half red and opaque, right half blue and half transparent (RGBA pixels).
         var img = new RgbaImage(4, 4);
         for (int i = 0; i < 16; i++)
         {
             bool left = i % 4 < 2;
-            img.Pixels[i * 4] = (byte)(left ? 0 : 255);
-            img.Pixels[i * 4 + 2] = (byte)(left ? 255 : 0);
+            img.Pixels[i * 4] = (byte)(left ? 255 : 0);
+            img.Pixels[i * 4 + 2] = (byte)(left ? 0 : 255);
             img.Pixels[i * 4 + 3] = (byte)(left ? 255 : 128);
         }
         var dds = DdsEncoder.Encode(img, DdsFormat.Dxt5, 1024, mips: false);
@@ -119,5 +120,17 @@ public class GtaExportTests
             ushort c = ((cbits >> (i * 2)) & 3) == 0 ? c0 : c1;
             Assert.Equal(left ? 0xF800 : 0x001F, c);
         }
+    }
+
+    [Fact]
+    public void NormalMapsWrittenAsBc5ReadBackTheirTwoChannels()
+    {
+        var path = Path.Combine(TempDir(), "wall_n.dds");
+        File.WriteAllBytes(path, DdsEncoder.Encode(RgbaImage.Solid(16, 16, 200, 60, 255), DdsFormat.Bc5, 1024));
+        Assert.True(TextureBank.DdsInfo(File.ReadAllBytes(path), out var w, out _, out var mips, out _));
+        Assert.Equal((16, 3), (w, mips));                 // 16, 8 and 4: block formats stop at 4x4
+        var img = TextureReader.Load(path)!;
+        Assert.Equal((byte)200, img.Pixels[0]);
+        Assert.Equal((byte)60, img.Pixels[1]);
     }
 }

@@ -3,7 +3,7 @@ namespace WelreTo.Core.Gta.Export;
 public static partial class DdsEncoder
 {
     /// <summary>
-    /// One BC1 colour block from a 4x4 BGRA tile: the endpoints are the two pixels furthest
+    /// One BC1 colour block from a 4x4 RGBA tile: the endpoints are the two pixels furthest
     /// apart, each pixel takes the nearest of the four colours on the line between them. Always
     /// the four-colour form (first endpoint above the second), which BC3 needs and which BC1
     /// reads as opaque.
@@ -14,12 +14,12 @@ public static partial class DdsEncoder
         for (int i = 0; i < 16; i++)
             for (int j = i + 1; j < 16; j++)
             {
-                int dr = tile[i * 4 + 2] - tile[j * 4 + 2], dg = tile[i * 4 + 1] - tile[j * 4 + 1], db = tile[i * 4] - tile[j * 4];
+                int dr = tile[i * 4] - tile[j * 4], dg = tile[i * 4 + 1] - tile[j * 4 + 1], db = tile[i * 4 + 2] - tile[j * 4 + 2];
                 int d = dr * dr + dg * dg + db * db;
                 if (d > far) { far = d; ia = i; ib = j; }
             }
-        ushort c0 = To565(tile[ia * 4 + 2], tile[ia * 4 + 1], tile[ia * 4]);
-        ushort c1 = To565(tile[ib * 4 + 2], tile[ib * 4 + 1], tile[ib * 4]);
+        ushort c0 = To565(tile[ia * 4], tile[ia * 4 + 1], tile[ia * 4 + 2]);
+        ushort c1 = To565(tile[ib * 4], tile[ib * 4 + 1], tile[ib * 4 + 2]);
         if (c0 == c1) { WriteColourBlock(o, at, c0, c1, 0); return; }
         if (c0 < c1) (c0, c1) = (c1, c0);
         From565(c0, out int r0, out int g0, out int b0);
@@ -34,7 +34,7 @@ public static partial class DdsEncoder
         uint idx = 0;
         for (int i = 0; i < 16; i++)
         {
-            int b = tile[i * 4], g = tile[i * 4 + 1], r = tile[i * 4 + 2];
+            int r = tile[i * 4], g = tile[i * 4 + 1], b = tile[i * 4 + 2];
             int best = 0, bestD = int.MaxValue;
             for (int k = 0; k < 4; k++)
             {
@@ -47,14 +47,17 @@ public static partial class DdsEncoder
         WriteColourBlock(o, at, c0, c1, idx);
     }
 
+    /// <summary>The 8-byte BC3 alpha block of a 4x4 RGBA tile.</summary>
+    private static void EncodeAlpha(byte[] tile, byte[] o, int at) => EncodeChannel(tile, 3, o, at);
+
     /// <summary>
-    /// The 8-byte BC3 alpha block of a 4x4 BGRA tile: the highest and lowest alpha as endpoints,
-    /// six steps between them, three bits per pixel for the nearest.
+    /// One 8-byte single-channel block (BC4, the alpha half of BC3): the highest and lowest value
+    /// of the channel as endpoints, six steps between them, three bits per pixel for the nearest.
     /// </summary>
-    private static void EncodeAlpha(byte[] tile, byte[] o, int at)
+    private static void EncodeChannel(byte[] tile, int ch, byte[] o, int at)
     {
         int a0 = 0, a1 = 255;
-        for (int i = 0; i < 16; i++) { a0 = Math.Max(a0, tile[i * 4 + 3]); a1 = Math.Min(a1, tile[i * 4 + 3]); }
+        for (int i = 0; i < 16; i++) { a0 = Math.Max(a0, tile[i * 4 + ch]); a1 = Math.Min(a1, tile[i * 4 + ch]); }
         o[at] = (byte)a0; o[at + 1] = (byte)a1;
         ulong bits = 0;
         if (a0 > a1)
@@ -64,11 +67,36 @@ public static partial class DdsEncoder
             for (int k = 2; k < 8; k++) pal[k] = ((8 - k) * a0 + (k - 1) * a1) / 7;
             for (int i = 0; i < 16; i++)
             {
-                int a = tile[i * 4 + 3], best = 0, bestD = int.MaxValue;
+                int a = tile[i * 4 + ch], best = 0, bestD = int.MaxValue;
                 for (int k = 0; k < 8; k++) { int d = Math.Abs(a - pal[k]); if (d < bestD) { bestD = d; best = k; } }
                 bits |= (ulong)best << (i * 3);
             }
         }
         for (int k = 0; k < 6; k++) o[at + 2 + k] = (byte)(bits >> (k * 8));
+    }
+
+    /// <summary>
+    /// BC5 blocks of an image: per 4x4 tile a block of red then a block of green, the two
+    /// channels a normal map keeps (X and Y).
+    /// </summary>
+    private static byte[] CompressTwoChannels(RgbaImage img)
+    {
+        int bw = Math.Max(1, (img.Width + 3) / 4), bh = Math.Max(1, (img.Height + 3) / 4);
+        var output = new byte[bw * bh * 16];
+        var tile = new byte[64];
+        for (int by = 0; by < bh; by++)
+            for (int bx = 0; bx < bw; bx++)
+            {
+                for (int py = 0; py < 4; py++)
+                    for (int px = 0; px < 4; px++)
+                    {
+                        int sx = Math.Min(img.Width - 1, bx * 4 + px), sy = Math.Min(img.Height - 1, by * 4 + py);
+                        Buffer.BlockCopy(img.Pixels, (sy * img.Width + sx) * 4, tile, (py * 4 + px) * 4, 4);
+                    }
+                int at = (by * bw + bx) * 16;
+                EncodeChannel(tile, 0, output, at);
+                EncodeChannel(tile, 1, output, at + 8);
+            }
+        return output;
     }
 }

@@ -124,6 +124,7 @@ public static partial class DdsEncoder
             {
                 case DdsFormat.Dxt1: bw.Write(CompressBlocks(lvl, false)); break;
                 case DdsFormat.Dxt5: bw.Write(CompressBlocks(lvl, true)); break;
+                case DdsFormat.Bc5: bw.Write(CompressTwoChannels(lvl)); break;
                 default:
                     for (int i = 0; i < lvl.Width * lvl.Height; i++)
                     { bw.Write(lvl.Pixels[i * 4 + 2]); bw.Write(lvl.Pixels[i * 4 + 1]); bw.Write(lvl.Pixels[i * 4]); bw.Write(lvl.Pixels[i * 4 + 3]); }
@@ -153,8 +154,8 @@ public static partial class DdsEncoder
         bw.Write(32u); // pixel format size
         if (compressed)
         {
-            // The FourCC is chosen from the format, so only Dxt1 and Dxt5 may reach this branch.
-            bw.Write(0x4u); bw.Write(f == DdsFormat.Dxt1 ? 0x31545844u : 0x35545844u);
+            // The FourCC is chosen from the format: DXT1, ATI2 (BC5) or DXT5.
+            bw.Write(0x4u); bw.Write(f == DdsFormat.Dxt1 ? 0x31545844u : f == DdsFormat.Bc5 ? 0x32495441u : 0x35545844u);
             bw.Write(0u); bw.Write(0u); bw.Write(0u); bw.Write(0u); bw.Write(0u);
         }
         else

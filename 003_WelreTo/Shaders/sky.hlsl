@@ -1,0 +1,57 @@
+// The sky behind the scene: a full-screen triangle from the vertex id, the gradient (or the
+// baked physical sky table), the sun disc and, when given, the clouds laid over it.
+cbuffer SkyVars : register(b0)
+{
+    float4x4 InvViewProj;
+    float4 Zenith;   // rgb, w grey
+    float4 Horizon;
+    float4 SunDir;   // xyz toward the sun, w disc size
+    float4 Disc;     // x disc brightness, y hdr, z physical table, w night
+    float4 Tint;     // the model's sky balance
+    float4 TrueSun;  // xyz the real sun, w 1 when clouds are bound
+};
+cbuffer DepthFlags : register(b13) { float4 Depth; }; // x 1 for reversed depth
+
+Texture2D SkyTable : register(t0);
+Texture2D Clouds : register(t1);
+SamplerState Clamp : register(s0);
+
+struct VSOut { float4 pos : SV_POSITION; float2 ndc : TEXCOORD0; };
+
+VSOut VSMain(uint id : SV_VertexID)
+{
+    float2 uv = float2((id << 1) & 2, id & 2);
+    VSOut o;
+    o.ndc = uv * float2(2, -2) + float2(-1, 1);
+    // On the far plane, whichever way depth runs.
+    o.pos = float4(o.ndc, Depth.x > 0.5 ? 0 : 1, 1);
+    return o;
+}
+
+float4 PSMain(VSOut i) : SV_Target
+{
+    float4 a = mul(float4(i.ndc, 0, 1), InvViewProj);
+    float4 b = mul(float4(i.ndc, 1, 1), InvViewProj);
+    float3 dir = normalize(b.xyz / b.w - a.xyz / a.w);
+    float up = saturate(dir.z);
+    float3 c = lerp(Horizon.rgb, Zenith.rgb, sqrt(up));
+    if (Disc.z > 0.5)
+    {
+        float2 flatDir = normalize(dir.xy + 1e-5), flatSun = normalize(TrueSun.xy + 1e-5);
+        float u = acos(clamp(dot(flatDir, flatSun), -1, 1)) / 3.14159265;
+        c = SkyTable.SampleLevel(Clamp, float2(u, up * up), 0).rgb * Tint.rgb;
+    }
+    float grey = dot(c, float3(0.299, 0.587, 0.114));
+    c = lerp(c, grey.xxx, Zenith.w);
+    // Below the horizon the sky darkens toward the ground.
+    c *= lerp(1, 0.35, saturate(-dir.z * 4));
+    float s = dot(dir, normalize(SunDir.xyz));
+    float disc = smoothstep(1 - SunDir.w * 0.0005 - 0.0002, 1 - SunDir.w * 0.0005, s);
+    c += disc * Disc.x * (1 - Disc.w) + pow(saturate(s), 64) * 0.25 * (1 - Disc.w);
+    if (TrueSun.w > 0.5)
+    {
+        float4 cl = Clouds.SampleLevel(Clamp, float2(i.ndc.x * 0.5 + 0.5, 0.5 - i.ndc.y * 0.5), 0);
+        c = c * (1 - cl.a) + cl.rgb;
+    }
+    return float4(Disc.y > 0.5 ? c : saturate(c), 1);
+}
