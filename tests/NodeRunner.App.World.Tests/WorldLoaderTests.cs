@@ -37,6 +37,15 @@ public sealed class GameFolder : IDisposable
 
         Directory.CreateDirectory(Save);
         File.WriteAllBytes(Path.Combine(Save, "prop_box.ydr"), ResourceFile.Write(new ResourceHeader(165, 0, 0), EditedProp));
+        // The project edits one of the game's bounds, and one of its own archive's: its saved copy
+        // of the game's is not laid over, as the edits apply to the game's file.
+        File.WriteAllBytes(Path.Combine(Save, "prop_fence.ybn"), []);
+        File.WriteAllBytes(Path.Combine(Save, "own_wall.ybn"), []);
+        File.WriteAllText(Path.Combine(Root, "project", "collisions.json"), """
+            {"Format": 1, "Files": {
+              "x64\\props.rpf\\levels\\gta5\\props\\prop_fence.ybn": {"Removed": [3]},
+              "noderunner_project.rpf\\own_wall.ybn": {"Removed": [1]}}}
+            """);
         Directory.CreateDirectory(Path.Combine(Library, "pack_a"));
         File.WriteAllBytes(Path.Combine(Library, "pack_a", "lib_bench.ydr"), Encoding.ASCII.GetBytes("bench"));
     }
@@ -74,6 +83,8 @@ public class WorldLoaderTests(GameFolder folder) : IClassFixture<GameFolder>
         var bench = models.DrawablePath(Joaat.Hash("lib_bench"))!;
         Assert.True(GameContent.IsLibraryFile(bench));
         Assert.Equal("pack_a", world.ProjectFiles!.LibraryFileOf(bench)?.Pack);
+        Assert.Equal(["own_wall.ybn"], world.ModelFiles.EnumerateFiles(".ybn").Where(GameContent.IsLooseFile)
+            .Select(p => Path.GetFileName(p.Replace('\\', '/'))));
     }
 
     [Fact]

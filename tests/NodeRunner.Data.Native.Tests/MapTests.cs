@@ -102,3 +102,30 @@ public class TypesTests
         Assert.Throws<InvalidDataException>(() => new YtypReader().Read(ymap));
     }
 }
+
+public class OccluderTests
+{
+    [Fact]
+    public void Occluders_BuiltFromTemplateReadBack()
+    {
+        var template = MetaXml.Build(System.Xml.Linq.XElement.Parse(
+            "<CMapData><boxOccluders><Item><iCenterX value=\"4\" /></Item></boxOccluders></CMapData>"), MetaSchemas.Occluders()).Write().Pages;
+        var box = new OccluderBox(0, new Vector3(10, -20, 5.25f), new Vector3(4, 6, 8), MathF.PI / 2);
+
+        var file = new OccluderFile();
+        var built = file.BuildOccluders(template, "occl_test", [box]);
+        var read = Assert.Single(file.ReadOccluders(built.Content).Boxes);
+
+        Assert.Equal((box.Center, box.Size), (read.Center, read.Size));
+        Assert.Equal(box.Angle, read.Angle, 3);
+        Assert.Equal(Joaat.Hash("occl_test"), new YmapReader().Read(built.Content).NameHash);
+    }
+
+    [Fact]
+    public void Occluders_NoBoxesOrNoBoxDescriptionIsRefused()
+    {
+        var template = MetaXml.Build(System.Xml.Linq.XElement.Parse("<CMapData />"), MetaSchemas.Occluders()).Write().Pages;
+        var box = new OccluderBox(0, Vector3.Zero, Vector3.One, 0);
+        Assert.Throws<InvalidDataException>(() => new OccluderFile().BuildOccluders(template, "a", [box]));
+    }
+}

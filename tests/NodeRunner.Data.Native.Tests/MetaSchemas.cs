@@ -71,4 +71,10 @@ internal static class MetaSchemas
             new("myPoints", 24, ArrayOf, 0), new("", 0, Hash), new("typeNames", 280, ArrayOf, 2)),
         Structure("CScenarioPoint", 64, new("iType", 0x15, UByte), new("iProbability", 0x19, UByte),
             new("flags", 0x24, UInt), new("vPositionAndDirection", 0x30, Quaternion)));
+
+    /// <summary>A map root with the occlusion box array, and the box itself.</summary>
+    public static MetaSchema Occluders() => Schema(
+        Structure("CMapData", 512, new("name", 8, Hash), new("", 0, 0x05, -1, MetaXml.LiteralHash("BoxOccluder")),
+            new("boxOccluders", 0x80, ArrayOf, 1)),
+        Structure("BoxOccluder", 16, new Field("iCenterX", 0, 0x12)));
 }

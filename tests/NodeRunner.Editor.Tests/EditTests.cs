@@ -132,7 +132,6 @@ public class EditTests
     {
         var codecs = EditCodecs.ForEditor();
         Assert.Empty(codecs.Missing(typeof(IEdit).Assembly));
-        var world = new World();
         var tried = Edits.Values.Select(make => make(new World()).GetType()).ToHashSet();
         Assert.All(codecs.All, c => Assert.Contains(c.EditType, tried));
         Assert.Equal(16, codecs.Signature.Length);

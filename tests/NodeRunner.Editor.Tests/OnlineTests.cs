@@ -1,3 +1,4 @@
+using RelayServer;
 using System.Net;
 using System.Net.Sockets;
 using NodeRunner.Editor.Online;

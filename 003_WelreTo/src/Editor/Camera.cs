@@ -33,6 +33,8 @@ public sealed class Camera
     /// </summary>
     public Vector3 Forward { get { float cp = MathF.Cos(Pitch); return -new Vector3(cp * MathF.Cos(Yaw), cp * MathF.Sin(Yaw), MathF.Sin(Pitch)); } }
     public Vector3 Eye => Target - Forward * Distance;
+    /// <summary>Where the eye is; setting it moves the whole camera there, keeping its look direction and distance.</summary>
+    public Vector3 Position { get => Eye; set => Target = value + Forward * Distance; }
     /// <summary>Camera up vector: world-Z in normal pitch; in top/bottom views, world-forward so yaw rolls the screen.</summary>
     public Vector3 Up
     {

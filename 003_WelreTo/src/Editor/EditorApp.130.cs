@@ -48,7 +48,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         // Only commands enabled at start are kept, but a command's enabled check is read again
         // before it runs, since the scene changes between picks.
-        var cmds = Commands().Where(c => c.Enabled == null || SafeBool(c.Enabled)).ToList();
+        var cmds = Commands().Where(c => c.Available == null || SafeBool(c.Available)).ToList();
         Note($"{cmds.Count} commands, {seeds} x {actions} random actions");
 
         var problems = new List<string>();
@@ -109,10 +109,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                         RandomPick(rnd);
                         yield return Frames(2);
                     }
-                    what = "command " + cmd.Name;
+                    what = "command " + cmd.Label;
                     ChaosMark(what);
 
-                    if (cmd.Enabled != null && !SafeBool(cmd.Enabled))
+                    if (cmd.Available != null && !SafeBool(cmd.Available))
                     {
                         what += " (disabled)";
                     }
@@ -121,11 +121,11 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                         // Undo and Redo themselves are not checked by undoing
                         // them, and neither are selection, view, toggle, frame
                         // and snap commands.
-                        bool undoRedo = cmd.Name is "Undo" or "Redo";
+                        bool undoRedo = cmd.Label is "Undo" or "Redo";
 
                         // Commands named this way change selection or view state rather than the
                         // mesh, so they are not held to the undo check.
-                        bool check = !undoRedo && !cmd.Name.StartsWith("Select") && !cmd.Name.Contains("View") && !cmd.Name.StartsWith("Toggle") && !cmd.Name.StartsWith("Frame") && !cmd.Name.StartsWith("Snap");
+                        bool check = !undoRedo && !cmd.Label.StartsWith("Select") && !cmd.Label.Contains("View") && !cmd.Label.StartsWith("Toggle") && !cmd.Label.StartsWith("Frame") && !cmd.Label.StartsWith("Snap");
                         // State a command may read but must not change,
                         // logged next to any problem it reports.
                         var state = $"level {Level}, active {Current?.Name}, {Selected.Count} selected, sub {(Current == null ? "-" : $"{SubSel(Current).Faces.Count}f/{SubSel(Current).Edges.Count}e/{SubSel(Current).Verts.Count}v")}";
@@ -148,7 +148,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                         }
                         if (threw != null)
                         {
-                            Problem($"seed {seed} #{step} {cmd.Name}: threw {threw.GetType().Name}: {threw.Message}");
+                            Problem($"seed {seed} #{step} {cmd.Label}: threw {threw.GetType().Name}: {threw.Message}");
                         }
 
                         yield return Frames(3);
@@ -167,7 +167,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                             // pushed; with a step pushed, the step is responsible for the change.
                             if (check && Undo.LastStamp == stamp && SceneSig() != before)
                             {
-                                Problem($"seed {seed} #{step} {cmd.Name}: cancelling the tool did not restore the mesh");
+                                Problem($"seed {seed} #{step} {cmd.Label}: cancelling the tool did not restore the mesh");
                             }
                         }
                         else if (check && Undo.LastStamp != stamp && SceneSig() != before)
@@ -181,7 +181,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                             if (SceneSig() != before)
                             {
                                 undoBad++;
-                                Problem($"seed {seed} #{step} {cmd.Name}: undo did not bring the scene back ({state}; undo step '{Undo.UndoName}')");
+                                Problem($"seed {seed} #{step} {cmd.Label}: undo did not bring the scene back ({state}; undo step '{Undo.UndoName}')");
                                 Note("  before: " + before);
                                 Note("  after:  " + SceneSig()!);
                             }

@@ -7,7 +7,6 @@ using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
 using Gta = WelreTo.Core.Gta;
-using static WelreTo.Core.Nav.NativeMethods;
 
 namespace WelreTo.Editor;
 

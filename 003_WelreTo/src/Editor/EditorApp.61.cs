@@ -213,7 +213,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         // Exceptions from Unregister are ignored so its commands and panels are still removed.
         try { a.Instance.Unregister(); } catch { }
         // Remove what this add-on registered. File commands stay.
-        Commands().RemoveAll(c => a.Commands.Contains(c.Name) && c.Category != "File");
+        Commands().RemoveAll(c => a.Commands.Contains(c.Label) && c.Menu != "File");
         a.Commands.Clear(); a.Panels.Clear();
         a.Registered = false;
     }

@@ -43,8 +43,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         T("ASSETS DOCK: the Asset Browser docks at the bottom and the views make room", AssetsDockTest);
         T("GIZMO: a model whose pivot is far away gets its gizmo on itself", GizmoFarPivotTest);
         T("MY KEYS: record my own key, replace and free keymap keys, Ctrl+X cut, export / import", MyKeysTest);
-        T("VIEW RADIUS: in MODEL mode only what is near the camera is drawn and picked", ViewRadiusModelTest);
-        T("BIG SCENE UNDO: delete and Ctrl+Z stay quick on a very big scene", BigSceneUndoTest);
+        T("VIEW RADIUS: in MODEL mode only what is near the camera is drawn and picked", TestMapViewRadius);
+        T("BIG SCENE UNDO: delete and Ctrl+Z stay quick on a very big scene", BigSceneCheck);
         T("PANELS OUTSIDE: a panel dragged out of the window becomes a window of its own, and comes back inside", PanelsOutsideTest);
         T("scale box: drag a side, a corner, in edit mode", ScaleBoxTest);
         T("edge click inside a room: edges with one end behind the camera, overlapping piece", EdgeInsideTest);
@@ -57,7 +57,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             InstancesTest);
         T("Edit Poly + Unwrap UVW modifiers inside the stack", ModifierEditTest);
         T("scripting API (HTTP) + Python package + MCP server", ApiTest);
-        T("sculpt mode: brushes clean a noisy generated mesh", SculptTest);
+        T("sculpt mode: brushes clean a noisy generated mesh", SculptRunbook);
         T("real mouse + keyboard: click select, Tab into Edit Poly, sculpt stroke, Shift smooth, undo",
             RealInputTest);
         T("snaps menu, Shift clone, isolate, eye on selection, walk camera", SnapsCloneIsolateTest);
@@ -71,8 +71,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         T("extrude arrow + Adjust Last Operation, cube projection with material", ExtrudeCubeProjTest);
         T("FiveM export (F10)", ExportTest);
         T("IN-GAME content: textured props + MLO resources for the test server", InGameContentTest);
-        T("send to my FiveM server + bridge", SendTest);
-        T("GTA scale: ped button + Auto scale from the name", ScaleTest);
+        T("send to my FiveM server + bridge", SendToServerRunbook);
+        T("GTA scale: ped button + Auto scale from the name", ScaleToGtaProductionRunbook);
         T("save / open / .bak / recent", SaveOpen);
         T("glb export + re-import", GlbRoundTrip);
         if (extraYdr != null && File.Exists(extraYdr))

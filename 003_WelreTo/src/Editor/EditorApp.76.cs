@@ -332,9 +332,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         T("USER: holding Ctrl (to add to the selection) never turns the snap on; inside a G move it still flips it",
           UserCtrlNoSnap);
         T("USER: Line: click the corners of a door (snapped on the vertices, the wall selected), RMB ends; door frame casing; Shift straight; click selects it",
-          UserLineDoorFrame);
+          LineCasingScenario);
         T("USER: Shift+click two rows (range of Drawables and meshes), then the eye of one: every selected row hides (Shift held or not, each keymap)",
-          UserShiftEye);
+          TestOutlinerShiftEye);
     }
 
     /// <summary>One left click at client point p (move, down, up), with the

@@ -7,7 +7,6 @@ using WelreTo.Core.Modifiers;
 using WelreTo.Core.Scenes;
 using Key = System.Windows.Forms.Keys;
 using MouseButtons = System.Windows.Forms.MouseButtons;
-using static WelreTo.Core.Mathx;
 using static WelreTo.UI.Theme;
 using static WelreTo.UI.Ui;
 

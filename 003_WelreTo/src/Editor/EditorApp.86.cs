@@ -96,7 +96,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// </summary>
     private void Tutorials(Action<string, Func<IEnumerable<object?>>> T)
     {
-        T("TUTO 01 modeling: Shift copy, pull edges, bridge", TutModeling);
+        T("TUTO 01 modeling: Shift copy, pull edges, bridge", FilmModeling);
         T("TUTO 02 snaps: corners, edges, faces", TutSnaps);
         T("TUTO 03 navigation: game camera, view cube", TutNavigation);
         T("TUTO 04 materials and UVs", TutMaterials);
@@ -109,46 +109,46 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         T("TUTO 11 weapon forge", TutWeaponForge);
         T("TUTO 12 vehicle forge", TutVehicleForge);
         T("TUTO 24 ped forge", TutPedForge);
-        T("TUTO 13 demo: sculpt and paint", TutSculptPaintDemo);
+        T("TUTO 13 demo: sculpt and paint", TrailerFilm);
         T("TUTO 14 animation: keys, play, texture, camera, GTA .ycd", TutAnimation);
-        T("TUTO 15 modifiers: every modifier on a cube", TutModifiers);
-        T("TUTO 16 boolean: subtract (door + window in a wall), union, intersect, undo", TutBoolean);
+        T("TUTO 15 modifiers: every modifier on a cube", RunModifiers);
+        T("TUTO 16 boolean: subtract (door + window in a wall), union, intersect, undo", FilmBoolean);
         // The GTA panel: category, one button per thing in it, the checks, the
         // properties, the export.
         T("TUTO 19 GTA panel: create by category, tools, checks, properties, export", TutGtaPanel);
         T("TUTO 18 edit mode tricks: vertex onto vertex, pipette, Alt+W", TutEditTricks);
-        T("TUTO 17 wall opening: trace a door and a window on a wall, pull the sides, Enter, edit later", TutWallOpening);
+        T("TUTO 17 wall opening: trace a door and a window on a wall, pull the sides, Enter, edit later", TutorialWallOpening);
         T("DENSE OPENING: door + window on a very dense wall (photos)", TutDenseOpening);
-        T("BEVEL CONNECT: bevel sides with the wheel, connect segments, gothic arch, material editor of the selection (photos)", TutBevelConnect);
+        T("BEVEL CONNECT: bevel sides with the wheel, connect segments, gothic arch, material editor of the selection (photos)", MeshToolsWalkthrough);
         T("PERF FULL: frame and action times on heavy scenes (490k-polygon mesh, 3000 objects)", PerfFull);
-        T("PERF USER: frame and action times on the scene in LANDENOR_PERF_FILE", PerfUser);
+        T("PERF USER: frame and action times on the scene in LANDENOR_PERF_FILE", PerfUserTest);
         T("UPDATE E2E: check the feed, download, install over this copy and restart (LANDENOR_UPDATE_FEED only)", UpdateE2E);
         T("SPLATS: Gaussian splat scans (.ply / .spz) import upright, draw sorted, keep their look, save and reload", SplatTest);
         T("PHOTO: photo render of the office scene (path traced in the background, simple settings, picture shown)", PhotoTest);
         T("MCP HOUSE: Claude's MCP server builds a classic house interior with Python (rooms, doors, windows, lights, GTA check)", McpHouseTest);
-    T("TUTO 20 terrain painting: a game parking lot with 4 textures", TutTerrainPaint);
+    T("TUTO 20 terrain painting: a game parking lot with 4 textures", TerrainPaintFilm);
         T("TUTO 21 Solrotix Paint patterns, blend modes and filters (ArmorPaint)", TutPaintPatterns);
         T("TUTO 22 Solrotix Paint picked-parts mask and drips brush", TutPaintPartsDrips);
-        T("TUTO 23 Solrotix Paint node material", TutPaintNodes);
-        T("TUTO 24 Solrotix Paint 1.6: the 80 alphas, scatter", TutPaintAlphas);
-        T("TUTO 25 Solrotix Paint 1.6: relief tab", TutPaintRelief);
-        T("TUTO 26 Solrotix Paint 1.6: radial symmetry and eyedropper", TutPaintRadialPick);
+        T("TUTO 23 Solrotix Paint node material", DemoPaintNodes);
+        T("TUTO 24 Solrotix Paint 1.6: the 80 alphas, scatter", FilmPaintAlphas);
+        T("TUTO 25 Solrotix Paint 1.6: relief tab", FilmPaintRelief);
+        T("TUTO 26 Solrotix Paint 1.6: radial symmetry and eyedropper", FilmPaintRadialPick);
         T("TERRAIN SCOUT: game parking lots that use the 4-layer terrain shader", TerrainScout);
         T("TERRAIN 4 LAYERS: terrain material, PAINT TERRAIN LAYERS, paint texture 3 with the real mouse", TerrainLayerTest);
-        T("PYTHON: embedded Python like bpy (import poly, objects, mesh tools, materials, lights, errors, undo, API, add-ons, editor window)", PythonTest);
+        T("PYTHON: embedded Python like bpy (import poly, objects, mesh tools, materials, lights, errors, undo, API, add-ons, editor window)", PythonScriptingTest);
         T("SCRIPT: C# scripting like bpy (create, mesh tools, materials, lights, private members, errors, undo, API)", ScriptTest);
         T("UPDATE: version compare, the green Update button and its window", UpdateUiTest);
         T("EYE REAL: Ctrl+click rows of game meshes, click an eye twice, slide the eyes (real mouse, Drawables)", EyeRealTest);
-        T("MIDDLE HEAVY: Move tool, middle drag on empty space / other mesh / selected edge, heavy scene", MiddleHeavyTest);
-        T("MIDDLE MLO: Ava's MRPD ydr files, Industry keys, Move tool, middle drag in the view (only on her PC)", MiddleMloTest);
+        T("MIDDLE HEAVY: Move tool, middle drag on empty space / other mesh / selected edge, heavy scene", MiddleDragHeavy);
+        T("MIDDLE MLO: Ava's MRPD ydr files, Industry keys, Move tool, middle drag in the view (only on her PC)", MloLoad);
         T("EYE: the outliner eye on the selected row of a Drawable hides it (object and edit mode), the whole selection, slide down the eyes", EyeRowTest);
         T("NEW TOOLS: selection undo, typed rotation, middle scale / move, flipped piece click, UV gizmo", NewToolsTest);
         T("SHIFT DRAG DRAW: Shift + drag a face, the original stays drawn", ShiftDragDraw);
-        T("UI CHAOS: hundreds of random clicks, drags, keys and commands in the real window (no error, meshes valid, undo exact)", UiChaos);
+        T("UI CHAOS: hundreds of random clicks, drags, keys and commands in the real window (no error, meshes valid, undo exact)", RunChaos);
         T("VERTEX SNAP: in vertex mode, grab a selected vertex and drop it on another (square shown)", TutVertexSnap);
         T("GIMS HUB: Solrotix GTA panel in the GIMS layout (photos)", TutGimsHub);
         T("UI OPEN THEME: open window with bookmarks, toolbar fits, look in preferences (photos)", TutOpenTheme);
-        T("SHAPES CLEANUP: arch door, round window, segments, clean up (photos)", TutShapesCleanup);
+        T("SHAPES CLEANUP: arch door, round window, segments, clean up (photos)", ArchOpeningsAndCleanUpTutorial);
         T("GAME UVTEST: a cube whose texture slides (timeline UV keys), exported as a FiveM resource", GameUvTest);
         T("TUTO 99 trailer preview", TutTrailerPreview);
         T("TUTO 31 what is new in 2.1", TutNew210);

@@ -123,7 +123,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             //  An add-on's commands live with the rest, so they bind and show in the keymap.
             foreach (var a in addons.Where(a => a.Registered))
             foreach (string name in a.Commands)
-                    if (ImGui.MenuItem(name)) Commands().FirstOrDefault(c => c.Name == name)?.Run();
+                    if (ImGui.MenuItem(name)) Commands().FirstOrDefault(c => c.Label == name)?.Run();
             ImGui.Separator();
             // Opens Preferences straight on the add-ons page.
             if (ImGui.MenuItem("Manage add-ons...")) { prefsOpen = true; prefsSection = (int)PrefsPage.Addons; }

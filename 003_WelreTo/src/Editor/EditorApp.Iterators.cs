@@ -207,3 +207,16 @@ public sealed partial class EditorApp
         private Func<int, float> gwm;
     }
 }
+
+// The self-tests whose iterator classes are above and in the EditorApp files: each method hands
+// out a fresh enumerable (state -2) bound to this editor and its arguments.
+public sealed partial class EditorApp
+{
+    private IEnumerable<object> ApiTest() => new aiq(-2) { hwv = this };
+    private IEnumerable<object> AssetTest() => new ais(-2) { hxe = this };
+    private IEnumerable<object> ForgeTest() => new aka(-2) { iny = this, inz = SelfTestArgs.ElementAtOrDefault(0) };
+    private IEnumerable<object> YdrImportTest() => new akj(-2) { iqk = this, iql = SelfTestArgs.ElementAtOrDefault(1) };
+    private IEnumerable<object> SnapsCloneIsolateTest() => new anh(-2) { jvw = this };
+    private IEnumerable<object> SplatToolsTest() => new anj(-2) { jxt = this };
+    private IEnumerable<object> TerrainPaintTest() => new anr(-2) { kbh = this };
+}

@@ -24,4 +24,7 @@ public sealed class Viewport
 
     /// <summary>A point in this viewport's own pixels back in window pixels.</summary>
     public Vector2 ToScreen(Vector2 local) => local + new Vector2(X, Y);
+
+    /// <summary>A world point in this viewport's own pixels; false when it is behind the camera.</summary>
+    public bool Project(Vector3 world, out Vector2 local) => Camera.Project(world, W, H, out local, out _);
 }

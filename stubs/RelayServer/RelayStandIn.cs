@@ -3,15 +3,15 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 
-namespace NodeRunner.Editor.Tests;
+namespace RelayServer;
 
 /// <summary>
-/// Stand-in for the NodeRunner Online relay, for tests only, on 127.0.0.1. Written from what the
+/// Stand-in for the NodeRunner Online relay, a small working relay on 127.0.0.1 (the real one is an outside server that cannot be had here). Written from what the
 /// editor's relay client (Online/Relay.cs, RelaySocket.cs) sends and expects: a host opens
 /// <c>/host</c> and is greeted with its code and token as text; a guest opens <c>/join/{code}</c>;
 /// the host sees each guest as frames of a 4-byte id, a kind (0 data, 1 opened, 2 closed) and the data.
 /// </summary>
-internal sealed class RelayStandIn : IDisposable
+public sealed class RelayStandIn : IDisposable
 {
     public const string Code = "NRS-AB3K";
 
