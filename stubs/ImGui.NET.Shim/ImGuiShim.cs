@@ -1,6 +1,7 @@
 // Shim: ImGui members newer than ImGui.NET 1.89.1 that Landenor calls (ImGuiChildFlags and the
-// BeginChild that takes it, ImGuiItemFlags with PushItemFlag/PopItemFlag, GetItemID), and the
-// ImGuiKey.ModCtrl/ModShift/ModAlt names; each hands on to 1.89.1's nearest call. The
+// BeginChild that takes it, ImGuiItemFlags with PushItemFlag/PopItemFlag, GetItemID,
+// ImFontPtr.CalcTextSizeA), the ImGuiKey.ModCtrl/ModShift/ModAlt names and IsMouseClicked with a
+// button number; each hands on to 1.89.1's nearest call. The
 // extensions stand in the global namespace so every file finds them, whatever it imports.
 using System.Numerics;
 using System.Runtime.InteropServices;
@@ -71,6 +72,22 @@ public static class ImGuiShim
 
         /// <summary>The ID of the last item submitted.</summary>
         public static uint GetItemID() => igGetItemID();
+
+        /// <summary>A click of a mouse button given by its number (0 left, 1 right, 2 middle).</summary>
+        public static bool IsMouseClicked(int button) => ImGui.IsMouseClicked((ImGuiMouseButton)button);
+    }
+
+    extension(ImFontPtr font)
+    {
+        /// <summary>The size of a text in this font at a given pixel size.</summary>
+        public unsafe Vector2 CalcTextSizeA(float size, float maxWidth, float wrapWidth, string text)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
+            Vector2 result;
+            fixed (byte* p = bytes)
+                ImGuiNative.ImFont_CalcTextSizeA(&result, font.NativePtr, size, maxWidth, wrapWidth, p, p + bytes.Length, null);
+            return result;
+        }
     }
 
     extension(ImGuiKey)

@@ -160,4 +160,28 @@ public class GameDataFileTests
         Assert.Equal(new NodeRunner.Data.Collisions.CollisionBox(7, new(-1, -2, -3), new(1, 2, 3)), box);
         Assert.Throws<InvalidDataException>(() => new Collisions.MapCacheReader().ReadCollisionBoxes(new byte[50]));
     }
+
+    [Fact]
+    public void VehicleRecording_HandWrittenSamplesRead()
+    {
+        var data = new byte[32 + 3 * 32];
+        BitConverter.TryWriteBytes(data.AsSpan(16), 0x50000020UL);
+        BitConverter.TryWriteBytes(data.AsSpan(24), (ushort)3);
+        void Sample(int i, uint ms, float x, float y, float z)
+        {
+            var o = 32 + i * 32;
+            BitConverter.TryWriteBytes(data.AsSpan(o), ms);
+            data[o + 16] = 40; // steering 40 / 20
+            BitConverter.TryWriteBytes(data.AsSpan(o + 20), x);
+            BitConverter.TryWriteBytes(data.AsSpan(o + 24), y);
+            BitConverter.TryWriteBytes(data.AsSpan(o + 28), z);
+        }
+        Sample(0, 1500, 1, 2, 3);
+        Sample(1, 2000, 1e6f, 0, 0); // off the world: dropped
+        Sample(2, 1000, 4, 5, 6);    // back in time: dropped
+
+        var recording = Recordings.VehicleRecordingReader.Read(data, "carsteal2_001");
+        var frame = Assert.Single(recording.Frames);
+        Assert.Equal((1.5f, new Vector3(1, 2, 3), 2f), (frame.Time, frame.Position, frame.Steering));
+    }
 }

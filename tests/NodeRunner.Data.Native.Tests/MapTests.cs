@@ -95,6 +95,32 @@ public class TypesTests
     }
 
     [Fact]
+    public void YtypWriter_MovedInteriorEntityWritesBack()
+    {
+        const string xml = """
+            <CMapTypes><archetypes><Item type="CMloArchetypeDef">
+              <name>int_test</name>
+              <entities>
+                <Item type="CEntityDef"><archetypeName>chair</archetypeName><position x="1" y="0" z="0" /><rotation x="0" y="0" z="0" w="1" /></Item>
+                <Item type="CEntityDef"><archetypeName>table</archetypeName><position x="2" y="0" z="0" /><rotation x="0" y="0" z="0" w="1" /></Item>
+              </entities>
+              <rooms><Item><name>main</name><bbMin x="-5" y="-5" z="0" /><bbMax x="5" y="5" z="3" /><attachedObjects>0 1</attachedObjects></Item></rooms>
+            </Item></archetypes></CMapTypes>
+            """;
+        var content = ResourceFile.Read(YtypXml.Convert(new XmlExport("i.ytyp.xml", xml, _ => null!), MetaSchemas.Interiors())).Content;
+        var interior = Assert.Single(new YtypReader().Read(content).Archetypes);
+        Assert.Equal((ArchetypeKind.Interior, "main", 2), (interior.Kind, Assert.Single(interior.InteriorRooms).Name, interior.InteriorEntities.Count));
+        Assert.Equal(0, interior.InteriorEntities[1].InteriorRoom);
+
+        interior.InteriorEntities[1].SetPlacement(new Vector3(3, 1, 0), Quaternion.Identity, Vector3.One);
+        var written = new YtypWriter().Write(content, [interior]);
+
+        var read = Assert.Single(new YtypReader().Read(written.Content).Archetypes);
+        Assert.Equal(new Vector3(3, 1, 0), read.InteriorEntities[1].Position);
+        Assert.Equal((Joaat.Hash("table"), 0), (read.InteriorEntities[1].ArchetypeHash, read.InteriorEntities[1].InteriorRoom));
+    }
+
+    [Fact]
     public void Ytyp_WrongRootOrMapFileIsRefused()
     {
         Assert.Throws<InvalidDataException>(() => YtypXml.Convert(new XmlExport("a.xml", "<CMapData />", _ => null!), MetaSchemas.Types()));

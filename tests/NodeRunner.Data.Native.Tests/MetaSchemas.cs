@@ -77,4 +77,18 @@ internal static class MetaSchemas
         Structure("CMapData", 512, new("name", 8, Hash), new("", 0, 0x05, -1, MetaXml.LiteralHash("BoxOccluder")),
             new("boxOccluders", 0x80, ArrayOf, 1)),
         Structure("BoxOccluder", 16, new Field("iCenterX", 0, 0x12)));
+
+    /// <summary>Map types holding an interior with its entities and rooms.</summary>
+    public static MetaSchema Interiors()
+    {
+        var entity = Map().Structure(MetaXml.LiteralHash("CEntityDef"))!;
+        return Schema(
+            Structure("CMapTypes", 80, new("", 0, Pointer), new("archetypes", 0x18, ArrayOf, 0), new("name", 0x28, Hash)),
+            Structure("CMloArchetypeDef", 240, new("lodDist", 8, Float), new("name", 88, Hash),
+                new("", 0, Pointer), new("entities", 152, ArrayOf, 2),
+                new("", 0, 0x05, -1, MetaXml.LiteralHash("CMloRoomDef")), new("rooms", 168, ArrayOf, 4)),
+            Structure("CMloRoomDef", 112, new("name", 8, 0x44), new("bbMin", 0x20, Vector), new("bbMax", 0x30, Vector),
+                new("flags", 0x4C, UInt), new("", 0, UInt), new("attachedObjects", 0x60, ArrayOf, 4)),
+            entity);
+    }
 }

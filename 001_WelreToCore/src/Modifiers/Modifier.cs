@@ -23,6 +23,13 @@ public readonly record struct ModifierType(string Type, ModifierCategory Categor
 [JsonDerivedType(typeof(SmoothModifier), "Smooth")]
 [JsonDerivedType(typeof(SmoothByAngleModifier), "SmoothByAngle")]
 [JsonDerivedType(typeof(WallOpeningModifier), "WallOpening")]
+[JsonDerivedType(typeof(MirrorModifier), "Mirror")]
+[JsonDerivedType(typeof(SymmetryModifier), "Symmetry")]
+[JsonDerivedType(typeof(ArrayModifier), "Array")]
+[JsonDerivedType(typeof(SolidifyModifier), "Solidify")]
+[JsonDerivedType(typeof(SubdivisionModifier), "Subdivision")]
+[JsonDerivedType(typeof(WeldModifier), "Weld")]
+[JsonDerivedType(typeof(TriangulateModifier), "Triangulate")]
 public abstract class Modifier
 {
     /// <summary>The name shown in the stack; unique within one stack (<see cref="ModifierStack.UniqueName"/>).</summary>
@@ -52,11 +59,18 @@ public abstract class Modifier
         new("Edit Poly", ModifierCategory.Edit, () => new EditPolyModifier()),
         new("Unwrap UVW", ModifierCategory.Edit, () => new UnwrapUvwModifier()),
         new("Clean Up", ModifierCategory.Edit, () => new CleanUpModifier()),
+        new("Weld", ModifierCategory.Edit, () => new WeldModifier()),
         new("Cast", ModifierCategory.Deform, () => new CastModifier()),
         new("Displace", ModifierCategory.Deform, () => new DisplaceNoiseModifier()),
         new("FFD", ModifierCategory.Deform, () => new FfdModifier()),
         new("Skin", ModifierCategory.Deform, () => new SkinModifier()),
         new("Smooth", ModifierCategory.Deform, () => new SmoothModifier()),
+        new("Array", ModifierCategory.Generate, () => new ArrayModifier()),
+        new("Mirror", ModifierCategory.Generate, () => new MirrorModifier()),
+        new("Symmetry", ModifierCategory.Generate, () => new SymmetryModifier()),
+        new("Solidify", ModifierCategory.Generate, () => new SolidifyModifier()),
+        new("Subdivision Surface", ModifierCategory.Generate, () => new SubdivisionModifier()),
+        new("Triangulate", ModifierCategory.Generate, () => new TriangulateModifier()),
         new("ProOptimizer", ModifierCategory.Generate, () => new ProOptimizerModifier()),
         new("Wall Opening", ModifierCategory.Generate, () => new WallOpeningModifier()),
         new("Smooth by Angle", ModifierCategory.Normals, () => new SmoothByAngleModifier()),

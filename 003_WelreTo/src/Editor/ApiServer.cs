@@ -59,6 +59,16 @@ public sealed class ApiServer : IDisposable
     public void Add(string name, string description, Param[] ps, System.Func<JsonObject, object> run)
         => methods[name] = new Method(name, description, ps, run);
 
+    // The forms the callers write: no parameters, or the parameters one by one before the method.
+    public void Add(string name, string description, System.Func<JsonObject, object> run) => Add(name, description, [], run);
+    public void Add(string name, string description, Param a, System.Func<JsonObject, object> run) => Add(name, description, [a], run);
+    public void Add(string name, string description, Param a, Param b, System.Func<JsonObject, object> run) => Add(name, description, [a, b], run);
+    public void Add(string name, string description, Param a, Param b, Param c, System.Func<JsonObject, object> run) => Add(name, description, [a, b, c], run);
+    public void Add(string name, string description, Param a, Param b, Param c, Param d, System.Func<JsonObject, object> run) => Add(name, description, [a, b, c, d], run);
+    public void Add(string name, string description, Param a, Param b, Param c, Param d, Param e, System.Func<JsonObject, object> run) => Add(name, description, [a, b, c, d, e], run);
+    public void Add(string name, string description, Param a, Param b, Param c, Param d, Param e, Param f, Param g, System.Func<JsonObject, object> run) => Add(name, description, [a, b, c, d, e, f, g], run);
+    public void Add(string name, string description, Param a, Param b, Param c, Param d, Param e, Param f, Param g, Param h, Param i, Param j, Param k, Param l, System.Func<JsonObject, object> run) => Add(name, description, [a, b, c, d, e, f, g, h, i, j, k, l], run);
+
     // Start / restart listening.
     public bool Start(int port, string infoFile)
     {

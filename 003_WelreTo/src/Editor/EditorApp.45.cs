@@ -15,7 +15,6 @@ using WelreTo.Core.Modifiers;
 using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
-using static WelreTo.UI.Icons;
 using static WelreTo.UI.Theme;
 using static WelreTo.UI.Ui;
 

@@ -15,7 +15,6 @@ using WelreTo.Rendering;
 using static ImGuiNET.ImGui;
 using ImVec2 = System.Numerics.Vector2;
 using ImVec4 = System.Numerics.Vector4;
-using static WelreTo.Rendering.DX;
 
 namespace WelreTo.Editor;
 

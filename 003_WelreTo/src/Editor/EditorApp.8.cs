@@ -929,7 +929,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Splat scans and loads. Loads and errors are keyed by path without case.
     /// </summary>
-    private readonly Dictionary<int, (SplatCloud, Matrix4x4, SplatScan)> splatScans = new();
+    private readonly Dictionary<int, (SplatCloud c, Matrix4x4 w, SplatScan s)> splatScans = new();
     private readonly Dictionary<string, Task<SplatCloud>> splatLoads = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> splatErrors = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<SceneObject> splatDraws = new();

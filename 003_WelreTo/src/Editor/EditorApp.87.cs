@@ -7,7 +7,6 @@ using WelreTo.Core.Scenes;
 using ImGuiNET;
 using WelreTo.Rendering;
 using static ImGuiNET.ImGui;
-using static WelreTo.Editor.UI;
 
 namespace WelreTo.Editor;
 
