@@ -25,7 +25,7 @@ public sealed class AnimKey
 }
 
 /// <summary>The keys of one channel.</summary>
-public sealed class AnimCurve
+public sealed partial class AnimCurve
 {
     public string Channel = "";
     public List<AnimKey> Keys = new();
@@ -91,7 +91,7 @@ public sealed class AnimTrack
 }
 
 /// <summary>The scene's timeline: a frame range and a track per animated object.</summary>
-public sealed class SceneAnim
+public sealed partial class SceneAnim
 {
     public int Start;
     public int End = 100;

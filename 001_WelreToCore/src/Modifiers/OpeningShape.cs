@@ -13,4 +13,5 @@ public enum OpeningShape
     Segmental = 3, // rect + shallow circular-arc top
     Circle = 4, // ellipse inscribed in the rect
     Rect = Rectangle,
+    FlatArch = Segmental, Round = Circle, GothicArch = Gothic,
 }

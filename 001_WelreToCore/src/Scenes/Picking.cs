@@ -318,7 +318,7 @@ public static class Picking
     /// A ray exactly parallel to the line can't close in on it at all; there it returns 0,
     /// standing for "no drag this frame" rather than whatever the divisions would produce.
     /// </summary>
-    public static float RayLineParam(in Ray r, Vector3 linePoint, Vector3 lineDir)
+    public static float RayLineParam(this in Ray r, Vector3 linePoint, Vector3 lineDir)
     {
         var w = linePoint - r.Origin;
         float a = Vector3.Dot(lineDir, lineDir), b = Vector3.Dot(lineDir, r.Direction),
@@ -330,7 +330,7 @@ public static class Picking
     }
 
     /// <summary>The world-space intersection of a ray with a plane (through <paramref name="planePoint"/> with the given normal).</summary>
-    public static bool RayPlane(in Ray r, Vector3 planePoint, Vector3 planeNormal, out Vector3 point)
+    public static bool RayPlane(this in Ray r, Vector3 planePoint, Vector3 planeNormal, out Vector3 point)
     {
         point = default;
         float den = Vector3.Dot(planeNormal, r.Direction);

@@ -6,7 +6,7 @@ using WelreTo.Core.Tools;
 
 namespace WelreTo.Core.Scenes;
 
-public sealed class Scene {
+public sealed partial class Scene {
     // World placement of the GTA override origin. Zero otherwise.
     public Vector3 GtaOrigin = new();
     public List<SceneObject> Objects = new();

@@ -508,14 +508,17 @@ public static class SceneIO
         // partly written.
         using var f = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
         JsonSerializer.Serialize(f, BuildDto(s), jsonOptions);
+        s.Path = path;
     }
 
     /// <summary>Reads a whole scene file.</summary>
     public static Scene Load(string path)
     {
         using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
-        return FromDto(JsonSerializer.Deserialize<SceneDto>(f, jsonOptions)
+        var s = FromDto(JsonSerializer.Deserialize<SceneDto>(f, jsonOptions)
                        ?? throw new InvalidDataException("Empty scene file."));
+        s.Path = path;
+        return s;
     }
 
     // ---------- packing ----------

@@ -233,4 +233,20 @@ public sealed partial class EditorApp
 
     /// <summary>Opens the UV editor.</summary>
     private void OpenUvEditor() => uvOpen = true;
+
+    /// <summary>A value as a script's print and result show it: numbers without the culture's
+    /// separators, vectors as (x, y, z), objects by name, lists by their items.</summary>
+    internal static string FormatValue(object v) => v switch
+    {
+        null => "null",
+        string s => s,
+        float f => f.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture),
+        double d => d.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture),
+        Vector2 a => $"({FormatValue(a.X)}, {FormatValue(a.Y)})",
+        Vector3 a => $"({FormatValue(a.X)}, {FormatValue(a.Y)}, {FormatValue(a.Z)})",
+        SceneObject o => o.Name,
+        System.Collections.IEnumerable e => "[" + string.Join(", ", e.Cast<object>().Select(FormatValue)) + "]",
+        IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+        _ => v.ToString() ?? "",
+    };
 }

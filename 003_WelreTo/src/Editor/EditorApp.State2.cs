@@ -87,6 +87,8 @@ public sealed partial class EditorApp
     static readonly ConcurrentDictionary<uint, bool> yddDone = new();
     static readonly ConcurrentDictionary<uint, object> yddLocks = new();
     bool engineHiddenReady;
+    /// <summary>What the running self-test waits for, until <see cref="stWaitUntil"/>.</summary>
+    Func<bool>? stWait;
 
     // Tables that the panels show, in the order their combos and buttons index them.
     static readonly string[] PrefSections = { "Keymap", "Interface", "Import", "Texture library", "Tripo", "Add-ons", "Files", "GTA & FiveM", "Python & MCP" };

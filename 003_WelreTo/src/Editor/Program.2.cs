@@ -30,7 +30,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Synthetic input stays on until the end so posted mouse events drive the editor. Every
         // early exit above this point leaves it untouched.
         ImGuiBackend.SyntheticInput = true;
-        PerfTime("open the scene", () => OpenScene(file));
+        PerfTime("open the scene", () => OpenFile(file));
         yield return Frames(20);
 
         SceneObject current = Current;

@@ -29,6 +29,8 @@ public sealed class YmapInfo
 
     [JsonIgnore] public Vector3 Min => new(EMin[0], EMin[1], EMin[2]);
     [JsonIgnore] public Vector3 Max => new(EMax[0], EMax[1], EMax[2]);
+    /// <summary>The middle of the extents seen from above (XY).</summary>
+    [JsonIgnore] public Vector2 Center => new((EMin[0] + EMax[0]) * 0.5f, (EMin[1] + EMax[1]) * 0.5f);
     public override string ToString() => Name;
 }
 

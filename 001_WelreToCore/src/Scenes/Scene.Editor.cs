@@ -1,0 +1,27 @@
+using System.Text.Json.Serialization;
+
+namespace WelreTo.Core.Scenes;
+
+public sealed partial class Scene
+{
+    /// <summary>The file the scene was last saved to or loaded from (<see cref="SceneIO"/>),
+    /// null for a new scene.</summary>
+    [JsonIgnore] public string? Path;
+
+    /// <summary>A copy of <paramref name="src"/> added to the scene under a new id and name:
+    /// an instance sharing its mesh and modifiers (<see cref="AddInstance"/>) or, when
+    /// <paramref name="instance"/> is false, a copy with its own mesh, modifiers and settings
+    /// that no longer belongs to any instance group.</summary>
+    public SceneObject CloneObject(SceneObject src, bool instance)
+    {
+        if (instance) return AddInstance(src);
+        var o = src.Clone();
+        o.Id = NextObjectId++;
+        o.Name = UniqueName(BaseName(src.Name));
+        o.InstanceKey = null;
+        o.ModEdit = null;
+        o.Touch();
+        Objects.Add(o);
+        return o;
+    }
+}
