@@ -89,7 +89,12 @@ public sealed class GtaLight
     /// <summary>
     /// !(ConeOuter &gt; 0) also catches NaN. Example: inner 20, outer 50 gives 1 - 0.4 = 0.6.
     /// </summary>
-    public float SpotBlend => !(ConeOuter > 0) ? 0 : Math.Clamp(1 - ConeInner / ConeOuter, 0f, 1f);
+    public float SpotBlend
+    {
+        get => !(ConeOuter > 0) ? 0 : Math.Clamp(1 - ConeInner / ConeOuter, 0f, 1f);
+        // The inner cone follows: blend 0.6 on an outer cone of 50 gives an inner cone of 20.
+        set => ConeInner = ConeOuter * (1 - Math.Clamp(value, 0f, 1f));
+    }
 
     /// <summary>
     /// Approximate blackbody RGB for a colour temperature in Kelvin (1000-40000),
@@ -127,7 +132,7 @@ public sealed class GtaLight
 /// GTA V extras on an object: light, LOD, collision and animation attributes used when
 /// exporting map data.
 /// </summary>
-public sealed class GtaInfo
+public sealed partial class GtaInfo
 {
     public GtaLight? Light;
     public string MapArchetype;

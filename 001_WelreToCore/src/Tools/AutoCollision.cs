@@ -12,7 +12,7 @@ public readonly record struct OBox(Vector3 Center, Quaternion Rotation, Vector3 
 /// Derives collision boxes from geometry: one per loose part or one for the whole
 /// mesh. Oriented boxes are turned about the vertical axis to fit tilted geometry tighter.
 /// </summary>
-public static class AutoCollision
+public static partial class AutoCollision
 {
     public enum Mode { PerPart, Single }
 

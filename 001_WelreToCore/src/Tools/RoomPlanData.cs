@@ -10,6 +10,8 @@ public sealed class PlanRoom
 {
     [JsonIgnore] public System.Numerics.Vector2 Min => new(MathF.Min(X0, X1), MathF.Min(Y0, Y1));
     [JsonIgnore] public System.Numerics.Vector2 Max => new(MathF.Max(X0, X1), MathF.Max(Y0, Y1));
+    /// <summary>True when the plan point lies on the room's floor plate (its edges included).</summary>
+    public bool Contains(System.Numerics.Vector2 p) => p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y;
     public string Name { get; set; } = "room";
     public float X0 { get; set; }
     public float Y0 { get; set; }

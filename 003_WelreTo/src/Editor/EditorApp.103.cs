@@ -585,22 +585,22 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         internal bool IsBoxTop(int i)
         {
             // A vertex is on top when within 0.01 of the box's upper world bound.
-            return brr(box, i).Z > box.WorldBounds().Item2.Z - 0.01f;
+            return worldVertex(box, i).Z > box.WorldBounds().Item2.Z - 0.01f;
         }
 
         internal bool IsBox2Top(int i)
         {
-            return brr(box2, i).Z > box2.WorldBounds().Item2.Z - 0.01f;
+            return worldVertex(box2, i).Z > box2.WorldBounds().Item2.Z - 0.01f;
         }
 
         internal float DistanceToC2(int i)
         {
-            return Vector2.Distance(app.ScreenOf(vp, brr(box, i)), c2);
+            return Vector2.Distance(app.ScreenOf(vp, worldVertex(box, i)), c2);
         }
 
         internal float DistanceToCA(int i)
         {
-            return Vector2.Distance(app.ScreenOf(vp, brr(box2, i)), cA);
+            return Vector2.Distance(app.ScreenOf(vp, worldVertex(box2, i)), cA);
         }
 
         internal Vector3 FaceWorld(int i)

@@ -507,7 +507,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 						{
 							return o.Name == "api_box";
 						});
-                        eA.Expect(closure.b != null && closure.b.StartsWith("200") && box != null && System.MathF.Abs(box.Mesh.Bounds().max.X - box.Mesh.Bounds().min.X - 3f) < 0.001f && box.Position == new System.Numerics.Vector3(1f, 2f, 0f), "object.create: 3 m box at (1, 2, 0)");
+                        eA.Expect(closure.b != null && closure.b.StartsWith("200") && box != null && System.MathF.Abs(box.Mesh.Bounds().Max.X - box.Mesh.Bounds().Min.X - 3f) < 0.001f && box.Position == new System.Numerics.Vector3(1f, 2f, 0f), "object.create: 3 m box at (1, 2, 0)");
                         eA.Expect(closure.c != null && closure.c.StartsWith("200") && box != null && box.Modifiers.Count == 1, "modifier.add: Mirror on the box");
 
                         closure.py = EditorApp.FindPython();
@@ -769,7 +769,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         // within 2.5 of the drop point at (5, 5, 0).
                         eA.Expect(eA.Scene.Objects.Count == (before + 2) && System.Linq.Enumerable.Any(eA.Scene.Objects, (WelreTo.Core.Scenes.SceneObject o) =>
 						{
-							return o.Name == "crate_b" && System.Numerics.Vector3.Distance(o.WorldBounds().min, new System.Numerics.Vector3(5f, 5f, 0f)) < 2.5f;
+							return o.Name == "crate_b" && System.Numerics.Vector3.Distance(o.WorldBounds().Min, new System.Numerics.Vector3(5f, 5f, 0f)) < 2.5f;
 						}), "a saved scene placed from the browser (2 objects at the drop point)");
 
                         // The first self-test argument, when given, is used as the game folder. A

@@ -144,7 +144,7 @@ namespace WelreTo.Editor
                         // The box adds to the current selection. Points that do not project to the
                         // screen are never boxed.
                         for (int i = 0; i < ffdMod.Count; i++)
-                            if (FfdScreen(vp, FfdWorld(i), out var s) && s.X >= lo.X && s.Y >= lo.Y && s.X <= hi.X && s.Y <= hi.Y)
+                            if (CageScreen(vp, FfdWorld(i), out var s) && s.X >= lo.X && s.Y >= lo.Y && s.X <= hi.X && s.Y <= hi.Y)
                                 ffdSel.Add(i);
                     }
                     FfdHeader();
@@ -159,7 +159,7 @@ namespace WelreTo.Editor
             uint line = 0xC0FFB040, col = 0xFF60D0FF, selCol = 0xFF30A0FF, hov = ImGuiNET.ImGui.ColorConvertFloat4ToU32(Theme.Gold);
             void Seg(int a, int b)
             {
-                if (FfdScreen(vp, FfdWorld(a), out var s0) && FfdScreen(vp, FfdWorld(b), out var s1))
+                if (CageScreen(vp, FfdWorld(a), out var s0) && CageScreen(vp, FfdWorld(b), out var s1))
                     dl.AddLine(s0, s1, line, 1.2f);
             }
             // Lattice lines between neighbours.
@@ -174,7 +174,7 @@ namespace WelreTo.Editor
                     }
             for (int i = 0; i < m.Count; i++)
             {
-                if (!FfdScreen(vp, FfdWorld(i), out var s)) continue;
+                if (!CageScreen(vp, FfdWorld(i), out var s)) continue;
                 bool sel = ffdSel.Contains(i);
                 // The hover look wins over the selected look, and both are drawn a little larger
                 // than plain points.

@@ -34,12 +34,12 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // throwing.
         var (pmin, pmax) = ped?.WorldBounds() ?? default;
         Expect(ped is not null && MathF.Abs(pmax.Z - pmin.Z - 1.818f) < 0.01f && ped.Gta.Role == GtaRole.Piece
-            && pmin.X > stool.WorldBounds().max.X,
+            && pmin.X > stool.WorldBounds().Max.X,
             $"ped added beside the stool: {pmax.Z - pmin.Z:0.000} m tall, never exported");
 
         SelectOnly(stool, chair, crate);
-        var floorBefore = stool.WorldBounds().min.Z;
-        var midBefore = (stool.WorldBounds().min + stool.WorldBounds().max) * 0.5f;
+        var floorBefore = stool.WorldBounds().Min.Z;
+        var midBefore = (stool.WorldBounds().Min + stool.WorldBounds().Max) * 0.5f;
         var made = AutoScale();
         var (smin, smax) = stool.WorldBounds();
         var (cmin, cmax) = chair.WorldBounds();
@@ -61,7 +61,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // name before measuring.
         stool = Obj("Tabouret_Bar")!;
         crate = Obj("crate")!;
-        Expect(stool is not null && MathF.Abs(stool.WorldBounds().max.Z - stool.WorldBounds().min.Z - 2.0f) < 0.005f,
+        Expect(stool is not null && MathF.Abs(stool.WorldBounds().Max.Z - stool.WorldBounds().Min.Z - 2.0f) < 0.005f,
             "undo puts the sizes back");
 
         // Pick the category yourself: a crate as a desk reads 0.80 m instead of the unknown crate's untouched 1 m.
@@ -69,7 +69,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // A kind picked by hand overrides the name-based guess, so a crate with no clue of its own
         // still gets the desk height.
         AutoScale(GtaScale.Kinds.First(k => k.Id == "desk"));
-        Expect(MathF.Abs(crate.WorldBounds().max.Z - crate.WorldBounds().min.Z - 0.8f) < 0.005f,
+        Expect(MathF.Abs(crate.WorldBounds().Max.Z - crate.WorldBounds().Min.Z - 0.8f) < 0.005f,
             "kind picked by hand: crate as a desk = 0.80 m");
         yield return Frames(3);
         yield return Shot("gta_scale");

@@ -81,7 +81,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 ts.Current.TileMetres = PlayStepDown;
                 ts.Current.Rough = 0.85f;
             }
-            Refresh(true);
+            ts.Refresh(true);
             foreach (var f in Linger(true, 30, 0.3f)) yield return f;
             // Closing the library window before the next linger takes it out of the shot.
             libraryOpen = false;
@@ -97,7 +97,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 Color = new Vector3(0.16f, 0.34f, 0.29f),
                 Rough = 0.85f,
             });
-            Refresh(true);
+            ts.Refresh(true);
         }
 
         var edges = new PaintLayer
@@ -111,7 +111,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         SmartMasks.All.First(IsEdgeMask).Apply(edges);
         edges.MaskThreshold = 0.62f;
         edges.Opacity = 0.55f;
-        Refresh(true);
+        ts.Refresh(true);
         foreach (var f in Linger(false, 30, 0.35f)) yield return f;
 
         // Stitching along the cushion seams.
@@ -239,7 +239,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         SmartMasks.All.First(IsCreaseMask).Apply(dust);
         dust.MaskThreshold = 0.7f;
         dust.Opacity = PlayStepUp;
-        Refresh(true);
+        ts.Refresh(true);
         for (int f = 0; f < 24; f++)
         {
             float e = Ease(f / 23f);

@@ -253,7 +253,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         {
             // Only objects with an entry in entOf belong to an opened map; the name match ignores
             // case.
-            var pts = Scene.Objects.Where(o => entOf.TryGetValue(o.Id, out var e) && e.doc.Name.Contains(w, StringComparison.OrdinalIgnoreCase))
+            var pts = Scene.Objects.Where(o => entOf.TryGetValue(o.Id, out var e) && e.Doc.Name.Contains(w, StringComparison.OrdinalIgnoreCase))
                 .Select(o => o.Position).ToList();
             if (pts.Count == 0) { Note($"close view '{w}': no map of that name"); continue; }
             // Each axis takes its own median, so the point need not be any object's position but

@@ -33,7 +33,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 		cam.Ortho = false;
 		viewport.Shading = ShadingMode.Shaded;
 		viewport.EdgedFaces = true;
-		AssemblyParams p = this.Params;
+		CreateParams p = this.Params;
 		float w = p.Width;
 		float le = p.Length;
 		float he = p.Height;
@@ -189,7 +189,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 		// at z zero, then names the object it creates.
 		SceneObject Box(string kind, float sx, float sy, float sz, Vector3 at)
 		{
-			AssemblyParams pp = this.Params;
+			CreateParams pp = this.Params;
 			pp.Scale = new Vector3(sx, sy, sz);
 			pp.NumSticks = 0;
 			pp.BillyTopSticks = 0;

@@ -27,14 +27,14 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     cam.Ortho = false; v.Shading = ShadingMode.Shaded; v.EdgedFaces = true;
                     // Fit assigns the cube before any step uses it, which is why the later uses
                     // assert non-null with "!".
-                    MeshObject? cube = null;
+                    SceneObject? cube = null;
                     var bottom = (new Vector3(-2.2f, -2.2f, -0.5f), new Vector3(2.2f, 2.2f, 2.0f));
 
                     // a fresh cube for each step, framed in the view
                     void Fit(Vector3 min, Vector3 max)
                     {
                         cube = NewCube();
-                        FrameBox(cam, min, max);
+                        cam.Frame(min, max);
                     }
 
                     // Touch marks the cube as changed so the stack is evaluated again with the new

@@ -21,6 +21,9 @@ using WelreTo.Core.Addons;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.UI;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 
 namespace WelreTo.Editor;
 

@@ -120,7 +120,7 @@ public sealed partial class EditorApp
             // cut in ExportVehicle still lines up with the fitted body.
             vehicleWheels = vehicleWheels!.ToDictionary(k => k.Key, k => Vector3.Transform(k.Value, fit));
             vehicleWheelBoxes = vehicleWheelBoxes?.Select(b => Bounds(
-                Vector3.Transform(b.min, fit), Vector3.Transform(b.max, fit))).ToList();
+                Vector3.Transform(b.lo, fit), Vector3.Transform(b.hi, fit))).ToList();
             // The fitted model's front end is the donor's: keep its own orientation for the
             // remaining moves.
             vehicleFrontPositive = true;
@@ -155,9 +155,9 @@ public sealed partial class EditorApp
                     // edge are also dropped; a face is kept only if its centre is outside every
                     // box.
                     if (!vehicleWheelBoxes.Any(b =>
-                        c.X >= b.min.X - 0.02f && c.X <= b.max.X + 0.02f &&
-                        c.Y >= b.min.Y - 0.02f && c.Y <= b.max.Y + 0.02f &&
-                        c.Z >= b.min.Z - 0.02f && c.Z <= b.max.Z + 0.02f)) kept.Add(f);
+                        c.X >= b.lo.X - 0.02f && c.X <= b.hi.X + 0.02f &&
+                        c.Y >= b.lo.Y - 0.02f && c.Y <= b.hi.Y + 0.02f &&
+                        c.Z >= b.lo.Z - 0.02f && c.Z <= b.hi.Z + 0.02f)) kept.Add(f);
                 }
                 // The clone's face list is replaced in place; vertices are left untouched, so
                 // unused ones may remain in the mesh.
@@ -298,6 +298,11 @@ public sealed partial class EditorApp
         // The map view draws nothing here, and neither does any tab other than Ped, Vehicle or
         // Weapon.
         if (propTab is not (PropTab.Ped or PropTab.Vehicle or PropTab.Weapon) || MapMode) return;
+        void Bet(Vector3 p, uint col, string name)
+        {
+            if (!CageScreen(vp, p, out var s)) return;
+            dl.AddCircleFilled(s, 4f, col); dl.AddText(s + new Vector2(6, -7), col, name);
+        }
         if (propTab == PropTab.Weapon)
         {
             if (weaponBones != null)

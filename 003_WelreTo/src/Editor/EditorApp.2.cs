@@ -24,6 +24,9 @@ using FillMode = global::SharpDX.Direct3D11.FillMode;
 using FxCullMode = global::SharpDX.Direct3D11.CullMode;
 using Resource = SharpDX.Direct3D11.Resource;
 using WelreTo.Core.Addons;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 
 namespace WelreTo.Editor
 {

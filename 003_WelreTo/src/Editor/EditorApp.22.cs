@@ -59,7 +59,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 var lo = new Vector3(-2f, -2f, 0f); var hi = new Vector3(2f, 2f, 3f);
                 // Archetype bounds are used only when the slot's State is 2; otherwise the default
                 // box of 4 by 4 by 3 units stands in.
-                if (entOf.TryGetValue(o.Id, out var pm) && archSlots.TryGetValue(pm.ent.ArchetypeHash, out var slot)
+                if (entOf.TryGetValue(o.Id, out var pm) && archSlots.TryGetValue(pm.Ent.ArchetypeHash, out var slot)
                     && slot.State == 2) { lo = slot.Min; hi = slot.Max; }
                 var m = o.World;
                 // Bit 0, 1 and 2 of i choose X, Y and Z from lo or hi, enumerating all 8 box

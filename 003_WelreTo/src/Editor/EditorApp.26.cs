@@ -467,5 +467,56 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 Prompt = from.Prompt, Kind = from.Kind, Style = from.Style,
                 Notes = new List<string>(from.Notes), Wanted = from.Wanted, Rooms = from.Rooms.ToList(),
             };
+
+        // The plan is laid with its street at x = 0 and its far end at x = footprint.X; these put
+        // a point or a direction of it on the building: turned to the wall of the entrance (side),
+        // flipped across its width when the stair search chose the mirrored plan.
+        System.Numerics.Vector2 MapPoint(System.Numerics.Vector2 p, in BuildingAnalysis b)
+        {
+            if (mirror) p.Y = footprint!.Value.Y - p.Y;
+            return side switch
+            {
+                0 => p,
+                1 => new System.Numerics.Vector2(bsize.X - p.X, p.Y),
+                2 => new System.Numerics.Vector2(p.Y, p.X),
+                _ => new System.Numerics.Vector2(p.Y, bsize.Y - p.X),
+            };
+        }
+
+        System.Numerics.Vector2 MapDir(System.Numerics.Vector2 d, in BuildingAnalysis b)
+        {
+            if (mirror) d.Y = -d.Y;
+            return side switch
+            {
+                0 => d,
+                1 => new System.Numerics.Vector2(-d.X, d.Y),
+                2 => new System.Numerics.Vector2(d.Y, d.X),
+                _ => new System.Numerics.Vector2(d.Y, -d.X),
+            };
+        }
+
+        // The room of the wing beside the main rectangle on a floor: the asked room nearest the
+        // wing's size (not the first one, not a stair) leaves the floor's list for it; a new plain
+        // room when the floor has too few to spare.
+        RoomRequest FrameRequest(WelreTo.Core.Tools.Interior.InteriorBrief b, bool upstairs)
+        {
+            var size = an!.AnnexMax - an.AnnexMin;
+            float area = size.X * size.Y;
+            var pick = b.Rooms.Skip(1).Where(r => !r.Type.StartsWith("stair"))
+                .OrderBy(r => MathF.Abs(r.EffectiveArea - area)).FirstOrDefault();
+            if (pick != null && b.Rooms.Count > 2) { b.Rooms.Remove(pick); return pick; }
+            return new RoomRequest { Name = upstairs ? "upstairs wing" : "wing", Type = "room", Area = area };
+        }
+
+        // A wall the wing shares with room r, at `wall` across x (alongX) or across y, open from lo
+        // to hi: the longest one so far takes the door, at its middle.
+        static void Land(bool alongX, float wall, float lo, float hi, System.Numerics.Vector2 dir, LaidRoom r,
+            ref LaidRoom best, ref float bestLen, ref System.Numerics.Vector2 at, ref System.Numerics.Vector2 inward)
+        {
+            if (hi - lo <= bestLen) return;
+            best = r; bestLen = hi - lo;
+            at = alongX ? new System.Numerics.Vector2(wall, (lo + hi) / 2f) : new System.Numerics.Vector2((lo + hi) / 2f, wall);
+            inward = dir;
+        }
     }
 }

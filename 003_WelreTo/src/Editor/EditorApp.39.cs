@@ -19,6 +19,9 @@ using WelreTo.Core.Scenes;
 using WelreTo.Rendering;
 using WelreTo.UI;
 using WelreTo.Core;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 
 namespace WelreTo.Editor;
 

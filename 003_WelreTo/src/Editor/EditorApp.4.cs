@@ -17,6 +17,9 @@ using WelreTo.Core.Addons;
 using WelreTo.Rendering;
 using ShadingMode = WelreTo.Rendering.ShadingMode;
 using WelreTo.UI;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 using ImG = ImGuiNET.ImGui; using static WelreTo.UI.Ui;
 
 namespace WelreTo.Editor;

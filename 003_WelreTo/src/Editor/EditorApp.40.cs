@@ -99,10 +99,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             return;
         foreach (int id in Selected)
         {
-            if (entOf.TryGetValue(id, out var e) && !mapPinned.Contains(e.doc.Name))
+            if (entOf.TryGetValue(id, out var e) && !mapPinned.Contains(e.Doc.Name))
             {
-                mapPinned.Add(e.doc.Name);
-                SetStatus($"{e.doc.Name} opened for editing ({e.doc.Entities.Count} objects).");
+                mapPinned.Add(e.Doc.Name);
+                SetStatus($"{e.Doc.Name} opened for editing ({e.Doc.Entities.Count} objects).");
             }
             // An interior picked in the 3D view opens for editing.
             if (intEntOf.TryGetValue(id, out var ie) && ie.o.Auto)
@@ -380,15 +380,15 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             if (!keep && entOf.TryGetValue(m.Id, out var e))
             {
                 // pinned and entered maps keep a wider range; a zero LodDist still gets a minimum
-                float cull = mapPinned.Contains(e.doc.Name) || e.doc.Name == mapActive
-                    ? MathF.Max(e.e.LodDist, 150) * CarSpotHeight
-                    : MathF.Max(e.e.LodDist, 30) * 1.15f;
+                float cull = mapPinned.Contains(e.Doc.Name) || e.Doc.Name == mapActive
+                    ? MathF.Max(e.Ent.LodDist, 150) * CarSpotHeight
+                    : MathF.Max(e.Ent.LodDist, 30) * 1.15f;
                 if (Vector3.DistanceSquared(m.Position, eye) > cull * cull) { mapCulled.Add(m.Id); continue; }
             }
             // The radius test uses the distance from the eye to the nearest point of the bounds,
             // so large objects stay while any part is inside the radius.
             if (!keep && cap > 0 && m.Mesh is not null && m.Mesh.Verts.Count > 0
-                && Vector3.DistanceSquared(Vector3.Clamp(eye, m.FastWorldBounds().min, m.FastWorldBounds().max), eye) > capSqr) { mapCulled.Add(m.Id); continue; }
+                && Vector3.DistanceSquared(Vector3.Clamp(eye, m.FastWorldBounds().Min, m.FastWorldBounds().Max), eye) > capSqr) { mapCulled.Add(m.Id); continue; }
             mapLive.Add(m);
         }
         mapLiveCount = Scene.Objects.Count;

@@ -15,7 +15,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     void UnloadOccluders(MapDocument d)
     {
         // The ids are collected first because occOf is changed inside the loop below.
-        var ids = occOf.Where(kv => kv.Value.doc == d).Select(kv => kv.Key).ToHashSet();
+        var ids = occOf.Where(kv => kv.Value.Doc == d).Select(kv => kv.Key).ToHashSet();
         Scene.Objects.RemoveAll(o => ids.Contains(o.Id));
         foreach (var id in ids)
         {
@@ -53,7 +53,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
         // Entries whose map is no longer open are dropped from the scene and from occOf, so
         // nothing points at a closed document.
-        var stale = occOf.Where(kv => !mapDocs.ContainsKey(kv.Value.doc.Name)).Select(kv => kv.Key).ToHashSet();
+        var stale = occOf.Where(kv => !mapDocs.ContainsKey(kv.Value.Doc.Name)).Select(kv => kv.Key).ToHashSet();
         if (stale.Count > 0)
         {
             Scene.Objects.RemoveAll(o => stale.Contains(o.Id));

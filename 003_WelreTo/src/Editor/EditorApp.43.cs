@@ -317,8 +317,8 @@ public sealed partial class EditorApp
             if (at.HasValue && added.Count > 0)
             {
                 // frame what landed there
-                Vector3 lo = added.Where(o => o.Mesh?.Faces.Count > 0).Select(o => o.WorldBounds().mn).DefaultIfEmpty(at.Value.Translation).Aggregate(Vector3.Min);
-                Vector3 hi = added.Where(o => o.Mesh?.Faces.Count > 0).Select(o => o.WorldBounds().mx).DefaultIfEmpty(at.Value.Translation).Aggregate(Vector3.Max);
+                Vector3 lo = added.Where(o => o.Mesh?.Faces.Count > 0).Select(o => o.WorldBounds().Min).DefaultIfEmpty(at.Value.Translation).Aggregate(Vector3.Min);
+                Vector3 hi = added.Where(o => o.Mesh?.Faces.Count > 0).Select(o => o.WorldBounds().Max).DefaultIfEmpty(at.Value.Translation).Aggregate(Vector3.Max);
                 Camera c = Viewports[ActiveViewport].Camera;
                 c.Target = (lo + hi) * 0.5f; c.Distance = MathF.Max(NodeRow, Vector3.Distance(lo, hi) * 1.2f);
             }

@@ -110,12 +110,12 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         var boxes = sel.Select(o => (o, b: o.WorldBounds())).ToList();
         // mode below zero aligns on the smallest edge, above zero on the largest edge, and zero on
         // the mean of the box centres.
-        float target = mode < 0 ? boxes.Min(x => axis == 0 ? x.b.lo.X : x.b.lo.Y)
-                     : mode > 0 ? boxes.Max(x => axis == 0 ? x.b.hi.X : x.b.hi.Y)
-                     : boxes.Average(x => axis == 0 ? (x.b.lo.X + x.b.hi.X) / 2 : (x.b.lo.Y + x.b.hi.Y) / 2);
+        float target = mode < 0 ? boxes.Min(x => axis == 0 ? x.b.Min.X : x.b.Min.Y)
+                     : mode > 0 ? boxes.Max(x => axis == 0 ? x.b.Max.X : x.b.Max.Y)
+                     : boxes.Average(x => axis == 0 ? (x.b.Min.X + x.b.Max.X) / 2 : (x.b.Min.Y + x.b.Max.Y) / 2);
         foreach (var (o, b) in boxes)
         {
-            float cur = mode < 0 ? (axis == 0 ? b.lo.X : b.lo.Y) : mode > 0 ? (axis == 0 ? b.hi.X : b.hi.Y) : axis == 0 ? (b.lo.X + b.hi.X) / 2 : (b.lo.Y + b.hi.Y) / 2;
+            float cur = mode < 0 ? (axis == 0 ? b.Min.X : b.Min.Y) : mode > 0 ? (axis == 0 ? b.Max.X : b.Max.Y) : axis == 0 ? (b.Min.X + b.Max.X) / 2 : (b.Min.Y + b.Max.Y) / 2;
             o.Position += axis == 0 ? new Vector3(target - cur, 0, 0) : new Vector3(0, target - cur, 0);
             o.Touch();
         }

@@ -81,39 +81,39 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
         if (ytyp != null && File.Exists(ytyp))
         {
-            T("MLO import from a real .ytyp", MloImportTest);
+            T("MLO import from a real .ytyp", () => MloReal(ytyp));
         }
         if (gtaFolder != null && Directory.Exists(gtaFolder))
         {
-            T("game files browser (real install)", GameFilesTest);
-            T("MAP mode: stream Legion Square, place a bench, edit + save .ymap", MapTest);
-            T("MAP LOOK: the reference view (Tataviam, 13:00)", MapLook);
-            T("COMPARE: the reference spots, pictures after 3, 10 and 30 s", MapCompare);
-            T("PLAY: walk on the map (ground, steps, walls, jump, swim)", MapPlay);
-            T("FLIGHT: the reference flight over Legion Square (filmed from outside), frame times", MapFlight);
-            T("MAP ENGINE: the game's map by the map engine, click a model, night", MapEngineTest);
+            T("game files browser (real install)", () => GameBrowserTest(gtaFolder));
+            T("MAP mode: stream Legion Square, place a bench, edit + save .ymap", () => MapModeTest(gtaFolder));
+            T("MAP LOOK: the reference view (Tataviam, 13:00)", () => FreshAndMap(gtaFolder));
+            T("COMPARE: the reference spots, pictures after 3, 10 and 30 s", () => CompareTest(gtaFolder));
+            T("PLAY: walk on the map (ground, steps, walls, jump, swim)", () => PlayTest(gtaFolder));
+            T("FLIGHT: the reference flight over Legion Square (filmed from outside), frame times", () => FlightTest(gtaFolder));
+            T("MAP ENGINE: the game's map by the map engine, click a model, night", () => EngineTest(gtaFolder));
             // These diagnostic tests are added only when LANDENOR_ST_ONLY names them, on top of
             // needing the game folder; a missing variable counts as an empty string, so they stay
             // out of a normal run.
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("STREAM TEX DIAG"))
                 T("STREAM TEX DIAG: the textures of a stream folder", StreamTexDiag);
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("OPEN TEX"))
-                T("OPEN TEX: textures of a game map opened for editing", OpenTex);
+                T("OPEN TEX: textures of a game map opened for editing", () => OpenMapTexDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("CHARACTERS"))
                 T("CHARACTERS: peds, animals, animations; navmesh layer", Characters);
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("OCCLUSION"))
-                T("OCCLUSION: occluders shown, clicked, moved, resized, deleted, made, saved", Occlusion);
+                T("OCCLUSION: occluders shown, clicked, moved, resized, deleted, made, saved", () => OcclusionTest(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("CAR SPOTS"))
                 T("CAR SPOTS: parking spots shown, clicked, moved, saved", CarSpots);
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("MAP DRAG"))
-                T("MAP DRAG: move and click with reversed depth", MapDrag);
+                T("MAP DRAG: move and click with reversed depth", () => MapDragDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("DECAL FAR"))
                 T("DECAL FAR: decals seen from far away", DecalFar);
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("MEMORY DIAG"))
                 T("MEMORY DIAG: where the memory goes in MAP mode", MemoryDiag);
-            T("MAP image: sun rays and sharpness on and off (pictures, cost)", MapSunRays);
-            T("LIBRARY BUILD: texture library from my own GTA V (every interior)", LibraryBuild);
-            T("MAP modeling: build on the map, MLO rooms, edit a game model in place", ModelOnMap);
+            T("MAP image: sun rays and sharpness on and off (pictures, cost)", () => SunRaysTest(gtaFolder));
+            T("LIBRARY BUILD: texture library from my own GTA V (every interior)", () => LibraryBuildTest(gtaFolder));
+            T("MAP modeling: build on the map, MLO rooms, edit a game model in place", () => MapBuildTest(gtaFolder));
             T("FORGE: weapon and vehicle from a model, game donors", ForgeTest);
             T("PED FORGE: a model becomes a ped (deer + man donors)", PedTest);
             if (ytyp != null && File.Exists(ytyp))

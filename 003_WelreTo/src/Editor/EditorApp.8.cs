@@ -70,7 +70,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// Recorded grow steps, each holding the sub-object level and the selection before and after,
     /// so a step can be reversed.
     /// </summary>
-    private readonly List<(int, int, SubObject, PolySelection, PolySelection)> growSteps = new();
+    private readonly List<(int objId, int version, SubObject level, PolySelection before, PolySelection after)> growSteps = new();
     public readonly InputState Input = new();
 
     /// <summary>The loaded document.</summary>
@@ -131,7 +131,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// </summary>
     private readonly Gizmo gizmo = new();
     /// <summary>Per-object cache of non-triangle-diagonal edges.</summary>
-    private readonly Dictionary<int, (int Edits, EdgeKey[] Edges)> edgeCache = new();
+    private readonly Dictionary<int, (int ver, EdgeKey[] edges)> edgeCache = new();
     /// <summary>Cached wireframe line segments.</summary>
     private readonly WireCache wires = new();
     /// <summary>
@@ -720,7 +720,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Paint undo records holding the texture set before each stroke.
     /// </summary>
-    private readonly List<(SceneObject Object, TextureSet Before, int Slot, PaintLayer Layer)> paintUndo = new();
+    private readonly List<(SceneObject Object, TextureSet Before, int Slot, PaintLayer Snap)> paintUndo = new();
     /// <summary>
     /// Stamps per layer held weakly, so a removed layer does not stay alive.
     /// </summary>
@@ -1047,7 +1047,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Walk distance for each camera, with a parked value.
     /// </summary>
-    private readonly Dictionary<Camera, (float Dist, float Parked)> walkDistance = new();
+    private readonly Dictionary<Camera, (float remembered, float actual)> walkDistance = new();
 
     /// <summary>
     /// Builds the editor on an existing device, ImGui backend and host form, and starts the control

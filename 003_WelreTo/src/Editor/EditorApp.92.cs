@@ -164,8 +164,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Looked up again by Id so the checks read the scene's present object, not a stale
         // reference.
         model = Scene.Find(model.Id);
-        Note($"colour 1 before: {Colour1Summary(model)}; layer {terrainPaintLayer}, backface cull {brush.BackfaceCull}");
-        int before = Texture3Corners(model);
+        Note($"colour 1 before: {ColorSums(model)}; layer {terrainPaintLayer}, backface cull {brush.BackfaceCull}");
+        int before = GreenCornerCount(model);
         // The arrays are cloned so the snapshot keeps the old values if painting changes the
         // arrays in place. A face with no colour 1 stays null.
         List<Vector4[]> snap = model.Mesh.Faces
@@ -207,8 +207,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         yield return Frames(8);
 
         model = Scene.Find(model.Id);
-        int after = Texture3Corners(model);
-        Note($"after the stroke: undo step '{Undo.UndoName}', texture-3 corners {before} -> {after}, version {model.Version}; colour 1 after: {Colour1Summary(model)}; layer {terrainPaintLayer}, same mesh {ReferenceEquals(model.Mesh, Current?.Mesh)}");
+        int after = GreenCornerCount(model);
+        Note($"after the stroke: undo step '{Undo.UndoName}', texture-3 corners {before} -> {after}, version {model.Version}; colour 1 after: {ColorSums(model)}; layer {terrainPaintLayer}, same mesh {ReferenceEquals(model.Mesh, Current?.Mesh)}");
 
         // The hit point is compared below with face middles built from untransformed vertices. It
         // is therefore used in the model's own space.

@@ -125,7 +125,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             uvZoom = Math.Clamp(uvZoom * (io.MouseWheel > 0 ? 1.15f : 1 / 1.15f), NodeRow, 20000);
             // After zooming, the pan is shifted by how far the old UV point moved on screen, which
             // puts it back under the cursor.
-            uvPan += (Uv2U(uBefore) - io.MousePos) * -1;
+            uvPan += (UvToScreen(uBefore) - io.MousePos) * -1;
         }
         if (canvasActive && (ImGui.IsMouseDragging(ImGuiMouseButton.Middle) || ImGui.IsMouseDragging(ImGuiMouseButton.Right)))
             uvPan += io.MouseDelta;
@@ -149,7 +149,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // When the checker is on, or the material has no diffuse texture, the checker below is
         // drawn instead.
         var glTex = uvChecker || mat.DiffuseTexture == null ? null : renderer.Textures.Get(mat.DiffuseTexture);
-        Vector2 i0 = Uv2U(Vector2.Zero), i1 = Uv2U(Vector2.One);
+        Vector2 i0 = UvToScreen(Vector2.Zero), i1 = UvToScreen(Vector2.One);
         if (glTex != null) dl.AddImage(imgui.IdOf(glTex), i0, i1);
         else
         {
@@ -164,7 +164,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         for (int tx = -1; tx <= 1; tx++) for (int ty = -1; ty <= 1; ty++)
         {
             if (tx == 0 && ty == 0) continue;
-            dl.AddRect(Uv2U(new Vector2(tx, ty)), Uv2U(new Vector2(tx + 1, ty + 1)), 0x30FFFFFF);
+            dl.AddRect(UvToScreen(new Vector2(tx, ty)), UvToScreen(new Vector2(tx + 1, ty + 1)), 0x30FFFFFF);
         }
 
         uint COL_UV = 0xFFE0E0E0, COLSEL = 0xFF4040FF, COLFILL = 0x553030FF, COLHOT = 0xFF30D0FF, COLVTX = 0xFF2090FF;
@@ -175,9 +175,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             var f = m.Faces[i]; bool inSel = faceMode && sel.Contains(i);
             if (inSel)
                 foreach (var (a, b, cIdx) in Triangulator.Triangulate(m, f))
-                    dl.AddTriangleFilled(Uv2U(f.UV[a]), Uv2U(f.UV[b]), Uv2U(f.UV[cIdx]), COLFILL);
+                    dl.AddTriangleFilled(UvToScreen(f.UV[a]), UvToScreen(f.UV[b]), UvToScreen(f.UV[cIdx]), COLFILL);
             for (int k = 0; k < f.V.Length; k++)
-                dl.AddLine(Uv2U(f.UV[k]), Uv2U(f.UV[(k + 1) % f.V.Length]), inSel ? COLSEL : COL_UV, 1f);
+                dl.AddLine(UvToScreen(f.UV[k]), UvToScreen(f.UV[(k + 1) % f.V.Length]), inSel ? COLSEL : COL_UV, 1f);
         }
         // Selected corners in vertex mode, selected edges in edge mode.
         if (uvMode == 0)
@@ -185,7 +185,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             {
                 // Key decoding: 0x305 is corner 5 of face 3. This only works while a face has at
                 // most 256 corners.
-                var f = m.Faces[(int)(k >> 8)]; var p = Uv2U(f.UV[(int)(k & 0xFF)]);
+                var f = m.Faces[(int)(k >> 8)]; var p = UvToScreen(f.UV[(int)(k & 0xFF)]);
                 dl.AddRectFilled(p - new Vector2(3.5f), p + new Vector2(3.5f), COLVTX);
             }
         if (uvMode == 1)
@@ -195,14 +195,14 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 // An edge is drawn only when both of its corners on the same face are selected.
                 // Edge k runs from corner k to corner (k + 1) mod the corner count, so the last
                 // corner closes back to corner 0.
-                if (uvCorn.Contains(CK(fi, n1))) dl.AddLine(Uv2U(f.UV[kk]), Uv2U(f.UV[n1]), COLVTX, 3f);
+                if (uvCorn.Contains(CK(fi, n1))) dl.AddLine(UvToScreen(f.UV[kk]), UvToScreen(f.UV[n1]), COLVTX, 3f);
             }
 
         // Light up what a click would pick; a transform, box or drag already in flight owns the mouse.
         if (hovered && uvXfMode < 0 && !uvBoxing && !uvDragging)
         {
-            uvHot = UvHit(m, io.MousePos, Uv2U);
-            if (uvHot.fi >= 0) DrawUvHot(dl, m, uvHot, Uv2U, COLHOT);
+            uvHot = UvHit(m, io.MousePos, UvToScreen);
+            if (uvHot.fi >= 0) DrawUvHot(dl, m, uvHot, UvToScreen, COLHOT);
         }
         else if (!uvDragging) uvHot = (-1, -1, -1);
 
@@ -210,7 +210,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         if (selCorners.Count > 0)
         {
             var (mn2, mx2) = CornerBounds(m, selCorners);
-            Vector2 cpUv = (mn2 + mx2) * 0.5f, cp = Uv2U(cpUv);
+            Vector2 cpUv = (mn2 + mx2) * 0.5f, cp = UvToScreen(cpUv);
             const float GL = 70; Vector2 gizX = cp + new Vector2(GL, 0), gizY = cp + new Vector2(0, GL);
             int hot = -1; var mp = io.MousePos;
             if (uvXfMode < 0 && hovered)
@@ -278,7 +278,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 // change mid-transform, the way the 3D one does.
                 foreach (var (fi2, oldUv) in uvXfStart)
                     if (fi2 < m.Faces.Count) Array.Copy(oldUv, m.Faces[fi2].UV, Math.Min(oldUv.Length, m.Faces[fi2].UV.Length));
-                Vector2 pv = Uv2U(uvXfPivot);
+                Vector2 pv = UvToScreen(uvXfPivot);
                 Matrix3x2 xf;
                 if (uvXfMode == 0)
                 {
@@ -356,7 +356,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             }
             // The first L check fills in a hit under the mouse when nothing is hot. The second
             // check, against the same key press this frame, then uses that hit.
-            if (ImGui.IsKeyPressed(ImGuiKey.L, false) && uvHot.Item2 < 0) uvHot = UvHit(m, io.MousePos, Uv2U);
+            if (ImGui.IsKeyPressed(ImGuiKey.L, false) && uvHot.Item2 < 0) uvHot = UvHit(m, io.MousePos, UvToScreen);
             if (ImGui.IsKeyPressed(ImGuiKey.L, false) && uvHot.Item2 >= 0)
             {
                 // First() assumes UvIslands covers every face, so the hot face always belongs to
@@ -372,7 +372,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Click / drag on the canvas.
         if (!handled && hovered && ImGui.IsMouseClicked(ImGuiMouseButton.Left))
         {
-            var hit = UvHit(m, io.MousePos, Uv2U);
+            var hit = UvHit(m, io.MousePos, UvToScreen);
             uvLastMouse = io.MousePos; uvDragStart = io.MousePos;
             bool shift = io.KeyShift, ctrl = io.KeyCtrl;
             if (hit.fi >= 0)

@@ -313,7 +313,7 @@ public sealed partial class EditorApp
     /// <summary>The anchor a rectangle is measured in.</summary>
     private partial struct RectFrame { public WelreTo.Core.Tools.Interior.BuildingAnalysis an; }
     /// <summary>The wall a point is measured on: its viewport and the depth of its front face.</summary>
-    private partial struct WallFrame { public Viewport vp; public float front; }
+    private partial struct WallFrame { public EditorApp App; public Viewport vp; public float front; }
     /// <summary>The viewport points are projected through.</summary>
     private partial struct ScreenView { public Viewport vp; }
     /// <summary>The anchor points are made local to.</summary>

@@ -128,9 +128,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             new("Arc (shape)",       "Create", () => CreateShapeKind(3), () => true, () => ""),
             new("Bone (Skin; with a bone selected: continue the chain)", "Create", () => AddBone(), () => true, () => ""),
             new("Bridge (2 faces or 2 edge loops)", "Mesh", Bridge, HasObj),
-            new("Boolean Union",     "Object", () => Boolean(Op.Union),     () => Selected.Count > 1),
-            new("Boolean Subtract (cut the others out of the active)", "Object", () => Boolean(Op.Subtract), () => Selected.Count > 1),
-            new("Boolean Intersect", "Object", () => Boolean(Op.Intersect), () => Selected.Count > 1),
+            new("Boolean Union",     "Object", () => Boolean(Csg.Op.Union),     () => Selected.Count > 1),
+            new("Boolean Subtract (cut the others out of the active)", "Object", () => Boolean(Csg.Op.Subtract), () => Selected.Count > 1),
+            new("Boolean Intersect", "Object", () => Boolean(Csg.Op.Intersect), () => Selected.Count > 1),
 
             new("Snap to vertex (on / off)", "View", () => { SnapVertexT = !SnapVertexT; if (SnapVertexT) Snap = true; }),
             new("Snap to edge (on / off)",   "View", () => { SnapEdge     = !SnapEdge;   if (SnapEdge)     Snap = true; }),

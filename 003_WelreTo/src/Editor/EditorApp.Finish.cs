@@ -325,7 +325,7 @@ public sealed partial class EditorApp
     {
         // The UV tile grows with the piece height, four times it, held to 0.35..1.2; for example
         // 0.11 m gives 0.44 and 0.4 m gives 1.2.
-        if (trimTex is { } tx) { t.UvFit = true; t.UvRotate = tx.wood; t.UvTile = Math.Clamp(t.Height * 4f, 0.35f, 1.2f); }
+        if (trimTex is { } tx) { t.UvFit = true; t.UvRotate = tx.Wood; t.UvTile = Math.Clamp(t.Height * 4f, 0.35f, 1.2f); }
         return t;
     }
 

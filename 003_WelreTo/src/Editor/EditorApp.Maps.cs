@@ -423,7 +423,7 @@ partial class EditorApp {
           // A row whose instance moved to another folder is removed from this map only; the
           // instance stays in the scene.
           if (eo.Doc == d && !here) {
-            diff = true; if (apply) { d.Remove(eo.E); objOf.Remove(eo.E); entOf.Remove(o.Id); } }
+            diff = true; if (apply) { d.Remove(eo.Ent); objOf.Remove(eo.Ent); entOf.Remove(o.Id); } }
         } else if (here) {
           diff = true;
           if (apply) { var ne = d.Add(o.Gta.MapArchetype!, o.Position, o.Rotation,

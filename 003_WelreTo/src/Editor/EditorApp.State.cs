@@ -121,7 +121,8 @@ public sealed partial class EditorApp
     PropTab forgeReportTab;
     System.Windows.Forms.Form form;
     System.Exception? frameError;
-    int FrameErrorCount;
+    /// <summary>Frames that threw, counted by the window.</summary>
+    public static int FrameErrorCount;
     Vector4 GAccent;
     bool gameClassified;
     WelreTo.Core.Gta.Game.GameFiles gameClassifiedFor;
@@ -340,7 +341,7 @@ public sealed partial class EditorApp
     int outlinerMode;
     int outStreamedHidden;
     List<(string key, string label, string path)> packAlphas;
-    (Vector3, Vector3, float Radius, bool) paintHover;
+    BrushHover paintHover;
     bool painting;
     WelreTo.Core.Scenes.SceneObject paintObj;
     bool paintPick;
@@ -423,7 +424,7 @@ public sealed partial class EditorApp
     System.TimeSpan profGc0;
     WelreTo.Core.Mesh.SubObject propLastLevel;
     PropTab? propTabBeforeEdit;
-    (int Id, long topoSig, WelreTo.Core.Mesh.SubObject Level, long selSig, int frame, int selCount) ptsKey;
+    (int O, long T, WelreTo.Core.Mesh.SubObject L, long Sig, int Frame, int Cnt) ptsKey;
     long ptsSig;
     static EditorApp? pyApp;
     string pyCache;
@@ -446,14 +447,15 @@ public sealed partial class EditorApp
     bool scriptOpen;
     System.Diagnostics.Process? scriptProc;
     bool scrubbing;
-    (Vector3, Vector3, float Radius, bool) sculptHover;
+    BrushHover sculptHover;
     bool sculpting;
     bool SculptMode;
     bool searchFocus;
     int searchIndex;
     bool searchOpen;
     bool SelectVisibleOnly;
-    int SelfTestHeartbeat;
+    /// <summary>Bumped by each self-test step, so the watchdog can tell a hang.</summary>
+    public static int SelfTestHeartbeat;
     WelreTo.Rendering.ShadingMode? shadingBeforeVertex;
     int shadowHash;
     float shadowTexel;
@@ -531,12 +533,12 @@ public sealed partial class EditorApp
     int uvEditV;
     bool uvHover;
     List<List<int>>? uvIsl;
-    (int key, WelreTo.Core.Mesh.PolyMesh m, int h) uvIslKey;
+    (int v, WelreTo.Core.Mesh.PolyMesh m, int h) uvIslKey;
     Vector2 uvLastMouse;
     bool uvOpen;
     int uvTool;
     List<int>[]? uvVf;
-    (int Id, int Version, WelreTo.Core.Mesh.PolyMesh m) uvVfKey;
+    (int o, int v, WelreTo.Core.Mesh.PolyMesh m) uvVfKey;
     Vector2? uvWinAt;
     IEnumerable<long> uvXfCorners;
     bool uvXfModal;

@@ -36,8 +36,10 @@ public sealed partial class EditorApp
     const float MapDebug100ColCleanupDelaySec = 2f;
     const long MapDebug100ColDwellMs = 1500;
 
-    // Where the scripted self-tests write their shots and reports.
-    static string SelfTestDir = Path.Combine(Path.GetTempPath(), "landenor_selftest");
+    /// <summary>Where the scripted self-tests write their shots and reports; null when no self-test runs.</summary>
+    public static string? SelfTestDir;
+    /// <summary>What the frame loop was doing last, for the hang and crash reports.</summary>
+    public static string FrameStage = "";
 
     static readonly List<SceneObject> NoKids = new();
 
@@ -57,8 +59,9 @@ public sealed partial class EditorApp
     string? keyCapture;
     Vector3? knifeA;
     (CreateKind Kind, int Id)? lastAdd;
-    string? LastFrameError => frameError?.ToString();
-    (Vector2 mouse, Vector3 element, Vector3 marker, string kind)? lastSnap;
+    /// <summary>The last frame error, as the window caught it.</summary>
+    public static string? LastFrameError;
+    (Vector2 mouse, Vector3 snapped, Vector3 marker, string kind)? lastSnap;
     CancellationTokenSource? libBuildCancel;
     Task? libBuildTask;
     LibraryAction libraryAction;
@@ -66,13 +69,13 @@ public sealed partial class EditorApp
     List<string>? modInteriors;
     List<(string arch, Vector3 pos, Quaternion rot, string eset, string folder, bool snap)>? modPending;
     Vector2 nodeAddAt;
-    (int Node, int Slot)? nodeDragFrom;
+    (int fromNode, int fromOut)? nodeDragFrom;
     readonly Dictionary<string, (Vector3 Min, Vector3 Max)> occBoundsCache = new();
     WelreTo.Core.Modifiers.OpeningRect? opBefore;
     string? openListedFor;
     (string Doc, int Index)? pendingCarSpot;
     (int Id, int Version, long Sig) pivotKey;
-    List<(Vector2 A, Vector2 B, Vector2 C, Vector2 D, float Z, int Kind)>? planFoot;
+    List<(Vector2 A, Vector2 B, Vector2 C, Vector2 D, float z, int Kind)>? planFoot;
     double profTex0, profUp0;
     Task<List<string>>? sendTask;
     string? sendStatus;
@@ -272,4 +275,18 @@ public sealed partial class EditorApp
         "", "int_generic", "int_lowlight", "int_hospital", "int_office", "int_garage", "int_warehouse",
         "int_club", "int_tunnel", "int_apartment", "int_motel", "int_shop", "int_bank", "int_police",
     };
+
+    /// <summary>Where a brush (sculpt or paint) meets the surface under the mouse: the point, the
+    /// normal, the radius and whether it hits; set from a (point, normal, radius, hit) tuple.</summary>
+    private struct BrushHover
+    {
+        public Vector3 P, N;
+        public float R;
+        public bool Hit;
+        public readonly bool hit => Hit;
+        public bool Visible { readonly get => Hit; set => Hit = value; }
+        public bool Item4 { readonly get => Hit; set => Hit = value; }
+        public readonly Vector3 Item1 => P;
+        public static implicit operator BrushHover((Vector3 P, Vector3 N, float R, bool Hit) t) => new() { P = t.P, N = t.N, R = t.R, Hit = t.Hit };
+    }
 }

@@ -269,7 +269,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 SceneObject? pick = MapLive().Where(o => o.Id >= 0 && !o.Hidden && o.Mesh is not null
                         && o.Mesh.Faces.Count > 0 && !string.IsNullOrEmpty(o.Gta.MapArchetype)
                         && System.Numerics.Vector3.Distance(o.Position, spot) < 80)
-                    .OrderByDescending(o => { var ib = o.FastWorldBounds(); return (ib.max.X - ib.min.X) * (ib.max.Y - ib.min.Y); })
+                    .OrderByDescending(o => { var ib = o.FastWorldBounds(); return (ib.Max.X - ib.Min.X) * (ib.Max.Y - ib.Min.Y); })
                     .FirstOrDefault();
                 bool picked = pick is not null;
                 Expect(picked, $"picked {pick?.Name} ({pick?.Gta.MapArchetype}) in {pick?.Folder}");
@@ -292,7 +292,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 // What the map draws with it hidden.
                 MapGatherDraws(vp, vp.Camera.View * vp.Camera.Projection(vp.Aspect));
                 var bounds = pick.FastWorldBounds();
-                System.Numerics.Vector3 c = (bounds.min + bounds.max) * 0.5f;
+                System.Numerics.Vector3 c = (bounds.Min + bounds.Max) * 0.5f;
                 bool single = mapSingles.Contains(pick);
                 // An instance counts as this model only if its translation is within 0.01 of the
                 // model's position.
@@ -435,7 +435,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
                 // the model with the most polygons on a map of this folder.
                 SceneObject? scenery = MapLive()
-                    .Where(o => MapGameModel(o) && entOf.TryGetValue(o.Id, out var e) && stream.Contains(e.doc.FilePath))
+                    .Where(o => MapGameModel(o) && entOf.TryGetValue(o.Id, out var e) && stream.Contains(e.Doc.FilePath))
                     .OrderByDescending(o => o.Mesh.Faces.Count).FirstOrDefault();
                 Expect(scenery != null, "a model of the folder is on the map");
                 if (scenery != null)

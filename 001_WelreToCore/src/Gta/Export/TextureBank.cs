@@ -17,7 +17,7 @@ public sealed class ExportTexture
 
 /// <summary>Collects the scene's textures as DDS (copying the .dds as they are, OR loading
 /// anything else through the image loader and encoding it).</summary>
-public sealed class TextureBank
+public sealed partial class TextureBank
 {
     public List<string> SearchFolders = new();
 

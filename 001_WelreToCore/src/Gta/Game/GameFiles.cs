@@ -12,7 +12,7 @@ namespace WelreTo.Core.Gta.Game;
 /// A game's assets as one in memory view. Built once, shared by the standalone
 /// browser and by any editor that wants to import straight from the game.
 /// </summary>
-public sealed class GameFiles
+public sealed partial class GameFiles
 {
     private static readonly HashSet<string> ModelExt = new(StringComparer.OrdinalIgnoreCase)
         { ".ydr", ".yft", ".ydd", ".ybn" };
