@@ -27,7 +27,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         propTab = PropTab.Paint;
         paintTab = 1;
         paintRes = 1024;
-        DoMesh("Smart UV Project", (o, m, sel) => m.SmartUvProject());
+        DoMesh("Smart UV Project", (o, m, sel) => UvUnwrap.SmartProject(m));
         // Read the wall back from the scene by Id after the mesh edit, so painting uses the
         // instance the scene now holds.
         wall = Scene.Find(wall.Id);

@@ -25,7 +25,7 @@ namespace WelreTo.Editor { public sealed partial class EditorApp : IDisposable, 
             Do("heavy", () => MakeHeavy(heavy));
             heavies.Add(heavy);
         }
-        Note($"faces: {heavies.Sum(q => q.Mesh.FaceCount())}");
+        Note($"faces: {heavies.Sum(q => q.Mesh.Faces.Count)}");
         view.Camera.Frame(new Vector3(-7, -3, -1), new Vector3(7, 3, 4));
         view.Camera.Yaw = -1.9f; view.Camera.Pitch = 0.3f;
         SceneObject target = Scene.Find(heavies[1].Id); SelectOnly(target); Tool = WelreTo.Editor.Tool.Move;

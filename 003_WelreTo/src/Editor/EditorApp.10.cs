@@ -54,6 +54,12 @@ public sealed partial class EditorApp : IDisposable, Core.Addons.IAddonHost
         // In the HDR map look the sky goes in late (drawn by the engine pass below); otherwise it goes first.
         bool skyLate = hdrView && MapMode && !wireOnly(vp);
         if (skyView && !skyLate) DrawMapSky(viewProj, false);
+        // What the map draws after its solid models: the late sky behind them, then the lamp glow.
+        void MapLateLamps()
+        {
+            if (skyLate) DrawMapSky(viewProj, true);
+            DrawMapLamps(vp, viewProj);
+        }
         if (!skyView)
         {
             // gradient viewport background: a fullscreen quad at depth 0.5 with the theme's two

@@ -365,7 +365,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             foreach (SceneObject obj in objs)
             {
                 int num = 1;
-                foreach (OBox item in AutoCollision.Boxes(obj.Mesh, obj.World, app.toolColPerPart ? AutoCollision.Mode.PerPart : AutoCollision.Mode.Whole, app.toolColOriented))
+                foreach (OBox item in AutoCollision.Boxes(obj.Mesh, obj.World, app.toolColPerPart ? AutoCollision.Mode.PerPart : AutoCollision.Mode.Single, app.toolColOriented))
                 {
                     PolyMesh mesh = Primitives.Box(item.Half.X * 2f, item.Half.Y * 2f, item.Half.Z * 2f);
                     // Moves the box down by half its height, e.g. Half.Z 0.5 shifts it by -0.5,

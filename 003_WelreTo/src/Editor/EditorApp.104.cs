@@ -43,32 +43,32 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         {
             // A negative distance pushes the faces inward; every step here scales its distance by
             // t, so t = 0 leaves the mesh unchanged.
-            MeshOps.ExtrudeFaces(m, upper, -0.22f * t, keepHoles: true);
+            MeshOps.ExtrudeFaces(m, upper, -0.22f * t, byPolygon: true);
         }
 
         internal void InsetShop(PolyMesh m, float t)
         {
-            MeshOps.InsetFaces(m, shop, 0.14f * t, autoSmooth: true);
+            MeshOps.InsetFaces(m, shop, 0.14f * t, byPolygon: true);
         }
 
         internal void RecessShop(PolyMesh m, float t)
         {
-            MeshOps.ExtrudeFaces(m, shop, -0.3f * t, keepHoles: true);
+            MeshOps.ExtrudeFaces(m, shop, -0.3f * t, byPolygon: true);
         }
 
         internal void InsetRoof(PolyMesh m, float t)
         {
-            MeshOps.InsetFaces(m, roofF, 0.3f * t, autoSmooth: false);
+            MeshOps.InsetFaces(m, roofF, 0.3f * t, byPolygon: false);
         }
 
         internal void RecessRoof(PolyMesh m, float t)
         {
-            MeshOps.ExtrudeFaces(m, roofF, -0.7f * t, keepHoles: false);
+            MeshOps.ExtrudeFaces(m, roofF, -0.7f * t, byPolygon: false);
         }
 
         internal void ExtrudeCornice(PolyMesh m, float t)
         {
-            MeshOps.ExtrudeFaces(m, cornice, 0.35f * t, keepHoles: false);
+            MeshOps.ExtrudeFaces(m, cornice, 0.35f * t, byPolygon: false);
         }
     }
 

@@ -61,7 +61,7 @@ public sealed partial class EditorApp
 
             // shift+drag the Z arrow of the transform gizmo
             ImGuiBackend.SyntheticInput = true;
-            var handle = GizmoPoint(wvp, GizmoHandle.Z);
+            var handle = gizmoHandlePoint(wvp, GizmoHandle.Z);
             int faces0 = box.Mesh.Faces.Count, verts0 = box.Mesh.Verts.Count;
             PostMouse(MouseMove, handle, 0);
             yield return Frames(3);
@@ -135,7 +135,7 @@ public sealed partial class EditorApp
             wvp.Camera.Frame(pm.Bounds().Item1 - new System.Numerics.Vector3(1), pm.Bounds().Item2 + new System.Numerics.Vector3(1, 3, 1));
             yield return Frames(3);
 
-            var handleY = GizmoPoint(wvp, GizmoHandle.Y);
+            var handleY = gizmoHandlePoint(wvp, GizmoHandle.Y);
             SelectionPivot(out var plPivot, out _);
             // World +Y is projected to a screen direction so the drag follows the Y arrow whatever
             // the yaw is. If the axis points straight at the camera, this difference is zero and

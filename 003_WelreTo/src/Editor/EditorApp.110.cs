@@ -57,7 +57,7 @@ public sealed partial class EditorApp
                         {
                             // Without game files no donor can be loaded, so the whole check stops
                             // here after recording the failure.
-                            editorApp.Expect(condition: false, "game files " + editorApp.gameError);
+                            editorApp.Expect(ok: false, "game files " + editorApp.gameError);
                             return false;
                         }
 

@@ -93,7 +93,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         renderer.TintPalettes = true;
         foreach (var t in MapLive().Where(o => o.Kind == ObjectKind.Mesh).OrderBy(o => Vector3.Distance(o.Position, cam.Eye)).Take(3))
         {
-            Note($"{t.Name}: " + string.Join(" | ", t.Mesh.Faces.Select(f => f.Material).Distinct().Select(Scene.Material).Select(m => MaterialText(m))));
+            Note($"{t.Name}: " + string.Join(" | ", t.Mesh.Faces.Select(f => f.Material).Distinct().Select(Scene.Material).Select(m => describeMat(m))));
         }
         foreach (var t in MapLive().Where(o => o.Kind == ObjectKind.Terrain).OrderBy(o => Vector3.Distance(o.Position, cam.Eye)).Take(4))
             Note($"terrain {t.Name} ({Vector3.Distance(t.Position, cam.Eye):0} m): " + string.Join(" | ", t.Mesh.Faces.Where(f => f.Material >= 0)
@@ -301,7 +301,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Picks a point below the view centre, at 62% of its height, to find ground to frame up
         // close.
         var ground = GpuPickMap(view, new Vector2(view.X + view.W * 0.5f, view.Y + view.H * 0.62f), null);
-        var k = Scene.Materials.Count(m => m.HeightMap != null);
+        var k = Scene.Materials.Count(m => m.HeightTexture != null);
         if (ground.HasValue)
         {
             cam.Target = ground.Value.Point; cam.Distance = 7f; cam.Pitch = PlayStepUp;

@@ -67,7 +67,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 character.Name = "my_char";
                 SelectOnly(character);
                 FitPed(ForgeSelection());
-                (Vector3 lo, Vector3 hi) = Bounds(character.Mesh.Verts.Select((Vector3 p) => W(p)));
+                (Vector3 lo, Vector3 hi) = Bounds(character.Mesh.Verts.Select((Vector3 p) => Vector3.Transform(p, character.World)));
                 // Fitting must put the feet on the donor's lowest point and match its height, both
                 // within 1 cm.
                 Expect(MathF.Abs(lo.Z - pedBody.Min.Z) < 0.01f && MathF.Abs(hi.Z - lo.Z - (pedBody.Max.Z - pedBody.Min.Z)) < 0.01f, $"fitted on the donor: feet {lo.Z:0.000} vs {pedBody.Min.Z:0.000}, height {hi.Z - lo.Z:0.000}");

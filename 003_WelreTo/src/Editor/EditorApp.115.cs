@@ -101,7 +101,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 // that Spread reports.
                 rock.Mesh.Verts[i] = v + new Vector3(Noise(rnd), Noise(rnd), Noise(rnd)) * 0.5f;
             }
-            rock.Mesh!.RecalcNormals();
+            MeshOps.RecalcNormals(rock.Mesh!);
             Scene.Changed(true, true);
         });
         var noisySpread = Spread();

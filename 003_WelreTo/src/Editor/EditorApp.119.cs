@@ -51,7 +51,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         SetLevel(SubObject.Edge);
         // Picks the top edges on the -Y side: both ends above Z 0.5 and below Y -0.5 on the 2 by 2
         // by 2 box, one edge.
-        foreach (EdgeKey edge in bevel.Mesh.AllEdges().Where(edge => bevel.Mesh.Vertices[edge.A].Z > 0.5f && bevel.Mesh.Vertices[edge.B].Z > 0.5f && bevel.Mesh.Vertices[edge.A].Y < -0.5f && bevel.Mesh.Vertices[edge.B].Y < -0.5f))
+        foreach (EdgeKey edge in bevel.Mesh.AllEdges().Where(edge => bevel.Mesh.Verts[edge.A].Z > 0.5f && bevel.Mesh.Verts[edge.B].Z > 0.5f && bevel.Mesh.Verts[edge.A].Y < -0.5f && bevel.Mesh.Verts[edge.B].Y < -0.5f))
             SubSel(bevel).Edges.Add(edge);
         yield return Frames(4);
 
@@ -88,7 +88,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         SetLevel(SubObject.Edge);
         // Only edges longer than 1 along X, the four edges running across the box's width, so the
         // connect cuts a ring around it.
-        foreach (EdgeKey edge in connect.Mesh.AllEdges().Where(edge => MathF.Abs(connect.Mesh.Vertices[edge.A].X - connect.Mesh.Vertices[edge.B].X) > 1f))
+        foreach (EdgeKey edge in connect.Mesh.AllEdges().Where(edge => MathF.Abs(connect.Mesh.Verts[edge.A].X - connect.Mesh.Verts[edge.B].X) > 1f))
             SubSel(connect).Edges.Add(edge);
         connectSegments = 1;
         ConnectEdges();

@@ -354,7 +354,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var spot = new Vector3(200, -930, 30.5f);
         GoTo(spot);
         vp.Camera.Distance = 25; vp.Camera.Pitch = 0.5f;
-        foreach (var t in MapSettle(25)) yield return t;
+        foreach (var t in StreamSettle(25)) yield return t;
         Note($"reversed depth {vp.Camera.ReverseZ}, map engine on {MapEngineOn}");
         // a box just above the asphalt, then selected with the move gizmo
         var box = Prim(CreateKind.Box, spot + new Vector3(0, 0, 2));

@@ -121,11 +121,11 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         var faces = Enumerable.Range(0, joined.Mesh.Faces.Count).ToList();
         // The average face centre X splits the joined mesh into its left and right box; the left
         // box's largest X and the right box's smallest X give the two faces that face each other.
-        float midX = faces.Average(f => MeshOps.FaceCentre(joined.Mesh, f).X);
-        int faceA = faces.Where(f => MeshOps.FaceCentre(joined.Mesh, f).X < midX)
-                         .OrderByDescending(f => MeshOps.FaceCentre(joined.Mesh, f).X).First();
-        int faceB = faces.Where(f => MeshOps.FaceCentre(joined.Mesh, f).X > midX)
-                         .OrderBy(f => MeshOps.FaceCentre(joined.Mesh, f).X).First();
+        float midX = faces.Average(f => joined.Mesh.FaceCenter(f).X);
+        int faceA = faces.Where(f => joined.Mesh.FaceCenter(f).X < midX)
+                         .OrderByDescending(f => joined.Mesh.FaceCenter(f).X).First();
+        int faceB = faces.Where(f => joined.Mesh.FaceCenter(f).X > midX)
+                         .OrderBy(f => joined.Mesh.FaceCenter(f).X).First();
         Tool = Tool.Select;
         foreach (var step in ClickAt(FaceScreen(vp, joined, faceA), false, 22)) yield return step;
         SubSel(joined).Clear();

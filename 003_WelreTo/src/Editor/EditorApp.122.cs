@@ -27,7 +27,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     cam.Ortho = false; v.Shading = ShadingMode.Shaded; v.EdgedFaces = true;
                     // Fit assigns the cube before any step uses it, which is why the later uses
                     // assert non-null with "!".
-                    SceneObject? cube = null;
+                    WelreTo.Core.Scenes.SceneObject? cube = null;
                     var bottom = (new Vector3(-2.2f, -2.2f, -0.5f), new Vector3(2.2f, 2.2f, 2.0f));
 
                     // a fresh cube for each step, framed in the view

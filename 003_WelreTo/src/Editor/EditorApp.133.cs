@@ -240,5 +240,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         Ped,
         Tripo,
         Addons,
+        // The first tab as map mode names it (the map's props) and as model mode names it.
+        Props = Map,
+        Models = Object,
     }
 }

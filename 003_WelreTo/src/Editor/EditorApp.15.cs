@@ -119,8 +119,8 @@ public sealed partial class EditorApp
             // Wheel centres and boxes are moved by the same fit matrix as the model, so the later
             // cut in ExportVehicle still lines up with the fitted body.
             vehicleWheels = vehicleWheels!.ToDictionary(k => k.Key, k => Vector3.Transform(k.Value, fit));
-            vehicleWheelBoxes = vehicleWheelBoxes?.Select(b => Bounds(
-                Vector3.Transform(b.lo, fit), Vector3.Transform(b.hi, fit))).ToList();
+            vehicleWheelBoxes = vehicleWheelBoxes?.Select(b => Bounds(new[] {
+                Vector3.Transform(b.lo, fit), Vector3.Transform(b.hi, fit) })).ToList();
             // The fitted model's front end is the donor's: keep its own orientation for the
             // remaining moves.
             vehicleFrontPositive = true;

@@ -13,7 +13,7 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonHost
 {
-    private void GameImport(Gta.Game.GameAsset a, Gta.Game.GamePlacement? at)
+    private void GameImport(Gta.Game.GameAsset a, Gta.Game.GamePlacement? at = null)
     {
         // In map mode the asset is only handed to placement by name, nothing is extracted, and the
         // game browser closes.

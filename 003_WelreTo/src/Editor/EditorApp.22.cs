@@ -124,8 +124,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Fallback order is scene hit, then the ground plane at z 0, then a plane through the
         // camera target facing the eye; if none is hit the cursor stays put.
         if (hit.HasValue) p = hit.Value.Point;
-        else if (!Picking.RayGround(ref ray, 0f, ref p) &&
-                 !Picking.RayPlane(ref ray, vp.Camera.Target, -vp.Camera.Forward, ref p))
+        else if (!Picking.RayGround(ref ray, 0f, out p) &&
+                 !Picking.RayPlane(ref ray, vp.Camera.Target, -vp.Camera.Forward, out p))
             return;
         if (Snap)
             p = new Vector3(SnapValue(p.X, GridStep), SnapValue(p.Y, GridStep), SnapValue(p.Z, GridStep));
@@ -236,7 +236,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         float eps = MathF.Max(0.0001f, d * 0.002f);
         foreach (var (a, b, c) in oc.Tris)
         {
-            float t = Picking.RayTriangle(ref r, oc.Wv[a], oc.Wv[b], oc.Wv[c], cull: true);
+            float t = Picking.RayTriangle(ref r, oc.Wv[a], oc.Wv[b], oc.Wv[c], twoSided: false);
             // Only triangles strictly between the eye and the point block it; t <= 0 means behind
             // the ray origin, and back faces are ignored because cull is on.
             if (t > 0 && t < d - eps) return false;
@@ -301,6 +301,17 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Accept the nearest edge whose near point is not behind the surface under the cursor
         var mray = cam.ScreenRay(local.X, local.Y, vp.W, vp.H);
         var front = FrontDepth(vp, o, local);
+        // The point of edge k nearest the mouse ray, in world space (a and b are its ends on screen).
+        Vector3 NearPoint(EdgeKey k, Vector2 a, Vector2 b)
+        {
+            var wa = Vector3.Transform(mesh.Verts[k.A], world);
+            var u = Vector3.Transform(mesh.Verts[k.B], world) - wa;
+            var w0 = wa - mray.Origin;
+            float uu = Vector3.Dot(u, u), ud = Vector3.Dot(u, mray.Direction), dd = Vector3.Dot(mray.Direction, mray.Direction);
+            float den = uu * dd - ud * ud;
+            float s = den > 1e-9f ? Math.Clamp((ud * Vector3.Dot(mray.Direction, w0) - dd * Vector3.Dot(u, w0)) / den, 0f, 1f) : 0f;
+            return wa + u * s;
+        }
         if (XRay)
         {
             foreach (var (d, k, a, b) in best)
@@ -343,7 +354,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             if (forceHere) clickHit = pv;
             if (pv is { } visHit && visHit.Object != curPick && visHit.Object.Mesh != null && !visHit.Object.Frozen)
             {
-                var whole = Picking.PickFace(curPick, ref ray, cull: false, useApproxMesh: CulledFor(curPick));
+                var whole = Picking.PickFace(curPick, ref ray, evaluated: false, cullBack: CulledFor(curPick));
                 // a visible vertex or edge of the current object that is not behind the other
                 // object's face keeps the click on the current object
                 bool ofTree = false;
@@ -417,7 +428,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 default:
                     // reuse the face found above when the object has no modifiers
                     var hit = clickHit is { } ch && ch.Object == so && so.Modifiers is not { Count: > 0 }
-                        ? ch : Picking.PickFace(so, ref ray, cull: false, useApproxMesh: CulledFor(so));
+                        ? ch : Picking.PickFace(so, ref ray, evaluated: false, cullBack: CulledFor(so));
                     // clickHit is cleared here so a face cached for this object cannot be reused
                     // by a later click.
                     clickHit = null; // don't leak into the next click
@@ -425,7 +436,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     {
                         // a nearer face of the base mesh outside the picked element is a flipped
                         // face: pick it and say so
-                        var baseHit = Picking.PickFace(so, ref ray, cull: false, useApproxMesh: false);
+                        var baseHit = Picking.PickFace(so, ref ray, evaluated: false, cullBack: false);
                         // The base-mesh hit replaces the approximate one only when it is nearer by
                         // more than 0.001 and lies in a different element, which is what a face
                         // hidden by the culled approximation looks like.

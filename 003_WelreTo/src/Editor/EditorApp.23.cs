@@ -113,6 +113,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     private void BoxSelect(Viewport vp, Vector2 s0, Vector2 s1)
     {
         Vector2 a = vp.Local(Vector2.Min(s0, s1)), b = vp.Local(Vector2.Max(s0, s1));
+        // A world point that shows inside the marquee, in front of the camera.
+        bool InRect(Vector3 p) => vp.Project(p, out var l) && l.X >= a.X && l.X <= b.X && l.Y >= a.Y && l.Y <= b.Y;
 
         if (Level != Mesh.SubObject.Object && Current is { } o)
         {
@@ -125,6 +127,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             Occluder? oc = XRay || vp.WireframeOnly ? null : new Occluder(o);
             for (int i = 0; i < inside.Length; i++)
                 inside[i] = InRect(Vector3.Transform(m.Verts[i], w)) && (oc == null || PointVisible(vp, oc, oc.Wv[i]));
+            // The footprint test, like the edges': every corner of the face is inside the rect.
+            bool FaceHit(int fi) => m.Faces[fi].V.All(v => inside[v]);
             switch (Level)
             {
                 case Mesh.SubObject.Vertex:
@@ -336,7 +340,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // An axis drag stores the starting line parameter, while every other handle stores the
         // starting plane hit. UpdateTransform subtracts the matching one.
         if (Tool == Tool.Move && ax >= 0) xfParamStart = Picking.RayLineParam(r, pivot, xfAxes[ax]);
-        else Picking.RayPlane(r, pivot, PlaneNormal(vp, h), ref xfPlaneStart);
+        else Picking.RayPlane(r, pivot, PlaneNormal(vp, h), out xfPlaneStart);
     }
 
     /// <summary>
@@ -422,7 +426,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             Vector3 hit = default;
             if (ax >= 0)
                 delta = xfAxes[ax] * (Picking.RayLineParam(r, xfPivot, xfAxes[ax]) - xfParamStart);
-            else if (!Picking.RayPlane(r, xfPivot, PlaneNormal(vp, h), ref hit)) return;
+            else if (!Picking.RayPlane(r, xfPivot, PlaneNormal(vp, h), out hit)) return;
             else delta = hit - xfPlaneStart;
             // The snap sees the axis index for an axis drag, the plane index for a plane handle,
             // and -1 for a screen-plane drag. The last argument is true only for the planar
@@ -482,14 +486,14 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             // along the rotated axis rather than the world axis. This relies on xfAxes being
             // orthonormal.
             float lx = Vector3.Dot(d, axes[0]), ly = Vector3.Dot(d, axes[1]), lz = Vector3.Dot(d, axes[2]);
-            Vector3 s = new(lx, ly, lz) * fv;
+            Vector3 s = new Vector3(lx, ly, lz) * fv;
             return pivot + axes[0] * s.X + axes[1] * s.Y + axes[2] * s.Z;
         },
         (pos, rot, sc) =>
         {
             Vector3 d = pos - pivot;
             float lx = Vector3.Dot(d, axes[0]), ly = Vector3.Dot(d, axes[1]), lz = Vector3.Dot(d, axes[2]);
-            Vector3 s = new(lx, ly, lz) * fv;
+            Vector3 s = new Vector3(lx, ly, lz) * fv;
             // Several objects spread about the pivot; a lone object keeps its position.
             Vector3 np = Selected.Count > 1 ? pivot + axes[0] * s.X + axes[1] * s.Y + axes[2] * s.Z : pos;
             return (np, rot, sc * fv);

@@ -495,6 +495,28 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             };
         }
 
+        // A point of the map (an opening of the facade) in the plan's frame on the building: its
+        // local coordinates from the corner of the building's rectangle, height above the ground.
+        System.Numerics.Vector3 Entrance3D(System.Numerics.Vector3 w, in BuildingAnalysis b) =>
+            b.ToLocal(w) - new System.Numerics.Vector3(b.RectMin, 0);
+
+        // The share (0..1) of the laid rectangle a..b that the building's level covers, with the
+        // rectangle turned onto the building like MapPoint, flipped when mir.
+        float Cover(int level, System.Numerics.Vector2 a, System.Numerics.Vector2 b, bool mir)
+        {
+            System.Numerics.Vector2 Turn(System.Numerics.Vector2 p) => side switch
+            {
+                0 => p,
+                1 => new System.Numerics.Vector2(bsize.X - p.X, p.Y),
+                2 => new System.Numerics.Vector2(p.Y, p.X),
+                _ => new System.Numerics.Vector2(p.Y, bsize.Y - p.X),
+            };
+            if (mir) { a.Y = footprint!.Value.Y - a.Y; b.Y = footprint!.Value.Y - b.Y; }
+            var pa = Turn(a) + an!.RectMin;
+            var pb = Turn(b) + an.RectMin;
+            return an.CoverOf(level, System.Numerics.Vector2.Min(pa, pb), System.Numerics.Vector2.Max(pa, pb));
+        }
+
         // The room of the wing beside the main rectangle on a floor: the asked room nearest the
         // wing's size (not the first one, not a stair) leaves the floor's list for it; a new plain
         // room when the floor has too few to spare.

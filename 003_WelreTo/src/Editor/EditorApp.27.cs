@@ -57,7 +57,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     public string InteriorAiUseBuilding(string name)
     {
         if (game == null) return "game files not open";
-        var asset = game.Search(name, fullPathOnly: true).FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        var asset = game.Search(name).FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         if (asset == null) return "no game model " + name;
         asset = LatestVersion(asset);
         if (MapMode) return "MODEL mode only (MAP: select it and use InteriorAiUseSelectedBuilding)";

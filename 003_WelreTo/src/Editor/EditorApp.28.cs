@@ -36,7 +36,7 @@ public sealed partial class EditorApp // ---------------- Interior AI
             if (game != null && iaBldSearch.Length >= 3 && iaBldSearch != iaBldSearchDone)
             {
                 iaBldSearchDone = iaBldSearch;
-                iaBldHits = game.Search(iaBldSearch, prop: true, interior: true, vehicle: false, world: false)
+                iaBldHits = game.Search(iaBldSearch, ydr: true, yft: true, ydd: false, ybn: false)
                     .Where(a => !a.Name.Contains("lod", StringComparison.OrdinalIgnoreCase))
                     .OrderBy(a => a.Name.Length).Take(40).ToList();
             }

@@ -254,7 +254,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         int fl = l.Flashiness;
         field("Flashiness");
-        if (ImGui.SliderInt("##lfl", ref fl, 0, 22)) hue(x => x.Flashiness = fl);
+        if (ImGui.SliderInt("##lfl", ref fl, 0, 22)) hue(x => x.Flashiness = (byte)fl);
         Theme.Tip("0 = steady. Other values are GTA's flicker / strobe patterns.");
 
         // ---- Where and when -------------------------------------------------

@@ -345,7 +345,7 @@ public sealed partial class EditorApp
             snapMarker = null;
             Ray ray = RayAt(vp, Input.Mouse);
             Vector3 lhit = default;
-            if (linePlaneP is { } lp && linePlaneN is { } ln && Picking.RayPlane(ref ray, lp, ln, ref lhit)) { p = lhit; hit = true; }
+            if (linePlaneP is { } lp && linePlaneN is { } ln && Picking.RayPlane(ref ray, lp, ln, out lhit)) { p = lhit; hit = true; }
             else if (GridPoint(vp, Input.Mouse, out Vector3 gp)) { p = gp; hit = true; }
         }
 
@@ -454,7 +454,7 @@ public sealed partial class EditorApp
     /// Builds a finished shape object from world-space points.
     /// The points are rebased so the node sits at the first one.
     /// </summary>
-    public SceneObject? CreateLine(IReadOnlyList<Vector3> worldPts, bool closed, ShapeRender render)
+    public SceneObject? CreateLine(IReadOnlyList<Vector3> worldPts, bool closed = false, ShapeRender render = ShapeRender.None)
     {
         if (worldPts.Count < 2) { SetStatus("A line needs two points."); return null; }
         Vector3 origin = worldPts[0];

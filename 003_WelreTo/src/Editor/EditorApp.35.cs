@@ -18,7 +18,7 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp : IDisposable, IAddonHost
 {
-    readonly OutlineRenderer outline = new();
+    readonly OutlineRenderer outline;
     public SubObject Level = SubObject.Objects;
     GameFiles? game;
     /// <summary>3D cursor position, shared by every 3D view.</summary>
@@ -80,7 +80,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
     public SceneObject CreateShapeKind(int kind)
     {
-        var sd = new ShapeData { Kind = kind, Render = ShapeRender.none, Facing = Vector3.UnitZ };
+        var sd = new ShapeData { Kind = kind, Render = ShapeRender.None, Facing = Vector3.UnitZ };
         ShapeBuilder.Generate(sd);
         var obj = AddObject(ShapeKindNames[kind], ShapeBuilder.Build(sd), Cursor3D);
         if (obj is not null) { obj.Shape = sd; obj.Touch(); }
@@ -141,25 +141,25 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         }
         switch (d.Render)
         {
-            case ShapeRender.extrude:
+            case ShapeRender.Rectangular:
                 Ui.TextDisabled("Width (in the plane of the line) / depth (out of it)");
                 ch |= bhd("##shape_w", ref d.Width, 0.002f, 0.001f); ch |= bhd("##shape_d", ref d.Depth, 0.002f, 0.001f); break;
-            case ShapeRender.wire:
+            case ShapeRender.Round:
                 Ui.TextDisabled("Thickness / sides");
                 ch |= bhd("##shape_t", ref d.Thickness, 0.002f, 0.001f);
                 int sd2 = d.Sides; ImGui.SetNextItemWidth(-1); if (ImGui.SliderInt("##shape_sides", ref sd2, 3, 32)) { d.Sides = sd2; ch = true; }
                 break;
-            case ShapeRender.beam:
+            case ShapeRender.DoorFrame:
                 int lfs = d.FrameStyle; ImGui.SetNextItemWidth(-1);
                 if (ImGui.Combo("##shape_fstyle", ref lfs, LineFrameStyles, LineFrameStyles.Length)) { d.FrameStyle = lfs; ch = true; }
                 Ui.TextDisabled("Width (away from the opening) / depth (off the wall)");
                 ch |= bhd("##shape_fw", ref d.FrameWidth, 0.002f, 0.001f); ch |= bhd("##shape_fd", ref d.FrameDepth, 0.002f, 0.001f);
                 Ui.TextDisabled("Draw the line along the opening: up, across, down (open), snapped on its corners.");
                 break;
-            case ShapeRender.revolve:
+            case ShapeRender.Extrude:
                 Ui.TextDisabled("Amount (along the plane of the line)"); ch |= bhd("##shape_amt", ref d.Amount, 0.005f, 0.001f);
                 break;
-            case ShapeRender.lathe:
+            case ShapeRender.Lathe:
                 Ui.TextDisabled("Axis (through the line's pivot) / segments / degrees");
                 float lw = (ImGui.GetContentRegionAvail().X - 4) / 3;
                 for (int k = 0; k < 3; k++)
@@ -172,7 +172,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 ImGui.SetNextItemWidth(-1); ch |= ImGui.DragFloat("##lathe_deg", ref d.LatheDegrees, 1f, 1f, 360f, "%.0f°");
                 Ui.TextDisabled("Draw half the outline of a vase, a column, a lamp: it turns around the axis.");
                 break;
-            case ShapeRender.profile:
+            case ShapeRender.Sweep:
                 Ui.TextDisabled("Profile: another line, drawn as the section (its first point rides on this line)");
                 var profs = Scene.Objects.Where(q => q.Shape is not null && q != o && q.Shape.Points.Count >= 3).ToList();
                 ImGui.SetNextItemWidth(-1);
@@ -221,7 +221,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         if (ImGui.Button("Convert to Editable Poly##shape_conv", new System.Numerics.Vector2(-1, 0)))
         {
             // A line with no render has no faces, so converting it would leave an empty mesh.
-            if (o.Shape!.Render == ShapeRender.none) SetStatus("Pick a render (door frame, beam, extrude...) first: a bare line has no faces.");
+            if (o.Shape!.Render == ShapeRender.None) SetStatus("Pick a render (door frame, beam, extrude...) first: a bare line has no faces.");
             else Do("Convert to Editable Poly", () => { o.Shape = null; o.Touch(); });
         }
         Theme.Tip("Keeps the mesh and forgets the line: edit it like any other mesh");
@@ -375,7 +375,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
 
     /// <summary>The map's own objects that get built into it: map-editable, not race objects, and either with faces or of a type that needs none.</summary>
-    List<SceneObject> MapBuildObjects() => Scene.Objects.Where(o => MapEditable(o) && o.Gta.Role != GtaRole.race
+    List<SceneObject> MapBuildObjects() => Scene.Objects.Where(o => MapEditable(o) && o.Gta.Role != GtaRole.Ignore
         && (o.Mesh.Faces.Count > 0 || o.GtaType is GtaObjectType.Light or GtaObjectType.Marker)).ToList();
 
     /// <summary>In map mode, lets the undo stack treat only the map's own objects as having mutable meshes.</summary>
@@ -435,7 +435,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             o.InstanceKey = null;
             o.Touch();
             o.Gta.MapArchetype = null;
-            o.Gta.Role = GtaRole.none;
+            o.Gta.Role = GtaRole.None;
             o.Gta.PropCollision = GtaPropCollision.Mesh;
             o.Name = Scene.UniqueName(name);
             o.Folder = MapBuildFolder;

@@ -22,6 +22,8 @@ using WelreTo.Core;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;
 using Vector4 = System.Numerics.Vector4;
+using Weather = NodeRunner.Render.Weather;
+using CloudWeather = NodeRunner.Render.CloudWeather;
 
 namespace WelreTo.Editor;
 
@@ -177,7 +179,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             // The water map loads as a background task; a failed load leaves
             // an empty one.
             var g = game;
-            waterTask ??= Task.Run(() => WelreTo.Core.Gta.Water.WaterMap.Load(g));
+            waterTask ??= Task.Run(() => WelreTo.Core.Gta.Water.WaterMap.Load(g.ReadPath));
             if (!waterTask.IsCompleted) return;
             // A faulted load leaves an empty map, so waterMap is set and the load is not tried
             // again.
@@ -349,7 +351,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     {
         if (MapNrLookOn)        // new Light
         { float dist = MathF.Min(MathF.Max(MathF.Max(Settings.MapFogDistance, 300), cam.Eye.Z * 2.5f), cam.Far * 0.95f);
-          var look = mapLight; look.FogDistance = dist; mapLight = look;
+          mapLight = mapLight with { FogDistance = dist };
           // The new lighting applies fog through the map look, so the old fog state is turned off
           // to avoid fogging twice.
           renderer.SetMapLook(in mapLight, cam.Eye, Settings.MapFog); renderer.FogOff(); return; }

@@ -105,10 +105,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 SetStatus($"{e.Doc.Name} opened for editing ({e.Doc.Entities.Count} objects).");
             }
             // An interior picked in the 3D view opens for editing.
-            if (intEntOf.TryGetValue(id, out var ie) && ie.o.Auto)
+            if (intEntOf.TryGetValue(id, out var ie) && ie.Int.Auto)
             {
-                ie.o.Auto = false;
-                SetStatus("Interior " + ie.o.Doc.ArchetypeName + " opened for editing.");
+                ie.Int.Auto = false;
+                SetStatus("Interior " + ie.Int.Doc.ArchetypeName + " opened for editing.");
             }
         }
     }
@@ -223,9 +223,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         MapWorldIndex w = world!;
         mapLoadTask = Task.Run(() =>
         {
-            if (!w.TryRead(y, out YmapInfo? info, out string? error))
-                return (y, null!, error!);
-            var doc = MapDocument.FromInfo(info!);
+            MapDocument doc;
+            try { doc = w.Open(y); } catch (Exception ex) { return (y, null!, ex.Message); }
             doc.FromGame = true;
             return (y, doc, (string)null!);
         });
@@ -401,7 +400,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         return mapLive;
     }
 
-    private ArchSlot Slot(uint hash, string? name)
+    private ArchSlot Slot(uint hash, string? name = null)
     {
         if (archSlots.TryGetValue(hash, out ArchSlot? slot))
         {
@@ -451,7 +450,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         Matrix4x4.Invert(o.World, out Matrix4x4 inv);
         foreach (SceneObject part in parts)
         {
-            PolyMesh m = part.Evaluated(config: false, overrides: false).Clone();   // the model's own geometry, not a player-dependent variation
+            PolyMesh m = part.Evaluated(editMode: false, render: false).Clone();   // the model's own geometry, not a player-dependent variation
             m.Transform(part.World * inv);
             foreach (Face f in m.Faces)
                 f.MatId = MapMaterial(src.Material(f.MatId));

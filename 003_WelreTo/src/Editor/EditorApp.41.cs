@@ -153,7 +153,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost {
             return true;
         }
         // Nothing hit: the ray is cut at the height of the map focus.
-        return Picking.RayGround(ref ray, MapFocus().Z, ref point);
+        return Picking.RayGround(ref ray, MapFocus().Z, out point);
     }
 
     /// <summary>Rotation of the prop: resting on its surface (face) or standing up (global), then the yaw.</summary>

@@ -321,7 +321,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 if (!SelectionPivot(out var p, out _)) { SetStatus("Nothing selected."); return; }
                 // coalesce: false keeps every modal as its own undo step even when the same kind
                 // repeats.
-                Undo.Record(kind == ModalKind.Rotate ? "Rotate" : kind == ModalKind.Translate ? "Move" : "Scale", Scene, coalesce: false);
+                Undo.Record(kind == ModalKind.Rotate ? "Rotate" : kind == ModalKind.Translate ? "Move" : "Scale", Scene);
                 StartModalCommon(kind, vp, p);
                 CaptureOriginals();
                 if (kind == ModalKind.Translate) CaptureSnapFrom(vp, p);
@@ -333,7 +333,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 if (obj == null || Level is not (SubObject.Polygon or SubObject.Element) || SubSel(obj).Faces.Count == 0)
                 { SetStatus(kind == ModalKind.Extrude ? "Extrude works on faces: press 3 (face mode) and select faces." : "Inset works on faces: press 3 (face mode) and select faces."); return; }
                 if (!SelectionPivot(out var c, out _)) return;
-                Undo.Record(kind == ModalKind.Extrude ? "Extrude" : "Inset", Scene, coalesce: false);
+                Undo.Record(kind == ModalKind.Extrude ? "Extrude" : "Inset", Scene);
                 StartModalCommon(kind, vp, c);
                 modal.Obj = obj;
                 // The mesh and selection are cloned at the start, so each update rebuilds from
@@ -366,7 +366,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 if (obj == null || Level is not (SubObject.Edge or SubObject.Border) || SubSel(obj).Edges.Count == 0)
                 { SetStatus("Chamfer works on edges: press 2 (edge mode) and select edges."); return; }
                 if (!SelectionPivot(out var pb, out _)) return;
-                Undo.Record("Chamfer", Scene, coalesce: false);
+                Undo.Record("Chamfer", Scene);
                 StartModalCommon(kind, vp, pb);
                 modal.Obj = obj;
                 modal.BaseMesh = obj.Mesh.Clone();

@@ -95,7 +95,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         if (ImGui.Button("Smart Project##uw", new Vector2(halfW, 0)))
         {
             UnwrapOp(o, index, uw, "Smart Project", (m, faces, mod) =>
-                UvUnwrap.SmartProject(m, mod.AngleLimit, faces: faces));
+                UvUnwrap.SmartProject(m, mod.AngleLimit, onlyFaces: faces));
         }
         if (ImGui.Button("Relax##uw", new Vector2(halfW, 0)))
         {

@@ -29,7 +29,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     {
         var (rname, rmin, rmax) = vi.Rooms[roomIndex];
         var entities = vi.Entities.Where(e => e.Room == rname).ToList();
-        var reusable = entities.Where(e => Modular.PropCategories.Reusable(e.Archetype, e.Size)).ToList();
+        var reusable = entities.Where(e => Modular.PropCategories.Reusable(e.Archetype, e.Size, null)).ToList();
         float floor = rmin.Z;
         // Only items taller than 0.3 m count as floor candidates. Their bottoms are grouped to 0.1
         // m, and the level with the largest combined footprint wins. For example, bottoms at 0.02
@@ -120,7 +120,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
     /// <summary>One library prop at the given point, or at the 3D cursor when there is
     /// none; it is snapped to the placement settings when it arrives.</summary>
-    private void PlaceLibraryProp(Modular.LibraryProp p, Vector3? at)
+    private void PlaceLibraryProp(Modular.LibraryProp p, Vector3? at = null)
     {
         var pos = at ?? Cursor3D;
         QueueModularProps([(p.Archetype, pos, Quaternion.Identity, "", ModularFolder, true)]);
@@ -261,7 +261,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Only game props are hit-tested, so a drop lands on furniture but not on shell geometry.
         var hit = Picking.PickObject(Scene, ref ray, o => o.Gta.GameArchetype != null); // drop onto game props
         if (hit != null) at = hit.Value.Point;
-        else if (!Picking.RayGround(ref ray, 0, ref at)) return;
+        else if (!Picking.RayGround(ref ray, 0, out at)) return;
         PlaceLibraryProp(p, at);
     }
 

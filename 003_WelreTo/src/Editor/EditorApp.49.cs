@@ -53,7 +53,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             var mid = (lo + hi) / 2;
             // Ray starts PlayStepDown above the box bottom and ignores the prop itself, so a floor
             // slightly above the base is still found.
-            var hit = Picking.PickObject(Scene, new Ray(new(mid.X, mid.Y, lo.Z + PlayStepDown + 0.0f) + Vector3.Zero, -Vector3.UnitZ), x => x != o);
+            var hit = Picking.PickObject(Scene, new Ray(new Vector3(mid.X, mid.Y, lo.Z + PlayStepDown + 0.0f) + Vector3.Zero, -Vector3.UnitZ), x => x != o);
             // Only snaps when the floor hit is under 4 units below the ray start; a farther hit
             // leaves the height unchanged.
             if (hit != null && (lo.Z + PlayStepDown) - hit.Value.Point.Z < 4f) { o.Position += new Vector3(0, 0, hit.Value.Point.Z - lo.Z); o.Touch(); }

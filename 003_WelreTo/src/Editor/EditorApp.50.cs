@@ -113,9 +113,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 bool isLot = string.Equals(Path.GetExtension(o.Cloner?.AssetPath ?? ""), ".ybn", StringComparison.OrdinalIgnoreCase);
                 string lodKitBase = isLot ? "" : (MloImporter.LevelSplit(o.Gta.GameArchetype!).Base ?? "");
                 var col = new SceneObject { Name = o.Name + "_col", GtaType = GtaObjectType.Collision, Position = o.Position, Rotation = o.Rotation, Scale = o.Scale,
-                    Gta = new GtaInfo { SourceYbn = "editor", Role = GtaRole.WarpTrigger, SetDisplay = o.Gta.SetDisplay, LodDistance = o.Gta.LodDistance,
-                        RoomId = o.Gta.RoomId, EntitySet = o.Gta.EntitySet, SetHidden = o.Gta.SetHidden,
-                        ComboSets = lodKitBase != "" ? modUnits.Where(u => u.Type == GtaObjectType.Collision && string.Equals(u.Gta.Role == GtaRole.Shell ? MloImporter.Stem(u.Gta.SourceYbn) : (MloImporter.LevelSplit(u.Gta.GameArchetype ?? "").Base ?? ""), lodKitBase, StringComparison.OrdinalIgnoreCase)).Select(u => u.Name).ToList() : null }
+                    Gta = new GtaInfo { SourceYbn = "editor", Role = GtaRole.WarpTrigger, SetDisplay = o.Gta.SetDisplay, LodDist = o.Gta.LodDist,
+                        RoomIdOverride = o.Gta.RoomIdOverride, EntitySet = o.Gta.EntitySet, SetHidden = o.Gta.SetHidden,
+                        ComboSets = lodKitBase != "" ? modUnits.Where(u => u.GtaType == GtaObjectType.Collision && string.Equals(u.Gta.Role == GtaRole.Shell ? MloImporter.Stem(u.Gta.SourceYbn) : (MloImporter.LevelSplit(u.Gta.GameArchetype ?? "").Base ?? ""), lodKitBase, StringComparison.OrdinalIgnoreCase)).Select(u => u.Name).ToList() : null }
                 };
                 Scene.Objects.Add(col);
                 n++; if (!string.IsNullOrWhiteSpace(o.Gta.EntitySet)) inSet++;

@@ -56,6 +56,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             float k = MathF.Max(40, MathF.Abs(b.X - a.X) * 0.5f);
             d.AddBezierCubic(a, a + new Vector2(k, 0), b - new Vector2(k, 0), b, col, 2.2f);
         }
+        // The screen point of a node's input pin (left edge) and output pin (right edge): one row
+        // each under the title.
+        Vector2 InPos(GNode n, int i) => origin + n.Pos + new Vector2(0, NodeHead + i * NodeRow + NodeRow / 2);
+        Vector2 OutPos(GNode n, int i) => origin + n.Pos + new Vector2(NodeW, NodeHead + i * NodeRow + NodeRow / 2);
         // This iterates a copy because links whose end nodes no longer exist are removed from
         // g.Links inside the loop.
         foreach (var l in g.Links.ToList())

@@ -323,7 +323,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         if (P(ImGuiKey.A)) OpeningShapeSet(OpeningShape.Arch);
         if (P(ImGuiKey.G)) OpeningShapeSet(OpeningShape.Gothic);
         if (P(ImGuiKey.C)) OpeningShapeSet(OpeningShape.Round);
-        if (P(ImGuiKey.S)) OpeningShapeSet(OpeningShape.Tri);
+        if (P(ImGuiKey.S)) OpeningShapeSet(OpeningShape.Segmental);
         if (P(ImGuiKey.Equal) || P(ImGuiKey.KeypadAdd)) OpeningSegments(opRect.Segments + 2);
         if (P(ImGuiKey.Minus) || P(ImGuiKey.KeypadSubtract)) OpeningSegments(opRect.Segments - 2);
     }

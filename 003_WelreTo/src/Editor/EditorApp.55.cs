@@ -380,7 +380,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 			}
 
 			// let the texture drive the emission and light: white vertices, no multiply
-			VertexPaint.Fill(o.Mesh, faces, VertexPaint.Presets[2].Colour);
+			VertexPaint.Fill(o.Mesh, faces, VertexPaint.Presets[2].Col);
 			o.Touch();
 		});
 		// The mesh version is taken again after Touch, so the change made here is already

@@ -218,7 +218,7 @@ namespace WelreTo.Editor
             // Any two vectors perpendicular to n span the ring; their turn about n doesn't matter
             // for a circle.
             Vector3 u = default, v = default;
-            WelreTo.Core.Mesh.Triangulator.Basis(n, ref u, ref v);
+            WelreTo.Core.Mesh.Triangulator.Basis(n, out u, out v);
             var off = n * r * 0.02f;                                   // lifted off the surface so the ring stays visible
             for (int i = 0; i < 40; i++)
             {

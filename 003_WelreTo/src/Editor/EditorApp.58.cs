@@ -55,9 +55,8 @@ public sealed partial class EditorApp
         // Four buttons per row with 2 px gaps: three gaps take 6 px, so at 406 px available each
         // button is 100 px wide.
         float cw = (ImGui.GetContentRegionAvail().X - 6f) / 4f;
-        // The mask flag picks the list: true adds to Filters (the mask), false to ColorFilters;
-        // Init sets the kind's default values before the filter is stored.
-        void bi(string lab, FilterKind k, bool mask) { if (ImGui.Button(lab, new Vector2(cw, 0f))) { var nf = new PaintFilter(k); nf.Init(); (mask ? l.Filters : l.ColorFilters).Add(nf); chg = true; } }
+        // The mask flag picks what the filter runs on: true the mask, false the colour.
+        void bi(string lab, FilterKind k, bool mask) { if (ImGui.Button(lab, new Vector2(cw, 0f))) { var nf = new PaintFilter { Kind = k, OnMask = mask }; l.Filters.Add(nf); chg = true; } }
         bi("Blur", FilterKind.Blur, true); ImGui.SameLine(0f, 2f);
         bi("Sharpen", FilterKind.Sharpen, true); ImGui.SameLine(0f, 2f);
         bi("Levels", FilterKind.Levels, true); ImGui.SameLine(0f, 2f);

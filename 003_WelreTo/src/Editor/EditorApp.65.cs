@@ -245,8 +245,8 @@ public sealed partial class EditorApp : System.IDisposable, IAddonHost
             // corners.
             if (p.Length != 4) continue;
             var outer = p.Select(x => x + n * t).ToArray();     // the slab's other side
-            var a = p.Select(v => mo.AddVert(v)).ToArray();
-            var b = outer.Select(v => mo.AddVert(v)).ToArray();
+            var a = p.Select(v => mo.AddVertex(v)).ToArray();
+            var b = outer.Select(v => mo.AddVertex(v)).ToArray();
             // The centre of all eight corners lets Quad turn every face outward, whatever winding
             // the source face had.
             var cen = (p.Aggregate(Vector3.Zero, (x, y) => x + y)

@@ -554,7 +554,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         if (set.Brush == SculptBrush.Grab)
         {
             var ray = RayAt(hv, Input.Mouse);
-            if (ray.RayPlane(grabPlanePoint, grabPlaneNormal, ref hit))
+            if (ray.RayPlane(grabPlanePoint, grabPlaneNormal, out hit))
             {
                 Matrix4x4.Invert(o.World, out var inv);
                 sculptSession!.DragGrab(Vector3.Transform(hit, inv), set);  // the grab plane lives in world space: back into the mesh's local space

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Num = System.Numerics;
 using WelreTo.Core.Addons;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Gta.Check;
@@ -78,7 +77,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         int with = Scene.Objects.Count(o => o.Folder == PlanFolder);
         Expect(without < with, $"live: switching the skirting boards on / off rebuilds at once ({without} objects without, {with} with)");
 
-        var tile = Scene.AddMaterial("plan_floor_test", new Num.Vector3(0.4f, 0.3f, 0.2f));
+        var tile = Scene.AddMaterial("plan_floor_test", new System.Numerics.Vector3(0.4f, 0.3f, 0.2f));
         int keepFloor = RoomMat[0];
         // Slot 0 of RoomMat is the one this test treats as the floor; the old value is restored
         // afterwards so later tests start from the same materials.
@@ -96,7 +95,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     IEnumerable<object> ExtrudeCubeProjTest()
     {
         Fresh();
-        var box = Prim(CreateKind.Box, Num.Vector3.Zero);
+        var box = Prim(CreateKind.Box, System.Numerics.Vector3.Zero);
         SelectOnly(new[] { box });
         SetLevel(SubObject.Face);
         bool arrowWas = Settings.ExtrudeArrow;
@@ -110,7 +109,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         FrameAll(null);
         yield return Frames(3);
 
-        Expect(ExtrudeHandle(Viewports[ActiveViewport], out var from, out var to, out _, out _), $"extrude arrow shown on the selected face ({Num.Vector2.Distance(from, to):0} px)");
+        Expect(ExtrudeHandle(Viewports[ActiveViewport], out var from, out var to, out _, out _), $"extrude arrow shown on the selected face ({System.Numerics.Vector2.Distance(from, to):0} px)");
         yield return Shot("extrude_arrow");
 
         float topZ = box.Mesh.Bounds().Item2.Z;
@@ -135,7 +134,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         SetLevel(SubObject.Object);
         SelectOnly(new[] { box });
-        var brick = Scene.AddMaterial("test_brick", new Num.Vector3(0.7f, 0.35f, 0.25f));
+        var brick = Scene.AddMaterial("test_brick", new System.Numerics.Vector3(0.7f, 0.35f, 0.25f));
         StartCubeProjection();
         cubeProj.MaterialId = brick.Id;
         cubeProj.SizeU = cubeProj.SizeV = 0.5f;
@@ -155,7 +154,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     }
 
     // a 512 x 512 checker of two colours, saved as a generated texture
-    string TestTexture(string name, Num.Vector3 colorA, Num.Vector3 colorB)
+    string TestTexture(string name, System.Numerics.Vector3 colorA, System.Numerics.Vector3 colorB)
     {
         var image = new RgbaImage(512, 512);
         for (int y = 0; y < 512; y++)
@@ -182,11 +181,11 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         string root = StPath("ingame");
         Directory.CreateDirectory(root);
         Fresh();
-        var checker = Scene.AddMaterial("zz_poly_checker", new Num.Vector3(1f));
-        checker.DiffuseTexture = TestTexture("zz_poly_checker", new Num.Vector3(0.95f, 0.42f, 0.11f), new Num.Vector3(0.12f, 0.71f, 0.64f));
-        var crate = Prim(CreateKind.Box, Num.Vector3.Zero);
+        var checker = Scene.AddMaterial("zz_poly_checker", new System.Numerics.Vector3(1f));
+        checker.DiffuseTexture = TestTexture("zz_poly_checker", new System.Numerics.Vector3(0.95f, 0.42f, 0.11f), new System.Numerics.Vector3(0.12f, 0.71f, 0.64f));
+        var crate = Prim(CreateKind.Box, System.Numerics.Vector3.Zero);
         crate.Name = "zz_poly_crate";
-        crate.Scale = new Num.Vector3(1.5f);
+        crate.Scale = new System.Numerics.Vector3(1.5f);
         // The 1.5 scale is baked into the vertices, so the crate exports at 1.5 m with a scale of
         // one.
         crate.ResetXForm();
@@ -198,7 +197,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         SelectOnly(new[] { crate });
         CollisionFromSelection();
 
-        var bollard = Prim(CreateKind.Cylinder, new Num.Vector3(3f, 0f, 0f));
+        var bollard = Prim(CreateKind.Cylinder, new System.Numerics.Vector3(3f, 0f, 0f));
         bollard.Name = "zz_poly_bollard";
         bollard.Mesh.SetAllMaterial(checker.Id);
         MeshOps.BoxMap(bollard.Mesh, null, 0.5f, null);
@@ -207,8 +206,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         SelectOnly(new[] { bollard });
         // Four instances of the bollard are placed 1.5 m apart along Y, at k x 1.5 for k = 1..4.
         for (int k = 1; k < 5; k++)
-            Scene.AddInstance(bollard, null).Position = bollard.Position + new Num.Vector3(0f, k * 1.5f, 0f);
-        Scene.GtaOrigin = new Num.Vector3(197f, -931f, 29.7f);
+            Scene.AddInstance(bollard, null).Position = bollard.Position + new System.Numerics.Vector3(0f, k * 1.5f, 0f);
+        Scene.GtaOrigin = new System.Numerics.Vector3(197f, -931f, 29.7f);
         Scene.Gta.OutputFolder = root;
         Scene.Gta.ResourceName = "zz_poly_prop";
         StartExport();
@@ -225,10 +224,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         HubOpen = false;
 
         Fresh();
-        var wall = Scene.AddMaterial("zz_poly_wall", new Num.Vector3(1f));
-        wall.DiffuseTexture = TestTexture("zz_poly_wall", new Num.Vector3(0.85f, 0.83f, 0.78f), new Num.Vector3(0.62f, 0.6f, 0.56f));
-        var floor = Scene.AddMaterial("zz_poly_floor", new Num.Vector3(1f));
-        floor.DiffuseTexture = TestTexture("zz_poly_floor", new Num.Vector3(0.35f, 0.3f, 0.26f), new Num.Vector3(0.5f, 0.45f, 0.4f));
+        var wall = Scene.AddMaterial("zz_poly_wall", new System.Numerics.Vector3(1f));
+        wall.DiffuseTexture = TestTexture("zz_poly_wall", new System.Numerics.Vector3(0.85f, 0.83f, 0.78f), new System.Numerics.Vector3(0.62f, 0.6f, 0.56f));
+        var floor = Scene.AddMaterial("zz_poly_floor", new System.Numerics.Vector3(1f));
+        floor.DiffuseTexture = TestTexture("zz_poly_floor", new System.Numerics.Vector3(0.35f, 0.3f, 0.26f), new System.Numerics.Vector3(0.5f, 0.45f, 0.4f));
         Scene.Plan = new RoomPlanData();
         Scene.Plan.Rooms.Add(new PlanRoom { Name = "hall", X0 = 0, Y0 = 0, X1 = 6, Y1 = 4 });
         Scene.Plan.Rooms.Add(new PlanRoom { Name = "office", X0 = 6, Y0 = 0, X1 = 10, Y1 = 4 });
@@ -241,7 +240,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // The slots are set to -1 after the build, so the materials chosen for this interior do
         // not carry over to rooms built later.
         RoomMat[0] = RoomMat[1] = -1;
-        Scene.GtaOrigin = new Num.Vector3(1560f, 3180f, 39.55f);
+        Scene.GtaOrigin = new System.Numerics.Vector3(1560f, 3180f, 39.55f);
         Scene.Gta.OutputFolder = root;
         Scene.Gta.ResourceName = "zz_poly_mlo";
         // The check is run only to note its warnings and errors; Info messages are left out and
@@ -305,9 +304,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         Fresh();
         var mesh = Primitives.Box(4f, 4f, 6f, 1, 1, 1, 0);
         for (int v = 0; v < mesh.Verts.Count; v++)
-            mesh.Verts[v] += new Num.Vector3(300f, 120f, 3f);
-        var far = Scene.Add("far_pivot", mesh, Num.Vector3.Zero, default(GtaObjectType));
-        var near = Scene.Add("near_pivot", Primitives.Box(2f, 2f, 2f, 1, 1, 1, 0), new Num.Vector3(10f, 0f, 1f), default(GtaObjectType));
+            mesh.Verts[v] += new System.Numerics.Vector3(300f, 120f, 3f);
+        var far = Scene.Add("far_pivot", mesh, System.Numerics.Vector3.Zero, default(GtaObjectType));
+        var near = Scene.Add("near_pivot", Primitives.Box(2f, 2f, 2f, 1, 1, 1, 0), new System.Numerics.Vector3(10f, 0f, 1f), default(GtaObjectType));
         SelectOnly(new[] { far });
         Tool = Tool.Move;
         yield return Frames(3);
@@ -316,18 +315,18 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var (min, max) = far.WorldBounds();
         // For a pivot this far out, the gizmo is expected at the centre of the world bounds and
         // not at the object position.
-        Expect(Num.Vector3.Distance(pivot, (min + max) * 0.5f) < 0.01f, $"pivot far from the model: the gizmo is on the model ({pivot.X:0.0}, {pivot.Y:0.0}, {pivot.Z:0.0}), not at its pivot (0, 0, 0)");
+        Expect(System.Numerics.Vector3.Distance(pivot, (min + max) * 0.5f) < 0.01f, $"pivot far from the model: the gizmo is on the model ({pivot.X:0.0}, {pivot.Y:0.0}, {pivot.Z:0.0}), not at its pivot (0, 0, 0)");
 
         SelectOnly(new[] { near });
         yield return Frames(2);
         SelectionPivot(out var nearPivot, out _);
-        Expect(Num.Vector3.Distance(nearPivot, near.Position) < 0.001f, "a normal pivot keeps the gizmo on the pivot");
+        Expect(System.Numerics.Vector3.Distance(nearPivot, near.Position) < 0.001f, "a normal pivot keeps the gizmo on the pivot");
 
         SelectOnly(new[] { far });
-        Do("move", () => { far.Position += new Num.Vector3(1f, 0f, 0f); });
+        Do("move", () => { far.Position += new System.Numerics.Vector3(1f, 0f, 0f); });
         SelectionPivot(out var moved, out _);
         // After the model moves +1 m in X, the gizmo must shift by the same amount.
-        Expect(Num.Vector3.Distance(moved, pivot + new Num.Vector3(1f, 0f, 0f)) < 0.01f, "the gizmo follows the model when it moves");
+        Expect(System.Numerics.Vector3.Distance(moved, pivot + new System.Numerics.Vector3(1f, 0f, 0f)) < 0.01f, "the gizmo follows the model when it moves");
         yield return Frames(2);
     }
 
@@ -353,17 +352,17 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         form.Bounds = new System.Drawing.Rectangle(area.X + 20, area.Y + 20, (int)(area.Width * 0.55f), (int)(area.Height * 0.8f));
         yield return Frames(15);
         OpenAssetBrowser();
-        assetPlace = (new Num.Vector2(explorerW + 60f, 160f), new Num.Vector2(720f, 420f));
+        assetPlace = (new System.Numerics.Vector2(explorerW + 60f, 160f), new System.Numerics.Vector2(720f, 420f));
         yield return Frames(10);
 
         // Synthetic input is switched on so the posted mouse messages drive ImGui; it is switched
         // off again at the end of the test.
         ImGuiBackend.SyntheticInput = true;
         var mainScreen = form.PointToScreen(System.Drawing.Point.Empty);
-        var grab = assetWinPos + new Num.Vector2(120f, 10f);
+        var grab = assetWinPos + new System.Numerics.Vector2(120f, 10f);
         // The target is 120 px past the right edge of the form, keeping the same offset of the
         // grab point from the window corner, so the whole panel ends up outside.
-        var outside = new Num.Vector2(gpu.Width + 120 + (grab.X - assetWinPos.X), grab.Y + 40f);
+        var outside = new System.Numerics.Vector2(gpu.Width + 120 + (grab.X - assetWinPos.X), grab.Y + 40f);
         PostMouse(WmMouseMove, grab, 0);
         yield return Frames(2);
         PostMouse(WmLButtonDown, grab, 1);
@@ -372,7 +371,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // not a single jump.
         for (int step = 1; step <= 15; step++)
         {
-            PostMouse(WmMouseMove, Num.Vector2.Lerp(grab, outside, step / 15f), 1);
+            PostMouse(WmMouseMove, System.Numerics.Vector2.Lerp(grab, outside, step / 15f), 1);
             yield return Frames(2);
         }
         yield return Frames(6);
@@ -415,15 +414,15 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         yield return Frames(4);
         Expect(assetsOpen, "the browser is still open out there");
 
-        var back = new Num.Vector2(explorerW + 200f, 200f);
-        var grab2 = assetWinPos + new Num.Vector2(120f, 10f);
+        var back = new System.Numerics.Vector2(explorerW + 200f, 200f);
+        var grab2 = assetWinPos + new System.Numerics.Vector2(120f, 10f);
         PostMouse(WmMouseMove, grab2, 0);
         yield return Frames(2);
         PostMouse(WmLButtonDown, grab2, 1);
         yield return Frames(2);
         for (int step = 1; step <= 15; step++)
         {
-            PostMouse(WmMouseMove, Num.Vector2.Lerp(grab2, back, step / 15f), 1);
+            PostMouse(WmMouseMove, System.Numerics.Vector2.Lerp(grab2, back, step / 15f), 1);
             yield return Frames(2);
         }
         PostMouse(WmLButtonUp, back, 0);

@@ -17,7 +17,7 @@ namespace WelreTo.Editor
     {
         // -- sub-object API (Detach / Connect / Material / Extrude / Bevel / Inset)
 
-        public void DetachFaces(bool asClone)
+        public void DetachFaces(bool asClone = false)
         {
             var o = Current; if (o == null) return;
             var detach = DetachSet(o);

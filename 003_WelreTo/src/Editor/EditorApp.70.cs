@@ -218,7 +218,7 @@ public sealed partial class EditorApp : IDisposable
         var o = Current;
         // An open modifier edit is saved and closed before the scene is replaced, so its state is
         // not carried into the next test.
-        if (o?.ModEdit != null) EndModifierEdit(o, save: true);   // the self test cleared the history right before
+        if (o?.ModEdit != null) EndModifierEdit(o, true);   // the self test cleared the history right before
         if (PlayOn) { Note("Play was on, started by: " + playStartedBy); StopPlay(); }
         if (MapMode) SetMapMode(false);
         if (Settings.Mode != UiMode.Blender) SetMode(UiMode.Blender);   // Modeling re-parents the panels

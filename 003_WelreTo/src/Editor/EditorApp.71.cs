@@ -96,7 +96,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             // needing the game folder; a missing variable counts as an empty string, so they stay
             // out of a normal run.
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("STREAM TEX DIAG"))
-                T("STREAM TEX DIAG: the textures of a stream folder", StreamTexDiag);
+                T("STREAM TEX DIAG: the textures of a stream folder", () => StreamTexDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("OPEN TEX"))
                 T("OPEN TEX: textures of a game map opened for editing", () => OpenMapTexDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("CHARACTERS"))
@@ -417,16 +417,16 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             ImGuiBackend.SyntheticInput = false;
             yield return Frames(2);
         }
+    }
 
-        string MeshOpsHits(Viewport vp, SceneObject o, Vector2 local)
-        {
-            Ray ray = vp.Camera.ScreenRay(local.X, local.Y, vp.W, vp.H);
-            PickHit? front = Picking.PickFace(o, ref ray, false);
-            // The first pick hits both sides of faces and the second only the drawn side; putting
-            // the two face numbers and depths together shows why a click picks one face and not
-            // the other.
-            PickHit? over = Picking.PickFace(o, ref ray, false, true);
-            return $"hit both sides f{front?.Face} d{(front != null ? ViewDepth(vp, front.Value.Point) : float.NaN):0.000}, drawn side f{over?.Face} d{(over != null ? ViewDepth(vp, over.Value.Point) : float.NaN):0.000}";
-        }
+    string MeshOpsHits(Viewport vp, SceneObject o, Vector2 local)
+    {
+        Ray ray = vp.Camera.ScreenRay(local.X, local.Y, vp.W, vp.H);
+        PickHit? front = Picking.PickFace(o, ref ray, false);
+        // The first pick hits both sides of faces and the second only the drawn side; putting
+        // the two face numbers and depths together shows why a click picks one face and not
+        // the other.
+        PickHit? over = Picking.PickFace(o, ref ray, false, true);
+        return $"hit both sides f{front?.Face} d{(front != null ? ViewDepth(vp, front.Value.Point) : float.NaN):0.000}, drawn side f{over?.Face} d{(over != null ? ViewDepth(vp, over.Value.Point) : float.NaN):0.000}";
     }
 }

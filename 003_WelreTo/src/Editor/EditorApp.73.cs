@@ -90,7 +90,7 @@ public sealed partial class EditorApp
 
 	private IEnumerable<object> SkipRecovery() { recoveryOpen = false; yield return Frames(5); }
 
-	private void PostMouse(int msg, Vector2 p, int buttons)
+	private void PostMouse(int msg, Vector2 p, int buttons = 0)
 	{
 		// The ImGui backend is handed the same position first, so the posted click lands where
 		// ImGui thinks the mouse is.
@@ -241,10 +241,10 @@ public sealed partial class EditorApp
 		var portals = Scene.Objects.Count(o => o.GtaType == GtaObjectType.MloPortal);
 		Expect(rooms > 0, $"{Path.GetFileName(ytyp)}: {rooms} rooms, {portals} portals, {Scene.Objects.Count} objects");
 		Note(string.Join(" | ", importReport.Take(3)));
-		Note("rooms " + Bounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.MloRoom))
-			+ "  portals " + Bounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.MloPortal)));
-		Note("meshes " + Bounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.Drawable))
-			+ "  collision " + Bounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.Collision)));
+		Note("rooms " + DescribeBounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.MloRoom))
+			+ "  portals " + DescribeBounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.MloPortal)));
+		Note("meshes " + DescribeBounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.Drawable))
+			+ "  collision " + DescribeBounds(Scene.Objects.Where(o => o.GtaType == GtaObjectType.Collision)));
 		// Models can only come from the game files when a game install is loaded.
 		if (game != null) Expect(importReport.Any(l => l.Contains("taken from the game files")), "models extracted from the game");
 		FrameAll();

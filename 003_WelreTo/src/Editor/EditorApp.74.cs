@@ -194,10 +194,10 @@ public sealed partial class EditorApp
         Expect(!paintPick && Vector3.Distance(brush.ColorValue, ts.CColor[q]) < 0.05f, "eyedropper picks the colour under the click");
 
         // each new mask source gives a usable, non-degenerate mask
-        foreach (var src in new[] { MaskGen.Perlin, MaskGen.Cells5, MaskGen.Voronoi })
+        foreach (var src in new[] { MaskGen.Perlin, MaskGen.Cells, MaskGen.Voronoi })
         {
             var l = new PaintLayer { Name = src.ToString(), Kind = LayerKind.Paint, Mask = src, MaskNoiseScale = 4f, Seed = 3 };
-            var cov = ts.MaskOf(l).Average();
+            var cov = ts.ComputeLayerMask(l).Average();
             // The mean mask value must be strictly between 0.005 and 0.95, so a mask that is all
             // off or all on fails.
             Expect(cov > 0.005f && cov < 0.95f, $"{src} mask covers part of the model ({cov:0.000})");
@@ -209,7 +209,7 @@ public sealed partial class EditorApp
         // the other filters get Black 0.1.
         foreach (var k in (FilterKind[])[FilterKind.DirBlur, FilterKind.HighPass, FilterKind.Outline, FilterKind.MaskClamp, FilterKind.Threshold])
             fl.Filters.Add(new PaintFilter { Kind = k, Radius = 4f, Black = k == FilterKind.Threshold ? 0.5f : 0.1f, White = 0.9f, Angle = 30f });
-        var m = ts.MaskOf(fl);
+        var m = ts.ComputeLayerMask(fl);
         // At least one 1 is required, so a mask of all zeros cannot pass.
         Expect(m.All(v => v is 0f or 1f) && m.Any(v => v == 1f), "directional blur, highpass, outline, clamp and threshold run (threshold leaves 0 / 1)");
 

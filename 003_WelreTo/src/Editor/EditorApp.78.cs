@@ -21,7 +21,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             var wall = Prim(CreateKind.Box, Vector3.Zero); wall.Name = "node_wall";
             Do("wall", () => { wall.Mesh = Primitives.Box(3.0f, 0.3f, 2.4f); wall.Touch(); });
             SelectOnly(wall); DoMesh("Smart UV Project",
-                (oo, mm, s2) => UvUnwrap.SmartProject(mm, angleLimit: 66f));
+                (oo, mm, s2) => UvUnwrap.SmartProject(mm, angleLimitDeg: 66f));
             // The mesh operation may replace the object in the scene, so it is fetched again by id
             // before painting.
             wall = Scene.Find(wall.Id)!;
@@ -65,7 +65,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var wall = Prim(CreateKind.Box, Vector3.Zero); wall.Name = "drip_wall";
         Do("wall", () => { wall.Mesh = Primitives.Box(3.0f, 0.3f, 2.4f); wall.Touch(); });
         SelectOnly(wall); DoMesh("Smart UV Project",
-            (oo, mm, s2) => UvUnwrap.SmartProject(mm, angleLimit: 66f));
+            (oo, mm, s2) => UvUnwrap.SmartProject(mm, angleLimitDeg: 66f));
         wall = Scene.Find(wall.Id)!;
         paintRes = 1024; StartPaint(wall);
         yield return Frames(4);

@@ -405,7 +405,7 @@ public sealed partial class EditorApp : IAddonHost
             if (oCom && xfObjects.ContainsKey(o.Id) && !selectionOnly) continue;
             if (Level != SubObject.Object && o == objG && oCom && !selectionOnly) continue;
             var b2 = o.FastWorldBounds();
-            if (!Picking.RayBox(ref ray, b2.Min, b2.Max, ref boxT)) continue;
+            if (!Picking.RayBox(ref ray, b2.Min, b2.Max, out boxT)) continue;
             if (Picking.PickFace(o, ref ray, false, false) is { } oh && oh.Distance < occl) occl = oh.Distance;
         }
         // Tolerance is 1% of the hit distance with a 2 cm floor, so points on the occluding
@@ -422,7 +422,7 @@ public sealed partial class EditorApp : IAddonHost
             var b = o.FastWorldBounds();
             // The box is padded by 0.5 so vertices and edges just outside the mesh bounds along
             // the ray can still snap.
-            if (!Picking.RayBox(ref ray, b.Min - new Vector3(0.5f), b.Max + new Vector3(0.5f), ref boxT)) continue;
+            if (!Picking.RayBox(ref ray, b.Min - new Vector3(0.5f), b.Max + new Vector3(0.5f), out boxT)) continue;
             var w = o.World;
             var m = o.Mesh;
             Vector2[]? scr = null; bool[]? ok = null;

@@ -34,7 +34,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     public readonly ApiServer Api = new();
 
     /// <summary>Queued screenshots, (target, azimuth, elevation, distance, outputFolder).</summary>
-    private readonly Queue<(Vector3 Target, float Az, float El, float Dist, string Folder)> shotQueue = new();
+    private readonly Queue<(Vector3 target, float dist, float yaw, float pitch, string path)> shotQueue = new();
 
     private string assetSearch = "";
     private float assetCell = 112f;
@@ -43,13 +43,13 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// Thumbnails still wanted, keyed by asset; the int travels with the item into thumbJobs.
     /// thumbDone stops a finished key from being queued again.
     /// </summary>
-    private readonly Dictionary<string, (AssetItem, int)> thumbWant = new();
+    private readonly Dictionary<string, (AssetItem a, int frame)> thumbWant = new();
     private readonly HashSet<string> thumbDone = new();
     /// <summary>
     /// Thumbnail scene loads in flight, each paired with the asset and the int carried over from
     /// thumbWant.
     /// </summary>
-    private readonly List<(Task<Scene>, AssetItem, int)> thumbJobs = new();
+    private readonly List<(Task<Scene> task, AssetItem item, int frame)> thumbJobs = new();
     /// <summary>
     /// Time of the last autosave; -1 means no autosave has happened yet.
     /// </summary>
@@ -65,7 +65,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Pairs recorded by the last clone operation, kept until the next clone replaces them.
     /// </summary>
-    private readonly List<(int, int)> lastCloneMap = new();
+    private readonly List<(int orig, int dupe)> lastCloneMap = new();
     /// <summary>
     /// Recorded grow steps, each holding the sub-object level and the selection before and after,
     /// so a step can be reversed.
@@ -163,7 +163,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Edge lists for evaluated meshes, rebuilt when the stored generation no longer matches.
     /// </summary>
-    private readonly Dictionary<int, (int Gen, EdgeKey[] Edges)> evalEdgeCache = new();
+    private readonly Dictionary<int, (int ver, EdgeKey[] edges)> evalEdgeCache = new();
     /// <summary>Collected selection-outline items, reused each frame.</summary>
     private readonly List<OutlineRenderer.Item> outlineItems = new();
     /// <summary>Selection-outline width in pixels.</summary>
@@ -389,7 +389,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Cached car-spot draw data, rebuilt on a timer.
     /// </summary>
-    private List<(uint Colour, int Size, Vector3 P, float R, float G, float B, uint GenColor)> carSpotLayer = new();
+    private CarSpotList carSpotLayer = new();
     private double carSpotLayerTime = -10;
     /// <summary>
     /// Starts at -1, which forces the first recount.
@@ -842,7 +842,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// <summary>
     /// Mesh bounds cached for the plan view.
     /// </summary>
-    private readonly Dictionary<PolyMesh, (Vector3, Vector3)> planMeshBounds = new();
+    private readonly Dictionary<PolyMesh, (Vector3 min, Vector3 max)> planMeshBounds = new();
     public bool FinishSkirting = true;
     public bool FinishFloorDirt = true;
     public bool FinishCeilingDirt = true;
@@ -990,7 +990,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// Tutorial state.
     /// </summary>
     private readonly HashSet<string> tutHeld = new();
-    private readonly Dictionary<string, (Vector2, Vector2)> tutRects = new();
+    private readonly Dictionary<string, (Vector2 Min, Vector2 Max)> tutRects = new();
     /// <summary>
     /// Rename target; -1 means none.
     /// </summary>
@@ -1019,7 +1019,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     /// </summary>
     private int uvMode = 3;
     private readonly HashSet<long> uvCorn = new();
-    private (int, int, int) uvHot = (-1, -1, -1);
+    private (int kind, int fi, int c) uvHot = (-1, -1, -1);
     /// <summary>
     /// UV view pan and zoom.
     /// </summary>

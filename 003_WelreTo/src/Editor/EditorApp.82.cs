@@ -317,7 +317,7 @@ public sealed partial class EditorApp : System.IDisposable, WelreTo.Core.Addons.
         for (int i = 1; ; i++) { string n = $"{prefix}_{i:000}"; if (!Scene!.Objects.Any(o => o.Name == n)) return n; }
     }
     /// <summary>Add a mesh as its own scene object, placed at the source's transform; a door source makes it a door leaf.</summary>
-    SceneObject AddToolObject(string name, PolyMesh mesh, SceneObject? like, GtaMaterial mat, bool decal)
+    SceneObject AddToolObject(string name, PolyMesh mesh, SceneObject? like, GtaMaterial mat, bool decal = false)
     {
         mesh.SetAllMaterial(mat.Id);
         // Without a source object, the new object sits at the origin with default rotation and

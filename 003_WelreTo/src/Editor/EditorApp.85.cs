@@ -277,7 +277,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         _ = Task.Run(async () =>
         {
             using var tripo = NewTripoClient();
-            await tripo.RunAsync(o, job);
+            await TripoPipeline.Generate(tripo, job, o, TripoFolder);
         });
     }
 
@@ -297,7 +297,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         _ = Task.Run(async () =>
         {
             using var tripo = NewTripoClient();
-            await tripo.RunPostAsync(route, body, job);
+            await TripoPipeline.PostProcess(tripo, job, route, body, TripoFolder);
         });
         // The title is changed after the background task starts, and only the UI thread reads it.
         // PumpTripoJobs uses the final title when it names the imported object.
@@ -362,7 +362,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     /// ≈ 0.156.
     /// </summary>
     static float Ease(float t) => t * t * (3 - 2 * t);
-    System.Collections.Generic.IEnumerable<object> StartFilm(string name, int steps)
+    System.Collections.Generic.IEnumerable<object> StartFilm(string name, int steps = 0)
     {   // Esc: drop a pick still in progress, back to the plain scene
         // The selection is saved before the Esc key and the empty-space click, because both of
         // these clear it.

@@ -419,8 +419,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // This is computed but not read anywhere in this method.
         float reach = radius + 30f;
         float radSq = radius * radius;          // per-candidate distance compared squared
-        var objs = Scene.Objects.Where(o => o.Visible).ToList();
+        var objs = Scene.Objects.Where(o => !o.Hidden).ToList();
         var spots = new List<Vector3>();
+        // Height of what a ray straight down at (x, y) meets first, null on a miss or a road.
+        float? GroundAt(float x, float y) => new SpotProbe { centre = centre, reach = reach, objs = objs }.GroundHeight(x, y);
         // Spots 8m apart, within the radius.
         for (float dx = -radius; dx <= radius; dx += 8f)
             for (float dy = -radius; dy <= radius; dy += 8f)

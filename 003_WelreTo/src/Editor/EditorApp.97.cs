@@ -375,7 +375,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             var hit = UvHit(m, io.MousePos, UvToScreen);
             uvLastMouse = io.MousePos; uvDragStart = io.MousePos;
             bool shift = io.KeyShift, ctrl = io.KeyCtrl;
-            if (hit.fi >= 0)
+            if (hit.face >= 0)
             {
                 var (cidx, fids) = PickOf(m, hit);
                 // A drag only keeps the selection when the thing it picked was already selected. Dragging on an

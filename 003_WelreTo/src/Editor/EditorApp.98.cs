@@ -228,8 +228,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         // An edge or corner hit picks every face corner on the same vertex, so shared corners move
         // together and the UVs stay welded.
         var vf = UvVertexFaces(o, m);
-        // FaceCornerFor finds which corner of face g sits on the vertex of corner c of face f.
-        void add(int f, int c) { foreach (int g in vf[m.Faces[f].V[c]]) corners.Add(CK(g, GtaDff.FaceCornerFor(m.Faces[f], g, c))); }
+        // The corner of face g that sits on the vertex of corner c of face f.
+        void add(int f, int c) { foreach (int g in vf[m.Faces[f].V[c]]) corners.Add(CK(g, Array.IndexOf(m.Faces[g].V, m.Faces[f].V[c]))); }
         add(hit.face, hit.c);
         if (hit.kind == 1) add(hit.face, (hit.c + 1) % m.Faces[hit.face].V.Length);
         // Distinct drops corners reached twice, for example the shared vertex of two corners on

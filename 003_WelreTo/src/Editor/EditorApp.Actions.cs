@@ -32,7 +32,7 @@ public sealed partial class EditorApp
         if (!EnsurePython()) { r.Error = pyError; return r; }
         // Recorded before Python runs so the scene state before the add-on is restorable even if
         // the run throws.
-        Undo.Record(index < pyMenu.Count ? pyMenu[index] : "Add-on", Scene, addonOp: true);
+        Undo.Record(index < pyMenu.Count ? pyMenu[index] : "Add-on", Scene, anyObject: true);
         // The stamp taken right after recording marks where this run's undo entries begin;
         // everything newer is folded away below.
         long stamp = Undo.LastStamp;
@@ -203,10 +203,10 @@ public sealed partial class EditorApp
         // item was picked.
         var cam = Viewports[ActiveViewport].Camera;
         if (ImGui.MenuItem("Project From View"))
-            DoUv("Project From View", (o, m, f) => UvProject.ViewProject(m, f, cam));
+            DoUv("Project From View", (o, m, f) => UvProject.FromView(m, f, cam.Right, cam.CamUp, false));
         Theme.Tip("Flat projection along the camera, 1 UV unit = 1 m");
         if (ImGui.MenuItem("Project From View (Bounds)"))
-            DoUv("Project From View (Bounds)", (o, m, f) => UvProject.ViewProject(m, f, cam, fit: true));
+            DoUv("Project From View (Bounds)", (o, m, f) => UvProject.FromView(m, f, cam.Right, cam.CamUp, bounds: true));
         Theme.Tip("Flat projection along the camera, fitted to 0..1");
         ImGui.Separator();
         if (ImGui.MenuItem("Pack Islands"))
@@ -261,7 +261,7 @@ public sealed partial class EditorApp
             {
                 string done = GtaExporter.ExportModelFile(Scene, objs, d.FileName,
                     path => LoadImageRgba(path),
-                    extraFolders: renderer.Textures.SearchFolders.ToList(),
+                    textureFolders: renderer.Textures.SearchFolders.ToList(),
                     markYdd: true);
                 SetStatus("Exported " + done);
             }

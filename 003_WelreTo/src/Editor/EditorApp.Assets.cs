@@ -323,7 +323,7 @@ public sealed partial class EditorApp
         {
             var hit = Picking.PickObject(Scene, ref ray, null);
             if (hit.HasValue) at = hit.Value.Point; // snapped onto what is under the cursor
-            else if (!Picking.RayGround(ref ray, 0, ref at)) return;
+            else if (!Picking.RayGround(ref ray, 0, out at)) return;
         }
         PlaceAsset(a, at);
     }

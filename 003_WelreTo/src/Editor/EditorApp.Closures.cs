@@ -328,9 +328,9 @@ public sealed partial class EditorApp
         public WelreTo.Core.Anim.SceneAnim a;
         public float fx0, fx1, rowH, rulerH, span;
         public Vector2 m, p0;
-        public List<SceneObject> rows;
+        public List<(string Label, int Id)> rows;
     }
-    private partial struct UvKeyScope { public SceneObject o; public float t; }
+    private partial struct UvKeyScope { public SceneObject o; public WelreTo.Core.Anim.AnimTrack t; }
     private partial struct ViewportScope { public Viewport vp; }
     private partial struct UvTestScope { public string tex; }
     private partial struct SkyDirScope { public Camera cam; public Vector3 ctr; public Viewport vp; }

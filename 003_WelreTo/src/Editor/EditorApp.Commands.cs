@@ -89,7 +89,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             new("Hide Selected",    "Object", HideSelection, null, () => K("H", "Ctrl+H", null)),
             new("Hide Unselected",  "Object", HideUnselected, null, () => "Shift+H"),
             new("Reveal Hidden",    "Object", UnhideAll, null, () => "Alt+H"),
-            new("Local View (isolate)", "View", () => IsolateSelection(silent: false), null, () => K("Numpad /", "Shift+I", null)),
+            new("Local View (isolate)", "View", () => IsolateSelection(false), null, () => K("Numpad /", "Shift+I", null)),
             new("Scan: copy the block-out prompt for AI (MCP)", "Object", CopySplatBlockoutPrompt, () => Scene.Objects.Any(IsSplat)),
             new("Apply Rotation & Scale", "Object", ResetXForm, HasObj, () => K("Ctrl+A", "")),
             new("Origin to Geometry",     "Object", CenterPivot,  HasObj),
@@ -111,7 +111,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             new("Flip Normals",   "Mesh", FlipFaces, HasObj),
             new("Recalculate Normals Outside", "Mesh", () => RecalcNormals(false), HasObj, () => K("Shift+N", "")),
             new("Recalculate Normals Inside",  "Mesh", () => RecalcNormals(true),  HasObj, () => K("Ctrl+Shift+N", "")),
-            new("Separate Selection", "Mesh", () => DetachFaces(clone: false), Edit, () => K("P", "")),
+            new("Separate Selection", "Mesh", () => DetachFaces(asClone: false), Edit, () => K("P", "")),
             new("Connect",        "Mesh", ConnectEdges, Edit),
             new("Dissolve",       "Mesh", MaxRemove, Edit, () => K("Ctrl+X", "Ctrl+Del", null)),
             new("Merge by Distance", "Mesh", () => Weld(weldT), HasObj),
@@ -157,10 +157,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             new("Add GTA light (spot)",  "GTA", () => AddLight(GtaLightKind.Spot)),
 
             // Export, using the remembered settings.
-            new("Export Selected as GTA .ydr", "File", () => QuickExport(".ydr", scene: false), () => Selected.Count > 0),
-            new("Export Selected as GTA .yft (physical)", "File", () => QuickExport(".yft", scene: false), () => Selected.Count > 0),
-            new("Export Selected as .glb", "File", () => QuickExport(".glb", scene: false), () => Selected.Count > 0),
-            new("Export Scene as .glb","File", () => QuickExport(".glb", scene: true)),
+            new("Export Selected as GTA .ydr", "File", () => QuickExport(".ydr", all: false), () => Selected.Count > 0),
+            new("Export Selected as GTA .yft (physical)", "File", () => QuickExport(".yft", all: false), () => Selected.Count > 0),
+            new("Export Selected as .glb", "File", () => QuickExport(".glb", all: false), () => Selected.Count > 0),
+            new("Export Scene as .glb","File", () => QuickExport(".glb", all: true)),
 
             // UV.
             new("Cube Projection (box map)", "UV", () => BoxMap(boxTile, boxMapWorld), HasObj),

@@ -16,6 +16,12 @@ public sealed class CreateParams
     public float WallThickness = 0.2f;
     public float DoorWidth = 1f, DoorHeight = 2.1f;
     public float StairWidth = 1.2f, StairRise = 0.18f, StairRun = 0.28f;
+    /// <summary>A panel's size along X, Y and Z when not zero (it wins over Width, Length and Height).</summary>
+    public Vector3 Scale;
+    /// <summary>A shelf panel's sticks: along it, and on its top and bottom edges.</summary>
+    public int NumSticks, BillyTopSticks, BillyBottomSticks;
+    /// <summary>The panel stands on z = 0 instead of being centred on it.</summary>
+    public bool BaseAtZero;
 }
 
 public sealed partial class EditorApp
@@ -35,7 +41,7 @@ public sealed partial class EditorApp
             CreateKind.Tube => (Tube(p, mat), "Tube", GtaObjectType.Drawable),
             CreateKind.Plane => (Primitives.Plane(p.Width, p.Length, p.WSegs, p.LSegs, mat), "Plane", GtaObjectType.Drawable),
             CreateKind.Tufted => (Tufted(p, mat), "Tufted Cushion", GtaObjectType.Drawable),
-            CreateKind.Hpanel => (Primitives.Box(p.Width, 0.05f, p.Height, p.WSegs, 1, p.HSegs, mat), "Panel", GtaObjectType.Drawable),
+            CreateKind.Hpanel => (Panel(p, mat), "Panel", GtaObjectType.Drawable),
             CreateKind.Room => (Primitives.Room(p.RoomWidth, p.RoomLength, p.RoomHeight, mat), "Room", GtaObjectType.MloRoom),
             CreateKind.Wall => (Primitives.Box(p.Width, p.WallThickness, p.RoomHeight, p.WSegs, 1, p.HSegs, mat), "Wall", GtaObjectType.Drawable),
             CreateKind.Stairs => (Stairs(p, mat), "Stairs", GtaObjectType.Drawable),
@@ -70,6 +76,30 @@ public sealed partial class EditorApp
             float u = v.X / p.Width * 4f, w = v.Y / p.Length * 4f;
             float dip = MathF.Pow(MathF.Abs(MathF.Cos(u * MathF.PI)) * MathF.Abs(MathF.Cos(w * MathF.PI)), 8f);
             m.Verts[i] = v - new Vector3(0, 0, dip * p.Height * 0.06f);
+        }
+        return m;
+    }
+
+    /// <summary>A flat panel of <see cref="CreateParams.Scale"/> (or the width, a 5 cm thickness and
+    /// the height), with its sticks as thin boxes along it, standing on z = 0 when asked.</summary>
+    private static PolyMesh Panel(CreateParams p, int mat)
+    {
+        var size = p.Scale != Vector3.Zero ? p.Scale : new Vector3(p.Width, 0.05f, p.Height);
+        var parts = new List<PolyMesh> { Primitives.Box(size.X, size.Y, size.Z, p.WSegs, 1, p.HSegs, mat) };
+        int sticks = p.NumSticks + p.BillyTopSticks + p.BillyBottomSticks;
+        for (int i = 0; i < sticks; i++)
+        {
+            var s = Primitives.Box(0.02f, size.Y * 1.2f, 0.02f, 1, 1, 1, mat);
+            float x = -size.X * 0.5f + size.X * (i + 1) / (sticks + 1);
+            float z = i < p.NumSticks ? 0f : i < p.NumSticks + p.BillyTopSticks ? size.Z * 0.5f : -size.Z * 0.5f;
+            for (int v = 0; v < s.Verts.Count; v++) s.Verts[v] += new Vector3(x, 0, z);
+            parts.Add(s);
+        }
+        var m = Joined(parts);
+        if (p.BaseAtZero)
+        {
+            float lo = m.Verts.Min(v => v.Z);
+            for (int v = 0; v < m.Verts.Count; v++) m.Verts[v] -= new Vector3(0, 0, lo);
         }
         return m;
     }

@@ -1,5 +1,9 @@
 using System.Numerics;
+using ImGuiNET;
+using WelreTo.Core.Gta;
+using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
+using WelreTo.UI;
 
 namespace WelreTo.Editor;
 
@@ -24,5 +28,212 @@ public sealed partial class EditorApp
         Dirty = false;
         NewScene();
         return Prim(CreateKind.Box, Vector3.Zero);
+    }
+
+    /// <summary>A middle-button drag from <paramref name="at"/> by <paramref name="by"/> over
+    /// <paramref name="frames"/> frames; the milliseconds per frame go into <paramref name="times"/>.</summary>
+    private IEnumerable<object> MiddleDrag(Vector2 at, Vector2 by, int frames, List<double> times) =>
+        new zk { owner = this }.DragBy(at, by, frames, times);
+
+    /// <summary>Splits every face of the object six times over (a box becomes about 25 000 quads),
+    /// for the tests that need a heavy scene.</summary>
+    private static void MakeHeavy(SceneObject o)
+    {
+        for (int i = 0; i < 6; i++) MeshOps.Tessellate(o.Mesh, null);
+        o.Touch();
+    }
+
+    /// <summary>Applies one edit of the light panel to the selected lights.</summary>
+    private void Hue(Action change)
+    {
+        change();
+        Dirty = true;
+    }
+
+    /// <summary>Queues for loading every map of the game whose entities reach within
+    /// <paramref name="radius"/> metres of <paramref name="spot"/> and that is not open yet.</summary>
+    private void LoadAreaAt(Vector3 spot, float radius)
+    {
+        if (world == null) return;
+        foreach (var y in world.Near(spot, radius))
+            if (!mapDocs.ContainsKey(y.Name) && !mapLoadQueue.Contains(y)) mapLoadQueue.Enqueue(y);
+    }
+
+    // The terrain paint film's waits and strokes, by the scope that holds them.
+    private bool GameLoadFinished() => new TerrainPaintScope { owner = this }.GameReady();
+
+    private bool ImportFinished() => new TerrainPaintScope { owner = this }.ImportsDone();
+
+    private string LayerName(GtaMaterial tm, int i) => new TerrainPaintScope { owner = this, tm = tm }.LayerName(i);
+
+    /// <summary>Screen points of the selected ground under fractions of the box mn..mx, in the
+    /// active view; points off the ground or near the view's edge are left out.</summary>
+    private List<Vector2> GroundPath(Vector3 mn, Vector3 mx, (float fx, float fy)[] pts) =>
+        new TerrainPaintScope { owner = this, mn = mn, mx = mx, ground = Current, vp = Viewports[ActiveViewport] }.ScreenPoints(pts);
+
+    // ---- knife and loop cut: the end of the line, the header and the option panels ----
+
+    /// <summary>Where the knife line ends now: the mouse, turned onto the nearest step of the
+    /// angle snap (1-4 keys; Shift alone gives 45 degree steps) around the first point.</summary>
+    private Vector2 KnifeEnd()
+    {
+        var m = Input.Mouse;
+        if (!knifeA.HasValue) return m;
+        var a = new Vector2(knifeA.Value.X, knifeA.Value.Y);
+        int step = knifeSnap > 0 ? knifeSnap : Input.Shift ? 45 : 0;
+        var d = m - a;
+        if (step == 0 || d.LengthSquared() < 1e-4f) return m;
+        float s = step * MathF.PI / 180f;
+        float ang = MathF.Round(MathF.Atan2(d.Y, d.X) / s) * s;
+        var dir = new Vector2(MathF.Cos(ang), MathF.Sin(ang));
+        return a + dir * Vector2.Dot(d, dir);
+    }
+
+    /// <summary>The knife's line at the top of the view, with its current options.</summary>
+    private void KnifeHeader() =>
+        modal.Header = $"Knife: click two points · snap {(knifeSnap == 0 ? "off" : knifeSnap + "°")} (1-4) · "
+                     + $"{(knifeVisibleOnly ? "visible faces only" : "through the mesh")} (V) · {(knifeWorld ? "world axes" : "view")} (A) · Esc to end";
+
+    /// <summary>The knife's options beside the view while the knife is on.</summary>
+    private void KnifePanel()
+    {
+        if (modal.Kind != ModalKind.Knife) return;
+        var vp = Viewports[ActiveViewport];
+        ImGui.SetNextWindowPos(new Vector2(vp.X + vp.W - 240f, vp.Y + 70f), ImGuiCond.Always);
+        ImGui.SetNextWindowBgAlpha(0.92f);
+        ImGui.Begin("##knifepanel", ImGuiWindowFlags.AlwaysAutoResize | ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoTitleBar
+            | ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoScrollbar | ImGuiWindowFlags.NoFocusOnAppearing);
+        Ui.Heading("Knife");
+        bool changed = false;
+        ImGui.TextUnformatted("Angle snap");
+        foreach (int a in new[] { 0, 15, 45, 90 })
+        {
+            ImGui.SameLine();
+            if (ImGui.RadioButton(a == 0 ? "off" : a + "°", knifeSnap == a)) { knifeSnap = a; changed = true; }
+        }
+        changed |= ImGui.Checkbox("Visible faces only (V)", ref knifeVisibleOnly);
+        changed |= ImGui.Checkbox("World axes (A)", ref knifeWorld);
+        if (changed) KnifeHeader();
+        ImGui.End();
+    }
+
+    /// <summary>The loop cut's options beside the view while the tool is on.</summary>
+    private void LoopCutPanel()
+    {
+        if (modal.Kind != ModalKind.LoopCut) return;
+        var vp = Viewports[ActiveViewport];
+        ImGui.SetNextWindowPos(new Vector2(vp.X + vp.W - 240f, vp.Y + 70f), ImGuiCond.Always);
+        ImGui.SetNextWindowBgAlpha(0.92f);
+        ImGui.Begin("##loopcutpanel", ImGuiWindowFlags.AlwaysAutoResize | ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoTitleBar
+            | ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoScrollbar | ImGuiWindowFlags.NoFocusOnAppearing);
+        Ui.Heading("Loop Cut");
+        ImGui.SetNextItemWidth(160);
+        ImGui.SliderInt("Cuts (wheel)", ref loopCuts, 1, 32);
+        ImGui.Checkbox("Across (Tab)", ref loopCross);
+        ImGui.End();
+    }
+
+    /// <summary>Where a screen point meets the ground (z = 0), or the plane through the view's
+    /// target facing the eye; snapped to the grid when snapping is on.</summary>
+    private bool GridPoint(Viewport vp, Vector2 screen, out Vector3 p)
+    {
+        var ray = RayAt(vp, screen);
+        if (!Picking.RayGround(in ray, 0f, out p) && !Picking.RayPlane(in ray, vp.Camera.Target, -vp.Camera.Forward, out p))
+            return false;
+        if (Snap) p = new Vector3(SnapValue(p.X, GridStep), SnapValue(p.Y, GridStep), SnapValue(p.Z, GridStep));
+        return true;
+    }
+
+    /// <summary>Turns the camera a step round its target, one step a frame (for the timings).</summary>
+    private static void OrbitCamera(Camera cam, int i) => cam.Orbit(6f, 0f);
+
+    /// <summary>Keys one UV channel of an object at the current frame.</summary>
+    private void KeyUv(SceneObject o, string ch, float v)
+    {
+        Scene.Anim.Track(o.Id, true)!.Curve(ch, true)!.SetKey(CurrentFrame, v);
+        Dirty = true;
+    }
+
+    /// <summary>Keys the selected objects at the current frame, on the channels the name lists
+    /// ("Loc", "Rot", "Scale", or together as "LocRotScale"), as one undo step.</summary>
+    private void InsertKeyframe(string what)
+    {
+        var objs = SelObjects().ToList();
+        if (objs.Count == 0) { SetStatus("Select an object to key."); return; }
+        var channels = new List<string>();
+        if (what.Contains("Loc")) channels.AddRange(WelreTo.Core.Anim.Ch.Loc);
+        if (what.Contains("Rot")) channels.AddRange(WelreTo.Core.Anim.Ch.Rot);
+        if (what.Contains("Scale")) channels.AddRange(WelreTo.Core.Anim.Ch.Scale);
+        Do("Insert keyframe", () => { foreach (var o in objs) Scene.Anim.KeyObject(o, CurrentFrame, channels); });
+        SetStatus($"Keyed {objs.Count} object(s) at frame {CurrentFrame:0} ({what}).");
+    }
+
+    /// <summary>The visible mesh objects a selected object brings to a join: itself, or the
+    /// meshes under a group, Drawable or interior.</summary>
+    private IEnumerable<SceneObject> JoinMeshes(SceneObject o)
+    {
+        if (IsMeshObj(o)) { if (!o.Hidden) yield return o; yield break; }
+        foreach (var d in Scene.Descendants(o))
+            if (IsMeshObj(d) && !d.Hidden) yield return d;
+    }
+
+    /// <summary>Where an object lands when dropped: its lowest point on the first surface straight
+    /// below it (the selected objects left out), else on the ground plane; unchanged over nothing.</summary>
+    private Vector3 GroundBelow(SceneObject o)
+    {
+        var (mn, mx) = o.FastWorldBounds();
+        var ray = new Ray(new Vector3((mn.X + mx.X) / 2f, (mn.Y + mx.Y) / 2f, mn.Z + 0.01f), -Vector3.UnitZ);
+        float z;
+        if (Picking.PickObject(Scene, in ray, x => Selected.Contains(x.Id) || x.Hidden) is { } hit) z = hit.Point.Z;
+        else if (Picking.RayGround(in ray, 0f, out var g)) z = g.Z;
+        else return o.Position;
+        return o.Position + new Vector3(0, 0, z - mn.Z);
+    }
+
+    /// <summary>Starts the downloaded setup and closes this copy, so the setup can replace it.</summary>
+    private void InstallUpdate()
+    {
+        if (updateState != "ready" || updateFile == null || !File.Exists(updateFile)) return;
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(updateFile) { UseShellExecute = true }); }
+        catch (Exception e) { updateState = "error: " + e.Message; SetStatus("Update failed: " + e.Message); return; }
+        updateState = "installing";
+        form.BeginInvoke(new Action(() => form.Close()));
+    }
+
+    // The smart masks the sofa film lays: worn edges, and dirt in the creases (the corners light
+    // does not reach).
+    private static bool IsEdgeMask(WelreTo.Core.Paint.SmartMasks.Preset p) => p.Name == "Edge wear";
+
+    private static bool IsCreaseMask(WelreTo.Core.Paint.SmartMasks.Preset p) => p.Name == "Dirt in corners";
+
+    /// <summary>While a shortcut is being recorded (<see cref="keyCapture"/> names its command): the
+    /// first key pressed, with Ctrl / Shift / Alt, becomes that command's own key, written as the
+    /// keymaps write theirs ("Ctrl+Shift+A", "Numpad 1"); another command holding the same key
+    /// loses it. Esc leaves the key as it was.</summary>
+    private void KeyCaptureFrame()
+    {
+        if (keyCapture == null) return;
+        if (ImGui.IsKeyPressed(ImGuiKey.Escape, false)) { SetStatus("Shortcut unchanged."); keyCapture = null; return; }
+        static string Label(ImGuiKey k) => k switch
+        {
+            >= ImGuiKey._0 and <= ImGuiKey._9 => ((int)(k - ImGuiKey._0)).ToString(),
+            >= ImGuiKey.Keypad0 and <= ImGuiKey.Keypad9 => "Numpad " + (int)(k - ImGuiKey.Keypad0),
+            ImGuiKey.KeypadDecimal => "Numpad .", ImGuiKey.KeypadDivide => "Numpad /", ImGuiKey.KeypadMultiply => "Numpad *",
+            ImGuiKey.KeypadSubtract => "Numpad -", ImGuiKey.KeypadAdd => "Numpad +", ImGuiKey.KeypadEnter => "Numpad Enter",
+            _ => k.ToString(),
+        };
+        var io = ImGui.GetIO();
+        for (var k = ImGuiKey.Tab; k <= ImGuiKey.KeypadEqual; k++)
+        {
+            if (k is >= ImGuiKey.LeftCtrl and <= ImGuiKey.RightSuper || !ImGui.IsKeyPressed(k, false)) continue;
+            string combo = (io.KeyCtrl ? "Ctrl+" : "") + (io.KeyShift ? "Shift+" : "") + (io.KeyAlt ? "Alt+" : "") + Label(k);
+            foreach (var other in Settings.CustomKeys.Where(kv => kv.Value == combo && kv.Key != keyCapture).Select(kv => kv.Key).ToList())
+                Settings.CustomKeys.Remove(other);
+            Settings.CustomKeys[keyCapture] = combo;
+            Settings.Save();
+            SetStatus($"{keyCapture}: {combo}");
+            keyCapture = null;
+            return;
+        }
     }
 }

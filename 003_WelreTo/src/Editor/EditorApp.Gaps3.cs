@@ -1,6 +1,8 @@
 using System.Numerics;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
+using WelreTo.Core.Paint;
+using WelreTo.Core.Scenes;
 
 namespace WelreTo.Editor;
 
@@ -59,5 +61,156 @@ public sealed partial class EditorApp
         bool ok = vp.Project(world, out var local);
         screen = vp.ToScreen(local);
         return ok;
+    }
+
+    /// <summary>The world-aligned box (min, max) of a base-game prop, its local box turned and placed.</summary>
+    private static (Vector3, Vector3) bic(WelreTo.Core.Tools.Modular.VanillaEntity e)
+    {
+        var (mn, mx, minZ, maxZ) = WelreTo.Core.Tools.Interior.PropCatalogue.Footprint(e.Position, e.Rotation, e.BoxMin, e.BoxMax);
+        return (new Vector3(mn, minZ), new Vector3(mx, maxZ));
+    }
+
+    /// <summary>Moves the picked UV corners by (du, dv).</summary>
+    private void UvNudge(float du, float dv)
+    {
+        var o = Current; if (o == null) return;
+        CornerTransform(o.Mesh, SelCorners(o.Mesh, SubSel(o).Faces), Matrix3x2.CreateTranslation(du, dv));
+    }
+
+    /// <summary>Packs the islands of the faces under the given corners into 0..1.</summary>
+    private void UvPack(Func<IEnumerable<long>> corners)
+    {
+        var m = Current?.Mesh; if (m == null) return;
+        UvTools.Pack(m, corners().Select(k => (int)(k >> 8)).Where(f => f < m.Faces.Count).Distinct().ToList());
+    }
+
+    /// <summary>Scales each island of the selected faces to the texel density, at the UV editor's texture size.</summary>
+    private void UvTexelDensity(float target)
+    {
+        var o = Current; if (o?.Mesh == null) return;
+        UvTools.SetDensity(o.Mesh, SelFaces().ToList(), target, uvTexSize, o.World);
+    }
+
+    /// <summary>Smart UV Project of the whole mesh, as a DoMesh step (the panels' default angle and margin).</summary>
+    private static void SmartUvProject(SceneObject o, PolyMesh m, PolySelection s) => UvUnwrap.SmartProject(m);
+
+    /// <summary>Runs an extrude, inset, chamfer or connect again from the mesh and selection it
+    /// started with: <paramref name="value"/> metres, <paramref name="repeat"/> steps (each step
+    /// extrudes or insets the faces the last one left), <paramref name="segments"/> for chamfer and
+    /// connect. The object takes the result; the undo step stays the one taken when the op began.</summary>
+    private void RunMeshOp(ModalKind kind, SceneObject obj, PolyMesh baseMesh, PolySelection baseSel, float value, int repeat, int segments)
+    {
+        if (obj == null || baseMesh == null || baseSel == null) return;
+        var m = baseMesh.Clone();
+        var s = baseSel.Clone();
+        switch (kind)
+        {
+            case ModalKind.Extrude:
+                for (int i = 0; i < Math.Max(1, repeat); i++) MeshOps.ExtrudeFaces(m, s.Faces, value);
+                break;
+            case ModalKind.Inset:
+                for (int i = 0; i < Math.Max(1, repeat); i++) MeshOps.InsetFaces(m, s.Faces, value);
+                break;
+            case ModalKind.Chamfer:
+                MeshOps.ChamferEdges(m, s.Edges, value, segments);
+                s.Edges.Clear();        // the chamfered edges are gone from the mesh
+                break;
+            case ModalKind.Connect:
+                s.Edges = MeshOps.ConnectEdges(m, s.Edges, segments);
+                break;
+            default:
+                return;
+        }
+        obj.Mesh = m;
+        subSel[obj.Id] = s;
+        obj.Touch();
+        Dirty = true;
+        if (modal.Kind == kind && ReferenceEquals(modal.Obj, obj))
+            modal.Header = kind == ModalKind.Chamfer ? $"Chamfer {value:0.000} m, {segments} segment(s)   wheel / Page Up / Page Down"
+                : $"{kind} {value:0.000} m";
+    }
+
+    /// <summary>Keeps the confirmed extrude, inset or chamfer for the Adjust Last Operation panel.</summary>
+    private void RememberMeshOp()
+    {
+        if (modal.Obj == null || modal.BaseMesh == null) return;
+        lastMeshOp = new LastMeshOp
+        {
+            Kind = modal.Kind, Obj = modal.Obj, BaseMesh = modal.BaseMesh, BaseSel = modal.BaseSel,
+            Value = float.IsNaN(modal.LastValue) ? 0f : modal.LastValue,
+            Segments = modal.Kind == ModalKind.Chamfer ? chamferSegments : 1, Version = modal.Obj.Version
+        };
+    }
+
+    /// <summary>The four room material slots of RoomMat: the faces sorted by their normal
+    /// (floor, walls, ceiling), then the skirting.</summary>
+    static readonly string[] RoomSlotNames = { "Floor", "Walls", "Ceiling", "Skirting" };
+
+    /// <summary>The window point of a frame on the dope sheet's ruler, as it was last drawn.</summary>
+    private Vector2 RulerAt(float frame)
+    {
+        var (fx0, fx1, y) = dopeRuler;
+        float span = MathF.Max(1f, Anim.End - Anim.Start);
+        return new Vector2(fx0 + (frame - Anim.Start) / span * (fx1 - fx0), y);
+    }
+
+    /// <summary>Composes the wall's texture set again and sends all of it to the graphics card, so a
+    /// layer setting changed in code shows at once.</summary>
+    private void RefreshWall(SceneObject wall, TextureSet ts)
+    {
+        ts.Refresh(true);
+        UploadPaint(wall, ts, true);
+    }
+
+    /// <summary>A brush stroke of radius <paramref name="r"/> painted straight into the current layer,
+    /// across the face of the wall that looks at the camera at half its height, one step a frame.</summary>
+    private IEnumerable<object> WallStroke(SceneObject wall, Camera cam, int frames, float r)
+    {
+        var ts = wall.Paint?.Cur;
+        if (ts == null || !PrepareStroke(wall, ts)) yield break;
+        var (mn, mx) = wall.WorldBounds();
+        bool front = cam.Eye.Y < (mn.Y + mx.Y) * 0.5f;
+        float y = front ? mn.Y : mx.Y, z = (mn.Z + mx.Z) * 0.5f;
+        var n = front ? -Vector3.UnitY : Vector3.UnitY;
+        float x0 = mn.X + r, x1 = mx.X - r;
+        var prev = new Vector3(x0, y, z);
+        for (int i = 0; i <= frames; i++)
+        {
+            var p = new Vector3(x0 + (x1 - x0) * i / Math.Max(1, frames), y, z);
+            StampAll(wall, ts, p, n, r, prev);
+            prev = p;
+            UploadPaint(wall, ts, false);
+            yield return Frames(1);
+        }
+        UploadPaint(wall, ts, true);
+    }
+
+    /// <summary>How new the archive of a map document is, the way the game files rank a copy:
+    /// update 3, a DLC patch 2, another DLC pack 1, the base game (or an unknown map) 0.</summary>
+    private int bhg(string docName)
+    {
+        var p = (world?.Find(docName)?.Path ?? "").ToLowerInvariant().Replace('\\', '/');
+        if (p.StartsWith("update/")) return 3;
+        if (p.Contains("dlcpacks")) return p.Contains("patch") ? 2 : 1;
+        return 0;
+    }
+
+    /// <summary>The view-projection the map draws were last gathered for (with gatherVp and gatherFrame).</summary>
+    Matrix4x4 gatherViewProj;
+
+    /// <summary>The state of the map's HD streaming as the tour waits on it.</summary>
+    private readonly record struct MapStreamState(bool Active);
+
+    /// <summary>Streaming is active while it is switched on over a game map, not handed to the map
+    /// engine, and the streaming pass has run within the last second (it pauses while the camera flies).</summary>
+    private MapStreamState mapStream => new(MapStream && world != null && !MapEngineOn && ImGuiNET.ImGui.GetTime() - mapLastStream < 1.0);
+
+    /// <summary>The UV test's material on the given GTA shader, reused by name, with the test
+    /// texture as its diffuse map when one is given.</summary>
+    private WelreTo.Core.Gta.GtaMaterial UvTestMaterial(string shader, string? texture)
+    {
+        var m = ToolMaterial("solrotix_uvt_" + shader, shader, Vector3.One);
+        if (!string.IsNullOrEmpty(texture)) m.DiffuseTexture = texture;
+        return m;
     }
 }

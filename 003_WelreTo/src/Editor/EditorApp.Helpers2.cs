@@ -39,8 +39,11 @@ public sealed partial class EditorApp
     /// <summary>Game models near the camera still waiting for their geometry.</summary>
     private int NearModelsWaiting() => archSlots.Values.Count(s => s.State is ArchState.Queued or ArchState.Loading);
 
-    /// <summary>Orders scene lights for the view: the nearer a light's reach to the eye, the sooner it is sent.</summary>
-    private static float LightAffinity(ViewLight l, Vector3 eye) => Vector3.Distance(l.Position, eye) - l.Range;
+    /// <summary>Orders scene lights for the view, the strongest for the eye first: brighter and
+    /// wider lights score higher, distance beyond the range divides the score (as the light
+    /// list's own ordering does), and the score is negated so an ascending sort puts it first.</summary>
+    private static float LightAffinity(ViewLight l, Vector3 eye) =>
+        -(l.Colour.Length() + 0.05f) * l.Range / MathF.Max(Vector3.Distance(l.Position, eye) - l.Range, 1f);
 
     /// <summary>Evaluates an object's modifier stack once (for the timings).</summary>
     private static void EvaluateModifiers(SceneObject o) => _ = o.Evaluated(false, false);

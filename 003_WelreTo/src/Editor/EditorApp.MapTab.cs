@@ -303,7 +303,7 @@ public sealed partial class EditorApp
                 }
                 if (game is not null && placeSearch.Length >= 2)
                 {
-                    placeResults.AddRange(game.Search(placeSearch, props: true, buildings: true).Take(200).Select(a => a.Name));
+                    placeResults.AddRange(game.Search(placeSearch, ydr: true, yft: true, ydd: false).Take(200).Select(a => a.Name));
                 }
             }
             ImGui.BeginChild("##plres", new Vector2(-1, 150), ImGuiChildFlags.Borders);

@@ -32,7 +32,7 @@ public sealed partial class EditorApp
 
         var ydrs = Directory.GetFiles(gtaFolder, "*.ydr").ToList();
         Note($"{ydrs.Count} ydr");
-        _ = ImportFilesAsync(ydrs);
+        ImportFilesAsync(ydrs);
         // The import is started without awaiting it; the test polls until importTask is cleared,
         // with 120 as the limit passed to Until.
         yield return Until(() => importTask == null, 120);
@@ -48,7 +48,7 @@ public sealed partial class EditorApp
         // Posted mouse messages reach ImGui only while this is on; it is switched off at the end.
         ImGuiBackend.SyntheticInput = true;
 
-        SceneObject first = Scene.Objects.Where(o => o.GtaType == GtaObjectType.shell).OrderByDescending(
+        SceneObject first = Scene.Objects.Where(o => o.GtaType == GtaObjectType.InteriorShell).OrderByDescending(
             o => o.Mesh.Faces.Count).First();
         SelectOnly(first);
         Tool = Tool.Move;
@@ -68,7 +68,7 @@ public sealed partial class EditorApp
         foreach (Vector2 p in spots)
         {
             // The shot key taken before the drag shows whether the drag moved anything.
-            string shotBefore = CurrentShotKey();
+            string shotBefore = PositionsSnapshot();
             string idsBefore = string.Join(",", Selected);
             _ = vp.Camera.Yaw;
             _ = vp.Camera.Target;
@@ -89,20 +89,20 @@ public sealed partial class EditorApp
             yield return Frames(6);
 
             Note($"  {perFrame:0.0} ms per frame, transforming {transforming}, nav {nav}, status '{status}'");
-            Expect(moving ? CurrentShotKey() != shotBefore : CurrentShotKey() == shotBefore, $"middle drag at {p}: moves only when on the selection (on it: {moving}, moved: {CurrentShotKey() != shotBefore})");
+            Expect(moving ? PositionsSnapshot() != shotBefore : PositionsSnapshot() == shotBefore, $"middle drag at {p}: moves only when on the selection (on it: {moving}, moved: {PositionsSnapshot() != shotBefore})");
             Expect(string.Join(",", Selected) == idsBefore, $"middle drag at {p}: the selection did not change ({Selected.Count})");
             Expect(perFrame < 60, $"middle drag at {p}: stays fluid ({perFrame:0.0} ms per frame)");
 
             // Undo only what actually moved, so the next spot starts from the same transform.
-            if (CurrentShotKey() != shotBefore) DoUndo();
+            if (PositionsSnapshot() != shotBefore) DoUndo();
             yield return Frames(4);
         }
 
         yield return Shot("middle_mlo");
         Tool = Tool.Select;
 
-        List<SceneObject> walls = Scene.Objects.Where(o => o.GtaType == GtaObjectType.shell).Take(3).ToList();
-        List<SceneObject> stuff = walls.Select(Children).ToList();
+        List<SceneObject> walls = Scene.Objects.Where(o => o.GtaType == GtaObjectType.InteriorShell).Take(3).ToList();
+        List<SceneObject> stuff = walls.Select(FirstChild).ToList();
 
         Note($"nodes {string.Join(", ", walls.Select(s => s.Name))}");
 

@@ -48,7 +48,7 @@ public sealed partial class EditorApp
             {
                 var chains = MeshOps.EdgeChains(s.Edges);
                 if (chains.Count == 2)
-                    made = MeshOps.BridgeChains(m, chains[0].Verts, chains[0].Closed, chains[1].Verts, chains[1].Closed);
+                    made = MeshOps.BridgeChains(m, chains[0].chain, chains[0].closed, chains[1].chain, chains[1].closed);
             });
             if (made == 0) Undo.DropLast();
             SetStatus(made > 0 ? $"Bridged: {made} new face(s)."
@@ -120,7 +120,7 @@ public sealed partial class EditorApp
             var (lo, hi) = o.WorldBounds();
             // The box is padded by half a unit so rays that just miss the bounds still test the
             // verts near the edge.
-            if (!Picking.RayBox(ref ray, lo - new Vector3(0.5f), hi + new Vector3(0.5f), ref hit)) continue;
+            if (!Picking.RayBox(ref ray, lo - new Vector3(0.5f), hi + new Vector3(0.5f), out hit)) continue;
             var m = o.World; var v = o.Mesh.Verts;
             for (int i = 0; i < v.Count; i++)
             {

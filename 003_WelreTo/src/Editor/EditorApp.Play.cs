@@ -424,11 +424,11 @@ public sealed partial class EditorApp
 			var ray = new Ray(lo, ld);
 			// The test against the whole box skips the shape when its entry is beyond the best hit
 			// found so far.
-			if (!Picking.RayBox(ref ray, sh.Min - new Vector3(0.05f), sh.Max + new Vector3(0.05f), ref tb)
+			if (!Picking.RayBox(ref ray, sh.Min - new Vector3(0.05f), sh.Max + new Vector3(0.05f), out tb)
 				|| tb > bestT) continue;
 			for (int c = 0; c < sh.ChunkMin.Length; c++)  // chunks: inexpensive rejection for the big/merged models
 			{
-				if (!Picking.RayBox(ref ray, sh.ChunkMin[c], sh.ChunkMax[c], ref tc) || tc > bestT) continue;
+				if (!Picking.RayBox(ref ray, sh.ChunkMin[c], sh.ChunkMax[c], out tc) || tc > bestT) continue;
 				int until = Math.Min(sh.Tris.Length, (c + 1) * 768);
 				for (int t = c * 768; t < until; t += 3)
 				{

@@ -40,7 +40,8 @@ public sealed partial class EditorApp
     Viewport boxViewport;
     int bracketsDrawn;
     bool bridgeOpen;
-    string BuildingFolder;
+    /// <summary>The scene folder the building tools put their objects in.</summary>
+    public const string BuildingFolder = "Building";
     bool byPolygon;
     Vector3 cageAnchor;
     Vector3[] cageAxes;
@@ -77,7 +78,7 @@ public sealed partial class EditorApp
     bool ctrlLatch;
     bool cubeDrag;
     ViewKind cubeKind;
-    int cubeMoved;
+    float cubeMoved;
     bool cubeOnFace;
     Viewport cubeViewport;
     string? CurrentFile;
@@ -115,7 +116,8 @@ public sealed partial class EditorApp
     Vector3 flyVel;
     string? folderRename;
     bool folderRenameFocus;
-    string ForgeFolder;
+    /// <summary>The scene folder the forge tools put their objects in.</summary>
+    public const string ForgeFolder = "Forge";
     string forgeOut;
     WelreTo.Core.Gta.Forge.ForgeReport? forgeReport;
     PropTab forgeReportTab;
@@ -187,11 +189,12 @@ public sealed partial class EditorApp
     bool interiorAiOpen;
     double interiorAutoTime;
     double interiorChangedTime;
-    string InteriorFolder;
+    /// <summary>The scene folder the interior tools put their objects in.</summary>
+    public const string InteriorFolder = "Interior";
     bool InteriorLight;
     bool isolated;
     Dictionary<int, bool>? isolateHidden;
-    int keyDragDelta;
+    float keyDragDelta;
     bool keyDragging;
     float keyDragStart;
     int knifeSnap;
@@ -231,14 +234,14 @@ public sealed partial class EditorApp
     Vector3? linePlaneP;
     string? lineSnapKind;
     bool lmbDouble;
-    static double LoadBuildTicks;
-    static ulong LoadCached;
-    static double LoadCacheTicks;
-    static double LoadGpuTicks;
-    static ulong LoadImported;
-    static double LoadImportTicks;
-    static double LoadMergeTicks;
-    static double LoadSaveTicks;
+    static long LoadBuildTicks;
+    static int LoadCached;
+    static long LoadCacheTicks;
+    static long LoadGpuTicks;
+    static int LoadImported;
+    static long LoadImportTicks;
+    static long LoadMergeTicks;
+    static long LoadSaveTicks;
     bool LocalCoords;
     bool loopCross;
     string lotStats;
@@ -290,7 +293,8 @@ public sealed partial class EditorApp
     bool modShowMelted;
     int modTab;
     int modTplPick;
-    string ModularFolder;
+    /// <summary>The scene folder the modular tools put their objects in.</summary>
+    public const string ModularFolder = "Modular";
     bool modularOpen;
     int mxDone;
     string mxFolder;
@@ -302,7 +306,7 @@ public sealed partial class EditorApp
     System.Windows.Forms.MouseButtons navButton;
     bool navDouble;
     Task<List<(Vector3[] Vertices, int Surface)>>? navTask;
-    int navTravel;
+    float navTravel;
     Viewport navViewport;
     WelreTo.Core.Mesh.ShapeRender NextShapeRender;
     float NodeHead;
@@ -320,7 +324,8 @@ public sealed partial class EditorApp
     List<OccLayerMap>? occLayer;
     string occLayerError;
     Task<List<OccLayerMap>>? occLayerTask;
-    bool Open;
+    /// <summary>Headers and tree nodes start open.</summary>
+    const ImGuiNET.ImGuiTreeNodeFlags Open = ImGuiNET.ImGuiTreeNodeFlags.DefaultOpen;
     string? openFolder;
     string openPathEdit;
     string? openSel;
@@ -351,7 +356,7 @@ public sealed partial class EditorApp
     Vector3? pendingGrab;
     Vector2 pendingGrabStart;
     Viewport pendingGrabVp;
-    (string Name, bool bestBox, int bestIdx)? pendingOccluder;
+    (string Map, bool Box, int Index)? pendingOccluder;
     PendingPlace? pendingPlace;
     string? pendingPopup;
     (string Name, int index)? pendingWorldSelect;
@@ -381,7 +386,8 @@ public sealed partial class EditorApp
     int planDoorShape;
     Vector2? planDragStart;
     bool planEditing;
-    static string PlanFolder;
+    /// <summary>The scene folder the room builder tools put their objects in.</summary>
+    public const string PlanFolder = "Room builder";
     Vector2 planFootOrigin;
     double planFootTime;
     double planLastBuild;
@@ -420,7 +426,7 @@ public sealed partial class EditorApp
     WelreTo.Core.Scenes.Scene? previewScene;
     Task<WelreTo.Core.IO.ImportResult>? previewTask;
     bool previewWanted;
-    int profGatherMs;
+    double profGatherMs;
     System.TimeSpan profGc0;
     WelreTo.Core.Mesh.SubObject propLastLevel;
     PropTab? propTabBeforeEdit;

@@ -27,7 +27,7 @@ public sealed partial class EditorApp
     float MaxFlySpeed = 200f;
 
     /// <summary>The material id the play-shape builder gives to walk-through surfaces.</summary>
-    static readonly int? WalkThroughMarker = -2;
+    static readonly WelreTo.Core.Gta.GtaMaterial WalkThroughMarker = new() { Name = "walk_through" };
 
     /// <summary>Height of the timeline strip under the viewports, pixels.</summary>
     const float TimelineH = 150f;
@@ -55,7 +55,8 @@ public sealed partial class EditorApp
     Vector3? grabPoint;
     Vector3 grabPlanePoint, grabPlaneNormal;
     Task? iaLearnTask;
-    Task? importTask;
+    /// <summary>The newest import still running, null once the import queue is empty.</summary>
+    Task? importTask => pendingImports.Count > 0 ? pendingImports[^1].Task : null;
     string? keyCapture;
     Vector3? knifeA;
     (CreateKind Kind, int Id)? lastAdd;
@@ -75,7 +76,7 @@ public sealed partial class EditorApp
     string? openListedFor;
     (string Doc, int Index)? pendingCarSpot;
     (int Id, int Version, long Sig) pivotKey;
-    List<(Vector2 A, Vector2 B, Vector2 C, Vector2 D, float z, int Kind)>? planFoot;
+    List<(Vector2 A, Vector2 B, Vector2 C, Vector2 D, float z, string Kind)>? planFoot;
     double profTex0, profUp0;
     Task<List<string>>? sendTask;
     string? sendStatus;
@@ -156,16 +157,16 @@ public sealed partial class EditorApp
     static readonly Keys[] ChaosCtrlKeys = { Keys.Z, Keys.Y, Keys.D, Keys.A, Keys.C, Keys.V };
     static readonly WelreTo.Core.Modifiers.OpeningShape[] PlanShapes = Enum.GetValues<WelreTo.Core.Modifiers.OpeningShape>();
     static readonly string[] PlanShapeNames = Enum.GetNames<WelreTo.Core.Modifiers.OpeningShape>();
-    static readonly (PropTab Tab, string Tip, Vector4 Col)[] PropTabs =
+    static readonly (PropTab Tab, string Tip, uint Col)[] PropTabs =
     {
-        (PropTab.Map, "Map", new(0.55f, 0.75f, 1f, 1f)), (PropTab.Tool, "Tool", new(0.9f, 0.8f, 0.5f, 1f)),
-        (PropTab.Scene, "Scene", new(0.7f, 0.7f, 0.75f, 1f)), (PropTab.Object, "Object", new(1f, 0.6f, 0.3f, 1f)),
-        (PropTab.Modifiers, "Modifiers", new(0.4f, 0.7f, 1f, 1f)), (PropTab.Data, "Mesh data", new(0.4f, 0.9f, 0.5f, 1f)),
-        (PropTab.Material, "Material", new(1f, 0.4f, 0.4f, 1f)), (PropTab.Light, "Light", new(1f, 0.9f, 0.4f, 1f)),
-        (PropTab.Paint, "Paint", new(0.9f, 0.5f, 0.9f, 1f)), (PropTab.Gta, "GTA", new(0.4f, 0.85f, 0.4f, 1f)),
-        (PropTab.Weapon, "Weapon", new(0.8f, 0.8f, 0.8f, 1f)), (PropTab.Vehicle, "Vehicle", new(0.6f, 0.8f, 1f, 1f)),
-        (PropTab.Ped, "Ped", new(1f, 0.75f, 0.6f, 1f)), (PropTab.Tripo, "Tripo", new(0.7f, 0.5f, 1f, 1f)),
-        (PropTab.Addons, "Add-ons", new(0.6f, 0.9f, 0.9f, 1f)),
+        (PropTab.Map, "Map", 0xFFFFBF8Cu), (PropTab.Tool, "Tool", 0xFF7FCCE5u),
+        (PropTab.Scene, "Scene", 0xFFBFB2B2u), (PropTab.Object, "Object", 0xFF4C99FFu),
+        (PropTab.Modifiers, "Modifiers", 0xFFFFB266u), (PropTab.Data, "Mesh data", 0xFF7FE566u),
+        (PropTab.Material, "Material", 0xFF6666FFu), (PropTab.Light, "Light", 0xFF66E5FFu),
+        (PropTab.Paint, "Paint", 0xFFE57FE5u), (PropTab.Gta, "GTA", 0xFF66D866u),
+        (PropTab.Weapon, "Weapon", 0xFFCCCCCCu), (PropTab.Vehicle, "Vehicle", 0xFFFFCC99u),
+        (PropTab.Ped, "Ped", 0xFF99BFFFu), (PropTab.Tripo, "Tripo", 0xFFFF7FB2u),
+        (PropTab.Addons, "Add-ons", 0xFFE5E599u),
     };
     static readonly (string Cat, (string Name, string Tip)[] Items)[] GimsCreateCats =
     {
@@ -287,6 +288,38 @@ public sealed partial class EditorApp
         public bool Visible { readonly get => Hit; set => Hit = value; }
         public bool Item4 { readonly get => Hit; set => Hit = value; }
         public readonly Vector3 Item1 => P;
+        public readonly void Deconstruct(out Vector3 p, out Vector3 n, out float r, out bool hit) { p = P; n = N; r = R; hit = Hit; }
         public static implicit operator BrushHover((Vector3 P, Vector3 N, float R, bool Hit) t) => new() { P = t.P, N = t.N, R = t.R, Hit = t.Hit };
+    }
+
+    /// <summary>A game car generator near the camera, as the map engine lists it: the hash of
+    /// its map (Doc, Club), its index there, its place, heading and footprint (Head across,
+    /// Tail along).</summary>
+    private readonly struct CarSpot
+    {
+        public uint Doc { get; init; }
+        public uint Club => Doc;
+        public uint Gen => Doc;
+        public int Index { get; init; }
+        public Vector3 Position { get; init; }
+        public Vector3 Pos => Position;
+        public float Angle { get; init; }
+        public float Heading => Angle;
+        public float Length { get; init; }
+        public float Width { get; init; }
+        public float Head => Width;
+        public float Tail => Length;
+        public uint CarModel { get; init; }
+    }
+
+    /// <summary>The car spots around the camera; set straight from the map engine's list.</summary>
+    private sealed class CarSpotList : List<CarSpot>
+    {
+        public static implicit operator CarSpotList(List<(uint MapHash, int Index, Vector3 Position, float Angle, float Length, float Width, uint CarModel)> l)
+        {
+            var r = new CarSpotList();
+            foreach (var g in l) r.Add(new CarSpot { Doc = g.MapHash, Index = g.Index, Position = g.Position, Angle = g.Angle, Length = g.Length, Width = g.Width, CarModel = g.CarModel });
+            return r;
+        }
     }
 }

@@ -177,7 +177,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost {
       if (!can) Im.BeginDisabled();
       if (Im.SmallButton("Put on selected")) {
         Undo.Record("Apply clip", Scene, false);
-        int n = AnimGta.ApplyClip(Anim, Current, c, CurrentFrame, 30f);
+        int n = AnimGta.ApplyClip(Anim, Current, c, (int)CurrentFrame, 30f);
         animShownFrame = float.NaN; Dirty = true;
         SetStatus($"{c.Name} on {Current.Name}: {n} keys from frame {CurrentFrame}");
       }

@@ -173,7 +173,7 @@ public sealed partial class EditorApp
     private IEnumerable<string> AllFolders() =>
         Scene.Folders.Concat(Scene.Objects.Select(o => o.Folder ?? "")).Where(f => f != "").Distinct();
 
-    private void NewFolder(bool withSelection)
+    private void NewFolder(bool withSelection = false)
     {
         string name;
         int n = 1;

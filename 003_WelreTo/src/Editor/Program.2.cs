@@ -115,7 +115,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             PostMouse(514, g + new Vector2(0f, -30f), 0);
             yield return Frames(4);
 
-            PerfTime("undo the move", () => Undo());
+            PerfTime("undo the move", () => DoUndo());
             yield return Frames(5);
         }
 

@@ -307,7 +307,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 // the far models that are visible over its middle
                 List<string> over = backdrop.Where(o => !o.Hidden && o.Mesh is not null
                         && !FarSteppedAside(o, vp.Camera.Eye) && FarLodVisible(o, vp.Camera.Eye))
-                    .Where(o => { var ib = o.FastWorldBounds(); return c.X >= ib.min.X && c.X <= ib.max.X && c.Y >= ib.min.Y && c.Y <= ib.max.Y; })
+                    .Where(o => { var ib = o.FastWorldBounds(); return c.X >= ib.Min.X && c.X <= ib.Max.X && c.Y >= ib.Min.Y && c.Y <= ib.Max.Y; })
                     .Select(o => o.Name).Take(6).ToList();
                 // whether the far models are cut away over it
                 bool cut = hiddenClip.Any(b => c.X >= b.Item1.X && c.X <= b.Item2.X && c.Y >= b.Item1.Y && c.Y <= b.Item2.Y);

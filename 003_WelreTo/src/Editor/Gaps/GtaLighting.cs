@@ -38,7 +38,7 @@ public static class GtaLighting
 
     /// <summary>Daylight at <paramref name="hour"/>; <paramref name="fill"/> lifts the ambient so
     /// unlit sides stay readable.</summary>
-    public static GtaGlobalLights TimeOfDay(float hour, float fill)
+    public static GtaGlobalLights TimeOfDay(float hour, float fill = 0f)
     {
         var (zenith, horizon, sun, disc) = SkyOf(hour);
         float light = Math.Clamp(sun.Z * 3f, 0f, 1f);
