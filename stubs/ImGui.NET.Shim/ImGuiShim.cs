@@ -1,6 +1,7 @@
 // Shim: ImGui members newer than ImGui.NET 1.89.1 that Landenor calls (ImGuiChildFlags and the
 // BeginChild that takes it, ImGuiItemFlags with PushItemFlag/PopItemFlag, GetItemID,
-// ImFontPtr.CalcTextSizeA), the ImGuiKey.ModCtrl/ModShift/ModAlt names and IsMouseClicked with a
+// ImFontPtr.CalcTextSizeA, BeginPopupModal with flags and no close button, ImDrawList.AddText with
+// a wrap width), the ImGuiKey.ModCtrl/ModShift/ModAlt names and IsMouseClicked with a
 // button number; each hands on to 1.89.1's nearest call. The
 // extensions stand in the global namespace so every file finds them, whatever it imports.
 using System.Numerics;
@@ -75,6 +76,25 @@ public static class ImGuiShim
 
         /// <summary>A click of a mouse button given by its number (0 left, 1 right, 2 middle).</summary>
         public static bool IsMouseClicked(int button) => ImGui.IsMouseClicked((ImGuiMouseButton)button);
+
+        /// <summary>A modal popup with window flags and no close button.</summary>
+        public static unsafe bool BeginPopupModal(string name, ImGuiWindowFlags flags)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes((name ?? "") + "\0");
+            fixed (byte* p = bytes)
+                return ImGuiNative.igBeginPopupModal(p, null, flags) != 0;
+        }
+    }
+
+    extension(ImDrawListPtr list)
+    {
+        /// <summary>A text in a given font and size that wraps at a width.</summary>
+        public unsafe void AddText(ImFontPtr font, float size, Vector2 pos, uint col, string text, float wrapWidth)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
+            fixed (byte* p = bytes)
+                ImGuiNative.ImDrawList_AddText_FontPtr(list.NativePtr, font.NativePtr, size, pos, col, p, p + bytes.Length, wrapWidth, null);
+        }
     }
 
     extension(ImFontPtr font)

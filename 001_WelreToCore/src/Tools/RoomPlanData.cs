@@ -112,7 +112,7 @@ public sealed class PlanProp
 /// Common pieces the plan can drop in rather than make the builder measure every time,
 /// with real-world dimensions — a figure, a desk, a seat, a bed, a car.
 /// </summary>
-public static class PlanReferences
+public static partial class PlanReferences
 {
     /// <summary><c>H</c> is height above the floor.</summary>
     public sealed record Ref(string Kind, string Label, float W, float D, float H, uint Colour);

@@ -370,7 +370,7 @@ public sealed partial class EditorApp
                                                      && !string.Equals(o.Folder, PlanFolder)).ToList();
                 // A volume counts as generated when it is an editable mesh with exactly 36
                 // vertices, which matches 12 triangles with 3 unshared vertices each.
-                int generated = rooms.Count(o => o.Mesh is { Kind: MeshKind.Editable, Mesh: { Verts.Count: 36 } });
+                int generated = rooms.Count(o => o.Mesh is { Verts.Count: 36 });
 
                 var first = rooms.FirstOrDefault();
                 bool clickMiss = true;

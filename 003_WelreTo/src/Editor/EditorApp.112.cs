@@ -91,13 +91,13 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         yield return Frames(5);
         yield return Shot("look_tataviam_13h_notint");
         renderer.TintPalettes = true;
-        foreach (var t in MapLive().Where(o => o.Kind == ObjectKind.Mesh).OrderBy(o => Vector3.Distance(o.Position, cam.Eye)).Take(3))
+        foreach (var t in MapLive().Where(o => IsMeshObj(o)).OrderBy(o => Vector3.Distance(o.Position, cam.Eye)).Take(3))
         {
-            Note($"{t.Name}: " + string.Join(" | ", t.Mesh.Faces.Select(f => f.Material).Distinct().Select(Scene.Material).Select(m => describeMat(m))));
+            Note($"{t.Name}: " + string.Join(" | ", t.Mesh.Faces.Select(f => f.MatId).Distinct().Select(Scene.Material).Select(m => describeMat(m))));
         }
-        foreach (var t in MapLive().Where(o => o.Kind == ObjectKind.Terrain).OrderBy(o => Vector3.Distance(o.Position, cam.Eye)).Take(4))
-            Note($"terrain {t.Name} ({Vector3.Distance(t.Position, cam.Eye):0} m): " + string.Join(" | ", t.Mesh.Faces.Where(f => f.Material >= 0)
-                .GroupBy(f => f.Material).Select(g => $"{g.Key}={g.Count()}")));
+        foreach (var t in MapLive().Where(o => TerrainMaterialOf(o) != null).OrderBy(o => Vector3.Distance(o.Position, cam.Eye)).Take(4))
+            Note($"terrain {t.Name} ({Vector3.Distance(t.Position, cam.Eye):0} m): " + string.Join(" | ", t.Mesh.Faces.Where(f => f.MatId >= 0)
+                .GroupBy(f => f.MatId).Select(g => $"{g.Key}={g.Count()}")));
         var t0 = DateTime.Now;
         // Waits up to 600 times 15 frames for reads and textures; the matrix below is timed only
         // after this, so loading work does not count against the first row.
@@ -229,7 +229,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var vp = Viewports[ActiveViewport];
         // Negative indices are left out; objects drawn through instance groups are excluded from
         // the not-drawn tally.
-        var instanced = new HashSet<int>(instGroups.Values.SelectMany(g => g.Indices).Where(i => i >= 0));
+        var instanced = new HashSet<int>(instGroups.Values.SelectMany(g => g.Ents.Take(g.Count)).Where(i => i >= 0));
         var reasons = new Dictionary<string, int>();
         var examples = new List<string>();
         var planes = FrustumPlanes(cam.ViewProj(vp.Aspect));

@@ -102,7 +102,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 rock.Mesh.Verts[i] = v + new Vector3(Noise(rnd), Noise(rnd), Noise(rnd)) * 0.5f;
             }
             MeshOps.RecalcNormals(rock.Mesh!);
-            Scene.Changed(true, true);
+            rock.Touch();
         });
         var noisySpread = Spread();
 

@@ -19,7 +19,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         // the key before the next one arrives.
         IEnumerable<object> Press(Keys key)
         {
-            PressKey(key);
+            foreach (var s in PressKey(key)) yield return s;
             yield return Frames(2);
         }
 

@@ -87,7 +87,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost {
 
 		foreach (var f in Say("Your own alphas too", "Import alphas... (PNG / JPG, white = paint)", 50)) yield return f;
 		// Checked before EndFilm, while the painted layers still hold the strokes.
-		Expect(set.Layers.Any((PaintLayer l) => l.HasPaint), "the strokes painted the wall");
+		Expect(set.Layers.Any((PaintLayer l) => l.Cover?.Any(c => c > 0) == true), "the strokes painted the wall");
 		foreach (var f in EndFilm()) yield return f;
 
 		// Runs after EndFilm, so the tip and panel reset happen after the film has ended.

@@ -17,7 +17,7 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonHost
 {
-    System.Collections.Generic.IEnumerable<object> Tour()
+    System.Collections.Generic.IEnumerable<object> TutPaintPatterns()
     {
         Fresh();
         // Map mode is turned off before the primitive is created and the viewport is set up.

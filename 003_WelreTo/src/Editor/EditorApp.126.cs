@@ -112,7 +112,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // reset rather than reusing the earlier reference.
         Fresh(); Maximized = true; vp = Viewports[ActiveViewport];
         vp.Shading = ShadingMode.Realistic;
-        foreach (var t in TrailerPaint(vp)) yield return t;
+        foreach (var t in SofaPaintDemo(vp)) yield return t;
         foreach (var t in EndFilm()) yield return t;
     }
 }

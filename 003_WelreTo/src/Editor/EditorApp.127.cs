@@ -14,7 +14,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 {
     /// <summary>The tour. Films a Landenor session (the virtual mouse and keys drive it, so the
     /// cursor you see is the tool's own).</summary>
-    private IEnumerable<object?> Tour()
+    private IEnumerable<object?> TutShowcase()
     {
         string? gtaFolder = SelfTestArgs.ElementAtOrDefault(0);
         Fresh();
@@ -79,12 +79,12 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         SelectOnly(box);
         Tool = Tool.Move;
         yield return Frames(10);
-        // Deleted vertices stay in the list marked VertSel.Deleted, so they are filtered out to
+        // Vertices no face uses may stay in the list, so they are filtered out to
         // keep a stale position from being picked as a corner.
         var boxCorners = Enumerable.Range(0, box.Mesh.Verts.Count).Where(
-            i => box.Mesh.Verts[i].Sel != VertSel.Deleted).ToList();
+            i => box.Mesh.Faces.Any(f => f.V.Contains(i))).ToList();
         var box2Corners = Enumerable.Range(0, box2.Mesh.Verts.Count).Where(
-            i => box2.Mesh.Verts[i].Sel != VertSel.Deleted).ToList();
+            i => box2.Mesh.Faces.Any(f => f.V.Contains(i))).ToList();
         var (bl, bh) = box2.WorldBounds();
         var c2 = ScreenOf(vp, (bl + bh) * 0.5f);
         // The moving box's corner nearest the target box on screen, and the target's corner

@@ -96,7 +96,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
                 // Actions can delete meshes, so the scene is topped up whenever fewer than two are
                 // left.
-                if (Scene.Objects.Count(o => o.Kind == ObjectKind.Mesh) < 2)
+                if (Scene.Objects.Count(o => IsMeshObj(o)) < 2)
                 {
                     Setup(rnd);
                 }

@@ -370,7 +370,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 		else if (ImGui.SmallButton("Clear this layer"))
 		{
 			// Only the painted channel data is dropped; the layer's settings stay as they are.
-			l.Cover = l.PColor = l.PHeight = l.PRough = l.PMetal = l.PEmis = l.PAlpha = null;
+			l.PColor = null; l.Cover = l.PHeight = l.PRough = l.PMetal = l.PEmis = l.PAlpha = null;
 			changed = true;
 		}
 		if (changed) ts.Refresh(recompose: false);

@@ -123,7 +123,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         {
             // The ids are recorded for the map before the undo step removes the objects.
             if (MapMode) mapDeleted.UnionWith(Selected);
-            Do("Delete", () => { int n = Scene.RemoveObjects(o => Selected.Contains(o.Id)); Selected.Clear(); Level = SubObject.Object; ActiveId = 0;
+            Do("Delete", () => { int n = Scene.Objects.Count; Scene.RemoveObjects(o => Selected.Contains(o.Id)); n -= Scene.Objects.Count; Selected.Clear(); Level = SubObject.Object; ActiveId = 0;
                                  // Level and ActiveId are reset because the deleted objects may
                                  // include the active one.
                                  SetStatus(n > 0 ? $"Deleted {n} object(s)" : "Nothing selected to delete"); AfterSceneSwap(); });

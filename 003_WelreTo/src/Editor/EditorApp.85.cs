@@ -119,7 +119,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             // combo and the limits below always have a valid index.
             int mi = Array.FindIndex(TripoModels.All, m => m.Id == tripo.Model); if (mi < 0) mi = 0;
             ImGui.SetNextItemWidth(-1);
-            if (ImGui.Combo("##tmodel", ref mi, TripoModels.All.Select(m => m.Label).ToArray(), TripoModels.All.Length))
+            if (ImGui.Combo("##tmodel", ref mi, TripoModels.All.Select(m => m.Name).ToArray(), TripoModels.All.Length))
                 tripo.Model = TripoModels.All[mi].Id;
             var (_, _, model_faces, model_tex) = TripoModels.All[mi];
             ImGui.SetNextItemWidth(130);

@@ -585,7 +585,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         vp = Viewports[ActiveViewport];
         vp.Shading = ShadingMode.Realistic;
         Mark("paint");
-        foreach (var f in TrailerPaint(vp)) yield return f;
+        foreach (var f in SofaPaintDemo(vp)) yield return f;
         Mark("stop");
         foreach (var f in EndFilm()) yield return f;
 

@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Windows.Forms;
 using ImGuiNET;
 using WelreTo.Core.Gta;
 using WelreTo.Core.Mesh;
@@ -197,6 +198,7 @@ public sealed partial class EditorApp
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(updateFile) { UseShellExecute = true }); }
         catch (Exception e) { updateState = "error: " + e.Message; SetStatus("Update failed: " + e.Message); return; }
         updateState = "installing";
+        ClosingForUpdate = true;
         form.BeginInvoke(new Action(() => form.Close()));
     }
 
@@ -235,5 +237,188 @@ public sealed partial class EditorApp
             keyCapture = null;
             return;
         }
+    }
+
+    /// <summary>Drag and drop on a row of the paint layer list: a layer dropped on a folder goes
+    /// inside it; dropped on any other row it moves there, the rows between shifting by one.</summary>
+    private void LayerDragDrop(WelreTo.Core.Paint.TextureSet ts, int i)
+    {
+        const string type = "PAINT_LAYER";
+        if (ImGui.BeginDragDropSource())
+        {
+            int from = i;
+            unsafe { ImGui.SetDragDropPayload(type, (nint)(&from), sizeof(int)); }
+            ImGui.TextUnformatted(ts.Layers[i].Name);
+            ImGui.EndDragDropSource();
+        }
+        if (!ImGui.BeginDragDropTarget()) return;
+        int src = -1;
+        unsafe
+        {
+            var p = ImGui.AcceptDragDropPayload(type);
+            if (p.NativePtr != null) src = *(int*)p.Data;
+        }
+        ImGui.EndDragDropTarget();
+        if (src < 0 || src >= ts.Layers.Count || src == i) return;
+        var dragged = ts.Layers[src];
+        if (ts.Layers[i].IsFolder && !dragged.IsFolder) { dragged.Folder = ts.Layers[i].Id; ts.Refresh(false); return; }
+        int step = Math.Sign(i - src);
+        for (int k = src; k != i; k += step) MoveLayer(ts, k, k + step);
+    }
+
+    /// <summary>A left click in MAP mode: a parking spot or an occluder of the shown layers, a
+    /// model drawn by the map engine, or a game model drawn from the map index (which opens its
+    /// map for editing). False leaves the click to the ordinary selection.</summary>
+    private bool MapClick(Viewport hv)
+    {
+        var mouse = Input.Mouse;
+        if (CarSpotLayerClick(hv, mouse) || OccluderLayerClick(hv, mouse)) return true;
+        if (MapEngineOn && MapEngineClick(hv, mouse)) return true;
+        if (GpuPickMap(hv, mouse, o => o.Frozen) is { } hit && hit.Object.Id < 0 && lastPickEnt >= 0)
+            return OpenWorldEntity(lastPickEnt);
+        return false;
+    }
+
+    /// <summary>The mouse while a modal tool runs. The tools with mouse handling of their own get
+    /// it; move, rotate, scale, extrude, inset and chamfer follow the mouse (or the typed number)
+    /// from where they started. The left button confirms, the right button puts everything back.</summary>
+    private void ModalMouse(Viewport? hv)
+    {
+        switch (modal.Kind)
+        {
+            case ModalKind.Line: LineMouse(hv); return;
+            case ModalKind.Opening: OpeningMouse(hv!); return;
+            case ModalKind.LoopCut: LoopCutMouse(hv!); return;
+            case ModalKind.FfdLattice or ModalKind.FfdPoints: FfdMouse(hv!); return;
+            case ModalKind.WeightPaint: WeightPaintMouse(hv!); return;
+        }
+        bool overUi = ImGui.GetIO().WantCaptureMouse;
+        if (!overUi && Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }
+        var vp = modal.Vp;
+        bool typed = NumValue(out float num);
+        if (modal.Kind == ModalKind.Translate)
+        {
+            var axes = modal.Axes;
+            Vector3 delta = Vector3.Zero;
+            if (typed) delta = modal.Axis >= 0 ? axes[modal.Axis] * num : Vector3.Zero;
+            else if (modal.Axis >= 0 && !modal.Plane)
+            {
+                var a = axes[modal.Axis];
+                delta = a * (Picking.RayLineParam(RayAt(vp, Input.Mouse), modal.Pivot, a) - Picking.RayLineParam(RayAt(vp, modal.MouseStart), modal.Pivot, a));
+            }
+            else
+            {
+                var n = modal.Axis >= 0 ? axes[modal.Axis] : -vp.Camera.Forward;
+                if (Picking.RayPlane(RayAt(vp, Input.Mouse), modal.Pivot, n, out var now)
+                    && Picking.RayPlane(RayAt(vp, modal.MouseStart), modal.Pivot, n, out var start))
+                    delta = now - start;
+            }
+            if (!typed) delta = ApplySnaps(vp, delta, modal.Pivot, axes, modal.Axis, modal.Plane);
+            ApplyLive(p => p + delta, (pos, rot, sc) => (pos + delta, rot, sc));
+            modal.Header = $"Move  X {delta.X:0.000}  Y {delta.Y:0.000}  Z {delta.Z:0.000} m" + (modal.Num.Length > 0 ? "  [" + modal.Num + "]" : "");
+        }
+        else if (modal.Kind == ModalKind.Rotate)
+        {
+            // The turn of the mouse round the pivot on screen, added up so it can pass a full turn.
+            float cur = MathF.Atan2(Input.Mouse.Y - modal.PivotScreen.Y, Input.Mouse.X - modal.PivotScreen.X);
+            float step = cur - modal.LastAngle;
+            if (step > MathF.PI) step -= 2 * MathF.PI; else if (step < -MathF.PI) step += 2 * MathF.PI;
+            modal.AngleAcc += step; modal.LastAngle = cur;
+            var axis = modal.Axis >= 0 ? modal.Axes[modal.Axis] : -vp.Camera.Forward;
+            // Screen y runs down, so a clockwise turn on screen is a negative angle about the axis
+            // that points at the viewer; an axis pointing away turns the other way.
+            float deg = -modal.AngleAcc * 180f / MathF.PI * (Vector3.Dot(axis, -vp.Camera.Forward) < 0 ? -1f : 1f);
+            if (typed) deg = num;
+            else if (SnapActive && SnapGrid) deg = SnapValue(deg, AngleSnap);
+            ApplyRotation(axis, deg * MathF.PI / 180f, modal.Pivot);
+            modal.Header = $"Rotate {deg:0.0}°" + (modal.Num.Length > 0 ? "  [" + modal.Num + "]" : "");
+        }
+        else if (modal.Kind == ModalKind.Scale)
+        {
+            float f = Vector2.Distance(Input.Mouse, modal.PivotScreen) / MathF.Max(4f, Vector2.Distance(modal.MouseStart, modal.PivotScreen));
+            if (typed) f = num;
+            else if (SnapActive) f = MathF.Max(0.1f, MathF.Round(f * 10f) / 10f);
+            Vector3 fv = modal.Axis < 0 ? new Vector3(f) : Vector3.One;
+            if (modal.Axis >= 0)
+                for (int i = 0; i < 3; i++)
+                    if ((i == modal.Axis) != modal.Plane) fv[i] = f;
+            ApplyScale(fv, modal.Pivot, modal.Axes);
+            modal.Header = $"Scale {f * 100f:0.0}%" + (modal.Num.Length > 0 ? "  [" + modal.Num + "]" : "");
+        }
+        else if (modal.Kind is ModalKind.Extrude or ModalKind.Inset or ModalKind.Chamfer && modal.Obj != null)
+        {
+            // Metres from pixels at the pivot's depth.
+            float ppm = MathF.Max(1e-3f, Vector2.Distance(ScreenOf(vp, modal.Pivot + vp.Camera.Right), modal.PivotScreen));
+            float v;
+            if (typed) v = num;
+            else if (modal.Kind == ModalKind.Extrude)
+            {
+                // Along the faces' normal as it shows on screen.
+                var nW = Vector3.Normalize(Vector3.TransformNormal(modal.Normal, modal.Obj.World));
+                var d = ScreenOf(vp, modal.Pivot + nW) - modal.PivotScreen;
+                v = d.LengthSquared() > 1f ? Vector2.Dot(Input.Mouse - modal.MouseStart, d) / d.LengthSquared() : (modal.MouseStart.Y - Input.Mouse.Y) / ppm;
+            }
+            else v = MathF.Max(0f, Vector2.Distance(Input.Mouse, modal.PivotScreen) - modal.D0) / ppm;
+            if (!typed && SnapActive && SnapGrid) v = SnapValue(v, GridStep);
+            ApplyParametric(v);
+            modal.Header = $"{modal.Kind} {v:0.000} m" + (modal.Num.Length > 0 ? "  [" + modal.Num + "]" : "");
+        }
+        if (!overUi && Input.Pressed(MouseButtons.Left)) ConfirmModal();
+    }
+
+    /// <summary>Interiors the modular panel lists first when the game has them. None are named
+    /// here, so the panel lists the game's interiors in their own order.</summary>
+    private static readonly string[] ModFavourites = Array.Empty<string>();
+
+    /// <summary>Self-test (with the game folder): the memory of each part, written into the log
+    /// at each stage of a MAP mode session at Legion Square and after leaving it.</summary>
+    private IEnumerable<object> MemoryDiag()
+    {
+        string? gtaFolder = SelfTestArgs.ElementAtOrDefault(0);
+        Fresh();
+        LogMemory("empty scene");
+        SetMapMode(true);
+        ClearMapBuild();
+        if (game == null && gtaFolder != null)
+        {
+            Settings.GtaFolder = gtaFolder;
+            if (gameTask == null || gameTask.IsCompleted) StartGameLoad(gtaFolder);
+        }
+        yield return Until(GameLoadFinished, 600);
+        LogMemory("game files read");
+        yield return Until(() => world != null, 600);
+        Expect(world != null, "map index " + gameError);
+        if (world == null) { SetMapMode(false); yield break; }
+        var legion = new Vector3(195f, -934f, 30f);
+        GoTo(legion);
+        LoadAreaAt(legion, 60f);
+        yield return Until(() => mapLoadQueue.Count == 0 && mapLoadTask == null, 240);
+        foreach (var f in StreamSettle(20)) yield return f;
+        LogMemory("Legion Square streamed");
+        Expect(entOf.Count > 0, $"map entities loaded at Legion Square ({entOf.Count:N0})");
+        yield return Shot("memory_legion");
+        SetMapMode(false);
+        yield return Frames(30);
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        LogMemory("MAP mode left");
+    }
+
+    /// <summary>Self-test (with the game folder and a .ytyp): the MLO import with the game files
+    /// loaded first, so its models are taken from the game.</summary>
+    private IEnumerable<object> MloGameTest()
+    {
+        string? gtaFolder = SelfTestArgs.ElementAtOrDefault(0), ytyp = SelfTestArgs.ElementAtOrDefault(2);
+        Fresh();
+        if (game == null && gtaFolder != null)
+        {
+            Settings.GtaFolder = gtaFolder;
+            if (gameTask == null || gameTask.IsCompleted) StartGameLoad(gtaFolder);
+        }
+        yield return Until(GameLoadFinished, 600);
+        Expect(game != null, "game files loaded " + gameError);
+        if (game == null || ytyp == null) yield break;
+        foreach (var s in MloReal(ytyp)) yield return s;
     }
 }

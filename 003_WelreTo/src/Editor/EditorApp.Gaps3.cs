@@ -213,4 +213,79 @@ public sealed partial class EditorApp
         if (!string.IsNullOrEmpty(texture)) m.DiffuseTexture = texture;
         return m;
     }
+
+    /// <summary>Open map documents changed: the backdrop objects that step aside for them are worked
+    /// out again (by FarSteppedAside, on its next call).</summary>
+    private void UpdateBackdropHidden() => backdropHiddenDirty = true;
+
+    /// <summary>Takes in the ymaps the backdrop task has opened: every entity on a level from the
+    /// backdrop level up to 4 becomes a backdrop object (ids counting down from -1,000,000), drawn with
+    /// its archetype's shared model, with its LOD distances and the link to its LOD parent that
+    /// FarLodVisible reads.</summary>
+    private void PumpBackdrop()
+    {
+        bool took = false;
+        while (backdropIn.TryDequeue(out var doc))
+        {
+            took = true;
+            backdropMaps++;
+            uint own = doc.NameHash != 0 ? doc.NameHash : MapDocument.Hash(doc.Name);
+            foreach (var e in doc.Entities)
+            {
+                if (e.LodLevel < Math.Max(backdropLevel, 1) || e.LodLevel > 4) continue;
+                ArchSlot slot = Slot(e.ArchetypeHash, e.Archetype);
+                SceneObject o = new()
+                {
+                    Id = backdropNextId--,
+                    Name = e.DisplayName,
+                    Mesh = slot.Mesh,
+                    Position = e.Position,
+                    Rotation = e.Rotation,
+                    Scale = new(e.Scale.X, e.Scale.X, e.Scale.Z),
+                    InstanceKey = "map:" + e.ArchetypeHash.ToString("X8"),
+                };
+                backdrop.Add(o);
+                farInfo[o.Id] = new FarInfo { LodDist2 = e.LodDist * e.LodDist, ChildLodDist2 = e.ChildLodDist * e.ChildLodDist, Level = e.LodLevel };
+                farByIndex[(own, e.Index)] = o.Id;
+                // Flag bit 3: the LOD parent lives in the parent ymap, else in this one.
+                if (e.ParentIndex >= 0)
+                    farLinks.Add((o.Id, (e.Flags & 8) != 0 && doc.ParentHash != 0 ? doc.ParentHash : own, e.ParentIndex));
+            }
+        }
+        if (!took) return;
+        ResolveFarLinks();
+        backdropHiddenDirty = true;
+        farCountTime = -10;
+    }
+
+    /// <summary>Puts the material the pipette copied on the selected faces (or the selected objects).</summary>
+    private void PasteMaterial()
+    {
+        if (copiedMaterial < 0 || !Scene.Materials.Any(m => m.Id == copiedMaterial))
+        { SetStatus("Paste: nothing copied yet. Turn the pipette on (I) and click a face first."); return; }
+        AssignMaterial(copiedMaterial);
+    }
+
+    /// <summary>The Paste button beside the pipette.</summary>
+    private void PasteMaterialButton(string id, float size)
+    {
+        if (ImGuiNET.ImGui.Button("P##" + id, new Vector2(size, size))) PasteMaterial();
+        TutRect(id);
+        WelreTo.UI.Theme.Tip("Paste: puts the material the pipette copied on the selected faces (or objects).");
+    }
+
+    /// <summary>Opens the cube projection panel on the selection: the selected polygons of the current
+    /// object in Polygon or Element mode, every face of each selected object otherwise.</summary>
+    private void StartCubeProjection()
+    {
+        var cp = new CubeProjState();
+        foreach (var o in SelObjects())
+        {
+            if (o.Mesh == null) continue;
+            bool faces = o == Current && Level is SubObject.Polygon or SubObject.Element && SubSel(o).Faces.Count > 0;
+            cp.Targets.Add((o.Id, faces ? new HashSet<int>(SubSel(o).Faces) : new HashSet<int>()));
+        }
+        if (cp.Targets.Count == 0) { SetStatus("Select objects or polygons for the cube projection."); return; }
+        cubeProj = cp;
+    }
 }

@@ -50,8 +50,22 @@ public sealed partial class EditorApp
         }
     }
 
-    /// <summary>Presses and releases one key, as the scripted runs do.</summary>
-    private void PressKey(Keys k) { PostKey(k, true); PostKey(k, false); }
+    /// <summary>Presses one key and releases it a few frames later, as the scripted runs do.</summary>
+    private IEnumerable<object> PressKey(Keys k)
+    {
+        KeyDownT(k);
+        yield return Frames(3);
+        KeyUpT(k);
+        yield return Frames(3);
+    }
+
+    /// <summary>Clicks one of the Boolean buttons (its tutorial key: bool_union, bool_sub or
+    /// bool_int), the way the film shows it.</summary>
+    private IEnumerable<object> Boolean(string button)
+    {
+        foreach (var f in ClickAt(TutCentre(button), false, 22)) yield return f;
+        yield return Frames(6);
+    }
 
     /// <summary>Moves the mouse round a small circle about <paramref name="center"/>, one step a frame.</summary>
     private void WiggleMouse(Vector2 center, int i)
@@ -154,7 +168,7 @@ public sealed partial class EditorApp
     {
         var keys = new[] { Keys.Q, Keys.W, Keys.E, Keys.R, Keys.D1, Keys.D2, Keys.D3, Keys.D4, Keys.Tab, Keys.NumPad5, Keys.Home };
         var k = keys[rnd.Next(keys.Length)];
-        PressKey(k);
+        PostKey(k, true); PostKey(k, false);
         return "key " + k;
     }
 

@@ -444,7 +444,7 @@ public sealed partial class EditorApp
             {
                 // Room 0 and any index past the room list are shown as limbo.
                 Ui.TextDisabled("interior object  ·  room " + (io.Ent.Room > 0 && io.Ent.Room < io.Door.Doc.Rooms.Count
-                    ? io.Door.Doc.Rooms[io.Ent.Room].Name : "limbo"));
+                    ? io.Door.Doc.Rooms[io.Ent.Room].Label : "limbo"));
             }
             // straight from MAP to MODEL: the game model is brought in for you
             if (modelScene is not null)

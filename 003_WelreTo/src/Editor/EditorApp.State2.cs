@@ -58,7 +58,7 @@ public sealed partial class EditorApp
     /// <summary>The newest import still running, null once the import queue is empty.</summary>
     Task? importTask => pendingImports.Count > 0 ? pendingImports[^1].Task : null;
     string? keyCapture;
-    Vector3? knifeA;
+    Vector2? knifeA;
     (CreateKind Kind, int Id)? lastAdd;
     /// <summary>The last frame error, as the window caught it.</summary>
     public static string? LastFrameError;

@@ -6,7 +6,7 @@ namespace WelreTo.Editor;
 /// <summary>One 3D view: its rectangle in window pixels, its camera and how it shades.</summary>
 public sealed class Viewport
 {
-    public readonly Camera Camera = new();
+    public Camera Camera = new();
     public float X, Y, W, H;
     public ShadingMode Shading;
     public bool EdgedFaces;
