@@ -196,7 +196,7 @@ public sealed partial class EditorApp
             Expect(drop2 && box2.Mesh.Faces.All(f => f.MatId == newMat.Id)
                    && plane.Mesh.Faces.Count(f => f.MatId == newMat.Id) == 1,
                 "material dropped on an object: every face of that object takes it, nothing else changes");
-            Expect(Scene.Objects.Where(o => o.Kind == SceneKind.Mesh).All(o => o.Mesh.Faces.All(f => !f.MatId.HasValue)),
+            Expect(Scene.Objects.Where(o => IsMeshObj(o) && o != box2 && o != plane).All(o => o.Mesh.Faces.All(f => f.MatId != newMat.Id)),
                 "creating a material applies it to nothing by itself");
 
             // view cube: hold the left button and drag it. the view turns with the mouse,

@@ -46,9 +46,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Waits up to 400 polls for the game index or a faulted load; if the load faults, world
         // stays null and the check below ends the walk-through.
         yield return Until(() => game != null || gameTask.IsFaulted, 400);
-        // Either the map load has started or the camera reports a pending request; the null check
+        // Either the map load has started or maps around the camera are queued to load; the null check
         // on world below catches the case where neither led to a map.
-        yield return Until(() => mapLoadTask != null || Camera.Pending >= 0, 600);
+        yield return Until(() => mapLoadTask != null || mapStreamQueue.Count > 0, 600);
         if (world == null)
         {
             // A failed expectation is recorded and map mode is turned off again, so the editor is
@@ -207,9 +207,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 }
             }
         }
-        // Counts chosen objects within 600 m whose entity is marked Ready; worldEnts is non-null
+        // Counts chosen objects within 600 m whose model slot failed to load; worldEnts is non-null
         // by this point because it was awaited above.
-        var none = worldSel.Count(i => worldEnts!.E[i].Ready && Vector3.Distance(worldEnts.E[i].Pos, cam.Eye) <= 600);
+        var none = worldSel.Count(i => archSlots.TryGetValue(worldEnts!.E[i].Arch, out var sl) && sl.State == ArchState.Failed && Vector3.Distance(worldEnts.E[i].Pos, cam.Eye) <= 600);
         Note($"chosen world objects within 600 m whose model could not be read: {none}");
         yield return Frames(150);
         // The first collect reclaims garbage, waiting for finalizers lets them run, and the second

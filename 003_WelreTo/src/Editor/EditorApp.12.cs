@@ -305,7 +305,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             cam.Distance = dist; cam.Pitch = pitch; cam.Yaw = 0.6f;
             // The first view waits 60 s, since the engine starts filling there; the far view only
             // 25 s.
-            foreach (var t in DecalSettle(view == 0 ? 60 : 25)) yield return t;
+            foreach (var t in SettleSeconds(view == 0 ? 60 : 25)) yield return t;
             foreach (bool off in new[] { false, true })
             {
                 // The shot name is taken from the value given to DecalOffset, so "on" marks

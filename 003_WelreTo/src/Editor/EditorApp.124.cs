@@ -27,9 +27,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         Viewports[ActiveViewport].Shading = ShadingMode.Realistic;
         Viewports[ActiveViewport].Camera.Ortho = false;
         var wall = Prim(CreateKind.Box, Vc.Zero); wall.Name = "wall";
-        Do("wall", () => { wall.TransformMesh(m => m.Scaled(new(4f, 0.3f, 2.2f))); wall.Rebuild(Device); });
+        Do("wall", () => { wall.Mesh.Transform(System.Numerics.Matrix4x4.CreateScale(4f, 0.3f, 2.2f)); wall.Touch(); });
         SelectOnly(wall);
-        Do("uv", () => { wall.Mesh = MeshUV.SmartProject(wall.Mesh, 66f); wall.Rebuild(Device); });
+        Do("uv", () => { UvUnwrap.SmartProject(wall.Mesh, 66f); wall.Touch(); });
         propTab = PropTab.Paint; paintTab = 1; paintRes = 1024;
         StartPaint(wall);
         // The camera is placed after StartPaint and before the first frames are shown, so the
@@ -57,8 +57,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         // Layer 0 is the first layer the "Red brick wall" smart material added. This reference
         // stays in use until section 7 clears the stack.
         var bottom = ts.Layers[0];
-        Sel(bottom); Redraw();
-        foreach (var _ in Scene(70, 0.35f)) yield return _;
+        ts.SelectedLayer = ts.Layers.IndexOf(bottom); ts.Refresh();
+        foreach (var _ in OrbitShot(70, 0.35f)) yield return _;
         foreach (var _ in Say("2. Pattern of a fill layer", "Layers tab > the layer > Pattern", 20))
             yield return _;
         // patterns on the bottom layer
@@ -78,9 +78,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             // The same bottom layer is reused for every pattern, so each entry overwrites the
             // previous pattern, colour and scale rather than adding a layer.
             bottom.Pattern = p; bottom.PatternColor = c; bottom.PatternScale = s;
-            Sel(bottom); Redraw();
+            ts.SelectedLayer = ts.Layers.IndexOf(bottom); ts.Refresh();
             tutSub = "Pattern: " + n;
-            foreach (var _ in Scene(38, 0.25f)) yield return _;
+            foreach (var _ in OrbitShot(38, 0.25f)) yield return _;
         }
 
         // 3-4: warp + mask combos
@@ -88,59 +88,59 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             yield return _;
         // Warp ramps from 0 to 0.144 in 13 steps of 0.012, with 4 frames each, so about 52 frames
         // of gradual bending. MaskChanged and Redraw run on every step so each value is shown.
-        for (int k = 0; k <= 12; k++) { bottom.Warp = 0.012f * k; bottom.WarpScale = 2.5f; bottom.MaskChanged(); Redraw(); yield return Frames(4); }
-        foreach (var _ in Scene(40, 0.25f)) yield return _;
+        for (int k = 0; k <= 12; k++) { bottom.Warp = 0.012f * k; bottom.WarpScale = 2.5f; bottom.MaskChanged(); ts.Refresh(); yield return Frames(4); }
+        foreach (var _ in OrbitShot(40, 0.25f)) yield return _;
         // The ramp ends at 0.144, but the remaining scenes use a milder 0.04.
         bottom.Warp = 0.04f;
-        Redraw();
+        ts.Refresh();
         foreach (var _ in Say("4. The same patterns as masks", "Where: Cracks, Cells, Brick mortar, Clouds (Perlin)...", 20))
             yield return _;
         var mossL = new WelreTo.Core.Paint.PaintLayer { Name = "Moss", Kind = WelreTo.Core.Paint.LayerKind.Fill, Color = new(0.16f, 0.30f, 0.08f), Rough = 0.95f, Mask = WelreTo.Core.Paint.MaskGen.Perlin, MaskNoiseScale = 3.5f, MaskThreshold = 0.45f, MaskContrast = 5f };
         AddLayer(ts, mossL);
-        Sel(mossL); Redraw();
-        foreach (var _ in Scene(45, 0.25f)) yield return _;
+        ts.SelectedLayer = ts.Layers.IndexOf(mossL); ts.Refresh();
+        foreach (var _ in OrbitShot(45, 0.25f)) yield return _;
         mossL.Mask = WelreTo.Core.Paint.MaskGen.Clouds;
         mossL.MaskNoiseScale = 2.2f; mossL.MaskThreshold = 0.55f;
         // Mask kind, scale and threshold were changed on a layer that already exists, so
         // MaskChanged is called before Redraw. The freshly added layer above did not need it.
-        mossL.MaskChanged(); Redraw();
+        mossL.MaskChanged(); ts.Refresh();
         tutSub = "Where: Clouds (Perlin)";
-        foreach (var _ in Scene(45, 0.25f)) yield return _;
+        foreach (var _ in OrbitShot(45, 0.25f)) yield return _;
 
         // 5: blends
         foreach (var _ in Say("5. 14 more blend modes", "Darken, Lighten, Colour burn / dodge, Soft / Hard / Linear light, Difference, Hue, Colour...", 20))
             yield return _;
         var tintL = new WelreTo.Core.Paint.PaintLayer { Name = "Tint", Kind = WelreTo.Core.Paint.LayerKind.Fill, Color = new(0.95f, 0.55f, 0.15f), Opacity = 0.8f, UseRough = false };
         AddLayer(ts, tintL);
-        Sel(tintL);
+        ts.SelectedLayer = ts.Layers.IndexOf(tintL);
         var blends = new (WelreTo.Core.Paint.PaintBlend b, string n)[] { (WelreTo.Core.Paint.PaintBlend.Multiply, "Multiply"), (WelreTo.Core.Paint.PaintBlend.SoftLight, "Soft light"), (WelreTo.Core.Paint.PaintBlend.HardLight, "Hard light"), (WelreTo.Core.Paint.PaintBlend.Difference, "Difference"), (WelreTo.Core.Paint.PaintBlend.Hue, "Hue"), (WelreTo.Core.Paint.PaintBlend.Color, "Colour") };
         foreach (var (b, n) in blends)
         {
-            tintL.Blend = b; Redraw();
+            tintL.Blend = b; ts.Refresh();
             tutSub = "Blend: " + n;
-            foreach (var _ in Scene(32, 0.2f)) yield return _;
+            foreach (var _ in OrbitShot(32, 0.2f)) yield return _;
         }
         // The tint layer is removed so the filter demos show the bottom layer without the orange
         // overlay.
-        ts.Layers.Remove(tintL); Redraw();
+        ts.Layers.Remove(tintL); ts.Refresh();
 
         // 6: new filters on the paint itself
         foreach (var _ in Say("6. New filters", "Posterize, Colour ramp, Gamma, Brightness / contrast", 15))
             yield return _;
-        Sel(bottom);
+        ts.SelectedLayer = ts.Layers.IndexOf(bottom);
         var posL = new WelreTo.Core.Paint.PaintFilter { Kind = WelreTo.Core.Paint.FilterKind.Posterize, OnMask = false, Steps = 4 };
-        bottom.Filters.Add(posL); Redraw();
+        bottom.Filters.Add(posL); ts.Refresh();
         tutSub = "Posterize (colour)";
-        foreach (var _ in Scene(35, 0.2f)) yield return _;
+        foreach (var _ in OrbitShot(35, 0.2f)) yield return _;
         // Each filter is removed before the next is added, so only one filter affects the result
         // at a time.
         bottom.Filters.Remove(posL);
         var ramp = new WelreTo.Core.Paint.PaintFilter { Kind = WelreTo.Core.Paint.FilterKind.ColorRamp, OnMask = false, RampA = new(0.08f, 0.1f, 0.2f), RampB = new(0.95f, 0.85f, 0.5f) };
-        bottom.Filters.Add(ramp); Redraw();
+        bottom.Filters.Add(ramp); ts.Refresh();
         tutSub = "Colour ramp (colour)";
-        foreach (var _ in Scene(35, 0.2f)) yield return _;
+        foreach (var _ in OrbitShot(35, 0.2f)) yield return _;
         bottom.Filters.Remove(ramp);
-        Redraw();
+        ts.Refresh();
 
         // 7: more smart materials
         foreach (var _ in Say("7. New smart materials", "Cracked mud, Wood grain, Stone paving", 15))
@@ -153,9 +153,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             ts.Layers.Clear();
             foreach (var l in SmartMaterials.Make(n, 5))
                 AddLayer(ts, l);
-            Sel(ts.Layers[0]); Redraw();
+            ts.SelectedLayer = 0; ts.Refresh();
             tutSub = n;
-            foreach (var _ in Scene(55, 0.3f)) yield return _;
+            foreach (var _ in OrbitShot(55, 0.3f)) yield return _;
         }
 
         foreach (var _ in Say("Export straight to GTA (DDS)",

@@ -440,13 +440,14 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 "wood", null, iaCond?.Dirt ?? 0, new Random(seed * 31 + 5), MeanColour, null);
             if (mat != null) StairTreadMaterial = LibraryMaterial(mat).Id;
         }
-        Do("Interior AI: " + Short(prompt), Build);
+        // The earlier result goes first: every object in the interior folder.
+        Do("Interior AI: " + Short(prompt), new afy { hqq = this }.hqw);
         BuildPlan(false);
         Do("Interior AI materials", () =>
         {
             if (mats.TryGetValue(lay.Rooms[0].Plan.Name, out var m))
                 for (int i = 0; i < 3; i++) RoomMat[i] = m[i];
-            PaintPlan(lay.Plan);
+            new afy { hqq = this, lay = lay, brief = brief, mats = mats }.hqx();
         });
         for (int i = 0; i < 4; i++) RoomMat[i] = saved[i];
         if (iaProps || iaDoors)

@@ -325,7 +325,7 @@ public sealed partial class EditorApp
             // With every snap mode off, vertex, edge and face snapping are turned on just for this
             // query; finally restores the user's flags even when SnapPoint throws.
             if (!(sv || se || sf || sn)) { SnapVertexT = SnapEdge = SnapFace = true; }
-            try { hit = SnapPoint(vp, out p, notGround: false); }
+            try { hit = SnapPoint(vp, out p, selectionOnly: false); }
             finally { SnapVertexT = sv; SnapEdge = se; SnapFace = sf; SnapNearest = sn; }
             if (hit) lineSnapKind = snapMarkerKind;
 

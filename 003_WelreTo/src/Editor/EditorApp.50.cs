@@ -110,14 +110,14 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         {
             foreach (var o in list)
             {
-                bool isLot = string.Equals(Path.GetExtension(o.Cloner?.AssetPath ?? ""), ".ybn", StringComparison.OrdinalIgnoreCase);
-                string lodKitBase = isLot ? "" : (MloImporter.LevelSplit(o.Gta.GameArchetype!).Base ?? "");
-                var col = new SceneObject { Name = o.Name + "_col", GtaType = GtaObjectType.Collision, Position = o.Position, Rotation = o.Rotation, Scale = o.Scale,
-                    Gta = new GtaInfo { SourceYbn = "editor", Role = GtaRole.WarpTrigger, SetDisplay = o.Gta.SetDisplay, LodDist = o.Gta.LodDist,
-                        RoomIdOverride = o.Gta.RoomIdOverride, EntitySet = o.Gta.EntitySet, SetHidden = o.Gta.SetHidden,
-                        ComboSets = lodKitBase != "" ? modUnits.Where(u => u.GtaType == GtaObjectType.Collision && string.Equals(u.Gta.Role == GtaRole.Shell ? MloImporter.Stem(u.Gta.SourceYbn) : (MloImporter.LevelSplit(u.Gta.GameArchetype ?? "").Base ?? ""), lodKitBase, StringComparison.OrdinalIgnoreCase)).Select(u => u.Name).ToList() : null }
-                };
-                Scene.Objects.Add(col);
+                // The box is fitted on the prop's own mesh and placed, turned and scaled like the
+                // prop, whose entity set, room and LOD distance it takes.
+                var (bmn, bmx) = o.LocalBounds();
+                var box = WelreTo.Core.Mesh.Primitives.Box(bmx.X - bmn.X, bmx.Y - bmn.Y, bmx.Z - bmn.Z);
+                box.Transform(System.Numerics.Matrix4x4.CreateTranslation((bmn.X + bmx.X) / 2, (bmn.Y + bmx.Y) / 2, bmn.Z));
+                var col = Scene.Add(o.Name + "_col", box, o.Position, GtaObjectType.Collision);
+                col.Name = o.Name + "_col"; col.Rotation = o.Rotation; col.Scale = o.Scale;
+                col.Gta.LodDist = o.Gta.LodDist; col.Gta.RoomIdOverride = o.Gta.RoomIdOverride; col.Gta.EntitySet = o.Gta.EntitySet;
                 n++; if (!string.IsNullOrWhiteSpace(o.Gta.EntitySet)) inSet++;
             }
         });

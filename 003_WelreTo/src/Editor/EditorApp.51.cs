@@ -15,9 +15,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     {
         if (!nodeOpen) return;
         var t = Current?.Paint?.Cur;
-        // The editor works on the first generator layer that has a graph. If there is none, the
-        // window closes itself.
-        var pl = t == null ? null : t.Layers.FirstOrDefault(l => l.Graph != null && l.Kind == PaintKind.Generator);
+        // The editor works on the layer it was opened for, while that layer has a graph. If there
+        // is none, the window closes itself.
+        var pl = t == null ? null : t.Layers.FirstOrDefault(l => l.Graph != null && l.Id == nodeLayerId);
         if (pl?.Graph == null) { nodeOpen = false; return; }
         var g = pl.Graph;
 

@@ -89,7 +89,7 @@ namespace WelreTo.Editor
                     merged += s.VerticesMerged; quads += s.QuadsCreated;
                     // The summary goes to the project folder, else the scene's folder, else an
                     // empty path.
-                    string matDir = Project.ProjectDir ?? (Path.GetDirectoryName(Scene.Path) ?? "");
+                    string matDir = (Scene.Gta.OutputFolder is { Length: > 0 } pd ? pd : null) ?? (Path.GetDirectoryName(Scene.Path) ?? "");
                     OneClick.WriteSummary(matDir, o.Name, angle, s);
                     o.Touch();
                 }

@@ -30,7 +30,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         // test runs.
         if (gtaFolder == "--render" && extraYdr != null)
         {
-            T("render " + Path.GetFileName(extraYdr), RenderTest);
+            T("render " + Path.GetFileName(extraYdr), () => Render(extraYdr));
             return list;
         }
 
@@ -100,22 +100,22 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("OPEN TEX"))
                 T("OPEN TEX: textures of a game map opened for editing", () => OpenMapTexDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("CHARACTERS"))
-                T("CHARACTERS: peds, animals, animations; navmesh layer", Characters);
+                T("CHARACTERS: peds, animals, animations; navmesh layer", () => CharactersTest(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("OCCLUSION"))
                 T("OCCLUSION: occluders shown, clicked, moved, resized, deleted, made, saved", () => OcclusionTest(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("CAR SPOTS"))
-                T("CAR SPOTS: parking spots shown, clicked, moved, saved", CarSpots);
+                T("CAR SPOTS: parking spots shown, clicked, moved, saved", () => CarSpotTest(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("MAP DRAG"))
                 T("MAP DRAG: move and click with reversed depth", () => MapDragDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("DECAL FAR"))
-                T("DECAL FAR: decals seen from far away", DecalFar);
+                T("DECAL FAR: decals seen from far away", () => DecalFarDiag(gtaFolder));
             if ((Environment.GetEnvironmentVariable("LANDENOR_ST_ONLY") ?? "").Contains("MEMORY DIAG"))
                 T("MEMORY DIAG: where the memory goes in MAP mode", MemoryDiag);
             T("MAP image: sun rays and sharpness on and off (pictures, cost)", () => SunRaysTest(gtaFolder));
             T("LIBRARY BUILD: texture library from my own GTA V (every interior)", () => LibraryBuildTest(gtaFolder));
             T("MAP modeling: build on the map, MLO rooms, edit a game model in place", () => MapBuildTest(gtaFolder));
             T("FORGE: weapon and vehicle from a model, game donors", ForgeTest);
-            T("PED FORGE: a model becomes a ped (deer + man donors)", PedTest);
+            T("PED FORGE: a model becomes a ped (deer + man donors)", () => PedForgeSmoke(gtaFolder));
             if (ytyp != null && File.Exists(ytyp))
                 T("MLO import with its models taken from the game", MloGameTest);
         }

@@ -42,7 +42,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         var sk = new SkinModifier();
         tube.Modifiers.Add(sk);
         tube.Touch();
-        BindSkin(tube, sk, directToBone: false);
+        BindSkin(tube, sk, selectedOnly: false);
         int n = tube.Mesh.Verts.Count;
         Expect(sk.HasWeights(n) && sk.BoneIds.Count == 2, $"bound: {sk.BoneIds.Count} bones, {sk.VertexCount} points");
         // Every point's two weights must add up to 1; this holds only with exactly two bones,
@@ -306,7 +306,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         T("USER: faces: click, quick Ctrl+click a 2nd face (no loop over the whole mesh), Ctrl+Up / Down, arrows still move the camera",
           UserFaceSelection);
         T("USER: knife: cut starting inside a face, 90° step gives a straight cut, straight on world axes",
-          UserKnife);
+          KnifeAltDragUserRun);
         T("USER: loop cut: several loops with +, Tab turns the cut the other way",
           UserLoopCut);
         T("USER: select 90 heavy objects at once: the views stay fast; Hide on a Drawable hides its meshes",

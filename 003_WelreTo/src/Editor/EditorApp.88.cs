@@ -43,7 +43,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         if (d.Length > 3) Scene.Gta.Heading = d[3];
         var names = new[] { "a", "b", "c", "d", "e" };
         var made = new List<SceneObject>();
-        var mat = UvTestMaterial("default", tex); var matEmissive = UvTestMaterial("emissive", tex);
+        var uvScope = new UvTestScope { tex = tex };
+        var mat = AddUvTestMaterial("default", ref uvScope); var matEmissive = AddUvTestMaterial("emissive", ref uvScope);
         for (int i = 0; i < names.Length; i++)
         {
             var ob = Prim(CreateKind.Box, new Vector3(i * 3f, 0, 0));
@@ -101,8 +102,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var xml = WelreTo.Core.Gta.Anim.YcdIO.BinaryToXml(File.ReadAllBytes(ycdPath));
         // Both XML forms are kept beside the file, so the edit can be compared by hand.
         File.WriteAllText(ycdPath + ".before.xml", xml);
-        xml = SetClipUv(xml, "solrotix_uvt_c_uv_0", EditUvV);
-        xml = SetClipUv(xml, "solrotix_uvt_d_uv_0", s => ScaleUvV(EditUvV(s)));
+        xml = EditAnimation(xml, "solrotix_uvt_c_uv_0", EditUvV);
+        xml = EditAnimation(xml, "solrotix_uvt_d_uv_0", s => ScaleUvV(EditUvV(s)));
         File.WriteAllText(ycdPath + ".after.xml", xml);
         // The edited XML replaces the binary file, and the read-back below then checks the rebuilt
         // binary, not the XML.

@@ -212,13 +212,13 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             // -1, which also counts as dark.
             bool light = ((int)MathF.Floor(x) + (int)MathF.Floor(y)) % 2 == 0;
             // Floor splats are flat discs (0.004 thick) turned a quarter turn about X.
-            dots.Add((ToScanSpace(new Vector3(x, y, 0)), new Vector3(0.04f, 0.04f, 0.004f),
+            dots.Add((SwapYZ(new Vector3(x, y, 0)), new Vector3(0.04f, 0.04f, 0.004f),
                 Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathF.PI / 2),
                 light ? new Vector3(0.85f, 0.8f, 0.7f) : new Vector3(0.35f, 0.3f, 0.28f), 0.95f));
         }
         // a wall
         for (int i = 0; i < 20000; i++)
-            dots.Add((ToScanSpace(new Vector3(rnd.NextSingle() * 6f - 3f, 3f, rnd.NextSingle() * 2.6f)), new Vector3(0.04f, 0.04f, 0.004f),
+            dots.Add((SwapYZ(new Vector3(rnd.NextSingle() * 6f - 3f, 3f, rnd.NextSingle() * 2.6f)), new Vector3(0.04f, 0.04f, 0.004f),
                 Quaternion.Identity, new Vector3(0.9f, 0.88f, 0.82f), 0.95f));
         // a red sphere
         for (int i = 0; i < 15000; i++)
@@ -226,7 +226,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             // Normalizing a random point in the unit cube gives a direction; scaled by 0.6 it
             // lands on the sphere's surface. The directions are not spread evenly.
             var p = Vector3.Normalize(new Vector3(rnd.NextSingle() - 0.5f, rnd.NextSingle() - 0.5f, rnd.NextSingle() - 0.5f));
-            dots.Add((ToScanSpace(new Vector3(-0.8f, 0.5f, 0.6f) + p * 0.6f), new Vector3(0.03f),
+            dots.Add((SwapYZ(new Vector3(-0.8f, 0.5f, 0.6f) + p * 0.6f), new Vector3(0.03f),
                 Quaternion.Identity, new Vector3(0.85f, 0.15f, 0.1f), 0.9f));
         }
         // a blue cube
@@ -241,12 +241,12 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 case 1: r.Y = MathF.Sign(r.Y) * 0.5f; break;
                 default: r.Z = MathF.Sign(r.Z) * 0.5f; break;
             }
-            dots.Add((ToScanSpace(new Vector3(1.2f, 0.2f, 0.5f) + r), new Vector3(0.03f),
+            dots.Add((SwapYZ(new Vector3(1.2f, 0.2f, 0.5f) + r), new Vector3(0.03f),
                 Quaternion.Identity, new Vector3(0.15f, 0.3f, 0.85f), 0.9f));
         }
         // faint haze around it all
         for (int i = 0; i < 3000; i++)
-            dots.Add((ToScanSpace(new Vector3(rnd.NextSingle() * 10f - 5f, rnd.NextSingle() * 10f - 5f, rnd.NextSingle() * 5f)), new Vector3(0.15f),
+            dots.Add((SwapYZ(new Vector3(rnd.NextSingle() * 10f - 5f, rnd.NextSingle() * 10f - 5f, rnd.NextSingle() * 5f)), new Vector3(0.15f),
                 Quaternion.Identity, new Vector3(0.7f, 0.75f, 0.8f), 0.04f));
         Directory.CreateDirectory(StPath("scene"));
         string ply = StPath("scene", "scan_room.ply");

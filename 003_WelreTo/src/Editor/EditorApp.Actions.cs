@@ -262,7 +262,7 @@ public sealed partial class EditorApp
                 string done = GtaExporter.ExportModelFile(Scene, objs, d.FileName,
                     path => LoadImageRgba(path),
                     textureFolders: renderer.Textures.SearchFolders.ToList(),
-                    markYdd: true);
+                    collisions: true);
                 SetStatus("Exported " + done);
             }
         }

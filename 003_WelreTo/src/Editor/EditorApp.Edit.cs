@@ -45,69 +45,31 @@ public sealed partial class EditorApp
             {
                 // Inside the undo step so that creating the collision is undone together with the
                 // join.
-                target = Scene.NewCollision(active, others[0].Name);
+                target = Scene.Add(others[0].Name, new PolyMesh(), active.Position, GtaObjectType.Collision); Scene.SetParent(target, active);
                 others.RemoveAt(0);
                 touchedNodes.Add(target.Id);
                 touchedNodes.Add(active.Id);
             }
             foreach (var o in others)
             {
-                // vOff is the target's vertex count before appending; e.g. a target with 120
-                // vertices maps the other mesh's vertex 0 to 120.
-                var m = o.Mesh; int start = target.Mesh.Verts.Count, vOff = start; var w = o.World;
-                // Positions are baked by the other object's world matrix only, so they stay
-                // correct only while the target sits at identity.
-                foreach (var v in m.Verts) target.Mesh.Verts.Add(new Vert { Position = Vector3.Transform(v.Position, w), UvBase = v.UvBase, Uv2Base = v.Uv2Base, Weights = v.Weights });
-                foreach (var f in m.Faces)
-                {
-                    target.Mesh.Faces.Add(new Face
-                    {
-                        Indices = f.Indices.Select(i => i + vOff).ToArray(), UvRefs = [.. f.UvRefs], Uv2Refs = [.. f.Uv2Refs], VertexColor = [.. f.VertexColor],
-                        Material = f.Material, SmoothVertex = [.. f.SmoothVertex], Double = f.Double, SelfIllum = f.SelfIllum, TwoSided = f.TwoSided, NoCollision = f.NoCollision, FaceLit = f.FaceLit,
-                    });
-                }
-                if (o.GtaType == GtaObjectType.Collision)
-                {
-                    Convert(target, GtaObjectType.Collision); target.Period = Math.Max(target.Period, o.Period);
-                    target.Collision ??= new Coll(); var d = o.Collision ?? new Coll();
-                    // Every vertex-indexed record is shifted by vOff so it still points at the
-                    // same vertex after the append.
-                    d.Surfaces = d.Surfaces.Select(s => s with { V1 = s.V1 + vOff, V2 = s.V2 + vOff, V3 = s.V3 + vOff, SurfId = s.SurfId + vOff }).ToList();
-                    d.Lights = d.Lights.Select(l => l with { Head = l.Head with { VertPA = l.Head.VertPA + vOff } }).ToList();
-                    d.Lines = [.. d.Lines.Select(l => (l.A + vOff, l.B + vOff))];
-                    d.Flags = new Dictionary<(int, int), int>(d.Flags.ToDictionary(kv => (kv.Key.A + vOff, kv.Key.B + vOff), kv => kv.Value));
-                    // Cached vertices would hold the old numbering, so they are dropped and
-                    // rebuilt when saving.
-                    d.Vertices = null; // indices changed: regenerate on save (doors' double-sided flags carry the rest)
-                    target.Collision.Surfaces.AddRange(d.Surfaces); target.Collision.Lines.AddRange(d.Lines);
-                    foreach (var (k, v) in d.Flags) target.Collision.Flags[k] = v; target.Collision.Lights.AddRange(d.Lights);
-                    // Pads the light's subset list with empty entries until SubgroupId is a valid
-                    // index into it.
-                    foreach (var l in d.Lights) while (FlagStore.LightSubsets(target.Collision, l.LightId).Count <= l.SubgroupId) FlagStore.LightSubsets(target.Collision, l.LightId).Add("");
-                }
-                else
-                {
-                    Convert(target, GtaObjectType.Mesh); target.Period = Math.Max(target.Period, o.Period);
-                    target.Entity ??= new Ent(); var e = o.Entity ?? new Ent();
-                    foreach (var k in e.Colors) target.Entity.Colors.Add((k.V1 + vOff, k.V2 + vOff, k.Rgba));
-                }
+                // The other mesh is brought into the target's space and appended; its faces keep
+                // their material, UVs, colours and flags.
+                Matrix4x4.Invert(target.World, out var inv);
+                var m = o.Mesh.Clone(); m.Transform(o.World * inv);
+                target.Mesh.Append(m);
+                if (o.GtaType == GtaObjectType.Collision) target.GtaType = GtaObjectType.Collision;
                 // Root objects hand their children to the target before removal, so those children
                 // are not deleted along with it.
                 if (IsGtaRoot(o.GtaType))
                 {
-                    var kr = Scene.Children(o);
-                    foreach (var k in kr) k.Parent = target; // grandchildren keep their parent
-                    DetachBoneChildren(kr, target); // rig-typed parties of a joined high-lod re-base instead of following
+                    var kr = Scene.Children(o).ToList();
+                    foreach (var k in kr) Scene.SetParent(k, target); // grandchildren keep their parent
                     touchedNodes.UnionWith(kr.Select(k => k.Id));
-                    o.Entity = null; o.Light = null; o.Collision = null; // the empty part turns into a plain bone
                 }
-                else Detach(o); // deleting the object unlinks it from its parent
-                Scene.Remove(o);
+                Scene.RemoveObjects(x => x == o); // deleting the object unlinks it from its parent
             }
-            // Removing an empty set still runs the vertex cleanup pass before normals and caches
-            // are recalculated.
-            target.Mesh.RemoveVertices([], out _); target.Mesh.Recalculate(); target.Touch();
-            selection.Clear(); selection.Add(target.Id); Selected.Clear(); Touch();
+            target.Mesh.RemoveUnusedVertices(); target.Touch();
+            Selected.Clear(); Selected.Add(target.Id); ActiveId = target.Id;
         });
         SelectionChanged();
         // others.Count reflects the list after a new collision took the first entry, so that mesh

@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Windows.Forms;
 using ImGuiNET;
 using WelreTo.Core.Gta;
+using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.UI;
@@ -420,5 +421,118 @@ public sealed partial class EditorApp
         Expect(game != null, "game files loaded " + gameError);
         if (game == null || ytyp == null) yield break;
         foreach (var s in MloReal(ytyp)) yield return s;
+    }
+
+    /// <summary>Self-test body of the MAP mode test (run on the editor's own map path): Legion
+    /// Square streamed from the game, a bench placed, moved and undone, and its map saved as a
+    /// .ymap in the self-test folder and read back.</summary>
+    private IEnumerable<object?> MapModeOwnPathTest(string gtaFolder)
+    {
+        Fresh();
+        SetMapMode(true);
+        ClearMapBuild();
+        if (game == null)
+        {
+            Settings.GtaFolder = gtaFolder;
+            if (gameTask == null || gameTask.IsCompleted) StartGameLoad(gtaFolder);
+        }
+        yield return Until(GameLoadFinished, 600);
+        yield return Until(() => world != null, 600);
+        if (world == null) { Expect(false, "map index " + gameError); SetMapMode(false); yield break; }
+        var legion = new Vector3(195f, -934f, 30f);
+        GoTo(legion);
+        LoadAreaAt(legion, 15f);
+        yield return Until(() => mapLoadQueue.Count == 0 && mapLoadTask == null && entOf.Count > 100, 240);
+        Expect(entOf.Count > 100, $"Legion Square streamed: {entOf.Count:N0} entities in {mapDocs.Count} maps");
+        yield return Shot("map_legion");
+
+        // A bench, placed where the ghost is put by hand (no mouse in a self-test).
+        StartPlacement("prop_bench_01a");
+        yield return Until(() => Scene.Find(placeGhost) != null, 120);
+        var ghost = Scene.Find(placeGhost);
+        Expect(ghost != null, "the bench ghost is shown");
+        if (ghost == null) { SetMapMode(false); yield break; }
+        ghost.Position = legion;
+        int placedId = ConfirmPlacement();
+        EndPlacement();
+        var bench = Scene.Find(placedId);
+        Expect(bench != null, "the bench is placed");
+        if (bench == null) { SetMapMode(false); yield break; }
+        yield return Frames(5);
+
+        // Moved as one undo step, undone, moved again.
+        Do("Move", () => bench.Position += new Vector3(2, 0, 0));
+        var moved = Scene.Find(placedId)?.Position ?? default;
+        DoUndo();
+        var back = Scene.Find(placedId)?.Position ?? default;
+        Expect(Vector3.Distance(moved, legion + new Vector3(2, 0, 0)) < 0.01f && Vector3.Distance(back, legion) < 0.01f,
+            $"move + undo on the map ({moved} -> {back})");
+        bench = Scene.Find(placedId);
+        if (bench == null) { SetMapMode(false); yield break; }
+        Do("Move", () => bench.Position += new Vector3(2, 0, 0));
+        yield return Frames(5);
+        yield return Shot("map_bench");
+
+        // Saved as a .ymap and read back: the bench is in it, where it was moved to.
+        var doc = bench.Folder != null && mapDocs.TryGetValue(bench.Folder, out var f) ? f : ActiveDoc();
+        string path = StPath("map_test.ymap");
+        bool saved = SaveMapDoc(doc, true, path);
+        var read = saved && File.Exists(path) ? MapDocument.LoadFile(path) : null;
+        var e = read?.Entities.FirstOrDefault(x => x.ArchetypeHash == MapDocument.Hash("prop_bench_01a")
+                                                  && Vector3.Distance(x.Position, legion + new Vector3(2, 0, 0)) < 0.05f);
+        Expect(e != null, $"{doc.Name}.ymap saved and read back with the moved bench ({read?.Entities.Count} entities)");
+        Dirty = false;
+        SetMapMode(false);
+    }
+
+    /// <summary>Self-test of my own keys: a key recorded for a command runs it, the same key
+    /// recorded for another command moves to that one, Esc leaves a recording unchanged, and
+    /// Ctrl+X in object mode cuts the selection (undone by Ctrl+Z).</summary>
+    private IEnumerable<object> MyKeysTest()
+    {
+        Fresh();
+        ImGuiBackend.SyntheticInput = true;
+        var keep = new Dictionary<string, string>(Settings.CustomKeys);
+        Settings.CustomKeys.Clear();
+        var a = Prim(CreateKind.Box, Vector3.Zero);
+        var b = Prim(CreateKind.Box, new Vector3(4, 0, 0));
+        SelectOnly(a);
+        yield return Frames(2);
+
+        // Record F9 for "Select All", then press it.
+        keyCapture = "Select All";
+        PostKey(Keys.F9, true); yield return Frames(3); PostKey(Keys.F9, false); yield return Frames(3);
+        Expect(keyCapture == null && Settings.CustomKeys.TryGetValue("Select All", out var k1) && k1 == "F9",
+            $"F9 recorded for Select All ({string.Join(", ", Settings.CustomKeys.Select(kv => kv.Key + "=" + kv.Value))})");
+        PostKey(Keys.F9, true); yield return Frames(3); PostKey(Keys.F9, false); yield return Frames(3);
+        Expect(Selected.Contains(a.Id) && Selected.Contains(b.Id), $"F9 runs Select All ({Selected.Count} selected)");
+
+        // The same key for another command takes it from the first.
+        keyCapture = "Select None";
+        PostKey(Keys.F9, true); yield return Frames(3); PostKey(Keys.F9, false); yield return Frames(3);
+        Expect(!Settings.CustomKeys.ContainsKey("Select All") && Settings.CustomKeys.GetValueOrDefault("Select None") == "F9",
+            "F9 moves to Select None and leaves Select All");
+        PostKey(Keys.F9, true); yield return Frames(3); PostKey(Keys.F9, false); yield return Frames(3);
+        Expect(Selected.Count == 0, $"F9 now runs Select None ({Selected.Count} selected)");
+
+        // Esc ends a recording and changes nothing.
+        keyCapture = "Select None";
+        PostKey(Keys.Escape, true); yield return Frames(3); PostKey(Keys.Escape, false); yield return Frames(3);
+        Expect(keyCapture == null && Settings.CustomKeys.GetValueOrDefault("Select None") == "F9", "Esc keeps the recorded key");
+
+        // Ctrl+X cuts the selected object; Ctrl+Z brings it back.
+        SelectOnly(a);
+        yield return Frames(2);
+        PostKey(Keys.ControlKey, true); PostKey(Keys.X, true); yield return Frames(3); PostKey(Keys.X, false); PostKey(Keys.ControlKey, false);
+        yield return Frames(3);
+        Expect(Scene.Find(a.Id) == null, "Ctrl+X cuts the selected object");
+        PostKey(Keys.ControlKey, true); PostKey(Keys.Z, true); yield return Frames(3); PostKey(Keys.Z, false); PostKey(Keys.ControlKey, false);
+        yield return Frames(3);
+        Expect(Scene.Find(a.Id) != null, "Ctrl+Z brings the cut object back");
+
+        Settings.CustomKeys.Clear();
+        foreach (var kv in keep) Settings.CustomKeys[kv.Key] = kv.Value;
+        Settings.Save();
+        ImGuiBackend.SyntheticInput = false;
     }
 }

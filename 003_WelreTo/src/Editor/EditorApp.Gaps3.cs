@@ -3,6 +3,8 @@ using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Paint;
 using WelreTo.Core.Scenes;
+using WelreTo.Core.Tools;
+using WelreTo.UI;
 
 namespace WelreTo.Editor;
 
@@ -33,10 +35,6 @@ public sealed partial class EditorApp
         float s = (1 - 2 * margin) / MathF.Max(MathF.Max(sz.X, sz.Y), 1e-6f);
         CornerTransform(m, pool, Matrix3x2.CreateTranslation(-lo) * Matrix3x2.CreateScale(s) * Matrix3x2.CreateTranslation(margin, margin));
     }
-
-    /// <summary>A point of the editor (Z up) in the axes of a scan file: the PLY reader turns
-    /// its clouds -90° about X (SplatCloud.SuggestedRotation), so this is the +90° turn.</summary>
-    private static Vector3 ToScanSpace(Vector3 p) => new(p.X, -p.Z, p.Y);
 
     /// <summary>Starts a UV move (0), rotate (1) or scale (2) of the picked corners, free or on
     /// one axis (0 = U, 1 = V), as a modal (G / R / S) or as a handle drag. It records the one
@@ -205,15 +203,6 @@ public sealed partial class EditorApp
     /// engine, and the streaming pass has run within the last second (it pauses while the camera flies).</summary>
     private MapStreamState mapStream => new(MapStream && world != null && !MapEngineOn && ImGuiNET.ImGui.GetTime() - mapLastStream < 1.0);
 
-    /// <summary>The UV test's material on the given GTA shader, reused by name, with the test
-    /// texture as its diffuse map when one is given.</summary>
-    private WelreTo.Core.Gta.GtaMaterial UvTestMaterial(string shader, string? texture)
-    {
-        var m = ToolMaterial("solrotix_uvt_" + shader, shader, Vector3.One);
-        if (!string.IsNullOrEmpty(texture)) m.DiffuseTexture = texture;
-        return m;
-    }
-
     /// <summary>Open map documents changed: the backdrop objects that step aside for them are worked
     /// out again (by FarSteppedAside, on its next call).</summary>
     private void UpdateBackdropHidden() => backdropHiddenDirty = true;
@@ -287,5 +276,357 @@ public sealed partial class EditorApp
         }
         if (cp.Targets.Count == 0) { SetStatus("Select objects or polygons for the cube projection."); return; }
         cubeProj = cp;
+    }
+
+    /// <summary>The corners of a face whose terrain layer (colour 1, see VertexPaint.LayerColour) is
+    /// texture 2, 3 or 4, not the base texture 1.</summary>
+    private static int PaintedCorners(Face f) => f.Col1?.Count(c => c.Y > 0.5f || c.Z > 0.5f) ?? 0;
+
+    /// <summary>Preferences: a key of your own for any command (Settings.CustomKeys). Set records the
+    /// next key pressed, with Ctrl / Shift / Alt (KeyCaptureFrame); Clear frees it.</summary>
+    private void PrefsCustomKeys()
+    {
+        WelreTo.UI.Ui.Heading("My keys");
+        WelreTo.UI.Ui.TextDisabled(keyCapture != null
+            ? $"Press the key for \"{keyCapture}\" (Esc keeps it as it was)."
+            : "Set: the next key you press (with Ctrl / Shift / Alt) runs the command.");
+        if (!ImGuiNET.ImGui.BeginTable("##mykeys", 3, ImGuiNET.ImGuiTableFlags.RowBg | ImGuiNET.ImGuiTableFlags.ScrollY, new Vector2(0, 200)))
+            return;
+        foreach (var cmd in Commands())
+        {
+            ImGuiNET.ImGui.TableNextRow();
+            ImGuiNET.ImGui.TableNextColumn(); WelreTo.UI.Ui.Text(cmd.Label);
+            ImGuiNET.ImGui.TableNextColumn();
+            bool has = Settings.CustomKeys.TryGetValue(cmd.Label, out var combo);
+            WelreTo.UI.Ui.Text(has ? combo! : "");
+            ImGuiNET.ImGui.TableNextColumn();
+            ImGuiNET.ImGui.PushID(cmd.Label);
+            if (ImGuiNET.ImGui.SmallButton(keyCapture == cmd.Label ? "..." : "Set")) keyCapture = cmd.Label;
+            if (has)
+            {
+                ImGuiNET.ImGui.SameLine();
+                if (ImGuiNET.ImGui.SmallButton("Clear")) { Settings.CustomKeys.Remove(cmd.Label); Settings.Save(); }
+            }
+            ImGuiNET.ImGui.PopID();
+        }
+        ImGuiNET.ImGui.EndTable();
+    }
+
+    /// <summary>One sculpt dab of the current brush where the brush circle stands (sculptHover), as a
+    /// click in the view makes it.</summary>
+    private void SculptStamp(SceneObject o)
+    {
+        if (!sculptHover.Hit) return;
+        EnsureSculptSession(o);
+        Matrix4x4.Invert(o.World, out var inv);
+        var p = Vector3.Transform(sculptHover.P, inv);
+        var n = Vector3.Normalize(Vector3.TransformNormal(sculptHover.N, inv));
+        sculptSession!.Dab(p, n, CurrentSculptSettings(o), 1f);
+        AfterDab(o);
+    }
+
+    /// <summary>The properties of a scan (Gaussian splats): its look, its crop box, and the tools that
+    /// stand it upright, square it to X / Y and give it its real size.</summary>
+    private void SplatPanel(SceneObject o)
+    {
+        if (!WelreTo.UI.Ui.Header("Scan", Open)) return;
+        var s = o.Splat ??= new SplatLook();
+        bool changed = false;
+        ImGuiNET.ImGui.SetNextItemWidth(-90); changed |= ImGuiNET.ImGui.SliderFloat("Splat size", ref s.Size, 0.1f, 3f);
+        ImGuiNET.ImGui.SetNextItemWidth(-90); changed |= ImGuiNET.ImGui.SliderFloat("Opacity", ref s.Opacity, 0f, 1f);
+        ImGuiNET.ImGui.SetNextItemWidth(-90); changed |= ImGuiNET.ImGui.SliderFloat("Brightness", ref s.Brightness, 0.1f, 3f);
+        ImGuiNET.ImGui.SetNextItemWidth(-90); changed |= ImGuiNET.ImGui.SliderFloat("Clean haze", ref s.MinOpacity, 0f, 0.5f);
+        WelreTo.UI.Theme.Tip("Splats fainter than this are left out: floaters and haze go.");
+        if (ImGuiNET.ImGui.Checkbox("Crop to box", ref s.Crop))
+        {
+            changed = true;
+            if (s.Crop && s.CropMin == s.CropMax) (s.CropMin, s.CropMax) = o.WorldBounds();
+        }
+        ImGuiNET.ImGui.SameLine();
+        if (ImGuiNET.ImGui.SmallButton("Fit crop to object")) { (s.CropMin, s.CropMax) = o.WorldBounds(); changed = true; }
+        if (changed) Dirty = true;
+        float w2 = (ImGuiNET.ImGui.GetContentRegionAvail().X - 4f) / 2f;
+        if (ImGuiNET.ImGui.Button("Stand upright", new Vector2(w2, 0))) SplatLevel(o);
+        WelreTo.UI.Theme.Tip("The biggest floor found turns level and goes to height 0.");
+        ImGuiNET.ImGui.SameLine(0, 4);
+        if (ImGuiNET.ImGui.Button("Square to X / Y", new Vector2(w2, 0))) SplatSquare(o);
+        WelreTo.UI.Theme.Tip("Turns the scan so its main wall runs along X or Y.");
+        if (ImGuiNET.ImGui.Button("Real size (ceiling 2.6 m)", new Vector2(-1, 0))) SplatRealSize(o, 2.6f);
+        SplatBlockoutPanel(o, w2);
+    }
+
+    /// <summary>Makes the object a barrel: a closed cylinder 0.55 m round and 1.2 m high, standing on
+    /// its origin (the radius the barrel films aim their strokes at).</summary>
+    private static void ShapeBarrel(SceneObject o)
+    {
+        o.Mesh = Primitives.Cylinder(0.55f, 1.2f, 32, 4);
+        o.Touch();
+    }
+
+    /// <summary>The wall tool's stretches so far, in world space.</summary>
+    private void WallPreviewLines()
+    {
+        if (modal.Kind != ModalKind.Wall) return;
+        var col = new Vector4(0.95f, 0.6f, 0.2f, 1f);
+        var up = new Vector3(0, 0, Params.RoomHeight);
+        for (int i = 1; i < wallPts.Count; i++)
+        {
+            lines.Line(wallPts[i - 1], wallPts[i], col);
+            lines.Line(wallPts[i - 1] + up, wallPts[i] + up, col * 0.8f);
+        }
+        foreach (var p in wallPts) lines.Line(p, p + up, col * 0.8f);
+    }
+
+    /// <summary>The wall tool's clicked points, as small squares in the view.</summary>
+    private void WallOverlay(ImGuiNET.ImDrawListPtr dl, Viewport vp)
+    {
+        if (modal.Kind != ModalKind.Wall) return;
+        uint col = ImGuiNET.ImGui.ColorConvertFloat4ToU32(new Vector4(0.95f, 0.6f, 0.2f, 1f));
+        foreach (var p in wallPts)
+            if (vp.Camera.Project(p, vp.W, vp.H, out Vector2 sp, out _))
+            { var sc = vp.ToScreen(sp); dl.AddRect(sc - new Vector2(3), sc + new Vector2(3), col); }
+    }
+
+    /// <summary>A drawn brush tip's shape in its shelf cell: its alpha sampled on a 16 x 16 grid
+    /// (the procedural Round tip, which has no image, as a disc).</summary>
+    private static void TipPreview(ImGuiNET.ImDrawListPtr dl, string key, Vector2 p, float cell)
+    {
+        var tip = BrushTips.Get(key);
+        if (tip == null || tip.Width == 0 || tip.Height == 0) { dl.AddCircleFilled(p + new Vector2(cell / 2f), cell * 0.36f, 0xFFE0E0E0u); return; }
+        const int n = 16;
+        float d = (cell - 6f) / n;
+        for (int y = 0; y < n; y++)
+            for (int x = 0; x < n; x++)
+            {
+                int sx = (2 * x + 1) * tip.Width / (2 * n), sy = (2 * y + 1) * tip.Height / (2 * n);
+                uint a = tip.Pixels[(sx + sy * tip.Width) * 4 + 3];
+                if (a < 8) continue;
+                var q = p + new Vector2(3f + x * d, 3f + y * d);
+                dl.AddRectFilled(q, q + new Vector2(d), (a << 24) | 0x00E0E0E0u);
+            }
+    }
+
+    /// <summary>While a shelf material is previewed on an object (shelfPreview), the outline of the
+    /// faces it would take: the region of the face under the drop, in the preview's scope.</summary>
+    private void ShelfDropPreviewLines()
+    {
+        if (shelfPreview.Object < 0 || Scene.Find(shelfPreview.Object) is not { Mesh: { } m } o) return;
+        var col = new Vector4(0.3f, 0.85f, 1f, 1f);
+        var w = o.World;
+        foreach (int fi in Surfaces.Region(m, shelfPreview.Sub, shelfPreview.Scope))
+        {
+            var v = m.Faces[fi].V;
+            for (int k = 0; k < v.Length; k++)
+                lines.Line(Vector3.Transform(m.Verts[v[k]], w), Vector3.Transform(m.Verts[v[(k + 1) % v.Length]], w), col);
+        }
+    }
+
+    /// <summary>Each frame: a download asked for with "Download and install" starts the setup once it
+    /// is ready.</summary>
+    private void UpdateTick()
+    {
+        if (!updateInstallWhenReady || updateState != "ready") return;
+        updateInstallWhenReady = false;
+        InstallUpdate();
+    }
+
+    /// <summary>The green Update button at the end of the menu bar while a newer version is offered,
+    /// and its window: the version, size and notes, download and install, or later.</summary>
+    private void UpdateMenuButton()
+    {
+        var info = updateAvail;
+        if (info == null) return;
+        ImGuiNET.ImGui.PushStyleColor(ImGuiNET.ImGuiCol.Button, new Vector4(0.16f, 0.55f, 0.22f, 1f));
+        ImGuiNET.ImGui.PushStyleColor(ImGuiNET.ImGuiCol.ButtonHovered, new Vector4(0.2f, 0.68f, 0.28f, 1f));
+        bool open = ImGuiNET.ImGui.SmallButton($"Update {info.Version}");
+        ImGuiNET.ImGui.PopStyleColor(2);
+        TutRect("update_btn");
+        if (open) ImGuiNET.ImGui.OpenPopup("Update Landenor");
+        if (!ImGuiNET.ImGui.BeginPopupModal("Update Landenor", ImGuiNET.ImGuiWindowFlags.AlwaysAutoResize)) return;
+        WelreTo.UI.Ui.Text($"Landenor {info.Version} is available (this copy: {CurrentVersion}).");
+        if (info.Size > 0) WelreTo.UI.Ui.TextDisabled($"Download: {info.Size / 1048576.0:0.0} MB");
+        if (!string.IsNullOrEmpty(info.Notes)) WelreTo.UI.Ui.Text(info.Notes);
+        if (updateState != null) WelreTo.UI.Ui.TextDisabled(updateState);
+        bool busy = updateState is "checking" or "downloading";
+        if (busy) ImGuiNET.ImGui.BeginDisabled();
+        if (ImGuiNET.ImGui.Button("Download and install"))
+        {
+            updateInstallWhenReady = true;
+            if (updateState == "ready") UpdateTick(); else DownloadUpdate();
+        }
+        if (busy) ImGuiNET.ImGui.EndDisabled();
+        ImGuiNET.ImGui.SameLine();
+        if (ImGuiNET.ImGui.Button("Later")) ImGuiNET.ImGui.CloseCurrentPopup();
+        TutRect("upd_later");
+        ImGuiNET.ImGui.EndPopup();
+    }
+
+    /// <summary>The rooms of an imported MLO have come in as volumes (and no import is still running).</summary>
+    private bool Volumes() => pendingImports.Count == 0
+        && Scene.Objects.Any(o => o.GtaType == GtaObjectType.MloRoom && !string.Equals(o.Folder, PlanFolder));
+
+    /// <summary>Builds the drawn plan into the scene, in the room builder's folder, in place of the
+    /// last build: an MLO at the plan's origin and heading, an MLO room per plan room (its shell,
+    /// named as the room), a portal per passage, then the room materials and the finishing pieces
+    /// (their count in finishMade).</summary>
+    private void RoomPlanBuild()
+    {
+        var plan = Scene.Plan;
+        finishMade = 0;
+        Scene.RemoveObjects(o => o.Folder == PlanFolder);
+        if (plan == null) return;
+        var built = WelreTo.Core.Tools.RoomPlanBuilder.Build(plan);
+        if (!Scene.Folders.Contains(PlanFolder)) Scene.Folders.Add(PlanFolder);
+        var turn = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, plan.Heading * MathF.PI / 180f);
+        var origin = new Vector3(plan.OriginX, plan.OriginY, plan.OriginZ);
+        Vector3 World(Vector3 p) => origin + Vector3.Transform(p, turn);
+        var mlo = Scene.Add("mlo_plan", new PolyMesh(), origin, GtaObjectType.Mlo);
+        mlo.Rotation = turn; mlo.Folder = PlanFolder;
+        var rooms = new List<SceneObject>();
+        foreach (var r in built.Rooms)
+        {
+            var o = Scene.Add(r.Plan.Name, r.Shell, World(r.Position), GtaObjectType.MloRoom);
+            o.Name = r.Plan.Name; o.Rotation = turn; o.Folder = PlanFolder; o.ParentId = mlo.Id;
+            rooms.Add(o);
+        }
+        foreach (var l in built.Links)
+        {
+            var corners = l.Portal.Select(World).ToArray();
+            var centre = corners.Aggregate(Vector3.Zero, (a, b) => a + b) / corners.Length;
+            var quad = new PolyMesh();
+            foreach (var c in corners) quad.Verts.Add(c - centre);
+            quad.Faces.Add(new Face(new[] { 0, 1, 2, 3 }));
+            string to = l.B >= 0 ? built.Rooms[l.B].Plan.Name : "outside";
+            var portal = Scene.Add($"portal_{built.Rooms[l.A].Plan.Name}_{to}", quad, centre, GtaObjectType.Portal);
+            portal.Folder = PlanFolder; portal.ParentId = mlo.Id;
+        }
+        finishMade = FinishRooms(rooms, PlanFolder);
+    }
+
+    /// <summary>USER: faces detached from a box become their own mesh, put in a Drawable; the eye of
+    /// that mesh's row hides it, selected from face mode, and with another object selected.</summary>
+    private IEnumerable<object> UserDetachEye()
+    {
+        Fresh(); paintMode = false; SculptMode = false;
+        ImGuiBackend.SyntheticInput = true;
+        try
+        {
+            var box = Prim(CreateKind.Box, Vector3.Zero); box.Name = "detach_src";
+            SelectOnly(box);
+            SetLevel(SubObject.Polygon);
+            SubSel(box).Faces.Clear(); SubSel(box).Faces.Add(0); SubSel(box).Faces.Add(1);
+            int before = Scene.Objects.Count;
+            DetachFaces();
+            var part = Scene.Objects.LastOrDefault(o => o.Name.StartsWith("detach_src_detached"));
+            Expect(part != null && Scene.Objects.Count == before + 1, $"the faces are detached as their own mesh ({Scene.Objects.Count - before} new)");
+            if (part == null) yield break;
+            SetLevel(SubObject.Object);
+            SelectOnly(part);
+            CreateDrawable();
+            yield return Frames(4);
+            // The Drawable may replace the mesh object, so it is read again by id.
+            part = Scene.Find(part.Id)!;
+
+            SelectOnly(part);
+            SetLevel(SubObject.Polygon);
+            yield return Frames(4);
+            foreach (var f in ClickAt(TutCentre("eye:" + part.Id))) yield return f;
+            yield return Frames(3);
+            part = Scene.Find(part.Id)!;
+            Expect(part.Hidden, $"the eye of the selected detached mesh hides it from face mode (hidden {part.Hidden}, level {Level})");
+            yield return Shot("user_detach_eye");
+
+            part.Hidden = false;
+            SetLevel(SubObject.Object);
+            SelectOnly(box);
+            yield return Frames(4);
+            foreach (var f in ClickAt(TutCentre("eye:" + part.Id))) yield return f;
+            yield return Frames(3);
+            Expect(Scene.Find(part.Id)!.Hidden, "the eye of the detached mesh hides it while another object is selected");
+        }
+        finally { ImGuiBackend.SyntheticInput = false; }
+    }
+
+    /// <summary>USER: after an undo and a redo the scene holds new copies of the objects; the eye of a
+    /// row still hides the object that is in the scene now.</summary>
+    private IEnumerable<object> UserEyeAfterUndo()
+    {
+        Fresh(); paintMode = false; SculptMode = false;
+        ImGuiBackend.SyntheticInput = true;
+        try
+        {
+            var box = Prim(CreateKind.Box, Vector3.Zero); box.Name = "undo_eye_box";
+            SelectOnly(box);
+            Do("Move", () => box.Position += new Vector3(2, 0, 0));
+            DoUndo();
+            yield return Frames(4);
+            var live = Scene.Find(box.Id);
+            Expect(live != null && !live.Hidden, "the box is back after the undo");
+            if (live == null) yield break;
+            foreach (var f in ClickAt(TutCentre("eye:" + live.Id))) yield return f;
+            yield return Frames(3);
+            Expect(Scene.Find(box.Id)?.Hidden == true, "after an undo the eye hides the object in the scene, not an old copy");
+
+            DoRedo();
+            yield return Frames(4);
+            live = Scene.Find(box.Id);
+            if (live == null) { Expect(false, "the box is there after the redo"); yield break; }
+            bool was = live.Hidden;
+            foreach (var f in ClickAt(TutCentre("eye:" + live.Id))) yield return f;
+            yield return Frames(3);
+            Expect(Scene.Find(box.Id)?.Hidden == !was, $"after a redo the eye still switches the object in the scene (hidden {was} -> {Scene.Find(box.Id)?.Hidden})");
+            yield return Shot("user_eye_after_undo");
+        }
+        finally { ImGuiBackend.SyntheticInput = false; }
+    }
+
+    /// <summary>Room builder: a plan picture under the plan (dark walls on a light ground), a size
+    /// reference on it, a floor and a wall material, skirting and floor dirt on; the build gives the
+    /// two rooms their materials and adds finishing pieces.</summary>
+    private IEnumerable<object> PlanPhotoTest()
+    {
+        Fresh();
+        string photo = StPath("scene", "plan_photo.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(photo)!);
+        using (var bmp = new System.Drawing.Bitmap(400, 160))
+        {
+            using var g = System.Drawing.Graphics.FromImage(bmp);
+            using var pen = new System.Drawing.Pen(System.Drawing.Color.Black, 6);
+            g.Clear(System.Drawing.Color.White);
+            g.DrawRectangle(pen, 0, 0, 399, 159);
+            g.DrawLine(pen, 200, 0, 200, 159);
+            bmp.Save(photo, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        Scene.Plan = new RoomPlanData { Photo = photo, PhotoWidth = 10f };
+        Scene.Plan.Rooms.Add(new PlanRoom { Name = "kitchen", X0 = 0, Y0 = 0, X1 = 5, Y1 = 4 });
+        Scene.Plan.Rooms.Add(new PlanRoom { Name = "living", X0 = 5, Y0 = 0, X1 = 10, Y1 = 4 });
+        Scene.Plan.Openings.Add(new PlanOpening { X = 5, Y = 2 });
+        Scene.Plan.Props.Add(new PlanProp { X = 2, Y = 2, Kind = "ped" });
+        var floor = Scene.AddMaterial("plan_floor", new Vector3(0.5f, 0.35f, 0.2f));
+        var wall = Scene.AddMaterial("plan_wall", new Vector3(0.85f, 0.85f, 0.8f));
+        // The shell materials and finishing switches are shared settings: they are put back after.
+        var keep = ((int[])RoomMat.Clone(), FinishSkirting, FinishFloorDirt);
+        try
+        {
+            RoomMat[0] = floor.Id; RoomMat[1] = wall.Id;
+            FinishSkirting = true; FinishFloorDirt = true;
+            planOpen = true;
+            yield return Frames(4);
+            yield return Shot("plan_photo");
+            BuildPlan(false);
+            var rooms = Scene.Objects.Where(o => o.Folder == PlanFolder && o.GtaType == GtaObjectType.MloRoom).ToList();
+            Expect(rooms.Count == 2, $"2 rooms built over the picture ({rooms.Count})");
+            Expect(rooms.Count > 0 && rooms.All(r => r.Mesh.Faces.Any(f => f.MatId == floor.Id) && r.Mesh.Faces.Any(f => f.MatId == wall.Id)),
+                "each room takes the floor and the wall material");
+            Expect(finishMade > 0, $"skirting and dirt pieces are added ({finishMade})");
+            yield return Frames(3);
+            yield return Shot("plan_photo_built");
+        }
+        finally
+        {
+            planOpen = false;
+            for (int i = 0; i < RoomMat.Length; i++) RoomMat[i] = keep.Item1[i];
+            (FinishSkirting, FinishFloorDirt) = (keep.Item2, keep.Item3);
+        }
     }
 }

@@ -188,7 +188,7 @@ partial class EditorApp {
       var sfNow = stream;   // the texture dictionaries belong with the pack the model came from
       // A stream-folder file gets no game asset, so the local import path is taken first in the
       // loader.
-      s.Task = Task.Run(() => LoadArchetype(g!, h, a!, local, sfNow == null ? null : () => StreamTextures(sfNow)));
+      s.Task = Task.Run(() => LoadArchetype(g!, h, a!, local, sfNow == null ? null : () => sfNow.TexturesFor(g, h)));
     }
   }
 

@@ -116,13 +116,13 @@ public sealed partial class EditorApp
             yield return Frames(20);
 
             // Clicks the eye of the middle row.
-            foreach (object? push in ClickAt(TutCentre("eye:" + set[1].Id), checkbox: false)) yield return push;
+            foreach (object? push in ClickAt(TutCentre("eye:" + set[1].Id), right: false)) yield return push;
             yield return Frames(30);
 
             Note($"{set[0].GtaType}: 1st click {Ids(set)} selected {Selected.Count}");
             Expect(set.All(o => Selected.Contains(o.Id)), $"{set[0].GtaType} rows: 1st eye click hides the 3 ({Ids(set)})");
 
-            foreach (object? push in ClickAt(TutCentre("eye:" + set[1].Id), checkbox: false)) yield return push;
+            foreach (object? push in ClickAt(TutCentre("eye:" + set[1].Id), right: false)) yield return push;
             yield return Frames(30);
 
             Note($"{set[0].GtaType}: 2nd click {Ids(set)} selected {Selected.Count}");
