@@ -93,9 +93,6 @@ public sealed partial class EditorApp
         Dirty = true;
     }
 
-    /// <summary>A UV point in the UV editor's pixels.</summary>
-    private Vector2 Uv2U(Vector2 uv) => uvC0 + uvPan + uv * uvZoom;
-
     /// <summary>A point of the UV editor back in UV space.</summary>
     private Vector2 Screen2Uv(Vector2 s) => (s - uvC0 - uvPan) / uvZoom;
 }
