@@ -27,7 +27,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         Viewports[ActiveViewport].Shading = ShadingMode.Realistic;
         Viewports[ActiveViewport].Camera.Ortho = false;
         var wall = Prim(CreateKind.Box, Vc.Zero); wall.Name = "wall";
-        Do("wall", () => { wall.Mesh.Transform(System.Numerics.Matrix4x4.CreateScale(4f, 0.3f, 2.2f)); wall.Touch(); });
+        // The box primitive is 2 m a side: halved scales give the 4 x 0.3 x 2.2 m wall the camera frames.
+        Do("wall", () => { wall.Mesh.Transform(System.Numerics.Matrix4x4.CreateScale(2f, 0.15f, 1.1f)); wall.Touch(); });
         SelectOnly(wall);
         Do("uv", () => { UvUnwrap.SmartProject(wall.Mesh, 66f); wall.Touch(); });
         propTab = PropTab.Paint; paintTab = 1; paintRes = 1024;
