@@ -30,9 +30,6 @@ public sealed class GameContent
         _loaded = loaded;
     }
 
-    /// <summary>The file system the content is read from.</summary>
-    public IGameFileSystem Files => _files;
-
     /// <summary>The names of the packs loaded, in load order.</summary>
     public IReadOnlyList<string> Packs => _loaded.Select(p => p.Name).ToList();
 
@@ -43,7 +40,8 @@ public sealed class GameContent
     public static bool IsLibraryFile(string path) => path.StartsWith(LibraryPrefix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Reads the pack list, each pack's setup and content manifest, and works out which
-    /// files the selected map loads. A pack whose manifests cannot be read is left out.</summary>
+    /// files the selected map loads. A pack whose setup cannot be read is left out; one whose content
+    /// manifest cannot be read loads all its data files.</summary>
     public static GameContent Load(IGameFileSystem files, IDlcManifestReader reader, MapSelection? selection = null)
     {
         var version = selection?.Version ?? MapVersion.SinglePlayer;

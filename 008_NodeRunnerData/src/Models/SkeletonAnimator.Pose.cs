@@ -18,7 +18,7 @@ public static partial class SkeletonAnimator
         skeleton.Translations.CopyTo(translations);
         skeleton.Scales.CopyTo(scales);
         Sample(skeleton, clip, time, rotations, translations, scales);
-        var world = new Matrix4x4[count];
+        Span<Matrix4x4> world = count <= 256 ? stackalloc Matrix4x4[count] : new Matrix4x4[count];
         Compose(skeleton, rotations, translations, scales, world, skin);
     }
 }
