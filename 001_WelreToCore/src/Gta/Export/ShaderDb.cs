@@ -16,7 +16,7 @@ public static class ShaderDb
 {
     /// <summary>
     /// Filled once on first use by Load; not guarded by a lock, so the first calls from several
-    /// threads could each build the tables.
+    /// threads could each build the tables, but a table is only published once it is whole.
     /// </summary>
     static Dictionary<string, ShaderDef> byName;
     static Dictionary<string, (ShaderDef shader, int bucket)> byFile;
@@ -26,8 +26,8 @@ public static class ShaderDb
         // Lazy load: byName being set marks the library as read, so every public entry point can
         // call Load without cost.
         if (byName != null) return;
-        byName = new Dictionary<string, ShaderDef>(StringComparer.OrdinalIgnoreCase);
-        byFile = new Dictionary<string, (ShaderDef, int)>(StringComparer.OrdinalIgnoreCase);
+        var names = new Dictionary<string, ShaderDef>(StringComparer.OrdinalIgnoreCase);
+        var files = new Dictionary<string, (ShaderDef, int)>(StringComparer.OrdinalIgnoreCase);
         var asm = typeof(ShaderDb).Assembly;
         using var stream = asm.GetManifestResourceStream("Shaders.xml")
                            ?? throw new InvalidOperationException("Shaders.xml is missing from WelreTo.Core.");
@@ -69,15 +69,18 @@ public static class ShaderDb
             }
 
             // A later item with the same name replaces the earlier one in byName.
-            byName[def.Name] = def;
+            names[def.Name] = def;
             foreach (var (fn, bucket) in def.Files)
             {
                 var key = Path.GetFileNameWithoutExtension(fn);
                 // TryAdd keeps the first shader listing a preset file name; later duplicates are
                 // ignored.
-                byFile.TryAdd(key, (def, bucket));
+                files.TryAdd(key, (def, bucket));
             }
         }
+        // byName last: it is the mark that the library is read.
+        byFile = files;
+        byName = names;
     }
 
     public static ShaderDef Get(string shaderName)
