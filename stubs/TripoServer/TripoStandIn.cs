@@ -2,7 +2,8 @@
 // An HTTP server on 127.0.0.1 answering the calls that WelreTo.Core's TripoClient makes: balance,
 // uploads (multipart and presigned), task creation on the generation and model routes, task state
 // and result downloads. Tasks finish at once; their model is a plain box (a real glb), since a
-// stand-in cannot generate shapes from prompts or images. Credits start at what the test gives.
+// stand-in cannot generate shapes from prompts or images. Credits start at what the test gives;
+// run as a program (Program.cs) they stay at zero.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,12 +26,15 @@ public sealed class TripoStandIn : IDisposable
     public List<string> Calls { get; } = new();
     public string Url { get; }
 
-    /// <summary>Listens on a free port of 127.0.0.1 and accepts only <paramref name="apiKey"/>.</summary>
-    public TripoStandIn(string apiKey, decimal balance = 0)
+    /// <summary>Listens on <paramref name="port"/> of 127.0.0.1 (0: a free one) and accepts only <paramref name="apiKey"/>.</summary>
+    public TripoStandIn(string apiKey, decimal balance = 0, int port = 0)
     {
         key = apiKey; Balance = balance;
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        if (port == 0)
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        }
         Url = $"http://127.0.0.1:{port}";
         listener.Prefixes.Add(Url + "/");
         listener.Start();

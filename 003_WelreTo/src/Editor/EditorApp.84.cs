@@ -266,7 +266,8 @@ namespace WelreTo.Editor
         /// </summary>
         private string TripoKey => SecretStore.Unprotect(Settings.TripoKey);
         private WelreTo.Core.Tripo.TripoClient NewTripoClient()
-            => new WelreTo.Core.Tripo.TripoClient(TripoKey, Settings.TripoChina ? "https://openapi.tripo3d.com" : "https://openapi.tripo3d.ai", null);
+            => new WelreTo.Core.Tripo.TripoClient(TripoKey, Environment.GetEnvironmentVariable("LANDENOR_TRIPO_URL") is { Length: > 0 } u
+                ? u : Settings.TripoChina ? "https://openapi.tripo3d.com" : "https://openapi.tripo3d.ai", null);
 
         /// <summary>
         /// Failures to launch the browser are ignored, so the button does nothing visible when that
