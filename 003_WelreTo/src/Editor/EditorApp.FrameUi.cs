@@ -71,12 +71,14 @@ public sealed partial class EditorApp
         {
             ImGui.SetNextWindowPos(new Vector2(x - 3, y0));
             ImGui.SetNextWindowSize(new Vector2(6, MathF.Max(1, y1 - y0)));
+            // As in HSplitter: without a smaller minimum ImGui widens the window to 32 px, over the panel's tabs.
+            ImGui.PushStyleVar(ImGuiStyleVar.WindowPadding, Vector2.Zero); ImGui.PushStyleVar(ImGuiStyleVar.WindowMinSize, new Vector2(1, 1));
             ImGui.Begin(id, ImGuiWindowFlags.NoDecoration | ImGuiWindowFlags.NoBackground | ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoFocusOnAppearing | ImGuiWindowFlags.NoNav);
             ImGui.InvisibleButton(id + "b", new Vector2(6, MathF.Max(1, y1 - y0)));
             if (ImGui.IsItemHovered() || ImGui.IsItemActive()) ImGui.SetMouseCursor(ImGuiMouseCursor.ResizeEW);
             if (ImGui.IsItemActive()) { splitDragging = true; width = Math.Clamp(width + sign * ImGui.GetIO().MouseDelta.X, 160f, gpu.Width * 0.45f); }
             else if (ImGui.IsItemDeactivated()) splitDragging = false;
-            ImGui.End();
+            ImGui.End(); ImGui.PopStyleVar(2);
         }
         if (ShowExplorer) Splitter("##split_l", explorerW, ref explorerW, 1f);
         if (ShowPanel) Splitter("##split_r", gpu.Width - panelW, ref panelW, -1f);

@@ -125,7 +125,7 @@ public sealed partial class EditorApp
     System.Exception? frameError;
     /// <summary>Frames that threw, counted by the window.</summary>
     public static int FrameErrorCount;
-    Vector4 GAccent;
+    Vector4 GAccent = WelreTo.UI.Theme.NeonOrange;
     bool gameClassified;
     WelreTo.Core.Gta.Game.GameFiles gameClassifiedFor;
     string gameKey;
@@ -135,19 +135,19 @@ public sealed partial class EditorApp
     bool gameWaterFailed;
     Task<WelreTo.Core.Gta.WaterLook.WaterMap>? gameWaterTask;
     Viewport gatherVp;
-    Vector4 GBlack;
+    Vector4 GBlack = new(0.06f, 0.06f, 0.07f, 1f);
     string? gCreateCat;
-    Vector4 GGray;
+    Vector4 GGray = new(0.55f, 0.55f, 0.57f, 1f);
     WelreTo.Rendering.GpuDevice gpu;
     WelreTo.Rendering.GpuTimer? gpuTimer;
     bool gResultErrors;
-    Vector4 GTheme;
+    Vector4 GTheme = new(0.17f, 0.17f, 0.19f, 1f);
     int gToolsTab;
-    Vector4 GWarning;
-    Vector4 GWhite;
+    Vector4 GWarning = new(1f, 0.75f, 0.25f, 1f);
+    Vector4 GWhite = Vector4.One;
     bool gYbn;
     WelreTo.Rendering.HdrImage? hdrImage;
-    Vector4 HubAccent;
+    Vector4 HubAccent = new(0.95f, 0.66f, 0.18f, 1f);
     WelreTo.Core.Gta.Export.MloLayout? hubLayout;
     bool HubOpen;
     HubPage hubPage;
