@@ -213,14 +213,16 @@ public sealed partial class EditorApp
 
         internal bool got() => t.IsCompleted;
 
-        /// <summary>Runs the Python package's API test with the found interpreter, collecting its
-        /// output and exit code.</summary>
+        /// <summary>Runs the Python package's API test with the found interpreter, the server's
+        /// port and token in its environment as RunScript gives them, collecting its output and
+        /// exit code.</summary>
         internal void gou()
         {
             var psi = new ProcessStartInfo(py, $"\"{script}\"")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
                 WorkingDirectory = Path.GetDirectoryName(script)!,
+                Environment = { ["LANDENOR_PORT"] = goq.Api.Port.ToString(), ["LANDENOR_TOKEN"] = goq.Api.Token, ["PYTHONIOENCODING"] = "utf-8" },
             };
             using var p = Process.Start(psi)!;
             p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
