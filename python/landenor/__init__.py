@@ -14,6 +14,8 @@ import urllib.request
 
 _port = None
 _token = None
+# The server is on this machine: no proxy in between.
+_opener = urllib.request.build_opener(urllib.request.ProxyHandler({}))
 
 
 class LandenorError(RuntimeError):
@@ -47,7 +49,7 @@ def _send(path, body=None):
                                  headers={"X-Landenor-Token": _token, "Content-Type": "application/json"})
     try:
         # The editor answers a call at its next frame, or gives up after 120 s.
-        with urllib.request.urlopen(req, timeout=130) as r:
+        with _opener.open(req, timeout=130) as r:
             return json.load(r)
     except urllib.error.HTTPError as e:
         raise LandenorError(json.load(e).get("error") or str(e)) from None
