@@ -1,5 +1,11 @@
 using System.Numerics;
 using System.Xml;
+using NodeRunner.Data.Hashing;
+using NodeRunner.Data.Native.Collisions;
+using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Models;
+using NodeRunner.Data.Native.Resources;
+using NodeRunner.Data.Native.Textures;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Import;
 using WelreTo.Core.Gta.Library;
@@ -53,6 +59,38 @@ public class GtaExportTests
         var map = MapDocument.LoadFile(Path.Combine(dir, "dock_test", "stream", "exterior", "dock_test_exterior.ymap"));
         Assert.Equal("dock_test_ext", Assert.Single(map.Entities).Archetype);
         Assert.Equal(1, rep.Entities);
+    }
+
+    [Fact]
+    public void ExportWritesTheGameFilesThatTheGameReadersRead()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "dock_bin";
+        scene.Gta.SeparateYtd = true;
+        var dir = TempDir();
+        var png = Path.Combine(dir, "crate_wood.png");
+        File.WriteAllBytes(png, []);
+        var mat = scene.AddMaterial("crate", Vector3.One);
+        mat.DiffuseTexture = png;
+        scene.Add("crate", Primitives.Box(1, 1, 1, mat: mat.Id), new Vector3(2, 0, 0));
+
+        var rep = GtaExporter.Export(scene, dir, _ => RgbaImage.Solid(64, 32, 200, 120, 40));
+        Assert.True(rep.Ok, string.Join(" | ", rep.Errors));
+        var read = (string name) => ResourceFile.Read(File.ReadAllBytes(Path.Combine(dir, "dock_bin", "stream", "exterior", name)));
+
+        var (h, c) = read("dock_bin_ext.ydr");
+        var model = Assert.Single(DrawableReader.Read(c, h, "dock_bin_ext", ".ydr").Values);
+        Assert.Equal(24, model.Meshes.Sum(m => m.Positions.Length));     // four corners per face
+        Assert.Equal((new Vector3(1.5f, -0.5f, 0), new Vector3(2.5f, 0.5f, 1)), (model.BoundsMin, model.BoundsMax));
+        (_, c) = read("dock_bin_ext_col.ybn");
+        var col = YbnReader.Read(c)!;
+        Assert.Equal((12, new Vector3(1.5f, -0.5f, 0)), (col.Indices.Count / 3, col.BoundsMin));
+        (h, c) = read("dock_bin_ext.ytd");
+        var tex = YtdReader.Read(c, h).Values.Single(t => t.Name == "crate_wood");
+        Assert.Equal((64, 32), (tex.Width, tex.Height));
+        (_, c) = read("dock_bin_exterior.ymap");
+        var entity = Assert.Single(new YmapReader().Read(c).Entities);
+        Assert.Equal(Joaat.Hash("dock_bin_ext"), entity.ArchetypeHash);
     }
 
     [Fact]

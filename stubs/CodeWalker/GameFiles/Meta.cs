@@ -1,7 +1,6 @@
 // Stand-in for CodeWalker's map and type metadata (CodeWalker.GameFiles): .ymap, .ytyp, .ymt
-// and the structures inside them, with only the members WelreTo.Core uses. The game's binary
-// form needs CodeWalker itself; the stand-in keeps maps and types in the game's XML text instead
-// (see YmapFile, YtypFile), which it reads and writes for real. A .ymt cannot be read here.
+// and the structures inside them, with only the members WelreTo.Core uses. Maps and types are
+// read and written in YmapFile and YtypFile. A .ymt cannot be read here.
 using SharpDX;
 
 namespace CodeWalker.GameFiles;

@@ -1,8 +1,9 @@
-// Stand-in helpers for the metadata XML text the CodeWalker stand-in keeps maps and types in:
-// reading values, vectors and name hashes the way the game's XML writes them.
+// Stand-in helpers for the metadata XML text of maps and types: reading values, vectors and name
+// hashes the way the game's XML writes them.
 using System.Globalization;
 using System.Text;
 using System.Xml;
+using NodeRunner.Data.FileSystem;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -11,13 +12,12 @@ static class MetaText
 {
     static readonly CultureInfo ci = CultureInfo.InvariantCulture;
 
-    /// <summary>The root element of metadata kept as XML text; a binary resource is refused and said so.</summary>
-    public static XmlElement Root(byte[]? data, string kind)
+    /// <summary>The root element of metadata kept as XML text, or of a resource as NodeRunner.Data.Native exports it.</summary>
+    public static XmlElement Root(byte[] data, string kind, Func<string, byte[], ResourceHeader, XmlConversion> export)
     {
         int i = 0;
-        while (i < (data?.Length ?? 0) && (data![i] <= 32 || data[i] >= 0xEF)) i++;
-        if (data == null || i >= data.Length || data[i] != (byte)'<')
-            throw new NotSupportedException(StandIn.NoResources + " (binary " + kind + ")");
+        while (i < data.Length && (data[i] <= 32 || data[i] >= 0xEF)) i++;
+        if (i >= data.Length || data[i] != (byte)'<') return Native.Read(data, kind, export);
         var doc = new XmlDocument();
         doc.LoadXml(Encoding.UTF8.GetString(data, i, data.Length - i));
         return doc.DocumentElement ?? throw new InvalidDataException("empty " + kind + " XML");

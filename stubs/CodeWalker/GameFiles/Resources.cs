@@ -1,9 +1,13 @@
 // Stand-in for CodeWalker's game resource files (CodeWalker.GameFiles): drawables, fragments,
-// texture dictionaries, bounds and clip dictionaries. Reading or building the game's binary
-// resources needs CodeWalker itself: here Load and Save say so (NotSupportedException), and the
-// classes only hold what a caller puts in them. In-memory edits of a bound's polygons are plain
-// and do their real work.
+// texture dictionaries, bounds and clip dictionaries. The game's binary resources are read, and
+// built from the XML a file was made from, by the project's own NodeRunner.Data.Native (see
+// Native); what it cannot build (fragments, drawable and clip dictionaries) says so
+// (NotSupportedException). In-memory edits of a bound's polygons are plain and do their real work.
+using NodeRunner.Data.FileSystem;
 using SharpDX;
+using Nm = NodeRunner.Data.Native.Models;
+using Nt = NodeRunner.Data.Native.Textures;
+using Nc = NodeRunner.Data.Native.Collisions;
 
 namespace CodeWalker.GameFiles;
 
@@ -14,12 +18,14 @@ public abstract class GameFile
     public string Name = "";
     public bool Loaded;
     public string? LoadException;
+    /// <summary>The XML the file was made from, with its textures, which Save builds.</summary>
+    internal XmlExport? Source;
 
-    /// <summary>Reads a resource. The stand-in cannot read the game's resources.</summary>
+    /// <summary>Reads a resource file; a kind that NodeRunner.Data.Native does not read says so.</summary>
     public virtual void Load(byte[] data) => throw new NotSupportedException(StandIn.NoResources + " (" + GetType().Name + ")");
     public virtual void Load(byte[] data, RpfFileEntry entry) { RpfFileEntry = entry; Load(data); }
 
-    /// <summary>Builds the resource bytes. The stand-in cannot build the game's resources.</summary>
+    /// <summary>Builds the resource bytes; a kind that NodeRunner.Data.Native does not build says so.</summary>
     public virtual byte[] Save() => throw new NotSupportedException(StandIn.NoResources + " (" + GetType().Name + ")");
 }
 
@@ -56,6 +62,15 @@ public class TextureDictionary
 public class YtdFile : GameFile
 {
     public TextureDictionary? TextureDict;
+
+    public override void Load(byte[] data)
+    {
+        Native.Read(data, Name, (n, c, h) => Nt.YtdXml.Export(n, c, h), out var xml);
+        TextureDict = Native.Textures(xml);
+        Loaded = true;
+    }
+
+    public override byte[] Save() => Native.Build(this, Nt.YtdXml.Convert);
 }
 
 // ---- drawables ----
@@ -209,7 +224,21 @@ public class FragType
     public ResourcePointerList64<object>? Cloths;
 }
 
-public class YdrFile : GameFile { public Drawable? Drawable; }
+public class YdrFile : GameFile
+{
+    public Drawable? Drawable;
+
+    public override void Load(byte[] data)
+    {
+        var root = Native.Read(data, Name, (n, c, h) => Nm.YdrXml.Export(n, c, h, new()), out var xml);
+        Drawable = new Drawable();
+        ModelXml.ReadDrawable(root, Drawable);
+        Drawable.ShaderGroup?.TextureDictionary = Native.Textures(xml);
+        Loaded = true;
+    }
+
+    public override byte[] Save() => Native.Build(this, Nm.YdrXml.Convert);
+}
 
 public class DrawableDictionary
 {
@@ -221,8 +250,35 @@ public class YddFile : GameFile
     public DrawableDictionary? DrawableDict;
     public Drawable[]? Drawables;
     public Dictionary<uint, Drawable>? Dict;
+
+    public override void Load(byte[] data)
+    {
+        var y = XmlYdd.GetYdd(Native.Read(data, Name, (n, c, h) => Nm.YddXml.Export(n, c, h, new(), Native.Name)).OwnerDocument);
+        (DrawableDict, Drawables, Dict, Loaded) = (y.DrawableDict, y.Drawables, y.Dict, true);
+    }
 }
 
-public class YftFile : GameFile { public FragType? Fragment; }
+public class YftFile : GameFile
+{
+    public FragType? Fragment;
 
-public class YbnFile : GameFile { public Bounds? Bounds; }
+    public override void Load(byte[] data)
+    {
+        var root = Native.Read(data, Name, (n, c, h) => Nm.YftXml.Export(n, c, h, new()));
+        Fragment = XmlYft.GetYft(root.OwnerDocument).Fragment;
+        Loaded = true;
+    }
+}
+
+public class YbnFile : GameFile
+{
+    public Bounds? Bounds;
+
+    public override void Load(byte[] data)
+    {
+        Bounds = ModelXml.ReadBounds(Native.Read(data, Name, (n, c, h) => Nc.YbnXml.Export(n, c, h))["Bounds"]!);
+        Loaded = true;
+    }
+
+    public override byte[] Save() => Native.Build(this, s => Nc.YbnXml.Convert(s.Text));
+}

@@ -63,11 +63,11 @@ public class RpfFile
     /// <summary>Parses an archive entry. The stand-in has no entry data, so there is nothing to parse.</summary>
     public static T? GetFile<T>(RpfEntry entry) where T : GameFile, new() => null;
 
-    /// <summary>Parses a resource held in memory into a game file; the stand-in cannot read resources and says so on the file.</summary>
+    /// <summary>Parses a resource file held in memory into a game file; what cannot be read is said on the file.</summary>
     public static void LoadResourceFile<T>(T file, byte[] data, uint version) where T : GameFile
     {
-        file.Loaded = false;
-        file.LoadException = StandIn.NoResources;
+        try { file.Load(data); }
+        catch (Exception e) { file.Loaded = false; file.LoadException = e.Message; }
     }
 }
 

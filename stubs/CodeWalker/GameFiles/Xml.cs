@@ -1,10 +1,11 @@
-// Stand-in for CodeWalker's XML converters (CodeWalker.GameFiles). Turning XML into the game's
-// binary resources, and binary resources into XML, is CodeWalker's own work and is not here:
-// those calls say so (models, bounds and fragments read from XML are in XmlModels.cs; their
-// Save still says so). Maps (CMapData) and type files (CMapTypes) are the exception: the stand-in
-// keeps them as their XML text (see YmapFile, YtypFile), so that XML is passed through for real.
+// Stand-in for CodeWalker's XML converters (CodeWalker.GameFiles). Texture dictionaries, maps,
+// types and pack manifests are built from their XML by NodeRunner.Data.Native (see Native;
+// models and bounds read from XML are in XmlModels.cs). Clip dictionaries, and models turned
+// back into XML, are not here: those calls say so.
 using System.Text;
 using System.Xml;
+using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Resources;
 
 namespace CodeWalker.GameFiles;
 
@@ -15,16 +16,27 @@ static class XmlStandIn
     public static Exception No(string what) => new NotSupportedException(StandIn.NoResources + " (" + what + " from XML)");
 }
 
-public static class XmlYtd { public static YtdFile GetYtd(XmlDocument doc, string inputFolder = "") => throw XmlStandIn.No(".ytd"); }
+public static class XmlYtd
+{
+    /// <summary>A texture dictionary to build from its XML, the .dds files in the folder given.</summary>
+    public static YtdFile GetYtd(XmlDocument doc, string inputFolder = "") => new() { Source = Native.Source(doc, ".ytd", inputFolder), Loaded = true };
+}
 public static class XmlYcd { public static YcdFile GetYcd(XmlDocument doc) => throw XmlStandIn.No(".ycd"); }
 
 public static class XmlMeta
 {
-    /// <summary>The file bytes for a metadata XML document: a map's CMapData or a type file's CMapTypes XML as its text, anything else null (not buildable here).</summary>
+    /// <summary>The file bytes for a metadata XML document: a map (CMapData) or types (CMapTypes) as a resource, a pack manifest (CPackFileMetaData) as PSO, anything else null (not buildable here).</summary>
     public static byte[]? GetData(XmlDocument doc, MetaFormat format, string? inputFolder)
     {
-        if (doc?.DocumentElement?.Name is not ("CMapData" or "CMapTypes")) return null;
-        return Encoding.UTF8.GetBytes(doc.OuterXml);
+        // The names the file stores as hashes are known again when it is read back.
+        foreach (XmlNode n in doc?.SelectNodes("//*[not(*)]/text()")!) JenkIndex.Ensure(n.Value!.Trim().ToLowerInvariant());
+        return (format, doc?.DocumentElement?.Name) switch
+        {
+            (MetaFormat.RSC, "CMapData") => YmapXml.Convert(Native.Source(doc!, ".ymap", inputFolder), Native.Maps.Value),
+            (MetaFormat.RSC, "CMapTypes") => YtypXml.Convert(Native.Source(doc!, ".ytyp", inputFolder), Native.Maps.Value),
+            (MetaFormat.PSO, "CPackFileMetaData") => PsoXml.Build(System.Xml.Linq.XElement.Parse(doc!.OuterXml), Native.Manifest.Value),
+            _ => null,
+        };
     }
 }
 

@@ -1,7 +1,7 @@
 // Stand-in for CodeWalker's model XML readers (CodeWalker.GameFiles): a drawable, drawable
 // dictionary, fragment or bounds written as the game's XML text is read into the classes of
 // this stand-in, for callers that read models. This is plain XML text work and is done for
-// real; building the binary resource from them (Save) is not here and says so.
+// real; the binary resource is built from that XML by NodeRunner.Data.Native (see Native).
 using System.Globalization;
 using System.Xml;
 using SharpDX;
@@ -16,7 +16,8 @@ static class ModelXml
     static IEnumerable<string> Lines(XmlNode? n) => (n?.InnerText ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
     static int I(XmlElement e, string attr) => int.TryParse(e.GetAttribute(attr), NumberStyles.Integer, ci, out var v) ? v : 0;
     static float FA(XmlElement e, string attr) => float.TryParse(e.GetAttribute(attr), NumberStyles.Float, ci, out var v) ? v : 0f;
-    static uint Name(string? s) => JenkHash.GenHash(s ?? "");
+    /// <summary>A name's hash; "hash_XXXXXXXX" is a hash written raw.</summary>
+    internal static uint Name(string? s) => s?.StartsWith("hash_") == true && uint.TryParse(s[5..], NumberStyles.HexNumber, ci, out var h) ? h : JenkHash.GenHash(s ?? "");
 
     public static void ReadDrawable(XmlElement d, DrawableBase target)
     {
@@ -220,7 +221,7 @@ public static class XmlYdr
     {
         var d = new Drawable();
         ModelXml.ReadDrawable(ModelXml.Root(doc, "Drawable"), d);
-        return new YdrFile { Drawable = d, Name = d.Name, Loaded = true };
+        return new YdrFile { Drawable = d, Name = d.Name, Loaded = true, Source = Native.Source(doc, d.Name + ".ydr", inputFolder) };
     }
 }
 
@@ -235,7 +236,7 @@ public static class XmlYdd
             return d;
         }).ToArray();
         var dict = new Dictionary<uint, Drawable>();
-        foreach (var d in list) dict.TryAdd(JenkHash.GenHash(d.Name), d);
+        foreach (var d in list) dict.TryAdd(ModelXml.Name(d.Name), d);
         return new YddFile { Drawables = list, Dict = dict, DrawableDict = new DrawableDictionary { Drawables = new ResourcePointerArray64<Drawable> { data_items = list } }, Loaded = true };
     }
 }
@@ -265,6 +266,6 @@ public static class XmlYbn
     public static YbnFile GetYbn(XmlDocument doc)
     {
         var root = ModelXml.Root(doc, "BoundsFile");
-        return new YbnFile { Bounds = root["Bounds"] is { } b ? ModelXml.ReadBounds(b) : null, Loaded = true };
+        return new YbnFile { Bounds = root["Bounds"] is { } b ? ModelXml.ReadBounds(b) : null, Loaded = true, Source = Native.Source(doc, ".ybn", null) };
     }
 }

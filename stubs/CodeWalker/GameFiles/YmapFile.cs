@@ -1,9 +1,10 @@
-// Stand-in for CodeWalker's .ymap file (CodeWalker.GameFiles). The game's binary resource form
-// needs CodeWalker itself; this stand-in keeps a map as the game's CMapData XML text instead:
-// Save writes that text and Load reads it back (a binary resource is refused and said so).
+// Stand-in for CodeWalker's .ymap file (CodeWalker.GameFiles). Load reads the game's binary
+// resource through NodeRunner.Data.Native, or a map kept as the game's CMapData XML text; Save
+// writes that XML text (XmlMeta.GetData builds the resource from it).
 using System.Globalization;
 using System.Text;
 using System.Xml;
+using NodeRunner.Data.Native.Maps;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -46,10 +47,10 @@ public class YmapFile : GameFile
     public void AddOccludeModel(YmapOccludeModel m) { m.Ymap = this; OccludeModels = (OccludeModels ?? []).Append(m).ToArray(); }
     public bool RemoveOccludeModel(YmapOccludeModel m) { if (OccludeModels?.Contains(m) != true) return false; OccludeModels = OccludeModels.Where(x => x != m).ToArray(); return true; }
 
-    /// <summary>Reads a map kept as CMapData XML text; a binary resource cannot be read here.</summary>
+    /// <summary>Reads a map: a resource through NodeRunner.Data.Native, or one kept as CMapData XML text.</summary>
     public override void Load(byte[] data)
     {
-        FromXml(MetaText.Root(data, ".ymap"));
+        FromXml(MetaText.Root(data, ".ymap", (n, c, h) => YmapXml.Export(n, c, h, Native.Name!)));
         Loaded = true;
     }
 

@@ -1,8 +1,9 @@
-// Stand-in for CodeWalker's .ytyp file (CodeWalker.GameFiles). The game's binary resource form
-// needs CodeWalker itself; this stand-in keeps a type file as the game's CMapTypes XML text
-// instead: Save writes that text and Load reads it back (a binary resource is refused and said so).
+// Stand-in for CodeWalker's .ytyp file (CodeWalker.GameFiles). Load reads the game's binary
+// resource through NodeRunner.Data.Native, or types kept as the game's CMapTypes XML text; Save
+// writes that XML text (XmlMeta.GetData builds the resource from it).
 using System.Globalization;
 using System.Xml;
+using NodeRunner.Data.Native.Maps;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -16,7 +17,7 @@ public class YtypFile : GameFile
 
     public override void Load(byte[] data)
     {
-        var root = MetaText.Root(data, ".ytyp");
+        var root = MetaText.Root(data, ".ytyp", (n, c, h) => YtypXml.Export(n, c, h, Native.Name!));
         if (root.Name != "CMapTypes") throw new InvalidDataException("Not type XML: " + root.Name);
         NameHash = MetaText.H(root["name"]);
         var list = new List<Archetype>();
