@@ -1,9 +1,9 @@
 // Stand-in for CodeWalker's resource building and reading (CodeWalker.GameFiles): the game's
 // binary files are built from their XML, and read back into this stand-in's classes, by the
-// project's own NodeRunner.Data.Native. Meta files (.ymap, .ytyp) need the descriptions of the
-// structures they hold, which the game's own files carry and which are not here: the stand-in
-// describes those that the exported maps and types use, at the offsets NodeRunner.Data.Native's
-// map and type readers read them.
+// project's own NodeRunner.Data.Native. Meta (.ymap, .ytyp) and PSO (.ymf) files need the
+// descriptions of the structures they hold, which the game's own files carry and which are not
+// here: the stand-in describes those that the exported maps, types and manifest use, the maps and
+// types at the offsets NodeRunner.Data.Native's map and type readers read them.
 using System.Buffers.Binary;
 using System.Xml;
 using NodeRunner.Data.FileSystem;
