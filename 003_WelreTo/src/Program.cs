@@ -104,9 +104,9 @@ static class Program
                 System.Text.Json.JsonSerializer.Serialize(
                     new
                     {
-                        scene,
-                        source = (string?)null,
-                        at = DateTime.Now
+                        Autosave = scene,
+                        Original = (string?)null,
+                        Time = DateTime.Now
                     }));
             // A background thread reports when no frame has ended in four minutes, with
             // the native state of the UI thread, so a hang during the unattended test is

@@ -68,6 +68,33 @@ public class SceneTests
     }
 
     [Fact]
+    public void PickObjectOnlyTakesWhatItsFilterKeeps()
+    {
+        var scene = new Scene();
+        var low = scene.Add("low", Primitives.Box(2, 2, 2), Vector3.Zero);
+        var high = scene.Add("high", Primitives.Box(2, 2, 2), new Vector3(0, 0, 5));
+        var down = new Ray(new Vector3(0, 0, 20), -Vector3.UnitZ);
+        Assert.Same(high, Picking.PickObject(scene, down)!.Value.Object);
+        Assert.Same(low, Picking.PickObject(scene, down, o => o != high)!.Value.Object);
+        Assert.Null(Picking.PickObject(scene, down, o => false));
+    }
+
+    [Fact]
+    public void CloneObjectBringsItsChildrenUnderTheCopy()
+    {
+        var scene = new Scene();
+        var node = scene.Add("node", new PolyMesh(), Vector3.Zero, GtaObjectType.Drawable);
+        var mesh = scene.Add("mesh", Primitives.Box(1, 1, 1), Vector3.Zero, GtaObjectType.Mesh);
+        scene.SetParent(mesh, node);
+        var inst = scene.CloneObject(node, true);
+        var kid = Assert.Single(scene.Children(inst));
+        Assert.Same(mesh.Mesh, kid.Mesh);
+        Assert.Single(scene.Children(node));
+        var copy = Assert.Single(scene.Children(scene.CloneObject(node, false)));
+        Assert.NotSame(mesh.Mesh, copy.Mesh);
+    }
+
+    [Fact]
     public void UndoAndRedoSwapWholeScenes()
     {
         var undo = new UndoStack();

@@ -15,7 +15,6 @@ public enum GtaObjectType
     CollisionMesh,
     CollisionBox,
     CollisionBound,
-    CollisionFragment,
     BoundComposite,
     PropCollision,
     TargetCollision,
@@ -66,23 +65,23 @@ public enum GtaObjectType
     TimeCycle,
     TimeCycleBox,
     ReflectionBox,
-    Aabb,
     Unknown,
+    CollisionFragment = CollisionGroup,
+    Aabb = Collision,
 }
 
 /// <summary>How an object is placed in the exported map; Auto lets the exporter decide.</summary>
 public enum GtaRole
 {
     Auto = 0,
+    Shell,
     Prop,
     Door,
-    DoorLeaf,
-    Shell,
     Exterior,
     Ignore,
+    DoorLeaf,
     None,
     KitAsset,
-    Piece,
     Furniture,
     Decoration,
     Building,
@@ -100,10 +99,12 @@ public enum GtaRole
     Marker,
     WarpTrigger,
     Reference,
-    PedReference,
     PedDonor,
     Dummy,
     Bone,
+    // A piece for scale (the ped reference) is never exported.
+    Piece = Ignore,
+    PedReference = Ignore,
 }
 
 /// <summary>The game's light types; a spot light is drawn as a cone.</summary>

@@ -4,8 +4,8 @@ namespace WelreTo.Core.Mesh;
 /// all the faces of a material).</summary>
 public enum SubObject
 {
-    None, Object, Vertex, Edge, Border, Polygon, Face, Element, Material,
-    Objects = Object, Poly = Polygon,
+    None, Object, Vertex, Edge, Border, Polygon, Element, Material,
+    Objects = Object, Poly = Polygon, Face = Polygon,
 }
 
 /// <summary>The sculpt brush in use (see <see cref="Sculpt"/>); Draw raises the surface, Grab is

@@ -278,21 +278,22 @@ public static class Picking
         return best;
     }
 
-    /// <summary>Pick a scene object: the closest face hit among visible, unfrozen objects.</summary>
-    public static PickHit? PickObject(Scene s, in Ray worldRay, Func<SceneObject, bool>? skip = null)
+    /// <summary>Pick a scene object: the closest face hit among visible, unfrozen objects that
+    /// <paramref name="keep"/> (when given) lets through.</summary>
+    public static PickHit? PickObject(Scene s, in Ray worldRay, Func<SceneObject, bool>? keep = null)
     {
         // Two passes: first every object without modifiers, cheaply against its own mesh,
         // nearest first; then the few with a modifier stack, tested against their
         // evaluated mesh.
         var nearest = PickNearest(s.Objects, in worldRay, o =>
-            o.Frozen || o.Modifiers is { Count: > 0 } || o.Gta?.BoundsOnly == true || (skip != null && skip(o)));
+            o.Frozen || o.Modifiers is { Count: > 0 } || o.Gta?.BoundsOnly == true || (keep != null && !keep(o)));
         // EDITABLE MESH MODE: back faces are pickable (double-sided), exactly
         // like Max's editable mesh.
         // An answer is only needed when the face is nearer than whatever the first pass
         // already found.
         foreach (var o in s.Objects)
         {
-            if (o.Hidden || o.Frozen || o.Modifiers is not { Count: > 0 } || skip?.Invoke(o) == true) continue;
+            if (o.Hidden || o.Frozen || o.Modifiers is not { Count: > 0 } || keep?.Invoke(o) == false) continue;
             var hit = PickFace(o, in worldRay, evaluated: true);
             // On equal distance the first pass's hit is kept.
             if (hit != null && (nearest == null || hit.Value.Distance < nearest.Value.Distance))

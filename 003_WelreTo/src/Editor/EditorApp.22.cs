@@ -119,7 +119,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var ray = RayAt(vp, screen);
         var hit = MapMode
             ? GpuPickMap(vp, screen, null)
-            : Picking.PickObject(Scene, ref ray, o => OutOfViewRadius(o, vp.Camera.Eye));
+            : Picking.PickObject(Scene, ref ray, o => !OutOfViewRadius(o, vp.Camera.Eye));
         Vector3 p = default;
         // Fallback order is scene hit, then the ground plane at z 0, then a plane through the
         // camera target facing the eye; if none is hit the cursor stays put.
@@ -453,7 +453,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         }
 
         var pick = MapMode ? GpuPickMap(vp, screen, o => o.Frozen || o.Id < 0)
-            : Picking.PickObject(Scene, ref ray, o => OutOfViewRadius(o, vp.Camera.Eye));
+            : Picking.PickObject(Scene, ref ray, o => !OutOfViewRadius(o, vp.Camera.Eye));
         // placements and zones are picked by their position on screen, nearest within 12 px;
         // failing that, a shape under the cursor
         SceneObject so2 = null;

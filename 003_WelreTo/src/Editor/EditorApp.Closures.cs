@@ -36,25 +36,9 @@ public sealed partial class EditorApp
         /// <summary>Orders B's corners: the one nearest along -X-Y-Z comes first.</summary>
         internal float ggl(int i) { var p = Vector3.Transform(bb.Mesh.Verts[i], bb.World); return p.X + p.Y + p.Z; }
 
-        /// <summary>Drags A with the left button from the screen point of <paramref name="from"/> to
-        /// that of <paramref name="to"/> in ten steps, then takes a shot.</summary>
-        internal IEnumerable<object> ggm(Vector3 from, Vector3 to, string shot)
-        {
-            Vector2 a = ggj.ScreenOf(vps, from), b = ggj.ScreenOf(vps, to);
-            ggj.PostMouse(WM.MOUSEMOVE, a, 0);
-            yield return Frames(3);
-            ggj.PostMouse(WM.LBUTTONDOWN, a, MK_LBUTTON);
-            yield return Frames(2);
-            for (int i = 1; i <= 10; i++)
-            {
-                ggj.PostMouse(WM.MOUSEMOVE, Vector2.Lerp(a, b, i / 10f), MK_LBUTTON);
-                yield return Frames(1);
-            }
-            yield return Frames(2);
-            ggj.PostMouse(WM.LBUTTONUP, b, 0);
-            yield return Frames(3);
-            yield return Shot(shot);
-        }
+        /// <summary>Drags A from <paramref name="from"/> to <paramref name="to"/>, noting what the
+        /// hover offered to grab (<see cref="dragScript"/>).</summary>
+        internal IEnumerable<object> ggm(Vector3 from, Vector3 to, string shot) => ggj.dragScript(vps, from, to, shot);
 
         /// <summary>The centre of the side face of <paramref name="o"/> that faces the camera most,
         /// and that face's outward direction (an X or Y axis).</summary>

@@ -186,7 +186,7 @@ public sealed partial class EditorApp
         var (mn, mx) = o.FastWorldBounds();
         var ray = new Ray(new Vector3((mn.X + mx.X) / 2f, (mn.Y + mx.Y) / 2f, mn.Z + 0.01f), -Vector3.UnitZ);
         float z;
-        if (Picking.PickObject(Scene, in ray, x => Selected.Contains(x.Id) || x.Hidden) is { } hit) z = hit.Point.Z;
+        if (Picking.PickObject(Scene, in ray, x => !Selected.Contains(x.Id) && !x.Hidden) is { } hit) z = hit.Point.Z;
         else if (Picking.RayGround(in ray, 0f, out var g)) z = g.Z;
         else return o.Position;
         return o.Position + new Vector3(0, 0, z - mn.Z);
@@ -290,6 +290,7 @@ public sealed partial class EditorApp
             case ModalKind.Line: LineMouse(hv); return;
             case ModalKind.Opening: OpeningMouse(hv!); return;
             case ModalKind.LoopCut: LoopCutMouse(hv!); return;
+            case ModalKind.QuickSlice: QuickSliceMouse(hv); return;
             case ModalKind.FfdLattice or ModalKind.FfdPoints: FfdMouse(hv!); return;
             case ModalKind.WeightPaint: WeightPaintMouse(hv!); return;
         }
@@ -365,6 +366,26 @@ public sealed partial class EditorApp
             modal.Header = $"{modal.Kind} {v:0.000} m" + (modal.Num.Length > 0 ? "  [" + modal.Num + "]" : "");
         }
         if (!overUi && Input.Pressed(MouseButtons.Left)) ConfirmModal();
+    }
+
+    /// <summary>QuickSlice: the first click starts the line, the second slices the whole object (or
+    /// the selected polygons) by the plane through the line along the view; the tool stays on.</summary>
+    private void QuickSliceMouse(Viewport? hv)
+    {
+        if (hv == null || ImGui.GetIO().WantCaptureMouse) return;
+        if (Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }
+        if (!Input.Pressed(MouseButtons.Left)) return;
+        if (!knifeA.HasValue) { knifeA = Input.Mouse; return; }
+        Ray ra = RayAt(hv, knifeA.Value), rb = RayAt(hv, KnifeEnd());
+        knifeA = null;
+        var n = Vector3.Cross(rb.Origin + rb.Direction - ra.Origin, ra.Direction);
+        if (n.LengthSquared() < 1e-12f) return;
+        DoMesh("QuickSlice", (o, m, s) =>
+        {
+            Matrix4x4.Invert(o.World, out var inv);
+            MeshOps.Slice(m, Vector3.Transform(ra.Origin, inv), Vector3.TransformNormal(n, Matrix4x4.Transpose(o.World)),
+                Level == SubObject.Polygon && s.Faces.Count > 0 ? s.Faces : null);
+        });
     }
 
     /// <summary>Interiors the modular panel lists first when the game has them. None are named

@@ -292,7 +292,7 @@ sealed partial class EditorApp
         // model (LodLevel 0) with faces is.
         var highs = node == null
             ? new List<SceneObject> { o }
-            : Scene.Children(node).Where(c => c.GtaType == GtaObjectType.Model && c.Gta.LodLevel == 0 && c.Mesh.Faces.Count > 0).ToList();
+            : Scene.Children(node).Where(c => c.GtaType == GtaObjectType.Mesh && c.Gta.LodLevel == 0 && c.Mesh.Faces.Count > 0).ToList();
         if (highs.Count == 0) { SetStatus("No game mesh to make LODs from."); return; }
         // Settings are read before the undo step, from the Drawable when there is one.
         var info = (node ?? o).Gta;

@@ -245,8 +245,8 @@ public sealed partial class EditorApp
         cam.Yaw = C(3); cam.Pitch = C(4); cam.Distance = C(5);
     }
 
-    /// <summary>Opens the UV editor.</summary>
-    private void OpenUvEditor() => uvOpen = true;
+    /// <summary>Opens the UV editor; from object level it goes into face mode, where it picks faces.</summary>
+    private void OpenUvEditor() { uvOpen = true; if (Level == SubObject.Object && Current != null) SetLevel(SubObject.Face); }
 
     /// <summary>A value as a script's print and result show it: numbers without the culture's
     /// separators, vectors as (x, y, z), objects by name, lists by their items.</summary>

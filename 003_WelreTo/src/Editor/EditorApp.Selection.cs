@@ -24,7 +24,8 @@ public sealed partial class EditorApp
         a.Active == b.Active && a.Level == b.Level && a.Sel.SetEquals(b.Sel) && SameSub(a.Sub, b.Sub);
 
     private static bool SameSub(PolySelection? a, PolySelection? b) =>
-        a == null ? b == null || b.Verts.Count + b.Edges.Count + b.Faces.Count == 0 : b != null && a.Verts.SetEquals(b.Verts) && a.Edges.SetEquals(b.Edges) && a.Faces.SetEquals(b.Faces);
+        a == null || b == null ? (a ?? b) is not { } s || s.Verts.Count + s.Edges.Count + s.Faces.Count == 0
+        : a.Verts.SetEquals(b.Verts) && a.Edges.SetEquals(b.Edges) && a.Faces.SetEquals(b.Faces);
 
     private void RestoreSelection(SelState s)
     {

@@ -24,7 +24,7 @@ public sealed partial class EditorApp
     // First-person play: speeds in m/s, heights in metres.
     const float PlayWalk = 1.6f, PlayRun = 4.5f, PlaySprint = 7.5f, PlaySwim = 1.2f;
     const float PlayEye = 1.62f, PlaySwimDepth = 1.2f, PlayRadius = 0.3f, PlayGravity = 9.81f;
-    float MaxFlySpeed = 200f;
+    float MaxFlySpeed = 600f;
 
     /// <summary>The material id the play-shape builder gives to walk-through surfaces.</summary>
     static readonly WelreTo.Core.Gta.GtaMaterial WalkThroughMarker = new() { Name = "walk_through" };
@@ -201,7 +201,7 @@ public sealed partial class EditorApp
     static readonly float[] CascRadius = { 20f, 80f, 300f, 1200f };
     static readonly float[] CascSnap = { 0.5f, 2f, 8f, 32f };
     static readonly string[] ViewNames = Enum.GetNames<WelreTo.Core.Paint.PaintView>();
-    static readonly string[] FormatNames = Enum.GetNames<WelreTo.Core.Paint.PaintExportFormat>();
+    static readonly string[] FormatNames = Enum.GetValues<WelreTo.Core.Paint.PaintExportFormat>().Distinct().Select(f => f.ToString()).ToArray();
     static readonly string[] BlendNames = Enum.GetNames<WelreTo.Core.Paint.PaintBlend>();
     static readonly string[] PatternNames = Enum.GetNames<WelreTo.Core.Paint.FillPattern>();
     static readonly string[] ScopeNames = Enum.GetNames<WelreTo.Core.Paint.FillScope>();

@@ -72,9 +72,19 @@ public sealed class InputState
 
     public void MouseWheel(MouseEventArgs e) => pendingWheel += e.Delta / 120f;
 
-    public void KeyDown(KeyEventArgs e) { Ctrl = e.Control; Shift = e.Shift; Alt = e.Alt; }
+    public void KeyDown(KeyEventArgs e) => Modifiers(e, true);
 
-    public void KeyUp(KeyEventArgs e) { Ctrl = e.Control; Shift = e.Shift; Alt = e.Alt; }
+    public void KeyUp(KeyEventArgs e) => Modifiers(e, false);
+
+    /// <summary>Posted (synthetic) keys leave the system's key state as it was, so there the
+    /// modifier keys' own presses and releases count.</summary>
+    private void Modifiers(KeyEventArgs e, bool isDown)
+    {
+        if (!WelreTo.UI.ImGuiBackend.SyntheticInput) { Ctrl = e.Control; Shift = e.Shift; Alt = e.Alt; return; }
+        if (e.KeyCode == Keys.ControlKey) Ctrl = isDown;
+        else if (e.KeyCode == Keys.ShiftKey) Shift = isDown;
+        else if (e.KeyCode == Keys.Menu) Alt = isDown;
+    }
 
     public void KeyChar(char c) { if (!char.IsControl(c)) pendingChars.Add(c); }
 
