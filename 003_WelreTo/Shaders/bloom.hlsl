@@ -1,5 +1,6 @@
 // Bloom: each step down averages the source with a brightness cut on the first one; each step
-// up blurs the smaller image and is added onto the larger.
+// up blurs the smaller image and is added onto the larger. Written for Wine's HLSL compiler too:
+// no functions of its own, and Sample, as every texture read has one mip level.
 cbuffer Step : register(b0)
 {
     float4 Param; // xy 1 / source size, z 1 on the first step down
@@ -19,16 +20,12 @@ VSOut VSFull(uint id : SV_VertexID)
     return o;
 }
 
-float3 Tap4(float2 uv)
-{
-    float2 d = Param.xy;
-    return (Source.SampleLevel(Clamp, uv + float2(-d.x, -d.y), 0).rgb + Source.SampleLevel(Clamp, uv + float2(d.x, -d.y), 0).rgb
-          + Source.SampleLevel(Clamp, uv + float2(-d.x, d.y), 0).rgb + Source.SampleLevel(Clamp, uv + float2(d.x, d.y), 0).rgb) * 0.25;
-}
-
 float4 PSDown(VSOut i) : SV_Target
 {
-    float3 c = Tap4(i.uv);
+    // The average of four taps round the pixel.
+    float2 d = Param.xy;
+    float3 c = (Source.Sample(Clamp, i.uv + float2(-d.x, -d.y)).rgb + Source.Sample(Clamp, i.uv + float2(d.x, -d.y)).rgb
+              + Source.Sample(Clamp, i.uv + float2(-d.x, d.y)).rgb + Source.Sample(Clamp, i.uv + float2(d.x, d.y)).rgb) * 0.25;
     if (Param.z > 0.5)
     {
         // Only what is brighter than white glows.
@@ -40,5 +37,9 @@ float4 PSDown(VSOut i) : SV_Target
 
 float4 PSUp(VSOut i) : SV_Target
 {
-    return float4(Tap4(i.uv) * 0.5, 0);
+    // The average of four taps round the pixel.
+    float2 d = Param.xy;
+    float3 c = (Source.Sample(Clamp, i.uv + float2(-d.x, -d.y)).rgb + Source.Sample(Clamp, i.uv + float2(d.x, -d.y)).rgb
+              + Source.Sample(Clamp, i.uv + float2(-d.x, d.y)).rgb + Source.Sample(Clamp, i.uv + float2(d.x, d.y)).rgb) * 0.25;
+    return float4(c * 0.5, 0);
 }

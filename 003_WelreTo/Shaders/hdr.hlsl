@@ -1,5 +1,6 @@
 // The HDR composite: the resolved scene, with ambient occlusion, bloom and sun rays when given,
-// exposed, tone mapped and put into the back buffer's viewport.
+// exposed, tone mapped and put into the back buffer's viewport. Written for Wine's HLSL compiler
+// too: no functions of its own, and Sample, as every texture read has one mip level.
 cbuffer Composite : register(b0)
 {
     float4 Look;     // x exposure, y occlusion share, z bloom share, w saturation
@@ -25,29 +26,26 @@ VSOut VSFull(uint id : SV_VertexID)
     return o;
 }
 
-float3 Aces(float3 x)
-{
-    return saturate((x * (2.51 * x + 0.03)) / (x * (2.43 * x + 0.59) + 0.14));
-}
-
 float4 PSComposite(VSOut i) : SV_Target
 {
     float2 uv = (i.pos.xy - View.xy) / View.zw;
-    float3 c = Scene.SampleLevel(Clamp, uv, 0).rgb;
+    float3 c = Scene.Sample(Clamp, uv).rgb;
     if (Texel.z > 0)
     {
         // Unsharp mask against the four neighbours.
-        float3 n = Scene.SampleLevel(Clamp, uv + float2(Texel.x, 0), 0).rgb + Scene.SampleLevel(Clamp, uv - float2(Texel.x, 0), 0).rgb
-                 + Scene.SampleLevel(Clamp, uv + float2(0, Texel.y), 0).rgb + Scene.SampleLevel(Clamp, uv - float2(0, Texel.y), 0).rgb;
+        float3 n = Scene.Sample(Clamp, uv + float2(Texel.x, 0)).rgb + Scene.Sample(Clamp, uv - float2(Texel.x, 0)).rgb
+                 + Scene.Sample(Clamp, uv + float2(0, Texel.y)).rgb + Scene.Sample(Clamp, uv - float2(0, Texel.y)).rgb;
         c = max(c + (c - n * 0.25) * Texel.z, 0);
     }
     if (Look.y > 0)
-        c *= lerp(1, Occlusion.SampleLevel(Clamp, uv, 0).r, Look.y);
+        c *= lerp(1, Occlusion.Sample(Clamp, uv).r, Look.y);
     if (Look.z > 0)
-        c += Bloom.SampleLevel(Clamp, uv, 0).rgb * Look.z;
+        c += Bloom.Sample(Clamp, uv).rgb * Look.z;
     if (Texel.w > 0)
-        c += Rays.SampleLevel(Clamp, uv, 0).rgb * RayColor.rgb * Texel.w;
-    c = Aces(c * Look.x);
+        c += Rays.Sample(Clamp, uv).rgb * RayColor.rgb * Texel.w;
+    // ACES filmic tone curve.
+    c *= Look.x;
+    c = saturate((c * (2.51 * c + 0.03)) / (c * (2.43 * c + 0.59) + 0.14));
     float grey = dot(c, float3(0.2126, 0.7152, 0.0722));
     c = saturate(lerp(grey.xxx, c, Look.w));
     return float4(pow(c, 1 / 2.2), 1);

@@ -1,7 +1,8 @@
 // Distant lights: one camera-facing quad per instance (six vertices), added onto the scene.
+// Written for Wine's HLSL compiler too: no constant arrays, "distance" or "?:".
 cbuffer Vars : register(b0)
 {
-    float4x4 ViewProj;
+    row_major float4x4 ViewProj; // row_major spelled out: Wine's compiler ignores ShaderLoader's packing flag
     float4 Eye;    // xyz camera, w world size of one pixel per unit of distance
     float4 Right;  // xyz camera right, w 1 for an HDR target
     float4 Up;     // xyz camera up, w how much night it is
@@ -11,10 +12,12 @@ struct VSOut { float4 pos : SV_POSITION; float2 uv : TEXCOORD0; float4 col : COL
 
 VSOut VSMain(float3 p : POSITION, uint col : COLOR, uint vid : SV_VertexID)
 {
-    static const float2 corners[6] = { float2(-1, -1), float2(1, -1), float2(1, 1), float2(-1, -1), float2(1, 1), float2(-1, 1) };
-    float2 c = corners[vid];
+    // The corners of two triangles: (-1,-1) (1,-1) (1,1), (-1,-1) (1,1) (-1,1).
+    float2 c = float2(-1, -1);
+    if (vid == 1 || vid == 2 || vid == 4) c.x = 1;
+    if (vid == 2 || vid == 4 || vid == 5) c.y = 1;
     // A few pixels wide at any distance.
-    float size = distance(p, Eye.xyz) * Eye.w * 3;
+    float size = length(p - Eye.xyz) * Eye.w * 3;
     float3 w = p + (Right.xyz * c.x + Up.xyz * c.y) * size;
     VSOut o;
     o.pos = mul(float4(w, 1), ViewProj);
@@ -31,5 +34,6 @@ float4 PSMain(VSOut i) : SV_Target
     float fall = saturate(1 - dot(i.uv, i.uv));
     float3 c = i.col.rgb * i.col.a * fall * fall;
     // An LDR target is kept from saturating to white.
-    return float4(Right.w > 0.5 ? c * 4 : c, 0);
+    if (Right.w > 0.5) c *= 4;
+    return float4(c, 0);
 }

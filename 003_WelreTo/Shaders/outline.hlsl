@@ -1,7 +1,7 @@
 // Selection outline: the mesh, grown along its normals by a width in pixels (0 for the stamp).
 cbuffer Vars : register(b0)
 {
-    float4x4 WVP;
+    row_major float4x4 WVP; // row_major spelled out: Wine's compiler ignores ShaderLoader's packing flag
     float4 Colour;
     float4 Params; // x width in pixels, yz viewport size
 };

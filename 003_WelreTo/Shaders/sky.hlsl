@@ -1,8 +1,10 @@
 // The sky behind the scene: a full-screen triangle from the vertex id, the gradient (or the
-// baked physical sky table), the sun disc and, when given, the clouds laid over it.
+// baked physical sky table), the sun disc and, when given, the clouds laid over it. Written for
+// Wine's HLSL compiler too: no "?:", "sqrt", "acos" or "smoothstep" (their sums are written out),
+// and Sample, as both textures have one mip level.
 cbuffer SkyVars : register(b0)
 {
-    float4x4 InvViewProj;
+    row_major float4x4 InvViewProj; // row_major spelled out: Wine's compiler ignores ShaderLoader's packing flag
     float4 Zenith;   // rgb, w grey
     float4 Horizon;
     float4 SunDir;   // xyz toward the sun, w disc size
@@ -24,7 +26,9 @@ VSOut VSMain(uint id : SV_VertexID)
     VSOut o;
     o.ndc = uv * float2(2, -2) + float2(-1, 1);
     // On the far plane, whichever way depth runs.
-    o.pos = float4(o.ndc, Depth.x > 0.5 ? 0 : 1, 1);
+    float z = 1;
+    if (Depth.x > 0.5) z = 0;
+    o.pos = float4(o.ndc, z, 1);
     return o;
 }
 
@@ -34,24 +38,32 @@ float4 PSMain(VSOut i) : SV_Target
     float4 b = mul(float4(i.ndc, 1, 1), InvViewProj);
     float3 dir = normalize(b.xyz / b.w - a.xyz / a.w);
     float up = saturate(dir.z);
-    float3 c = lerp(Horizon.rgb, Zenith.rgb, sqrt(up));
+    float3 c = lerp(Horizon.rgb, Zenith.rgb, pow(up, 0.5));
     if (Disc.z > 0.5)
     {
         float2 flatDir = normalize(dir.xy + 1e-5), flatSun = normalize(TrueSun.xy + 1e-5);
-        float u = acos(clamp(dot(flatDir, flatSun), -1, 1)) / 3.14159265;
-        c = SkyTable.SampleLevel(Clamp, float2(u, up * up), 0).rgb * Tint.rgb;
+        // The angle between them, as acos (to within 0.0001 radians): 0 toward the sun, 1 away.
+        float cosine = clamp(dot(flatDir, flatSun), -1, 1);
+        float ac = abs(cosine);
+        float angle = pow(1 - ac, 0.5) * (1.5707288 + ac * (-0.2121144 + ac * (0.0742610 - 0.0187293 * ac)));
+        if (cosine < 0) angle = 3.14159265 - angle;
+        float u = angle / 3.14159265;
+        c = SkyTable.Sample(Clamp, float2(u, up * up)).rgb * Tint.rgb;
     }
     float grey = dot(c, float3(0.299, 0.587, 0.114));
     c = lerp(c, grey.xxx, Zenith.w);
     // Below the horizon the sky darkens toward the ground.
     c *= lerp(1, 0.35, saturate(-dir.z * 4));
     float s = dot(dir, normalize(SunDir.xyz));
-    float disc = smoothstep(1 - SunDir.w * 0.0005 - 0.0002, 1 - SunDir.w * 0.0005, s);
+    // A smoothstep over the disc's edge.
+    float disc = saturate((s - (1 - SunDir.w * 0.0005 - 0.0002)) / 0.0002);
+    disc = disc * disc * (3 - 2 * disc);
     c += disc * Disc.x * (1 - Disc.w) + pow(saturate(s), 64) * 0.25 * (1 - Disc.w);
     if (TrueSun.w > 0.5)
     {
-        float4 cl = Clouds.SampleLevel(Clamp, float2(i.ndc.x * 0.5 + 0.5, 0.5 - i.ndc.y * 0.5), 0);
+        float4 cl = Clouds.Sample(Clamp, float2(i.ndc.x * 0.5 + 0.5, 0.5 - i.ndc.y * 0.5));
         c = c * (1 - cl.a) + cl.rgb;
     }
-    return float4(Disc.y > 0.5 ? c : saturate(c), 1);
+    if (Disc.y <= 0.5) c = saturate(c);
+    return float4(c, 1);
 }
