@@ -28,19 +28,22 @@ VSOut VSFull(uint id : SV_VertexID)
 
 float4 PSComposite(VSOut i) : SV_Target
 {
+    // The scene and the bloom fill the whole target, so they are read at this very pixel; the
+    // occlusion and the rays cover only the viewport.
+    float2 st = i.pos.xy * Texel.xy;
     float2 uv = (i.pos.xy - View.xy) / View.zw;
-    float3 c = Scene.Sample(Clamp, uv).rgb;
+    float3 c = Scene.Sample(Clamp, st).rgb;
     if (Texel.z > 0)
     {
         // Unsharp mask against the four neighbours.
-        float3 n = Scene.Sample(Clamp, uv + float2(Texel.x, 0)).rgb + Scene.Sample(Clamp, uv - float2(Texel.x, 0)).rgb
-                 + Scene.Sample(Clamp, uv + float2(0, Texel.y)).rgb + Scene.Sample(Clamp, uv - float2(0, Texel.y)).rgb;
+        float3 n = Scene.Sample(Clamp, st + float2(Texel.x, 0)).rgb + Scene.Sample(Clamp, st - float2(Texel.x, 0)).rgb
+                 + Scene.Sample(Clamp, st + float2(0, Texel.y)).rgb + Scene.Sample(Clamp, st - float2(0, Texel.y)).rgb;
         c = max(c + (c - n * 0.25) * Texel.z, 0);
     }
     if (Look.y > 0)
         c *= lerp(1, Occlusion.Sample(Clamp, uv).r, Look.y);
     if (Look.z > 0)
-        c += Bloom.Sample(Clamp, uv).rgb * Look.z;
+        c += Bloom.Sample(Clamp, st).rgb * Look.z;
     if (Texel.w > 0)
         c += Rays.Sample(Clamp, uv).rgb * RayColor.rgb * Texel.w;
     // ACES filmic tone curve.

@@ -37,6 +37,7 @@ float4 PSMain(VSOut i) : SV_Target
     float4 a = mul(float4(i.ndc, 0, 1), InvViewProj);
     float4 b = mul(float4(i.ndc, 1, 1), InvViewProj);
     float3 dir = normalize(b.xyz / b.w - a.xyz / a.w);
+    if (Depth.x > 0.5) dir = -dir; // reversed depth: z 0 is the far plane
     float up = saturate(dir.z);
     float3 c = lerp(Horizon.rgb, Zenith.rgb, pow(up, 0.5));
     if (Disc.z > 0.5)
