@@ -10,7 +10,7 @@ public sealed partial class EditorApp
 {
     bool aboutOpen;
     bool addonsLoaded;
-    WelreTo.Core.Anim.SceneAnim Anim;
+    WelreTo.Core.Anim.SceneAnim Anim => Scene.Anim;
     int animFrame;
     bool AnimPlaying;
     string? apiShotPath;
