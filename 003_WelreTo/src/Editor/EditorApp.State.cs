@@ -11,7 +11,7 @@ public sealed partial class EditorApp
     bool aboutOpen;
     bool addonsLoaded;
     WelreTo.Core.Anim.SceneAnim Anim => Scene.Anim;
-    int animFrame;
+    float animFrame;
     bool AnimPlaying;
     string? apiShotPath;
     int ArchParallel;
@@ -82,7 +82,8 @@ public sealed partial class EditorApp
     bool cubeOnFace;
     Viewport cubeViewport;
     string? CurrentFile;
-    float CurrentFrame;
+    /// <summary>The timeline's frame: the same value as animFrame, under the name the timeline code reads.</summary>
+    float CurrentFrame { get => animFrame; set => animFrame = value; }
     WelreTo.Core.Gta.Library.LibMaterial? decalPlace;
     bool Dirty;
     (float fx0, float fx1, float) dopeRuler;
