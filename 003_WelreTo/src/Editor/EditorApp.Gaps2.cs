@@ -292,6 +292,8 @@ public sealed partial class EditorApp
             case ModalKind.LoopCut: LoopCutMouse(hv!); return;
             case ModalKind.FfdLattice or ModalKind.FfdPoints: FfdMouse(hv!); return;
             case ModalKind.WeightPaint: WeightPaintMouse(hv!); return;
+            case ModalKind.Knife or ModalKind.QuickSlice: KnifeMouse(hv); return;
+            case ModalKind.TargetWeld: TargetWeldMouse(hv); return;
         }
         bool overUi = ImGui.GetIO().WantCaptureMouse;
         if (!overUi && Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }

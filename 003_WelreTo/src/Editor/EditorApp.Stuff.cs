@@ -98,6 +98,116 @@ public sealed partial class EditorApp
         }
     }
 
+    /// <summary>Knife and QuickSlice: the first click starts the line, the second cuts along the
+    /// plane the line makes with the view (world axes: the nearest axis plane through the line).
+    /// The knife cuts the faces the line crosses on screen (V: only those facing the view),
+    /// QuickSlice the whole object or its selected faces. The tool stays on for the next cut.</summary>
+    private void KnifeMouse(Viewport? hv)
+    {
+        var ob = Current;
+        if (ob?.Mesh == null) { CancelModal(); return; }
+        if (hv == null || ImGui.GetIO().WantCaptureMouse) return;
+        if (Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }
+        if (!Input.Pressed(MouseButtons.Left)) return;
+        if (!knifeA.HasValue) { knifeA = Input.Mouse; return; }
+        Vector2 a = knifeA.Value, b = KnifeEnd();
+        knifeA = null;
+        if (Vector2.Distance(a, b) < 2f) return;
+        var vp = modal.Vp;
+        Ray ra = RayAt(vp, a), rb = RayAt(vp, b), rm = RayAt(vp, (a + b) / 2f);
+        Vector3 da = Vector3.Normalize(ra.Direction), db = Vector3.Normalize(rb.Direction);
+        var n = Vector3.Cross(rb.Origin + db - ra.Origin - da, da);
+        if (n.LengthSquared() < 1e-12f) return;
+        var p = ra.Origin;
+        if (modal.Kind == ModalKind.Knife && knifeWorld)
+        {
+            var an = Vector3.Abs(n);
+            n = an.X >= an.Y && an.X >= an.Z ? Vector3.UnitX : an.Y >= an.Z ? Vector3.UnitY : Vector3.UnitZ;
+            // Through the surface under the middle of the line, else the point of that ray nearest
+            // the object.
+            var md = Vector3.Normalize(rm.Direction);
+            var (lo, hi) = ob.FastWorldBounds();
+            p = Picking.PickFace(ob, ref rm, false, false) is { } hit ? hit.Point
+                : rm.Origin + md * Vector3.Dot((lo + hi) / 2f - rm.Origin, md);
+        }
+        Matrix4x4.Invert(ob.World, out var inv);
+        var pl = Vector3.Transform(p, inv);
+        var nl = Vector3.TransformNormal(n, Matrix4x4.Transpose(ob.World));
+        ISet<int>? faces = null;
+        if (modal.Kind == ModalKind.QuickSlice)
+        {
+            if (Level is SubObject.Polygon or SubObject.Face or SubObject.Element && SubSel(ob).Faces.Count > 0) faces = new HashSet<int>(SubSel(ob).Faces);
+        }
+        else
+        {
+            var sp = ScreenVerts(vp, ob);
+            Vector2 la = vp.Local(a), lb = vp.Local(b);
+            var fwd = vp.Camera.Forward;
+            faces = new HashSet<int>();
+            for (int fi = 0; fi < ob.Mesh.Faces.Count; fi++)
+            {
+                var fv = ob.Mesh.Faces[fi].V;
+                if (fv.Any(v => !sp.Ok[v])) continue;
+                if (knifeVisibleOnly)
+                {
+                    var c = Vector3.Transform(ob.Mesh.FaceCenter(fi), ob.World);
+                    var view = vp.Camera.Ortho ? -fwd : vp.Camera.Eye - c;
+                    if (Vector3.Dot(Vector3.TransformNormal(ob.Mesh.FaceNormal(fi), Matrix4x4.Transpose(inv)), view) <= 0f) continue;
+                }
+                if (SegmentCrossesPolygon(la, lb, fv.Select(v => sp.P[v]).ToArray())) faces.Add(fi);
+            }
+            if (faces.Count == 0) { SetStatus("Knife: the line crosses no face."); return; }
+        }
+        var name = modal.Kind == ModalKind.Knife ? "Knife" : "QuickSlice";
+        DoMesh(name, (o, m, s) =>
+        {
+            var cut = MeshOps.Slice(m, pl, nl, faces);
+            SetStatus($"{name}: {cut.Count} new edges");
+        });
+    }
+
+    /// <summary>Whether the segment a-b touches the screen polygon: an end inside it, or a
+    /// crossing with one of its sides.</summary>
+    private static bool SegmentCrossesPolygon(Vector2 a, Vector2 b, Vector2[] poly)
+    {
+        static float Cross(Vector2 o, Vector2 p, Vector2 q) => (p.X - o.X) * (q.Y - o.Y) - (p.Y - o.Y) * (q.X - o.X);
+        bool inside = false;
+        for (int i = 0, j = poly.Length - 1; i < poly.Length; j = i++)
+        {
+            Vector2 p = poly[j], q = poly[i];
+            if ((q.Y > a.Y) != (p.Y > a.Y) && a.X < (p.X - q.X) * (a.Y - q.Y) / (p.Y - q.Y) + q.X) inside = !inside;
+            float d1 = Cross(a, b, p), d2 = Cross(a, b, q), d3 = Cross(p, q, a), d4 = Cross(p, q, b);
+            if ((d1 > 0) != (d2 > 0) && (d3 > 0) != (d4 > 0)) return true;
+        }
+        return inside;
+    }
+
+    /// <summary>Target Weld: the first click takes the vertex under the mouse, the second welds it
+    /// onto the vertex clicked then, which stays put. The tool stays on for the next weld.</summary>
+    private void TargetWeldMouse(Viewport? hv)
+    {
+        var ob = Current;
+        if (ob?.Mesh == null) { CancelModal(); return; }
+        if (hv == null || ImGui.GetIO().WantCaptureMouse) return;
+        // The nearest point within 12 px whose own spot on screen shows it (not behind the surface).
+        var sp = ScreenVerts(hv, ob);
+        var mp = hv.Local(Input.Mouse);
+        float best = 12f;
+        twHover = -1;
+        for (int v = 0; v < sp.P.Length; v++)
+        {
+            float d = Vector2.Distance(sp.P[v], mp);
+            if (sp.Ok[v] && d <= best && (XRay || NotBehind(hv, Vector3.Transform(ob.Mesh.Verts[v], ob.World), FrontDepth(hv, ob, sp.P[v]))))
+            { best = d; twHover = v; }
+        }
+        if (Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }
+        if (!Input.Pressed(MouseButtons.Left) || twHover < 0) return;
+        if (twSrc < 0 || twSrc == twHover) { twSrc = twHover; return; }
+        int src = twSrc, dst = twHover;
+        twSrc = twHover = -1;
+        DoMesh("Target Weld", (o, m, s) => MeshOps.TargetWeld(m, src, dst));
+    }
+
     /// <summary>LMB or Enter confirms the active modal.</summary>
     private void ConfirmModal()
     {
