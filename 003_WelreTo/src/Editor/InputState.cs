@@ -72,9 +72,20 @@ public sealed class InputState
 
     public void MouseWheel(MouseEventArgs e) => pendingWheel += e.Delta / 120f;
 
-    public void KeyDown(KeyEventArgs e) { Ctrl = e.Control; Shift = e.Shift; Alt = e.Alt; }
+    public void KeyDown(KeyEventArgs e) => Modifiers(e, true);
 
-    public void KeyUp(KeyEventArgs e) { Ctrl = e.Control; Shift = e.Shift; Alt = e.Alt; }
+    public void KeyUp(KeyEventArgs e) => Modifiers(e, false);
+
+    // A posted key message (the self-test's) leaves the system's key state as it was, so the
+    // modifier keys' own events count as well as the state the event reports.
+    private bool ctrlKey, shiftKey, altKey;
+    private void Modifiers(KeyEventArgs e, bool down)
+    {
+        if (e.KeyCode == Keys.ControlKey) ctrlKey = down;
+        if (e.KeyCode == Keys.ShiftKey) shiftKey = down;
+        if (e.KeyCode == Keys.Menu) altKey = down;
+        Ctrl = e.Control || ctrlKey; Shift = e.Shift || shiftKey; Alt = e.Alt || altKey;
+    }
 
     public void KeyChar(char c) { if (!char.IsControl(c)) pendingChars.Add(c); }
 
@@ -84,6 +95,6 @@ public sealed class InputState
     {
         pendingReleased |= down;
         down = MouseButtons.None;
-        Ctrl = Shift = Alt = false;
+        Ctrl = Shift = Alt = ctrlKey = shiftKey = altKey = false;
     }
 }
