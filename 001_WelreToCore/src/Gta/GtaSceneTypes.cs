@@ -4,6 +4,8 @@ namespace WelreTo.Core.Scenes;
 public enum GtaObjectType
 {
     None = 0,
+    // A plain game mesh: what a new object is, and what a Drawable node holds.
+    Mesh = None,
     MapObject,
     Model,
     Drawable,
@@ -27,7 +29,8 @@ public enum GtaObjectType
     Lights,
     Container,
     Group,
-    Mesh,
+    // A parent that only gathers models (a scene's placed composite).
+    Composite = Group,
     Prop,
     Props,
     Interior,
@@ -48,7 +51,6 @@ public enum GtaObjectType
     Cloth,
     Decal,
     Shape,
-    Composite,
     InstancedCollection,
     Map,
     MapEntity,
@@ -70,16 +72,17 @@ public enum GtaObjectType
     Unknown,
 }
 
-/// <summary>How an object is placed in the exported map; Auto lets the exporter decide.</summary>
+/// <summary>How an object is placed in the exported map; Auto lets the exporter decide. The first
+/// six are in the order of the Role lists of the properties panel.</summary>
 public enum GtaRole
 {
     Auto = 0,
+    Shell,
     Prop,
     Door,
-    DoorLeaf,
-    Shell,
     Exterior,
     Ignore,
+    DoorLeaf,
     None,
     KitAsset,
     Piece,
@@ -102,8 +105,9 @@ public enum GtaRole
     Reference,
     PedReference,
     PedDonor,
+    // A bone: a helper of the rig, never a model of its own.
     Dummy,
-    Bone,
+    Bone = Dummy,
 }
 
 /// <summary>The game's light types; a spot light is drawn as a cone.</summary>

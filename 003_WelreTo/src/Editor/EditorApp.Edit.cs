@@ -9,7 +9,7 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp
 {
-    /// <summary>JOIN: combine two or more visible meshes into the active one. With a Mesh active, the other meshes are appended to it. With an Interior active, its first visible mesh descendant receives them, or a new collision is made when it has none. Hidden objects are left out.</summary>
+    /// <summary>JOIN: combine two or more visible meshes into the active one. With a Mesh active, the other meshes are appended to it. With an Interior or a Drawable active, its first visible mesh descendant receives them, or a new collision (for a Drawable a new mesh) is made when it has none; a Drawable the join empties is removed. Hidden objects are left out.</summary>
     public void JoinSelected() {
         // Falls back to the first selected object when nothing is active, so a plain
         // multi-selection still has a receiver.
@@ -24,9 +24,11 @@ public sealed partial class EditorApp
             foreach (var m in JoinMeshes(o)) if (!objs.Contains(m)) objs.Add(m);
         // Counted only for the status message; JoinMeshes decides what is actually gathered.
         int hidden = SelObjects().Count(o => o.Hidden && IsMeshObj(o)); // skipped-because-hidden ones
+        // A Drawable node is joined into like an interior, but an empty one gets a new mesh.
+        bool node = active.GtaType is GtaObjectType.Interior or GtaObjectType.Drawable;
         SceneObject? target = IsMeshObj(active) && !active.Hidden ? active
-            : active.GtaType == GtaObjectType.Interior ? Scene.Descendants(active).FirstOrDefault(d => IsMeshObj(d) && !d.Hidden) : null;
-        bool newTarget = target is null && active.GtaType == GtaObjectType.Interior; // empty interior: a fresh collision mesh becomes the target
+            : node ? Scene.Descendants(active).FirstOrDefault(d => IsMeshObj(d) && !d.Hidden) : null;
+        bool newTarget = target is null && node; // empty interior: a fresh collision mesh becomes the target
         // With no receiver and no interior, the first gathered mesh becomes the target and the
         // rest join it.
         target ??= newTarget ? null : objs.FirstOrDefault();
@@ -45,8 +47,9 @@ public sealed partial class EditorApp
             {
                 // Inside the undo step so that creating the collision is undone together with the
                 // join.
-                target = Scene.Add(others[0].Name, new PolyMesh(), active.Position, GtaObjectType.Collision); Scene.SetParent(target, active);
-                others.RemoveAt(0);
+                bool drawable = active.GtaType == GtaObjectType.Drawable;
+                target = Scene.Add(others[0].Name, new PolyMesh(), active.Position, drawable ? GtaObjectType.Mesh : GtaObjectType.Collision); Scene.SetParent(target, active);
+                if (!drawable) others.RemoveAt(0);
                 touchedNodes.Add(target.Id);
                 touchedNodes.Add(active.Id);
             }
@@ -66,7 +69,10 @@ public sealed partial class EditorApp
                     foreach (var k in kr) Scene.SetParent(k, target); // grandchildren keep their parent
                     touchedNodes.UnionWith(kr.Select(k => k.Id));
                 }
+                var from = Scene.Parent(o);
                 Scene.RemoveObjects(x => x == o); // deleting the object unlinks it from its parent
+                // A Drawable whose last part joined away goes too.
+                if (from is { GtaType: GtaObjectType.Drawable } && from != active && !Scene.Children(from).Any()) Scene.RemoveObjects(x => x == from);
             }
             target.Mesh.RemoveUnusedVertices(); target.Touch();
             Selected.Clear(); Selected.Add(target.Id); ActiveId = target.Id;
