@@ -23,8 +23,12 @@ public sealed partial class EditorApp
     private static bool SameSelection(SelState a, SelState b) =>
         a.Active == b.Active && a.Level == b.Level && a.Sel.SetEquals(b.Sel) && SameSub(a.Sub, b.Sub);
 
-    private static bool SameSub(PolySelection? a, PolySelection? b) =>
-        a == null ? b == null || b.Verts.Count + b.Edges.Count + b.Faces.Count == 0 : b != null && a.Verts.SetEquals(b.Verts) && a.Edges.SetEquals(b.Edges) && a.Faces.SetEquals(b.Faces);
+    // No sub-object selection and an empty one are the same, either way round.
+    private static bool SameSub(PolySelection? a, PolySelection? b)
+    {
+        a ??= new PolySelection(); b ??= new PolySelection();
+        return a.Verts.SetEquals(b.Verts) && a.Edges.SetEquals(b.Edges) && a.Faces.SetEquals(b.Faces);
+    }
 
     private void RestoreSelection(SelState s)
     {
