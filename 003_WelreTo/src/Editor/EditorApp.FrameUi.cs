@@ -1,5 +1,6 @@
 using System.Numerics;
 using ImGuiNET;
+using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
 using WelreTo.UI;
 
@@ -46,6 +47,28 @@ public sealed partial class EditorApp
         foreach (var o in splatDraws)
             splats.Draw(o, cam.View, cam.Projection(vp.Aspect), index, vp.W, vp.H, cam.Ortho, cam.Near);
         splatDraws.Clear();
+    }
+
+    /// <summary>In vertex mode, a tick at each point of the edited object in this view, the
+    /// selected ones red; over 60 000 points every n-th, so the ticks still cover the whole mesh.
+    /// The count drawn goes into <see cref="vertexTicksDrawn"/>.</summary>
+    private void VertexTicks(ImDrawListPtr dl, Viewport vp)
+    {
+        if (vp == Viewports[ActiveViewport]) vertexTicksDrawn = 0;
+        var o = Current;
+        if (Level != SubObject.Vertex || o?.Mesh == null || o.Hidden) return;
+        var sp = ScreenVerts(vp, o);
+        var sel = SubSel(o).Verts;
+        int step = sp.P.Length / 60000 + 1, n = 0;
+        for (int v = 0; v < sp.P.Length; v += step)
+        {
+            var q = sp.P[v];
+            if (!sp.Ok[v] || q.X < 0 || q.Y < 0 || q.X > vp.W || q.Y > vp.H) continue;
+            var p = new Vector2(vp.X + q.X, vp.Y + q.Y);
+            dl.AddRectFilled(p - new Vector2(1.5f), p + new Vector2(1.5f), sel.Contains(v) ? 0xFF2020FFu : 0xFFFF8040u);
+            n++;
+        }
+        if (vp == Viewports[ActiveViewport]) vertexTicksDrawn = n;
     }
 
     /// <summary>Each visible view's name in its top-left corner.</summary>
@@ -163,10 +186,22 @@ public sealed partial class EditorApp
         }
     }
 
-    /// <summary>What is drawn over everything: the tutorial caption and subtitle, and the click
-    /// ripple of the scripted cursor.</summary>
+    /// <summary>What is drawn over everything: each view's own marks (the vertex ticks, the scale
+    /// box, snap dots, rooms, donor bones, the modal tool's lines and panels, the fly and play
+    /// hints, the view cube), the tutorial caption and subtitle, and the click ripple of the
+    /// scripted cursor.</summary>
     private void DrawOverlays()
     {
+        var bg = ImGui.GetBackgroundDrawList();
+        for (int i = 0; i < Viewports.Length; i++)
+        {
+            if (Maximized && i != ActiveViewport) continue;
+            var vp = Viewports[i];
+            bg.PushClipRect(new Vector2(vp.X, vp.Y), new Vector2(vp.X + vp.W, vp.Y + vp.H), true);
+            VertexTicks(bg, vp); DrawCage(bg, vp); SnapDotsOverlay(bg, vp); HubOverlay(bg, vp); ForgeOverlay(bg, vp);
+            ModalOverlay(bg, vp); FlyOverlay(bg, vp); PlayOverlay(bg, vp); ViewCube.Draw(bg, vp);
+            bg.PopClipRect();
+        }
         var dl = ImGui.GetForegroundDrawList();
         if (tutCaption != null)
         {
