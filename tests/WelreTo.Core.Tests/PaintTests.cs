@@ -73,6 +73,33 @@ public class PaintTests
     }
 
     [Fact]
+    public void RefreshWithoutRecomposeStillShowsLayerChanges()
+    {
+        // The layer list's edits (a layer hidden, moved or linked) refresh without working the
+        // masks out again; the composite must follow them all the same.
+        var ts = TextureSet.Create(Crate(), 32, 0);
+        var red = new PaintLayer { Id = ts.NextId++, Name = "Red", Kind = LayerKind.Fill, Color = new Vector3(1, 0, 0) };
+        ts.Layers.Add(red);
+        ts.Refresh(false);
+        Assert.Equal(new Vector3(1, 0, 0), ts.CColor[0]);
+        red.Visible = false;
+        ts.Refresh(false);
+        Assert.Equal(new Vector3(0.5f), ts.CColor[0]);
+    }
+
+    [Fact]
+    public void BrushOnAnAddedLayerPaintsIt()
+    {
+        var ts = TextureSet.Create(Crate(), 32, 0);
+        ts.Layers.Add(new PaintLayer { Id = ts.NextId++, Name = "Drips", Kind = LayerKind.Add });
+        ts.SelectedLayer = 1;
+        var brush = new PaintBrush { ColorValue = new Vector3(0, 0, 1), Strength = 1, Hardness = 0.9f, BackfaceCull = false };
+        Assert.True(ts.Stamp(brush, ts.Map.Pos[0], ts.Map.Nrm[0], 0.1f, 0));
+        Assert.True(ts.Layers[1].Cover![0] > 0.9f);
+        Assert.True(ts.CColor[0].Z > 0.9f);
+    }
+
+    [Fact]
     public void FillScopesAndBrokenFiles()
     {
         var mesh = Crate();

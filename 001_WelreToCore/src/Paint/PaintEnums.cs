@@ -1,8 +1,8 @@
 namespace WelreTo.Core.Paint;
 
-/// <summary>What a paint layer holds: painted strokes, a procedural fill, a folder of layers, and
-/// the other stack entries the editor adds.</summary>
-public enum LayerKind { Paint, Fill, Folder, Base, Add, Adjust, Decals }
+/// <summary>What a paint layer holds: painted strokes (a layer added to paint on), a procedural
+/// fill, a folder of layers, and the other stack entries the editor adds.</summary>
+public enum LayerKind { Paint, Add = Paint, Fill, Folder, Base, Adjust, Decals }
 
 /// <summary>How a layer's colour mixes with the stack below it (see <see cref="TextureSet.BlendPublic"/>).</summary>
 public enum PaintBlend { Normal, Multiply, SoftLight, HardLight, Difference, Hue, Color }

@@ -150,7 +150,6 @@ public sealed partial class EditorApp
         (PaintTool.Clone, "Clone", "Copies from a picked spot (Ctrl+click sets it)."),
         (PaintTool.Fill, "Fill", "Fills the face, element or whole object."),
         (PaintTool.Decal, "Decal", "Places an image like a sticker."),
-        (PaintTool.Paint, "Paint", "Paints the layer's mask."),
         (PaintTool.VertexColour, "Vertex", "Paints vertex colours."),
     };
     static readonly Keys[] ChaosKeys = { Keys.G, Keys.R, Keys.S, Keys.E, Keys.I, Keys.Tab, Keys.Escape, Keys.Delete, Keys.D1, Keys.D2, Keys.D3, Keys.D4, Keys.H, Keys.A, Keys.F };

@@ -90,12 +90,12 @@ public enum LibraryAction
 public enum PaintTool
 {
     Brush,
+    Paint = Brush,
     Eraser,
     Smudge,
     Clone,
     Fill,
     Decal,
-    Paint,
     VertexColour,
 }
 
