@@ -38,6 +38,45 @@ public class SplatTests
         Assert.Throws<InvalidDataException>(() => SplatCloud.Load(txt));
     }
 
+    /// <summary>A 6 x 4 x 2.5 m room of dots (floor, ceiling and four walls), scanned.</summary>
+    static SplatScan Room()
+    {
+        var rnd = new Random(5);
+        var dots = new List<(Vector3, Vector3, Quaternion, Vector3, float)>();
+        for (int i = 0; i < 12000; i++)
+        {
+            float u = rnd.NextSingle(), v = rnd.NextSingle();
+            Vector3 p = (i % 6) switch
+            {
+                0 => new(-3 + 6 * u, -2 + 4 * v, 0), 1 => new(-3 + 6 * u, -2 + 4 * v, 2.5f),
+                2 => new(-3, -2 + 4 * u, 2.5f * v), 3 => new(3, -2 + 4 * u, 2.5f * v),
+                4 => new(-3 + 6 * u, -2, 2.5f * v), _ => new(-3 + 6 * u, 2, 2.5f * v),
+            };
+            dots.Add((p, new Vector3(0.02f), Quaternion.Identity, Vector3.One, 1f));
+        }
+        string path = Path.Combine(Path.GetTempPath(), "welreto_tests", Guid.NewGuid().ToString("N") + ".ply");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        SplatCloud.WritePly(path, dots);
+        return new SplatScan(SplatCloud.Load(path), Matrix4x4.Identity, 0.25f);
+    }
+
+    [Fact]
+    public void PlanesOfARoomAreHorizontalAndVertical()
+    {
+        var kinds = Room().Planes(6, 1).Select(p => p.Kind).ToList();
+        Assert.Equal(2, kinds.Count(k => k == "horizontal"));
+        Assert.True(kinds.Count(k => k == "vertical") >= 3);
+    }
+
+    [Fact]
+    public void AMeasureAroundTheCeilingAloneFindsIt()
+    {
+        // Only the ceiling's dots lie in the box, all at one height: still a layer, at 2.5 m.
+        var m = Room().MeasureBox(new Vector3(-1, -1, 1.5f), new Vector3(1, 1, 2.5f));
+        Assert.Single(m.Layers);
+        Assert.Equal(2.5f, m.Layers[0].Item1, 0.02f);
+    }
+
     sealed class ApproxVec : IEqualityComparer<Vector3>
     {
         public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 0.01f;

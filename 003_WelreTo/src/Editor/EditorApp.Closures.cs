@@ -77,10 +77,11 @@ public sealed partial class EditorApp
         public JsonElement m2;
 
         /// <summary>Appends one point to the .splat bytes: position, a small scale, an opaque
-        /// colour and the identity rotation (32 bytes).</summary>
+        /// colour and the identity rotation (32 bytes). A .splat file is Y-up (the import turns it
+        /// -90° about X), so the point x, y, z of the room goes in as x, -z, y.</summary>
         internal void gqf(float x, float y, float z, int r, int g, int b)
         {
-            foreach (float f in new[] { x, y, z, 0.02f, 0.02f, 0.02f }) bytes.AddRange(BitConverter.GetBytes(f));
+            foreach (float f in new[] { x, -z, y, 0.02f, 0.02f, 0.02f }) bytes.AddRange(BitConverter.GetBytes(f));
             bytes.Add((byte)r); bytes.Add((byte)g); bytes.Add((byte)b); bytes.Add(255);
             bytes.Add(255); bytes.Add(128); bytes.Add(128); bytes.Add(128);
         }
