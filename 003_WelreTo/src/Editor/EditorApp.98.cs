@@ -225,11 +225,19 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             else faces.Add(hit.face);
             return (corners, faces);
         }
-        // An edge or corner hit picks every face corner on the same vertex, so shared corners move
-        // together and the UVs stay welded.
+        // An edge or corner hit picks every face corner on the same vertex and at the same UV
+        // point, so shared corners move together and the UVs stay welded; a corner of the vertex
+        // in another island stays.
         var vf = UvVertexFaces(o, m);
-        // The corner of face g that sits on the vertex of corner c of face f.
-        void add(int f, int c) { foreach (int g in vf[m.Faces[f].V[c]]) corners.Add(CK(g, Array.IndexOf(m.Faces[g].V, m.Faces[f].V[c]))); }
+        // The corner of face g that sits on the vertex of corner c of face f, where it has the same UV.
+        void add(int f, int c)
+        {
+            foreach (int g in vf[m.Faces[f].V[c]])
+            {
+                int k = Array.IndexOf(m.Faces[g].V, m.Faces[f].V[c]);
+                if (Vector2.DistanceSquared(m.Faces[g].UV[k], m.Faces[f].UV[c]) < 1e-10f) corners.Add(CK(g, k));
+            }
+        }
         add(hit.face, hit.c);
         if (hit.kind == 1) add(hit.face, (hit.c + 1) % m.Faces[hit.face].V.Length);
         // Distinct drops corners reached twice, for example the shared vertex of two corners on

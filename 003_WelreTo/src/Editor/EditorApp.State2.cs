@@ -24,7 +24,7 @@ public sealed partial class EditorApp
     // First-person play: speeds in m/s, heights in metres.
     const float PlayWalk = 1.6f, PlayRun = 4.5f, PlaySprint = 7.5f, PlaySwim = 1.2f;
     const float PlayEye = 1.62f, PlaySwimDepth = 1.2f, PlayRadius = 0.3f, PlayGravity = 9.81f;
-    float MaxFlySpeed = 200f;
+    float MaxFlySpeed = 600f;
 
     /// <summary>The material id the play-shape builder gives to walk-through surfaces.</summary>
     static readonly WelreTo.Core.Gta.GtaMaterial WalkThroughMarker = new() { Name = "walk_through" };
