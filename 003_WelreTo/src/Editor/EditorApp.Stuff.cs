@@ -189,7 +189,8 @@ public sealed partial class EditorApp
         var ob = Current;
         if (ob?.Mesh == null) { CancelModal(); return; }
         if (hv == null || ImGui.GetIO().WantCaptureMouse) return;
-        // The nearest point within 12 px whose own spot on screen shows it (not behind the surface).
+        // The nearest point within 12 px whose own spot on screen shows it (not behind the surface);
+        // of points on the same pixel (a straight view through the mesh) the last one counts.
         var sp = ScreenVerts(hv, ob);
         var mp = hv.Local(Input.Mouse);
         float best = 12f;
@@ -197,7 +198,7 @@ public sealed partial class EditorApp
         for (int v = 0; v < sp.P.Length; v++)
         {
             float d = Vector2.Distance(sp.P[v], mp);
-            if (sp.Ok[v] && d <= best && (XRay || NotBehind(hv, Vector3.Transform(ob.Mesh.Verts[v], ob.World), FrontDepth(hv, ob, sp.P[v]))))
+            if (sp.Ok[v] && d < best + 0.01f && (XRay || NotBehind(hv, Vector3.Transform(ob.Mesh.Verts[v], ob.World), FrontDepth(hv, ob, sp.P[v]))))
             { best = d; twHover = v; }
         }
         if (Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }
