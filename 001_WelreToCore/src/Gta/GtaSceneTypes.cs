@@ -28,9 +28,9 @@ public enum GtaObjectType
     Light,
     Lights,
     Container,
-    Group,
-    // A parent that only gathers models (a scene's placed composite).
-    Composite = Group,
+    // A group: a parent that only gathers models (a scene's placed composite).
+    Composite,
+    Group = Composite,
     Prop,
     Props,
     Interior,

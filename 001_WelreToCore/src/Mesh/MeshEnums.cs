@@ -1,11 +1,11 @@
 namespace WelreTo.Core.Mesh;
 
-/// <summary>The editing level: whole objects or the parts of a mesh (faces picked one by one, or
-/// all the faces of a material).</summary>
+/// <summary>The editing level: whole objects (no sub-object level) or the parts of a mesh (faces
+/// picked one by one, or all the faces of a material).</summary>
 public enum SubObject
 {
-    None, Object, Vertex, Edge, Border, Polygon, Face, Element, Material,
-    Objects = Object, Poly = Polygon,
+    Object, Vertex, Edge, Border, Polygon, Element, Material,
+    None = Object, Objects = Object, Face = Polygon, Poly = Polygon,
 }
 
 /// <summary>The sculpt brush in use (see <see cref="Sculpt"/>); Draw raises the surface, Grab is

@@ -136,7 +136,7 @@ public sealed partial class EditorApp
         ISet<int>? faces = null;
         if (modal.Kind == ModalKind.QuickSlice)
         {
-            if (Level is SubObject.Polygon or SubObject.Face or SubObject.Element && SubSel(ob).Faces.Count > 0) faces = new HashSet<int>(SubSel(ob).Faces);
+            if (Level is SubObject.Polygon or SubObject.Element && SubSel(ob).Faces.Count > 0) faces = new HashSet<int>(SubSel(ob).Faces);
         }
         else
         {
