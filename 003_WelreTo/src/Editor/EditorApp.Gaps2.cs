@@ -100,8 +100,9 @@ public sealed partial class EditorApp
     private void KnifePanel()
     {
         if (modal.Kind != ModalKind.Knife) return;
+        // At the window's right edge, over the properties, so it never takes a click meant for the view.
         var vp = Viewports[ActiveViewport];
-        ImGui.SetNextWindowPos(new Vector2(vp.X + vp.W - 240f, vp.Y + 70f), ImGuiCond.Always);
+        ImGui.SetNextWindowPos(new Vector2(gpu.Width - 8f, vp.Y + 70f), ImGuiCond.Always, new Vector2(1f, 0f));
         ImGui.SetNextWindowBgAlpha(0.92f);
         ImGui.Begin("##knifepanel", ImGuiWindowFlags.AlwaysAutoResize | ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoTitleBar
             | ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoScrollbar | ImGuiWindowFlags.NoFocusOnAppearing);
@@ -123,8 +124,9 @@ public sealed partial class EditorApp
     private void LoopCutPanel()
     {
         if (modal.Kind != ModalKind.LoopCut) return;
+        // At the window's right edge, over the properties, so it never takes a click meant for the view.
         var vp = Viewports[ActiveViewport];
-        ImGui.SetNextWindowPos(new Vector2(vp.X + vp.W - 240f, vp.Y + 70f), ImGuiCond.Always);
+        ImGui.SetNextWindowPos(new Vector2(gpu.Width - 8f, vp.Y + 70f), ImGuiCond.Always, new Vector2(1f, 0f));
         ImGui.SetNextWindowBgAlpha(0.92f);
         ImGui.Begin("##loopcutpanel", ImGuiWindowFlags.AlwaysAutoResize | ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoTitleBar
             | ImGuiWindowFlags.NoSavedSettings | ImGuiWindowFlags.NoScrollbar | ImGuiWindowFlags.NoFocusOnAppearing);
