@@ -28,7 +28,9 @@ public enum GtaObjectType
     TargetCollision,
     Lights,
     Container,
-    Group,
+    // A group: a parent that only gathers models (a scene's placed composite).
+    Composite,
+    Group = Composite,
     Prop,
     Props,
     Interior,
@@ -49,7 +51,6 @@ public enum GtaObjectType
     Cloth,
     Decal,
     Shape,
-    Composite,
     InstancedCollection,
     Map,
     MapEntity,
@@ -72,7 +73,8 @@ public enum GtaObjectType
     Aabb = Collision,
 }
 
-/// <summary>How an object is placed in the exported map; Auto lets the exporter decide.</summary>
+/// <summary>How an object is placed in the exported map; Auto lets the exporter decide. The first
+/// six are in the order of the Role lists of the properties panel.</summary>
 public enum GtaRole
 {
     Auto = 0,
@@ -102,8 +104,9 @@ public enum GtaRole
     WarpTrigger,
     Reference,
     PedDonor,
+    // A bone: a helper of the rig, never a model of its own.
     Dummy,
-    Bone,
+    Bone = Dummy,
     // A piece for scale (the ped reference) is never exported.
     Piece = Ignore,
     PedReference = Ignore,
