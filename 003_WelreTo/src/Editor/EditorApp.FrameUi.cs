@@ -38,10 +38,14 @@ public sealed partial class EditorApp
         lines.Line(new Vector3(0, c.Y - reach, 0), new Vector3(0, c.Y + reach, 0), new Vector4(0.35f, 0.85f, 0.3f, 0.8f));
     }
 
-    /// <summary>The splat clouds gathered for this view, drawn after the image pass.</summary>
+    /// <summary>The splat clouds gathered for this view, drawn after the image pass. The splat
+    /// renderer is made with the first scan drawn; where its shader fails, as the clouds' does,
+    /// scans are not drawn.</summary>
     private void DrawSplats(Viewport vp)
     {
-        if (splatDraws.Count == 0 || splats == null) return;
+        if (splatDraws.Count == 0 || splatsFailed) return;
+        try { splats ??= new WelreTo.Rendering.SplatRenderer(gpu.Device); }
+        catch { splatsFailed = true; splatDraws.Clear(); return; }
         var cam = vp.Camera;
         int index = Array.IndexOf(Viewports, vp);
         foreach (var o in splatDraws)

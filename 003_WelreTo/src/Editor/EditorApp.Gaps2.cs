@@ -292,7 +292,6 @@ public sealed partial class EditorApp
             case ModalKind.Line: LineMouse(hv); return;
             case ModalKind.Opening: OpeningMouse(hv!); return;
             case ModalKind.LoopCut: LoopCutMouse(hv!); return;
-            case ModalKind.QuickSlice: QuickSliceMouse(hv); return;
             case ModalKind.FfdLattice or ModalKind.FfdPoints: FfdMouse(hv!); return;
             case ModalKind.WeightPaint: WeightPaintMouse(hv!); return;
             case ModalKind.Knife or ModalKind.QuickSlice: KnifeMouse(hv); return;
@@ -370,26 +369,6 @@ public sealed partial class EditorApp
             modal.Header = $"{modal.Kind} {v:0.000} m" + (modal.Num.Length > 0 ? "  [" + modal.Num + "]" : "");
         }
         if (!overUi && Input.Pressed(MouseButtons.Left)) ConfirmModal();
-    }
-
-    /// <summary>QuickSlice: the first click starts the line, the second slices the whole object (or
-    /// the selected polygons) by the plane through the line along the view; the tool stays on.</summary>
-    private void QuickSliceMouse(Viewport? hv)
-    {
-        if (hv == null || ImGui.GetIO().WantCaptureMouse) return;
-        if (Input.Pressed(MouseButtons.Right)) { CancelModal(); return; }
-        if (!Input.Pressed(MouseButtons.Left)) return;
-        if (!knifeA.HasValue) { knifeA = Input.Mouse; return; }
-        Ray ra = RayAt(hv, knifeA.Value), rb = RayAt(hv, KnifeEnd());
-        knifeA = null;
-        var n = Vector3.Cross(rb.Origin + rb.Direction - ra.Origin, ra.Direction);
-        if (n.LengthSquared() < 1e-12f) return;
-        DoMesh("QuickSlice", (o, m, s) =>
-        {
-            Matrix4x4.Invert(o.World, out var inv);
-            MeshOps.Slice(m, Vector3.Transform(ra.Origin, inv), Vector3.TransformNormal(n, Matrix4x4.Transpose(o.World)),
-                Level == SubObject.Polygon && s.Faces.Count > 0 ? s.Faces : null);
-        });
     }
 
     /// <summary>Interiors the modular panel lists first when the game has them. None are named

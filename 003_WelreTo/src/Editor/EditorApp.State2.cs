@@ -238,6 +238,7 @@ public sealed partial class EditorApp
     WelreTo.Rendering.LineBatch lines;
     Landenor.MapEngine.CharacterViewer? charViewer;
     WelreTo.Rendering.SplatRenderer? splats;
+    bool splatsFailed;
     Task<List<string>>? mxTask;
     Task<List<string>>? exportSelTask;
     /// <summary>Objects the last frame wanted drawn, counted per LOD level (0-5).</summary>
