@@ -147,6 +147,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         Do("add edit poly", () =>
         {
+            box.Modifiers.Add(new EditPolyModifier());
             box.Mesh = ModifierStack.Evaluate(box.Mesh.Clone(), box.Modifiers);
         });
         // Index 0 picks the modifier just applied, so Tab enters that Edit Poly.

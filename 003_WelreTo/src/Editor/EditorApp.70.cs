@@ -233,6 +233,7 @@ public sealed partial class EditorApp : IDisposable
         NewScene();
         Cursor3D = Vector3.Zero;
         importReportOpen = false;
+        checkOpen = false;
     }
 
     /// <summary>Looks at the map from fixed spots after 3, 10 and 30 seconds each, and notes frame time,
