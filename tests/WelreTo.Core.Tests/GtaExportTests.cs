@@ -62,6 +62,26 @@ public class GtaExportTests
     }
 
     [Fact]
+    public void TimelineUvKeysOnTheDefaultShaderGoToTheClipDictionary()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "uv_test";
+        var mat = scene.AddMaterial("screen", new Vector3(0.5f));
+        mat.Shader = "default";
+        var box = scene.Add("screen", Primitives.Box(1, 1, 1, mat: mat.Id), Vector3.Zero);
+        var uv = scene.Anim.Track(box.Id, true).Curve("uv.v", true);
+        uv.SetKey(0, 0, WelreTo.Core.Anim.KeyInterp.Linear);
+        uv.SetKey(30, 1, WelreTo.Core.Anim.KeyInterp.Linear);
+        scene.Anim.End = 30;
+
+        var rep = GtaExporter.Export(scene, TempDir(), _ => null);
+
+        Assert.DoesNotContain(rep.Warnings, w => w.Contains("cannot animate UVs"));
+        // Building the .ycd itself needs the CodeWalker library, whose stand-in says so in Errors.
+        Assert.Contains(rep.Info, i => i.Contains("1 UV animation(s)"));
+    }
+
+    [Fact]
     public void ExportWritesTheGameFilesThatTheGameReadersRead()
     {
         var scene = new Scene();

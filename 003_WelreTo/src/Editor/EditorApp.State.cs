@@ -514,7 +514,7 @@ public sealed partial class EditorApp
     string? tripoBalance;
     Task<(decimal Balance, decimal Frozen)>? tripoBalanceTask;
     bool tripoKeyEditing;
-    string TripoLink;
+    string TripoLink = "https://tripo.pxf.io/0G7AVP";
     bool tripoRetopoQuad;
     string? tutCaption;
     float tutClick;

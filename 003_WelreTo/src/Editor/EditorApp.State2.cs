@@ -140,7 +140,7 @@ public sealed partial class EditorApp
     };
     static readonly (string Name, Vector4 Item2)[] TerrainSwatches =
     {
-        ("Layer 1", new(1f, 0f, 0f, 0f)), ("Layer 2", new(0f, 0f, 1f, 0f)), ("Layer 3", new(0f, 1f, 0f, 0f)), ("Layer 4", new(0f, 0f, 0f, 1f)),
+        ("Layer 1", new(0f, 0f, 0f, 1f)), ("Layer 2", new(0f, 0f, 1f, 1f)), ("Layer 3", new(0f, 1f, 0f, 1f)), ("Layer 4", new(0f, 1f, 1f, 1f)),
     };
     static readonly (PaintTool Tool, string Name, string Tip)[] ToolButtons =
     {
