@@ -205,7 +205,7 @@ public sealed partial class EditorApp
             var vp = Viewports[i];
             bg.PushClipRect(new Vector2(vp.X, vp.Y), new Vector2(vp.X + vp.W, vp.Y + vp.H), true);
             VertexTicks(bg, vp); DrawCage(bg, vp); SnapDotsOverlay(bg, vp); HubOverlay(bg, vp); ForgeOverlay(bg, vp);
-            ModalOverlay(bg, vp); FlyOverlay(bg, vp); PlayOverlay(bg, vp); ViewCube.Draw(bg, vp);
+            ModalOverlay(bg, vp); FlyOverlay(bg, vp); PlayOverlay(bg, vp); gizmo.Draw(bg, GizmoLayout(vp), Tool); ViewCube.Draw(bg, vp);
             bg.PopClipRect();
         }
         var dl = ImGui.GetForegroundDrawList();

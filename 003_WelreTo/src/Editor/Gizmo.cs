@@ -1,4 +1,5 @@
 using System.Numerics;
+using ImGuiNET;
 
 namespace WelreTo.Editor;
 
@@ -87,6 +88,35 @@ public sealed class Gizmo
             if (d < bestD) { bestD = d; best = i == 0 ? GizmoHandle.X : i == 1 ? GizmoHandle.Y : GizmoHandle.Z; }
         }
         return best;
+    }
+
+    /// <summary>Draws the gizmo as <see cref="HitTest"/> reads it: the three axes (X red, Y green,
+    /// Z blue), the plane squares for a move or a scale, the ring for a rotation and the centre;
+    /// the part hovered or dragged in yellow.</summary>
+    public void Draw(ImDrawListPtr dl, in Layout l, Tool tool)
+    {
+        if (!l.Valid || tool == Tool.Select || tool == Tool.None) return;
+        GizmoHandle lit = Active != GizmoHandle.None ? Active : Hover;
+        uint Colour(GizmoHandle h, uint c) => h == lit ? 0xFF00E0FFu : c;
+        uint[] axisColours = { 0xFF4040E0u, 0xFF40C040u, 0xFFE06040u };
+        if (tool == Tool.Rotate) dl.AddCircle(l.Center, Size, Colour(GizmoHandle.View, 0xFFC0C0C0u), 64, 2f);
+        else
+        {
+            (GizmoHandle h, int a, int b)[] planes = { (GizmoHandle.XY, 0, 1), (GizmoHandle.YZ, 1, 2), (GizmoHandle.ZX, 2, 0) };
+            foreach (var (h, a, b) in planes)
+            {
+                Vector2 ua = (l.Tip(a) - l.Center) * 0.2f, ub = (l.Tip(b) - l.Center) * 0.2f, o = l.Center + ua + ub;
+                dl.AddQuadFilled(o, o + ua, o + ua + ub, o + ub, Colour(h, axisColours[3 - a - b] & 0x80FFFFFFu));
+            }
+        }
+        for (int i = 0; i < 3; i++)
+        {
+            var h = i == 0 ? GizmoHandle.X : i == 1 ? GizmoHandle.Y : GizmoHandle.Z;
+            dl.AddLine(l.Center, l.Tip(i), Colour(h, axisColours[i]), 3f);
+            if (tool == Tool.Scale) dl.AddRectFilled(l.Tip(i) - new Vector2(5f), l.Tip(i) + new Vector2(5f), Colour(h, axisColours[i]));
+            else if (tool == Tool.Move) dl.AddCircleFilled(l.Tip(i), 6f, Colour(h, axisColours[i]));
+        }
+        dl.AddCircle(l.Center, Reach + 2f, Colour(GizmoHandle.View, 0xFFFFFFFFu), 16, 2f);
     }
 
     private static float SegmentDistance(Vector2 p, Vector2 a, Vector2 b)
