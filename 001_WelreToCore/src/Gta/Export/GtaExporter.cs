@@ -831,7 +831,8 @@ public static class GtaExporter
         // Fragments are never skinned. With a skin, only the first object's mesh is exported.
         var skinSrc = !isFragment && skins.TryGetValue(first.Id, out var s) ? s : null;
         // Geometry is what the selection holds as Drawables or as plain game meshes.
-        var entries = objects.Where(o => o.GtaType is GtaObjectType.Drawable or GtaObjectType.Mesh && o.Gta.LodLevel == 0 && (skinSrc == null || o == first))
+        static bool Geometry(SceneObject o) => o.GtaType is GtaObjectType.Drawable or GtaObjectType.Mesh;
+        var entries = objects.Where(o => Geometry(o) && o.Gta.LodLevel == 0 && (skinSrc == null || o == first))
                               .Select(o => (o, o.World * toLocal)).ToList();
         var m = GtaModel.Build(name, scene, entries);
         if (m.IsEmpty) throw new InvalidOperationException("The selection has no polygons.");
@@ -839,7 +840,7 @@ public static class GtaExporter
         // Hand-made LOD levels of the selection.
         var ring = new List<List<(SceneObject, Matrix4x4)>>();
         for (int lv = 1; lv <= 3; lv++)
-            ring.Add(objects.Where(o => o.GtaType is GtaObjectType.Drawable or GtaObjectType.Mesh && o.Gta.LodLevel == lv).Select(o => (o, o.World * toLocal)).ToList());
+            ring.Add(objects.Where(o => Geometry(o) && o.Gta.LodLevel == lv).Select(o => (o, o.World * toLocal)).ToList());
         m.LodDist = first.Gta.LodDist > 0 ? first.Gta.LodDist : AutoLod(m, 100f);
         // Fragments get no LOD levels here.
         if (!isFragment) BuildLods(m, scene, entries, ring, first.Gta, new ExportReport());
@@ -857,7 +858,7 @@ public static class GtaExporter
             // Mesh collision from Drawables only applies when there are no explicit Collision
             // objects.
             if (col.IsEmpty)
-                foreach (var o in objects.Where(o => o.GtaType is GtaObjectType.Drawable or GtaObjectType.Mesh && o.Gta.PropCollision == GtaPropCollision.Mesh))
+                foreach (var o in objects.Where(o => Geometry(o) && o.Gta.PropCollision == GtaPropCollision.Mesh))
                     col.AddObject(o, o.World * toLocal, mat, _ => 0, 0u);
             // The box applies to fragments whenever nothing else exists, since a fragment needs
             // physics.
