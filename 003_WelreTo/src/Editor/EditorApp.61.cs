@@ -461,7 +461,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             if (PickFolder("Server resources folder") is { } d) { Settings.ServerResourcesFolder = d; Settings.Save(); }
         string su = Settings.ServerRestartUrl ?? "";
         ImGui.SetNextItemWidth(-90);
-        if (ImGui.InputTextWithHint("##srvu", "optional: http://127.0.0.1:30120/welreto/ensure (from the welreto_bridge resource)", ref su, 400))
+        if (ImGui.InputTextWithHint("##srvu", "optional: http://127.0.0.1:30120/welreto_bridge/ensure (from the welreto_bridge resource)", ref su, 400))
         { Settings.ServerRestartUrl = su; Settings.Save(); }
         Ui.TextDisabled("Send to server writes the resource there. With the bridge URL it also restarts it in the running server.");
         if (ImGui.Button("Install the bridge resource in my server", new System.Numerics.Vector2(-1, 0))) InstallBridge();

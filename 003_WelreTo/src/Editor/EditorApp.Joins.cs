@@ -106,8 +106,9 @@ public sealed partial class EditorApp
     const string BridgeName = "welreto_bridge";
 
     /// <summary>Writes the bridge resource into the server's resources folder: on the server it
-    /// starts (or restarts) every resource the editor drops in, listed in its queue file. The
-    /// server.cfg line it needs is kept in <see cref="bridgeCfg"/> and shown in its help.</summary>
+    /// answers the bridge URL (<see cref="AppSettings.ServerRestartUrl"/>) by starting, or
+    /// restarting, the resource a request names. The server.cfg lines it needs are kept in
+    /// <see cref="bridgeCfg"/> and shown in its help.</summary>
     private void InstallBridge()
     {
         string? res = Settings.ServerResourcesFolder;
@@ -117,29 +118,30 @@ public sealed partial class EditorApp
         File.WriteAllText(Path.Combine(dir, "fxmanifest.lua"),
             "fx_version 'cerulean'\ngame 'gta5'\nauthor 'Landenor'\ndescription 'Starts the resources Landenor sends'\nserver_script 'server.lua'\n");
         File.WriteAllText(Path.Combine(dir, "server.lua"),
-            "-- Landenor bridge: every second, starts or restarts the resources named in queue.txt.\n" +
-            "local queue = GetResourcePath(GetCurrentResourceName()) .. '/queue.txt'\n" +
-            "CreateThread(function()\n" +
-            "  while true do\n" +
-            "    Wait(1000)\n" +
-            "    local f = io.open(queue, 'r')\n" +
-            "    if f then\n" +
-            "      local names = f:read('*a'); f:close(); os.remove(queue)\n" +
-            "      ExecuteCommand('refresh')\n" +
-            "      for name in names:gmatch('[^\\r\\n]+') do\n" +
-            "        if GetResourceState(name) == 'started' then ExecuteCommand('restart ' .. name) else ExecuteCommand('ensure ' .. name) end\n" +
-            "        print('[Landenor] ' .. name .. ' started')\n" +
-            "      end\n" +
-            "    end\n" +
-            "  end\n" +
+            "-- Landenor bridge: a POST to http://<server>:30120/" + BridgeName + "/ensure with a resource's name as its\n" +
+            "-- body starts that resource, or restarts it when it runs, and answers what it did.\n" +
+            "SetHttpHandler(function(req, res)\n" +
+            "  local function answer(code, text) res.writeHead(code, { ['Content-Type'] = 'text/plain' }); res.send(text) end\n" +
+            "  if req.method ~= 'POST' or req.path ~= '/ensure' then return answer(404, 'POST a resource name to /ensure') end\n" +
+            "  req.setDataHandler(function(body)\n" +
+            "    local name = body:match('^%s*([%w_%-]+)%s*$')\n" +
+            "    if not name then return answer(400, 'not a resource name: ' .. body) end\n" +
+            "    local was = GetResourceState(name)\n" +
+            "    ExecuteCommand('refresh')\n" +
+            "    ExecuteCommand('ensure ' .. name)\n" +
+            "    local now = GetResourceState(name)\n" +
+            "    print('[Landenor] ' .. name .. ': ' .. now)\n" +
+            "    if now ~= 'started' and now ~= 'starting' then return answer(500, name .. ' did not start (' .. now .. ')') end\n" +
+            "    answer(200, name .. (was == 'started' and ' restarted' or ' started'))\n" +
+            "  end)\n" +
             "end)\n");
-        bridgeCfg = "ensure " + BridgeName + "\n";
+        bridgeCfg = "ensure " + BridgeName + "\nadd_ace resource." + BridgeName + " command.refresh allow\nadd_ace resource." + BridgeName + " command.ensure allow\n";
         bridgeOpen = true;
-        SetStatus("Bridge installed in " + dir + ". Add \"ensure " + BridgeName + "\" to server.cfg.");
+        SetStatus("Bridge installed in " + dir + ". Add its lines to server.cfg and set its URL in Preferences.");
     }
 
-    /// <summary>Exports the scene as a FiveM resource straight into the server's resources folder
-    /// and queues it for the bridge to start, off the frame thread.</summary>
+    /// <summary>Exports the scene as a FiveM resource straight into the server's resources folder,
+    /// then, when the bridge URL is set, asks the bridge to start it, off the frame thread.</summary>
     private void SendToServer()
     {
         if (sendTask != null) return;
@@ -150,14 +152,22 @@ public sealed partial class EditorApp
         var folders = renderer.Textures.SearchFolders.ToList();
         string name = TextureBank.SafeName(Path.GetFileNameWithoutExtension(CurrentFile ?? "landenor_scene")).ToLowerInvariant();
         string outDir = Path.Combine(res, name);
+        string? url = Settings.ServerRestartUrl?.Trim();
         sendStatus = "Sending " + name + "...";
         sendTask = Task.Run(() =>
         {
             var report = GtaExporter.Export(snapshot, outDir, LoadImageRgba, folders, null);
             var lines = new List<string> { report.Ok ? $"{name}: written to {outDir}" : $"{name}: export failed" };
             lines.AddRange(report.Errors);
-            if (report.Ok && Directory.Exists(Path.Combine(res, BridgeName)))
-                File.AppendAllText(Path.Combine(res, BridgeName, "queue.txt"), name + "\n");
+            if (report.Ok && !string.IsNullOrEmpty(url))
+                try
+                {
+                    using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+                    var r = http.Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(name) });
+                    string answer = r.Content.ReadAsStringAsync().Result.Trim();
+                    lines.Add(r.IsSuccessStatusCode ? "server: " + answer : $"server answered {(int)r.StatusCode}: {answer}");
+                }
+                catch (Exception e) { lines.Add("server not reached: " + e.GetBaseException().Message); }
             return lines;
         });
         SetStatus(sendStatus);
@@ -173,7 +183,7 @@ public sealed partial class EditorApp
         SetStatus(sendStatus);
     }
 
-    /// <summary>The bridge's help window: the server.cfg line to add, and where the resources go.</summary>
+    /// <summary>The bridge's help window: the server.cfg lines to add, and where the resources go.</summary>
     private void DrawBridgeHelp()
     {
         if (!bridgeOpen) return;
@@ -187,8 +197,9 @@ public sealed partial class EditorApp
             if (ImGui.Button("Install the bridge resource", new Vector2(-1, 0))) InstallBridge();
             if (bridgeCfg != null)
             {
-                Ui.TextWrapped("Add this line to server.cfg, then restart the server once:");
+                Ui.TextWrapped("Add these lines to server.cfg, then restart the server once:");
                 ImGui.TextUnformatted(bridgeCfg);
+                Ui.TextWrapped("Its URL, for Preferences > GTA & FiveM (30120 is the server's port): http://127.0.0.1:30120/" + BridgeName + "/ensure");
             }
             if (sendStatus != null) Ui.TextWrapped(sendStatus);
         }
