@@ -1,5 +1,7 @@
 using System.Numerics;
+using NodeRunner.Data.Native.Archives;
 using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
@@ -122,5 +124,36 @@ public class GtaMapTests
         Assert.True(MathF.Abs(Quaternion.Dot(turn, c.Rotation)) > 0.9999f);
 
         Assert.Throws<InvalidDataException>(() => MloDocument.Load(ytyp, "shop_test.ytyp", mlo + 1));
+    }
+
+    [Fact]
+    public void GameFolderArchiveListsTheExportedMapAndImportsItsModel()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "dock_game";
+        scene.Add("crate", Primitives.Box(1, 1, 1), new Vector3(2, 0, 0));
+        var dir = TempDir();
+        GtaExporter.Export(scene, dir, _ => null);
+        // A game folder as the game lays it out: its executable and an unencrypted archive.
+        var game = Path.Combine(dir, "game");
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_game", "stream", "exterior")))
+            rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        rpf.Write(Path.Combine(game, "x64", "dock_game.rpf"));
+
+        var files = GameFiles.Open(game, null);
+        var model = Assert.Single(files.Search("dock_game_ext"));
+        Assert.Equal((".ydr", @"x64\dock_game.rpf\levels\gta5\dock_game_ext.ydr"), (model.Ext, model.Path));
+        var index = MapWorldIndex.Build(files, null);
+        var map = Assert.Single(index.Ymaps);
+        Assert.Equal(("dock_game_exterior", 1), (map.Name, map.Entities));
+        var entity = Assert.Single(index.Open(map).Entities);
+        Assert.Equal("dock_game_ext", entity.Archetype);
+
+        var found = files.FindModel(entity.ArchetypeHash)!;
+        var mesh = files.ImportInMemory(found, entity.ArchetypeHash, Path.Combine(dir, "import"), new())!;
+        Assert.Equal(12, Assert.Single(mesh.Meshes).Mesh.Faces.Count);
     }
 }

@@ -97,6 +97,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 try { charViewer?.Dispose(); } catch { }
                 charViewer = null;
                 mapEngine?.Dispose();
+                // The engine's status lines follow NodeRunner's language, French unless set.
+                NodeRunner.Editor.Localization.Loc.Current = NodeRunner.Editor.Localization.Language.English;
                 mapEngine = new MapEngineHost(gpu.Device.NativePointer, gpu.Context.NativePointer);
                 mapEngineFolder = folder;
                 // The presence of this executable in the folder selects the enhanced game layout.

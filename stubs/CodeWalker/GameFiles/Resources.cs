@@ -23,7 +23,14 @@ public abstract class GameFile
 
     /// <summary>Reads a resource file; a kind that NodeRunner.Data.Native does not read says so.</summary>
     public virtual void Load(byte[] data) => throw new NotSupportedException(StandIn.NoResources + " (" + GetType().Name + ")");
-    public virtual void Load(byte[] data, RpfFileEntry entry) { RpfFileEntry = entry; Load(data); }
+    /// <summary>Reads an archive entry's data; a resource as the archive gives it, without its header, gets it back.</summary>
+    public virtual void Load(byte[] data, RpfFileEntry entry)
+    {
+        RpfFileEntry = entry;
+        if (entry is RpfResourceFileEntry r && (data.Length < 4 || BitConverter.ToUInt32(data) != 0x37435352))   // "RSC7"
+            data = ResourceBuilder.AddResourceHeader(r, ResourceBuilder.Compress(data));
+        Load(data);
+    }
 
     /// <summary>Builds the resource bytes; a kind that NodeRunner.Data.Native does not build says so.</summary>
     public virtual byte[] Save() => throw new NotSupportedException(StandIn.NoResources + " (" + GetType().Name + ")");
