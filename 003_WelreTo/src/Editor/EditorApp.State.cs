@@ -14,7 +14,7 @@ public sealed partial class EditorApp
     float animFrame;
     bool AnimPlaying;
     string? apiShotPath;
-    int ArchParallel;
+    int ArchParallel = Math.Clamp(Environment.ProcessorCount / 3, 2, 4);
     int archQueuePos;
     int archReady;
     double archScanTime;
