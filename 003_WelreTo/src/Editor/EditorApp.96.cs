@@ -56,6 +56,17 @@ public sealed partial class EditorApp
             ImGui.SameLine();
         }
         if (MapMode) { ImGui.AlignTextToFramePadding(); Ui.TextDisabled("Map"); ImGui.SameLine(); }
+        if (MapMode)
+        {
+            // The map's look switches take several rows, more than the toolbar's one, and its end
+            // runs past narrower windows: they open below the toolbar, under this button near the
+            // row's start.
+            if (ImGui.Button("Look", sz)) ImGui.OpenPopup("##maplook");
+            Theme.Tip("The map's look: sky, haze, water, lights, HDR, view distance, and the map engine.");
+            ImGui.SetNextWindowPos(new Vector2(ImGui.GetItemRectMin().X, menuH + toolbarH));
+            if (ImGui.BeginPopup("##maplook")) { MapLookControls(); ImGui.EndPopup(); }
+            ImGui.SameLine();
+        }
         ToolbarSep();
         if (Theme.Toggle("Select", Tool == Tool.Select, sz)) Tool = Tool.Select;
         Theme.Tip(K("Select tool", "Select tool (Q)", null));
