@@ -1,5 +1,7 @@
 using System.Numerics;
 using NodeRunner.Data.Native.Archives;
+using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Resources;
 using WelreTo.Core.Gta.Export;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
@@ -50,6 +52,23 @@ public class GtaMapTests
         var g = Assert.Single(back.CarGens);
         Assert.Equal("adder", g.Model);
         Assert.Equal(new Vector3(1, 2, 3), g.Position);
+    }
+
+    [Fact]
+    public void MovedEntitySavesAMapThatTheGameReadersRead()
+    {
+        var doc = MapDocument.New("quay");
+        doc.Add("prop_crate_01", new Vector3(1, 2, 3), Quaternion.Identity, Vector3.One);
+        doc.AddCarGen(new Vector3(4, 5, 6), 0f).Model = "adder";
+        doc.OccluderBoxes.Add(new MapOccluderBox { Center = new Vector3(8, 0, 0) });
+        var back = MapDocument.Load(doc.Save(), "quay.ymap");
+        back.Entities[0].Position = new Vector3(7, 8, 9);
+
+        var (_, c) = ResourceFile.Read(back.Save());
+        var map = new YmapReader().Read(c);
+        Assert.Equal(new Vector3(7, 8, 9), Assert.Single(map.Entities).Position);
+        Assert.Equal(new Vector3(4, 5, 6), Assert.Single(map.CarGenerators).Position);
+        Assert.Equal(new Vector3(8, 0, 0), Assert.Single(new OccluderFile().ReadOccluders(c).Boxes).Center);
     }
 
     [Fact]

@@ -2,8 +2,8 @@
 // binary files are built from their XML, and read back into this stand-in's classes, by the
 // project's own NodeRunner.Data.Native. Meta (.ymap, .ytyp) and PSO (.ymf) files need the
 // descriptions of the structures they hold, which the game's own files carry and which are not
-// here: the stand-in describes those that the exported maps, types and manifest use, the maps and
-// types at the offsets NodeRunner.Data.Native's map and type readers read them.
+// here: the stand-in describes those that the exported and saved maps, types and manifest use, the
+// maps and types at the offsets NodeRunner.Data.Native's map, occluder and type readers read them.
 using System.Buffers.Binary;
 using System.Xml;
 using NodeRunner.Data.FileSystem;
@@ -55,8 +55,8 @@ static class Native
 
     // ---- the structures of maps and types ----
 
-    const byte Struct = 0x05, Pointer = 0x07, SInt = 0x14, UInt = 0x15, Float = 0x21, Vec3 = 0x33, Vec4 = 0x34,
-        Text = 0x44, Hash = 0x4A, Array = 0x52, Enum = 0x62;
+    const byte Struct = 0x05, Pointer = 0x07, SByte = 0x10, SShort = 0x12, UShort = 0x13, SInt = 0x14, UInt = 0x15, Float = 0x21,
+        Vec3 = 0x33, Vec4 = 0x34, Text = 0x44, Hash = 0x4A, Array = 0x52, Bytes = 0x59, Enum = 0x62;
 
     /// <summary>A field; an array names the type of its items (and their structure in Ref), an enum its enum in Ref.</summary>
     readonly record struct F(string Name, int Offset, byte Type, string? Ref = null, byte Items = 0);
@@ -121,8 +121,19 @@ static class Native
         [
             Structure("CMapData", 512, new("name", 8, Hash), new("parent", 12, Hash), new("flags", 16, UInt), new("contentFlags", 20, UInt),
                 new("streamingExtentsMin", 32, Vec3), new("streamingExtentsMax", 48, Vec3), new("entitiesExtentsMin", 64, Vec3),
-                new("entitiesExtentsMax", 80, Vec3), new("entities", 96, Array, Items: Pointer)),
+                new("entitiesExtentsMax", 80, Vec3), new("entities", 96, Array, Items: Pointer),
+                new("boxOccluders", 128, Array, "BoxOccluder", Struct), new("occludeModels", 144, Array, "OccludeModel", Struct),
+                new("carGenerators", 240, Array, "CCarGen", Struct)),
             Structure("CEntityDef", 128, EntityFields),
+            Structure("BoxOccluder", 16, new("iCenterX", 0, SShort), new("iCenterY", 2, SShort), new("iCenterZ", 4, SShort),
+                new("iCosZ", 6, SShort), new("iLength", 8, SShort), new("iWidth", 10, SShort), new("iHeight", 12, SShort), new("iSinZ", 14, SShort)),
+            // An occluder mesh's vertices and corner indices are one block of bytes (verts).
+            Structure("OccludeModel", 64, new("bmin", 0, Vec3), new("bmax", 16, Vec3), new("dataSize", 32, UInt), new("verts", 40, Bytes),
+                new("numVertsInBytes", 48, UShort), new("numTris", 50, UShort), new("flags", 52, UInt)),
+            Structure("CCarGen", 80, new("position", 16, Vec3), new("orientX", 32, Float), new("orientY", 36, Float),
+                new("perpendicularLength", 40, Float), new("carModel", 44, Hash), new("flags", 48, UInt), new("bodyColorRemap1", 52, SInt),
+                new("bodyColorRemap2", 56, SInt), new("bodyColorRemap3", 60, SInt), new("bodyColorRemap4", 64, SInt),
+                new("popGroup", 68, Hash), new("livery", 72, SByte)),
             Structure("CMloInstanceDef", 160, [.. EntityFields, new("groupId", 128, UInt), new("floorId", 132, UInt),
                 new("defaultEntitySets", 136, Array, Items: Hash), new("numExitPortals", 152, UInt), new("MLOInstflags", 156, UInt)]),
             Structure("CMapTypes", 80, new("archetypes", 0x18, Array, Items: Pointer), new("name", 0x28, Hash)),

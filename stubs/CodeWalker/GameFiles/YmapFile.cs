@@ -1,6 +1,6 @@
 // Stand-in for CodeWalker's .ymap file (CodeWalker.GameFiles). Load reads the game's binary
 // resource through NodeRunner.Data.Native, or a map kept as the game's CMapData XML text; Save
-// writes that XML text (XmlMeta.GetData builds the resource from it).
+// writes that XML text and hands it to XmlMeta.GetData, which builds the resource from it.
 using System.Globalization;
 using System.Text;
 using System.Xml;
@@ -110,6 +110,16 @@ public class YmapFile : GameFile
         foreach (XmlNode it in MetaText.Items(root["occludeModels"]))
         {
             var om = new YmapOccludeModel(this, new OccludeModel { flags = (uint)L(it["flags"]) });
+            if (it["numVertsInBytes"] != null)
+            {
+                // The resource's form: the vertices' floats, then one byte per triangle corner, in hex.
+                var b = MetaText.Numbers(it["verts"]).Select(s => byte.Parse(s, NumberStyles.HexNumber, ci)).ToArray();
+                int n = Math.Min((int)L(it["numVertsInBytes"]), b.Length) / 12;
+                om.Vertices = Enumerable.Range(0, n).Select(k => new Vector3(BitConverter.ToSingle(b, k * 12), BitConverter.ToSingle(b, k * 12 + 4), BitConverter.ToSingle(b, k * 12 + 8))).ToArray();
+                om.Indices = b.Skip(n * 12).Take(((int)L(it["numTris"]) & 0x7FFF) * 3).ToArray();
+                models.Add(om);
+                continue;
+            }
             var v = (it["verts"]?.InnerText ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => float.Parse(s, ci)).ToArray();
             om.Vertices = Enumerable.Range(0, v.Length / 3).Select(k => new Vector3(v[k * 3], v[k * 3 + 1], v[k * 3 + 2])).ToArray();
@@ -120,7 +130,7 @@ public class YmapFile : GameFile
         COccludeModels = OccludeModels?.Select(o => o._OccludeModel).ToArray();
     }
 
-    /// <summary>Writes the map as CMapData XML text (the stand-in's form of a .ymap).</summary>
+    /// <summary>Writes the map as CMapData XML text and builds the .ymap resource from it.</summary>
     public override byte[] Save()
     {
         var sb = new StringBuilder();
@@ -163,10 +173,16 @@ public class YmapFile : GameFile
             w.WriteStartElement("occludeModels");
             foreach (var om in OccludeModels ?? [])
             {
+                var vs = om.Vertices ?? [];
+                byte[] data = [.. vs.SelectMany(v => new[] { v.X, v.Y, v.Z }).SelectMany(BitConverter.GetBytes), .. om.Indices ?? []];
                 w.WriteStartElement("Item");
+                V3w("bmin", vs.Length == 0 ? Vector3.Zero : vs.Aggregate(Vector3.Min));
+                V3w("bmax", vs.Length == 0 ? Vector3.Zero : vs.Aggregate(Vector3.Max));
+                Val("dataSize", data.Length.ToString(ci));
+                w.WriteElementString("verts", string.Join(" ", data.Select(b => b.ToString("X2", ci))));
+                Val("numVertsInBytes", (vs.Length * 12).ToString(ci));
+                Val("numTris", ((om.Indices?.Length ?? 0) / 3).ToString(ci));
                 Val("flags", om._OccludeModel.flags.ToString(ci));
-                w.WriteElementString("verts", string.Join(" ", (om.Vertices ?? []).SelectMany(v => new[] { S(v.X), S(v.Y), S(v.Z) })));
-                w.WriteElementString("indices", string.Join(" ", (om.Indices ?? []).Select(i => i.ToString(ci))));
                 w.WriteEndElement();
             }
             w.WriteEndElement();
@@ -189,6 +205,8 @@ public class YmapFile : GameFile
             w.WriteEndElement();
             w.WriteEndElement();
         }
-        return Encoding.UTF8.GetBytes(sb.ToString());
+        var doc = new XmlDocument();
+        doc.LoadXml(sb.ToString());
+        return XmlMeta.GetData(doc, MetaFormat.RSC, null)!;
     }
 }
