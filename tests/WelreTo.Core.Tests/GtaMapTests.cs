@@ -1,5 +1,9 @@
 using System.Numerics;
+using NodeRunner.Data.Native.Archives;
+using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Resources;
 using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Map;
 using WelreTo.Core.Mesh;
 using WelreTo.Core.Scenes;
@@ -48,6 +52,23 @@ public class GtaMapTests
         var g = Assert.Single(back.CarGens);
         Assert.Equal("adder", g.Model);
         Assert.Equal(new Vector3(1, 2, 3), g.Position);
+    }
+
+    [Fact]
+    public void MovedEntitySavesAMapThatTheGameReadersRead()
+    {
+        var doc = MapDocument.New("quay");
+        doc.Add("prop_crate_01", new Vector3(1, 2, 3), Quaternion.Identity, Vector3.One);
+        doc.AddCarGen(new Vector3(4, 5, 6), 0f).Model = "adder";
+        doc.OccluderBoxes.Add(new MapOccluderBox { Center = new Vector3(8, 0, 0) });
+        var back = MapDocument.Load(doc.Save(), "quay.ymap");
+        back.Entities[0].Position = new Vector3(7, 8, 9);
+
+        var (_, c) = ResourceFile.Read(back.Save());
+        var map = new YmapReader().Read(c);
+        Assert.Equal(new Vector3(7, 8, 9), Assert.Single(map.Entities).Position);
+        Assert.Equal(new Vector3(4, 5, 6), Assert.Single(map.CarGenerators).Position);
+        Assert.Equal(new Vector3(8, 0, 0), Assert.Single(new OccluderFile().ReadOccluders(c).Boxes).Center);
     }
 
     [Fact]
@@ -122,5 +143,36 @@ public class GtaMapTests
         Assert.True(MathF.Abs(Quaternion.Dot(turn, c.Rotation)) > 0.9999f);
 
         Assert.Throws<InvalidDataException>(() => MloDocument.Load(ytyp, "shop_test.ytyp", mlo + 1));
+    }
+
+    [Fact]
+    public void GameFolderArchiveListsTheExportedMapAndImportsItsModel()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "dock_game";
+        scene.Add("crate", Primitives.Box(1, 1, 1), new Vector3(2, 0, 0));
+        var dir = TempDir();
+        GtaExporter.Export(scene, dir, _ => null);
+        // A game folder as the game lays it out: its executable and an unencrypted archive.
+        var game = Path.Combine(dir, "game");
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_game", "stream", "exterior")))
+            rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        rpf.Write(Path.Combine(game, "x64", "dock_game.rpf"));
+
+        var files = GameFiles.Open(game, null);
+        var model = Assert.Single(files.Search("dock_game_ext"));
+        Assert.Equal((".ydr", @"x64\dock_game.rpf\levels\gta5\dock_game_ext.ydr"), (model.Ext, model.Path));
+        var index = MapWorldIndex.Build(files, null);
+        var map = Assert.Single(index.Ymaps);
+        Assert.Equal(("dock_game_exterior", 1), (map.Name, map.Entities));
+        var entity = Assert.Single(index.Open(map).Entities);
+        Assert.Equal("dock_game_ext", entity.Archetype);
+
+        var found = files.FindModel(entity.ArchetypeHash)!;
+        var mesh = files.ImportInMemory(found, entity.ArchetypeHash, Path.Combine(dir, "import"), new())!;
+        Assert.Equal(12, Assert.Single(mesh.Meshes).Mesh.Faces.Count);
     }
 }
