@@ -149,14 +149,15 @@ public sealed partial class EditorApp
         if (string.IsNullOrEmpty(res) || !Directory.Exists(res)) { SetStatus("Set the server's resources folder first (Preferences > GTA & FiveM)."); bridgeOpen = true; return; }
         if (Scene.Objects.Count == 0) { SetStatus("Nothing to send."); return; }
         var snapshot = Undo.SnapshotForSave(Scene);
+        snapshot.Gta.WriteXml = false;          // the server gets the resource, not its XML sources
         var folders = renderer.Textures.SearchFolders.ToList();
-        string name = TextureBank.SafeName(Path.GetFileNameWithoutExtension(CurrentFile ?? "landenor_scene")).ToLowerInvariant();
+        string name = GtaExporter.SafeName(snapshot.Gta.ResourceName);
         string outDir = Path.Combine(res, name);
         string? url = Settings.ServerRestartUrl?.Trim();
         sendStatus = "Sending " + name + "...";
         sendTask = Task.Run(() =>
         {
-            var report = GtaExporter.Export(snapshot, outDir, LoadImageRgba, folders, null);
+            var report = GtaExporter.Export(snapshot, res, LoadImageRgba, folders, null);
             var lines = new List<string> { report.Ok ? $"{name}: written to {outDir}" : $"{name}: export failed" };
             lines.AddRange(report.Errors);
             if (report.Ok && !string.IsNullOrEmpty(url))
