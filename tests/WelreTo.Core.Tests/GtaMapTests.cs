@@ -175,4 +175,30 @@ public class GtaMapTests
         var mesh = files.ImportInMemory(found, entity.ArchetypeHash, Path.Combine(dir, "import"), new())!;
         Assert.Equal(12, Assert.Single(mesh.Meshes).Mesh.Faces.Count);
     }
+
+    [Fact]
+    public void EntityWithoutLodDistanceTakesItsArchetypesInTheWorldIndex()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "pier_game";
+        scene.Add("crate", Primitives.Box(1, 1, 1), new Vector3(2, 0, 0));
+        var dir = TempDir();
+        GtaExporter.Export(scene, dir, _ => null);
+        var stream = Path.Combine(dir, "pier_game", "stream", "exterior");
+        var ymap = Path.Combine(stream, "pier_game_exterior.ymap");
+        var doc = MapDocument.LoadFile(ymap);
+        doc.Entities[0].LodDist = 0;                 // the placement leaves its distance to the archetype (500 m)
+        File.WriteAllBytes(ymap, doc.Save());
+        var game = Path.Combine(dir, "game");
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        foreach (var f in Directory.GetFiles(stream)) rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        rpf.Write(Path.Combine(game, "x64", "pier_game.rpf"));
+
+        var files = GameFiles.Open(game, null);
+        var index = new MloCatalog(MapWorldIndex.Build(files, null), files.ArchetypeMloNames)
+            .BuildEntityIndex(files.ArchetypeLodDist, Path.Combine(dir, "world_entities.bin"));
+        Assert.Equal(500f, Assert.Single(index.E).LodDist);
+    }
 }

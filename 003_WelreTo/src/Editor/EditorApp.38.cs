@@ -175,7 +175,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 var (w, g) = (world, game);
                 // w and g are captured so the background build uses the values from when it
                 // started. worldEnts becomes non-null only when the build finishes.
-                worldEntsTask = Task.Run(() => { worldEnts = new MloCatalog(w, g.ArchetypeMloNames).BuildEntityIndex(); });
+                worldEntsTask = Task.Run(() => { worldEnts = new MloCatalog(w, g.ArchetypeMloNames).BuildEntityIndex(g.ArchetypeLodDist, Path.Combine(MapCacheDir, "world_entities.bin")); });
             }
             if (worldEnts == null) return;
             // publish a finished pick (on the main thread)

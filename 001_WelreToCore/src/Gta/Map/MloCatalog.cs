@@ -16,11 +16,12 @@ public sealed class MloCatalog
         mlo = new HashSet<uint>(mloArchetypes);
     }
 
-    /// <summary>Reads every world map's entities into one index (no disk cache) and marks the
+    /// <summary>Reads every world map's entities into one index (or loads it from cacheFile when
+    /// it holds the world's stamp), fills zero LOD distances from the archetypes, and marks the
     /// interiors.</summary>
-    public WorldEntities BuildEntityIndex()
+    public WorldEntities BuildEntityIndex(Func<uint, float> archetypeLodDist, string cacheFile)
     {
-        var e = WorldEntities.Build(world, null, null, world.Stamp ?? "");
+        var e = WorldEntities.Build(world, archetypeLodDist, cacheFile, world.Stamp ?? "");
         for (int i = 0; i < e.E.Length; i++)
             if (!e.E[i].Mlo && mlo.Contains(e.E[i].Arch)) e.E[i].Mlo = true;
         return e;
