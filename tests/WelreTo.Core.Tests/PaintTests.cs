@@ -100,6 +100,53 @@ public class PaintTests
     }
 
     [Fact]
+    public void DecalStampLeavesItsColoursWhereItsAlphaIs()
+    {
+        var ts = TextureSet.Create(Crate(), 64, 0);
+        ts.Layers.Add(new PaintLayer { Id = ts.NextId++, Name = "Decals", Kind = LayerKind.Decals });
+        ts.SelectedLayer = 1;
+        // Top rows red, bottom rows clear; on the top face the image's up runs along +X.
+        var img = new WelreTo.Core.Gta.Export.RgbaImage(8, 8);
+        for (int i = 0; i < 32; i++) { img.Pixels[i * 4] = 255; img.Pixels[i * 4 + 3] = 255; }
+        var brush = new PaintBrush { Stamp = img, Mode = BrushMode.Mix, Strength = 1 };
+        Assert.True(ts.Stamp(brush, new Vector3(0, 0, 1), Vector3.UnitZ, 0.3f, 0));
+        Vector3 At(float x, float y) => ts.CColor[ts.Map.Nearest(new Vector3(x, y, 1), 0.05f)];
+        Assert.Equal(new Vector3(1, 0, 0), At(0.15f, 0));
+        Assert.Equal(new Vector3(1, 0, 0), At(0.22f, 0.22f));          // the square's corner, past the radius
+        Assert.Equal(new Vector3(0.5f), At(-0.15f, 0));                  // clear: the set as it was
+        Assert.Equal(new Vector3(0.5f), At(0.15f, 0.4f));                // beside the square
+    }
+
+    [Fact]
+    public void ColourFiltersShowOnTheirLayerAndInTheBake()
+    {
+        var ts = TextureSet.Create(Crate(), 32, 0);
+        var under = new PaintLayer { Id = ts.NextId++, Kind = LayerKind.Fill, Color = new Vector3(0.3f, 0.6f, 0.9f) };
+        under.Filters.Add(new PaintFilter { Kind = FilterKind.Posterize, OnMask = false, Steps = 2 });
+        ts.Layers.Add(under);
+        ts.Layers.Add(new PaintLayer { Id = ts.NextId++, Kind = LayerKind.Fill, Color = new Vector3(0.3f, 0.6f, 0.9f),
+                                       Mask = MaskGen.Top, MaskThreshold = 0.75f, MaskContrast = 20 });
+        ts.Refresh();
+        int up = Enumerable.Range(0, ts.Map.Count).First(t => ts.Map.Nrm[t].Z > 0.9f);
+        int side = Enumerable.Range(0, ts.Map.Count).First(t => MathF.Abs(ts.Map.Nrm[t].Z) < 0.1f);
+        Assert.Equal(new Vector3(0, 1, 1), ts.CColor[side]);
+        Assert.Equal(new Vector3(0.3f, 0.6f, 0.9f), ts.CColor[up]);
+        var d = ts.BakeImages().D.Pixels;
+        Assert.Equal(new byte[] { 0, 255, 255 }, d.AsSpan(ts.Map.Pixel[side] * 4, 3).ToArray());
+        Assert.Equal(new byte[] { 76, 153, 230 }, d.AsSpan(ts.Map.Pixel[up] * 4, 3).ToArray());
+    }
+
+    [Fact]
+    public void JointMasksCoverTheJoints()
+    {
+        var ts = TextureSet.Create(Crate(), 64, 0);
+        var masks = new[] { MaskGen.Brick, MaskGen.Tiles, MaskGen.Planks, MaskGen.Stitches }
+            .Select(g => ts.ComputeLayerMask(new PaintLayer { Mask = g, MaskNoiseScale = 4 })).ToList();
+        Assert.All(masks, m => Assert.InRange(m.Average(), 0.02f, 0.4f));
+        Assert.Equal(masks.Count, masks.Select(m => string.Join(",", m)).Distinct().Count());
+    }
+
+    [Fact]
     public void FillScopesAndBrokenFiles()
     {
         var mesh = Crate();

@@ -21,7 +21,7 @@ public enum FillScope { Element, Face, Uv, Connected, Whole }
 public enum MaskGen
 {
     None, All, Painted, Edges, AmbientOcclusion, Cavity, Top, GradientZ, Streaks, Noise, Perlin,
-    Voronoi, Cells, Clouds, Tiles, Brick, Planks, Cracks, Stitches, MaskParts, MaskStains,
+    Voronoi, Cells, Clouds, Tiles, Brick, Planks, Cracks, MaskParts, MaskStains, Stitches,
 }
 
 /// <summary>What a <see cref="PaintFilter"/> does.</summary>
