@@ -178,7 +178,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 			return;
 		}
 
-		(int X, int Y, int W, int H)? rect = full ? null : ts.Dirty;
+		// The set's dirty rectangle is corner and size; the upload takes both corners, inclusive.
+		(int, int, int, int)? rect = full || ts.Dirty is not { } d ? null : (d.X, d.Y, d.X + d.W - 1, d.Y + d.H - 1);
 		renderer.Textures.SetDynamic(PaintTexPath(o, ts, "d"), ts.ColorImage, rect);
 		renderer.Textures.SetDynamic(PaintTexPath(o, ts, "n"), ts.NormalImage, rect);
 		renderer.Textures.SetDynamic(PaintTexPath(o, ts, "s"), ts.SpecImage, rect);

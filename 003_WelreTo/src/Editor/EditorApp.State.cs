@@ -467,7 +467,7 @@ public sealed partial class EditorApp
     int shadowHash;
     float shadowTexel;
     int shelfTab;
-    float ShelfW;
+    float ShelfW = 240f;
     bool shiftClone;
     Vector3 shiftCloneDelta;
     int shiftCloneMode;
