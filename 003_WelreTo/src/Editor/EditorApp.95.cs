@@ -285,7 +285,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     {
         // Picking a shading mode also leaves wireframe, and the tick shows only while wireframe is
         // off, so at most one entry in this group is ticked.
-        foreach (ShadingMode m in Enum.GetValues<ShadingMode>())
+        foreach (ShadingMode m in Enum.GetValues<ShadingMode>().Distinct())
             if (ImGui.MenuItem(m switch
             {
                 ShadingMode.Realistic => "Realistic (GTA shader)",

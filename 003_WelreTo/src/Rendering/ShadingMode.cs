@@ -1,6 +1,7 @@
 namespace WelreTo.Rendering;
 
-/// <summary>How a viewport shades its meshes; Realistic is the GTA shader look.</summary>
+/// <summary>How a viewport shades its meshes; Realistic is the GTA shader look, the one the scene's
+/// lights and shadows show in, which the lighting asks for under its other name, Material.</summary>
 public enum ShadingMode
 {
     Realistic,
@@ -8,5 +9,6 @@ public enum ShadingMode
     VertexColour,
     Normals,
     UVChecker,
-    Material,
+    FlatColour,
+    Material = Realistic,
 }
