@@ -24,6 +24,7 @@ cbuffer SceneVars : register(b0)
     float4 FogSun;     // rgb the haze's colour added toward the sun, along SunDir
     row_major float4x4 ShadowVP[3];
     float4 ShadowTexel; // xyz a texel of each slice (m; 0 the slice is unused), w 1 / the map's size
+    float4 ShadowFirst; // x the array slice of the first of the three
 };
 // The scene's lights (ViewLight), at most 32.
 cbuffer SceneLights : register(b1)
@@ -94,7 +95,7 @@ float SunShadow(float3 wp, float3 n)
         float4 p = mul(float4(wp + n * (1.5 * texel), 1), ShadowVP[s]);
         float2 uv = p.xy * float2(0.5, -0.5) + 0.5;
         if (any(uv < 0) || any(uv > 1) || p.z < 0 || p.z > 1) continue;
-        best = texel; slice = s; q = float3(uv, p.z);
+        best = texel; slice = s + ShadowFirst.x; q = float3(uv, p.z);
     }
     if (slice < 0) return 1;
     float sum = 0;
