@@ -164,15 +164,6 @@ PSOut PSMain(VSOut i)
     float3 amb = lerp(AmbDown.rgb, AmbUp.rgb, n.z * 0.5 + 0.5) + AmbUp.w;
     float3 lit = c.rgb * (amb + SunColour.rgb * sun) + SunColour.rgb * pow(saturate(dot(n, h)), 32) * 0.15 * sun;
     if (mode == 0) lit += SceneLight(i.wp, n, c.rgb);
-    // Haze: from its start to its end the surface fades into the fog colour, brighter toward the sun.
-    if (mode == 0 && FogColour.w > 0)
-    {
-        float f = saturate((length(i.wp - Eye.xyz) - FogRange.x) / max(FogRange.y - FogRange.x, 1e-3));
-        float toward = saturate(dot(normalize(float3(i.wp.xy - Eye.xy, 0) + 1e-5), normalize(float3(SunDir.xy, 0) + 1e-5)));
-        f = f * f * (3 - 2 * f);
-        if (Output.x == 1) f = pow(f, 1.5); // blended in linear colours the haze would look thicker
-        lit = lerp(lit, FogColour.rgb + FogSun.rgb * pow(toward, 8), f * FogColour.w);
-    }
     // The HDR target takes linear light; otherwise the sun is brighter than 1 and exposure rolls
     // the light off toward white (1 - e^-x), or the filmic curve gives it a toe and a soft shoulder.
     float3 x = lit * Eye.w;
@@ -180,6 +171,16 @@ PSOut PSMain(VSOut i)
     else if (Output.x == 2) o.c = float4(saturate(lit), c.a);
     else if (Look.x > 0.5) { x *= 0.6; o.c = float4(saturate(x * (2.51 * x + 0.03) / (x * (2.43 * x + 0.59) + 0.14)), c.a); }
     else o.c = float4(1 - exp(-x), c.a);
+    // Haze: from its start to its end the surface fades into the fog colour (as the sky shows it,
+    // so after the tone curve), brighter toward the sun.
+    if (mode == 0 && FogColour.w > 0)
+    {
+        float f = saturate((length(i.wp - Eye.xyz) - FogRange.x) / max(FogRange.y - FogRange.x, 1e-3));
+        float toward = saturate(dot(normalize(float3(i.wp.xy - Eye.xy, 0) + 1e-5), normalize(float3(SunDir.xy, 0) + 1e-5)));
+        f = f * f * (3 - 2 * f);
+        if (Output.x == 1) f = pow(f, 1.5); // blended in linear colours the haze would look thicker
+        o.c.rgb = lerp(o.c.rgb, FogColour.rgb + FogSun.rgb * pow(toward, 8), f * FogColour.w);
+    }
     return o;
 }
 
