@@ -84,4 +84,17 @@ public class GtaCheckerTests
         Assert.InRange(img.Pixels[0], 195, 205);
         Assert.InRange(img.Pixels[1], 95, 105);
     }
+
+    // The viewport draws see-through materials (glass, decals) in its alpha pass, blended over
+    // the solid pass, which takes the rest, cutouts and opaque lit glass included.
+    [Fact]
+    public void SeeThroughMaterialsWaitForTheAlphaPass()
+    {
+        static bool Alpha(string shader) => new WelreTo.Core.Gta.GtaMaterial { Shader = shader }.Preset.AlphaBlended;
+        Assert.True(Alpha("glass"));
+        Assert.True(Alpha("decal_dirt"));
+        Assert.False(Alpha("normal_cutout"));
+        Assert.False(Alpha("glass_emissive"));
+        Assert.False(Alpha("normal_spec"));
+    }
 }
