@@ -17,7 +17,7 @@ cbuffer SceneVars : register(b0)
     float4 FaceBack;   // w the far plane's depth
     float4 Flags;      // x textured, y cutout, z clip boxes, w the shading mode
     float4 Look;       // x 1 filmic, y 1 tint palette, z relief height scale, w relief bias
-    float4 Output;     // x 1: linear colour for the HDR target, 2: the map look's colour as it is (no tone curve of its own either way),
+    float4 Output;     // x 1: linear colour for the HDR target, 2: the map look's colour times the exposure (no tone curve of its own either way),
                        // y the number of scene lights, z 1: sun shadows, w the shadow strength
     float4 FogColour;  // w how thick the haze gets (0 off)
     float4 FogRange;   // x start, y end (m from the eye)
@@ -168,7 +168,7 @@ PSOut PSMain(VSOut i)
     // the light off toward white (1 - e^-x), or the filmic curve gives it a toe and a soft shoulder.
     float3 x = lit * Eye.w;
     if (Output.x == 1) o.c = float4(lit, c.a);
-    else if (Output.x == 2) o.c = float4(saturate(lit), c.a);
+    else if (Output.x == 2) o.c = float4(saturate(x), c.a);
     else if (Look.x > 0.5) { x *= 0.6; o.c = float4(saturate(x * (2.51 * x + 0.03) / (x * (2.43 * x + 0.59) + 0.14)), c.a); }
     else o.c = float4(1 - exp(-x), c.a);
     // Haze: from its start to its end the surface fades into the fog colour (as the sky shows it,
