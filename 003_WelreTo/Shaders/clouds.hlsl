@@ -14,6 +14,8 @@ cbuffer Constants : register(b0)
     float4 View;        // xy origin, zw size of the scene viewport in pixels
 };
 
+cbuffer DepthFlags : register(b13) { float4 Depth; }; // x 1 for reversed depth
+
 Texture3D Shape : register(t0);
 Texture2D WeatherMap : register(t1);
 Texture2DMS<float> SceneDepth : register(t2);
@@ -23,7 +25,9 @@ struct VSOut { float4 pos : SV_POSITION; float2 ndc : TEXCOORD0; };
 
 VSOut VS(uint id : SV_VertexID)
 {
-    float2 uv = float2((id << 1) & 2, id & 2);
+    // Counter-clockwise on screen: the front face of both the editor's and the map engine's
+    // back-culling states, one of which is still bound when the clouds are drawn.
+    float2 uv = float2(id & 2, (id << 1) & 2);
     VSOut o;
     o.ndc = uv * float2(2, -2) + float2(-1, 1);
     o.pos = float4(o.ndc, 0, 1);
@@ -53,6 +57,7 @@ float4 PS(VSOut i) : SV_Target
 {
     float3 nearP = Unproject(i.ndc, 0), farP = Unproject(i.ndc, 1);
     float3 dir = normalize(farP - nearP);
+    if (Depth.x > 0.5) dir = -dir; // reversed depth: z 0 is the far plane
     float bottom = Layer.x - Eye.z, top = Layer.x + Layer.y - Eye.z;
     if (abs(dir.z) < 1e-4) return 0;
     float ta = bottom / dir.z, tb = top / dir.z;

@@ -9,7 +9,7 @@ cbuffer SkyVars : register(b0)
     float4 Horizon;
     float4 SunDir;   // xyz toward the sun, w disc size
     float4 Disc;     // x disc brightness, y hdr, z physical table, w night
-    float4 Tint;     // the model's sky balance
+    float4 Tint;     // the sunlight's tint through the air
     float4 TrueSun;  // xyz the real sun, w 1 when clouds are bound
 };
 cbuffer DepthFlags : register(b13) { float4 Depth; }; // x 1 for reversed depth
@@ -25,9 +25,10 @@ VSOut VSMain(uint id : SV_VertexID)
     float2 uv = float2((id << 1) & 2, id & 2);
     VSOut o;
     o.ndc = uv * float2(2, -2) + float2(-1, 1);
-    // On the far plane, whichever way depth runs.
-    float z = 1;
-    if (Depth.x > 0.5) z = 0;
+    // Just inside the far plane, whichever way depth runs, so the strict depth tests pass it
+    // where nothing was drawn (drawn late, behind the map).
+    float z = 0.999999;
+    if (Depth.x > 0.5) z = 0.0000001;
     o.pos = float4(o.ndc, z, 1);
     return o;
 }
@@ -49,7 +50,8 @@ float4 PSMain(VSOut i) : SV_Target
         float angle = pow(1 - ac, 0.5) * (1.5707288 + ac * (-0.2121144 + ac * (0.0742610 - 0.0187293 * ac)));
         if (cosine < 0) angle = 3.14159265 - angle;
         float u = angle / 3.14159265;
-        c = SkyTable.Sample(Clamp, float2(u, up * up)).rgb * Tint.rgb;
+        // The baked sky is already balanced; towards night the palette gradient takes over.
+        c = lerp(SkyTable.Sample(Clamp, float2(u, up * up)).rgb, c, Disc.w);
     }
     float grey = dot(c, float3(0.299, 0.587, 0.114));
     c = lerp(c, grey.xxx, Zenith.w);
@@ -59,7 +61,8 @@ float4 PSMain(VSOut i) : SV_Target
     // A smoothstep over the disc's edge.
     float disc = saturate((s - (1 - SunDir.w * 0.0005 - 0.0002)) / 0.0002);
     disc = disc * disc * (3 - 2 * disc);
-    c += disc * Disc.x * (1 - Disc.w) + pow(saturate(s), 64) * 0.25 * (1 - Disc.w);
+    // The sun's own light is tinted by the air it comes through (Tint).
+    c += (disc * Disc.x + pow(saturate(s), 64) * 0.25) * (1 - Disc.w) * Tint.rgb;
     if (TrueSun.w > 0.5)
     {
         float4 cl = Clouds.Sample(Clamp, float2(i.ndc.x * 0.5 + 0.5, 0.5 - i.ndc.y * 0.5));
