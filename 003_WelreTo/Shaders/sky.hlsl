@@ -22,7 +22,9 @@ struct VSOut { float4 pos : SV_POSITION; float2 ndc : TEXCOORD0; };
 
 VSOut VSMain(uint id : SV_VertexID)
 {
-    float2 uv = float2((id << 1) & 2, id & 2);
+    // Counter-clockwise on screen: drawn late without clouds, the sky finds the last pass's
+    // back-culling state bound (the editor's or the map engine's, both front counter-clockwise).
+    float2 uv = float2(id & 2, (id << 1) & 2);
     VSOut o;
     o.ndc = uv * float2(2, -2) + float2(-1, 1);
     // Just inside the far plane, whichever way depth runs, so the strict depth tests pass it
