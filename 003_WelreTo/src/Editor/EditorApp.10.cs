@@ -59,6 +59,7 @@ public sealed partial class EditorApp : IDisposable, Core.Addons.IAddonHost
         {
             if (skyLate) DrawMapSky(viewProj, true);
             DrawMapLamps(vp, viewProj);
+            if (MapMode && !wireOnly(vp)) DrawMapWater(vp, viewProj);
         }
         if (!skyView)
         {
