@@ -30,4 +30,15 @@ public class MapLookTests
         Assert.DoesNotContain(cells, c => c.Z == 0 && c.X > 0 && c.X < 140 && c.Y > 0 && c.Y < 40);
         Assert.Contains(cells, c => c.Z == 0);
     }
+
+    [Fact]
+    public void ANightLampBurnsInItsHoursOnly()
+    {
+        // The game's default night hours: 20:00 to 05:59.
+        uint night = WelreTo.Core.Gta.Map.DistantLights.NightHours;
+        Assert.True(LampLightRenderer.LitAt(night, 22));
+        Assert.True(LampLightRenderer.LitAt(night, 3));
+        Assert.False(LampLightRenderer.LitAt(night, 13));
+        Assert.False(LampLightRenderer.LitAt(night, 6));
+    }
 }

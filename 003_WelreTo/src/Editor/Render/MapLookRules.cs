@@ -1,7 +1,14 @@
-// The rules of the game water that need no device (the rest of the class is in SceneRenderer.cs).
+// The rules of the map look's night lamps and game water that need no device (the rest of both
+// classes is in SceneRenderer.cs).
 using System.Numerics;
 
 namespace WelreTo.Rendering;
+
+public sealed partial class LampLightRenderer
+{
+    /// <summary>Whether a lamp burns in the hour (0-23): bit h of its hours.</summary>
+    public static bool LitAt(uint hours, int hour) => (hours >> hour & 1) != 0;
+}
 
 public sealed partial class GameWaterRenderer
 {
