@@ -18,7 +18,7 @@ Texture2DMS<float> SceneDepth : register(t1);
 
 struct VSIn
 {
-    float4 lamp : LAMP0;   // xyz position, w reach
+    float4 lamp : LAMP0;   // xyz position, w reach (0: glow only)
     float4 col : LAMP1;    // rgb colour, w corona
     float4 cone : LAMP2;   // xyz direction, w cosine of the outer cone (below -1.5: no cone)
     float4 inner : LAMP3;  // x cosine of the inner cone
@@ -49,6 +49,8 @@ VSOut VSLight(VSIn i)
     // With the eye inside the lamp's reach the quad would be clipped: cover the whole view instead.
     float2 c = o.uv;
     if (length(i.lamp.xyz - Eye.xyz) < i.lamp.w * 1.5 + 2) o.pos = float4(c, 0.5, 1);
+    // A lamp without a reach only glows: its quad is put off screen.
+    if (i.lamp.w <= 0) o.pos = float4(-4, -4, 0.5, 1);
     return o;
 }
 
