@@ -63,8 +63,8 @@ float4 PSMain(VSOut i) : SV_Target
     // A smoothstep over the disc's edge.
     float disc = saturate((s - (1 - SunDir.w * 0.0005 - 0.0002)) / 0.0002);
     disc = disc * disc * (3 - 2 * disc);
-    // The sun's own light is tinted by the air it comes through (Tint).
-    c += (disc * Disc.x + pow(saturate(s), 64) * 0.25) * (1 - Disc.w) * Tint.rgb;
+    // With the baked sky, the sun's own light is tinted by the air it comes through (Tint).
+    c += (disc * Disc.x + pow(saturate(s), 64) * 0.25) * (1 - Disc.w) * lerp(1, Tint.rgb, Disc.z);
     if (TrueSun.w > 0.5)
     {
         float4 cl = Clouds.Sample(Clamp, float2(i.ndc.x * 0.5 + 0.5, 0.5 - i.ndc.y * 0.5));
