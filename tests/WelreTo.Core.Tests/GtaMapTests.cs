@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Text;
 using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Maps;
 using NodeRunner.Data.Native.Resources;
@@ -200,5 +201,42 @@ public class GtaMapTests
         var index = new MloCatalog(MapWorldIndex.Build(files, null), files.ArchetypeMloNames)
             .BuildEntityIndex(files.ArchetypeLodDist, Path.Combine(dir, "world_entities.bin"));
         Assert.Equal(500f, Assert.Single(index.E).LodDist);
+    }
+
+    [Fact]
+    public void GtxdYmtInTheArchiveChainsADictionaryToItsParents()
+    {
+        // A gtxd.ymt as the game stores it (RBF) with two child -> parent links:
+        // vehshare_a -> vehshare -> vehshare_root.
+        var rbf = new List<byte>(Encoding.ASCII.GetBytes("RBF0"));
+        void Element(byte id, byte type, string name, bool first)
+        {
+            rbf.AddRange([id, type]);
+            if (first) { rbf.AddRange([(byte)name.Length, 0]); rbf.AddRange(Encoding.ASCII.GetBytes(name)); }
+            if (type == 0) rbf.AddRange(new byte[6]);
+        }
+        void Text(string text) { rbf.AddRange([(byte)text.Length, 0]); rbf.AddRange(Encoding.ASCII.GetBytes(text)); }
+        Element(0, 0, "CMapParentTxds", true); Element(1, 0, "txdRelationships", true);
+        foreach (var (parent, child, first) in new[] { ("vehshare", "vehshare_a", true), ("vehshare_root", "vehshare", false) })
+        {
+            Element(2, 0, "Item", first);
+            Element(3, 0x60, "parent", first); Text(parent);
+            Element(4, 0x60, "child", first); Text(child);
+            rbf.AddRange([0xFF, 0xFF]);
+        }
+        rbf.AddRange([0xFF, 0xFF, 0xFF, 0xFF]);
+        var game = TempDir();
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        rpf.Add(@"levels\gta5\gtxd.ymt", [.. rbf]);
+        foreach (var name in new[] { "vehshare_a.ydr", "vehshare_a.ytd", "vehshare.ytd", "vehshare_root.ytd" })
+            rpf.Add(@"levels\gta5\" + name, [0]);
+        rpf.Write(Path.Combine(game, "x64", "vehicles.rpf"));
+
+        var files = GameFiles.Open(game, null);
+        files.BuildTypeIndex();
+        var model = Assert.Single(files.Search("vehshare_a"));
+        Assert.Equal(["vehshare_a", "vehshare", "vehshare_root"], files.TextureChainOf(model).Select(t => t.Name));
     }
 }

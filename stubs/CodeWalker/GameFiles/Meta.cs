@@ -1,6 +1,8 @@
 // Stand-in for CodeWalker's map and type metadata (CodeWalker.GameFiles): .ymap, .ytyp, .ymt
 // and the structures inside them, with only the members WelreTo.Core uses. Maps and types are
-// read and written in YmapFile and YtypFile. A .ymt cannot be read here.
+// read and written in YmapFile and YtypFile; a .ymt's texture-parent table is read through
+// NodeRunner.Data.Native's GtxdReader.
+using NodeRunner.Data.Native.Textures;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -261,4 +263,12 @@ public class MloArchetype : Archetype
 public class YmtFile : GameFile
 {
     public Dictionary<string, string>? CMapParentTxds;
+
+    /// <summary>Reads the child -> parent texture dictionary links; the first link of a child is kept.</summary>
+    public override void Load(byte[] data)
+    {
+        CMapParentTxds = new();
+        foreach (var link in new GtxdReader().ReadParents(data)) CMapParentTxds.TryAdd(link.Child, link.Parent);
+        Loaded = true;
+    }
 }
