@@ -1,3 +1,8 @@
+using System.Buffers.Binary;
+using System.Text;
+using CodeWalker.GameFiles;
+using NodeRunner.Data.FileSystem;
+using NodeRunner.Data.Native.Resources;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Import;
 
@@ -21,5 +26,101 @@ public class GtaImportTests
         var obj = Path.Combine(dir, "b.obj");
         File.WriteAllText(obj, "");
         Assert.Throws<NotSupportedException>(() => GtaImporter.Import(obj));
+    }
+
+    /// <summary>A resource's system page, laid out at the offsets NodeRunner.Data.Native's readers read.</summary>
+    private sealed class Page
+    {
+        public byte[] Data = [];
+        public int Add(int size) { int at = (Data.Length + 15) & ~15; Array.Resize(ref Data, at + size); return at; }
+        public ulong P(int at) => 0x50000000UL + (ulong)at;
+        public void U64(int at, ulong v) => BinaryPrimitives.WriteUInt64LittleEndian(Data.AsSpan(at), v);
+        public void U32(int at, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(Data.AsSpan(at), v);
+        public void U16(int at, int v) => BinaryPrimitives.WriteUInt16LittleEndian(Data.AsSpan(at), (ushort)v);
+        public int List(params int[] items) { int at = Add(items.Length * 8); for (int i = 0; i < items.Length; i++) U64(at + i * 8, P(items[i])); return at; }
+        public int Bytes(byte[] b) { int at = Add(b.Length); b.CopyTo(Data, at); return at; }
+    }
+
+    /// <summary>A drawable at d: a 4x4 texture embedded, one default.sps shader whose DiffuseSampler
+    /// it is, and one high-detail triangle of positions (layout GTAV1).</summary>
+    private static void Drawable(Page r, int d)
+    {
+        int tex = r.Add(144);
+        r.U64(tex + 40, r.P(r.Bytes(Encoding.ASCII.GetBytes("crate_diff\0"))));
+        (r.Data[tex + 80], r.Data[tex + 82], r.Data[tex + 86], r.Data[tex + 88], r.Data[tex + 93]) = (4, 4, 16, 21, 1);
+        r.U64(tex + 112, r.P(r.Bytes(Enumerable.Range(0, 64).Select(i => (byte)i).ToArray())));
+        int dict = r.Add(64);
+        r.U16(dict + 56, 1);
+        r.U64(dict + 48, r.P(r.List(tex)));
+        int pars = r.Add(20);
+        r.U64(pars + 8, r.P(tex));
+        r.U32(pars + 16, JenkHash.GenHash("DiffuseSampler"));
+        int shader = r.Add(48);
+        r.U64(shader, r.P(pars));
+        (r.Data[shader + 16], r.Data[shader + 20]) = (1, 16);
+        r.U32(shader + 8, JenkHash.GenHash("default"));
+        r.U32(shader + 24, JenkHash.GenHash("default.sps"));
+        int group = r.Add(64);
+        r.U64(group + 8, r.P(dict));
+        r.U64(group + 16, r.P(r.List(shader)));
+        r.U16(group + 24, 1);
+        r.U64(d + 16, r.P(group));
+        int layout = r.Add(16);
+        r.U32(layout, 1);
+        r.U64(layout + 8, 0x7755555555996996);
+        int vb = r.Add(128);
+        r.U16(vb + 8, 12);
+        r.U64(vb + 16, r.P(r.Bytes(new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }.SelectMany(BitConverter.GetBytes).ToArray())));
+        r.U32(vb + 24, 3);
+        r.U64(vb + 48, r.P(layout));
+        int ib = r.Add(96);
+        r.U32(ib + 8, 3);
+        r.U64(ib + 16, r.P(r.Bytes([0, 0, 1, 0, 2, 0])));
+        int geometry = r.Add(152);
+        r.U64(geometry + 24, r.P(vb));
+        r.U64(geometry + 56, r.P(ib));
+        int model = r.Add(48);
+        r.U64(model + 8, r.P(r.List(geometry)));
+        r.U16(model + 16, 1);
+        r.U64(model + 32, r.P(r.Add(2)));
+        int high = r.Add(16);
+        r.U64(high, r.P(r.List(model)));
+        r.U16(high + 8, 1);
+        r.U64(d + 80, r.P(high));
+    }
+
+    [Fact]
+    public void DictionaryAndFragmentKeepTheirEmbeddedTexturesShaderAndGlass()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "welreto_tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        // A drawable dictionary: its drawable list at 48 (count at 56), its name hashes at 32 (count at 40).
+        var ydd = new Page();
+        int root = ydd.Add(64), item = ydd.Add(208);
+        (ydd.Data[40], ydd.Data[56]) = (1, 1);
+        ydd.U64(48, ydd.P(ydd.List(item)));
+        ydd.U64(32, ydd.P(ydd.Bytes(BitConverter.GetBytes(JenkHash.GenHash("crate")))));
+        Drawable(ydd, item);
+        // A fragment: its drawable at 0x30, and one glass window (count at 0xD9, list at 0xE0).
+        var yft = new Page();
+        root = yft.Add(0x120);
+        int frag = yft.Add(336);
+        yft.U64(0x30, yft.P(frag));
+        yft.Data[0xD9] = 1;
+        yft.U64(0xE0, yft.P(yft.List(yft.Add(112))));
+        Drawable(yft, frag);
+
+        foreach (var (file, page) in new[] { ("crate.ydd", ydd), ("crate.yft", yft) })
+        {
+            var path = Path.Combine(dir, file);
+            File.WriteAllBytes(path, ResourceFile.Write(new ResourceHeader(file.EndsWith(".yft") ? 162 : 165, 0, 0), page.Data));
+            var model = GtaImporter.Import(path, new() { TextureFolder = Path.Combine(dir, file + "_textures") });
+
+            var written = Assert.Single(model.TexturesWritten);
+            Assert.True(File.Exists(written));
+            Assert.Equal(written, model.Materials[model.Meshes[0].Mesh.Faces[0].MatId].DiffuseTexture);
+            Assert.Equal(file.EndsWith(".yft"), model.Warnings.Contains("1 breakable glass window(s) are not imported."));
+            Assert.Equal($"shader {new MetaHash(JenkHash.GenHash("default"))} verts 3 indices 3 vtype GTAV1 flags 1", GtaInspect.Geometries(path)[0]);
+        }
     }
 }

@@ -38,17 +38,37 @@ static class Native
     /// <summary>The textures an export wrote beside its XML, one .dds each.</summary>
     public static TextureDictionary Textures(XmlConversion xml) => new()
     {
+        Textures = new() { data_items = xml.Files.Select(f => Texture(Path.GetFileNameWithoutExtension(f.FileName), f.Data)).ToArray() },
+    };
+
+    /// <summary>The textures a model's XML lists in one of its TextureDictionary elements, those whose .dds is found.</summary>
+    public static TextureDictionary? Textures(XmlElement? dictionary, Func<string, byte[]?> dds) => dictionary == null ? null : new()
+    {
         Textures = new()
         {
-            data_items = xml.Files.Select(f =>
-            {
-                var t = Utils.DDSIO.GetTexture(f.Data);
-                t.Name = Path.GetFileNameWithoutExtension(f.FileName);
-                t.NameHash = JenkHash.GenHash(t.Name);
-                return t;
-            }).ToArray(),
+            data_items = MetaText.Items(dictionary).Select(i => (Name: i["Name"]?.InnerText ?? "", Data: dds(i["FileName"]?.InnerText ?? "")))
+                .Where(t => t.Data != null).Select(t => Texture(t.Name, t.Data!)).ToArray(),
         },
     };
+
+    static Texture Texture(string name, byte[] dds)
+    {
+        var t = Utils.DDSIO.GetTexture(dds);
+        t.Name = name;
+        t.NameHash = JenkHash.GenHash(name);
+        return t;
+    }
+
+    /// <summary>A .dds an export wrote, by its file name.</summary>
+    public static Func<string, byte[]?> Dds(XmlConversion xml) => f => xml.Files.FirstOrDefault(x => Path.GetFileName(x.FileName) == f).Data;
+
+    /// <summary>A .dds beside an XML document read from a folder, or in the subfolder named after the document's file.</summary>
+    public static Func<string, byte[]?> Dds(XmlDocument doc, string? folder)
+    {
+        var sub = XmlExport.FromText(doc.BaseURI is { Length: > 0 } u ? new Uri(u).LocalPath : "", "").BaseName;
+        return f => string.IsNullOrEmpty(folder) || f.Length == 0 ? null
+            : new[] { Path.Combine(folder, sub, f), Path.Combine(folder, f) }.FirstOrDefault(File.Exists) is { } p ? File.ReadAllBytes(p) : null;
+    }
 
     /// <summary>Names whose hashes the stand-in has seen, for the XML of a file read back.</summary>
     public static string? Name(uint hash) => JenkIndex.TryGetString(hash) is { Length: > 0 } s ? s : null;

@@ -98,7 +98,8 @@ public class VertexDeclaration
 public class VertexData
 {
     public int VertexCount;
-    public uint VertexType;
+    /// <summary>The layout type its XML names (GTAV1...).</summary>
+    public string? VertexType;
     public VertexDeclaration? Info = new();
     /// <summary>Components[component][vertex]; colours are 0 to 255 per channel.</summary>
     public Vector4[]?[] Components = new Vector4[]?[16];
@@ -260,7 +261,8 @@ public class YddFile : GameFile
 
     public override void Load(byte[] data)
     {
-        var y = XmlYdd.GetYdd(Native.Read(data, Name, (n, c, h) => Nm.YddXml.Export(n, c, h, new(), Native.Name)).OwnerDocument);
+        var root = Native.Read(data, Name, (n, c, h) => Nm.YddXml.Export(n, c, h, new(), Native.Name), out var xml);
+        var y = XmlYdd.Read(root.OwnerDocument, Native.Dds(xml));
         (DrawableDict, Drawables, Dict, Loaded) = (y.DrawableDict, y.Drawables, y.Dict, true);
     }
 }
@@ -271,8 +273,8 @@ public class YftFile : GameFile
 
     public override void Load(byte[] data)
     {
-        var root = Native.Read(data, Name, (n, c, h) => Nm.YftXml.Export(n, c, h, new()));
-        Fragment = XmlYft.GetYft(root.OwnerDocument).Fragment;
+        var root = Native.Read(data, Name, (n, c, h) => Nm.YftXml.Export(n, c, h, new()), out var xml);
+        Fragment = XmlYft.Read(root.OwnerDocument, Native.Dds(xml)).Fragment;
         Loaded = true;
     }
 }

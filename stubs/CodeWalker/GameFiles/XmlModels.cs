@@ -16,10 +16,12 @@ static class ModelXml
     static IEnumerable<string> Lines(XmlNode? n) => (n?.InnerText ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
     static int I(XmlElement e, string attr) => int.TryParse(e.GetAttribute(attr), NumberStyles.Integer, ci, out var v) ? v : 0;
     static float FA(XmlElement e, string attr) => float.TryParse(e.GetAttribute(attr), NumberStyles.Float, ci, out var v) ? v : 0f;
-    /// <summary>A name's hash; "hash_XXXXXXXX" is a hash written raw.</summary>
-    internal static uint Name(string? s) => s?.StartsWith("hash_") == true && uint.TryParse(s[5..], NumberStyles.HexNumber, ci, out var h) ? h : JenkHash.GenHash(s ?? "");
+    /// <summary>A name's hash; "hash_XXXXXXXX" is a hash written raw, and so is a number (a parameter whose name is not known).</summary>
+    internal static uint Name(string? s) => s?.StartsWith("hash_") == true && uint.TryParse(s[5..], NumberStyles.HexNumber, ci, out var h) ? h
+        : s is { Length: > 0 } && char.IsAsciiDigit(s[0]) && uint.TryParse(s, NumberStyles.None, ci, out h) ? h : JenkHash.GenHash(s ?? "");
 
-    public static void ReadDrawable(XmlElement d, DrawableBase target)
+    /// <summary>A drawable; with <paramref name="dds"/>, its embedded textures too, each .dds by the file name its XML lists.</summary>
+    public static void ReadDrawable(XmlElement d, DrawableBase target, Func<string, byte[]?>? dds = null)
     {
         if (target is Drawable dr) { dr.Name = d["Name"]?.InnerText ?? ""; dr.Bound = d["Bounds"] is { } b ? ReadBounds(b) : null; }
         if (target is FragDrawable fd) { fd.Name = d["Name"]?.InnerText ?? ""; fd.Bound = d["Bounds"] is { } b ? ReadBounds(b) : null; }
@@ -34,6 +36,10 @@ static class ModelXml
             High = ReadModels(d["DrawableModelsHigh"]), Med = ReadModels(d["DrawableModelsMedium"]),
             Low = ReadModels(d["DrawableModelsLow"]), VLow = ReadModels(d["DrawableModelsVeryLow"]),
         };
+        var shaders = target.ShaderGroup?.Shaders?.data_items ?? [];
+        foreach (var g in (target.AllModels ?? []).SelectMany(m => m.Geometries ?? []))
+            g.Shader = g.ShaderID < shaders.Length ? shaders[g.ShaderID] : null;
+        if (dds != null && target.ShaderGroup != null) target.ShaderGroup.TextureDictionary = Native.Textures(d["ShaderGroup"]?["TextureDictionary"], dds);
     }
 
     static ShaderGroup? ReadShaders(XmlElement? g)
@@ -109,7 +115,7 @@ static class ModelXml
         var vb = g["VertexBuffer"];
         var layout = Kids(vb?["Layout"]).Select(e => e.Name).ToList();
         var lines = Lines(vb?["Data"]).ToList();
-        var vd = new VertexData { VertexCount = lines.Count, Info = new VertexDeclaration() };
+        var vd = new VertexData { VertexCount = lines.Count, VertexType = vb?["Layout"]?.GetAttribute("type"), Info = new VertexDeclaration() };
         var sems = layout.Select(n => Enum.TryParse(n, out VertexSemantics v) ? (int)v : -1).ToList();
         for (int c = 0; c < layout.Count; c++)
             if (sems[c] >= 0)
@@ -227,12 +233,14 @@ public static class XmlYdr
 
 public static class XmlYdd
 {
-    public static YddFile GetYdd(XmlDocument doc, string inputFolder = "")
+    public static YddFile GetYdd(XmlDocument doc, string inputFolder = "") => Read(doc, Native.Dds(doc, inputFolder));
+
+    internal static YddFile Read(XmlDocument doc, Func<string, byte[]?> dds)
     {
         var list = MetaText.Items(ModelXml.Root(doc, "DrawableDictionary")).Cast<XmlElement>().Select(e =>
         {
             var d = new Drawable();
-            ModelXml.ReadDrawable(e, d);
+            ModelXml.ReadDrawable(e, d, dds);
             return d;
         }).ToArray();
         var dict = new Dictionary<uint, Drawable>();
@@ -243,11 +251,13 @@ public static class XmlYdd
 
 public static class XmlYft
 {
-    public static YftFile GetYft(XmlDocument doc, string inputFolder = "")
+    public static YftFile GetYft(XmlDocument doc, string inputFolder = "") => Read(doc, Native.Dds(doc, inputFolder));
+
+    internal static YftFile Read(XmlDocument doc, Func<string, byte[]?> dds)
     {
         var f = ModelXml.Root(doc, "Fragment");
-        var frag = new FragType();
-        if (f["Drawable"] is { } d) { frag.Drawable = new FragDrawable(); ModelXml.ReadDrawable(d, frag.Drawable); }
+        var frag = new FragType { GlassWindows = new() { data_items = MetaText.Items(f["GlassWindows"]).Cast<object>().ToArray() } };
+        if (f["Drawable"] is { } d) { frag.Drawable = new FragDrawable(); ModelXml.ReadDrawable(d, frag.Drawable, dds); }
         if (f["Physics"]?["LOD1"] is { } lod)
             frag.PhysicsLODGroup = new FragPhysicsLODGroup
             {
