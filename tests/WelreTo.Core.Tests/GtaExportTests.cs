@@ -1,12 +1,14 @@
 using System.Numerics;
 using System.Xml;
 using NodeRunner.Data.Hashing;
+using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Collisions;
 using NodeRunner.Data.Native.Maps;
 using NodeRunner.Data.Native.Models;
 using NodeRunner.Data.Native.Resources;
 using NodeRunner.Data.Native.Textures;
 using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Import;
 using WelreTo.Core.Gta.Library;
 using WelreTo.Core.Gta.Map;
@@ -190,5 +192,47 @@ public class GtaExportTests
         var img = TextureReader.Load(path)!;
         Assert.Equal((byte)200, img.Pixels[0]);
         Assert.Equal((byte)60, img.Pixels[1]);
+    }
+
+    [Fact]
+    public void EntranceCutOnAGameBuildingWritesItsModelAndCollisionWithoutTheDoorway()
+    {
+        // A building of 1 m squares on its front wall (y = -3), exported and put in a game folder.
+        var scene = new Scene();
+        scene.Gta.ResourceName = "dock_shed";
+        scene.Add("shed", Primitives.Box(8, 6, 4, 8, 3, 4), Vector3.Zero);
+        var dir = TempDir();
+        GtaExporter.Export(scene, dir, _ => null);
+        var game = Path.Combine(dir, "game");
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_shed", "stream", "exterior")))
+            rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        rpf.Write(Path.Combine(game, "x64", "dock_shed.rpf"));
+        var files = GameFiles.Open(game, null);
+
+        // A door 2 m wide and 2.1 m high in the middle of that wall, cut by the next export.
+        var cut = new Scene();
+        cut.Gta.ResourceName = "dock_gate";
+        cut.Add("sign", Primitives.Box(1, 1, 1), new Vector3(0, -6, 0));
+        cut.Gta.EntranceCut = new DoorBox(new Vector3(0, -3, 0), Vector2.UnitY, 2, 2.1f).ToArray();
+        cut.Gta.EntranceModel = "dock_shed_ext";
+        cut.Gta.EntranceModelWorld = [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
+        GtaExporter.GameMapPatches = st => EntranceCut.Patches(files, st).ToList();
+        try { GtaExporter.Export(cut, dir, _ => null); }
+        finally { GtaExporter.GameMapPatches = null; }
+
+        // The wall's area left: the model loses the four squares inside the door, the collision
+        // exactly the doorway.
+        static float Wall(IEnumerable<Vector3[]> tris) => tris.Where(t => t.All(p => MathF.Abs(p.Y + 3) < 1e-3f))
+            .Sum(t => Vector3.Cross(t[1] - t[0], t[2] - t[0]).Length() / 2);
+        var read = (string name) => ResourceFile.Read(File.ReadAllBytes(Path.Combine(dir, "dock_gate", "stream", "exterior", name)));
+        var (h, c) = read("dock_shed_ext.ydr");
+        var mesh = Assert.Single(Assert.Single(DrawableReader.Read(c, h, "dock_shed_ext", ".ydr").Values).Meshes);
+        Assert.Equal(28f, Wall(mesh.Indices.Chunk(3).Select(t => t.Select(i => mesh.Positions[i]).ToArray())), 3);
+        (_, c) = read("dock_shed_ext_col.ybn");
+        var col = YbnReader.Read(c)!;
+        Assert.Equal(32f - 4.2f, Wall(col.Indices.Chunk(3).Select(t => t.Select(i => col.Vertices[i]).ToArray())), 3);
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for CodeWalker's collision bounds (CodeWalker.GameFiles): the shapes and polygon
 // lists a caller reads and edits. Editing a geometry's polygons in memory is plain and does its
 // real work; reading or writing the game's files is not here (see YbnFile).
+using System.Xml;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -34,6 +35,8 @@ public abstract class BoundPolygon
 {
     public BoundGeometry? Owner;
     public int Index;
+    /// <summary>The XML element the polygon was read from, which a save writes back as it was.</summary>
+    internal XmlElement? Xml;
     public abstract BoundPolygonType Type { get; }
 }
 
@@ -83,6 +86,8 @@ public class BoundGeometry : Bounds
     public BoundPolygon[]? Polygons;
     public BoundMaterial_s[]? Materials;
     public byte[]? PolygonMaterialIndices;
+    /// <summary>The XML element the geometry was read from, into which a save writes its vertices and polygons.</summary>
+    internal XmlElement? Xml;
 
     public Vector3 GetVertexPos(int i) => Vertices != null && i >= 0 && i < Vertices.Length ? Vertices[i] : default;
     public void SetVertexPos(int i, Vector3 v) { if (Vertices != null && i >= 0 && i < Vertices.Length) Vertices[i] = v; }

@@ -18,6 +18,47 @@ static class Native
     public static XmlExport Source(XmlDocument doc, string name, string? folder) => new(name + ".xml", doc.OuterXml, f =>
         folder != null && File.Exists(Path.Combine(folder, f)) ? File.ReadAllBytes(Path.Combine(folder, f)) : null!);
 
+    /// <summary>The XML a file was read as, with the files its export wrote beside it.</summary>
+    public static XmlExport Source(XmlConversion xml) => new(xml.FileName, xml.Text, f => xml.Files.FirstOrDefault(x => x.FileName == f).Data!);
+
+    /// <summary>A drawable's XML with each geometry's triangles as the drawable holds them now.</summary>
+    public static string Triangles(string text, DrawableBase? d)
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml(text);
+        var xml = new[] { "High", "Medium", "Low", "VeryLow" }.SelectMany(l => doc.DocumentElement!.SelectNodes($"DrawableModels{l}/Item/Geometries/Item")!.Cast<XmlElement>());
+        foreach (var (e, g) in xml.Zip(d?.AllModels?.SelectMany(m => m.Geometries ?? []) ?? []))
+            if (e["IndexBuffer"]?["Data"] is { } data && g.IndexBuffer?.Indices is { } i) data.InnerText = string.Join(" ", i);
+        return doc.OuterXml;
+    }
+
+    /// <summary>The XML bounds were read from, with each geometry's vertices and polygons as it holds them now; a polygon read keeps its element.</summary>
+    public static string Polygons(string text, Bounds? b)
+    {
+        foreach (var g in Geometries(b))
+        {
+            if (g.Xml is not { } e) continue;
+            var c = MetaText.V3(e["GeometryCenter"]);
+            e["Vertices"]!.InnerText = string.Join("\n", (g.Vertices ?? []).Select(v => $"{MetaText.S(v.X - c.X)}, {MetaText.S(v.Y - c.Y)}, {MetaText.S(v.Z - c.Z)}"));
+            var list = e["Polygons"]!;
+            list.RemoveAll();
+            foreach (var p in g.Polygons ?? [])
+            {
+                if (p.Xml is { } read) { list.AppendChild(read); continue; }
+                // The polygons added in memory are triangles.
+                var (t, n) = ((BoundPolygonTriangle)p, (XmlElement)list.AppendChild(list.OwnerDocument.CreateElement("Triangle"))!);
+                n.SetAttribute("m", (g.PolygonMaterialIndices?[p.Index] ?? 0).ToString());
+                n.SetAttribute("v1", t.vertIndex1.ToString());
+                n.SetAttribute("v2", t.vertIndex2.ToString());
+                n.SetAttribute("v3", t.vertIndex3.ToString());
+            }
+            text = e.OwnerDocument.OuterXml;
+        }
+        return text;
+    }
+
+    static IEnumerable<BoundGeometry> Geometries(Bounds? b) => b is BoundComposite c ? (c.Children?.data_items ?? []).SelectMany(Geometries) : b is BoundGeometry g ? [g] : [];
+
     /// <summary>The bytes built from the XML a file was made from; a file read from bytes or made in memory has none.</summary>
     public static byte[] Build(GameFile file, Func<XmlExport, byte[]> build)
         => file.Source is { } s ? build(s) : throw new NotSupportedException(StandIn.NoResources + " (" + file.GetType().Name + " not made from XML)");

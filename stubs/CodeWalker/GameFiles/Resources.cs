@@ -18,7 +18,7 @@ public abstract class GameFile
     public string Name = "";
     public bool Loaded;
     public string? LoadException;
-    /// <summary>The XML the file was made from, with its textures, which Save builds.</summary>
+    /// <summary>The XML the file was made from or read as, with its textures, which Save builds.</summary>
     internal XmlExport? Source;
 
     /// <summary>Reads a resource file; a kind that NodeRunner.Data.Native does not read says so.</summary>
@@ -241,10 +241,11 @@ public class YdrFile : GameFile
         Drawable = new Drawable();
         ModelXml.ReadDrawable(root, Drawable);
         Drawable.ShaderGroup?.TextureDictionary = Native.Textures(xml);
+        Source = Native.Source(xml);
         Loaded = true;
     }
 
-    public override byte[] Save() => Native.Build(this, Nm.YdrXml.Convert);
+    public override byte[] Save() => Native.Build(this, s => Nm.YdrXml.Convert(s with { Text = Native.Triangles(s.Text, Drawable) }));
 }
 
 public class DrawableDictionary
@@ -283,9 +284,10 @@ public class YbnFile : GameFile
 
     public override void Load(byte[] data)
     {
-        Bounds = ModelXml.ReadBounds(Native.Read(data, Name, (n, c, h) => Nc.YbnXml.Export(n, c, h))["Bounds"]!);
+        Bounds = ModelXml.ReadBounds(Native.Read(data, Name, (n, c, h) => Nc.YbnXml.Export(n, c, h), out var xml)["Bounds"]!);
+        Source = Native.Source(xml);
         Loaded = true;
     }
 
-    public override byte[] Save() => Native.Build(this, s => Nc.YbnXml.Convert(s.Text));
+    public override byte[] Save() => Native.Build(this, s => Nc.YbnXml.Convert(Native.Polygons(s.Text, Bounds)));
 }

@@ -165,6 +165,7 @@ static class ModelXml
         else if (type is "Geometry" or "GeometryBVH")
         {
             var g = type == "GeometryBVH" ? new BoundBVH { Type = BoundsType.GeometryBVH } : new BoundGeometry { Type = BoundsType.Geometry };
+            g.Xml = b;
             var centre = MetaText.V3(b["GeometryCenter"]);
             g.Vertices = Lines(b["Vertices"]).Select(l =>
             {
@@ -186,7 +187,7 @@ static class ModelXml
                     _ => null,
                 };
                 if (poly == null) continue;
-                poly.Owner = g; poly.Index = polys.Count;
+                poly.Owner = g; poly.Index = polys.Count; poly.Xml = p;
                 polys.Add(poly);
                 mats.Add((byte)I(p, "m"));
             }
