@@ -240,7 +240,7 @@ public static class GltfImporter
             float[]? uv = null, col = null;
             int uvC = 0, colC = 0;
             if (attrs.TryGetProperty("TEXCOORD_0", out var uvEl)) uv = ReadAccessor(c, uvEl.GetInt32(), out uvC, out _);
-            if (attrs.TryGetProperty("COLOR_0", out var colEl)) col = ReadAccessor(c, colEl.GetInt32(), out colC, out _);
+            if (attrs.TryGetProperty("COLOR_0", out var colEl) || attrs.TryGetProperty("_COLOR_0", out colEl)) col = ReadAccessor(c, colEl.GetInt32(), out colC, out _);
 
             int[] idx;
             if (p.TryGetProperty("indices", out var idxEl) && idxEl.ValueKind == JsonValueKind.Number)
