@@ -172,6 +172,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             DrawPaintShelf();
             DrawPaintToolStrip();
             DrawSculptPanel();
+            DrawPhotoRender();
             Prof("windows");
             MaterialDropCheck();
             HandleShortcuts();
