@@ -104,13 +104,14 @@ public sealed partial class EditorApp
         "Good: enough samples for most shots.",
         "Best: many samples, slow, for the final picture.",
     };
-    static readonly string[] PhotoLightNames = { "Studio", "Daylight", "Evening", "Night" };
+    static readonly string[] PhotoLightNames = { "Like the view", "Daylight", "Evening", "Night", "Studio" };
     static readonly string[] PhotoLightHints =
     {
-        "Studio: soft even light from three sides.",
+        "Like the view: the viewport's hour, sun and lights.",
         "Daylight: high sun and blue sky.",
         "Evening: low warm sun and long shadows.",
         "Night: the scene's own lights only.",
+        "Studio: soft even light from three sides.",
     };
     static readonly string[] PhotoSizeNames = { "1280 x 720", "1920 x 1080", "2560 x 1440", "3840 x 2160" };
     static readonly string[] NavNames = { "Walkable", "Road", "Pavement", "Water", "Steep", "Blocked" };
