@@ -1,4 +1,5 @@
 using System.Numerics;
+using NodeRunner.Data.FileSystem;
 using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Maps;
 using NodeRunner.Data.Native.Resources;
@@ -69,6 +70,125 @@ public class GtaMapTests
         Assert.Equal(new Vector3(7, 8, 9), Assert.Single(map.Entities).Position);
         Assert.Equal(new Vector3(4, 5, 6), Assert.Single(map.CarGenerators).Position);
         Assert.Equal(new Vector3(8, 0, 0), Assert.Single(new OccluderFile().ReadOccluders(c).Boxes).Center);
+    }
+
+    // Structure descriptions as a game file carries them: names hashed case and all; an array's item
+    // described in front of it.
+    const byte Struct = 0x05, Ptr = 0x07, Byte = 0x11, UShort = 0x13, UInt = 0x15, Float = 0x21, V3 = 0x33, V4 = 0x34, Text = 0x44, Hash = 0x4A, Arr = 0x52;
+    static uint H(string s) { uint h = 0; foreach (var c in s) { h += (byte)c; h += h << 10; h ^= h >> 6; } h += h << 3; h ^= h >> 11; return h + (h << 15); }
+    static MetaDocument.StructureInfo S(string name, int size, params (string F, int At, byte T, byte Items, string? Ref)[] fields)
+    {
+        var info = new byte[32];
+        BitConverter.GetBytes(H(name)).CopyTo(info, 0);
+        BitConverter.GetBytes(size).CopyTo(info, 24);
+        var e = new List<byte>();
+        void Add(uint f, int at, byte t, int index, string? r) => e.AddRange([.. BitConverter.GetBytes(f), .. BitConverter.GetBytes(at), t, 0, .. BitConverter.GetBytes((short)index), .. BitConverter.GetBytes(r == null ? 0u : H(r))]);
+        foreach (var f in fields)
+        {
+            if (f.T == Arr) Add(0x100, 0, f.Items, -1, f.Ref);
+            Add(H(f.F), f.At, f.T, f.T == Arr ? e.Count / 16 - 1 : -1, f.T == Arr ? null : f.Ref);
+        }
+        return new(info, e.ToArray());
+    }
+    static MetaSchema Schema(params MetaDocument.StructureInfo[] structures)
+    {
+        var d = new MetaDocument();
+        d.Structures.AddRange(structures);
+        var schema = new MetaSchema();
+        schema.Add(d);
+        return schema;
+    }
+
+    /// <summary>A game map as NodeRunner.Data.Native builds it: a prop, an interior instance, a timecycle
+    /// modifier, a LOD light and a distant light.</summary>
+    static byte[] LitGameMap(string prop)
+    {
+        (string, int, byte, byte, string?)[] entity = [("archetypeName", 8, Hash, 0, null), ("position", 32, V3, 0, null), ("rotation", 48, V4, 0, null),
+            ("scaleXY", 64, Float, 0, null), ("scaleZ", 68, Float, 0, null), ("lodDist", 76, Float, 0, null)];
+        var schema = Schema(
+            S("CMapData", 512, ("name", 8, Hash, 0, null), ("entities", 96, Arr, Ptr, null), ("timeCycleModifiers", 224, Arr, Struct, "CTimeCycleModifier"),
+                ("LODLightsSOA", 256, Struct, 0, "CLODLight"), ("DistantLODLightsSOA", 392, Struct, 0, "CDistantLODLight")),
+            S("CEntityDef", 128, entity),
+            S("CMloInstanceDef", 160, [.. entity, ("groupId", 128, UInt, 0, null), ("floorId", 132, UInt, 0, null),
+                ("defaultEntitySets", 136, Arr, Hash, null), ("numExitPortals", 152, UInt, 0, null), ("MLOInstflags", 156, UInt, 0, null)]),
+            S("CTimeCycleModifier", 64, ("name", 8, Hash, 0, null), ("minExtents", 16, V3, 0, null), ("maxExtents", 32, V3, 0, null),
+                ("percentage", 48, Float, 0, null), ("range", 52, Float, 0, null), ("startHour", 56, UInt, 0, null), ("endHour", 60, UInt, 0, null)),
+            S("VECTOR3", 12, ("x", 0, Float, 0, null), ("y", 4, Float, 0, null), ("z", 8, Float, 0, null)),
+            S("CLODLight", 136, ("direction", 8, Arr, Struct, "VECTOR3"), ("falloff", 24, Arr, Float, null), ("falloffExponent", 40, Arr, Float, null),
+                ("timeAndStateFlags", 56, Arr, UInt, null), ("hash", 72, Arr, UInt, null), ("coneInnerAngle", 88, Arr, Byte, null),
+                ("coneOuterAngleOrCapExt", 104, Arr, Byte, null), ("coronaIntensity", 120, Arr, Byte, null)),
+            S("CDistantLODLight", 48, ("position", 8, Arr, Struct, "VECTOR3"), ("RGBI", 24, Arr, UInt, null),
+                ("numStreetLights", 40, UShort, 0, null), ("category", 42, UShort, 0, null)));
+        const string v3 = "<Item><x value=\"1\"/><y value=\"2\"/><z value=\"9\"/></Item>";
+        var xml = $"""
+            <CMapData><name>lit_game</name><entities>
+              <Item type="CEntityDef"><archetypeName>{prop}</archetypeName><position x="1" y="2" z="0"/><rotation x="0" y="0" z="0" w="1"/><scaleXY value="1"/><scaleZ value="1"/><lodDist value="100"/></Item>
+              <Item type="CMloInstanceDef"><archetypeName>lit_shop</archetypeName><position x="20" y="0" z="0"/><rotation x="0" y="0" z="0" w="1"/><scaleXY value="1"/><scaleZ value="1"/><lodDist value="150"/>
+                <groupId value="3"/><floorId value="2"/><defaultEntitySets><Item>lit_set</Item></defaultEntitySets><numExitPortals value="1"/><MLOInstflags value="5"/></Item>
+            </entities>
+            <timeCycleModifiers><Item><name>lit_dark</name><minExtents x="-5" y="-5" z="-5"/><maxExtents x="5" y="5" z="5"/><percentage value="80"/><range value="20"/><startHour value="6"/><endHour value="20"/></Item></timeCycleModifiers>
+            <LODLightsSOA><direction>{v3}</direction><falloff>4</falloff><falloffExponent>8</falloffExponent><timeAndStateFlags>7</timeAndStateFlags><hash>99</hash>
+              <coneInnerAngle>10</coneInnerAngle><coneOuterAngleOrCapExt>20</coneOuterAngleOrCapExt><coronaIntensity>30</coronaIntensity></LODLightsSOA>
+            <DistantLODLightsSOA><position>{v3}</position><RGBI>4278255360</RGBI><numStreetLights value="1"/><category value="2"/></DistantLODLightsSOA></CMapData>
+            """;
+        return YmapXml.Convert(new XmlExport("lit_game.ymap.xml", xml, _ => null!), schema);
+    }
+
+    [Fact]
+    public void GameMapWithAPropMovedKeepsItsLightsTimecycleModifierAndInterior()
+    {
+        var ymap = LitGameMap("prop_crate_01");
+        var doc = MapDocument.Load(ymap, "lit_game.ymap");
+        doc.Entities[0].Position = new Vector3(5, 6, 7);
+        var saved = doc.Save();
+
+        var (h0, c0) = ResourceFile.Read(ymap);
+        var (h1, c1) = ResourceFile.Read(saved);
+        var (before, after) = (new YmapReader().Read(c0), new YmapReader().Read(c1));
+        Assert.Equal(new Vector3(5, 6, 7), after.Entities[0].Position);
+        Assert.Equal(new Vector3(1, 2, 9), Assert.Single(after.LodLights).Direction);
+        Assert.Equal(before.LodLights, after.LodLights);
+        Assert.Single(after.DistantLights);
+        Assert.Equal(before.DistantLights, after.DistantLights);
+        Assert.Equal(before.TimecycleModifiers, after.TimecycleModifiers);
+        Assert.NotEmpty(after.TimecycleModifiers);
+        // The interior instance keeps the fields the editor does not model (group, floor, entity sets, portals, flags).
+        string Instance(byte[] c, ResourceHeader h) => System.Xml.Linq.XElement.Parse(YmapXml.Export("lit_game", c, h, _ => null!).Text)
+            .Element("entities")!.Elements("Item").Last().ToString();
+        Assert.Contains("<groupId value=\"3\"", Instance(c1, h1));
+        Assert.Equal(Instance(c0, h0), Instance(c1, h1));
+    }
+
+    [Fact]
+    public void GameInteriorSavedKeepsItsEntitysLightExtensionAndRoomFields()
+    {
+        var schema = Schema(
+            S("CMapTypes", 80, ("archetypes", 0x18, Arr, Ptr, null), ("name", 0x28, Hash, 0, null)),
+            S("CMloArchetypeDef", 240, ("name", 0x58, Hash, 0, null), ("entities", 0x98, Arr, Ptr, null), ("rooms", 0xA8, Arr, Struct, "CMloRoomDef")),
+            S("CMloRoomDef", 0x70, ("name", 8, Text, 0, null), ("blend", 0x40, Float, 0, null), ("attachedObjects", 0x60, Arr, UInt, null)),
+            S("CEntityDef", 128, ("archetypeName", 8, Hash, 0, null), ("position", 32, V3, 0, null), ("rotation", 48, V4, 0, null), ("extensions", 96, Arr, Ptr, null)),
+            S("CExtensionDefLightEffect", 48, ("name", 8, Hash, 0, null), ("instances", 32, Arr, Struct, "CLightAttrDef")),
+            S("CLightAttrDef", 32, ("posn", 0, V3, 0, null), ("intensity", 16, Float, 0, null)));
+        const string xml = """
+            <CMapTypes><name>lit_types</name><archetypes><Item type="CMloArchetypeDef"><name>lit_shop</name><entities>
+              <Item type="CEntityDef"><archetypeName>prop_lamp_01</archetypeName><position x="1" y="0" z="2"/><rotation x="0" y="0" z="0" w="1"/>
+                <extensions><Item type="CExtensionDefLightEffect"><name>lamp_fx</name><instances><Item><posn x="0" y="0" z="1"/><intensity value="7.5"/></Item></instances></Item></extensions></Item>
+            </entities><rooms><Item><name>limbo</name></Item><Item><name>main</name><blend value="0.5"/><attachedObjects>0</attachedObjects></Item></rooms></Item></archetypes></CMapTypes>
+            """;
+        var ytyp = YtypXml.Convert(new XmlExport("lit_types.ytyp.xml", xml, _ => null!), schema);
+        uint shop = MapDocument.Hash("lit_shop");
+        var doc = MloDocument.Load(ytyp, "lit_types.ytyp", shop);
+        doc.Entities[0].Position = new Vector3(2, 0, 2);
+        doc.Add("prop_chair_01", new Vector3(3, 0, 0), Quaternion.Identity, Vector3.One);
+        var saved = doc.Save();
+
+        var back = MloDocument.Load(saved, "lit_types.ytyp", shop);
+        Assert.Equal(new Vector3(2, 0, 2), back.Entities[0].Position);
+        var light = (System.Xml.XmlNode)Assert.Single(back.Mlo.entities![0].Extensions!);
+        Assert.Equal("CExtensionDefLightEffect", light.Attributes!["type"]!.Value);
+        Assert.Equal("7.5", light.SelectSingleNode("instances/Item/intensity/@value")!.Value);
+        Assert.Empty(back.Mlo.entities![1].Extensions!);
+        Assert.Contains("<blend value=\"0.5\"", System.Text.Encoding.UTF8.GetString(saved));
     }
 
     [Fact]

@@ -65,7 +65,7 @@ static class MetaText
     public static void Vec(XmlWriter w, string tag, Vector3 v) { w.WriteStartElement(tag); w.WriteAttributeString("x", S(v.X)); w.WriteAttributeString("y", S(v.Y)); w.WriteAttributeString("z", S(v.Z)); w.WriteEndElement(); }
     public static void Vec(XmlWriter w, string tag, Vector4 v) { w.WriteStartElement(tag); w.WriteAttributeString("x", S(v.X)); w.WriteAttributeString("y", S(v.Y)); w.WriteAttributeString("z", S(v.Z)); w.WriteAttributeString("w", S(v.W)); w.WriteEndElement(); }
 
-    public static void Entity(XmlWriter w, CEntityDef d, string type)
+    public static void Entity(XmlWriter w, CEntityDef d, string type, object[]? extensions = null)
     {
         w.WriteStartElement("Item"); w.WriteAttributeString("type", type);
         w.WriteElementString("archetypeName", N(d.archetypeName));
@@ -79,7 +79,15 @@ static class MetaText
         Val(w, "ambientOcclusionMultiplier", d.ambientOcclusionMultiplier.ToString(ci));
         Val(w, "artificialAmbientOcclusion", d.artificialAmbientOcclusion.ToString(ci));
         Val(w, "tintValue", d.tintValue.ToString(ci));
+        if (extensions?.Length > 0) { w.WriteStartElement("extensions"); foreach (XmlNode x in extensions) x.WriteTo(w); w.WriteEndElement(); }
         w.WriteEndElement();
+    }
+
+    /// <summary>Gives a written element the children its source held that it lacks: the parts the stand-in does not model.</summary>
+    public static void Keep(XmlNode written, XmlNode? source)
+    {
+        foreach (var c in source?.ChildNodes.Cast<XmlNode>() ?? [])
+            if (c is XmlElement && written[c.Name] == null) written.AppendChild(written.OwnerDocument!.ImportNode(c, true));
     }
 
     public static byte[] Write(Action<XmlWriter> body)

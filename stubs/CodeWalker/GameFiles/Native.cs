@@ -114,7 +114,10 @@ static class Native
     }
 
     /// <summary>The structures and enums of the maps and types the stand-in builds.</summary>
-    public static readonly Lazy<MetaSchema> Maps = new(() =>
+    public static readonly Lazy<MetaSchema> Maps = new(() => Schema(null));
+
+    /// <summary>The stand-in's structures and enums behind a read file's own, which win where both describe one.</summary>
+    public static MetaSchema Schema(MetaDocument? own)
     {
         var d = new MetaDocument();
         d.Structures.AddRange(
@@ -153,9 +156,10 @@ static class Native
         ]);
         d.Enums.AddRange([EnumInfo<rage__eLodType>(), EnumInfo<rage__ePriorityLevel>(), EnumInfo<rage__fwArchetypeDef__eAssetType>()]);
         var schema = new MetaSchema();
+        if (own != null) schema.Add(own);
         schema.Add(d);
         return schema;
-    });
+    }
 
     /// <summary>
     /// The structures of a pack manifest (.ymf, PSO) as a schema section. No reader here places

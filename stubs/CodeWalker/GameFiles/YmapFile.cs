@@ -1,10 +1,12 @@
 // Stand-in for CodeWalker's .ymap file (CodeWalker.GameFiles). Load reads the game's binary
 // resource through NodeRunner.Data.Native, or a map kept as the game's CMapData XML text; Save
-// writes that XML text and hands it to XmlMeta.GetData, which builds the resource from it.
+// writes that XML text, with the parts of a read map it does not model kept from the XML it was read
+// from, and builds the resource from it (a read resource's own structure descriptions first).
 using System.Globalization;
 using System.Text;
 using System.Xml;
 using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Resources;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -47,10 +49,20 @@ public class YmapFile : GameFile
     public void AddOccludeModel(YmapOccludeModel m) { m.Ymap = this; OccludeModels = (OccludeModels ?? []).Append(m).ToArray(); }
     public bool RemoveOccludeModel(YmapOccludeModel m) { if (OccludeModels?.Contains(m) != true) return false; OccludeModels = OccludeModels.Where(x => x != m).ToArray(); return true; }
 
+    /// <summary>The XML the map was read from, each entity's item in it, and a resource's own structure descriptions: Save keeps what the stand-in does not model.</summary>
+    XmlElement? read;
+    Dictionary<YmapEntityDef, XmlNode> readItems = [];
+    MetaDocument? own;
+
     /// <summary>Reads a map: a resource through NodeRunner.Data.Native, or one kept as CMapData XML text.</summary>
     public override void Load(byte[] data)
     {
-        FromXml(MetaText.Root(data, ".ymap", (n, c, h) => YmapXml.Export(n, c, h, Native.Name!)));
+        FromXml(read = MetaText.Root(data, ".ymap", (n, c, h) =>
+        {
+            own = MetaDocument.Read(c, NodeRunner.Data.Native.Archives.ResourcePages.Size(h.SystemFlags), true);
+            return YmapXml.Export(n, c, h, Native.Name!);
+        }));
+        readItems = AllEntities!.Zip(MetaText.Items(read["entities"])).ToDictionary(p => p.First, p => p.Second);
         Loaded = true;
     }
 
@@ -207,6 +219,10 @@ public class YmapFile : GameFile
         }
         var doc = new XmlDocument();
         doc.LoadXml(sb.ToString());
-        return XmlMeta.GetData(doc, MetaFormat.RSC, null)!;
+        if (read == null) return XmlMeta.GetData(doc, MetaFormat.RSC, null)!;
+        MetaText.Keep(doc.DocumentElement!, read);
+        foreach (var (it, e) in MetaText.Items(doc.DocumentElement!["entities"]).Zip(AllEntities ?? []))
+            MetaText.Keep(it, readItems.GetValueOrDefault(e));
+        return YmapXml.Convert(Native.Source(doc, ".ymap", null), Native.Schema(own));
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for CodeWalker's .ytyp file (CodeWalker.GameFiles). Load reads the game's binary
 // resource through NodeRunner.Data.Native, or types kept as the game's CMapTypes XML text; Save
-// writes that XML text (XmlMeta.GetData builds the resource from it).
+// writes that XML text (XmlMeta.GetData builds the resource from it), with the parts of the types
+// read that it does not model kept from the XML they were read from.
 using System.Globalization;
+using System.Text;
 using System.Xml;
 using NodeRunner.Data.Native.Maps;
 using SharpDX;
@@ -14,12 +16,15 @@ public class YtypFile : GameFile
     public MetaHash NameHash;
 
     static readonly CultureInfo ci = CultureInfo.InvariantCulture;
+    /// <summary>The XML the file, each archetype, room and portal was read from: Save keeps what the stand-in does not model.</summary>
+    readonly Dictionary<object, XmlNode> read = [];
 
     public override void Load(byte[] data)
     {
         var root = MetaText.Root(data, ".ytyp", (n, c, h) => YtypXml.Export(n, c, h, Native.Name!));
         if (root.Name != "CMapTypes") throw new InvalidDataException("Not type XML: " + root.Name);
         NameHash = MetaText.H(root["name"]);
+        read[this] = root;
         var list = new List<Archetype>();
         foreach (var it in MetaText.Items(root["archetypes"]))
         {
@@ -44,16 +49,18 @@ public class YtypFile : GameFile
             a.Hash = def.name;
             a.Name = it["name"]?.InnerText;
             a.AssetName = it["assetName"]?.InnerText;
+            read[a] = it;
             list.Add(a);
         }
         AllArchetypes = list.ToArray();
         Loaded = true;
     }
 
-    static MloArchetype ReadMlo(XmlNode it)
+    MloArchetype ReadMlo(XmlNode it)
     {
         var m = new MloArchetype();
-        m.entities = MetaText.Items(it["entities"]).Select(e => { var d = MetaText.Entity(e); return new MCEntityDef(ref d, m); }).ToArray();
+        MCEntityDef Def(XmlNode e) { var d = MetaText.Entity(e); return new MCEntityDef(ref d, m) { Extensions = [.. MetaText.Items(e["extensions"])] }; }
+        m.entities = MetaText.Items(it["entities"]).Select(Def).ToArray();
         m.rooms = MetaText.Items(it["rooms"]).Select(r => new MCMloRoomDef
         {
             RoomName = r["name"]?.InnerText,
@@ -76,13 +83,28 @@ public class YtypFile : GameFile
             Name = s["name"]?.InnerText,
             Data = new CMloEntitySet { name = MetaText.H(s["name"]) },
             Locations = MetaText.Numbers(s["locations"]).Select(x => uint.Parse(x, ci)).ToArray(),
-            Entities = MetaText.Items(s["entities"]).Select(e => { var d = MetaText.Entity(e); return new MCEntityDef(ref d, m); }).ToArray(),
+            Entities = MetaText.Items(s["entities"]).Select(Def).ToArray(),
         }).ToArray();
+        foreach (var (o, n) in m.rooms.Cast<object>().Concat(m.portals).Zip(MetaText.Items(it["rooms"]).Concat(MetaText.Items(it["portals"])))) read[o] = n;
         return m;
     }
 
     /// <summary>Writes the types as CMapTypes XML text (the stand-in's form of a .ytyp).</summary>
-    public override byte[] Save() => MetaText.Write(w =>
+    public override byte[] Save()
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml(Encoding.UTF8.GetString(Write()));
+        void Keep(XmlNode? list, IEnumerable<object>? of) { foreach (var (n, o) in MetaText.Items(list).Zip(of ?? [])) MetaText.Keep(n, read.GetValueOrDefault(o)); }
+        MetaText.Keep(doc.DocumentElement!, read.GetValueOrDefault(this));
+        foreach (var (n, a) in MetaText.Items(doc.DocumentElement!["archetypes"]).Zip(AllArchetypes ?? []))
+        {
+            MetaText.Keep(n, read.GetValueOrDefault(a));
+            if (a is MloArchetype m) { Keep(n["rooms"], m.rooms); Keep(n["portals"], m.portals); }
+        }
+        return MetaText.Write(doc.WriteTo);
+    }
+
+    byte[] Write() => MetaText.Write(w =>
     {
         string U(uint[]? v) => string.Join(" ", (v ?? []).Select(i => i.ToString(ci)));
         w.WriteStartElement("CMapTypes");
@@ -105,7 +127,7 @@ public class YtypFile : GameFile
             if (a is MloArchetype m)
             {
                 w.WriteStartElement("entities");
-                foreach (var e in m.entities ?? []) MetaText.Entity(w, e._Data, "CEntityDef");
+                foreach (var e in m.entities ?? []) MetaText.Entity(w, e._Data, "CEntityDef", e.Extensions);
                 w.WriteEndElement();
                 w.WriteStartElement("rooms");
                 foreach (var r in m.rooms ?? [])
@@ -140,7 +162,7 @@ public class YtypFile : GameFile
                     w.WriteElementString("name", s.Name ?? MetaText.N(s.Data.name));
                     w.WriteElementString("locations", U(s.Locations));
                     w.WriteStartElement("entities");
-                    foreach (var e in s.Entities ?? []) MetaText.Entity(w, e._Data, "CEntityDef");
+                    foreach (var e in s.Entities ?? []) MetaText.Entity(w, e._Data, "CEntityDef", e.Extensions);
                     w.WriteEndElement();
                     w.WriteEndElement();
                 }
