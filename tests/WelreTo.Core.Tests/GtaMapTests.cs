@@ -201,4 +201,73 @@ public class GtaMapTests
             .BuildEntityIndex(files.ArchetypeLodDist, Path.Combine(dir, "world_entities.bin"));
         Assert.Equal(500f, Assert.Single(index.E).LodDist);
     }
+
+    [Fact]
+    public void NightLightsComeFromTheGamesDistantAndLodLightMaps()
+    {
+        // Two lamps: a spot burning at night, pointing down with a cone, and a point lamp of the evening only.
+        const uint night = 0xF0003F, evening = 0xFC0000, spot = 2u << 26;
+        string Vecs(params Vector3[] v) => string.Concat(v.Select(p => $"<Item><x value=\"{p.X}\"/><y value=\"{p.Y}\"/><z value=\"{p.Z}\"/></Item>"));
+        var maps = new Dictionary<string, string>
+        {
+            ["town_distantlights"] = $"<CMapData><name>town_distantlights</name><LODLightsSOA/><DistantLODLightsSOA><position>{Vecs(new(-10, 0, 6), new(10, 0, 4))}</position>" +
+                "<RGBI>4290806015 2160132095</RGBI></DistantLODLightsSOA></CMapData>",
+            ["town_lodlights"] = $"<CMapData><name>town_lodlights</name><parent>town_distantlights</parent><DistantLODLightsSOA/><LODLightsSOA>" +
+                $"<direction>{Vecs(-Vector3.UnitZ, Vector3.Zero)}</direction><falloff>15 10</falloff><falloffExponent>8 8</falloffExponent>" +
+                $"<timeAndStateFlags>{night | spot} {evening}</timeAndStateFlags><hash>1 2</hash><coneInnerAngle>40 0</coneInnerAngle>" +
+                "<coneOuterAngleOrCapExt>64 0</coneOuterAngleOrCapExt><coronaIntensity>100 60</coronaIntensity></LODLightsSOA></CMapData>",
+        };
+        // The structures as the game's light maps describe them, at the offsets YmapReader reads.
+        const byte Struct = 0x05, UByte = 0x11, UInt = 0x15, Float = 0x21, Hash = 0x4A, Array = 0x52;
+        static uint Lit(string t) { uint h = 0; foreach (var c in t) { h += c; h += h << 10; h ^= h >> 6; } h += h << 3; h ^= h >> 11; return h + (h << 15); }
+        static MetaDocument.StructureInfo S(string name, int size, params (string Name, int At, byte Type, byte Items, string? Ref)[] fields)
+        {
+            var info = new byte[32];
+            BitConverter.TryWriteBytes(info, Lit(name));
+            BitConverter.TryWriteBytes(info.AsSpan(24), size);
+            var e = new List<byte>();
+            void Entry(uint n, int at, byte type, int index, string? r) =>
+                e.AddRange([.. BitConverter.GetBytes(n), .. BitConverter.GetBytes(at), type, 0, .. BitConverter.GetBytes((short)index), .. BitConverter.GetBytes(r == null ? 0 : Lit(r))]);
+            foreach (var f in fields)
+            {
+                // An array's items are described by the entry before it.
+                if (f.Type == Array) Entry(0x100, 0, f.Items, -1, f.Ref);
+                Entry(Lit(f.Name), f.At, f.Type, f.Type == Array ? e.Count / 16 - 1 : -1, f.Type == Array ? null : f.Ref);
+            }
+            return new(info, e.ToArray());
+        }
+        var doc = new MetaDocument();
+        doc.Structures.AddRange([
+            S("CMapData", 512, ("name", 8, Hash, 0, null), ("parent", 12, Hash, 0, null), ("LODLightsSOA", 256, Struct, 0, "CLODLight"),
+                ("DistantLODLightsSOA", 392, Struct, 0, "CDistantLODLight")),
+            S("CLODLight", 136, ("direction", 8, Array, Struct, "VECTOR3"), ("falloff", 24, Array, Float, null), ("falloffExponent", 40, Array, Float, null),
+                ("timeAndStateFlags", 56, Array, UInt, null), ("hash", 72, Array, UInt, null), ("coneInnerAngle", 88, Array, UByte, null),
+                ("coneOuterAngleOrCapExt", 104, Array, UByte, null), ("coronaIntensity", 120, Array, UByte, null)),
+            S("CDistantLODLight", 48, ("position", 8, Array, Struct, "VECTOR3"), ("RGBI", 24, Array, UInt, null)),
+            S("VECTOR3", 12, ("x", 0, Float, 0, null), ("y", 4, Float, 0, null), ("z", 8, Float, 0, null)),
+        ]);
+        var schema = new MetaSchema();
+        schema.Add(doc);
+
+        var game = Path.Combine(TempDir(), "game");
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        foreach (var (name, xml) in maps)
+        {
+            var file = Path.Combine(game, name + ".ymap");
+            File.WriteAllBytes(file, YmapXml.Convert(new(name + ".ymap.xml", xml, _ => null!), schema));
+            rpf.AddFile(@"levels\gta5\" + name + ".ymap", file);
+        }
+        rpf.Write(Path.Combine(game, "x64", "town.rpf"));
+
+        var lights = DistantLights.Load(MapWorldIndex.Build(GameFiles.Open(game, null), null));
+        Assert.Equal((2, 1, 2), (lights.Positions.Length, lights.Files, lights.Detailed));
+        Assert.Equal((new Vector3(-10, 0, 6), 4290806015u), (lights.Positions[0], lights.Colours[0]));
+        var (cone, point) = (lights.Lamps[0], lights.Lamps[1]);
+        Assert.Equal((night, evening, 15f), (cone.Hours, point.Hours, cone.Reach));
+        Assert.Equal(-Vector3.UnitZ, cone.Direction);
+        Assert.Equal(MathF.Cos(64 * MathF.PI / 255), cone.CosOuter, 5);
+        Assert.Equal(-2, point.CosOuter);
+    }
 }

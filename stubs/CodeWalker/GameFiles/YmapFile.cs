@@ -128,6 +128,22 @@ public class YmapFile : GameFile
         }
         OccludeModels = models.Count > 0 ? models.ToArray() : null;
         COccludeModels = OccludeModels?.Select(o => o._OccludeModel).ToArray();
+
+        // The light sections: parallel arrays, the vectors as VECTOR3 items, the rest as lists of numbers.
+        MetaVECTOR3[] Vecs(XmlNode? n) => MetaText.Items(n).Select(it => new MetaVECTOR3 { x = F(it["x"]), y = F(it["y"]), z = F(it["z"]) }).ToArray();
+        T[] Nums<T>(XmlNode? n) where T : IParsable<T> => MetaText.Numbers(n).Select(s => T.Parse(s, ci)).ToArray();
+        var dl = root["DistantLODLightsSOA"];
+        if (MetaText.Items(dl?["position"]).Any())
+            DistantLODLights = new YmapDistantLODLights { positions = Vecs(dl!["position"]), colours = Nums<uint>(dl["RGBI"]) };
+        var ll = root["LODLightsSOA"];
+        if (MetaText.Items(ll?["direction"]).Any())
+            LODLights = new YmapLODLights
+            {
+                direction = Vecs(ll!["direction"]), falloff = Nums<float>(ll["falloff"]), falloffExponent = Nums<float>(ll["falloffExponent"]),
+                timeAndStateFlags = Nums<uint>(ll["timeAndStateFlags"]), hash = Nums<uint>(ll["hash"]),
+                coneInnerAngle = Nums<byte>(ll["coneInnerAngle"]), coneOuterAngleOrCapExt = Nums<byte>(ll["coneOuterAngleOrCapExt"]),
+                coronaIntensity = Nums<byte>(ll["coronaIntensity"]),
+            };
     }
 
     /// <summary>Writes the map as CMapData XML text and builds the .ymap resource from it.</summary>
