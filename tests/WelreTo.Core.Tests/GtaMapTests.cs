@@ -189,7 +189,8 @@ public class GtaMapTests
         Assert.Equal("CExtensionDefLightEffect", light.Attributes!["type"]!.Value);
         Assert.Equal("7.5", light.SelectSingleNode("instances/Item/intensity/@value")!.Value);
         Assert.Empty(back.Mlo.entities![1].Extensions!);
-        Assert.Contains("<blend value=\"0.5\"", System.Text.Encoding.UTF8.GetString(saved));
+        var (header, content) = ResourceFile.Read(saved);
+        Assert.Contains("<blend value=\"0.5\"", YtypXml.Export("lit_types.ytyp", content, header, _ => null!).Text);
     }
 
     [Fact]

@@ -1,11 +1,13 @@
 // Stand-in for CodeWalker's .ytyp file (CodeWalker.GameFiles). Load reads the game's binary
 // resource through NodeRunner.Data.Native, or types kept as the game's CMapTypes XML text; Save
-// writes that XML text (XmlMeta.GetData builds the resource from it), with the parts of the types
-// read that it does not model kept from the XML they were read from.
+// writes that XML text, with the parts of the types read that it does not model kept from the XML
+// they were read from, and builds the resource from it (a read resource's own structure
+// descriptions first).
 using System.Globalization;
 using System.Text;
 using System.Xml;
 using NodeRunner.Data.Native.Maps;
+using NodeRunner.Data.Native.Resources;
 using SharpDX;
 
 namespace CodeWalker.GameFiles;
@@ -18,10 +20,15 @@ public class YtypFile : GameFile
     static readonly CultureInfo ci = CultureInfo.InvariantCulture;
     /// <summary>The XML the file, each archetype, room and portal was read from: Save keeps what the stand-in does not model.</summary>
     readonly Dictionary<object, XmlNode> read = [];
+    MetaDocument? own;
 
     public override void Load(byte[] data)
     {
-        var root = MetaText.Root(data, ".ytyp", (n, c, h) => YtypXml.Export(n, c, h, Native.Name!));
+        var root = MetaText.Root(data, ".ytyp", (n, c, h) =>
+        {
+            own = MetaDocument.Read(c, NodeRunner.Data.Native.Archives.ResourcePages.Size(h.SystemFlags), true);
+            return YtypXml.Export(n, c, h, Native.Name!);
+        });
         if (root.Name != "CMapTypes") throw new InvalidDataException("Not type XML: " + root.Name);
         NameHash = MetaText.H(root["name"]);
         read[this] = root;
@@ -89,11 +96,12 @@ public class YtypFile : GameFile
         return m;
     }
 
-    /// <summary>Writes the types as CMapTypes XML text (the stand-in's form of a .ytyp).</summary>
+    /// <summary>Builds the .ytyp resource from the types' CMapTypes XML text.</summary>
     public override byte[] Save()
     {
         var doc = new XmlDocument();
         doc.LoadXml(Encoding.UTF8.GetString(Write()));
+        if (read.Count == 0) return XmlMeta.GetData(doc, MetaFormat.RSC, null)!;
         void Keep(XmlNode? list, IEnumerable<object>? of) { foreach (var (n, o) in MetaText.Items(list).Zip(of ?? [])) MetaText.Keep(n, read.GetValueOrDefault(o)); }
         MetaText.Keep(doc.DocumentElement!, read.GetValueOrDefault(this));
         foreach (var (n, a) in MetaText.Items(doc.DocumentElement!["archetypes"]).Zip(AllArchetypes ?? []))
@@ -101,7 +109,7 @@ public class YtypFile : GameFile
             MetaText.Keep(n, read.GetValueOrDefault(a));
             if (a is MloArchetype m) { Keep(n["rooms"], m.rooms); Keep(n["portals"], m.portals); }
         }
-        return MetaText.Write(doc.WriteTo);
+        return YtypXml.Convert(Native.Source(doc, ".ytyp", null), Native.Schema(own));
     }
 
     byte[] Write() => MetaText.Write(w =>
