@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Xml;
+using System.Xml.Linq;
 using NodeRunner.Data.Hashing;
 using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Collisions;
@@ -203,6 +204,14 @@ public class GtaExportTests
         scene.Add("shed", Primitives.Box(8, 6, 4, 8, 3, 4), Vector3.Zero);
         var dir = TempDir();
         GtaExporter.Export(scene, dir, _ => null);
+        // Its collision's vertices coloured, one colour each, as a game's may be.
+        var ybn = Path.Combine(dir, "dock_shed", "stream", "exterior", "dock_shed_ext_col.ybn");
+        var (yh, yc) = ResourceFile.Read(File.ReadAllBytes(ybn));
+        var x = XDocument.Parse(YbnXml.Export("dock_shed_ext_col.ybn", yc, yh).Text);
+        static XElement[] Rows(XDocument x, string name) => x.Descendants(name).ToArray();
+        foreach (var v in Rows(x, "Vertices"))
+            v.AddAfterSelf(new XElement("VertexColours", string.Join("\n", v.Value.Split('\n').Where(l => l.Contains(',')).Select(_ => "10, 20, 30, 255"))));
+        File.WriteAllBytes(ybn, YbnXml.Convert(x.ToString()));
         var game = Path.Combine(dir, "game");
         Directory.CreateDirectory(Path.Combine(game, "x64"));
         File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
@@ -231,8 +240,12 @@ public class GtaExportTests
         var (h, c) = read("dock_shed_ext.ydr");
         var mesh = Assert.Single(Assert.Single(DrawableReader.Read(c, h, "dock_shed_ext", ".ydr").Values).Meshes);
         Assert.Equal(28f, Wall(mesh.Indices.Chunk(3).Select(t => t.Select(i => mesh.Positions[i]).ToArray())), 3);
-        (_, c) = read("dock_shed_ext_col.ybn");
+        (h, c) = read("dock_shed_ext_col.ybn");
         var col = YbnReader.Read(c)!;
         Assert.Equal(32f - 4.2f, Wall(col.Indices.Chunk(3).Select(t => t.Select(i => col.Vertices[i]).ToArray())), 3);
+        // The vertices the cut adds take the colours of those read, so none is dropped.
+        x = XDocument.Parse(YbnXml.Export("dock_shed_ext_col.ybn", c, h).Text);
+        Assert.All(Rows(x, "Vertices").Zip(Rows(x, "VertexColours")), p => Assert.Equal(p.First.Value.Split('\n').Count(l => l.Contains(',')), p.Second.Value.Split('\n').Count(l => l.Contains("10, 20, 30, 255"))));
+        Assert.NotEmpty(Rows(x, "VertexColours"));
     }
 }

@@ -39,6 +39,14 @@ static class Native
         {
             if (g.Xml is not { } e) continue;
             var c = MetaText.V3(e["GeometryCenter"]);
+            // A vertex added in memory takes the colour of the nearest vertex read, so the colours stay one per vertex.
+            if (e["VertexColours"] is { } vc && vc.InnerText.Split('\n').Where(l => l.Contains(',')).Select(l => l.Trim()).ToList() is { Count: > 0 } rows)
+            {
+                int read = rows.Count;
+                for (int i = read; i < (g.Vertices?.Length ?? 0); i++)
+                    rows.Add(rows[Enumerable.Range(0, read).MinBy(j => SharpDX.Vector3.DistanceSquared(g.Vertices![j], g.Vertices[i]))]);
+                vc.InnerText = string.Join("\n", rows);
+            }
             e["Vertices"]!.InnerText = string.Join("\n", (g.Vertices ?? []).Select(v => $"{MetaText.S(v.X - c.X)}, {MetaText.S(v.Y - c.Y)}, {MetaText.S(v.Z - c.Z)}"));
             var list = e["Polygons"]!;
             list.RemoveAll();
