@@ -349,8 +349,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 }
             }
         }
-        // Map props whose folder no longer has a loaded document are removed.
-        Scene.Objects.RemoveAll(o => o.Gta.MapArchetype is not null && !string.IsNullOrEmpty(o.Folder) && !mapDocs.ContainsKey(o.Folder));
+        // Map props whose folder no longer has a loaded document or open interior are removed.
+        Scene.Objects.RemoveAll(o => o.Gta.MapArchetype is not null && !string.IsNullOrEmpty(o.Folder) && !mapDocs.ContainsKey(o.Folder) && !interiors.ContainsKey(o.Folder));
         CarSpotsAfterSceneSwap();
         OccludersAfterSceneSwap();
         foreach (SceneObject o in Scene.Objects)
