@@ -212,14 +212,11 @@ public class GtaExportTests
         foreach (var v in Rows(x, "Vertices"))
             v.AddAfterSelf(new XElement("VertexColours", string.Join("\n", v.Value.Split('\n').Where(l => l.Contains(',')).Select(_ => "10, 20, 30, 255"))));
         File.WriteAllBytes(ybn, YbnXml.Convert(x.ToString()));
-        var game = Path.Combine(dir, "game");
-        Directory.CreateDirectory(Path.Combine(game, "x64"));
-        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
-        var rpf = new RpfWriter();
-        foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_shed", "stream", "exterior")))
-            rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
-        rpf.Write(Path.Combine(game, "x64", "dock_shed.rpf"));
-        var files = GameFiles.Open(game, null);
+        var files = GtaMapTests.OpenGame(Path.Combine(dir, "game"), "dock_shed.rpf", rpf =>
+        {
+            foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_shed", "stream", "exterior")))
+                rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        });
 
         // A door 2 m wide and 2.1 m high in the middle of that wall, cut by the next export.
         var cut = new Scene();

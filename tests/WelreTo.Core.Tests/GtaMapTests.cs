@@ -21,6 +21,17 @@ public class GtaMapTests
         return dir;
     }
 
+    /// <summary>A game folder as the game lays it out, its executable and one unencrypted archive holding what <paramref name="fill"/> adds, opened.</summary>
+    internal static GameFiles OpenGame(string game, string archive, Action<RpfWriter> fill)
+    {
+        Directory.CreateDirectory(Path.Combine(game, "x64"));
+        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
+        var rpf = new RpfWriter();
+        fill(rpf);
+        rpf.Write(Path.Combine(game, "x64", archive));
+        return GameFiles.Open(game, null);
+    }
+
     [Fact]
     public void MapDocumentEditedSavedAndOpenedAgain()
     {
@@ -275,16 +286,11 @@ public class GtaMapTests
         scene.Add("crate", Primitives.Box(1, 1, 1), new Vector3(2, 0, 0));
         var dir = TempDir();
         GtaExporter.Export(scene, dir, _ => null);
-        // A game folder as the game lays it out: its executable and an unencrypted archive.
-        var game = Path.Combine(dir, "game");
-        Directory.CreateDirectory(Path.Combine(game, "x64"));
-        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
-        var rpf = new RpfWriter();
-        foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_game", "stream", "exterior")))
-            rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
-        rpf.Write(Path.Combine(game, "x64", "dock_game.rpf"));
-
-        var files = GameFiles.Open(game, null);
+        var files = OpenGame(Path.Combine(dir, "game"), "dock_game.rpf", rpf =>
+        {
+            foreach (var f in Directory.GetFiles(Path.Combine(dir, "dock_game", "stream", "exterior")))
+                rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        });
         var model = Assert.Single(files.Search("dock_game_ext"));
         Assert.Equal((".ydr", @"x64\dock_game.rpf\levels\gta5\dock_game_ext.ydr"), (model.Ext, model.Path));
         var index = MapWorldIndex.Build(files, null);
@@ -311,14 +317,10 @@ public class GtaMapTests
         var doc = MapDocument.LoadFile(ymap);
         doc.Entities[0].LodDist = 0;                 // the placement leaves its distance to the archetype (500 m)
         File.WriteAllBytes(ymap, doc.Save());
-        var game = Path.Combine(dir, "game");
-        Directory.CreateDirectory(Path.Combine(game, "x64"));
-        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
-        var rpf = new RpfWriter();
-        foreach (var f in Directory.GetFiles(stream)) rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
-        rpf.Write(Path.Combine(game, "x64", "pier_game.rpf"));
-
-        var files = GameFiles.Open(game, null);
+        var files = OpenGame(Path.Combine(dir, "game"), "pier_game.rpf", rpf =>
+        {
+            foreach (var f in Directory.GetFiles(stream)) rpf.AddFile(@"levels\gta5\" + Path.GetFileName(f), f);
+        });
         var index = new MloCatalog(MapWorldIndex.Build(files, null), files.ArchetypeMloNames)
             .BuildEntityIndex(files.ArchetypeLodDist, Path.Combine(dir, "world_entities.bin"));
         Assert.Equal(500f, Assert.Single(index.E).LodDist);
@@ -346,16 +348,12 @@ public class GtaMapTests
             rbf.AddRange([0xFF, 0xFF]);
         }
         rbf.AddRange([0xFF, 0xFF, 0xFF, 0xFF]);
-        var game = TempDir();
-        Directory.CreateDirectory(Path.Combine(game, "x64"));
-        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
-        var rpf = new RpfWriter();
-        rpf.Add(@"levels\gta5\gtxd.ymt", [.. rbf]);
-        foreach (var name in new[] { "vehshare_a.ydr", "vehshare_a.ytd", "vehshare.ytd", "vehshare_root.ytd" })
-            rpf.Add(@"levels\gta5\" + name, [0]);
-        rpf.Write(Path.Combine(game, "x64", "vehicles.rpf"));
-
-        var files = GameFiles.Open(game, null);
+        var files = OpenGame(TempDir(), "vehicles.rpf", rpf =>
+        {
+            rpf.Add(@"levels\gta5\gtxd.ymt", [.. rbf]);
+            foreach (var name in new[] { "vehshare_a.ydr", "vehshare_a.ytd", "vehshare.ytd", "vehshare_root.ytd" })
+                rpf.Add(@"levels\gta5\" + name, [0]);
+        });
         files.BuildTypeIndex();
         var model = Assert.Single(files.Search("vehshare_a"));
         Assert.Equal(["vehshare_a", "vehshare", "vehshare_root"], files.TextureChainOf(model).Select(t => t.Name));
@@ -408,19 +406,13 @@ public class GtaMapTests
         var schema = new MetaSchema();
         schema.Add(doc);
 
-        var game = Path.Combine(TempDir(), "game");
-        Directory.CreateDirectory(Path.Combine(game, "x64"));
-        File.WriteAllBytes(Path.Combine(game, "GTA5.exe"), []);
-        var rpf = new RpfWriter();
-        foreach (var (name, xml) in maps)
+        var files = OpenGame(TempDir(), "town.rpf", rpf =>
         {
-            var file = Path.Combine(game, name + ".ymap");
-            File.WriteAllBytes(file, YmapXml.Convert(new(name + ".ymap.xml", xml, _ => null!), schema));
-            rpf.AddFile(@"levels\gta5\" + name + ".ymap", file);
-        }
-        rpf.Write(Path.Combine(game, "x64", "town.rpf"));
+            foreach (var (name, xml) in maps)
+                rpf.Add(@"levels\gta5\" + name + ".ymap", YmapXml.Convert(new(name + ".ymap.xml", xml, _ => null!), schema));
+        });
 
-        var lights = DistantLights.Load(MapWorldIndex.Build(GameFiles.Open(game, null), null));
+        var lights = DistantLights.Load(MapWorldIndex.Build(files, null));
         Assert.Equal((2, 1, 2), (lights.Positions.Length, lights.Files, lights.Detailed));
         Assert.Equal((new Vector3(-10, 0, 6), 4290806015u), (lights.Positions[0], lights.Colours[0]));
         var (cone, point) = (lights.Lamps[0], lights.Lamps[1]);
