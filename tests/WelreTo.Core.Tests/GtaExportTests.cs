@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.Xml;
 using System.Xml.Linq;
+using NodeRunner.Data.FileSystem;
 using NodeRunner.Data.Hashing;
 using NodeRunner.Data.Native.Archives;
 using NodeRunner.Data.Native.Collisions;
@@ -9,6 +10,7 @@ using NodeRunner.Data.Native.Models;
 using NodeRunner.Data.Native.Resources;
 using NodeRunner.Data.Native.Textures;
 using WelreTo.Core.Gta.Export;
+using WelreTo.Core.Gta.Forge;
 using WelreTo.Core.Gta.Game;
 using WelreTo.Core.Gta.Import;
 using WelreTo.Core.Gta.Library;
@@ -244,5 +246,47 @@ public class GtaExportTests
         x = XDocument.Parse(YbnXml.Export("dock_shed_ext_col.ybn", c, h).Text);
         Assert.All(Rows(x, "Vertices").Zip(Rows(x, "VertexColours")), p => Assert.Equal(p.First.Value.Split('\n').Count(l => l.Contains(',')), p.Second.Value.Split('\n').Count(l => l.Contains("10, 20, 30, 255"))));
         Assert.NotEmpty(Rows(x, "VertexColours"));
+    }
+
+    [Fact]
+    public void WeaponForgeMakesAnAddOnWeaponOnTheDonorsSkeleton()
+    {
+        // The donor pistol: an exported box with a root, a grip and a muzzle bone at the barrel's end.
+        var donor = new Scene();
+        donor.Gta.ResourceName = "w_pi_pistol";
+        donor.Add("pistol", Primitives.Box(0.25f, 0.04f, 0.12f), Vector3.Zero);
+        var dir = TempDir();
+        GtaExporter.Export(donor, dir, _ => null);
+        var (h, c) = ResourceFile.Read(File.ReadAllBytes(Path.Combine(dir, "w_pi_pistol", "stream", "exterior", "w_pi_pistol_ext.ydr")));
+        var read = YdrXml.Export("w_pi_pistol.ydr", c, h, new());
+        var x = XDocument.Parse(read.Text);
+        static XElement Bone(string name, int tag, int index, int parent, float x) => new("Item", new XElement("Name", name),
+            new XElement("Tag", new XAttribute("value", tag)), new XElement("Index", new XAttribute("value", index)),
+            new XElement("ParentIndex", new XAttribute("value", parent)), new XElement("Translation", new XAttribute("x", x), new XAttribute("y", 0), new XAttribute("z", 0.06f)),
+            new XElement("Rotation", new XAttribute("x", 0), new XAttribute("y", 0), new XAttribute("z", 0), new XAttribute("w", 1)));
+        x.Root!.Element("ShaderGroup")!.AddAfterSelf(new XElement("Skeleton", new XElement("Bones",
+            Bone("root", 0, 0, -1, 0), Bone("Gun_GripR", 41922, 1, 0, -0.08f), Bone("gun_muzzle", 9211, 2, 0, 0.125f))));
+        var files = GtaMapTests.OpenGame(Path.Combine(dir, "game"), "weapons.rpf", rpf =>
+        {
+            rpf.Add(@"models\w_pi_pistol.ydr", YdrXml.Convert(new XmlExport(read.FileName, x.ToString(), f => read.Files.Single(d => d.FileName == f).Data)));
+            rpf.Add(@"data\weapons.meta", System.Text.Encoding.UTF8.GetBytes("<CWeaponInfoBlob><Infos><Item><Infos><Item type=\"CWeaponInfo\"><Name>WEAPON_PISTOL</Name><Model>w_pi_pistol</Model><Damage value=\"26\"/></Item></Infos></Item></Infos></CWeaponInfoBlob>"));
+        });
+
+        var scene = new Scene();
+        var gun = scene.Add("gun", Primitives.Box(0.3f, 0.05f, 0.1f), Vector3.Zero);
+        var muzzle = new Vector3(0.2f, 0, 0.05f);
+        var o = new WeaponForge.Options { Donor = WeaponForge.Donors[0], Name = "my_gun", Muzzle = muzzle };
+        var rep = WeaponForge.Export(files, scene, [gun], o, Path.Combine(dir, "out"), _ => null, []);
+
+        Assert.True(rep.Ok, string.Join(" | ", rep.Errors));
+        (h, c) = ResourceFile.Read(File.ReadAllBytes(Path.Combine(dir, "out", "my_gun", "stream", "w_my_gun.ydr")));
+        var made = XDocument.Parse(YdrXml.Export("w_my_gun.ydr", c, h, new()).Text);
+        var bones = made.Descendants("Bones").Single().Elements("Item").ToArray();
+        Assert.Equal(["root", "Gun_GripR", "gun_muzzle"], bones.Select(b => b.Element("Name")!.Value));
+        var t = bones[2].Element("Translation")!;
+        // The muzzle bone is placed from its parent, the root, 6 cm up.
+        Assert.Equal(muzzle - new Vector3(0, 0, 0.06f), new Vector3((float)t.Attribute("x")!, (float)t.Attribute("y")!, (float)t.Attribute("z")!));
+        var info = XDocument.Load(Path.Combine(dir, "out", "my_gun", "meta", "weapons.meta")).Descendants("Item").Single(i => i.Attribute("type")?.Value == "CWeaponInfo");
+        Assert.Equal(("WEAPON_MY_GUN", "w_my_gun", "26"), (info.Element("Name")!.Value, info.Element("Model")!.Value, info.Element("Damage")!.Attribute("value")!.Value));
     }
 }

@@ -264,7 +264,7 @@ public class YddFile : GameFile
     {
         var root = Native.Read(data, Name, (n, c, h) => Nm.YddXml.Export(n, c, h, new(), Native.Name), out var xml);
         var y = XmlYdd.Read(root.OwnerDocument, Native.Dds(xml));
-        (DrawableDict, Drawables, Dict, Loaded) = (y.DrawableDict, y.Drawables, y.Dict, true);
+        (DrawableDict, Drawables, Dict, Source, Loaded) = (y.DrawableDict, y.Drawables, y.Dict, Native.Source(xml), true);
     }
 }
 
@@ -276,6 +276,7 @@ public class YftFile : GameFile
     {
         var root = Native.Read(data, Name, (n, c, h) => Nm.YftXml.Export(n, c, h, new()), out var xml);
         Fragment = XmlYft.Read(root.OwnerDocument, Native.Dds(xml)).Fragment;
+        Source = Native.Source(xml);
         Loaded = true;
     }
 }

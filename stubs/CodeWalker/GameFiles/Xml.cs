@@ -1,7 +1,7 @@
 // Stand-in for CodeWalker's XML converters (CodeWalker.GameFiles). Texture dictionaries, maps,
 // types and pack manifests are built from their XML by NodeRunner.Data.Native (see Native;
-// models and bounds read from XML are in XmlModels.cs). Clip dictionaries, and models turned
-// back into XML, are not here: those calls say so.
+// models and bounds read from XML are in XmlModels.cs). A model read from a file gives back the
+// XML it was read as. Clip dictionaries are not here: those calls say so.
 using System.Text;
 using System.Xml;
 using NodeRunner.Data.Native.Maps;
@@ -14,6 +14,18 @@ public enum MetaFormat { XML = 0, RSC = 1, PSO = 2, RBF = 3, CacheFile = 4, Audi
 static class XmlStandIn
 {
     public static Exception No(string what) => new NotSupportedException(StandIn.NoResources + " (" + what + " from XML)");
+
+    /// <summary>The XML a resource file was read as; the textures its export wrote are put in <paramref name="folder"/> when one is given.</summary>
+    public static XmlDocument Read(GameFile file, string folder, string what)
+    {
+        var s = file?.Source ?? throw new NotSupportedException(StandIn.NoResources + " (" + what + " to XML: not read from a file)");
+        var doc = new XmlDocument();
+        doc.LoadXml(s.Text);
+        if (!string.IsNullOrEmpty(folder))
+            foreach (var f in doc.SelectNodes("//TextureDictionary/Item/FileName")!.Cast<XmlNode>().Select(n => n.InnerText))
+                if ((s.ReadFile(s.BaseName + "/" + f) ?? s.ReadFile(f)) is { } dds) File.WriteAllBytes(Path.Combine(folder, f), dds);
+        return doc;
+    }
 }
 
 public static class XmlYtd
@@ -68,6 +80,20 @@ public static class MetaXml
     }
 }
 
-public static class YdrXml { public static string GetXml(YdrFile ydr, string outputFolder = "") => throw new NotSupportedException(StandIn.NoResources + " (.ydr to XML)"); }
-public static class YddXml { public static string GetXml(YddFile ydd, string outputFolder = "") => throw new NotSupportedException(StandIn.NoResources + " (.ydd to XML)"); }
-public static class YftXml { public static string GetXml(YftFile yft, string outputFolder = "") => throw new NotSupportedException(StandIn.NoResources + " (.yft to XML)"); }
+public static class YdrXml
+{
+    /// <summary>The XML the drawable was read as, each bone where the drawable holds it now; its textures (.dds) go into the folder given.</summary>
+    public static string GetXml(YdrFile ydr, string outputFolder = "")
+    {
+        var doc = XmlStandIn.Read(ydr, outputFolder, ".ydr");
+        foreach (var (e, b) in doc.SelectNodes("/Drawable/Skeleton/Bones/Item/Translation")!.Cast<XmlElement>().Zip(ydr.Drawable?.Skeleton?.Bones?.Items ?? []))
+        {
+            e.SetAttribute("x", MetaText.S(b.Translation.X));
+            e.SetAttribute("y", MetaText.S(b.Translation.Y));
+            e.SetAttribute("z", MetaText.S(b.Translation.Z));
+        }
+        return doc.OuterXml;
+    }
+}
+public static class YddXml { public static string GetXml(YddFile ydd, string outputFolder = "") => XmlStandIn.Read(ydd, outputFolder, ".ydd").OuterXml; }
+public static class YftXml { public static string GetXml(YftFile yft, string outputFolder = "") => XmlStandIn.Read(yft, outputFolder, ".yft").OuterXml; }
