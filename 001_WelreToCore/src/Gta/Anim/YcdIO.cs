@@ -72,23 +72,28 @@ public static class YcdIO
                         ranges.Add((ae.Animation, ae.StartTime, ae.EndTime));
             foreach (var (anim, start, end) in ranges)
             {
+                // The clip's start and end times select a frame range of its animation.
+                int lastF = Math.Max(anim.Frames - 1, 0);
+                int f0 = anim.Duration > 0 ? Math.Clamp((int)MathF.Round(start / anim.Duration * lastF), 0, lastF) : 0;
+                int f1 = anim.Duration > 0 ? Math.Clamp((int)MathF.Round(end / anim.Duration * lastF), f0, lastF) : lastF;
+                int n = anim.Frames > 0 ? f1 - f0 + 1 : 0;
                 var clip = new YcdClip
                 {
                     Name     = CleanName(cb.ShortName ?? cb.Name ?? entry.Hash.ToString()),
                     Hash     = entry.Hash.Hash,
-                    Frames   = anim.Frames,
-                    Duration = anim.Duration,
+                    Frames   = n,
+                    Duration = anim.Duration > 0 ? Math.Max(end - start, 0) : anim.Duration,
                 };
                 var ids = anim.BoneIds?.data_items ?? [];
                 for (int i = 0; i < ids.Length; i++)
                 {
                     var t = new YcdTrack { Bone = ids[i].BoneId, Track = ids[i].Track,
-                        Values = new System.Numerics.Vector4[anim.Frames] };
-                    for (int f = 0; f < anim.Frames; f++)
+                        Values = new System.Numerics.Vector4[n] };
+                    for (int f = 0; f < n; f++)
                     {
                         // Alpha0 = 1 and Alpha1 = 0 give the stored sample of frame f alone, with
                         // no blending toward frame f + 1.
-                        var fp = new Animation.FramePosition { Frame0 = f, Frame1 = f + 1, Alpha0 = 1, Alpha1 = 0 };
+                        var fp = new Animation.FramePosition { Frame0 = f0 + f, Frame1 = f0 + f + 1, Alpha0 = 1, Alpha1 = 0 };
                         try
                         {
                             if (t.IsRotation)
