@@ -67,6 +67,22 @@ public class GtaExportTests
     }
 
     [Fact]
+    public void ModelWithoutFacesExportsItsDrawablesAsOneProp()
+    {
+        var scene = new Scene();
+        scene.Gta.ResourceName = "yard_test";
+        var chair = scene.Add("chair", new PolyMesh(), new Vector3(2, 0, 0), GtaObjectType.Model);
+        scene.SetParent(scene.Add("seat", Primitives.Box(1, 1, 1), new Vector3(2, 0, 0)), chair);
+        scene.SetParent(scene.Add("back", Primitives.Box(1, 1, 1), new Vector3(2, 1, 1)), chair);
+        var dir = TempDir();
+
+        GtaExporter.Export(scene, dir, _ => null);
+
+        var ytyp = Xml(Path.Combine(dir, "yard_test_xml", "stream", "exterior", "yard_test.ytyp.xml"));
+        Assert.Equal(["yard_test_" + chair.Name], ytyp.SelectNodes("//archetypes/Item/name")!.Cast<XmlNode>().Select(n => n.InnerText));
+    }
+
+    [Fact]
     public void TimelineUvKeysOnTheDefaultShaderGoToTheClipDictionary()
     {
         var scene = new Scene();

@@ -123,7 +123,7 @@ public static class GtaExporter
             scene.SyncInstances();
             var all = scene.Objects.Where(o =>
                 (!o.Hidden || o.HiddenBySet || o.Gta.LodLevel > 0) && o.Gta.Role != GtaRole.Ignore &&
-                (o.Mesh.Faces.Count > 0 || o.GtaType is GtaObjectType.Portal or GtaObjectType.CollisionGroup or GtaObjectType.Light)).ToList();
+                (o.Mesh.Faces.Count > 0 || o.GtaType is GtaObjectType.Portal or GtaObjectType.CollisionGroup or GtaObjectType.Light or GtaObjectType.Model)).ToList();
             int hidden = scene.Objects.Count(o => o.Hidden && !o.HiddenBySet && o.Gta.LodLevel == 0);
             if (hidden > 0) rep.Info.Add($"{hidden} hidden object(s) skipped.");
             if (all.Count(o => o.GtaType is not (GtaObjectType.Container or GtaObjectType.Portal or GtaObjectType.CollisionGroup or GtaObjectType.Light)) == 0)
@@ -237,12 +237,12 @@ public static class GtaExporter
                         var mname = SafeName(named ? o.Gta.ModelName! : o.Name);
                         // A user-given model name is dropped when another object's automatic name
                         // would produce the same string.
-                        if (named && all.Any(x => x != o && string.IsNullOrWhiteSpace(x.Gta.ModelName) && SafeName(x.Name) == mname))
+                        if (named && all.Any(x => x != o && string.IsNullOrWhiteSpace(x.Gta.ModelName) && (SafeName(x.Name) == mname || name + "_" + SafeName(x.Name) == mname)))
                             named = false;                                               // two groups named alike would merge into one model by accident
                         // Automatic names get the resource prefix so they cannot collide with
                         // other resources' archetypes.
                         if (!named && !mname.StartsWith(name + "_")) mname = name + "_" + mname;
-                        bool optIn = !string.IsNullOrWhiteSpace(o.Gta.ModelName);
+                        bool optIn = named;
                         // Suffixes stack, e.g. "res_box" becomes "res_box_2" and then
                         // "res_box_2_2". Reserved names are always avoided. Mesh identity is only
                         // checked for automatic names, so an explicit ModelName deliberately
