@@ -50,7 +50,7 @@ public static class YtypImporter
         // The ytyp's own folder comes back among its parent's subfolders, and Distinct drops the
         // repeat. Only the top-level files of each folder are scanned.
         foreach (var root in roots.Distinct())
-            foreach (var file in Directory.EnumerateFiles(root))
+            foreach (var file in Directory.EnumerateFiles(root, "*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 var ext = Path.GetExtension(file).ToLowerInvariant();
                 var name = Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
