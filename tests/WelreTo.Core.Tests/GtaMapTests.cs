@@ -327,6 +327,27 @@ public class GtaMapTests
     }
 
     [Fact]
+    public void WorldIndexDrawsBothLodChildrenInPlaceOfTheirParent()
+    {
+        // The world index's cache as Build reads it: one parent whose child distance hands over to
+        // its two children.
+        var cache = Path.Combine(TempDir(), "world_entities.bin");
+        using (var w = new BinaryWriter(File.Create(cache)))
+        {
+            w.Write(0x45574D50); w.Write(4); w.Write(""); w.Write(1); w.Write("town"); w.Write(3);
+            for (int row = 0; row < 3; row++)
+            {
+                w.Write(0u); w.Write(row * 10f); w.Write(0f); w.Write(0f);                  // archetype, position
+                w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f); w.Write(1f); w.Write(1f); // rotation, scales
+                w.Write(500f); w.Write(row == 0 ? 200f : 0f);                               // lod, child lod distance
+                w.Write((byte)(row == 0 ? 2 : 0)); w.Write(false); w.Write(0); w.Write(row); w.Write(row == 0 ? -1 : 0);
+            }
+        }
+        var world = WorldEntities.Build(null!, null, cache, "");
+        Assert.Equal([1, 2], world.Select(Vector3.Zero, 1f));
+    }
+
+    [Fact]
     public void GtxdYmtInTheArchiveChainsADictionaryToItsParents()
     {
         // A gtxd.ymt as the game stores it (RBF) with two child -> parent links:

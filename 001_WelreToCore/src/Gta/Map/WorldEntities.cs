@@ -210,7 +210,7 @@ public sealed class WorldEntities
         {
             int p = E[i].Parent; if (p < 0) continue;
             // Children are stored in ascending row order.
-            ChildList[E[i].FirstChild + E[p].ChildCount++] = i;
+            ChildList[E[p].FirstChild + E[p].ChildCount++] = i;
         }
         var far = new List<int>();
         cells.Clear();
