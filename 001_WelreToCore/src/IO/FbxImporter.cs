@@ -1047,7 +1047,7 @@ public static class FbxImporter
                 FbxImporter.Node content = video.N.Child("Content");
                 if (content != null && content.Props.Count > 0 && content.Props[0] is byte[] bytes && bytes.Length != 0)
                 {
-                    string name = System.IO.Path.GetFileName((relName ?? fileName ?? video.Name ?? "texture.png").Replace('\\', '/'));
+                    string name = System.IO.Path.GetFileName(new[] { relName, fileName, video.Name, "texture.png" }.First((string s) => !string.IsNullOrWhiteSpace(s)).Replace('\\', '/'));
                     if (string.IsNullOrWhiteSpace(System.IO.Path.GetExtension(name)))
                     {
                         name += ".png";
@@ -1063,7 +1063,7 @@ public static class FbxImporter
                 }
             }
         }
-        string fallback = System.IO.Path.GetFileName((relName ?? fileName ?? "").Replace('\\', '/'));
+        string fallback = System.IO.Path.GetFileName(candidates.FirstOrDefault((string s) => !string.IsNullOrWhiteSpace(s), "").Replace('\\', '/'));
         if (fallback.Length > 0)
         {
             res.Warnings.Add("Texture " + fallback + " not found next to the FBX.");
