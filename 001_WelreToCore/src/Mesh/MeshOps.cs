@@ -1021,11 +1021,14 @@ public static class MeshOps
             var outV = new List<int>();
             var outUV = new List<Vector2>();
             var outCol = new List<Vector4>();
+            var outCol1 = original.Col1?.Length == n ? new List<Vector4>() : null;
+            var outUV1 = original.UV1?.Length == n ? new List<Vector2>() : null;
             var splitRuns = new List<List<int>>();
             for (int i = 0; i < n; i++)
             {
                 int j = (i + 1) % n;
                 outV.Add(original.V[i]); outUV.Add(original.UV[i]); outCol.Add(original.Col[i]);
+                outCol1?.Add(original.Col1![i]); outUV1?.Add(original.UV1![i]);
                 var ek = EdgeKey.Make(original.V[i], original.V[j]);
                 if (!splits.TryGetValue(ek, out var chain)) continue;
                 var run = new List<int>();
@@ -1041,11 +1044,19 @@ public static class MeshOps
                     // values per face.
                     outUV.Add(Vector2.Lerp(original.UV[i], original.UV[j], t));
                     outCol.Add(Vector4.Lerp(original.Col[i], original.Col[j], t));
+                    outCol1?.Add(Vector4.Lerp(original.Col1![i], original.Col1[j], t));
+                    outUV1?.Add(Vector2.Lerp(original.UV1![i], original.UV1[j], t));
                 }
                 splitRuns.Add(run);
             }
             // Faces with fewer than two split edges only gain the inserted points.
-            if (splitRuns.Count < 2) { original.V = outV.ToArray(); original.UV = outUV.ToArray(); original.Col = outCol.ToArray(); newFaces.Add(original); continue; }
+            if (splitRuns.Count < 2)
+            {
+                original.V = outV.ToArray(); original.UV = outUV.ToArray(); original.Col = outCol.ToArray();
+                if (outCol1 is not null) original.Col1 = outCol1.ToArray();
+                if (outUV1 is not null) original.UV1 = outUV1.ToArray();
+                newFaces.Add(original); continue;
+            }
 
             // Pair consecutive split runs (0-1, 2-3, …) and cut the shell holding both points of each
             // matching pair in two; UVs/colours stay those of the boundary corners.
