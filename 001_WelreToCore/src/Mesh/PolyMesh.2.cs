@@ -226,6 +226,7 @@ public sealed class PolyMesh
             while (nv.Count > 1 && nv[0] == nv[^1]) { nv.RemoveAt(nv.Count - 1); nu.RemoveAt(nu.Count - 1); nc.RemoveAt(nc.Count - 1); }
             // A face with under 3 distinct vertices has no area. It is dropped rather than split.
             if (nv.Distinct().Count() < 3) continue;
+            if (nv.Count == f.V.Length && !RepeatsVertex(f.V)) { keep.Add(f); continue; }
 
             // split at the first repeated vertex; recurse so each half is rechecked
             bool first = true;
