@@ -38,6 +38,19 @@ public class SceneTests
     }
 
     [Fact]
+    public void ProOptimizerRunsAgainWhenTheMeshBelowChangesItsMaterial()
+    {
+        var scene = new Scene();
+        var o = scene.Add("crate", Primitives.Box(1, 1, 1), Vector3.Zero);
+        o.Modifiers.Add(new ProOptimizerModifier());
+        o.Touch();
+        Assert.All(o.Evaluated().Faces, f => Assert.Equal(0, f.MatId));
+        foreach (var f in o.Mesh.Faces) f.MatId = 1;
+        o.Touch();
+        Assert.All(o.Evaluated().Faces, f => Assert.Equal(1, f.MatId));
+    }
+
+    [Fact]
     public void SceneSavesAndOpensAgainWithModifiersAndAnimation()
     {
         var scene = new Scene();

@@ -444,8 +444,8 @@ public sealed class ProOptimizerModifier : Modifier
 
     public override PolyMesh Apply(PolyMesh m, bool render)
     {
-        // Keyed on counts, settings and a sparse position sample; an edit that touches none of the
-        // sampled vertices can return a stale cached result.
+        // Keyed on counts, settings and a hash of every position and every face's corners, UVs,
+        // colours (both sets), material and smoothing.
         int fp = System.HashCode.Combine(m.Verts.Count, m.Faces.Count, Percent, KeepBorders, KeepUvSeams, KeepMaterialBorders, Fingerprint(m));
         // Returns a clone so the caller cannot alter the cached mesh.
         if (cacheOut != null && fp == cacheHash) return cacheOut.Clone();
@@ -457,9 +457,16 @@ public sealed class ProOptimizerModifier : Modifier
     private static int Fingerprint(PolyMesh m)
     {
         var h = new HashCode();
-        // Samples about 64 evenly spaced vertices, keeping the check cheap on large meshes.
-        int step = Math.Max(1, m.Verts.Count / 64);
-        for (int i = 0; i < m.Verts.Count; i += step) h.Add(m.Verts[i]);
+        // Hashes every vertex and every face attribute, so any upstream edit changes the key.
+        foreach (Vector3 p in m.Verts) h.Add(p);
+        foreach (Face f in m.Faces)
+        {
+            h.Add(f.MatId); h.Add(f.Smooth);
+            foreach (int v in f.V) h.Add(v);
+            foreach (Vector2 uv in f.UV) h.Add(uv);
+            foreach (Vector4 col in f.Col) h.Add(col);
+            foreach (Vector4 col in f.Col1 ?? []) h.Add(col);
+        }
         return h.ToHashCode();
     }
 
