@@ -84,4 +84,23 @@ public class InteriorTests
         Assert.Contains("v_res_d_wardrobe cannot be walked up to", check.Problems);
         Assert.True(check.Score < free.Score);
     }
+
+    [Fact]
+    public void BuildingWithOnlySmallUpperWindowsIsRead()
+    {
+        // A 10 x 6 m box, 8 m tall, with eight small panes (0.135 m² each) on the upper floor.
+        var tris = new List<Vector3>();
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d) => tris.AddRange([a, b, c, a, c, d]);
+        Vector3[] ring = [new(0, 0, 0), new(10, 0, 0), new(10, 6, 0), new(0, 6, 0)];
+        for (int k = 0; k < 4; k++)
+        {
+            var a = ring[k]; var b = ring[(k + 1) % 4];
+            Quad(a, b, b + 8 * Vector3.UnitZ, a + 8 * Vector3.UnitZ);
+        }
+        int walls = tris.Count / 3;
+        for (int k = 0; k < 8; k++)
+            Quad(new(1 + k, -0.01f, 3.5f), new(1.3f + k, -0.01f, 3.5f), new(1.3f + k, -0.01f, 3.95f), new(1 + k, -0.01f, 3.95f));
+        var an = BuildingAnalysis.Analyse(tris, t => t < walls ? ("", "brick") : ("", "glass"), 0f);
+        Assert.NotNull(an.Inside);
+    }
 }

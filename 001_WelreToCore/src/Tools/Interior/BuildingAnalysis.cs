@@ -490,8 +490,8 @@ public sealed class BuildingAnalysis
         var up = win.Where(w => w.z0 > gz + 2.6f && w.z1 < zmax + 0.01f && w.z1 - w.z0 > 0.3f).OrderBy(w => w.z0).ToList();
         if (up.Sum(w => w.a) < 0.4f) return 0;
         // The first window over 0.15 m² sets the upper sill, or the lowest one when there are
-        // fewer than three; this throws when none qualifies.
-        float floor = up.First(w => w.a > 0.15f || up.Count < 3).z0;
+        // fewer than three or when none qualifies.
+        float floor = up.Where(w => w.a > 0.15f || up.Count < 3).DefaultIfEmpty(up[0]).First().z0;
         float top = WeightedMin(up.Where(w => w.z0 < floor + 0.8f).ToList()) - gz;
         // Ground-floor windows; a 0.9 m sill when there are too few.
         var lower = win.Where(w => w.z0 > gz + 0.3f && w.z0 < gz + 2.4f).ToList();
