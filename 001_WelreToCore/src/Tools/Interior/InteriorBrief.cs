@@ -42,7 +42,7 @@ public sealed class InteriorStyle
         var name = slot switch { 0 => Floor, 1 => Walls, _ => Ceiling };
         if (!string.IsNullOrWhiteSpace(name)) return name;     // global for every type
         if (!ByRoom.TryGetValue(roomType, out var row) && !ByRoom.TryGetValue("*", out row)) return "";
-        return row[slot] ?? "";
+        return row != null && slot < row.Length ? row[slot] ?? "" : "";
     }
 
     public float Dirt { get; set; } = 0.2f;
