@@ -103,4 +103,18 @@ public class InteriorTests
         var an = BuildingAnalysis.Analyse(tris, t => t < walls ? ("", "brick") : ("", "glass"), 0f);
         Assert.NotNull(an.Inside);
     }
+
+    [Fact]
+    public void WindowsGoOnOutsideWallsOnly()
+    {
+        // A floor of one room still gets its windows.
+        var one = InteriorLayout.Build(new InteriorBrief { Rooms = [new RoomRequest { Type = "living" }] }, new Vector2(4, 4), 1);
+        Assert.NotEmpty(one.Rooms[0].Windows);
+        // A wing at the far end: the wall it shares holds no window, and the wing has its own.
+        var floor = new FloorSpec { EndRoom = new RoomRequest { Name = "kitchen", Type = "kitchen" }, EndLength = 4 };
+        var lay = InteriorLayout.BuildFitted(PromptParser.Parse("a living room and a bedroom"), new Vector2(12, 8), 1, true, floor);
+        var wing = lay.Rooms.Single(r => r.Request == floor.EndRoom);
+        Assert.All(lay.Rooms, r => Assert.DoesNotContain(r.Windows, w => MathF.Abs(w.pos.X - 8) < 0.01f));
+        Assert.NotEmpty(wing.Windows);
+    }
 }

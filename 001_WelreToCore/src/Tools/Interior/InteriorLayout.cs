@@ -84,7 +84,7 @@ public static class InteriorLayout
                 f0.EndRoom = null;
                 // The recursive call clears EndRoom so it lays out only the part before the wing
                 // and cannot recurse again.
-                var result = BuildFitted(brief, new Vector2(length, fp.Y), seed, keepAxis, f0);
+                var result = BuildFitted(brief, new Vector2(length, fp.Y), seed, true, f0);
 
                 var x0 = length;
                 var y1 = fp.Y;
@@ -114,6 +114,14 @@ public static class InteriorLayout
                     Height = MathF.Min(InteriorLayout.DoorHeight, h - 0.3f), FloorZ = floor.FloorZ });
                 owner.Doors.Add((at0, -Vector2.UnitX, w));
                 wing.Doors.Add((at0, Vector2.UnitX, w));
+                // Windows laid on the wall shared with the wing would open into it, so they are
+                // taken off; the wing gets windows of its own.
+                foreach (var lr in result.Rooms) lr.Windows.RemoveAll(wd => MathF.Abs(wd.pos.X - x0) < 0.01f);
+                result.Plan.Openings.RemoveAll(o => Math.Abs(o.X - x0) < 0.01 && o.Sill > 0);
+                var wingRes = new InteriorLayoutResult();
+                wingRes.Rooms.Add(wing);
+                AddWindows(wingRes, brief, fp.X, y1, h, floor.FloorZ);
+                result.Plan.Openings.AddRange(wingRes.Plan.Openings);
                 // The reported width covers the wing as well.
                 result.Width = fp.X;
                 return result;
@@ -130,13 +138,13 @@ public static class InteriorLayout
             // Only rooms the user did not ask for are dropped, and never the door room. If every
             // other room was asked for, the last one goes. This call removes from the caller's
             // brief itself.
-            var i = brief.Rooms.FindLastIndex(r => !r.Asked && !ReferenceEquals(r, brief.Rooms[0]));
+            var i = brief.Rooms.FindLastIndex(r => r != null && !r.Asked && !ReferenceEquals(r, brief.Rooms[0]));
             // The loop condition keeps Count at 2 or more, so this fallback index is at least 1
             // and the door room survives.
             if (i < 1) i = brief.Rooms.Count - 1;
             var left = brief.Rooms[i];
             brief.Rooms.RemoveAt(i);
-            brief.Notes.Add(left.Name + " left out: not enough room in the building");
+            brief.Notes.Add(left?.Name + " left out: not enough room in the building");
             // Each pass rebuilds from scratch with the same seed. Widths are shared again across
             // the shorter list, so the check above is made against a fresh layout.
             built = Build(brief, footprint, seed, keepAxis, floor);
@@ -298,7 +306,11 @@ public static class InteriorLayout
         if (floor == null || floor.Street)
             OrphanOpening(new Vector2(0f, depthAxis / 2), wide ? 1.6f : 1.2f, main, Vector2.UnitX);
 
-        if (rest.Count == 0 && stairReserve <= 0f) return res;
+        if (rest.Count == 0 && stairReserve <= 0f)
+        {
+            AddWindows(res, brief, width, depthAxis, h, floor?.FloorZ);
+            return res;
+        }
 
         // The corridor runs from the door room to the far wall.
         var corridor = new RoomRequest { Name = "hall", Type = "hall" };
