@@ -1,5 +1,6 @@
 using WelreTo.Core.Modifiers;
 using System.Numerics;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace WelreTo.Core.Tools.Interior;
@@ -51,6 +52,11 @@ public static class InteriorTrim {
     private static readonly HashSet<string> Private = ["bedroom", "bathroom", "toilet", "closet", "storage", "laundry", "fitting", "vip", "garage"];
 
     private static int Pick(int[] xs, ref Random rng) => xs[rng.Next(xs.Length)];
+
+    /// <summary>
+    /// Each opening's height as first seen, before any arch raised it.
+    /// </summary>
+    private static readonly ConditionalWeakTable<PlanOpening, object> BaseHeight = new();
 
     /// <summary>What a prompt asks for. 0 = nothing asked (the building keeps
     /// its auto-picked trim); colours are null when the prompt names none.</summary>
@@ -166,7 +172,7 @@ public static class InteriorTrim {
         switch (head) {
             // A straight head clears every opening and cuts none.
             case 1:
-                foreach (var op in lay.Plan.Openings) op.Shape = OpeningShape.Rectangle;
+                foreach (var op in lay.Plan.Openings) { op.Shape = OpeningShape.Rectangle; op.Height = (float)BaseHeight.GetValue(op, o => o.Height); }
                 return 0;
             case 2: one = OpeningShape.Arch; mix = false; break;
             case 3: one = OpeningShape.Segmental; mix = false; break;
@@ -184,8 +190,9 @@ public static class InteriorTrim {
         int cut = 0;
         foreach (var op in lay.Plan.Openings) {
             // Every opening is reset first, so an opening that is skipped below ends up straight,
-            // never keeping an earlier shape.
+            // never keeping an earlier shape or height.
             op.Shape = OpeningShape.Rectangle;
+            op.Height = (float)BaseHeight.GetValue(op, o => o.Height);
             if (op.Window || hasDoor(op) || !InteriorTrim.Inner(lay, op)
                 || op.Width < 0.8f || op.Height < 1.9f) continue;
             var rooms = RoomsAt(lay, op);
