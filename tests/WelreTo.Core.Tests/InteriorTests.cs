@@ -1,4 +1,5 @@
 using System.Numerics;
+using WelreTo.Core.Tools;
 using WelreTo.Core.Tools.Interior;
 
 namespace WelreTo.Core.Tests;
@@ -116,5 +117,20 @@ public class InteriorTests
         var wing = lay.Rooms.Single(r => r.Request == floor.EndRoom);
         Assert.All(lay.Rooms, r => Assert.DoesNotContain(r.Windows, w => MathF.Abs(w.pos.X - 8) < 0.01f));
         Assert.NotEmpty(wing.Windows);
+    }
+
+    [Fact]
+    public void KitchenRunKeepsClearOfWindows()
+    {
+        // Only the long walls take the 2.5 m run; the near one is windowed along its middle, the
+        // far one 0.6 m from its right-hand end.
+        var room = new LaidRoom { Plan = new PlanRoom { X1 = 4, Y1 = 2 } };
+        room.Windows.Add((new Vector2(2, 0), Vector2.UnitY, 1f, 0.12f, 2.5f));
+        room.Windows.Add((new Vector2(3.4f, 2), -Vector2.UnitY, 0.6f, 0.12f, 2.5f));
+        var set = new FurnitureSet { Width = 2.5f, Depth = 0.6f, Height = 0.9f,
+            Items = [new("v_kitchen_unit", new Vector3(1.25f, 0.3f, 0), 0, new Vector3(-1.25f, -0.3f, 0), new Vector3(1.25f, 0.3f, 0.9f))] };
+        var busy = new List<(Vector2 Lo, Vector2 Hi)>();
+        Assert.NotNull(FurnitureSets.Place(set, room, Vector2.Zero, new Vector2(4, 2), busy));
+        Assert.True(busy[0].Lo.Y > 1f && busy[0].Hi.X < 3.1f, $"the run covers a window: {busy[0]}");
     }
 }

@@ -215,7 +215,7 @@ public static class FurnitureSets
                 float lit = 0;
                 foreach (var (rlo, rhi, wy, sk, _) in room.Windows)
                 {
-                    float wx = w % 2 == 0 ? rlo.X - mn.X : rlo.Y - mn.Y;
+                    float wx = w switch { 0 => rlo.X - mn.X, 1 => rlo.Y - mn.Y, 2 => mx.X - rlo.X, _ => mx.Y - rlo.Y };
                     // A window counts when its rhi faces the same way as this wall's inward
                     // normal, its span overlaps the unit, and the unit rises more than 0.3 m above
                     // its sill.
