@@ -43,6 +43,7 @@ public static class PromptParser
     // What to assume when the sentence names no room.
     private static readonly (string Kind, string[] Words, string[] Rooms)[] Kinds =
     [
+        ("gym",       ["fitness club"], ["gym", "reception", "toilet", "toilet", "storage"]),
         ("nightclub", ["nightclub", "night club", "club", "discothèque", "discotheque", "boîte de nuit", "boite de nuit"],
             ["club", "bar", "vip", "toilet", "toilet", "storage"]),
         ("restaurant",["restaurant", "diner", "café", "cafe", "bistro"], ["dining", "kitchen", "bar", "toilet", "storage"]),
