@@ -133,4 +133,12 @@ public class InteriorTests
         Assert.NotNull(FurnitureSets.Place(set, room, Vector2.Zero, new Vector2(4, 2), busy));
         Assert.True(busy[0].Lo.Y > 1f && busy[0].Hi.X < 3.1f, $"the run covers a window: {busy[0]}");
     }
+
+    [Fact]
+    public void GameSearchKeepsNeverDecorOut()
+    {
+        var book = RoleBook.Build(new PropCatalogue(),
+            rx => rx.IsMatch("ret_ml_candle") ? new[] { Stat("ret_ml_candle", "game", new(0.1f, 0.1f, 0.2f)) } : []);
+        Assert.DoesNotContain(book.ByRole.Values.SelectMany(l => l), s => s.Name == "ret_ml_candle");
+    }
 }

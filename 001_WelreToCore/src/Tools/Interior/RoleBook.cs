@@ -154,7 +154,7 @@ public sealed class RoleBook
                     // The search supplies names only, so each result is still checked against the
                     // role's size band. seen.Add keeps a name from entering a second role or
                     // appearing twice.
-                    if (!role.Size(s.Size) || !seen.Add(s.Name)) continue;
+                    if (!role.Size(s.Size) || Never.IsMatch(s.Name) || !seen.Add(s.Name)) continue;
                     // The search creates a role's list only when its first result is accepted, so
                     // ByRole never holds an empty list from this step.
                     have ??= b.ByRole[role.Name] = [];
