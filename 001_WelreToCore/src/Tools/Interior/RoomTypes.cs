@@ -75,7 +75,7 @@ public static class RoomTypes
         string n = (name ?? "").ToLowerInvariant();
         if (n.Length == 0 || n == "limbo") return null;
 
-        // The match is a plain substring test, so short keys such as "loo", "bath" and "wc" also
+        // The match is a plain substring test, so short keys such as "bath" and "wc" also
         // match inside longer words.
         bool H(params string[] w) => w.Any(n.Contains);
 
@@ -87,7 +87,7 @@ public static class RoomTypes
         // such as "bedsit" or "guest_bedsit", which the substring keys would miss.
         if (H(Bedroom, "bedrm", "bed_", "bedrom", "master", "chambre") || System.Text.RegularExpressions.Regex.IsMatch(n, "(^|_)bed")) return Bedroom;
         if (H(Bathroom, "bathrm", "bath", "shower", "salle_de_bain", "ensuite")) return Bathroom;
-        if (H(Toilet, "wc", "restroom", "loo", "lavatory")) return Toilet;
+        if (H(Toilet, "wc", "restroom", "lavatory") || System.Text.RegularExpressions.Regex.IsMatch(n, "(^|[^a-z])loo")) return Toilet;
         if (H(Kitchen, "kitch", "cuisine")) return Kitchen;
         if (H(Dining, "diner", "salle_a_manger")) return Dining;
         // Lounge names are classified as Living, so Classify never returns Lounge, Shop, Fitting,
