@@ -1,6 +1,7 @@
 using System.Numerics;
 using WelreTo.Core.Tools;
 using WelreTo.Core.Tools.Interior;
+using WelreTo.Core.Tools.Modular;
 
 namespace WelreTo.Core.Tests;
 
@@ -140,5 +141,14 @@ public class InteriorTests
         var book = RoleBook.Build(new PropCatalogue(),
             rx => rx.IsMatch("ret_ml_candle") ? new[] { Stat("ret_ml_candle", "game", new(0.1f, 0.1f, 0.2f)) } : []);
         Assert.DoesNotContain(book.ByRole.Values.SelectMany(l => l), s => s.Name == "ret_ml_candle");
+    }
+
+    [Fact]
+    public void ShortWordsAreNotReadInsideLongerOnes()
+    {
+        Assert.Equal("gym", PromptParser.Parse("a fitness club").Kind);
+        Assert.Equal(RoomTypes.Living, RoomTypes.Classify("groundfloor_living"));
+        Assert.Equal(PropCategories.Decor, PropCategories.Classify("prop_wall_clock"));
+        Assert.Equal(PropCategories.Decor, PropCategories.Classify("prop_floor_lamp"));
     }
 }

@@ -56,8 +56,8 @@ public static class PropCategories
     [
         (Lab, R(@"meth|_lab|lab_|chem|beaker|flask|burner|vat|_still|press_|drying|dryer_rack|heat_?lamp|hydro|grow_?light|weed_?(plant|pot|tray|dry)|coke_?(press|table|cut)|cutting|tub_|barrel_chem|gas_?mask|lab_table|scale_lab")),
         (Gang, R(@"weed|coke|cocaine|crack|drug|baggy|bag_?drug|cash|money|stack|gun|rifle|pistol|ammo|weapon|bong|pipe_crack|syringe|needle|joint|scale|brick_|pills|gang|bandana|tag_|graffiti|spray_?can")),
-        (Security, R(@"cctv|camera_sec|security|safe_|_safe|vault|lock|alarm|sandbag|barricade|board_?up|boarded|plank|bars|grille|keypad|panic|monitor_sec|stash|hidden|hatch")),
-        (Bathroom, R(@"toilet|loo|bath|shower|basin|towel|tap_|sink_b|bidet|toothbrush|shampoo|soap|bathmat|urinal")),
+        (Security, R(@"cctv|camera_sec|security|safe_|_safe|vault|(?<!c)lock|alarm|sandbag|barricade|board_?up|boarded|plank|bars|grille|keypad|panic|monitor_sec|stash|hidden|hatch")),
+        (Bathroom, R(@"toilet|loo(?![nr])|bath|shower|basin|towel|tap_|sink_b|bidet|toothbrush|shampoo|soap|bathmat|urinal")),
         (Kitchen, R(@"fridge|oven|cooker|hob|micro|kettle|toaster|kitch|_kit_|kit_|counter|worktop|plate|_cup|mug|pan_|pot_k|cereal|food|pizza|takeaway|bottle_?(milk|ketchup)|dishwash|extractor|hood|sink")),
         (Electronics, R(@"tv|_pc|pc_|laptop|monitor|console|radio|speaker|phone|stereo|keyboard|printer|hifi|amp_|dvd|vcr|game_?console|router|fan_|lamp_?desk")),
         (Junk, R(@"rub_|rubbish|trash|bin_|_bin|junk|binbag|bag_|box_|_box|crate|debris|bottle|can_|newspaper|paper_|cardboard|dirty|pile|mess|litter|tyre|clothes_?(pile|heap)|laundry|cig|ashtray|pallet")),
