@@ -319,6 +319,8 @@ sealed class WorldLoader : IDisposable
         IReadOnlySet<string>? hiddenScriptedMaps = null, string? saveFolder = null,
         IReadOnlyList<string>? extraFolders = null)
     {
+        bool sameFolders = string.Equals(_saveFolder, saveFolder)
+            && _extraFolders.SequenceEqual(extraFolders ?? Array.Empty<string>());
         _saveFolder = saveFolder;
         _extraFolders = extraFolders ?? Array.Empty<string>();
         bool sameGame = SameGame(game, Game);
@@ -328,7 +330,7 @@ sealed class WorldLoader : IDisposable
             : _hiddenScriptedMaps is not null && _hiddenScriptedMaps.SetEquals(hiddenScriptedMaps);
         // Returns early only when nothing that shapes the catalog has changed; RequestMapReload
         // forces the reload even when the game, selection and hidden set are all unchanged.
-        if (sameGame && selection == Selection && sameHidden && !_reloadRequested)
+        if (sameGame && selection == Selection && sameHidden && sameFolders && !_reloadRequested)
         {
             return;
         }

@@ -88,6 +88,18 @@ public class WorldLoaderTests(GameFolder folder) : IClassFixture<GameFolder>
     }
 
     [Fact]
+    public void ClosingTheProjectReloadsWithoutItsLooseFiles()
+    {
+        using var world = Load(folder.Game, folder.Save, null);
+
+        world.Load(world.Game, world.Selection, null, null);
+        var clock = Stopwatch.StartNew();
+        while (world.IsBusy && clock.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(20);
+
+        Assert.False(GameContent.IsLooseFile(world.Models!.DrawablePath(Joaat.Hash("prop_box"))!));
+    }
+
+    [Fact]
     public void AFolderWithoutTheGameIsRefused()
     {
         string empty = Directory.CreateTempSubdirectory("landenor-nogame-").FullName;
