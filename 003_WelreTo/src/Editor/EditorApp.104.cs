@@ -218,6 +218,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 RedirectStandardError = true,
                 Environment = { ["LANDENOR_PORT"] = owner.Api.Port.ToString(), ["LANDENOR_TOKEN"] = owner.Api.Token, ["PYTHONIOENCODING"] = "utf-8" }
             });
+            var errTask = p.StandardError.ReadToEndAsync();
             foreach (var rq in reqs)
             {
                 p.StandardInput.WriteLine(rq);
@@ -245,7 +246,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             // Closing standard input tells the script there are no more requests; it must come
             // before reading standard error to the end, or both sides could wait on each other.
             p.StandardInput.Close();
-            err = p.StandardError.ReadToEnd();
+            err = errTask.Result;
             p.WaitForExit(20000);
             // Exit code -2 marks a script still running after the 20 second wait, keeping it apart
             // from any code the process itself returns.
