@@ -90,7 +90,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 			SelectOnly(Scene.Find(big.Id));
 			Do("move " + k, delegate
 			{
-				big.Position += new Vector3(0.5f, 0f, 0f);
+				Scene.Find(big.Id).Position += new Vector3(0.5f, 0f, 0f);
 			});
 		}
 		for (int l = 0; l < 5; l++)
