@@ -199,7 +199,10 @@ namespace WelreTo.Editor
             // Changing the resolution resets the offsets, so ffdStart and ffdSel from an earlier
             // edit no longer match the new count.
             if (ImGuiNET.ImGui.DragInt3("##ffdres", ref r[0], 0.05f, 2, 8))   // up to a 8x8x8 cage
-            { m.SetResolution(r[0], r[1], r[2]); edited = true; }
+            {
+                m.SetResolution(r[0], r[1], r[2]); edited = true;
+                if (ffdMod == m) { ffdSel.Clear(); ffdHover = -1; }
+            }
             Theme.Tip("Control points per axis (2x2x2, 3x3x3, 4x4x4; each axis can differ). Changing it resets the points.");
             edited |= ImGuiNET.ImGui.Checkbox("Only in volume", ref m.InsideOnly);
             Theme.Tip("On: only the points inside the cage move. Off: the whole mesh follows.");
