@@ -56,7 +56,7 @@ namespace WelreTo.Editor
                                 // rounding to the 0.5 grid alone.
                                 jvw.SnapVertexT = jvw.SnapEdge = jvw.SnapFace = jvw.SnapNearest = false;
                                 var d = new[] { Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ };
-                                var e = jvw.ApplySnaps(jvx.vps, new Vector3(PlayStepDown, 0.2f, 0), new Vector3(0.3f, 0.1f, 0), d, 0, false);
+                                var e = jvw.ApplySnaps(jvx.vps, new Vector3(0.6f, 0.2f, 0), new Vector3(0.3f, 0.1f, 0), d, 0, false);
                                 jvw.Expect(Vector3.Distance(e, new Vector3(0.5f + 0.2f, 0, 0)) < 1e-4f,
                                     $"grid snap: pivot at x 0.3 dragged on X lands on the grid point 1.0, Y untouched (delta {e})");
                                 // A free move with a -1 axis index and no origin rounds each
