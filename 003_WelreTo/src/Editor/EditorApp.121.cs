@@ -137,6 +137,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         KeyUpT(Keys.ControlKey);
         // Both faces are added after the Ctrl-click so the bridge always has exactly these two,
         // whatever the simulated click picked.
+        SubSel(joined).Clear();
         SubSel(joined).Faces.Add(faceA);
         SubSel(joined).Faces.Add(faceB);
         yield return Frames(20);
