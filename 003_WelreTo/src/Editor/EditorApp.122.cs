@@ -181,7 +181,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                         var verts = cube!.Evaluated().Verts;
                         // Simple subdivision must keep the original X extent. The outermost points
                         // still lie at the cube's faces even though new points were cut in.
-                        bool same = verts.Max(v => v.X) > 0.99f && verts.Min(v => v.X) < 0.01f && verts.Max(v => v.X) > 1.99f;
+                        var src = cube!.Mesh.Verts;
+                        bool same = MathF.Abs(verts.Max(p => p.X) - src.Max(p => p.X)) < 0.01f && MathF.Abs(verts.Min(p => p.X) - src.Min(p => p.X)) < 0.01f;
                         Expect(!sub.CatmullClark && same, $"Subdivision Simple by default keeps the cube shape (simple {!sub.CatmullClark}, same shape {same})");
                     }
                     foreach (var f in Say("8. Subdivision Surface", "Option Catmull-Clark: rounds the shape", 20)) yield return f;
