@@ -104,7 +104,7 @@ namespace WelreTo.Editor
             foreach (var o in ClickAt(middle, false, 22)) yield return o;
             // The stripe is yellow (high red, blue 0.08), so a high red and a blue under 0.4 show
             // the picked colour, not the blue 0.7.
-            Expect(brush.ColorValue.X > PlayStepDown && brush.ColorValue.Z < 0.4f,
+            Expect(brush.ColorValue.X > 0.6f && brush.ColorValue.Z < 0.4f,
                 $"the eyedropper took the yellow ({brush.ColorValue})");
             yield return Frames(20);
 
