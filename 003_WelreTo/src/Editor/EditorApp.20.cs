@@ -247,7 +247,6 @@ public sealed partial class EditorApp : IAddonHost
             { foreach (var o in sel) o.Gta.Fragment = fg; Dirty = true; }
             Ui.TextDisabled("One Drawable = one model: its game meshes are joined, its collision and lights go inside.");
             LodProps(sel, p);
-            return;
         }
         if (p.GtaType == GtaObjectType.Mesh)
         {
