@@ -186,8 +186,9 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     static Core.Tools.Interior.PropProfiles BuildProfiles(GameFiles g, Core.Tools.Interior.PropCatalogue cat, Core.Tools.Interior.RoleBook book)
     {
         var p = new Core.Tools.Interior.PropProfiles();
-        // An unreadable or malformed file is ignored and the profiles start empty.
-        try { if (File.Exists(ProfilesPath)) p = Core.Tools.Interior.PropProfiles.FromJson(File.ReadAllText(ProfilesPath)); } catch { }
+        // An unreadable or malformed file is ignored and the profiles start empty; the file is then not written over.
+        var loaded = true;
+        try { if (File.Exists(ProfilesPath)) p = Core.Tools.Interior.PropProfiles.FromJson(File.ReadAllText(ProfilesPath)); } catch { loaded = false; }
         p.Update(cat, book);
         foreach (var family in new[] { "bed", "sofa", "armchair", "dchair", "ochair", "toilet", "booth" })
         {
@@ -209,7 +210,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             }
         }
         // A failed save is ignored; the profiles are still returned for this session.
-        try { Directory.CreateDirectory(Path.GetDirectoryName(ProfilesPath)!); File.WriteAllText(ProfilesPath, p.ToJson()); } catch { }
+        if (loaded) try { Directory.CreateDirectory(Path.GetDirectoryName(ProfilesPath)!); File.WriteAllText(ProfilesPath, p.ToJson()); } catch { }
         return p;
     }
 
