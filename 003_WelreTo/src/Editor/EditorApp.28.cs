@@ -75,7 +75,7 @@ public sealed partial class EditorApp // ---------------- Interior AI
             Ui.TextColored(new Vector4(1f, 0.7f, 0.3f, 1), "The entrance opens on a small part of the building: the rooms take the largest part, their street door on its nearest side.");
         ImGui.SameLine();
         if (ImGui.SmallButton("Forget it")) { ClearBuilding(); return; }
-        float ground = an.GroundZ;
+        float ground = iaGroundEdit ?? an.GroundZ;
         ImGui.SetNextItemWidth(160);
         if (ImGui.DragFloat("Ground floor height", ref ground, 0.05f, an.GroundZ - 20f, an.GroundZ + 40f, "%.2f m"))
             iaGroundEdit = ground;
@@ -151,7 +151,7 @@ public sealed partial class EditorApp // ---------------- Interior AI
     void ClearBuilding()
     {
         // Only a building object added to the scene by this panel is removed; map buildings stay.
-        if (iaBld != null && !iaBld.Map && iaBld.ObjectId >= 0)
+        if (iaBld != null && !iaBld.Map && iaBld.Load != null && iaBld.ObjectId >= 0)
         {
             int id = iaBld.ObjectId;
             Do("Remove building", () => Scene.RemoveObjects(o => o.Id == id));
@@ -293,7 +293,7 @@ public sealed partial class EditorApp // ---------------- Interior AI
         // A different scene object replaces the previous one: the old building mesh is removed so
         // two copies never stay in the scene. Map buildings are never removed, since they belong
         // to the map.
-        if (iaBld != null && !iaBld.Map && iaBld.ObjectId >= 0 && iaBld.ObjectId != t.Result.ObjectId)
+        if (iaBld != null && !iaBld.Map && iaBld.Load != null && iaBld.ObjectId >= 0 && iaBld.ObjectId != t.Result.ObjectId)
         {
             int old = iaBld.ObjectId;
             Scene.RemoveObjects(o => o.Id == old);
