@@ -413,7 +413,7 @@ public sealed partial class EditorApp
     {
         // A frame where nothing is hit keeps the last valid cursor, so the preview does not
         // flicker off.
-        if (hv != null) lineCursorOk = LinePoint(hv, out lineCursor) || lineCursorOk;
+        if (hv != null && LinePoint(hv, out Vector3 lc)) { lineCursor = lc; lineCursorOk = true; }
         float len = LineLength();
         string snapNote = lineSnapKind != null ? "   snap: " + lineSnapKind : "";
         modal.Header = linePts.Count > 0
