@@ -55,11 +55,11 @@ namespace WelreTo.Editor {
                 if (inApi) throw;
                 MessageBox.Show(form, "Could not save:\n" + e.Message, "Landenor", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false;
             }
-            int mapped = 0; string MapStatus;
+            int mapped = 0; string MapStatus; bool mapFailed = false;
             try { mapped = SaveMaps(mapDir); MapStatus = status; }
-            catch (Exception e) { MapStatus = "map resource not written: " + e.Message; }
-            Dirty = false;
-            SetStatus($"Saved {Path.GetFileName(path)} ({n} objects modeled on the map)" + (mapped > 0 ? " · " + MapStatus : ""));
+            catch (Exception e) { MapStatus = "map resource not written: " + e.Message; mapFailed = true; }
+            Dirty = mapFailed;
+            SetStatus($"Saved {Path.GetFileName(path)} ({n} objects modeled on the map)" + (mapped > 0 || mapFailed ? " · " + MapStatus : ""));
             return true;
         }
 
