@@ -129,6 +129,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         return scene;
     }
 
+    private readonly Dictionary<string, List<string>> thumbLoaded = new();
     /// <summary>Renders the scene into a 192 px thumbnail PNG. Returns false while its textures are
     /// still loading, unless <paramref name="force"/> is set.</summary>
     private bool RenderThumb(Scene sc, string path, bool force = false)
@@ -136,7 +137,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         thumbRt ??= new PreviewTarget(gpu.Device, 192, 192);
         var texs = renderer.Textures;
         bool pending = false;
-        var loaded = new List<string>();
+        if (!thumbLoaded.TryGetValue(path, out var loaded)) thumbLoaded[path] = loaded = new List<string>();
         double oldBudget = texs.FrameBudgetMs;
         // A budget of 0 is set while requesting the thumbnail's textures, and the finally restores
         // the old value even if Get throws.
@@ -149,7 +150,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     if (string.IsNullOrEmpty(t)) continue;
                     // Only textures that were not already resident are recorded, so the later
                     // Unload does not evict textures the open scene is using.
-                    if (!texs.IsLoaded(t)) loaded.Add(t);
+                    if (!texs.IsLoaded(t) && !loaded.Contains(t)) loaded.Add(t);
                     texs.Get(t);
                     pending |= texs.LastGetPending;
                 }
@@ -208,6 +209,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // release what the thumbnail loaded
         renderer.FreePreview(sc.Objects.Select(o => o.Id));
         texs.Unload(loaded);
+        thumbLoaded.Remove(path);
         return true;
     }
     private static void WriteBlankThumb(string path)
