@@ -207,6 +207,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         {
             foreach (MapEntity e in d.Entities)
                 objOf.Remove(e);
+            UnloadCarSpots(d);
+            UnloadOccluders(d);
             mapDocs.Remove(d.Name);
             mapPinned.Remove(d.Name);
             Scene.Folders.Remove(d.Name);
