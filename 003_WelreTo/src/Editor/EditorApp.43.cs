@@ -312,7 +312,7 @@ public sealed partial class EditorApp
             Matrix4x4? at = p.Mode switch { 0 => p.FromYmap, 1 => Matrix4x4.CreateRotationZ((p.Src.Gta?.Heading ?? 0f) * MathF.PI / 180f) * Matrix4x4.CreateTranslation(p.Src.GtaOrigin), _ => null };
             // The popup is ended here because the code returns early, before the EndPopup at the
             // bottom.
-            pendingPlace = null; ImGui.CloseCurrentPopup(); ImGui.EndPopup();
+            pendingPlace = null; ImGui.EndDisabled(); ImGui.CloseCurrentPopup(); ImGui.EndPopup();
             List<SceneObject> added = ImportSceneOnMap(p.Src, p.Label, at);
             if (at.HasValue && added.Count > 0)
             {
