@@ -344,6 +344,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 var sn = Vector3.Zero;
                 foreach (var fi in modal.BaseSel.Faces)
                 {
+                    if (fi >= obj.Mesh.Faces.Count) continue;
                     sn += obj.Mesh.FaceNormal(fi) * MathF.Max(obj.Mesh.FaceArea(obj.Mesh.Faces[fi]), 1e-6f);
                 }
                 Matrix4x4.Invert(obj.World, out var wInv);
