@@ -173,7 +173,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         }
         // The canvas is a child window, so focus here means the node canvas itself. Delete typed
         // in other windows does not remove a node.
-        if (nodeSel >= 0 && ImGui.IsWindowFocused() && ImGui.IsKeyPressed(ImGuiKey.Delete))
+        if (nodeSel >= 0 && ImGui.IsWindowFocused() && !io.WantTextInput && ImGui.IsKeyPressed(ImGuiKey.Delete))
         { var sn = g.Find(nodeSel); if (sn != null) { g.Remove(sn); nodeSel = -1; chg = true; } }
         if (ImGui.BeginPopup("##nodeadd"))
         {
