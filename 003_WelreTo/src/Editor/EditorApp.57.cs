@@ -99,6 +99,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 					if (ts.Layers[j].Folder == l.Id && !ts.Layers[j].IsFolder) order.Add(j);
 		}
 
+		int count0 = ts.Layers.Count;
 		foreach (int i in order)
 		{
 			PaintLayer l = ts.Layers[i];
@@ -186,11 +187,12 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 							if (ImGui.MenuItem(f.Name)) { l.Folder = f.Id; ts.Refresh(false); }
 						ImGui.EndMenu();
 					}
-					if (ImGui.MenuItem("Delete")) DeleteLayer(ts, i);
+					if (ImGui.MenuItem("Delete", null, false, l.IsFolder || ts.Layers.Count(x => !x.IsFolder) > 1)) DeleteLayer(ts, i);
 					ImGui.EndPopup();
 				}
 			}
 			ImGui.PopID();
+			if (ts.Layers.Count != count0) break;
 		}
 		ImGui.EndChild();
 		Ui.TextDisabled("drag to reorder, drop on a folder to put it inside, double-click to rename");
