@@ -86,13 +86,13 @@ namespace WelreTo.Editor
             ImGui.SetNextItemWidth(ImGui.GetContentRegionAvail().X - 62f);
             // Clearing the box sets the path to null rather than an empty string, matching the "x"
             // button. 260 caps the input length.
-            if (ImGui.InputTextWithHint("##p", "none", ref cur, 260)) path = cur.Length > 0 ? cur : null;
+            if (ImGui.InputTextWithHint("##p", "none", ref cur, 260)) { path = cur.Length > 0 ? cur : null; Dirty = true; }
             ImGui.SameLine();
             // The picked file is reloaded so a changed file with the same path shows its new
-            // contents; only the browse button marks the document dirty.
+            // contents; every change of the path marks the document dirty.
             if (ImGui.Button("...")) { var pick = PickTexture(); if (pick != null) { path = pick; renderer.Textures.Reload(pick); Dirty = true; } }
             ImGui.SameLine();
-            if (ImGui.Button("x")) path = null;
+            if (ImGui.Button("x")) { path = null; Dirty = true; }
             if (!enabled) ImGui.EndDisabled();
             // Checked after EndDisabled and only when enabled, so a disabled slot never shows the
             // warning; the path is resolved again because it may have just changed above.
