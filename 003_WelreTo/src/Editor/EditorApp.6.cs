@@ -548,6 +548,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         var objs = SelObjects().ToList(); if (objs.Count == 0) return;
         Do("Mirror", () =>
         {
+            var done = new HashSet<PolyMesh>(ReferenceEqualityComparer.Instance);
             foreach (var o in objs)
             {
                 var s = Vector3.One;
@@ -555,7 +556,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                 if (axis == 0) s.X = -1; else if (axis == 1) s.Y = -1; else s.Z = -1;
                 // Scaled in the mesh's own space, so it mirrors about the pivot,
                 // not the world origin.
-                o.Mesh.Transform(Matrix4x4.CreateScale(s));
+                if (done.Add(o.Mesh)) o.Mesh.Transform(Matrix4x4.CreateScale(s));
                 o.Touch();
             }
         });
