@@ -149,9 +149,10 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             // as the rig scales.
             float r = MathF.Max(size.Length(), 0.5f);
             var fwd = Vector3.Normalize(cam.Target - cam.Eye);
-            // This cross product is zero when the camera looks straight up or down, and
-            // normalizing it then yields NaN positions.
-            var right = Vector3.Normalize(Vector3.Cross(fwd, Vector3.UnitZ));
+            // This cross product is zero when the camera looks straight up or down, so the
+            // camera's own up vector then gives the right direction instead.
+            var right = Vector3.Cross(fwd, Vector3.UnitZ);
+            right = Vector3.Normalize(right.LengthSquared() > 1e-8f ? right : Vector3.Cross(fwd, cam.CamUp));
             // Offsets are in multiples of r: side along the view's right, back away from the
             // camera's look direction, up along world Z.
             Vector3 At(float side, float back, float up) => c - fwd * r * back + right * r * side + Vector3.UnitZ * r * up;
