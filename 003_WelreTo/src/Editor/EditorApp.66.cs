@@ -163,7 +163,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             // v * h is the new half-extent. It is rounded to whole grid steps and turned back into
             // a factor. Example: h 0.5, v 1.3, GridStep 0.25 gives 0.65, which rounds to 3 steps
             // (0.75), so the factor is 1.5. A zero-thickness axis keeps factor 1.
-            float Snap(float v, float h) => h > 1e-5f ? MathF.Round(v * h / GridStep) * GridStep / h : 1f;
+            float Snap(float v, float h) => h > 1e-5f ? (MathF.Round(v * h / GridStep) is var n && n > 0 ? n * GridStep / h : v) : 1f;
             fv = new Vector3(Snap(fv.X, cageHalf0.X), Snap(fv.Y, cageHalf0.Y), Snap(fv.Z, cageHalf0.Z));
         }
         var anchor = cageAnchor;
