@@ -145,10 +145,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
         if (!string.IsNullOrEmpty(only))
         {
-            // Only tests whose name holds the marker in square brackets survive, so a run filtered
-            // by LANDENOR_ST_ONLY keeps just the tests tagged that way; the plain names
-            // registered above are dropped by this filter.
-            list = list.Where(t => t.Name.Contains("[" + only + "]")).ToList();
+            // Only tests whose name holds the marker survive, so a run filtered by
+            // LANDENOR_ST_ONLY keeps just the tests named that way.
+            list = list.Where(t => t.Name.Contains(only)).ToList();
             // The recovery prompt is open at startup and would sit over every later test, so a
             // filtered run always starts by closing it, even though the recovery test itself was
             // filtered out.
