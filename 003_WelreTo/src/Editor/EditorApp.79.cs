@@ -457,9 +457,9 @@ public sealed partial class EditorApp : IAddonHost
                     {
                         var a = f.V[k];
                         var c = f.V[(k + 1) % f.V.Length];
-                        // Each shared edge appears in two faces; taking only a < c tests it once,
-                        // and the ok flags skip points behind the camera or being edited.
-                        if (a > c || !ok![a] || !ok[c]) continue;
+                        // Each shared edge appears in two faces and is tested from both, which finds the same point;
+                        // the ok flags skip points behind the camera or being edited.
+                        if (!ok![a] || !ok[c]) continue;
                         var sa = scr![c] - scr[a];
                         var l2 = sa.LengthSquared();
                         if (l2 < 1e-6f) continue;
