@@ -338,7 +338,7 @@ public sealed partial class EditorApp
             "fake_ao" => $"solrotix_fake_ao_{(int)(toolAoCenter * 100)}_{(int)(toolAoOuter * 100)}",
             "edge_dirt" => $"solrotix_edge_dirt_{toolSeed}",
             "edge_wear" => $"solrotix_edge_wear_{(int)(toolWearStrength * 10)}_{(int)(toolWearDamage * 100)}_{toolSeed}",
-            _ => $"solrotix_smooth_edge_{(int)(toolWearStrength * 10)}",
+            _ => $"solrotix_smooth_edge_{(int)(toolWearStrength * 10)}_{(int)(toolAoCenter * 100)}_{(int)(toolAoOuter * 100)}",
         };
         // Generated textures are reused by name, and only if the file still exists on disk. The
         // name encodes the parameters, scaled and truncated to integers, so nearby slider values
