@@ -391,7 +391,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
     internal static string DescribeBounds(IEnumerable<SceneObject> objs)
     {
         // Objects with no vertices are skipped, so they do not pull the box toward the origin.
-        var list = objs.Where(o => o.Mesh.Verts.Count > 0).ToList();
+        var list = objs.Where(o => o.Mesh != null && o.Mesh.Verts.Count > 0).ToList();
         if (list.Count == 0) return "none";
         // Starting at the opposite extremes lets the first object set both corners.
         var mn = new System.Numerics.Vector3(float.MaxValue); var mx = new System.Numerics.Vector3(float.MinValue);
