@@ -405,14 +405,13 @@ public sealed partial class EditorApp
                 idMap[o.Id] = cp.Id;
                 // A face whose material id has no match in the source keeps its id unchanged.
                 foreach (var f in cp.Mesh!.Faces) if (mapping.TryGetValue(f.MatId, out int mi)) f.MatId = mi;
-                // Only root objects are shifted; a child's position is relative to its parent, so
-                // shifting it too would move it twice.
-                if (o.ParentId < 0) cp.Position += shift; // a part of a model keeps its place inside it
+                // Every object is shifted, children too: positions are stored in world space.
+                cp.Position += shift;
                 Scene.Objects.Add(cp);
                 made.Add(cp);
             }
             // Parents are remapped only after every copy has its new id. A parent that was not
-            // copied (it had no mesh) turns the child into a root, but that child was not shifted.
+            // copied (it had no mesh) turns the child into a root.
             foreach (var o in made) { o.ParentId = o.ParentId >= 0 && idMap.TryGetValue(o.ParentId, out int p) ? p : -1; o.Touch(); }
             Selected.Clear();
             // Only the roots are selected, so moving the selection moves each model once.
