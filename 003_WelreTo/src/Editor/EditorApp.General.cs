@@ -382,7 +382,7 @@ public sealed partial class EditorApp
                 // Faces are remapped to material 0 before the material is removed, so no face
                 // refers to a missing id; Touch bumps each object's version, which also
                 // invalidates the MaterialsOfSelection cache.
-                foreach (var o in Scene.Objects) { foreach (var f in o.Mesh.Faces) if (f.MatId == mat.Id) f.MatId = 0; o.Touch(); }
+                foreach (var o in Scene.Objects) { if (o.Mesh == null) continue; foreach (var f in o.Mesh.Faces) if (f.MatId == mat.Id) f.MatId = 0; o.Touch(); }
                 Scene.Materials.Remove(mat);
             });
             selectedMaterial = 0;
