@@ -93,8 +93,8 @@ public sealed partial class EditorApp
 						1 => o2.Min.X >= r.Max.X - 0.05f && o2.Min.X < r.Max.X + 0.7f,
 						2 => o2.Min.Y >= r.Max.Y - 0.05f && o2.Min.Y < r.Max.Y + 0.7f,
 						_ => o2.Max.X <= r.Min.X + 0.05f && o2.Max.X > r.Min.X - 0.7f })
-					&& (side % 2 == 0 ? o2.Min.Y < pos + 0.3f && o2.Max.Y > pos - 0.3f
-					   : o2.Min.X < pos + 0.3f && o2.Max.X > pos - 0.3f))) continue;
+					&& (side % 2 == 0 ? o2.Min.X < pos + 0.3f && o2.Max.X > pos - 0.3f
+					   : o2.Min.Y < pos + 0.3f && o2.Max.Y > pos - 0.3f))) continue;
 				// Sep is zero when the point falls within the wall's span. Beyond the span it
 				// counts double, so a wall 0.5 m away that the point runs past by 1 m scores 2.5
 				// and loses to a wall 2 m away that it faces square.
