@@ -47,18 +47,15 @@ public sealed partial class EditorApp
                 // Face material ids are remapped to this scene's ids; an id with no entry keeps
                 // its value.
                 foreach (var f in c.Mesh!.Faces) if (madj.TryGetValue(f.MatId, out var nm)) f.MatId = nm;
-                // Only roots are moved; children follow through their parent.
-                if (o.ParentId < 0)
+                // Every object is moved, children too: positions are stored in world space.
+                if (place is { } pm)
                 {
-                    if (place is { } pm)
-                    {
-                        // Applies the placement after the object's own world matrix, then splits
-                        // it back into position, rotation and scale.
-                        System.Numerics.Matrix4x4.Decompose(o.World * pm, out var s, out var q, out var t);
-                        c.Position = t; c.Rotation = System.Numerics.Quaternion.Normalize(q); c.Scale = s;
-                    }
-                    else c.Position += shift;
+                    // Applies the placement after the object's own world matrix, then splits
+                    // it back into position, rotation and scale.
+                    System.Numerics.Matrix4x4.Decompose(o.World * pm, out var s, out var q, out var t);
+                    c.Position = t; c.Rotation = System.Numerics.Quaternion.Normalize(q); c.Scale = s;
                 }
+                else c.Position += shift;
                 c.Folder = ""; c.Gta.MapArchetype = null;
                 Scene.Objects.Add(c);
                 MapAdopt(c);
