@@ -89,7 +89,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         // Second opening tool pass: a single click instead of a drag places the round window; the
         // first opening already exists, so this one lands at index 1.
         foreach (var step in ClickAt(TutCentre("tb_opening"), false, 10)) yield return step;
-        foreach (var step in ClickAt(tut.haa(1f, PlaySwim), false, 10)) yield return step;
+        foreach (var step in ClickAt(tut.haa(1f, 1.2f), false, 10)) yield return step;
         yield return Frames(8);
 
         foreach (var step in tut.hab(Keys.W)) yield return step;
