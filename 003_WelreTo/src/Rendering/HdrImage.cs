@@ -454,7 +454,8 @@ public sealed class HdrImage : IDisposable
     {
         // Resolving here lets later effects sample the scene drawn so far. End resolves again, so
         // anything drawn after this call is still included.
-        ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
+        if (samples > 1) ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
+        else ctx.CopyResource(ms!, resolved!);
         return (resolvedSrv, CopyDepth(gpu));
     }
 
@@ -504,7 +505,8 @@ public sealed class HdrImage : IDisposable
         Matrix4x4 proj, float near, float far,
         float aoShare, float bloomShare, float saturation = 1.12f)
     {
-        ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
+        if (samples > 1) ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
+        else ctx.CopyResource(ms!, resolved!);
         // Resolve must come before the passes below: bloom and the ray mask sample the resolved
         // colour, not the multisampled target. Each pass runs only when its share is positive and
         // its own checks pass; a false result zeroes that term in the composite constants.
