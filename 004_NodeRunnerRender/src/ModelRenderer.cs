@@ -1098,7 +1098,7 @@ uint PSPickTranslucent(PS_INPUT input) : SV_Target
             // than one texture. It is cut off before the others are indexed, so slot positions
             // below are the same with or without a palette.
             var palette = r.Palette && textures.Length > 1 ? textures[^1] : null;
-            if (r.Palette)
+            if (palette is not null)
                 textures = textures[..Math.Max(textures.Length - 1, 0)];
             var diffuse = textures.Length > 0 ? textures[0] : null;
             // Ground always gets exactly four extra slots: textures 1 to 4, padded with nulls.
