@@ -1,6 +1,8 @@
 using System.Text;
 using NodeRunner.Data.Installation;
 using NodeRunner.Data.Native.Archives;
+using NodeRunner.Data.Native.Classic;
+using NodeRunner.Data.Native.Gta4;
 
 namespace NodeRunner.Data.Native.Tests;
 
@@ -41,5 +43,20 @@ public class ArchiveTests
         Assert.Equal([@"x64a.rpf", @"x64a.rpf\dlc.rpf"], files.EnumerateArchives());
         // The broken archive is reported and skipped; the good one still opens.
         Assert.Contains(files.Errors, e => e.StartsWith("broken.rpf"));
+    }
+
+    [Fact]
+    public void LooseFilesFoundWhenTheGameFolderEndsInASeparator()
+    {
+        using var temp = new TempFolder();
+        Directory.CreateDirectory(temp.File("data"));
+        System.IO.File.WriteAllText(temp.File("data/gta.dat"), "loose");
+        using var classic = new ClassicFileSystem();
+        classic.Open(temp.Path + System.IO.Path.DirectorySeparatorChar, ClassicGame.ViceCity);
+        using var gta4 = new Gta4FileSystem();
+        gta4.Open(temp.Path + System.IO.Path.DirectorySeparatorChar);
+
+        Assert.Equal("loose", Encoding.ASCII.GetString(classic.ReadFile("data/gta.dat")!));
+        Assert.Equal("loose", Encoding.ASCII.GetString(gta4.ReadFile("data/gta.dat")!));
     }
 }

@@ -167,7 +167,8 @@ public sealed class ClassicFileSystem : IDisposable
             var candidate = Path.GetFullPath(Path.Combine(Folder, path));
             // The separator after Folder keeps a sibling such as `game2` from matching `game`, and
             // it rejects the folder itself.
-            return candidate.StartsWith($"{Folder}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase) && File.Exists(candidate)
+            var prefix = Path.EndsInDirectorySeparator(Folder) ? Folder : $"{Folder}{Path.DirectorySeparatorChar}";
+            return candidate.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && File.Exists(candidate)
                 ? candidate
                 : null;
         }
