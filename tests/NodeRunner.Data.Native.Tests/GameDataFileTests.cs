@@ -121,6 +121,26 @@ public class GameDataFileTests
     }
 
     [Fact]
+    public void Gta4Definitions_RoomWithOneObjectIndexRead()
+    {
+        var definitions = new Gta4Definitions();
+        definitions.Read("""
+            mlo
+            shop, 1
+            chair, 0, 0, 0, 0, 0, 0, 1, 0, 0
+            mloroomstart
+            main, 0, 0, 0, 0, 0, 1, 1, 1, 0, 0, 0
+            0
+            roomend
+            mloend
+            end
+            """);
+
+        var shop = definitions.Interiors[Joaat.Hash("shop")];
+        Assert.Equal([0], Assert.Single(shop.Rooms).Objects);
+    }
+
+    [Fact]
     public void VehiclePaints_ColoursAndVariationsRead()
     {
         var reader = new VehiclePaintReader();

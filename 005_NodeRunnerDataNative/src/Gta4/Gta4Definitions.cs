@@ -181,7 +181,10 @@ public sealed partial class Gta4Definitions
 
         public bool Read(string line)
         {
-            if (line.IndexOf(',') < 0)
+            if (line.IndexOf(',') < 0
+                && (_part != Part.RoomObjects
+                    || !int.TryParse(line, System.Globalization.NumberStyles.Integer,
+                        System.Globalization.CultureInfo.InvariantCulture, out _)))
             {
                 return Keyword(line.ToLowerInvariant());
             }
