@@ -770,12 +770,14 @@ public sealed class YtypWriter : IMapTypesWriter
         if (kept.Count == items.Count && added.Count == 0 && !rebuilt) return;
 
         var newTargets = new List<(int Block, int Position)>();
+        var newPortalTargets = new List<(int Block, int Position)>();
 
         foreach (var (block, position) in AddEntities(document, added, originals))
         {
             // Records the new entity's index in the kept list together with the room it goes into,
             // so Renumber can append the index to that room's list; Block and Position are reused
             // here as index and room.
+            newPortalTargets.Add((kept.Count, added[newTargets.Count].InteriorPortal));
             newTargets.Add((kept.Count, added[newTargets.Count].InteriorRoom));
             kept.Add((block, position));
         }
@@ -788,7 +790,7 @@ public sealed class YtypWriter : IMapTypesWriter
                 96, indexes, newTargets);
 
             Renumber(document, interior, 184, 64,
-                48, indexes, []);
+                48, indexes, newPortalTargets);
 
             return;
         }
@@ -1010,8 +1012,7 @@ public sealed class YtypWriter : IMapTypesWriter
                 else if (newIndex[old] >= 0) indexes.Add((uint)newIndex[old]);
             }
 
-            // Appends the indexes of new entities whose target room is this one; for portals the
-            // additions list is empty.
+            // Appends the indexes of new entities whose target room or portal is this one.
             indexes.AddRange(additions.Where(a => a.Position == i).Select(a => (uint)a.Block));
 
             if (indexes.Count > n)
