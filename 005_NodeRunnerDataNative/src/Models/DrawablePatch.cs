@@ -73,7 +73,10 @@ namespace NodeRunner.Data.Native.Models
 
 				// Apply the move in the bone's space: into it, move, and back.
 				if (!Matrix4x4.Invert(v.Bone, out Matrix4x4 back))
+				{
+					Restore(content, before);
 					return null;
+				}
 				// System.Numerics multiplies row vectors left to right, so a point goes through
 				// Bone first, then move, then the inverse.
 				Matrix4x4 transform = v.Bone * move * back;
