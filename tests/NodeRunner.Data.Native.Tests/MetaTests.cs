@@ -39,6 +39,17 @@ public class MetaTests
     }
 
     [Fact]
+    public void MetaXml_DataBlockAfterByteArrayKeepsBoth()
+    {
+        var schema = Schema(Structure("BlobItem", 32, new("", 0, UByte), new("small", 0, ArrayOf, 0), new("blob", 16, 0x59)));
+        var names = new[] { "small", "blob" }.ToDictionary(n => Joaat.Hash(n)).Append(new(MetaXml.LiteralHash("BlobItem"), "BlobItem")).ToDictionary();
+        var pages = MetaXml.Build(XElement.Parse("<BlobItem><small>1 2 3</small><blob>0A 0B</blob></BlobItem>"), schema).Write().Pages;
+
+        var root = XElement.Parse(MetaXml.Write(MetaDocument.Read(pages), names.GetValueOrDefault, names.GetValueOrDefault));
+        Assert.Equal(("1 2 3", "0A 0B"), (root.Element("small")!.Value, root.Element("blob")!.Value));
+    }
+
+    [Fact]
     public void Meta_UnknownStructureOrShortFileIsRefused()
     {
         Assert.Throws<InvalidDataException>(() => Pages("<Unknown />"));

@@ -444,6 +444,7 @@ public static partial class MetaXml {
 					if (bytes.Length == 0) {
 						break;
 					}
+					_open.Remove(ByteBlock);
 					var reserved = Reserve(ByteBlock, bytes.Length);
 					// Dropping the open ByteBlock entry gives every data-block pointer a block of
 					// its own. The bytes therefore always sit at offset 0, and the writer can
