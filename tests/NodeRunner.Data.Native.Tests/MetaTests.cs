@@ -50,6 +50,16 @@ public class MetaTests
     }
 
     [Fact]
+    public void PsoXml_HalfFloatAndLongFieldsBuildBack()
+    {
+        var schema = PsoSchemas.Schema((MetaXml.LiteralHash("Sample"), 16,
+            [new(MetaXml.LiteralHash("half"), 30, 0), new(MetaXml.LiteralHash("big"), 31, 8)]));
+        var pso = PsoXml.Build(XElement.Parse("""<Sample><half value="15360" /><big value="0x0123456789ABCDEF" /></Sample>"""), schema);
+
+        Assert.Equal(pso, PsoXml.Build(PsoXml.Read(pso, ["Sample", "half", "big"]), schema));
+    }
+
+    [Fact]
     public void Meta_UnknownStructureOrShortFileIsRefused()
     {
         Assert.Throws<InvalidDataException>(() => Pages("<Unknown />"));

@@ -146,6 +146,8 @@ internal static class PsoDocument
             FieldType.SInt => BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(at)).ToString(CultureInfo.InvariantCulture),
             FieldType.UInt => "0x" + U32(data, at).ToString("X8", CultureInfo.InvariantCulture),
             FieldType.Float => F32(data, at),
+            FieldType.HFloat => BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(at)).ToString(CultureInfo.InvariantCulture),
+            FieldType.Long => "0x" + BinaryPrimitives.ReadUInt64BigEndian(data.AsSpan(at)).ToString("X16", CultureInfo.InvariantCulture),
             FieldType.Float2 => F32(data, at) + ' ' + F32(data, at + 4),
             FieldType.Float3 or FieldType.Float3a => F32(data, at) + ' ' + F32(data, at + 4) + ' ' + F32(data, at + 8),
             FieldType.Float4 or FieldType.Float4a => F32(data, at) + ' ' + F32(data, at + 4) + ' ' + F32(data, at + 8) + ' ' + F32(data, at + 12),
