@@ -59,6 +59,8 @@ public sealed class PsoSchema
     // (UInt32 NameHash, Int32 DefinitionOffset); the offset counts from the start of the section.
     private void AddSection(ReadOnlySpan<byte> section)
     {
+        // A section too short to hold its count carries no entries.
+        if (section.Length < 12) return;
         var count = BinaryPrimitives.ReadInt32BigEndian(section[8..]);
         // The bound keeps each 8-byte entry inside the section, so a count larger than the table
         // can hold stops at the last whole entry; a zero or negative count reads nothing.
