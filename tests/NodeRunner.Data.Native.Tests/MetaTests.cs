@@ -60,6 +60,15 @@ public class MetaTests
     }
 
     [Fact]
+    public void PsoXml_AlignedFourComponentVectorKeepsItsFourthValue()
+    {
+        var schema = PsoSchemas.Schema((MetaXml.LiteralHash("Sample"), 16, [new(MetaXml.LiteralHash("v"), 21, 0)]));
+        var pso = PsoXml.Build(XElement.Parse("""<Sample><v x="1" y="2" z="3" w="4" /></Sample>"""), schema);
+
+        Assert.Equal("1 2 3 4", PsoXml.Read(pso, ["Sample", "v"]).Element("v")!.Value);
+    }
+
+    [Fact]
     public void Meta_UnknownStructureOrShortFileIsRefused()
     {
         Assert.Throws<InvalidDataException>(() => Pages("<Unknown />"));

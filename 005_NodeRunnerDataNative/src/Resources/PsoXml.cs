@@ -363,8 +363,8 @@ public static class PsoXml
                     break;
 
                 case Float2 or Float3 or Float4 or Float3a or Float4a:
-                    // Float3a and Float4a both store three components, written into 16-byte slots.
-                    int count = field.Type switch { Float2 => 2, Float4 => 4, _ => 3 };
+                    // Float3a stores three components and Float4a four, written into 16-byte slots.
+                    int count = field.Type switch { Float2 => 2, Float4 or Float4a => 4, _ => 3 };
                     float[] v = MetaXml.Vector(element, count, 0);
                     for (int i = 0; i < count; i++)
                     {
