@@ -63,4 +63,17 @@ public class TextureTests
         Assert.Equal(64, rgba.Length);
         Assert.All(rgba.Chunk(4), p => Assert.Equal([255, 0, 0, 255], p));
     }
+
+    [Fact]
+    public void TextureCodec_Bc1KeepsRedAndGreenOfOneBlock()
+    {
+        // The top half red, the bottom half green: two colours of like brightness.
+        var rgba = Enumerable.Range(0, 16).SelectMany(i => i < 8 ? new byte[] { 255, 0, 0, 255 } : [0, 255, 0, 255]).ToArray();
+        var decoded = TextureCodec.Decode(new TextureData
+        {
+            NameHash = 1, Name = "split", Width = 4, Height = 4, MipLevels = 1, Format = TextureFormat.Bc1,
+            Data = TextureCodec.Encode(rgba, 4, 4, TextureFormat.Bc1, 1),
+        });
+        Assert.Equal(rgba, decoded);
+    }
 }

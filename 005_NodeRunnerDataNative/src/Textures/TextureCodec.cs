@@ -400,7 +400,14 @@ public static class TextureCodec
 			axis = new Vector3(xx * axis.X + xy * axis.Y + xz * axis.Z, xy * axis.X + yy * axis.Y + yz * axis.Z, xz * axis.X + yz * axis.Y + zz * axis.Z);
 			float length = axis.Length();
 			if (length < 1e-6f)
-				return (mean, mean); // every texel one colour, so both ends are that colour
+			{
+				if (xx + yy + zz < 1e-6f)
+					return (mean, mean); // every texel one colour, so both ends are that colour
+				// The spread lies orthogonal to the current axis, so restart from the channel
+				// with the largest variance.
+				axis = xx >= yy && xx >= zz ? Vector3.UnitX : yy >= zz ? Vector3.UnitY : Vector3.UnitZ;
+				continue;
+			}
 			axis /= length;
 		}
 
