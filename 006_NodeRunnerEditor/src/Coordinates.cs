@@ -50,6 +50,6 @@ public readonly partial record struct Coordinates(float X, float Y, float? Z, fl
 			: null;
 
 	/// <summary>A component keyword, a bracket, a brace, an equals sign or a colon, which can only be text around the numbers rather than one of them.</summary>
-	[GeneratedRegex(@"\b(?:vector[234]|vec[234]?)\b|\b(?:[xyzhw]|heading)\s*[=:]|[(){}\[\]=:]", RegexOptions.IgnoreCase)]
+	[GeneratedRegex(@"\b(?:vector[234]|vec[234]?)\b|""?\b(?:[xyzhw]|heading)""?\s*[=:]|[(){}\[\]=:]", RegexOptions.IgnoreCase)]
 	private static partial Regex Wrappers();
 }
