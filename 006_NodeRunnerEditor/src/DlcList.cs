@@ -32,6 +32,8 @@ public static partial class DlcList
         string newline = text.Contains("\r\n") ? "\r\n" : "\n";
         // The last entry's own indentation is kept for the new one.
         int lastItem = text.LastIndexOf("</Item>", close, StringComparison.OrdinalIgnoreCase);
+        while (lastItem > 0 && InComment(text, lastItem))
+            lastItem = text.LastIndexOf("</Item>", lastItem - 1, StringComparison.OrdinalIgnoreCase);
         string entry = $"<Item>{SoloPack.ListEntry(name)}</Item>";
         if (lastItem >= 0)
         {
@@ -76,8 +78,17 @@ public static partial class DlcList
     /// entry.
     /// </summary>
     private static Match? Find(string text, string name) =>
-        ItemPattern().Matches(text).FirstOrDefault(m =>
+        ItemPattern().Matches(text).FirstOrDefault(m => !InComment(text, m.Index) &&
             m.Groups[1].Value.Trim().TrimEnd('/').Equals(SoloPack.ListEntry(name).TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+
+    private static bool InComment(string text, int index)
+    {
+        int open = text.LastIndexOf("<!--", index, StringComparison.Ordinal);
+        if (open < 0)
+            return false;
+        int close = text.IndexOf("-->", open + 4, StringComparison.Ordinal);
+        return close < 0 || close > index;
+    }
 
     private static (string Text, bool Bom) Decode(byte[] file)
     {

@@ -44,4 +44,14 @@ public class CopyTests
         Assert.Equal(file, DlcList.Remove(added, "harbour"));
         Assert.Null(DlcList.Remove(file, "harbour"));
     }
+
+    [Fact]
+    public void DlcList_AddsAPackThatIsOnlyCommentedOut()
+    {
+        byte[] file = Encoding.UTF8.GetBytes("<Paths>\n\t<Item>dlcpacks:/mpbeach/</Item>\n\t<!--<Item>dlcpacks:/harbour/</Item>-->\n</Paths>\n");
+
+        Assert.False(DlcList.Contains(file, "harbour"));
+        Assert.Equal("<Paths>\n\t<Item>dlcpacks:/mpbeach/</Item>\n\t<Item>dlcpacks:/harbour/</Item>\n\t<!--<Item>dlcpacks:/harbour/</Item>-->\n</Paths>\n",
+            Encoding.UTF8.GetString(DlcList.Add(file, "harbour")!));
+    }
 }
