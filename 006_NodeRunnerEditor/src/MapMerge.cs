@@ -68,7 +68,7 @@ public static class MapMerge
       MapEntity? mama = theirMatch[i] >= 0 ? theirs[theirMatch[i]] : null;
       Placement gameAt = Placement.Of(game);
 
-      bool theirsDeleted = mama == null;
+      bool theirsDeleted = mama == null || mama.IsDeleted;
       // A placement within Same's tolerance counts as unmoved, so float noise from a save round
       // trip is not read as an edit.
       bool theirsMoved = mama != null && !Same(gameAt, Placement.Of(mama));
