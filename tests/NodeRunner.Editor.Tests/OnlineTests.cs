@@ -113,6 +113,31 @@ public class OnlineTests
     }
 
     [Fact]
+    public void Session_GuestJoiningAfterAHostUndo_CanEdit()
+    {
+        int port = FreePort();
+        var (hostWorld, host, guestWorld, guest) = Joined(
+            w =>
+            {
+                var session = OnlineSession.Host(w, "Ann", "1.0", Snapshot, port);
+                var prop = w.Main.Entities[0];
+                var move = new PlacementEdit(prop, Placement.Of(prop), Placement.Of(prop) with { Position = new(12, 3, 0) }, "move");
+                move.Redo();
+                w.History.Add(move);
+                w.History.Undo();
+                return session;
+            },
+            (w, _) => OnlineSession.Join(w, "Bob", "1.0", $"localhost:{port}"));
+        using (host)
+        using (guest)
+        {
+            guestWorld.History.Add(DeleteEdit.Apply(guestWorld.Library, DeletionPlan.For(guestWorld.Main.Entities[1]), "delete"));
+            Pump(() => hostWorld.Main.Entities[1].IsDeleted && guest.ChangeCount == 1, host, guest);
+            Assert.Equal(hostWorld.Dump(), guestWorld.Dump());
+        }
+    }
+
+    [Fact]
     public void Session_RefusesAGuestOfAnotherVersion()
     {
         int port = FreePort();

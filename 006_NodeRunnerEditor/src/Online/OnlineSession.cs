@@ -37,6 +37,7 @@ public sealed class OnlineSession : IDisposable
     private readonly List<(string By, byte[] Message)> _redoLog = [];
     private readonly List<JoinRequest> _joinRequests = [];
     private readonly Dictionary<string, string> _rejoinKeys = [];
+    private readonly Dictionary<int, int> _welcomeOffsets = [];
     private string _rejoinKey = "";
     private string _address = "";
     private Dictionary<string, byte[]> _presence = new();
@@ -432,7 +433,8 @@ public sealed class OnlineSession : IDisposable
                 int seen = r.ReadInt32();
                 // A stale request is ignored rather than rejected: the guest's position is already
                 // out of date and the next broadcast brings it forward.
-                if (seen != _opCount || !(undo ? _doc.History.CanUndo : _doc.History.CanRedo))
+                if (seen + _welcomeOffsets.GetValueOrDefault(connection.Id) != _opCount
+                    || !(undo ? _doc.History.CanUndo : _doc.History.CanRedo))
                     return;   // l'invité recevra sous peu l'état à jour
                 var edit = Run(() => undo ? _doc.History.Undo() : _doc.History.Redo());
                 if (edit is null) return;
@@ -565,6 +567,8 @@ public sealed class OnlineSession : IDisposable
     private void SendWelcome(Connection connection, bool withProject)
     {
         var snapshot = _snapshot!;
+        // The guest counts from _log.Count after replay; the gap to the host's counter is kept.
+        _welcomeOffsets[connection.Id] = _opCount - _log.Count;
         // The size only presizes the buffer: 1024 covers the fixed fields, and per entry 12 bytes
         // plus the message plus up to 3 UTF-8 bytes per name character.
         long size = 1024 + (withProject ? snapshot.ProjectZip.Length : 0) + _log.Sum(e => 12L + e.Message.Length + 3 * e.By.Length);
@@ -589,7 +593,7 @@ public sealed class OnlineSession : IDisposable
     {
         // The host only accepts an edit built on exactly its current position; one op behind is
         // enough to force the guest to reload.
-        if (seen != _opCount)
+        if (seen + _welcomeOffsets.GetValueOrDefault(connection.Id) != _opCount)
         {
             // Un autre message est passé entre-temps : l'invité doit d'abord le recevoir,
             // sinon il appliquerait sa modification sur une carte qui n'est plus la bonne.
