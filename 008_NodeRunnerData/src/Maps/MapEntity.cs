@@ -237,7 +237,7 @@ public sealed class MapEntity
 		ParentIndex = ParentIndex, LodDistance = LodDistance,
 		ChildLodDistance = ChildLodDistance, LodLevel = LodLevel, ChildCount = ChildCount,
 		InteriorRoom = InteriorRoom, InteriorPortal = InteriorPortal,
-		IsWindowView = IsWindowView, IsDeleted = IsDeleted,
+		IsWindowView = IsWindowView, IsDeleted = IsDeleted, IsInterior = IsInterior,
 		MovedFrom = movedFrom
 	};
 
