@@ -39,6 +39,36 @@ public class MetaTests
     }
 
     [Fact]
+    public void MetaXml_DataBlockAfterByteArrayKeepsBoth()
+    {
+        var schema = Schema(Structure("BlobItem", 32, new("", 0, UByte), new("small", 0, ArrayOf, 0), new("blob", 16, 0x59)));
+        var names = new[] { "small", "blob" }.ToDictionary(n => Joaat.Hash(n)).Append(new(MetaXml.LiteralHash("BlobItem"), "BlobItem")).ToDictionary();
+        var pages = MetaXml.Build(XElement.Parse("<BlobItem><small>1 2 3</small><blob>0A 0B</blob></BlobItem>"), schema).Write().Pages;
+
+        var root = XElement.Parse(MetaXml.Write(MetaDocument.Read(pages), names.GetValueOrDefault, names.GetValueOrDefault));
+        Assert.Equal(("1 2 3", "0A 0B"), (root.Element("small")!.Value, root.Element("blob")!.Value));
+    }
+
+    [Fact]
+    public void PsoXml_HalfFloatAndLongFieldsBuildBack()
+    {
+        var schema = PsoSchemas.Schema((MetaXml.LiteralHash("Sample"), 16,
+            [new(MetaXml.LiteralHash("half"), 30, 0), new(MetaXml.LiteralHash("big"), 31, 8)]));
+        var pso = PsoXml.Build(XElement.Parse("""<Sample><half value="15360" /><big value="0x0123456789ABCDEF" /></Sample>"""), schema);
+
+        Assert.Equal(pso, PsoXml.Build(PsoXml.Read(pso, ["Sample", "half", "big"]), schema));
+    }
+
+    [Fact]
+    public void PsoXml_AlignedFourComponentVectorKeepsItsFourthValue()
+    {
+        var schema = PsoSchemas.Schema((MetaXml.LiteralHash("Sample"), 16, [new(MetaXml.LiteralHash("v"), 21, 0)]));
+        var pso = PsoXml.Build(XElement.Parse("""<Sample><v x="1" y="2" z="3" w="4" /></Sample>"""), schema);
+
+        Assert.Equal("1 2 3 4", PsoXml.Read(pso, ["Sample", "v"]).Element("v")!.Value);
+    }
+
+    [Fact]
     public void Meta_UnknownStructureOrShortFileIsRefused()
     {
         Assert.Throws<InvalidDataException>(() => Pages("<Unknown />"));

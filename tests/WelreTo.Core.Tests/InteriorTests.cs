@@ -1,5 +1,7 @@
 using System.Numerics;
+using WelreTo.Core.Tools;
 using WelreTo.Core.Tools.Interior;
+using WelreTo.Core.Tools.Modular;
 
 namespace WelreTo.Core.Tests;
 
@@ -83,5 +85,70 @@ public class InteriorTests
         var check = RoomCheck.Run(room, room.Min, room.Max, boxed, Of, null);
         Assert.Contains("v_res_d_wardrobe cannot be walked up to", check.Problems);
         Assert.True(check.Score < free.Score);
+    }
+
+    [Fact]
+    public void BuildingWithOnlySmallUpperWindowsIsRead()
+    {
+        // A 10 x 6 m box, 8 m tall, with eight small panes (0.135 m² each) on the upper floor.
+        var tris = new List<Vector3>();
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d) => tris.AddRange([a, b, c, a, c, d]);
+        Vector3[] ring = [new(0, 0, 0), new(10, 0, 0), new(10, 6, 0), new(0, 6, 0)];
+        for (int k = 0; k < 4; k++)
+        {
+            var a = ring[k]; var b = ring[(k + 1) % 4];
+            Quad(a, b, b + 8 * Vector3.UnitZ, a + 8 * Vector3.UnitZ);
+        }
+        int walls = tris.Count / 3;
+        for (int k = 0; k < 8; k++)
+            Quad(new(1 + k, -0.01f, 3.5f), new(1.3f + k, -0.01f, 3.5f), new(1.3f + k, -0.01f, 3.95f), new(1 + k, -0.01f, 3.95f));
+        var an = BuildingAnalysis.Analyse(tris, t => t < walls ? ("", "brick") : ("", "glass"), 0f);
+        Assert.NotNull(an.Inside);
+    }
+
+    [Fact]
+    public void WindowsGoOnOutsideWallsOnly()
+    {
+        // A floor of one room still gets its windows.
+        var one = InteriorLayout.Build(new InteriorBrief { Rooms = [new RoomRequest { Type = "living" }] }, new Vector2(4, 4), 1);
+        Assert.NotEmpty(one.Rooms[0].Windows);
+        // A wing at the far end: the wall it shares holds no window, and the wing has its own.
+        var floor = new FloorSpec { EndRoom = new RoomRequest { Name = "kitchen", Type = "kitchen" }, EndLength = 4 };
+        var lay = InteriorLayout.BuildFitted(PromptParser.Parse("a living room and a bedroom"), new Vector2(12, 8), 1, true, floor);
+        var wing = lay.Rooms.Single(r => r.Request == floor.EndRoom);
+        Assert.All(lay.Rooms, r => Assert.DoesNotContain(r.Windows, w => MathF.Abs(w.pos.X - 8) < 0.01f));
+        Assert.NotEmpty(wing.Windows);
+    }
+
+    [Fact]
+    public void KitchenRunKeepsClearOfWindows()
+    {
+        // Only the long walls take the 2.5 m run; the near one is windowed along its middle, the
+        // far one 0.6 m from its right-hand end.
+        var room = new LaidRoom { Plan = new PlanRoom { X1 = 4, Y1 = 2 } };
+        room.Windows.Add((new Vector2(2, 0), Vector2.UnitY, 1f, 0.12f, 2.5f));
+        room.Windows.Add((new Vector2(3.4f, 2), -Vector2.UnitY, 0.6f, 0.12f, 2.5f));
+        var set = new FurnitureSet { Width = 2.5f, Depth = 0.6f, Height = 0.9f,
+            Items = [new("v_kitchen_unit", new Vector3(1.25f, 0.3f, 0), 0, new Vector3(-1.25f, -0.3f, 0), new Vector3(1.25f, 0.3f, 0.9f))] };
+        var busy = new List<(Vector2 Lo, Vector2 Hi)>();
+        Assert.NotNull(FurnitureSets.Place(set, room, Vector2.Zero, new Vector2(4, 2), busy));
+        Assert.True(busy[0].Lo.Y > 1f && busy[0].Hi.X < 3.1f, $"the run covers a window: {busy[0]}");
+    }
+
+    [Fact]
+    public void GameSearchKeepsNeverDecorOut()
+    {
+        var book = RoleBook.Build(new PropCatalogue(),
+            rx => rx.IsMatch("ret_ml_candle") ? new[] { Stat("ret_ml_candle", "game", new(0.1f, 0.1f, 0.2f)) } : []);
+        Assert.DoesNotContain(book.ByRole.Values.SelectMany(l => l), s => s.Name == "ret_ml_candle");
+    }
+
+    [Fact]
+    public void ShortWordsAreNotReadInsideLongerOnes()
+    {
+        Assert.Equal("gym", PromptParser.Parse("a fitness club").Kind);
+        Assert.Equal(RoomTypes.Living, RoomTypes.Classify("groundfloor_living"));
+        Assert.Equal(PropCategories.Decor, PropCategories.Classify("prop_wall_clock"));
+        Assert.Equal(PropCategories.Decor, PropCategories.Classify("prop_floor_lamp"));
     }
 }
