@@ -147,7 +147,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             return (System.MathF.Abs(r.Plan.FloorZ - fzA) < 0.05f && r.Type != "stairs" && r.Type != "hall") || (System.MathF.Abs(r.Plan.FloorZ - fzA) < 0.05f && r.Type == "hall");
         }
 
-        internal void hrl(bool vertical, float line, float a0, float a1, System.Numerics.Vector2 inw, ref EditorApp.agi a)
+        internal void hrl(bool vertical, float line, float a0, float a1, System.Numerics.Vector2 inw, ref EditorApp.LaidRoomRef a)
         {
             float length = a1 - a0;
             // Only a strictly longer span replaces the best one, so on equal lengths the first
@@ -446,7 +446,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
         public EditorApp hwv;
 
-        private EditorApp.ve closure;
+        private EditorApp.ApiTestLocals closure;
 
         [System.Diagnostics.DebuggerHidden]
         public aiq(int initialState)
@@ -480,8 +480,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 case 0:
                     {
                         state = -1;
-                        closure = new EditorApp.ve();
-                        closure.goq = eA;
+                        closure = new EditorApp.ApiTestLocals();
+                        closure.app = eA;
                         eA.Fresh();
 
                         eA.Expect(eA.Api.Running && eA.Api.Port > 0, $"API server running on 127.0.0.1:{eA.Api.Port}");
@@ -489,8 +489,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         // The replies are cleared before the background calls start, so the wait
                         // below only sees answers from this run.
                         closure.a = closure.b = closure.c = null;
-                        closure.t = System.Threading.Tasks.Task.Run(closure.gos);
-                        current = EditorApp.Until(closure.got, 30);
+                        closure.t = System.Threading.Tasks.Task.Run(closure.CallApi);
+                        current = EditorApp.Until(closure.CallsDone, 30);
                         state = 1;
                         return true;
                     }
@@ -522,8 +522,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         // Starts at -1 so a script that never reports an exit code can't pass the
                         // exit == 0 check.
                         closure.exit = -1;
-                        closure.run = System.Threading.Tasks.Task.Run(closure.gou);
-                        current = EditorApp.Until(closure.gov, 150.0);
+                        closure.run = System.Threading.Tasks.Task.Run(closure.RunPython);
+                        current = EditorApp.Until(closure.PythonDone, 150.0);
                         state = 2;
                         return true;
                     }
@@ -626,11 +626,11 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
         public EditorApp hxe;
 
-        private EditorApp.aaa hxf;
+        private EditorApp.AssetTestLocals hxf;
 
-        private EditorApp.aab hxg;
+        private EditorApp.AssetFirstItems hxg;
 
-        private EditorApp.aac hxh;
+        private EditorApp.AssetRefreshCheck hxh;
 
         private string hxi;
 
@@ -685,8 +685,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 case 0:
                     {
                         hxb = -1;
-                        hxf = new EditorApp.aaa();
-                        hxf.hbo = hxe;
+                        hxf = new EditorApp.AssetTestLocals();
+                        hxf.app = hxe;
                         hxi = System.Linq.Enumerable.ElementAtOrDefault(EditorApp.SelfTestArgs, 0);
 
                         eA.Fresh();
@@ -747,7 +747,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         {
                             eA.thumbDone.Remove(eA.assetItems[0].Key);
                         }
-                        hxc = EditorApp.Settle(hxf.hbr, 20.0);
+                        hxc = EditorApp.Settle(hxf.FirstThumbOnDisk, 20.0);
                         hxb = 2;
                         return true;
                     }
@@ -782,7 +782,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                                 eA.StartGameLoad(hxi);
                             }
                         }
-                        hxc = EditorApp.Until(hxf.hbs, 400.0);
+                        hxc = EditorApp.Until(hxf.GameReady, 400.0);
                         hxb = 3;
                         return true;
                     }
@@ -795,9 +795,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         hxj = System.Linq.Enumerable.Count(eA.renderer.Textures.SearchFolders, (string d) => d.StartsWith(EditorApp.GameExtractDir, System.StringComparison.OrdinalIgnoreCase));
                         if (eA.game != null)
                         {
-                            hxg = new EditorApp.aab();
-                            hxg.hcb = hxf;
-                            hxc = EditorApp.Until(hxg.hcb.hbt, 4000.0);
+                            hxg = new EditorApp.AssetFirstItems();
+                            hxg.locals = hxf;
+                            hxc = EditorApp.Until(hxg.locals.PropsListed, 4000.0);
                             hxb = 4;
                             return true;
                         }
@@ -834,7 +834,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                             eA.thumbDone.Remove(item.Key);
                         }
                         eA.assetKey = null;
-                        hxc = EditorApp.Settle(hxg.hcc, 40.0);
+                        hxc = EditorApp.Settle(hxg.FirstThumbsBack, 40.0);
                         hxb = 6;
                         return true;
                     }
@@ -844,8 +844,8 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         hxb = -1;
                         // Passes with more than 20 props and at least 4 of the first 6 thumbnails
                         // made.
-                        bool made = eA.assetItems.Count > 20 && System.Linq.Enumerable.Count(hxg.first, hxg.hcb.hbv) >= 4;
-                        eA.Expect(made, $"game props 'Chairs & seats': {eA.assetItems.Count} props, thumbnails for {System.Linq.Enumerable.Count(hxg.first, hxg.hcb.hbw)}/6 ({string.Join(", ", System.Linq.Enumerable.Select(hxg.first, (EditorApp.AssetItem x) => x.Name))})");
+                        bool made = eA.assetItems.Count > 20 && System.Linq.Enumerable.Count(hxg.first, hxg.locals.ThumbOnDisk) >= 4;
+                        eA.Expect(made, $"game props 'Chairs & seats': {eA.assetItems.Count} props, thumbnails for {System.Linq.Enumerable.Count(hxg.first, hxg.locals.ThumbOnDiskShown)}/6 ({string.Join(", ", System.Linq.Enumerable.Select(hxg.first, (EditorApp.AssetItem x) => x.Name))})");
 
                         if (eA.assetItems.Count > 60)
                         {
@@ -894,7 +894,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         // Two frames after the refresh, the first item's thumbnail should be gone
                         // from disk.
                         hxr = !System.IO.File.Exists(hxh.p0);
-                        hxc = EditorApp.Settle(hxh.hcd, 40.0);
+                        hxc = EditorApp.Settle(hxh.PictureBack, 40.0);
                         hxb = 9;
                         return true;
                     }
@@ -934,7 +934,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             {
                 // Re-requests the on-screen six once per frame until all have thumbnails. After
                 // 900 frames it stops waiting and lets the check below fail.
-                if (hxo < 900 && !System.Linq.Enumerable.All(hxl, hxg.hcb.hbx))
+                if (hxo < 900 && !System.Linq.Enumerable.All(hxl, hxg.locals.ThumbMade))
                 {
                     foreach (EditorApp.AssetItem item4 in hxl)
                     {
@@ -944,13 +944,13 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                     hxb = 7;
                     return true;
                 }
-                int wantedDone = System.Linq.Enumerable.Count(hxk, hxg.hcb.hby);
-                eA.Expect(System.Linq.Enumerable.All(hxl, hxg.hcb.hbz) && wantedDone == 0, $"scrolled: the 6 on screen made first ({System.Linq.Enumerable.Count(hxl, hxg.hcb.hca)}/6), the 6 that scrolled away wait ({wantedDone}/6 made)");
+                int wantedDone = System.Linq.Enumerable.Count(hxk, hxg.locals.ThumbMadeAway);
+                eA.Expect(System.Linq.Enumerable.All(hxl, hxg.locals.ThumbMadeOnScreen) && wantedDone == 0, $"scrolled: the 6 on screen made first ({System.Linq.Enumerable.Count(hxl, hxg.locals.ThumbMadeShown)}/6), the 6 that scrolled away wait ({wantedDone}/6 made)");
                 hxk = null;
                 hxl = null;
             }
 
-            hxh = new EditorApp.aac();
+            hxh = new EditorApp.AssetRefreshCheck();
             hxp = eA.assetItems[0];
             hxh.p0 = eA.ThumbPath(hxp);
             // With no file yet, the minimum DateTime is stored, so any remade file counts as

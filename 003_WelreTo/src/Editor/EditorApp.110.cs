@@ -29,8 +29,8 @@ public sealed partial class EditorApp
                     return false;
                 case 0:
                     inu = -1;
-                    ioa = new WelreTo.Editor.EditorApp.ti();
-                    ioa.ghu = editorApp;
+                    ioa = new WelreTo.Editor.EditorApp.ForgeTestLocals();
+                    ioa.app = editorApp;
                     // Clears the scene first so objects left by an earlier check are not counted
                     // by the fits or selections below.
                     editorApp.Fresh();
@@ -47,7 +47,7 @@ public sealed partial class EditorApp
 
                     // Waits up to 400 (units as Until takes them) for the game files; case 1
                     // checks the result again because the wait can end without a loaded game.
-                    inv = WelreTo.Editor.EditorApp.Until(ioa.ghv, 400.0);
+                    inv = WelreTo.Editor.EditorApp.Until(ioa.GameReady, 400.0);
                     inu = 1;
                     return true;
                 case 1:
@@ -153,7 +153,7 @@ public sealed partial class EditorApp
                             $"add-on weapon written: w_solrotix_rifle.ydr with the donor's {writtenBones?.Count} bones, muzzle moved to the new barrel" + ((editorApp.forgeReport != null) ? (" " + string.Join(" | ", editorApp.forgeReport.Errors.Concat(editorApp.forgeReport.Warnings))) : ""));
                         // The weapon name is checked in upper case and the model name in lower
                         // case, each in the file where the export writes it.
-                        editorApp.Expect(ioa.ghw("meta/weapons.meta").Contains("WEAPON_SOLROTIX_RIFLE") && ioa.ghw("meta/weapons.meta").Contains("w_solrotix_rifle") && ioa.ghw("meta/weaponarchetypes.meta").Contains("w_solrotix_rifle") && ioa.ghw("meta/weaponanimations.meta").Contains("WEAPON_SOLROTIX_RIFLE") && ioa.ghw("fxmanifest.lua").Contains("WEAPONINFO_FILE"), "weapon metas cloned from the carbine (weapons, archetypes, animations) + fxmanifest + /give command");
+                        editorApp.Expect(ioa.WeaponFile("meta/weapons.meta").Contains("WEAPON_SOLROTIX_RIFLE") && ioa.WeaponFile("meta/weapons.meta").Contains("w_solrotix_rifle") && ioa.WeaponFile("meta/weaponarchetypes.meta").Contains("w_solrotix_rifle") && ioa.WeaponFile("meta/weaponanimations.meta").Contains("WEAPON_SOLROTIX_RIFLE") && ioa.WeaponFile("fxmanifest.lua").Contains("WEAPONINFO_FILE"), "weapon metas cloned from the carbine (weapons, archetypes, animations) + fxmanifest + /give command");
 
                         // Clears the gun before the car is built, so the gun parts are not picked
                         // up as car parts.
@@ -209,7 +209,7 @@ public sealed partial class EditorApp
                         editorApp.FitVehicle(editorApp.ForgeSelection());
                         // 99 is used when no wheels were found, so the 0.05 check below fails
                         // instead of throwing.
-                        float worst = editorApp.vehicleWheels == null ? 99f : editorApp.vehicleWheels.Max(w => ioa.ghx(w));
+                        float worst = editorApp.vehicleWheels == null ? 99f : editorApp.vehicleWheels.Max(w => ioa.WheelOffset(w));
                         editorApp.Expect(worst < 0.05f, $"car fitted: its wheels on the donor's wheels (worst {worst:0.000} m)");
                         inv = WelreTo.Editor.EditorApp.Frames(4);
                         inu = 4;
@@ -249,7 +249,7 @@ public sealed partial class EditorApp
                             $"vehicle written: solrotix_testcar.yft on the sultan2 skeleton ({yftInfo.Item1?.Count} bones, {yftInfo.Item2} body model(s), {yftInfo.Item3} physics children)" + ((editorApp.forgeReport != null) ? (" " + string.Join(" | ", editorApp.forgeReport.Errors.Concat(editorApp.forgeReport.Warnings))) : ""));
                         // An empty folder stands in for a null vdir, so the texture check fails
                         // instead of throwing.
-                        editorApp.Expect(ioa.ghy("data/vehicles.meta").Contains("solrotix_testcar") && ioa.ghy("data/handling.meta").Contains("SOLROTIX_TESTCAR") && ioa.ghy("fxmanifest.lua").Contains("VEHICLE_METADATA_FILE") && System.IO.File.Exists(System.IO.Path.Combine(ioa.vdir ?? "", "stream", "solrotix_testcar.ytd")), "vehicle metas cloned from sultan2 (vehicles, handling, carvariations), donor textures as solrotix_testcar.ytd, fxmanifest + /spawn command");
+                        editorApp.Expect(ioa.VehicleFile("data/vehicles.meta").Contains("solrotix_testcar") && ioa.VehicleFile("data/handling.meta").Contains("SOLROTIX_TESTCAR") && ioa.VehicleFile("fxmanifest.lua").Contains("VEHICLE_METADATA_FILE") && System.IO.File.Exists(System.IO.Path.Combine(ioa.vdir ?? "", "stream", "solrotix_testcar.ytd")), "vehicle metas cloned from sultan2 (vehicles, handling, carvariations), donor textures as solrotix_testcar.ytd, fxmanifest + /spawn command");
                         // Removes the forge helper objects and resets the tab, so later checks
                         // start from the object view.
                         editorApp.Scene.Objects.RemoveAll((WelreTo.Core.Scenes.SceneObject o) => o.Folder == ForgeFolder);
@@ -329,7 +329,7 @@ public sealed partial class EditorApp
 
         public string iql;
 
-        private WelreTo.Editor.EditorApp.vl closure;
+        private WelreTo.Editor.EditorApp.ImportTestLocals closure;
 
         private System.Diagnostics.Stopwatch stopwatch;
 
@@ -360,8 +360,8 @@ public sealed partial class EditorApp
                     return false;
                 case 0:
                     state = -1;
-                    closure = new WelreTo.Editor.EditorApp.vl();
-                    closure.gpk = iqk;
+                    closure = new WelreTo.Editor.EditorApp.ImportTestLocals();
+                    closure.app = iqk;
                     editorApp.Fresh();
                     stopwatch = System.Diagnostics.Stopwatch.StartNew();
                     // Imports on a background task while frames keep being drawn; the frame count
@@ -371,7 +371,7 @@ public sealed partial class EditorApp
                     });
                     closure.frames = 0;
                     // Waits up to 120 for the import to finish.
-                    current = WelreTo.Editor.EditorApp.Until(closure.gpl, 120.0);
+                    current = WelreTo.Editor.EditorApp.Until(closure.FrameDone, 120.0);
                     state = 1;
                     return true;
                 case 1:
@@ -473,7 +473,7 @@ public sealed partial class EditorApp
 
         public System.Collections.Generic.List<string> itb;
 
-        private WelreTo.Editor.EditorApp.uf itc;
+        private WelreTo.Editor.EditorApp.CarFitLocals itc;
 
         private bool itd;
 

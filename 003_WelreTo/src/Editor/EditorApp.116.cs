@@ -32,8 +32,8 @@ namespace WelreTo.Editor
                                 // The state is set to -1 before any work, so an exception thrown
                                 // mid-step never leaves a resumable state behind.
                                 jvt = -1;
-                                jvx = new sn();
-                                jvx.ggj = jvw;
+                                jvx = new SnapTestLocals();
+                                jvx.app = jvw;
                                 // The scene is reset before the three primitives go in, so object
                                 // counts and positions later in the run start from a known scene.
                                 jvw.Fresh();
@@ -82,11 +82,11 @@ namespace WelreTo.Editor
                             {
                                 jvt = -1;
                                 // Snap to vertex: drag a corner of A onto a corner of B.
-                                jwb = Enumerable.Range(0, jvx.ba.Mesh.Verts.Count).OrderByDescending(jvx.ggk).First();
+                                jwb = Enumerable.Range(0, jvx.ba.Mesh.Verts.Count).OrderByDescending(jvx.CornerOrderA).First();
                                 // One ordering picks a corner of A and the other picks a corner of
                                 // B. Only the index is kept, so the corner's world position can be
                                 // read again after A moves.
-                                var cornerB = Enumerable.Range(0, jvx.bb.Mesh.Verts.Count).OrderBy(jvx.ggl).First();
+                                var cornerB = Enumerable.Range(0, jvx.bb.Mesh.Verts.Count).OrderBy(jvx.CornerOrderB).First();
                                 jwc = bpk(jvx.ba, jwb);
                                 jwd = bpk(jvx.bb, cornerB);
                                 // A's start position is saved, and each snap check below puts A
@@ -263,7 +263,7 @@ namespace WelreTo.Editor
                                 jwk = jvx.ba.Position;
                                 // The drag runs as a nested sequence. Its steps are handed out one
                                 // by one from the next state.
-                                jxc = jvx.ggm(target, jwd, "snap_edge").GetEnumerator();
+                                jxc = jvx.Drag(target, jwd, "snap_edge").GetEnumerator();
                                 jvt = 20;
                                 continue;
                             }
@@ -296,7 +296,7 @@ namespace WelreTo.Editor
                                 // The target is pulled 0.3 below the point for B, so the release
                                 // lands on B's face and not on its edge.
                                 var faceTargetTop = bpm(jvx.bb) + new Vector3(0, -0.3f, 0);
-                                jxc = jvx.ggm(faceA, faceTargetTop, "snap_face").GetEnumerator();
+                                jxc = jvx.Drag(faceA, faceTargetTop, "snap_face").GetEnumerator();
                                 jvt = 22;
                                 continue;
                             }
@@ -320,8 +320,8 @@ namespace WelreTo.Editor
                             {
                                 jvt = -1;
                                 // Face onto B's side.
-                                var targetSide = jvx.ggn(jvx.bb, out _) + new Vector3(0, 0, -0.2f);
-                                jxc = jvx.ggm(bpm(jvx.ba), targetSide, "snap_side").GetEnumerator();
+                                var targetSide = jvx.SideFaceCentre(jvx.bb, out _) + new Vector3(0, 0, -0.2f);
+                                jxc = jvx.Drag(bpm(jvx.ba), targetSide, "snap_side").GetEnumerator();
                                 jvt = 24;
                                 continue;
                             }
@@ -343,7 +343,7 @@ namespace WelreTo.Editor
                                 // not lift or drop it.
                                 jvw.Expect(jvw.grabKind == "face" && MathF.Abs(ovr) < 2e-3f && MathF.Abs(jvx.ba.Position.Z - jwe.Z) < 1e-3f,
                                     $"drag onto B's side face: A ends against it, touching, not inside (overlap {ovr:0.0000} m), at its height (z {jvx.ba.Position.Z:0.000})");
-                                jwn = jvx.ggn(jvx.bb, out jwo);
+                                jwn = jvx.SideFaceCentre(jvx.bb, out jwo);
                                 // The arrow axis is the larger horizontal component of the side's
                                 // direction, 0 for X and 1 for Y.
                                 jwp = MathF.Abs(jwo.X) > MathF.Abs(jwo.Y) ? 0 : 1;     // axis perpendicular to the hit side

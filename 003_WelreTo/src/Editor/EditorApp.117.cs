@@ -115,7 +115,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         public EditorApp jxt;
 
-        private vv room;
+        private SplatRoomLocals room;
         object IEnumerator<object>.Current
         {
             [DebuggerHidden]
@@ -160,7 +160,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             {
                 case 0:
                     state = -1;
-                    room = new vv();
+                    room = new SplatRoomLocals();
                     editorApp.Fresh();
                     {
                         string synthPath = Path.Combine(SelfTestDir, "room_test.splat");
@@ -181,19 +181,19 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                                     // The floor is z = 0 over x from -3 to 3 and y from -2 to 2.
                                     // With the ceiling at 2.5, the room is 6 × 4 × 2.5, the same
                                     // size as the box added further down.
-                                    room.gqf(-3f + 6f * u, -2f + 4f * v, 0f, 120, 90, 60);
+                                    room.AddPoint(-3f + 6f * u, -2f + 4f * v, 0f, 120, 90, 60);
                                     continue;
                                 case 1:
-                                    room.gqf(-3f + 6f * u, -2f + 4f * v, 2.5f, 230, 230, 230);
+                                    room.AddPoint(-3f + 6f * u, -2f + 4f * v, 2.5f, 230, 230, 230);
                                     continue;
                                 case 2:
-                                    room.gqf(-3f, -2f + 4f * u, 2.5f * v, 200, 200, 180);
+                                    room.AddPoint(-3f, -2f + 4f * u, 2.5f * v, 200, 200, 180);
                                     continue;
                                 case 3:
-                                    room.gqf(3f, -2f + 4f * u, 2.5f * v, 200, 200, 180);
+                                    room.AddPoint(3f, -2f + 4f * u, 2.5f * v, 200, 200, 180);
                                     continue;
                                 case 4:
-                                    room.gqf(-3f + 6f * u, -2f, 2.5f * v, 200, 180, 180);
+                                    room.AddPoint(-3f + 6f * u, -2f, 2.5f * v, 200, 180, 180);
                                     continue;
                             }
                             float x = -3f + 6f * u;
@@ -203,7 +203,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                             // it.
                             if (!(x > -0.5f && x < 0.5f && z < 2.1f))
                             {
-                                room.gqf(x, 2f, z, 180, 200, 180);
+                                room.AddPoint(x, 2f, z, 180, 200, 180);
                             }
                         }
                         File.WriteAllBytes(synthPath, room.bytes.ToArray());
@@ -267,7 +267,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                         editorApp.Expect(File.Exists(view.GetProperty("png").GetString()) && File.Exists(plan.GetProperty("png").GetString()), "view and plan cut pictures written");
 
                         editorApp.Note("box bounds " + String.Join(",", room.box.Mesh.Verts.Select(v => v.Z).Distinct()));
-                        editorApp.Scene.RemoveObjects(room.gqg);
+                        editorApp.Scene.RemoveObjects(room.IsMeasureBox);
 
                         // The user's scan: sideways and 3 m off the ground
                         synthetic.Rotation = System.Numerics.Quaternion.CreateFromYawPitchRoll(0.08f, 0.06f, 0f)
@@ -323,7 +323,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                         // culture, so the JSON stays parseable.
                         room.m2 = JsonDocument.Parse(Payload(editorApp.Api.CallLocal("splat.measure", P(FormattableString.Invariant(
                             $"{{\"min\":[{cx - 1f},{cy - 1f},-1],\"max\":[{cx + 1f},{cy + 1f},4]}}"))))).RootElement;
-                        float floor2 = room.gqh("floor"), ceiling2 = room.gqh("ceiling");
+                        float floor2 = room.MeasureValue("floor"), ceiling2 = room.MeasureValue("ceiling");
                         editorApp.Expect(MathF.Abs(floor2) < 0.1f && MathF.Abs(ceiling2 - 2.5f) < 0.08f, $"Real size: floor {floor2:0.00}, ceiling {ceiling2:0.00} (0 and 2.5)");
                         return false;
                     }
@@ -371,7 +371,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         public EditorApp kbh;
 
-        private aak terrain;
+        private TerrainPlane terrain;
 
         private string[] layerPaths;
         object IEnumerator<object>.Current
@@ -402,7 +402,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         [DebuggerHidden]
         void IDisposable.Dispose()
         {
-            terrain = default(aak);
+            terrain = default(TerrainPlane);
             layerPaths = null;
             state = -2;
         }
@@ -608,7 +608,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         public Viewport kbx;
 
-        private zv kby;
+        private MaterialTestLocals kby;
 
         private (LibMaterial Entry, string Sheet, string Name) kbz;
 

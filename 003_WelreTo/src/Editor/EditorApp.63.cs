@@ -339,33 +339,33 @@ public sealed partial class EditorApp
     /// </summary>
     private bool ModifierFields(Modifier mod)
     {
-        qt layout = new();
+        ModifierRowLayout layout = new();
         layout.lw = 110;
         bool c = false;
         switch (mod)
         {
             case MirrorModifier m:
-                c |= layout.gdh("Axis", ref m.AxisX, ref m.AxisY, ref m.AxisZ);
-                c |= layout.gdh("Bisect", ref m.BisectX, ref m.BisectY, ref m.BisectZ);
-                c |= layout.gdh("Flip", ref m.FlipX, ref m.FlipY, ref m.FlipZ);
+                c |= layout.AxisChecks("Axis", ref m.AxisX, ref m.AxisY, ref m.AxisZ);
+                c |= layout.AxisChecks("Bisect", ref m.BisectX, ref m.BisectY, ref m.BisectZ);
+                c |= layout.AxisChecks("Flip", ref m.FlipX, ref m.FlipY, ref m.FlipZ);
                 c |= ImGui.Checkbox("Clipping", ref m.Clipping);
                 c |= ImGui.Checkbox("Merge", ref m.Merge);
                 if (m.Merge)
                 {
-                    layout.gdg("Distance");
+                    layout.Label("Distance");
                     c |= ImGui.DragFloat("##md", ref m.MergeDistance, 0.0005f, 0, 1, "%.4f m");
                 }
                 if (ImGui.TreeNode("Data"))
                 {
                     c |= ImGui.Checkbox("Mirror U", ref m.MirrorU); ImGui.SameLine(); c |= ImGui.Checkbox("Mirror V", ref m.MirrorV);
-                    layout.gdg("Offset U"); c |= ImGui.DragFloat("##ou", ref m.OffsetU, 0.01f, -1, 1);
-                    layout.gdg("Offset V"); c |= ImGui.DragFloat("##ov", ref m.OffsetV, 0.01f, -1, 1);
+                    layout.Label("Offset U"); c |= ImGui.DragFloat("##ou", ref m.OffsetU, 0.01f, -1, 1);
+                    layout.Label("Offset V"); c |= ImGui.DragFloat("##ov", ref m.OffsetV, 0.01f, -1, 1);
                     ImGui.TreePop();
                 }
                 break;
 
             case SymmetryModifier sym:
-                layout.gdg("Mirror Axis");
+                layout.Label("Mirror Axis");
                 {
                     float sw = (ImGui.GetContentRegionAvail().X - 4) / 3;
                     for (int a = 0; a < 3; a++)
@@ -384,41 +384,41 @@ public sealed partial class EditorApp
                 c |= ImGui.Checkbox("Weld Seam", ref sym.Weld);
                 if (sym.Weld)
                 {
-                    layout.gdg("Threshold");
+                    layout.Label("Threshold");
                     c |= ImGui.DragFloat("##symth", ref sym.Threshold, 0.0005f, 0, 1, "%.4f m");
                 }
-                layout.gdg("Mirror position");
+                layout.Label("Mirror position");
                 c |= ImGui.DragFloat("##symoff", ref sym.Offset, 0.005f, -1000, 1000, "%.3f m");
                 Theme.Tip("Moves the mirror plane along the axis (the mirror gizmo).");
                 break;
 
             case ArrayModifier arr:
-                layout.gdg("Count");
+                layout.Label("Count");
                 c |= ImGui.DragInt("##cnt", ref arr.Count, 0.1f, 1, 1000);
                 c |= ImGui.Checkbox("Relative Offset", ref arr.UseRelativeOffset);
                 if (arr.UseRelativeOffset)
                 {
-                    layout.gdg("Factor");
+                    layout.Label("Factor");
                     c |= ImGui.DragFloat3("##rel", ref arr.RelativeOffset, 0.01f);
                 }
                 c |= ImGui.Checkbox("Constant Offset", ref arr.UseConstantOffset);
                 if (arr.UseConstantOffset)
                 {
-                    layout.gdg("Distance");
+                    layout.Label("Distance");
                     c |= ImGui.DragFloat3("##con", ref arr.ConstantOffset, 0.01f);
                 }
                 c |= ImGui.Checkbox("Merge##2", ref arr.MergeVertices);
                 if (arr.MergeVertices)
                 {
-                    layout.gdg("Distance");
+                    layout.Label("Distance");
                     c |= ImGui.DragFloat("##amd", ref arr.MergeDistance, 0.001f, 0, 10, "%.3f m");
                 }
                 break;
 
             case SolidifyModifier s:
-                layout.gdg("Thickness");
+                layout.Label("Thickness");
                 c |= ImGui.DragFloat("##th", ref s.Thickness, 0.001f, -10, 10, "%.3f m");
-                layout.gdg("Offset");
+                layout.Label("Offset");
                 c |= ImGui.SliderFloat("##off", ref s.Offset, -1, 1, "%.2f");
                 c |= ImGui.Checkbox("Even Thickness", ref s.EvenThickness);
                 c |= ImGui.Checkbox("Fill Rim", ref s.FillRim);
@@ -432,9 +432,9 @@ public sealed partial class EditorApp
                 if (Theme.Toggle("Catmull-Clark", algo == 0, new System.Numerics.Vector2(aw, 0))) { sub.CatmullClark = true; c = true; }
                 ImGui.SameLine(0, 2);
                 if (Theme.Toggle("Simple", algo == 1, new System.Numerics.Vector2(aw, 0))) { sub.CatmullClark = false; c = true; }
-                layout.gdg("Levels Viewport");
+                layout.Label("Levels Viewport");
                 c |= ImGui.SliderInt("##lv", ref sub.LevelsViewport, 0, 4);
-                layout.gdg("Render");
+                layout.Label("Render");
                 // Each Catmull-Clark level splits every quad into 4, so 1,000 quads become 256,000
                 // at level 4.
                 c |= ImGui.SliderInt("##lr", ref sub.LevelsRender, 0, 4);
@@ -442,12 +442,12 @@ public sealed partial class EditorApp
                 break;
 
             case WeldModifier w:
-                layout.gdg("Distance");
+                layout.Label("Distance");
                 c |= ImGui.DragFloat("##wd", ref w.Distance, 0.0005f, 0, 10, "%.4f m");
                 break;
 
             case CleanUpModifier cl:
-                layout.gdg("Flat angle");
+                layout.Label("Flat angle");
                 c |= ImGui.SliderFloat("##ca", ref cl.Angle, 0f, 10f, "%.1f deg");
                 Theme.Tip("Faces this close to flat become one polygon. 0 = only perfectly flat areas. Higher = fewer faces on slightly curved surfaces.");
                 c |= ImGui.Checkbox("Keep UV seams and colours", ref cl.KeepUvSeams);
@@ -460,25 +460,25 @@ public sealed partial class EditorApp
                 break;
 
             case TriangulateModifier t:
-                layout.gdg("Minimum Vertices");
+                layout.Label("Minimum Vertices");
                 c |= ImGui.SliderInt("##mv", ref t.MinVertices, 4, 12);
                 break;
 
             case SmoothModifier sm:
-                c |= layout.gdh("Axis", ref sm.X, ref sm.Y, ref sm.Z);
-                layout.gdg("Factor");
+                c |= layout.AxisChecks("Axis", ref sm.X, ref sm.Y, ref sm.Z);
+                layout.Label("Factor");
                 c |= ImGui.DragFloat("##sf", ref sm.Factor, 0.01f, -10, 10);
-                layout.gdg("Repeat");
+                layout.Label("Repeat");
                 c |= ImGui.DragInt("##sr", ref sm.Repeat, 0.1f, 0, 200);
                 break;
 
             case SmoothByAngleModifier sb:
-                layout.gdg("Angle");
+                layout.Label("Angle");
                 c |= ImGui.SliderFloat("##ang", ref sb.Angle, 0, 180, "%.0f°");
                 break;
 
             case ProOptimizerModifier po:
-                layout.gdg("Vertex %");
+                layout.Label("Vertex %");
                 c |= ImGui.SliderFloat("##popct", ref po.Percent, 1f, 100f, "%.1f %%");
                 Theme.Tip("How many vertices to keep. 50 % = about half the polygons. UVs, colours and materials stay exact.");
                 c |= ImGui.Checkbox("Keep borders", ref po.KeepBorders);
@@ -495,32 +495,32 @@ public sealed partial class EditorApp
                 break;
 
             case SkinModifier skin:
-                c |= SkinFields(skin, layout.gdg);
+                c |= SkinFields(skin, layout.Label);
                 break;
             
             case FfdModifier ffd:
-                c |= FfdFields(ffd, layout.gdg);
+                c |= FfdFields(ffd, layout.Label);
                 break;
 
             case CastModifier cr:
-                layout.gdg("Shape");
+                layout.Label("Shape");
                 c |= ImGui.Combo("##shape", ref cr.Shape, new[] { "Sphere", "Cylinder", "Cuboid" }, 3);
-                layout.gdg("Factor");
+                layout.Label("Factor");
                 c |= ImGui.DragFloat("##cf", ref cr.Factor, 0.01f, -2, 2);
-                layout.gdg("Radius");
+                layout.Label("Radius");
                 // A radius of 0 or less is shown as auto.
                 c |= ImGui.DragFloat("##cr", ref cr.Radius, 0.01f, 0, 1000, cr.Radius <= 0 ? "auto" : "%.3f m");
                 break;
 
             case DisplaceNoiseModifier dn:
-                layout.gdg("Strength");
+                layout.Label("Strength");
                 c |= ImGui.DragFloat("##ds", ref dn.Strength, 0.005f, -10, 10, "%.3f m");
-                layout.gdg("Midlevel");
+                layout.Label("Midlevel");
                 c |= ImGui.SliderFloat("##dm", ref dn.MidLevel, 0, 1);
-                layout.gdg("Noise Size");
+                layout.Label("Noise Size");
                 // The minimum of 0.01 stops a drag from reaching a zero size.
                 c |= ImGui.DragFloat("##dz", ref dn.Size, 0.01f, 0.01f, 100, "%.2f m");
-                layout.gdg("Seed");
+                layout.Label("Seed");
                 c |= ImGui.DragInt("##dseed", ref dn.Seed, 0.2f, 0, 9999);
                 break;
         }

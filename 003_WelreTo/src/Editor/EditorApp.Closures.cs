@@ -24,25 +24,25 @@ public sealed partial class EditorApp
     // ---- lambdas' captured locals (classes: shared by reference) ----
 
     /// <summary>The snapping self-test's shared locals: two boxes A and B in one viewport.</summary>
-    private sealed partial class sn
+    private sealed partial class SnapTestLocals
     {
-        public EditorApp ggj;
+        public EditorApp app;
         public Viewport vps;
         public SceneObject ba, bb;
 
         /// <summary>Orders A's corners: the one farthest along +X+Y+Z comes first.</summary>
-        internal float ggk(int i) { var p = Vector3.Transform(ba.Mesh.Verts[i], ba.World); return p.X + p.Y + p.Z; }
+        internal float CornerOrderA(int i) { var p = Vector3.Transform(ba.Mesh.Verts[i], ba.World); return p.X + p.Y + p.Z; }
 
         /// <summary>Orders B's corners: the one nearest along -X-Y-Z comes first.</summary>
-        internal float ggl(int i) { var p = Vector3.Transform(bb.Mesh.Verts[i], bb.World); return p.X + p.Y + p.Z; }
+        internal float CornerOrderB(int i) { var p = Vector3.Transform(bb.Mesh.Verts[i], bb.World); return p.X + p.Y + p.Z; }
 
         /// <summary>Drags A from <paramref name="from"/> to <paramref name="to"/>, noting what the
         /// hover offered to grab (<see cref="dragScript"/>).</summary>
-        internal IEnumerable<object> ggm(Vector3 from, Vector3 to, string shot) => ggj.dragScript(vps, from, to, shot);
+        internal IEnumerable<object> Drag(Vector3 from, Vector3 to, string shot) => app.dragScript(vps, from, to, shot);
 
         /// <summary>The centre of the side face of <paramref name="o"/> that faces the camera most,
         /// and that face's outward direction (an X or Y axis).</summary>
-        internal Vector3 ggn(SceneObject o, out Vector3 dir)
+        internal Vector3 SideFaceCentre(SceneObject o, out Vector3 dir)
         {
             var (mn, mx) = o.WorldBounds();
             Vector3 c = (mn + mx) * 0.5f, eye = vps.Camera.Eye;
@@ -54,7 +54,7 @@ public sealed partial class EditorApp
 
     /// <summary>The splat-room self-test's shared locals: the synthetic scan bytes, the measuring
     /// box and the last measure reply.</summary>
-    private sealed partial class vv
+    private sealed partial class SplatRoomLocals
     {
         public List<byte> bytes;
         public SceneObject box;
@@ -63,7 +63,7 @@ public sealed partial class EditorApp
         /// <summary>Appends one point to the .splat bytes: position, a small scale, an opaque
         /// colour and the identity rotation (32 bytes). A .splat file is Y-up (the import turns it
         /// -90° about X), so the point x, y, z of the room goes in as x, -z, y.</summary>
-        internal void gqf(float x, float y, float z, int r, int g, int b)
+        internal void AddPoint(float x, float y, float z, int r, int g, int b)
         {
             foreach (float f in new[] { x, -z, y, 0.02f, 0.02f, 0.02f }) bytes.AddRange(BitConverter.GetBytes(f));
             bytes.Add((byte)r); bytes.Add((byte)g); bytes.Add((byte)b); bytes.Add(255);
@@ -71,54 +71,54 @@ public sealed partial class EditorApp
         }
 
         /// <summary>Picks the measuring box for removal.</summary>
-        internal bool gqg(SceneObject o) => o == box;
+        internal bool IsMeasureBox(SceneObject o) => o == box;
 
         /// <summary>A number of the last measure reply.</summary>
-        internal float gqh(string key) => m2.GetProperty(key).GetSingle();
+        internal float MeasureValue(string key) => m2.GetProperty(key).GetSingle();
     }
 
     /// <summary>The arch-door tutorial's shared locals: the editor, its view and the wall.</summary>
-    private sealed partial class zo
+    private sealed partial class ArchDoorLocals
     {
-        public EditorApp gzz;
+        public EditorApp app;
         public Viewport vp;
         public SceneObject wall;
 
         /// <summary>The screen point of the wall's front face at <paramref name="x"/> along it and
         /// <paramref name="z"/> up from its foot.</summary>
-        internal Vector2 haa(float x, float z)
+        internal Vector2 WallPoint(float x, float z)
         {
-            var (mn, mx) = gzz.Scene.Find(wall.Id).WorldBounds();
+            var (mn, mx) = app.Scene.Find(wall.Id).WorldBounds();
             var c = (mn + mx) * 0.5f;
-            return gzz.ScreenOf(vp, new Vector3(c.X + x, mn.Y, mn.Z + z));
+            return app.ScreenOf(vp, new Vector3(c.X + x, mn.Y, mn.Z + z));
         }
 
         /// <summary>Presses and releases one key.</summary>
-        internal IEnumerable<object> hab(Keys k)
+        internal IEnumerable<object> PressKey(Keys k)
         {
-            gzz.KeyDownT(k);
+            app.KeyDownT(k);
             yield return Frames(3);
-            gzz.KeyUpT(k);
+            app.KeyUpT(k);
             yield return Frames(6);
         }
 
         /// <summary>The wall's opening modifier, if it has one.</summary>
-        internal WallOpeningModifier hac() =>
-            gzz.Scene.Find(wall.Id)?.Modifiers?.OfType<WallOpeningModifier>().FirstOrDefault();
+        internal WallOpeningModifier OpeningModifier() =>
+            app.Scene.Find(wall.Id)?.Modifiers?.OfType<WallOpeningModifier>().FirstOrDefault();
 
         /// <summary>The wall's openings, for the test's messages.</summary>
-        internal string had() => hac() is { } m
+        internal string OpeningsText() => OpeningModifier() is { } m
             ? string.Join("; ", m.Openings.Select(o => $"{o.Shape} {o.Width:0.00} x {o.Height:0.00}, {o.Segments} segments"))
             : "no openings";
     }
 
     /// <summary>The modifier panel's row layout: a label column <see cref="lw"/> wide.</summary>
-    private sealed partial class qt
+    private sealed partial class ModifierRowLayout
     {
         public int lw;
 
         /// <summary>A label in the left column, the field after it on the same line.</summary>
-        internal void gdg(string label)
+        internal void Label(string label)
         {
             ImGui.AlignTextToFramePadding();
             ImGui.TextUnformatted(label);
@@ -127,9 +127,9 @@ public sealed partial class EditorApp
         }
 
         /// <summary>A labelled row of X, Y and Z check boxes; true when one changed.</summary>
-        internal bool gdh(string label, ref bool x, ref bool y, ref bool z)
+        internal bool AxisChecks(string label, ref bool x, ref bool y, ref bool z)
         {
-            gdg(label);
+            Label(label);
             bool c = ImGui.Checkbox("X##" + label, ref x);
             ImGui.SameLine(); c |= ImGui.Checkbox("Y##" + label, ref y);
             ImGui.SameLine(); c |= ImGui.Checkbox("Z##" + label, ref z);
@@ -139,39 +139,39 @@ public sealed partial class EditorApp
 
     /// <summary>The forge self-test's shared locals: the editor and the weapon and vehicle
     /// resource folders it reads back.</summary>
-    private sealed partial class ti
+    private sealed partial class ForgeTestLocals
     {
-        public EditorApp ghu;
+        public EditorApp app;
         public string wdir, vdir;
 
         /// <summary>True once the game files are loaded or failed to load.</summary>
-        internal bool ghv() => ghu.game != null || ghu.gameError != null;
+        internal bool GameReady() => app.game != null || app.gameError != null;
 
         /// <summary>A file of the weapon resource, "" when missing.</summary>
-        internal string ghw(string rel) => wdir != null && File.Exists(Path.Combine(wdir, rel)) ? File.ReadAllText(Path.Combine(wdir, rel)) : "";
+        internal string WeaponFile(string rel) => wdir != null && File.Exists(Path.Combine(wdir, rel)) ? File.ReadAllText(Path.Combine(wdir, rel)) : "";
 
         /// <summary>How far a fitted wheel is from the donor's wheel of the same name.</summary>
-        internal float ghx(KeyValuePair<string, Vector3> w) =>
-            ghu.vehicleDonor != null && ghu.vehicleDonor.Wheels.TryGetValue(w.Key, out var d) ? Vector3.Distance(w.Value, d) : 99f;
+        internal float WheelOffset(KeyValuePair<string, Vector3> w) =>
+            app.vehicleDonor != null && app.vehicleDonor.Wheels.TryGetValue(w.Key, out var d) ? Vector3.Distance(w.Value, d) : 99f;
 
         /// <summary>A file of the vehicle resource, "" when missing.</summary>
-        internal string ghy(string rel) => vdir != null && File.Exists(Path.Combine(vdir, rel)) ? File.ReadAllText(Path.Combine(vdir, rel)) : "";
+        internal string VehicleFile(string rel) => vdir != null && File.Exists(Path.Combine(vdir, rel)) ? File.ReadAllText(Path.Combine(vdir, rel)) : "";
     }
 
     /// <summary>The background-import self-test's shared locals.</summary>
-    private sealed partial class vl
+    private sealed partial class ImportTestLocals
     {
-        public EditorApp gpk;
+        public EditorApp app;
         public int frames;
 
         /// <summary>Counts a drawn frame and is true once the import has finished.</summary>
-        internal bool gpl() { frames++; return gpk.importTask == null; }
+        internal bool FrameDone() { frames++; return app.importTask == null; }
     }
 
     /// <summary>The API self-test's shared locals: the HTTP replies and the Python run.</summary>
-    private sealed partial class ve
+    private sealed partial class ApiTestLocals
     {
-        public EditorApp goq;
+        public EditorApp app;
         public string a, b, c;
         public Task t, run;
         public string py, script;
@@ -180,14 +180,14 @@ public sealed partial class EditorApp
 
         /// <summary>Calls the API over HTTP as an outside program would: once without the token,
         /// then creating a box and adding a Mirror modifier to it.</summary>
-        internal void gos()
+        internal void CallApi()
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            string url = $"http://127.0.0.1:{goq.Api.Port}/rpc";
+            string url = $"http://127.0.0.1:{app.Api.Port}/rpc";
             string Post(string body, bool token)
             {
                 var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-                if (token) req.Headers.Add("X-Landenor-Token", goq.Api.Token);
+                if (token) req.Headers.Add("X-Landenor-Token", app.Api.Token);
                 var r = http.Send(req);
                 return (int)r.StatusCode + " " + r.Content.ReadAsStringAsync().Result;
             }
@@ -196,18 +196,18 @@ public sealed partial class EditorApp
             c = Post("{\"method\":\"modifier.add\",\"params\":{\"name\":\"api_box\",\"type\":\"Mirror\"}}", true);
         }
 
-        internal bool got() => t.IsCompleted;
+        internal bool CallsDone() => t.IsCompleted;
 
         /// <summary>Runs the Python package's API test with the found interpreter, the server's
         /// port and token in its environment as RunScript gives them, collecting its output and
         /// exit code.</summary>
-        internal void gou()
+        internal void RunPython()
         {
             var psi = new ProcessStartInfo(py, $"\"{script}\"")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
                 WorkingDirectory = Path.GetDirectoryName(script)!,
-                Environment = { ["LANDENOR_PORT"] = goq.Api.Port.ToString(), ["LANDENOR_TOKEN"] = goq.Api.Token, ["PYTHONIOENCODING"] = "utf-8" },
+                Environment = { ["LANDENOR_PORT"] = app.Api.Port.ToString(), ["LANDENOR_TOKEN"] = app.Api.Token, ["PYTHONIOENCODING"] = "utf-8" },
             };
             using var p = Process.Start(psi)!;
             p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
@@ -218,56 +218,56 @@ public sealed partial class EditorApp
             exit = p.HasExited ? p.ExitCode : -1;
         }
 
-        internal bool gov() => run.IsCompleted;
+        internal bool PythonDone() => run.IsCompleted;
     }
 
     /// <summary>The asset-browser self-test's shared locals.</summary>
-    private sealed partial class aaa
+    private sealed partial class AssetTestLocals
     {
-        public EditorApp hbo;
+        public EditorApp app;
         public string tp;
 
         /// <summary>The first item's thumbnail is on disk again.</summary>
-        internal bool hbr() => tp != null && File.Exists(tp);
+        internal bool FirstThumbOnDisk() => tp != null && File.Exists(tp);
         /// <summary>The game files are loaded or failed.</summary>
-        internal bool hbs() => hbo.game != null || hbo.gameError != null;
+        internal bool GameReady() => app.game != null || app.gameError != null;
         /// <summary>The game's props are listed.</summary>
-        internal bool hbt() => hbo.assetItems.Count > 0;
+        internal bool PropsListed() => app.assetItems.Count > 0;
         /// <summary>An item's thumbnail is on disk.</summary>
-        internal bool hbv(AssetItem it) => File.Exists(hbo.ThumbPath(it));
-        internal bool hbw(AssetItem it) => File.Exists(hbo.ThumbPath(it));
+        internal bool ThumbOnDisk(AssetItem it) => File.Exists(app.ThumbPath(it));
+        internal bool ThumbOnDiskShown(AssetItem it) => File.Exists(app.ThumbPath(it));
         /// <summary>An item's thumbnail has been made this session.</summary>
-        internal bool hbx(AssetItem it) => hbo.thumbDone.Contains(it.Key);
-        internal bool hby(AssetItem it) => hbo.thumbDone.Contains(it.Key);
-        internal bool hbz(AssetItem it) => hbo.thumbDone.Contains(it.Key);
-        internal bool hca(AssetItem it) => hbo.thumbDone.Contains(it.Key);
+        internal bool ThumbMade(AssetItem it) => app.thumbDone.Contains(it.Key);
+        internal bool ThumbMadeAway(AssetItem it) => app.thumbDone.Contains(it.Key);
+        internal bool ThumbMadeOnScreen(AssetItem it) => app.thumbDone.Contains(it.Key);
+        internal bool ThumbMadeShown(AssetItem it) => app.thumbDone.Contains(it.Key);
     }
 
-    private sealed partial class aab
+    private sealed partial class AssetFirstItems
     {
-        public aaa hcb;
+        public AssetTestLocals locals;
         public List<AssetItem> first;
 
         /// <summary>Every one of the first items has its thumbnail again.</summary>
-        internal bool hcc() => first.All(hcb.hbv);
+        internal bool FirstThumbsBack() => first.All(locals.ThumbOnDisk);
     }
 
-    private sealed partial class aac
+    private sealed partial class AssetRefreshCheck
     {
         public string p0;
 
         /// <summary>The first item's picture is made again.</summary>
-        internal bool hcd() => File.Exists(p0);
+        internal bool PictureBack() => File.Exists(p0);
     }
 
     /// <summary>The car-fitting self-test's shared locals (created by its iterator).</summary>
-    private sealed partial class uf
+    private sealed partial class CarFitLocals
     {
         public EditorApp owner;
     }
 
     /// <summary>The material-library self-test's shared locals (created by its iterator).</summary>
-    private sealed partial class zv
+    private sealed partial class MaterialTestLocals
     {
         public EditorApp owner;
         public Viewport vp;
@@ -276,9 +276,9 @@ public sealed partial class EditorApp
     // ---- local functions' captured locals (structs passed by ref) ----
 
     /// <summary>The terrain self-test's ground plane.</summary>
-    private partial struct aak { public SceneObject pl; }
+    private partial struct TerrainPlane { public SceneObject pl; }
     /// <summary>One laid-out room, for the room drawing helpers.</summary>
-    private partial struct agi { public LaidRoom r; }
+    private partial struct LaidRoomRef { public LaidRoom r; }
     /// <summary>Where a marker is drawn: the draw list and the viewport it projects through.</summary>
     private partial struct MarkerDraw { public ImDrawListPtr dl; public Viewport vp; }
     /// <summary>The plan canvas's origin in screen pixels.</summary>
@@ -332,7 +332,7 @@ public sealed partial class EditorApp
     private partial struct InteriorProjection { public Viewport vp; public Matrix4x4 vpm; }
 
     /// <summary>The layer weights at the terrain plane's vertex nearest the given point.</summary>
-    private static Vector4 TerrainWeights(Vector3 p, ref aak terrain)
+    private static Vector4 TerrainWeights(Vector3 p, ref TerrainPlane terrain)
     {
         Vector4 c = Vector4.Zero;
         float bd = float.MaxValue;

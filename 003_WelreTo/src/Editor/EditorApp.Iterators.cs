@@ -19,7 +19,7 @@ public sealed partial class EditorApp
         private object jvu;
         private int jvv;
         public EditorApp jvw;
-        private sn jvx;
+        private SnapTestLocals jvx;
         private SceneObject jvy, jvz, jwa;
         private int jwb;
         private Vector3 jwc, jwd, jwe, jwg, jwk, jwl, jwm, jwn, jwo, jwq, jwr, jwu, jww, jwx, jwy;
@@ -81,7 +81,7 @@ public sealed partial class EditorApp
         public EditorApp iny;
         public string inz;
         private string gtaFolder;
-        private ti ioa;
+        private ForgeTestLocals ioa;
 
         [DebuggerHidden]
         public aka(int state)

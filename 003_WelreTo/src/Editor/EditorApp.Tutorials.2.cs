@@ -16,8 +16,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
     // then Clean Up on a messy box and cylinder, undone again.
     private IEnumerable<object> ArchOpeningsAndCleanUpTutorial()
     {
-        var tut = new zo();
-        tut.gzz = this;
+        var tut = new ArchDoorLocals();
+        tut.app = this;
         Fresh();
         if (MapMode) {
             SetMapMode(false);
@@ -67,10 +67,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         yield return Frames(10);
 
         foreach (var step in ClickAt(TutCentre("tb_opening"), false, 10)) yield return step;
-        foreach (var step in DragTo(tut.haa(-1.5f, 0.5f), tut.haa(-0.5f, 1.8f), 20, false)) yield return step;
+        foreach (var step in DragTo(tut.WallPoint(-1.5f, 0.5f), tut.WallPoint(-0.5f, 1.8f), 20, false)) yield return step;
         yield return Frames(8);   // the panel and its picks settle
 
-        foreach (var step in tut.hab(Keys.D)) yield return step;
+        foreach (var step in tut.PressKey(Keys.D)) yield return step;
         foreach (var step in ClickAt(TutCentre("op_shape_arch"), false, 10)) yield return step;
         yield return Frames(8);
 
@@ -80,30 +80,30 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         Expect(opRect is { Shape: OpeningShape.Arch }, $"Arch button picks the arch shape (segments slider shown {sliderShown})");
         yield return Shot("arch_preview");
 
-        foreach (var step in tut.hab(Keys.Return)) yield return step;
-        // Gives the cut time to finish before the wall is checked through hac.
+        foreach (var step in tut.PressKey(Keys.Return)) yield return step;
+        // Gives the cut time to finish before the wall is checked through OpeningModifier.
         yield return Frames(20);
 
         // the arch door cut lands as a closed part
-        Expect(tut.hac() is { Openings.Count: 1 } && tut.hac().Openings[0].Shape == OpeningShape.Arch && Scene.Find(tut.wall.Id).Evaluated(false, false).IsClosedManifold(out _), "arch door cut: " + tut.had());
+        Expect(tut.OpeningModifier() is { Openings.Count: 1 } && tut.OpeningModifier().Openings[0].Shape == OpeningShape.Arch && Scene.Find(tut.wall.Id).Evaluated(false, false).IsClosedManifold(out _), "arch door cut: " + tut.OpeningsText());
         // Second opening tool pass: a single click instead of a drag places the round window; the
         // first opening already exists, so this one lands at index 1.
         foreach (var step in ClickAt(TutCentre("tb_opening"), false, 10)) yield return step;
-        foreach (var step in ClickAt(tut.haa(1f, 1.2f), false, 10)) yield return step;
+        foreach (var step in ClickAt(tut.WallPoint(1f, 1.2f), false, 10)) yield return step;
         yield return Frames(8);
 
-        foreach (var step in tut.hab(Keys.W)) yield return step;
-        foreach (var step in tut.hab(Keys.C)) yield return step;
-        foreach (var step in tut.hab(Keys.Oemplus)) yield return step;
-        foreach (var step in tut.hab(Keys.Oemplus)) yield return step;
+        foreach (var step in tut.PressKey(Keys.W)) yield return step;
+        foreach (var step in tut.PressKey(Keys.C)) yield return step;
+        foreach (var step in tut.PressKey(Keys.Oemplus)) yield return step;
+        foreach (var step in tut.PressKey(Keys.Oemplus)) yield return step;
         int segmentsAfterPlus = opRect?.Segments ?? 0;
         foreach (var step in ClickAt(TutCentre("op_cut"), false, 10)) yield return step;
         yield return Frames(20);
 
-        var cut = tut.hac();
+        var cut = tut.OpeningModifier();
         // Two presses of + are expected to take the round window to 20 segments; the count read
         // before the cut is kept only for the message.
-        Expect(cut is { Openings.Count: 2 } && cut.Openings[1].Shape == OpeningShape.Round && cut.Openings[1].Segments == 20, $"round window with + + = {segmentsAfterPlus} segments: " + tut.had());
+        Expect(cut is { Openings.Count: 2 } && cut.Openings[1].Shape == OpeningShape.Round && cut.Openings[1].Segments == 20, $"round window with + + = {segmentsAfterPlus} segments: " + tut.OpeningsText());
         yield return Frames(10);
 
         // the cut result from the front
@@ -122,14 +122,14 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         yield return Frames(10);
 
         for (int i = 0; i < 4; i++) {
-            foreach (var step in tut.hab(Keys.OemMinus)) yield return step;
+            foreach (var step in tut.PressKey(Keys.OemMinus)) yield return step;
         }
-        foreach (var step in tut.hab(Keys.Return)) yield return step;
+        foreach (var step in tut.PressKey(Keys.Return)) yield return step;
         yield return Frames(20);
 
         // Four minus presses must leave the arch at 8 segments, and the wall must stay closed
         // after the re-cut.
-        Expect(tut.hac().Openings[0].Segments == 8 && Scene.Find(tut.wall.Id).Evaluated(false, false).IsClosedManifold(out _), $"arch down to {tut.hac().Openings[0].Segments} segments: " + tut.had());
+        Expect(tut.OpeningModifier().Openings[0].Segments == 8 && Scene.Find(tut.wall.Id).Evaluated(false, false).IsClosedManifold(out _), $"arch down to {tut.OpeningModifier().Openings[0].Segments} segments: " + tut.OpeningsText());
         yield return Shot("arch_8_segments");
 
         Fresh();
