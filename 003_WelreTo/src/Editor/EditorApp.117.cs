@@ -20,14 +20,14 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp : IDisposable, IAddonHost
 {
-    private sealed partial class anh : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
+    private sealed partial class SnapsCloneIsolateIterator : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
     {
         object IEnumerator<object>.Current
         {
             [DebuggerHidden]
             get
             {
-                return jvu;
+                return current;
             }
         }
 
@@ -36,7 +36,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             [DebuggerHidden]
             get
             {
-                return jvu;
+                return current;
             }
         }
 
@@ -56,56 +56,56 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            anh anh;
+            SnapsCloneIsolateIterator r;
             // Only an instance at -2, on the thread that created it, is handed back itself, reset
             // to 0.
-            if (jvt == -2 && jvv == Environment.CurrentManagedThreadId)
+            if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
-                jvt = 0;
-                anh = this;
+                state = 0;
+                r = this;
             }
             else
             {
                 // Any other call gets a fresh instance at state 0 sharing the captured editor, so
                 // two enumerations never share progress.
-                anh = new anh(0);
-                anh.jvw = jvw;
+                r = new SnapsCloneIsolateIterator(0);
+                r.app = app;
             }
-            return anh;
+            return r;
         }
         /// <summary>
-        /// Marks the sequence finished (-1) and disposes jxc when set. The two helpers below do the
+        /// Marks the sequence finished (-1) and disposes nested when set. The two helpers below do the
         /// same.
         /// </summary>
-        private void jxd()
+        private void EndEdgeDrag()
         {
-            jvt = -1;
-            if (jxc != null)
+            state = -1;
+            if (nested != null)
             {
-                jxc.Dispose();
+                nested.Dispose();
             }
         }
 
-        private void jxe()
+        private void EndFaceDrag()
         {
-            jvt = -1;
-            if (jxc != null)
+            state = -1;
+            if (nested != null)
             {
-                jxc.Dispose();
+                nested.Dispose();
             }
         }
 
-        private void jxf()
+        private void EndSideDrag()
         {
-            jvt = -1;
-            if (jxc != null)
+            state = -1;
+            if (nested != null)
             {
-                jxc.Dispose();
+                nested.Dispose();
             }
         }
     }
 
-    private sealed class anj : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
+    private sealed class SplatToolsIterator : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
     {
         private int state;
 
@@ -113,7 +113,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         private int initialThreadId;
 
-        public EditorApp jxt;
+        public EditorApp app;
 
         private SplatRoomLocals room;
         object IEnumerator<object>.Current
@@ -135,7 +135,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         }
 
         [DebuggerHidden]
-        public anj(int state)
+        public SplatToolsIterator(int state)
         {
             this.state = state;
             initialThreadId = Environment.CurrentManagedThreadId;
@@ -155,7 +155,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             // State 0 is the start, and -1 is set while a step runs. Returning false ends the
             // sequence.
             int num = state;
-            EditorApp editorApp = jxt;
+            EditorApp editorApp = app;
             switch (num)
             {
                 case 0:
@@ -346,7 +346,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            anj _;
+            SplatToolsIterator _;
             if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
                 state = 0;
@@ -354,14 +354,14 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             }
             else
             {
-                _ = new anj(0);
-                _.jxt = jxt;
+                _ = new SplatToolsIterator(0);
+                _.app = app;
             }
             return _;
         }
     }
 
-    private sealed class anr : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
+    private sealed class TerrainPaintIterator : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
     {
         private int state;
 
@@ -369,7 +369,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         private int initialThreadId;
 
-        public EditorApp kbh;
+        public EditorApp app;
 
         private TerrainPlane terrain;
 
@@ -393,7 +393,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         }
 
         [DebuggerHidden]
-        public anr(int state)
+        public TerrainPaintIterator(int state)
         {
             this.state = state;
             initialThreadId = Environment.CurrentManagedThreadId;
@@ -410,7 +410,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         bool IEnumerator.MoveNext()
         {
             int num = state;
-            EditorApp editorApp = kbh;
+            EditorApp editorApp = app;
             switch (num)
             {
                 default:
@@ -579,7 +579,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            anr _;
+            TerrainPaintIterator _;
             if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
                 state = 0;
@@ -587,30 +587,30 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             }
             else
             {
-                _ = new anr(0);
-                _.kbh = kbh;
+                _ = new TerrainPaintIterator(0);
+                _.app = app;
             }
             return _;
         }
     }
 
-    private sealed partial class ant : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
+    private sealed partial class MaterialTestIterator : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
     {
-        private int kbt;
+        private int state;
 
-        private object kbu;
+        private object current;
 
-        private int kbv;
+        private int initialThreadId;
 
-        public EditorApp kbw;
+        public EditorApp app;
 
         private Viewport vp;
 
-        public Viewport kbx;
+        public Viewport vpParam;
 
-        private MaterialTestLocals kby;
+        private MaterialTestLocals locals;
 
-        private (LibMaterial Entry, string Sheet, string Name) kbz;
+        private (LibMaterial Entry, string Sheet, string Name) material;
 
         private List<(System.Numerics.Vector3 A, System.Numerics.Vector3 B, System.Numerics.Vector3 N)> kca;
 
@@ -618,7 +618,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
 
         private System.Numerics.Vector3 kcc;
 
-        private IEnumerator<object> kcd;
+        private IEnumerator<object> nested;
 
         private int kce;
 
@@ -637,10 +637,10 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         private float kcl;
 
         [DebuggerHidden]
-        public ant(int state)
+        public MaterialTestIterator(int state)
         {
-            this.kbt = state;
-            kbv = Environment.CurrentManagedThreadId;
+            this.state = state;
+            initialThreadId = Environment.CurrentManagedThreadId;
         }
 
         [DebuggerHidden]
@@ -648,7 +648,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         {
             // Each pair of states marks a suspension inside a protected region. Disposing there
             // runs that region's cleanup helper before the references are cleared.
-            switch (kbt)
+            switch (state)
             {
                 case -3:
                 case 2:
@@ -657,7 +657,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     }
                     finally
                     {
-                        kcm();
+                        EndStep2();
                     }
 
                     break;
@@ -668,7 +668,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     }
                     finally
                     {
-                        kcn();
+                        EndStep3();
                     }
 
                     break;
@@ -679,7 +679,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     }
                     finally
                     {
-                        kco();
+                        EndStep4();
                     }
 
                     break;
@@ -690,7 +690,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     }
                     finally
                     {
-                        kcp();
+                        EndStep5();
                     }
 
                     break;
@@ -701,7 +701,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     }
                     finally
                     {
-                        kcq();
+                        EndStep7();
                     }
 
                     break;
@@ -712,20 +712,20 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
                     }
                     finally
                     {
-                        kcr();
+                        EndStep10();
                     }
 
                     break;
             }
             // References are cleared so the enumerator holds no scene data after disposal, and -2
             // marks it disposed.
-            kby = null;
-            kbz = default((LibMaterial, string, string));
+            locals = null;
+            material = default((LibMaterial, string, string));
             kca = null;
-            kcd = null;
+            nested = null;
             kcf = default(List<(System.Numerics.Vector3 A, System.Numerics.Vector3 B, System.Numerics.Vector3 N)>.Enumerator);
             kck = default(List<(System.Numerics.Vector3 A, System.Numerics.Vector3 B, float Height)>.Enumerator);
-            kbt = -2;
+            state = -2;
         }
     }
 }

@@ -13,61 +13,61 @@ namespace WelreTo.Editor;
 public sealed partial class EditorApp
 {
     // The snapping test: drags box A onto B's corner, edge, face and side.
-    private sealed partial class anh
+    private sealed partial class SnapsCloneIsolateIterator
     {
-        private int jvt;
-        private object jvu;
-        private int jvv;
-        public EditorApp jvw;
-        private SnapTestLocals jvx;
-        private SceneObject jvy, jvz, jwa;
-        private int jwb;
-        private Vector3 jwc, jwd, jwe, jwg, jwk, jwl, jwm, jwn, jwo, jwq, jwr, jwu, jww, jwx, jwy;
-        private bool jwf, jwh, jwi, jwj;
-        private int jwp, jxa, jxb;
-        private Viewport jws;
-        private Vector2 jwt;
-        private float jwv;
-        private Tool jwz;
-        private IEnumerator<object> jxc;
+        private int state;
+        private object current;
+        private int initialThreadId;
+        public EditorApp app;
+        private SnapTestLocals locals;
+        private SceneObject box, sphere, cylinder;
+        private int cornerIndexA;
+        private Vector3 cornerPosA, cornerPosB, startA, axisStartA, edgeStartA, minB, maxB, sidePoint, sideDir, arrowStart, arrowTarget, eyeStart, eyeAfterUp, eyeAfterSide, eyeAfterLook;
+        private bool fromCorner, pointShown, pressNoGrab, grabbedOnDrag;
+        private int arrowAxis, menuOpensBefore, step;
+        private Viewport view;
+        private Vector2 viewCentre;
+        private float yawStart;
+        private Tool toolBefore;
+        private IEnumerator<object> nested;
 
         [DebuggerHidden]
-        public anh(int state)
+        public SnapsCloneIsolateIterator(int state)
         {
-            jvt = state;
-            jvv = Environment.CurrentManagedThreadId;
+            this.state = state;
+            initialThreadId = Environment.CurrentManagedThreadId;
         }
 
         [DebuggerHidden]
         void IDisposable.Dispose()
         {
             // A nested drag left suspended is cleaned up by the helper of its step.
-            switch (jvt)
+            switch (state)
             {
-                case -3: case 20: jxd(); break;
-                case -4: case 22: jxe(); break;
-                case -5: case 24: jxf(); break;
+                case -3: case 20: EndEdgeDrag(); break;
+                case -4: case 22: EndFaceDrag(); break;
+                case -5: case 24: EndSideDrag(); break;
             }
-            jvx = null; jxc = null;
-            jvt = -2;
+            locals = null; nested = null;
+            state = -2;
         }
 
         /// <summary>The world position of one of an object's vertices.</summary>
-        private static Vector3 bpk(SceneObject o, int i) => Vector3.Transform(o.Mesh.Verts[i], o.World);
+        private static Vector3 VertexWorld(SceneObject o, int i) => Vector3.Transform(o.Mesh.Verts[i], o.World);
 
         /// <summary>The two vertices of one of an object's top edges (the first edge of its highest face).</summary>
-        private static int[] bpl(SceneObject o)
+        private static int[] TopEdge(SceneObject o)
         {
-            var f = o.Mesh.Faces.OrderByDescending(ff => ff.V.Average(v => bpk(o, v).Z)).First();
+            var f = o.Mesh.Faces.OrderByDescending(ff => ff.V.Average(v => VertexWorld(o, v).Z)).First();
             return new[] { f.V[0], f.V[1] };
         }
 
         /// <summary>The world centre of an object's highest face.</summary>
-        private static Vector3 bpm(SceneObject o)
+        private static Vector3 TopFaceCentre(SceneObject o)
         {
-            var f = o.Mesh.Faces.OrderByDescending(ff => ff.V.Average(v => bpk(o, v).Z)).First();
+            var f = o.Mesh.Faces.OrderByDescending(ff => ff.V.Average(v => VertexWorld(o, v).Z)).First();
             Vector3 s = Vector3.Zero;
-            foreach (int v in f.V) s += bpk(o, v);
+            foreach (int v in f.V) s += VertexWorld(o, v);
             return s / f.V.Length;
         }
     }
@@ -159,34 +159,34 @@ public sealed partial class EditorApp
         private void iua() => End();
     }
 
-    private sealed partial class ant
+    private sealed partial class MaterialTestIterator
     {
-        object IEnumerator<object>.Current { [DebuggerHidden] get => kbu; }
-        object IEnumerator.Current { [DebuggerHidden] get => kbu; }
-        bool IEnumerator.MoveNext() { kbt = -1; return false; }
+        object IEnumerator<object>.Current { [DebuggerHidden] get => current; }
+        object IEnumerator.Current { [DebuggerHidden] get => current; }
+        bool IEnumerator.MoveNext() { state = -1; return false; }
         [DebuggerHidden]
         void IEnumerator.Reset() => throw new NotSupportedException();
 
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            ant r;
-            if (kbt == -2 && kbv == Environment.CurrentManagedThreadId) { kbt = 0; r = this; }
-            else r = new ant(0) { kbw = kbw };
-            r.vp = kbx;
+            MaterialTestIterator r;
+            if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId) { state = 0; r = this; }
+            else r = new MaterialTestIterator(0) { app = app };
+            r.vp = vpParam;
             return r;
         }
 
         [DebuggerHidden]
         IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable<object>)this).GetEnumerator();
 
-        private void End() { kbt = -1; kcd?.Dispose(); kcd = null; }
-        private void kcm() => End();
-        private void kcn() => End();
-        private void kco() => End();
-        private void kcp() => End();
-        private void kcq() => End();
-        private void kcr() => End();
+        private void End() { state = -1; nested?.Dispose(); nested = null; }
+        private void EndStep2() => End();
+        private void EndStep3() => End();
+        private void EndStep4() => End();
+        private void EndStep5() => End();
+        private void EndStep7() => End();
+        private void EndStep10() => End();
     }
 
     // The interior pass's shared locals: the editor, the layout and brief, and the materials
@@ -216,7 +216,7 @@ public sealed partial class EditorApp
     private IEnumerable<object> AssetTest() => new ais(-2) { hxe = this };
     private IEnumerable<object> ForgeTest() => new aka(-2) { iny = this, inz = SelfTestArgs.ElementAtOrDefault(0) };
     private IEnumerable<object> YdrImportTest() => new akj(-2) { iqk = this, iql = SelfTestArgs.ElementAtOrDefault(1) };
-    private IEnumerable<object> SnapsCloneIsolateTest() => new anh(-2) { jvw = this };
-    private IEnumerable<object> SplatToolsTest() => new anj(-2) { jxt = this };
-    private IEnumerable<object> TerrainPaintTest() => new anr(-2) { kbh = this };
+    private IEnumerable<object> SnapsCloneIsolateTest() => new SnapsCloneIsolateIterator(-2) { app = this };
+    private IEnumerable<object> SplatToolsTest() => new SplatToolsIterator(-2) { app = this };
+    private IEnumerable<object> TerrainPaintTest() => new TerrainPaintIterator(-2) { app = this };
 }
