@@ -9,31 +9,31 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonHost
 {
-    private sealed partial class afy
+    private sealed partial class InteriorPassLocals
     {
-        internal void hqw()
+        internal void ClearInterior()
         {
             // Removes every object in the interior folder, not just the ones from the current
             // layout.
-            hqq.Scene.RemoveObjects((WelreTo.Core.Scenes.SceneObject o) =>
+            app.Scene.RemoveObjects((WelreTo.Core.Scenes.SceneObject o) =>
 				{
 					return o.Folder == EditorApp.InteriorFolder;
 				});
         }
 
-        internal void hqx()
+        internal void ApplyMaterials()
         {
-            using (var hqy = lay.Rooms.GetEnumerator())
+            using (var rooms = lay.Rooms.GetEnumerator())
             {
-                while (hqy.MoveNext())
+                while (rooms.MoveNext())
                 {
-                    WelreTo.Core.Tools.Interior.LaidRoom r = hqy.Current;
+                    WelreTo.Core.Tools.Interior.LaidRoom r = rooms.Current;
                     int[] mat;
                     if (mats.TryGetValue(r.Plan.Name, out mat))
                     {
                         // Matches the plan's interior object by folder, type and name. If names
                         // repeat, only the first match gets the materials.
-                        WelreTo.Core.Scenes.SceneObject room = System.Linq.Enumerable.FirstOrDefault(hqq.Scene.Objects, (WelreTo.Core.Scenes.SceneObject o) =>
+                        WelreTo.Core.Scenes.SceneObject room = System.Linq.Enumerable.FirstOrDefault(app.Scene.Objects, (WelreTo.Core.Scenes.SceneObject o) =>
 						{
 							return o.Folder == EditorApp.PlanFolder && o.GtaType == WelreTo.Core.Scenes.GtaObjectType.Interior && o.Name == r.Plan.Name;
 						});
@@ -42,9 +42,9 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                             for (int i = 0; i < 3; i++)
                             {
                                 // mat must hold at least three entries, or this throws.
-                                hqq.RoomMat[i] = mat[i];
+                                app.RoomMat[i] = mat[i];
                             }
-                            hqq.ApplyRoomMaterials(room);
+                            app.ApplyRoomMaterials(room);
                             // Above PlayStepDown dirt the room timecycle is cleared. Otherwise it
                             // is left as it was.
                             room.Gta.RoomTimecycle = brief.Style.Dirt > EditorApp.PlayStepDown ? "" : room.Gta.RoomTimecycle;
@@ -53,45 +53,45 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 }
             }
             // Lights are added after every room has its materials.
-            if (hqq.iaLights)
+            if (app.iaLights)
             {
-                hqq.AddInteriorLights(lay, brief);
+                app.AddInteriorLights(lay, brief);
             }
         }
     }
 
-    private sealed class aga
+    private sealed class RoomObjectMatch
     {
         public WelreTo.Core.Tools.Interior.LaidRoom r;
 
-        public aga()
+        public RoomObjectMatch()
         {
         }
 
-        internal bool hqy(WelreTo.Core.Scenes.SceneObject o)
+        internal bool IsRoomObject(WelreTo.Core.Scenes.SceneObject o)
         {
             return o.Folder == EditorApp.PlanFolder && o.GtaType == WelreTo.Core.Scenes.GtaObjectType.Interior && o.Name == r.Plan.Name;
         }
     }
 
-    private sealed class agb
+    private sealed class FurnitureTierFilter
     {
         public float dirt;
 
         public int want;
 
-        public System.Func<WelreTo.Core.Tools.Interior.FurnitureSet, bool> hqz;
+        public System.Func<WelreTo.Core.Tools.Interior.FurnitureSet, bool> keepSetDelegate;
 
-        public System.Func<WelreTo.Core.Tools.Interior.FurnitureSet, int> hra;
+        public System.Func<WelreTo.Core.Tools.Interior.FurnitureSet, int> tierDistanceDelegate;
 
-        internal bool hrb(WelreTo.Core.Tools.Interior.FurnitureSet k)
+        internal bool KeepSet(WelreTo.Core.Tools.Interior.FurnitureSet k)
         {
             // Tier-0 sets are kept only when dirt is above PlayStepDown. Higher tiers are always
             // kept.
             return dirt > EditorApp.PlayStepDown || k.Tier > 0;
         }
 
-        internal int hrc(WelreTo.Core.Tools.Interior.FurnitureSet k)
+        internal int TierDistance(WelreTo.Core.Tools.Interior.FurnitureSet k)
         {
             // Distance from the wanted tier, for ranking. Tier 3 with want 1 gives 2, as does tier
             // -1.
@@ -99,13 +99,13 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
     }
 
-    private sealed class agd
+    private sealed class DroppedRequests
     {
         public WelreTo.Core.Tools.Interior.InteriorLayoutResult ul;
 
         public System.Collections.Generic.List<WelreTo.Core.Tools.Interior.RoomRequest> dropped;
 
-        internal bool hrf(WelreTo.Core.Tools.Interior.RoomRequest r)
+        internal bool NotLaid(WelreTo.Core.Tools.Interior.RoomRequest r)
         {
             // A request counts as laid only if a room holds that exact instance. An equal copy
             // still counts as dropped.
@@ -115,7 +115,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 			});
         }
 
-        internal bool hrg(string n)
+        internal bool IsDroppedName(string n)
         {
             return System.Linq.Enumerable.Any(dropped, (WelreTo.Core.Tools.Interior.RoomRequest r) =>
 			{
@@ -126,7 +126,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
     }
 
-    private sealed class agh
+    private sealed class LongestWallSpan
     {
         public float fzA;
 
@@ -138,16 +138,16 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
         public System.Numerics.Vector2 at;
 
-        public System.Func<WelreTo.Core.Tools.Interior.LaidRoom, bool> hrj;
+        public System.Func<WelreTo.Core.Tools.Interior.LaidRoom, bool> onFloorDelegate;
 
-        internal bool hrk(WelreTo.Core.Tools.Interior.LaidRoom r)
+        internal bool OnFloor(WelreTo.Core.Tools.Interior.LaidRoom r)
         {
             // Both branches need the floor within 0.05. Taken together they accept every room type
             // except "stairs".
             return (System.MathF.Abs(r.Plan.FloorZ - fzA) < 0.05f && r.Type != "stairs" && r.Type != "hall") || (System.MathF.Abs(r.Plan.FloorZ - fzA) < 0.05f && r.Type == "hall");
         }
 
-        internal void hrl(bool vertical, float line, float a0, float a1, System.Numerics.Vector2 inw, ref EditorApp.LaidRoomRef a)
+        internal void ConsiderSpan(bool vertical, float line, float a0, float a1, System.Numerics.Vector2 inw, ref EditorApp.LaidRoomRef a)
         {
             float length = a1 - a0;
             // Only a strictly longer span replaces the best one, so on equal lengths the first
@@ -166,52 +166,52 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
     }
 
-    private sealed class agm
+    private sealed class RoomWall
     {
         public WelreTo.Core.Tools.Interior.LaidRoom r;
 
         public int w;
     }
 
-    private sealed class agn
+    private sealed class WallNeighbour
     {
         public float a;
 
-        public EditorApp.agm hrq;
+        public EditorApp.RoomWall roomWall;
 
-        internal bool hrr(WelreTo.Core.Tools.Interior.LaidRoom o2)
+        internal bool Meets(WelreTo.Core.Tools.Interior.LaidRoom o2)
         {
-            bool b = o2 != this.hrq.r && System.MathF.Abs(o2.Plan.FloorZ - this.hrq.r.Plan.FloorZ) < 0.05f;
+            bool b = o2 != this.roomWall.r && System.MathF.Abs(o2.Plan.FloorZ - this.roomWall.r.Plan.FloorZ) < 0.05f;
             if (b)
             {
                 bool c = false;
-                // w picks the wall of hrq.r: 0 is its Min.Y side, 1 its Max.X side, 2 its Max.Y
+                // w picks the wall of roomWall.r: 0 is its Min.Y side, 1 its Max.X side, 2 its Max.Y
                 // side, anything else its Min.X side. A neighbour counts when its facing edge sits
                 // at most 0.05 inside that wall and less than 0.7 beyond it, so rooms split by a
                 // gap under 0.7 still meet.
-                switch (this.hrq.w)
+                switch (this.roomWall.w)
                 {
                     case 0:
                         {
-                            c = o2.Max.Y <= this.hrq.r.Min.Y + 0.05f && o2.Max.Y > this.hrq.r.Min.Y - 0.7f;
+                            c = o2.Max.Y <= this.roomWall.r.Min.Y + 0.05f && o2.Max.Y > this.roomWall.r.Min.Y - 0.7f;
                         }
                         break;
 
                     case 1:
                         {
-                            c = o2.Min.X >= this.hrq.r.Max.X - 0.05f && o2.Min.X < this.hrq.r.Max.X + 0.7f;
+                            c = o2.Min.X >= this.roomWall.r.Max.X - 0.05f && o2.Min.X < this.roomWall.r.Max.X + 0.7f;
                         }
                         break;
 
                     case 2:
                         {
-                            c = o2.Min.Y >= this.hrq.r.Max.Y - 0.05f && o2.Min.Y < this.hrq.r.Max.Y + 0.7f;
+                            c = o2.Min.Y >= this.roomWall.r.Max.Y - 0.05f && o2.Min.Y < this.roomWall.r.Max.Y + 0.7f;
                         }
                         break;
 
                     default:
                         {
-                            c = o2.Max.X <= this.hrq.r.Min.X + 0.05f && o2.Max.X > this.hrq.r.Min.X - 0.7f;
+                            c = o2.Max.X <= this.roomWall.r.Min.X + 0.05f && o2.Max.X > this.roomWall.r.Min.X - 0.7f;
                         }
                         break;
                 }
@@ -222,7 +222,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 // Walls 1 and 3 run along Y, so the point a is tested on Y there and on X for
                 // walls 0 and 2. The neighbour must overlap a window 0.6 wide centred on a: with a
                 // = 4, a neighbour spanning 4.2 to 8 passes because 4.2 < 4.3.
-                if (this.hrq.w % 2 != 0)
+                if (this.roomWall.w % 2 != 0)
                 {
                     return o2.Min.Y < this.a + 0.3f && o2.Max.Y > this.a - 0.3f;
                 }
@@ -232,11 +232,11 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
     }
 
-    private sealed class aid
+    private sealed class LightRanking
     {
         public System.Numerics.Vector3 eye;
 
-        internal float hub(WelreTo.Rendering.ViewLight l)
+        internal float Score(WelreTo.Rendering.ViewLight l)
         {
             // Brighter, wider lights score higher, and distance beyond the range divides the
             // score. The divisor is clamped to 1, so any light whose edge is within 1 of the eye
@@ -245,19 +245,19 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             return (l.Colour.Length() + 0.05f) * l.Range / System.MathF.Max(System.Numerics.Vector3.Distance(l.Position, this.eye) - l.Range, 1f);
         }
 
-        internal int huc(WelreTo.Rendering.ViewLight a, WelreTo.Rendering.ViewLight b)
+        internal int CompareByScore(WelreTo.Rendering.ViewLight a, WelreTo.Rendering.ViewLight b)
         {
             // b is compared to a, not a to b, so a sort with this puts the highest score first.
-            return this.hub(b).CompareTo(this.hub(a));
+            return this.Score(b).CompareTo(this.Score(a));
         }
     }
 
     // The light inspector: one control per GtaLight field.
-    private sealed class aie
+    private sealed class LightInspector
     {
         public System.Collections.Generic.List<WelreTo.Core.Scenes.SceneObject> lights;
 
-        public EditorApp hud;
+        public EditorApp app;
 
         public float lw;
 
@@ -274,7 +274,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         /// has none. The setters read v, b, temp or fl, so those fields must be set before this is
         /// called. Dirty is set once, even when no lights are selected.
         /// </summary>
-        internal void hue(System.Action<WelreTo.Core.Scenes.GtaLight> f)
+        internal void ApplyToLights(System.Action<WelreTo.Core.Scenes.GtaLight> f)
         {
             foreach (WelreTo.Core.Scenes.SceneObject o in lights)
             {
@@ -282,10 +282,10 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                 WelreTo.Core.Scenes.GtaInfo gta = o.Gta;
                 g(gta.Light ??= new WelreTo.Core.Scenes.GtaLight());
             }
-            hud.Dirty = true;
+            app.Dirty = true;
         }
 
-        internal void huf(string s)
+        internal void Label(string s)
         {
             ImGuiNET.ImGui.AlignTextToFramePadding();
             WelreTo.UI.Ui.Text(s);
@@ -293,32 +293,32 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             ImGuiNET.ImGui.SetNextItemWidth(-1f);
         }
 
-        internal void hug(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetUseTemperature(WelreTo.Core.Scenes.GtaLight l)
         {
             l.UseTemperature = temp;
         }
 
-        internal void huh(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetIntensity(WelreTo.Core.Scenes.GtaLight l)
         {
             l.Intensity = v;
         }
 
-        internal void hui(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetRadius(WelreTo.Core.Scenes.GtaLight l)
         {
             l.Radius = v;
         }
 
-        internal void huj(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetRange(WelreTo.Core.Scenes.GtaLight l)
         {
             l.Range = v;
         }
 
-        internal void huk(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetFalloffExponent(WelreTo.Core.Scenes.GtaLight l)
         {
             l.FalloffExponent = v;
         }
 
-        internal void hul(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetConeAngle(WelreTo.Core.Scenes.GtaLight l)
         {
             float blend = l.SpotBlend;
             // The field value is the full cone angle, and ConeOuter holds half of it. The blend is
@@ -328,69 +328,69 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             l.ConeInner = l.ConeOuter * (1f - blend);
         }
 
-        internal void hum(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetConeBlend(WelreTo.Core.Scenes.GtaLight l)
         {
             // v is the blend: 0 makes inner equal to outer, and 1 makes inner 0.
             l.ConeInner = l.ConeOuter * (1f - v);
         }
 
-        internal void hun(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetCapsuleLength(WelreTo.Core.Scenes.GtaLight l)
         {
             l.CapsuleLength = v;
         }
 
-        internal void huo(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetDiffuseFactor(WelreTo.Core.Scenes.GtaLight l)
         {
             l.DiffuseFactor = v;
         }
 
-        internal void hup(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetSpecularFactor(WelreTo.Core.Scenes.GtaLight l)
         {
             l.SpecularFactor = v;
         }
 
-        internal void huq(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetNoSpecular(WelreTo.Core.Scenes.GtaLight l)
         {
             l.NoSpecular = b;
         }
 
-        internal void hur(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetCastShadows(WelreTo.Core.Scenes.GtaLight l)
         {
             l.CastShadows = b;
         }
 
-        internal void hus(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetDrawVolume(WelreTo.Core.Scenes.GtaLight l)
         {
             l.DrawVolume = b;
         }
 
-        internal void hut(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetVolumeIntensity(WelreTo.Core.Scenes.GtaLight l)
         {
             l.VolumeIntensity = v;
         }
 
-        internal void huu(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetVolumeSize(WelreTo.Core.Scenes.GtaLight l)
         {
             l.VolumeSize = v;
         }
 
-        internal void huv(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetCoronaSize(WelreTo.Core.Scenes.GtaLight l)
         {
             l.CoronaSize = v;
         }
 
-        internal void huw(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetCoronaIntensity(WelreTo.Core.Scenes.GtaLight l)
         {
             l.CoronaIntensity = v;
         }
 
-        internal void hux(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetFlashiness(WelreTo.Core.Scenes.GtaLight l)
         {
             // The cast keeps only the low 8 bits, so a value outside 0..255 wraps.
             l.Flashiness = (byte)fl;
         }
 
-        internal void huy(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetInteriorOnly(WelreTo.Core.Scenes.GtaLight l)
         {
             // Interior-only and exterior-only are never both set by this inspector. Turning one on
             // clears the other, while turning one off leaves the other as it was.
@@ -401,7 +401,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             }
         }
 
-        internal void huz(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetExteriorOnly(WelreTo.Core.Scenes.GtaLight l)
         {
             l.ExteriorOnly = b;
             if (b)
@@ -410,33 +410,33 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             }
         }
 
-        internal void hva(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetShadowNearClip(WelreTo.Core.Scenes.GtaLight l)
         {
             l.ShadowNearClip = v;
         }
 
-        internal void hvb(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetCoronaZBias(WelreTo.Core.Scenes.GtaLight l)
         {
             l.CoronaZBias = v;
         }
 
-        internal void hvc(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetVolumeOuterIntensity(WelreTo.Core.Scenes.GtaLight l)
         {
             l.VolumeOuterIntensity = v;
         }
 
-        internal void hvd(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetVolumeOuterExponent(WelreTo.Core.Scenes.GtaLight l)
         {
             l.VolumeOuterExponent = v;
         }
 
-        internal void hve(WelreTo.Core.Scenes.GtaLight l)
+        internal void SetCullingPlaneOffset(WelreTo.Core.Scenes.GtaLight l)
         {
             l.CullingPlaneOffset = v;
         }
     }
 
-    private sealed class aiq : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+    private sealed class ApiTestIterator : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
     {
         private int state;
 
@@ -444,12 +444,12 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
         private int initialThreadId;
 
-        public EditorApp hwv;
+        public EditorApp app;
 
         private EditorApp.ApiTestLocals closure;
 
         [System.Diagnostics.DebuggerHidden]
-        public aiq(int initialState)
+        public ApiTestIterator(int initialState)
         {
             state = initialState;
             initialThreadId = System.Environment.CurrentManagedThreadId;
@@ -471,7 +471,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         bool System.Collections.IEnumerator.MoveNext()
         {
             int num = state;
-            EditorApp eA = hwv;
+            EditorApp eA = app;
             switch (num)
             {
                 default:
@@ -592,21 +592,21 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         [System.Diagnostics.DebuggerHidden]
         System.Collections.Generic.IEnumerator<object> System.Collections.Generic.IEnumerable<object>.GetEnumerator()
         {
-            EditorApp.aiq aiq;
+            EditorApp.ApiTestIterator r;
             // The same object serves as the enumerable and its enumerator. It is reused only on
             // its first enumeration on the creating thread; any other call gets a fresh copy
             // starting at state 0.
             if (state == -2 && initialThreadId == System.Environment.CurrentManagedThreadId)
             {
                 state = 0;
-                aiq = this;
+                r = this;
             }
             else
             {
-                aiq = new EditorApp.aiq(0);
-                aiq.hwv = hwv;
+                r = new EditorApp.ApiTestIterator(0);
+                r.app = app;
             }
-            return aiq;
+            return r;
         }
 
         [System.Diagnostics.DebuggerHidden]
@@ -616,66 +616,66 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
         }
     }
 
-    private sealed partial class ais : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+    private sealed partial class AssetTestIterator : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
     {
-        private int hxb;
+        private int state;
 
-        private object hxc;
+        private object current;
 
-        private int hxd;
+        private int initialThreadId;
 
-        public EditorApp hxe;
+        public EditorApp app;
 
-        private EditorApp.AssetTestLocals hxf;
+        private EditorApp.AssetTestLocals locals;
 
-        private EditorApp.AssetFirstItems hxg;
+        private EditorApp.AssetFirstItems firstItems;
 
-        private EditorApp.AssetRefreshCheck hxh;
+        private EditorApp.AssetRefreshCheck refreshCheck;
 
-        private string hxi;
+        private string gameFolder;
 
-        private int hxj;
+        private int gameFoldersBefore;
 
-        private System.Collections.Generic.List<EditorApp.AssetItem> hxk;
+        private System.Collections.Generic.List<EditorApp.AssetItem> awayItems;
 
-        private System.Collections.Generic.List<EditorApp.AssetItem> hxl;
+        private System.Collections.Generic.List<EditorApp.AssetItem> onScreenItems;
 
         private int hxm;
 
-        private int hxn;
+        private int startFrame;
 
-        private int hxo;
+        private int waitFrames;
 
-        private EditorApp.AssetItem hxp;
+        private EditorApp.AssetItem firstItem;
 
-        private System.DateTime hxq;
+        private System.DateTime thumbTimeBefore;
 
-        private bool hxr;
+        private bool thumbRemoved;
 
         [System.Diagnostics.DebuggerHidden]
-        public ais(int a)
+        public AssetTestIterator(int a)
         {
-            hxb = a;
-            hxd = System.Environment.CurrentManagedThreadId;
+            state = a;
+            initialThreadId = System.Environment.CurrentManagedThreadId;
         }
 
         [System.Diagnostics.DebuggerHidden]
         void System.IDisposable.Dispose()
         {
-            hxf = null;
-            hxg = null;
-            hxh = null;
-            hxi = null;
-            hxk = null;
-            hxl = null;
-            hxp = null;
-            hxb = -2;
+            locals = null;
+            firstItems = null;
+            refreshCheck = null;
+            gameFolder = null;
+            awayItems = null;
+            onScreenItems = null;
+            firstItem = null;
+            state = -2;
         }
 
         bool System.Collections.IEnumerator.MoveNext()
         {
-            int num = hxb;
-            EditorApp eA = hxe;
+            int num = state;
+            EditorApp eA = app;
             bool scrolling = false;
             switch (num)
             {
@@ -684,10 +684,10 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
                 case 0:
                     {
-                        hxb = -1;
-                        hxf = new EditorApp.AssetTestLocals();
-                        hxf.app = hxe;
-                        hxi = System.Linq.Enumerable.ElementAtOrDefault(EditorApp.SelfTestArgs, 0);
+                        state = -1;
+                        locals = new EditorApp.AssetTestLocals();
+                        locals.app = app;
+                        gameFolder = System.Linq.Enumerable.ElementAtOrDefault(EditorApp.SelfTestArgs, 0);
 
                         eA.Fresh();
                         string folder = eA.StPath("assets_lib");
@@ -726,38 +726,38 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                         eA.assetFamily = 0;
                         eA.assetKey = null;
                         eA.assetSearch = "";
-                        hxc = EditorApp.Frames(5);
-                        hxb = 1;
+                        current = EditorApp.Frames(5);
+                        state = 1;
                         return true;
                     }
 
                 case 1:
                     {
-                        hxb = -1;
+                        state = -1;
                         eA.Expect(eA.assetItems.Count == 1 && eA.assetItems[0].Name == "two_crates", $"my assets: {eA.assetItems.Count} item(s) in the folder");
 
                         // The thumbnail is deleted from disk and dropped from thumbDone so it has
                         // to be rendered again rather than read back.
-                        hxf.tp = (eA.assetItems.Count > 0 ? eA.ThumbPath(eA.assetItems[0]) : null);
-                        if (hxf.tp != null && System.IO.File.Exists(hxf.tp))
+                        locals.tp = (eA.assetItems.Count > 0 ? eA.ThumbPath(eA.assetItems[0]) : null);
+                        if (locals.tp != null && System.IO.File.Exists(locals.tp))
                         {
-                            System.IO.File.Delete(hxf.tp);
+                            System.IO.File.Delete(locals.tp);
                         }
                         if (eA.assetItems.Count > 0)
                         {
                             eA.thumbDone.Remove(eA.assetItems[0].Key);
                         }
-                        hxc = EditorApp.Settle(hxf.FirstThumbOnDisk, 20.0);
-                        hxb = 2;
+                        current = EditorApp.Settle(locals.FirstThumbOnDisk, 20.0);
+                        state = 2;
                         return true;
                     }
 
                 case 2:
                     {
-                        hxb = -1;
+                        state = -1;
                         // A file over 2000 bytes is taken as a rendered picture, not an empty one.
-                        bool made = hxf.tp != null && System.IO.File.Exists(hxf.tp) && new System.IO.FileInfo(hxf.tp).Length > 2000;
-                        eA.Expect(made, $"thumbnail rendered and saved ({((hxf.tp != null && System.IO.File.Exists(hxf.tp)) ? new System.IO.FileInfo(hxf.tp).Length : 0)} bytes)");
+                        bool made = locals.tp != null && System.IO.File.Exists(locals.tp) && new System.IO.FileInfo(locals.tp).Length > 2000;
+                        eA.Expect(made, $"thumbnail rendered and saved ({((locals.tp != null && System.IO.File.Exists(locals.tp)) ? new System.IO.FileInfo(locals.tp).Length : 0)} bytes)");
 
                         // Drag it in at a point and check the drop landed there.
                         int before = eA.Scene.Objects.Count;
@@ -774,31 +774,31 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
                         // The first self-test argument, when given, is used as the game folder. A
                         // load is started only if none is already running.
-                        if (eA.game == null && !string.IsNullOrEmpty(hxi))
+                        if (eA.game == null && !string.IsNullOrEmpty(gameFolder))
                         {
-                            eA.Settings.GtaFolder = hxi;
+                            eA.Settings.GtaFolder = gameFolder;
                             if (eA.gameTask == null || eA.gameTask.IsCompleted)
                             {
-                                eA.StartGameLoad(hxi);
+                                eA.StartGameLoad(gameFolder);
                             }
                         }
-                        hxc = EditorApp.Until(hxf.GameReady, 400.0);
-                        hxb = 3;
+                        current = EditorApp.Until(locals.GameReady, 400.0);
+                        state = 3;
                         return true;
                     }
 
                 case 3:
                     {
-                        hxb = -1;
+                        state = -1;
                         // Counts the game texture folders before any game thumbnails are made. The
                         // count is compared after the refresh check.
-                        hxj = System.Linq.Enumerable.Count(eA.renderer.Textures.SearchFolders, (string d) => d.StartsWith(EditorApp.GameExtractDir, System.StringComparison.OrdinalIgnoreCase));
+                        gameFoldersBefore = System.Linq.Enumerable.Count(eA.renderer.Textures.SearchFolders, (string d) => d.StartsWith(EditorApp.GameExtractDir, System.StringComparison.OrdinalIgnoreCase));
                         if (eA.game != null)
                         {
-                            hxg = new EditorApp.AssetFirstItems();
-                            hxg.locals = hxf;
-                            hxc = EditorApp.Until(hxg.locals.PropsListed, 4000.0);
-                            hxb = 4;
+                            firstItems = new EditorApp.AssetFirstItems();
+                            firstItems.locals = locals;
+                            current = EditorApp.Until(firstItems.locals.PropsListed, 4000.0);
+                            state = 4;
                             return true;
                         }
                         // Without a loaded game, the game-prop checks are skipped and the browser
@@ -809,22 +809,22 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
                 case 4:
                     {
-                        hxb = -1;
+                        state = -1;
                         eA.assetSource = 1;
                         eA.assetFamily = 0;
                         eA.assetKey = null;
-                        hxc = EditorApp.Frames(3);
-                        hxb = 5;
+                        current = EditorApp.Frames(3);
+                        state = 5;
                         return true;
                     }
 
                 case 5:
                     {
-                        hxb = -1;
+                        state = -1;
                         // The first six items lose their thumbnails, so the check below sees fresh
                         // renders.
-                        hxg.first = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(eA.assetItems, 6));
-                        foreach (EditorApp.AssetItem item in hxg.first)
+                        firstItems.first = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(eA.assetItems, 6));
+                        foreach (EditorApp.AssetItem item in firstItems.first)
                         {
                             string path = eA.ThumbPath(item);
                             if (System.IO.File.Exists(path))
@@ -834,26 +834,26 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                             eA.thumbDone.Remove(item.Key);
                         }
                         eA.assetKey = null;
-                        hxc = EditorApp.Settle(hxg.FirstThumbsBack, 40.0);
-                        hxb = 6;
+                        current = EditorApp.Settle(firstItems.FirstThumbsBack, 40.0);
+                        state = 6;
                         return true;
                     }
 
                 case 6:
                     {
-                        hxb = -1;
+                        state = -1;
                         // Passes with more than 20 props and at least 4 of the first 6 thumbnails
                         // made.
-                        bool made = eA.assetItems.Count > 20 && System.Linq.Enumerable.Count(hxg.first, hxg.locals.ThumbOnDisk) >= 4;
-                        eA.Expect(made, $"game props 'Chairs & seats': {eA.assetItems.Count} props, thumbnails for {System.Linq.Enumerable.Count(hxg.first, hxg.locals.ThumbOnDiskShown)}/6 ({string.Join(", ", System.Linq.Enumerable.Select(hxg.first, (EditorApp.AssetItem x) => x.Name))})");
+                        bool made = eA.assetItems.Count > 20 && System.Linq.Enumerable.Count(firstItems.first, firstItems.locals.ThumbOnDisk) >= 4;
+                        eA.Expect(made, $"game props 'Chairs & seats': {eA.assetItems.Count} props, thumbnails for {System.Linq.Enumerable.Count(firstItems.first, firstItems.locals.ThumbOnDiskShown)}/6 ({string.Join(", ", System.Linq.Enumerable.Select(firstItems.first, (EditorApp.AssetItem x) => x.Name))})");
 
                         if (eA.assetItems.Count > 60)
                         {
-                            // hxk is the six items before the last six, and hxl is the last six.
-                            // With 100 items, hxk is items 88 to 93 and hxl is 94 to 99.
-                            hxk = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(eA.assetItems, eA.assetItems.Count - 12), 6));
-                            hxl = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(eA.assetItems, eA.assetItems.Count - 6));
-                            foreach (EditorApp.AssetItem item2 in System.Linq.Enumerable.Concat(hxk, hxl))
+                            // awayItems is the six items before the last six, and onScreenItems is the last six.
+                            // With 100 items, awayItems is items 88 to 93 and onScreenItems is 94 to 99.
+                            awayItems = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(eA.assetItems, eA.assetItems.Count - 12), 6));
+                            onScreenItems = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(eA.assetItems, eA.assetItems.Count - 6));
+                            foreach (EditorApp.AssetItem item2 in System.Linq.Enumerable.Concat(awayItems, onScreenItems))
                             {
                                 string p = eA.ThumbPath(item2);
                                 if (System.IO.File.Exists(p))
@@ -864,15 +864,15 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
                                 eA.thumbWant.Remove(item2.Key);
                             }
                             hxm = int.MaxValue;
-                            foreach (EditorApp.AssetItem item3 in hxk)
+                            foreach (EditorApp.AssetItem item3 in awayItems)
                             {
                                 // The first batch is entered as last wanted three frames ago and
-                                // is never renewed, like rows that scrolled off screen. Only hxl
+                                // is never renewed, like rows that scrolled off screen. Only onScreenItems
                                 // is requested again each frame below.
                                 eA.thumbWant[item3.Key] = (item3, eA.thumbFrame - 3);
                             }
-                            hxn = eA.thumbFrame;
-                            hxo = 0;
+                            startFrame = eA.thumbFrame;
+                            waitFrames = 0;
                             scrolling = true;
                         }
                         // With 60 items or fewer there is no scroll check, and control falls
@@ -882,49 +882,49 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
 
                 case 7:
                     {
-                        hxb = -1;
-                        hxo++;
+                        state = -1;
+                        waitFrames++;
                         scrolling = true;
                         break;
                     }
 
                 case 8:
                     {
-                        hxb = -1;
+                        state = -1;
                         // Two frames after the refresh, the first item's thumbnail should be gone
                         // from disk.
-                        hxr = !System.IO.File.Exists(hxh.p0);
-                        hxc = EditorApp.Settle(hxh.PictureBack, 40.0);
-                        hxb = 9;
+                        thumbRemoved = !System.IO.File.Exists(refreshCheck.p0);
+                        current = EditorApp.Settle(refreshCheck.PictureBack, 40.0);
+                        state = 9;
                         return true;
                     }
 
                 case 9:
                     {
-                        hxb = -1;
-                        eA.Expect(hxr && System.IO.File.Exists(hxh.p0) && System.IO.File.GetLastWriteTimeUtc(hxh.p0) > hxq, $"Refresh: the list's pictures are made again ({hxp.Name}: removed {hxr}, made again {System.IO.File.Exists(hxh.p0)})");
-                        hxh = null;
-                        hxp = null;
+                        state = -1;
+                        eA.Expect(thumbRemoved && System.IO.File.Exists(refreshCheck.p0) && System.IO.File.GetLastWriteTimeUtc(refreshCheck.p0) > thumbTimeBefore, $"Refresh: the list's pictures are made again ({firstItem.Name}: removed {thumbRemoved}, made again {System.IO.File.Exists(refreshCheck.p0)})");
+                        refreshCheck = null;
+                        firstItem = null;
                         int matsAfter = System.Linq.Enumerable.Count(eA.renderer.Textures.SearchFolders, (string d) => d.StartsWith(EditorApp.GameExtractDir, System.StringComparison.OrdinalIgnoreCase));
                         // Making thumbnails must not change the number of game texture search
                         // folders.
-                        eA.Expect(matsAfter == hxj, $"no search folder added per thumbnail ({hxj} -> {matsAfter} game folders, {eA.renderer.Textures.SearchFolders.Count} in all)");
+                        eA.Expect(matsAfter == gameFoldersBefore, $"no search folder added per thumbnail ({gameFoldersBefore} -> {matsAfter} game folders, {eA.renderer.Textures.SearchFolders.Count} in all)");
 
-                        hxc = EditorApp.Frames(5);
-                        hxb = 10;
+                        current = EditorApp.Frames(5);
+                        state = 10;
                         return true;
                     }
 
                 case 10:
-                    hxb = -1;
-                    hxc = EditorApp.Shot("asset_browser");
-                    hxb = 11;
+                    state = -1;
+                    current = EditorApp.Shot("asset_browser");
+                    state = 11;
                     return true;
 
                 case 11:
                     {
-                        hxb = -1;
-                        hxg = null;
+                        state = -1;
+                        firstItems = null;
                         eA.assetsOpen = false;
                         return false;
                     }
@@ -934,31 +934,31 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             {
                 // Re-requests the on-screen six once per frame until all have thumbnails. After
                 // 900 frames it stops waiting and lets the check below fail.
-                if (hxo < 900 && !System.Linq.Enumerable.All(hxl, hxg.locals.ThumbMade))
+                if (waitFrames < 900 && !System.Linq.Enumerable.All(onScreenItems, firstItems.locals.ThumbMade))
                 {
-                    foreach (EditorApp.AssetItem item4 in hxl)
+                    foreach (EditorApp.AssetItem item4 in onScreenItems)
                     {
                         eA.RequestThumb(item4);
                     }
-                    hxc = EditorApp.Frames(1);
-                    hxb = 7;
+                    current = EditorApp.Frames(1);
+                    state = 7;
                     return true;
                 }
-                int wantedDone = System.Linq.Enumerable.Count(hxk, hxg.locals.ThumbMadeAway);
-                eA.Expect(System.Linq.Enumerable.All(hxl, hxg.locals.ThumbMadeOnScreen) && wantedDone == 0, $"scrolled: the 6 on screen made first ({System.Linq.Enumerable.Count(hxl, hxg.locals.ThumbMadeShown)}/6), the 6 that scrolled away wait ({wantedDone}/6 made)");
-                hxk = null;
-                hxl = null;
+                int wantedDone = System.Linq.Enumerable.Count(awayItems, firstItems.locals.ThumbMadeAway);
+                eA.Expect(System.Linq.Enumerable.All(onScreenItems, firstItems.locals.ThumbMadeOnScreen) && wantedDone == 0, $"scrolled: the 6 on screen made first ({System.Linq.Enumerable.Count(onScreenItems, firstItems.locals.ThumbMadeShown)}/6), the 6 that scrolled away wait ({wantedDone}/6 made)");
+                awayItems = null;
+                onScreenItems = null;
             }
 
-            hxh = new EditorApp.AssetRefreshCheck();
-            hxp = eA.assetItems[0];
-            hxh.p0 = eA.ThumbPath(hxp);
+            refreshCheck = new EditorApp.AssetRefreshCheck();
+            firstItem = eA.assetItems[0];
+            refreshCheck.p0 = eA.ThumbPath(firstItem);
             // With no file yet, the minimum DateTime is stored, so any remade file counts as
             // newer.
-            hxq = System.IO.File.Exists(hxh.p0) ? System.IO.File.GetLastWriteTimeUtc(hxh.p0) : default(System.DateTime);
+            thumbTimeBefore = System.IO.File.Exists(refreshCheck.p0) ? System.IO.File.GetLastWriteTimeUtc(refreshCheck.p0) : default(System.DateTime);
             eA.RefreshAssetThumbs();
-            hxc = EditorApp.Frames(2);
-            hxb = 8;
+            current = EditorApp.Frames(2);
+            state = 8;
             return true;
         }
 
@@ -967,7 +967,7 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             [System.Diagnostics.DebuggerHidden]
             get
             {
-                return hxc;
+                return current;
             }
         }
     }

@@ -441,13 +441,13 @@ public sealed partial class EditorApp : IDisposable, WelreTo.Core.Addons.IAddonH
             if (mat != null) StairTreadMaterial = LibraryMaterial(mat).Id;
         }
         // The earlier result goes first: every object in the interior folder.
-        Do("Interior AI: " + Short(prompt), new afy { hqq = this }.hqw);
+        Do("Interior AI: " + Short(prompt), new InteriorPassLocals { app = this }.ClearInterior);
         BuildPlan(false);
         Do("Interior AI materials", () =>
         {
             if (mats.TryGetValue(lay.Rooms[0].Plan.Name, out var m))
                 for (int i = 0; i < 3; i++) RoomMat[i] = m[i];
-            new afy { hqq = this, lay = lay, brief = brief, mats = mats }.hqx();
+            new InteriorPassLocals { app = this, lay = lay, brief = brief, mats = mats }.ApplyMaterials();
         });
         for (int i = 0; i < 4; i++) RoomMat[i] = saved[i];
         if (iaProps || iaDoors)

@@ -99,9 +99,9 @@ public sealed partial class EditorApp
     }
 
     // The asset-browser test: the enumerator plumbing of its iterator.
-    private sealed partial class ais
+    private sealed partial class AssetTestIterator
     {
-        object IEnumerator.Current { [DebuggerHidden] get => hxc; }
+        object IEnumerator.Current { [DebuggerHidden] get => current; }
 
         [DebuggerHidden]
         void IEnumerator.Reset() => throw new NotSupportedException();
@@ -109,9 +109,9 @@ public sealed partial class EditorApp
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            ais r;
-            if (hxb == -2 && hxd == Environment.CurrentManagedThreadId) { hxb = 0; r = this; }
-            else r = new ais(0) { hxe = hxe };
+            AssetTestIterator r;
+            if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId) { state = 0; r = this; }
+            else r = new AssetTestIterator(0) { app = app };
             return r;
         }
 
@@ -191,9 +191,9 @@ public sealed partial class EditorApp
 
     // The interior pass's shared locals: the editor, the layout and brief, and the materials
     // chosen per room.
-    private sealed partial class afy
+    private sealed partial class InteriorPassLocals
     {
-        public EditorApp hqq;
+        public EditorApp app;
         public WelreTo.Core.Tools.Interior.InteriorLayoutResult lay;
         public WelreTo.Core.Tools.Interior.InteriorBrief brief;
         public Dictionary<string, int[]> mats;
@@ -212,8 +212,8 @@ public sealed partial class EditorApp
 // out a fresh enumerable (state -2) bound to this editor and its arguments.
 public sealed partial class EditorApp
 {
-    private IEnumerable<object> ApiTest() => new aiq(-2) { hwv = this };
-    private IEnumerable<object> AssetTest() => new ais(-2) { hxe = this };
+    private IEnumerable<object> ApiTest() => new ApiTestIterator(-2) { app = this };
+    private IEnumerable<object> AssetTest() => new AssetTestIterator(-2) { app = this };
     private IEnumerable<object> ForgeTest() => new aka(-2) { iny = this, inz = SelfTestArgs.ElementAtOrDefault(0) };
     private IEnumerable<object> YdrImportTest() => new akj(-2) { iqk = this, iql = SelfTestArgs.ElementAtOrDefault(1) };
     private IEnumerable<object> SnapsCloneIsolateTest() => new SnapsCloneIsolateIterator(-2) { app = this };
