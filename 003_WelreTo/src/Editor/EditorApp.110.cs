@@ -12,7 +12,7 @@ namespace WelreTo.Editor;
 
 public sealed partial class EditorApp
 {
-    sealed partial class aka : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+    sealed partial class ForgeTestIterator : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
     {
         /// <summary>
         /// Resumes the self-check after each yield; the state is the step to run next and is set to
@@ -21,16 +21,16 @@ public sealed partial class EditorApp
         /// </summary>
         bool System.Collections.IEnumerator.MoveNext()
         {
-            int num = inu;
-            WelreTo.Editor.EditorApp editorApp = iny;
+            int num = state;
+            WelreTo.Editor.EditorApp editorApp = app;
             switch (num)
             {
                 default:
                     return false;
                 case 0:
-                    inu = -1;
-                    ioa = new WelreTo.Editor.EditorApp.ForgeTestLocals();
-                    ioa.app = editorApp;
+                    state = -1;
+                    locals = new WelreTo.Editor.EditorApp.ForgeTestLocals();
+                    locals.app = editorApp;
                     // Clears the scene first so objects left by an earlier check are not counted
                     // by the fits or selections below.
                     editorApp.Fresh();
@@ -47,12 +47,12 @@ public sealed partial class EditorApp
 
                     // Waits up to 400 (units as Until takes them) for the game files; case 1
                     // checks the result again because the wait can end without a loaded game.
-                    inv = WelreTo.Editor.EditorApp.Until(ioa.GameReady, 400.0);
-                    inu = 1;
+                    current = WelreTo.Editor.EditorApp.Until(locals.GameReady, 400.0);
+                    state = 1;
                     return true;
                 case 1:
                     {
-                        inu = -1;
+                        state = -1;
                         if (editorApp.game == null)
                         {
                             // Without game files no donor can be loaded, so the whole check stops
@@ -119,23 +119,23 @@ public sealed partial class EditorApp
                             $"gun fitted: its barrel tip on the donor's muzzle ({muzzle?.X:0.000}, {muzzle?.Y:0.000}, {muzzle?.Z:0.000} vs {first.X:0.000}, {first.Y:0.000}, {first.Z:0.000})");
                         // Four frames are drawn before the screenshot so the view shows the fitted
                         // state.
-                        inv = WelreTo.Editor.EditorApp.Frames(4);
-                        inu = 2;
+                        current = WelreTo.Editor.EditorApp.Frames(4);
+                        state = 2;
                         return true;
                     }
                 case 2:
-                    inu = -1;
-                    inv = WelreTo.Editor.EditorApp.Shot("forge_weapon");
-                    inu = 3;
+                    state = -1;
+                    current = WelreTo.Editor.EditorApp.Shot("forge_weapon");
+                    state = 3;
                     return true;
                 case 3:
                     {
-                        inu = -1;
+                        state = -1;
                         editorApp.ExportWeapon(editorApp.ForgeSelection());
-                        ioa.wdir = editorApp.forgeReport?.Folder;
+                        locals.wdir = editorApp.forgeReport?.Folder;
                         // The weapon model is looked for under the add-on's stream folder; without
                         // a report folder the path stays null and the check fails.
-                        string? ydrPath = ioa.wdir != null ? System.IO.Path.Combine(ioa.wdir, "stream", "w_solrotix_rifle.ydr") : null;
+                        string? ydrPath = locals.wdir != null ? System.IO.Path.Combine(locals.wdir, "stream", "w_solrotix_rifle.ydr") : null;
                         System.Collections.Generic.List<WelreTo.Core.Gta.Forge.ForgeBone>? writtenBones =
                             ydrPath != null && System.IO.File.Exists(ydrPath)
                                 ? WelreTo.Core.Gta.Forge.ForgeCommon.YdrBones(System.IO.File.ReadAllBytes(ydrPath))
@@ -153,7 +153,7 @@ public sealed partial class EditorApp
                             $"add-on weapon written: w_solrotix_rifle.ydr with the donor's {writtenBones?.Count} bones, muzzle moved to the new barrel" + ((editorApp.forgeReport != null) ? (" " + string.Join(" | ", editorApp.forgeReport.Errors.Concat(editorApp.forgeReport.Warnings))) : ""));
                         // The weapon name is checked in upper case and the model name in lower
                         // case, each in the file where the export writes it.
-                        editorApp.Expect(ioa.WeaponFile("meta/weapons.meta").Contains("WEAPON_SOLROTIX_RIFLE") && ioa.WeaponFile("meta/weapons.meta").Contains("w_solrotix_rifle") && ioa.WeaponFile("meta/weaponarchetypes.meta").Contains("w_solrotix_rifle") && ioa.WeaponFile("meta/weaponanimations.meta").Contains("WEAPON_SOLROTIX_RIFLE") && ioa.WeaponFile("fxmanifest.lua").Contains("WEAPONINFO_FILE"), "weapon metas cloned from the carbine (weapons, archetypes, animations) + fxmanifest + /give command");
+                        editorApp.Expect(locals.WeaponFile("meta/weapons.meta").Contains("WEAPON_SOLROTIX_RIFLE") && locals.WeaponFile("meta/weapons.meta").Contains("w_solrotix_rifle") && locals.WeaponFile("meta/weaponarchetypes.meta").Contains("w_solrotix_rifle") && locals.WeaponFile("meta/weaponanimations.meta").Contains("WEAPON_SOLROTIX_RIFLE") && locals.WeaponFile("fxmanifest.lua").Contains("WEAPONINFO_FILE"), "weapon metas cloned from the carbine (weapons, archetypes, animations) + fxmanifest + /give command");
 
                         // Clears the gun before the car is built, so the gun parts are not picked
                         // up as car parts.
@@ -209,23 +209,23 @@ public sealed partial class EditorApp
                         editorApp.FitVehicle(editorApp.ForgeSelection());
                         // 99 is used when no wheels were found, so the 0.05 check below fails
                         // instead of throwing.
-                        float worst = editorApp.vehicleWheels == null ? 99f : editorApp.vehicleWheels.Max(w => ioa.WheelOffset(w));
+                        float worst = editorApp.vehicleWheels == null ? 99f : editorApp.vehicleWheels.Max(w => locals.WheelOffset(w));
                         editorApp.Expect(worst < 0.05f, $"car fitted: its wheels on the donor's wheels (worst {worst:0.000} m)");
-                        inv = WelreTo.Editor.EditorApp.Frames(4);
-                        inu = 4;
+                        current = WelreTo.Editor.EditorApp.Frames(4);
+                        state = 4;
                         return true;
                     }
                 case 4:
-                    inu = -1;
-                    inv = WelreTo.Editor.EditorApp.Shot("forge_vehicle");
-                    inu = 5;
+                    state = -1;
+                    current = WelreTo.Editor.EditorApp.Shot("forge_vehicle");
+                    state = 5;
                     return true;
                 case 5:
                     {
-                        inu = -1;
+                        state = -1;
                         editorApp.ExportVehicle(editorApp.ForgeSelection());
-                        ioa.vdir = editorApp.forgeReport?.Folder;
-                        string? text3 = ((ioa.vdir == null) ? null : System.IO.Path.Combine(ioa.vdir, "stream", "solrotix_testcar.yft"));
+                        locals.vdir = editorApp.forgeReport?.Folder;
+                        string? text3 = ((locals.vdir == null) ? null : System.IO.Path.Combine(locals.vdir, "stream", "solrotix_testcar.yft"));
                         (System.Collections.Generic.List<WelreTo.Core.Gta.Forge.ForgeBone>, int, int) yftInfo;
                         if (text3 != null && System.IO.File.Exists(text3))
                         {
@@ -249,7 +249,7 @@ public sealed partial class EditorApp
                             $"vehicle written: solrotix_testcar.yft on the sultan2 skeleton ({yftInfo.Item1?.Count} bones, {yftInfo.Item2} body model(s), {yftInfo.Item3} physics children)" + ((editorApp.forgeReport != null) ? (" " + string.Join(" | ", editorApp.forgeReport.Errors.Concat(editorApp.forgeReport.Warnings))) : ""));
                         // An empty folder stands in for a null vdir, so the texture check fails
                         // instead of throwing.
-                        editorApp.Expect(ioa.VehicleFile("data/vehicles.meta").Contains("solrotix_testcar") && ioa.VehicleFile("data/handling.meta").Contains("SOLROTIX_TESTCAR") && ioa.VehicleFile("fxmanifest.lua").Contains("VEHICLE_METADATA_FILE") && System.IO.File.Exists(System.IO.Path.Combine(ioa.vdir ?? "", "stream", "solrotix_testcar.ytd")), "vehicle metas cloned from sultan2 (vehicles, handling, carvariations), donor textures as solrotix_testcar.ytd, fxmanifest + /spawn command");
+                        editorApp.Expect(locals.VehicleFile("data/vehicles.meta").Contains("solrotix_testcar") && locals.VehicleFile("data/handling.meta").Contains("SOLROTIX_TESTCAR") && locals.VehicleFile("fxmanifest.lua").Contains("VEHICLE_METADATA_FILE") && System.IO.File.Exists(System.IO.Path.Combine(locals.vdir ?? "", "stream", "solrotix_testcar.ytd")), "vehicle metas cloned from sultan2 (vehicles, handling, carvariations), donor textures as solrotix_testcar.ytd, fxmanifest + /spawn command");
                         // Removes the forge helper objects and resets the tab, so later checks
                         // start from the object view.
                         editorApp.Scene.Objects.RemoveAll((WelreTo.Core.Scenes.SceneObject o) => o.Folder == ForgeFolder);
@@ -264,7 +264,7 @@ public sealed partial class EditorApp
             [System.Diagnostics.DebuggerHidden]
             get
             {
-                return inv;
+                return current;
             }
         }
 
@@ -279,7 +279,7 @@ public sealed partial class EditorApp
             [System.Diagnostics.DebuggerHidden]
             get
             {
-                return inv;
+                return current;
             }
         }
 
@@ -288,20 +288,20 @@ public sealed partial class EditorApp
         {
             // The first enumeration on the creating thread reuses this instance; any other call
             // gets a fresh copy, so each run keeps its own state.
-            WelreTo.Editor.EditorApp.aka aka;
-            if (inu == -2 && inx == System.Environment.CurrentManagedThreadId)
+            WelreTo.Editor.EditorApp.ForgeTestIterator r;
+            if (state == -2 && initialThreadId == System.Environment.CurrentManagedThreadId)
             {
-                inu = 0;
-                aka = this;
+                state = 0;
+                r = this;
             }
             else
             {
-                aka = new WelreTo.Editor.EditorApp.aka(0);
-                aka.iny = iny;
+                r = new WelreTo.Editor.EditorApp.ForgeTestIterator(0);
+                r.app = app;
             }
 
-            aka.gtaFolder = inz;
-            return aka;
+            r.gtaFolder = gtaFolderParam;
+            return r;
         }
 
         [System.Diagnostics.DebuggerHidden]
@@ -315,7 +315,7 @@ public sealed partial class EditorApp
     /// Self-check that imports a real model file and confirms it arrives as a Drawable with its
     /// meshes, without the UI stopping.
     /// </summary>
-    sealed class akj : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+    sealed class YdrImportTestIterator : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
     {
         private int state;
 
@@ -323,18 +323,18 @@ public sealed partial class EditorApp
 
         private int initialThreadId;
 
-        public WelreTo.Editor.EditorApp iqk;
+        public WelreTo.Editor.EditorApp app;
 
         private string ydr;
 
-        public string iql;
+        public string ydrParam;
 
         private WelreTo.Editor.EditorApp.ImportTestLocals closure;
 
         private System.Diagnostics.Stopwatch stopwatch;
 
         [System.Diagnostics.DebuggerHidden]
-        public akj(int initialState)
+        public YdrImportTestIterator(int initialState)
         {
             state = initialState;
             initialThreadId = System.Environment.CurrentManagedThreadId;
@@ -353,7 +353,7 @@ public sealed partial class EditorApp
         bool System.Collections.IEnumerator.MoveNext()
         {
             int num = state;
-            WelreTo.Editor.EditorApp editorApp = iqk;
+            WelreTo.Editor.EditorApp editorApp = app;
             switch (num)
             {
                 default:
@@ -361,7 +361,7 @@ public sealed partial class EditorApp
                 case 0:
                     state = -1;
                     closure = new WelreTo.Editor.EditorApp.ImportTestLocals();
-                    closure.app = iqk;
+                    closure.app = app;
                     editorApp.Fresh();
                     stopwatch = System.Diagnostics.Stopwatch.StartNew();
                     // Imports on a background task while frames keep being drawn; the frame count
@@ -432,20 +432,20 @@ public sealed partial class EditorApp
         [System.Diagnostics.DebuggerHidden]
         System.Collections.Generic.IEnumerator<object> System.Collections.Generic.IEnumerable<object>.GetEnumerator()
         {
-            WelreTo.Editor.EditorApp.akj akj;
+            WelreTo.Editor.EditorApp.YdrImportTestIterator r;
             if (state == -2 && initialThreadId == System.Environment.CurrentManagedThreadId)
             {
                 state = 0;
-                akj = this;
+                r = this;
             }
             else
             {
-                akj = new WelreTo.Editor.EditorApp.akj(0);
-                akj.iqk = iqk;
+                r = new WelreTo.Editor.EditorApp.YdrImportTestIterator(0);
+                r.app = app;
             }
 
-            akj.ydr = iql;
-            return akj;
+            r.ydr = ydrParam;
+            return r;
         }
 
         [System.Diagnostics.DebuggerHidden]
@@ -455,25 +455,25 @@ public sealed partial class EditorApp
         }
     }
 
-    sealed partial class akq : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+    sealed partial class CarFitTestIterator : System.Collections.Generic.IEnumerable<object>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
     {
-        private int isw;
+        private int state;
 
-        private object isx;
+        private object current;
 
-        private int isy;
+        private int initialThreadId;
 
-        public WelreTo.Editor.EditorApp isz;
+        public WelreTo.Editor.EditorApp app;
 
         private Camera cam;
 
-        public Camera ita;
+        public Camera camParam;
 
         private System.Collections.Generic.List<string> rows;
 
-        public System.Collections.Generic.List<string> itb;
+        public System.Collections.Generic.List<string> rowsParam;
 
-        private WelreTo.Editor.EditorApp.CarFitLocals itc;
+        private WelreTo.Editor.EditorApp.CarFitLocals locals;
 
         private bool itd;
 
@@ -495,13 +495,13 @@ public sealed partial class EditorApp
 
         private float itm;
 
-        private System.Collections.Generic.IEnumerator<object> itn;
+        private System.Collections.Generic.IEnumerator<object> nested;
 
         [System.Diagnostics.DebuggerHidden]
-        public akq(int initialState)
+        public CarFitTestIterator(int initialState)
         {
-            isw = initialState;
-            isy = System.Environment.CurrentManagedThreadId;
+            state = initialState;
+            initialThreadId = System.Environment.CurrentManagedThreadId;
         }
 
         [System.Diagnostics.DebuggerHidden]
@@ -510,7 +510,7 @@ public sealed partial class EditorApp
             // Each suspended state runs its own cleanup through a finally block. Positive and
             // negative codes for the same step share the cleanup, so it runs whether the step was
             // paused or running.
-            switch (isw)
+            switch (state)
             {
                 case -3:
                 case 1:
@@ -519,7 +519,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        ito();
+                        EndStep1();
                     }
 
                     break;
@@ -530,7 +530,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itp();
+                        EndStep2();
                     }
 
                     break;
@@ -541,7 +541,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itq();
+                        EndStep3();
                     }
 
                     break;
@@ -552,7 +552,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itr();
+                        EndStep4();
                     }
 
                     break;
@@ -563,7 +563,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        its();
+                        EndStep5();
                     }
 
                     break;
@@ -574,7 +574,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itt();
+                        EndStep6();
                     }
 
                     break;
@@ -585,7 +585,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itu();
+                        EndStep7();
                     }
 
                     break;
@@ -596,7 +596,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itv();
+                        EndStep8();
                     }
 
                     break;
@@ -607,7 +607,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itw();
+                        EndStep9();
                     }
 
                     break;
@@ -618,7 +618,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itx();
+                        EndStep10();
                     }
 
                     break;
@@ -629,7 +629,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        ity();
+                        EndStep11();
                     }
 
                     break;
@@ -640,7 +640,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        itz();
+                        EndStep12();
                     }
 
                     break;
@@ -651,7 +651,7 @@ public sealed partial class EditorApp
                     }
                     finally
                     {
-                        iua();
+                        EndStep13();
                     }
 
                     break;
@@ -659,9 +659,9 @@ public sealed partial class EditorApp
 
             // Drops the inner enumerator and helper and marks this one finished, so later calls do
             // nothing.
-            itc = null;
-            itn = null;
-            isw = -2;
+            locals = null;
+            nested = null;
+            state = -2;
         }
     }
 }

@@ -73,28 +73,28 @@ public sealed partial class EditorApp
     }
 
     // The forge test (weapon, vehicle and ped resources).
-    sealed partial class aka
+    sealed partial class ForgeTestIterator
     {
-        private int inu;
-        private object inv;
-        private int inx;
-        public EditorApp iny;
-        public string inz;
+        private int state;
+        private object current;
+        private int initialThreadId;
+        public EditorApp app;
+        public string gtaFolderParam;
         private string gtaFolder;
-        private ForgeTestLocals ioa;
+        private ForgeTestLocals locals;
 
         [DebuggerHidden]
-        public aka(int state)
+        public ForgeTestIterator(int state)
         {
-            inu = state;
-            inx = Environment.CurrentManagedThreadId;
+            this.state = state;
+            initialThreadId = Environment.CurrentManagedThreadId;
         }
 
         [DebuggerHidden]
         void IDisposable.Dispose()
         {
-            ioa = null;
-            inu = -2;
+            locals = null;
+            state = -2;
         }
     }
 
@@ -122,41 +122,41 @@ public sealed partial class EditorApp
     // Two iterator classes whose bodies are not among the EditorApp files: nothing creates them,
     // and an instance ends at once. Their cleanup helpers end the run and release what a step
     // held.
-    sealed partial class akq
+    sealed partial class CarFitTestIterator
     {
-        object IEnumerator<object>.Current { [DebuggerHidden] get => isx; }
-        object IEnumerator.Current { [DebuggerHidden] get => isx; }
-        bool IEnumerator.MoveNext() { isw = -1; return false; }
+        object IEnumerator<object>.Current { [DebuggerHidden] get => current; }
+        object IEnumerator.Current { [DebuggerHidden] get => current; }
+        bool IEnumerator.MoveNext() { state = -1; return false; }
         [DebuggerHidden]
         void IEnumerator.Reset() => throw new NotSupportedException();
 
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            akq r;
-            if (isw == -2 && isy == Environment.CurrentManagedThreadId) { isw = 0; r = this; }
-            else r = new akq(0) { isz = isz };
-            r.cam = ita; r.rows = itb;
+            CarFitTestIterator r;
+            if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId) { state = 0; r = this; }
+            else r = new CarFitTestIterator(0) { app = app };
+            r.cam = camParam; r.rows = rowsParam;
             return r;
         }
 
         [DebuggerHidden]
         IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable<object>)this).GetEnumerator();
 
-        private void End() { isw = -1; itn?.Dispose(); itn = null; }
-        private void ito() => End();
-        private void itp() => End();
-        private void itq() => End();
-        private void itr() => End();
-        private void its() => End();
-        private void itt() => End();
-        private void itu() => End();
-        private void itv() => End();
-        private void itw() => End();
-        private void itx() => End();
-        private void ity() => End();
-        private void itz() => End();
-        private void iua() => End();
+        private void End() { state = -1; nested?.Dispose(); nested = null; }
+        private void EndStep1() => End();
+        private void EndStep2() => End();
+        private void EndStep3() => End();
+        private void EndStep4() => End();
+        private void EndStep5() => End();
+        private void EndStep6() => End();
+        private void EndStep7() => End();
+        private void EndStep8() => End();
+        private void EndStep9() => End();
+        private void EndStep10() => End();
+        private void EndStep11() => End();
+        private void EndStep12() => End();
+        private void EndStep13() => End();
     }
 
     private sealed partial class MaterialTestIterator
@@ -214,8 +214,8 @@ public sealed partial class EditorApp
 {
     private IEnumerable<object> ApiTest() => new ApiTestIterator(-2) { app = this };
     private IEnumerable<object> AssetTest() => new AssetTestIterator(-2) { app = this };
-    private IEnumerable<object> ForgeTest() => new aka(-2) { iny = this, inz = SelfTestArgs.ElementAtOrDefault(0) };
-    private IEnumerable<object> YdrImportTest() => new akj(-2) { iqk = this, iql = SelfTestArgs.ElementAtOrDefault(1) };
+    private IEnumerable<object> ForgeTest() => new ForgeTestIterator(-2) { app = this, gtaFolderParam = SelfTestArgs.ElementAtOrDefault(0) };
+    private IEnumerable<object> YdrImportTest() => new YdrImportTestIterator(-2) { app = this, ydrParam = SelfTestArgs.ElementAtOrDefault(1) };
     private IEnumerable<object> SnapsCloneIsolateTest() => new SnapsCloneIsolateIterator(-2) { app = this };
     private IEnumerable<object> SplatToolsTest() => new SplatToolsIterator(-2) { app = this };
     private IEnumerable<object> TerrainPaintTest() => new TerrainPaintIterator(-2) { app = this };
