@@ -10,7 +10,7 @@ namespace WelreTo.Editor;
 public sealed partial class EditorApp : IDisposable, IAddonHost
 {
 
-    private sealed partial class yw
+    private sealed partial class ShopFrontBands
     {
         internal void RaiseCap(PolyMesh m, float t)
         {
@@ -18,8 +18,8 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
             {
                 int[] h = m.Faces[b].V;
                 // The lowest Z among the face's original vertices is its base; the delegate is
-                // cached in gwm so it is built only once per instance.
-                float c = h.Min(gwm ?? (gwm = new Func<int, float>(CapBaseZ)));
+                // cached in capBaseZDelegate so it is built only once per instance.
+                float c = h.Min(capBaseZDelegate ?? (capBaseZDelegate = new Func<int, float>(CapBaseZ)));
                 foreach (int g in h)
                 {
                     // Only vertices within 0.01 of the base are moved, so the face's bottom rises
@@ -452,7 +452,7 @@ public sealed partial class EditorApp : IDisposable, IAddonHost
         }
     }
 
-    private sealed partial class zk
+    private sealed partial class MiddleDragLocals
     {
         public EditorApp owner;
 

@@ -35,7 +35,7 @@ public sealed partial class EditorApp
     /// <summary>A middle-button drag from <paramref name="at"/> by <paramref name="by"/> over
     /// <paramref name="frames"/> frames; the milliseconds per frame go into <paramref name="times"/>.</summary>
     private IEnumerable<object> MiddleDrag(Vector2 at, Vector2 by, int frames, List<double> times) =>
-        new zk { owner = this }.DragBy(at, by, frames, times);
+        new MiddleDragLocals { owner = this }.DragBy(at, by, frames, times);
 
     /// <summary>Splits every face of the object six times over (a box becomes about 25 000 quads),
     /// for the tests that need a heavy scene.</summary>

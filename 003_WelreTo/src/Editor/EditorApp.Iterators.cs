@@ -200,11 +200,11 @@ public sealed partial class EditorApp
     }
 
     // The shop-front builder's shared locals: the faces of each band and the cap's start positions.
-    private sealed partial class yw
+    private sealed partial class ShopFrontBands
     {
         public HashSet<int> upper, shop, roofF, cornice;
         public Vector3[] capV0;
-        private Func<int, float> gwm;
+        private Func<int, float> capBaseZDelegate;
     }
 }
 
