@@ -263,7 +263,7 @@ namespace WelreTo.Editor
         internal bool CharacterLoading => charViewer?.IsLoading ?? true;
         internal string CharacterError => charViewer?.Error;
 
-        // ----- GTA check window (issue #7) -----
+        // ----- GTA check window -----
 
         private void DrawChecker()
         {
