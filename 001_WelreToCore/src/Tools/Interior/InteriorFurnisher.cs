@@ -420,11 +420,11 @@ public static partial class InteriorFurnisher {
 
   /// <summary>A window is not a floor — refuse anything standing at one.</summary>
   static bool BlocksWindow(LaidRoom room, Vector2 a, Vector2 b, float top, bool hung) {
-    foreach (var (point, along, width, low, high) in room.Windows) {
+    foreach (var (point, inward, width, low, high) in room.Windows) {
       if (!hung && top <= low + 0.02f) continue;       // low enough to fit beneath the sill
-      var side = new Vector2(-along.Y, along.X);
+      var side = new Vector2(-inward.Y, inward.X);
       var p = point - side * (width / 2 + 0.1f);
-      var q = point + side * (width / 2 + 0.1f) + along * 0.6f;
+      var q = point + side * (width / 2 + 0.1f) + inward * 0.6f;
       var lo = Vector2.Min(p, q); var hi = Vector2.Max(p, q);
       if (a.X < hi.X && b.X > lo.X && a.Y < hi.Y && b.Y > lo.Y) return true;
     }

@@ -496,14 +496,14 @@ public static class InteriorLayout
             var sill = wet ? 1.5f : style == 2 ? 0.12f : 0.9f;
             var top = MathF.Min(h - 0.35f, wet ? 2.1f : style == 2 ? h - 0.35f : 2.2f);
 
-            var sides = new List<(Vector2 A, Vector2 B, Vector2 Out)>();
+            var sides = new List<(Vector2 A, Vector2 B, Vector2 Inward)>();
             // Only the walls at y = 0, y = depth and x = width are outside walls. The street front
             // at x = 0 gets no windows.
             if (r.Min.Y < 0.01f) sides.Add((new Vector2(r.Min.X, 0), new Vector2(r.Max.X, 0), Vector2.UnitY));
             if (r.Max.Y > depth - 0.01f) sides.Add((new Vector2(r.Min.X, depth), new Vector2(r.Max.X, depth), -Vector2.UnitY));
             if (r.Max.X > width - 0.01f) sides.Add((new Vector2(width, r.Min.Y), new Vector2(width, r.Max.Y), -Vector2.UnitX));
 
-            foreach (var (a, b, outw) in sides)
+            foreach (var (a, b, inward) in sides)
             {
                 var len = Vector2.Distance(a, b);
                 // For a 7 m wall, count is 2 and a normal window is min(3.5 - 1, 1.5) = 1.5 m.
@@ -516,7 +516,7 @@ public static class InteriorLayout
                 {
                     var at = Vector2.Lerp(a, b, (i + 0.5f) / count);
                     res.Plan.Openings.Add(new PlanOpening { X = at.X, Y = at.Y, Width = w, Height = top - sill, Sill = sill, FloorZ = floorZ });
-                    r.Windows.Add((at, outw, w, sill, top));
+                    r.Windows.Add((at, inward, w, sill, top));
                 }
             }
         }

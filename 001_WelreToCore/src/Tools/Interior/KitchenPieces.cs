@@ -213,13 +213,13 @@ public static class FurnitureSets
                 if (!fits) continue;
 
                 float lit = 0;
-                foreach (var (rlo, rhi, wy, sk, _) in room.Windows)
+                foreach (var (winPos, winInward, winWidth, winSill, _) in room.Windows)
                 {
-                    float wx = w switch { 0 => rlo.X - mn.X, 1 => rlo.Y - mn.Y, 2 => mx.X - rlo.X, _ => mx.Y - rlo.Y };
-                    // A window counts when its rhi faces the same way as this wall's inward
+                    float wx = w switch { 0 => winPos.X - mn.X, 1 => winPos.Y - mn.Y, 2 => mx.X - winPos.X, _ => mx.Y - winPos.Y };
+                    // A window counts when its inward normal faces the same way as this wall's inward
                     // normal, its span overlaps the unit, and the unit rises more than 0.3 m above
                     // its sill.
-                    if (System.Numerics.Vector2.Dot(rhi, inward[w]) > 0.9f && wx + wy / 2 > a && wx - wy / 2 < a + s.Width && s.Height > sk + 0.3f)
+                    if (System.Numerics.Vector2.Dot(winInward, inward[w]) > 0.9f && wx + winWidth / 2 > a && wx - winWidth / 2 < a + s.Width && s.Height > winSill + 0.3f)
                         lit++;
                 }
                 float drift = MathF.Abs(a + s.Width / 2 - span / 2);
