@@ -94,9 +94,9 @@ public static class MloOccluders
             // The centre is moved into world space, but the size is not scaled by the transform.
             boxes.Add(new OccluderBox(0, Vector3.Transform(center, transform), size, yaw + turn));
 
-            // Stops at 64 boxes, the same number as MaxBoxes, so rooms and sides later in the loop
+            // Stops at MaxBoxes boxes, so rooms and sides later in the loop
             // get nothing once it is reached.
-            if (boxes.Count >= 64)
+            if (boxes.Count >= MaxBoxes)
                 return boxes;
         }
 

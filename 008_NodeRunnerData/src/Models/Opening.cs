@@ -10,7 +10,7 @@ public readonly record struct Opening(
     Vector3 Normal,
     float Width,
     float Height,
-    float Depth = 1.0f)
+    float Depth = Opening.DefaultDepth)
 {
     public const float DefaultWidth = 1.2f;   // wide enough to walk through
     public const float DefaultHeight = 2.3f;  // doorway height above the floor

@@ -267,7 +267,7 @@ public static class InteriorLayout
 
         // A stair either runs along its row beside the corridor, or, where the row is deep
         // enough, across it.
-        var stairW = 2.4f;
+        var stairW = FloorSpec.StairWidth;
         var len = footprint is { X: > 3, Y: > 3 } fs ? (fs.X >= fs.Y || keepAxis ? fs.X : fs.Y) : mainLen + sideLen;
         // A floor with only a door room and a stair still gets one row, which holds nothing but
         // the stair.
@@ -304,7 +304,7 @@ public static class InteriorLayout
 
         // Where the building meets the world.
         if (floor == null || floor.Street)
-            OrphanOpening(new Vector2(0f, depthAxis / 2), wide ? 1.6f : 1.2f, main, Vector2.UnitX);
+            OrphanOpening(new Vector2(0f, depthAxis / 2), wide ? InteriorLayout.WideDoor : 1.2f, main, Vector2.UnitX);
 
         if (rest.Count == 0 && stairReserve <= 0f)
         {
@@ -319,7 +319,7 @@ public static class InteriorLayout
         Add(corridor, mainLen, corridorY0, width, corridorY1);
         var corridorLaid = res.Rooms[1];
         // 1.15 m is the corridor width less 0.45 m of wall.
-        OrphanOpening(new Vector2(mainLen, (corridorY0 + corridorY1) / 2f), MathF.Min(wide ? 1.6f : 1.2f, 1.1500001f), main, -Vector2.UnitX, corridorLaid);
+        OrphanOpening(new Vector2(mainLen, (corridorY0 + corridorY1) / 2f), MathF.Min(wide ? InteriorLayout.WideDoor : 1.2f, 1.1500001f), main, -Vector2.UnitX, corridorLaid);
 
         // Bedrooms first, then kitchen, dining, bar and vip rooms; larger before smaller.
         var ordered = rest.OrderByDescending(r => r.Type == "bedroom" ? 2
