@@ -562,7 +562,7 @@ public static class GtaExporter
                 int type = Math.Clamp(o.Gta.CollisionMaterial, 0, CollisionMaterials.Names.Length - 1);
                 // A negative RoomIdOverride means no override. Room ids are capped at 31.
                 int forced = Math.Min(31, o.Gta.RoomIdOverride);
-                uint flags = o.GtaType == GtaObjectType.Collision ? (uint)CollisionFlags.Resolve(o) : 0;
+                uint flags = o.GtaType == GtaObjectType.Collision ? CollisionFlags.Resolve(o) : 0;
                 CollisionMesh.ForEachTriangle(o, o.World, (a, b, c) =>
                 {
                     // Exterior geometry always goes to the exterior bounds. Triangles that fall in

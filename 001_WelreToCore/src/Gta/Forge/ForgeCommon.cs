@@ -131,7 +131,7 @@ public static class ForgeCommon
     {
         var yft = new YftFile();
         yft.Load(data);
-        var drawable = (FragDrawable?)yft.Fragment?.Drawable;
+        var drawable = yft.Fragment?.Drawable;
         var bones = Bones(drawable?.Skeleton);
         int high = drawable?.DrawableModels?.High?.Length ?? 0;
         // Zero whenever any level of the fragment's physics LOD chain is missing.

@@ -290,7 +290,7 @@ public static class WeaponForge
                         }
                         var ae = (XmlElement)animDoc.ImportNode(itemElem, true);
                         ae.SetAttribute("key", weapon);
-                        var slot = (XmlElement)dest["WeaponAnimations"]!;
+                        var slot = dest["WeaponAnimations"]!;
                         // Only the first entry found for each set is kept, and only new entries
                         // are counted.
                         if (slot.SelectSingleNode($"Item[@key='{weapon}']") == null) { slot.AppendChild(ae); added++; }
