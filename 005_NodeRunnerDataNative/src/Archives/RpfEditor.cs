@@ -156,7 +156,7 @@ public sealed class RpfEditor : IDisposable
             {
                 var child = _entries.AsSpan(j * 16, 16);
                 bool childIsDirectory = BinaryPrimitives.ReadUInt32LittleEndian(child[4..]) == DirectoryMarker;
-                int nameOffset = childIsDirectory ? BinaryPrimitives.ReadInt32LittleEndian(child) : (int)(BinaryPrimitives.ReadUInt16LittleEndian(child) & 0xFFFF);
+                int nameOffset = childIsDirectory ? BinaryPrimitives.ReadInt32LittleEndian(child) : BinaryPrimitives.ReadUInt16LittleEndian(child) & 0xFFFF;
                 // Every part but the last must match a directory, and the last must match a file,
                 // so a directory path gives null.
                 if (childIsDirectory == (i < parts.Length - 1) && Name(nameOffset).Equals(parts[i], StringComparison.OrdinalIgnoreCase))

@@ -158,7 +158,7 @@ public static class DdsFile
         var dx10   = format == TextureFormat.Bc7;
         var payload = 0;
         for (var lod = 0; lod < texture.MipLevels; lod++)
-            payload += (int)TextureLayout.Pitch(format, texture.Width >> lod, texture.Height >> lod).SlicePitch;
+            payload += TextureLayout.Pitch(format, texture.Width >> lod, texture.Height >> lod).SlicePitch;
 
         var dataOffset = HeaderSize + (dx10 ? Dx10HeaderSize : 0);
         var dds        = new byte[dataOffset + payload];
@@ -183,12 +183,12 @@ public static class DdsFile
 
         (uint flags, uint fourCc, uint bits, uint r, uint g, uint b, uint a) = format switch
         {
-            TextureFormat.Bc1      => ((uint)FourCcFlag,                                    FourCc("DXT1"), 0u,  0u,          0u,          0u,         0u),
-            TextureFormat.Bc2      => ((uint)FourCcFlag,                                    FourCc("DXT3"), 0u,  0u,          0u,          0u,         0u),
-            TextureFormat.Bc3      => ((uint)FourCcFlag,                                    FourCc("DXT5"), 0u,  0u,          0u,          0u,         0u),
-            TextureFormat.Bc4      => ((uint)FourCcFlag,                                    FourCc("BC4U"), 0u,  0u,          0u,          0u,         0u),
-            TextureFormat.Bc5      => ((uint)FourCcFlag,                                    FourCc("BC5U"), 0u,  0u,          0u,          0u,         0u),
-            TextureFormat.Bc7      => ((uint)FourCcFlag,                                    FourCc("DX10"), 0u,  0u,          0u,          0u,         0u),
+            TextureFormat.Bc1      => (FourCcFlag,                                          FourCc("DXT1"), 0u,  0u,          0u,          0u,         0u),
+            TextureFormat.Bc2      => (FourCcFlag,                                          FourCc("DXT3"), 0u,  0u,          0u,          0u,         0u),
+            TextureFormat.Bc3      => (FourCcFlag,                                          FourCc("DXT5"), 0u,  0u,          0u,          0u,         0u),
+            TextureFormat.Bc4      => (FourCcFlag,                                          FourCc("BC4U"), 0u,  0u,          0u,          0u,         0u),
+            TextureFormat.Bc5      => (FourCcFlag,                                          FourCc("BC5U"), 0u,  0u,          0u,          0u,         0u),
+            TextureFormat.Bc7      => (FourCcFlag,                                          FourCc("DX10"), 0u,  0u,          0u,          0u,         0u),
             TextureFormat.B8G8R8A8 => (RgbFlag | 0x1,                                       0u,             32u, 0x00FF0000u, 0x0000FF00u, 0x000000FFu, 0xFF000000u),
             TextureFormat.B8G8R8X8 => (RgbFlag,                                             0u,             32u, 0x00FF0000u, 0x0000FF00u, 0x000000FFu, 0u),
             TextureFormat.R8G8B8A8 => (RgbFlag | 0x1,                                       0u,             32u, 0x000000FFu, 0x0000FF00u, 0x00FF0000u, 0xFF000000u),
