@@ -257,7 +257,7 @@ public static class LodModel
     /// <summary><c>.ityp</c> content defining each LOD drawable, referenced by its own LOD name.</summary>
     public static string TypesXml(string name, IEnumerable<LodType> types)
     {
-        string V(string tag, Vector3 v) => (string)$"<{tag} x=\"{F(v.X)}\" y=\"{F(v.Y)}\" z=\"{F(v.Z)}\" />";
+        string V(string tag, Vector3 v) => $"<{tag} x=\"{F(v.X)}\" y=\"{F(v.Y)}\" z=\"{F(v.Z)}\" />";
         // Escape covers the XML special characters so names cannot break the generated markup.
         string T(string text) => SecurityElement.Escape(text) ?? text;
 

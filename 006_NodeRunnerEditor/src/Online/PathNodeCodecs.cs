@@ -9,7 +9,7 @@ internal static class PathNodeCodecs
     public static void Write(EditWriter w, PathNodeValues v)
     {
         // LinkCountExtra is cast to a byte, so only its low eight bits travel.
-        foreach (byte flag in new[] { v.Flags0, v.Flags1, v.Flags2, v.Flags3, v.Flags4, (byte)v.LinkCountExtra })
+        foreach (byte flag in new[] { v.Flags0, v.Flags1, v.Flags2, v.Flags3, v.Flags4, v.LinkCountExtra })
             w.Write(flag);
     }
 
