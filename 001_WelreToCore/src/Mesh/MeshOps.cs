@@ -1964,8 +1964,7 @@ public static class MeshOps
         }
         // Kept faces go first, so the new faces occupy indices kept.Count onwards.
         m.Faces = kept.Concat(newFaces).ToList();
-        var created = new HashSet<int>(Enumerable.Range(kept.Count, newFaces.Count));
-        return created;
+        return new HashSet<int>(Enumerable.Range(kept.Count, newFaces.Count));
     }
 
     /// <summary>

@@ -677,8 +677,7 @@ private readonly Stopwatch loadSw = new();
                 SampleDescription = new(1, 0), Usage = SharpDX.Direct3D11.ResourceUsage.Immutable,
                 BindFlags = SharpDX.Direct3D11.BindFlags.ShaderResource,
             }, sdata.ToArray());
-            var srv = new SharpDX.Direct3D11.ShaderResourceView(device, tex);
-            return srv;
+            return new SharpDX.Direct3D11.ShaderResourceView(device, tex);
         }
         finally { pin.Free(); }
     }
