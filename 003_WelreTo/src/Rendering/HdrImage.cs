@@ -449,13 +449,20 @@ public sealed class HdrImage : IDisposable
         return true;
     }
 
+    // The multisampled colour into the resolved texture; a single-sample target is copied, since
+    // a resolve needs a multisampled source.
+    void ResolveColour()
+    {
+        if (samples > 1) ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
+        else ctx.CopyResource(ms!, resolved!);
+    }
+
     // Colour and depth of the HDR frame so far: colour resolves, depth copies.
     public (SharpDX.Direct3D11.ShaderResourceView? color, SharpDX.Direct3D11.ShaderResourceView? depth) Snapshot(GpuDevice gpu)
     {
         // Resolving here lets later effects sample the scene drawn so far. End resolves again, so
         // anything drawn after this call is still included.
-        if (samples > 1) ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
-        else ctx.CopyResource(ms!, resolved!);
+        ResolveColour();
         return (resolvedSrv, CopyDepth(gpu));
     }
 
@@ -505,8 +512,7 @@ public sealed class HdrImage : IDisposable
         Matrix4x4 proj, float near, float far,
         float aoShare, float bloomShare, float saturation = 1.12f)
     {
-        if (samples > 1) ctx.ResolveSubresource(ms!, 0, resolved!, 0, Format.R16G16B16A16_Float);
-        else ctx.CopyResource(ms!, resolved!);
+        ResolveColour();
         // Resolve must come before the passes below: bloom and the ray mask sample the resolved
         // colour, not the multisampled target. Each pass runs only when its share is positive and
         // its own checks pass; a false result zeroes that term in the composite constants.

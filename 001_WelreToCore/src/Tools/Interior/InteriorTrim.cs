@@ -58,6 +58,12 @@ public static class InteriorTrim {
     /// </summary>
     private static readonly ConditionalWeakTable<PlanOpening, object> BaseHeight = new();
 
+    /// <summary>Gives an opening back its straight head and the height it had before any arch.</summary>
+    private static void Straighten(PlanOpening op) {
+        op.Shape = OpeningShape.Rectangle;
+        op.Height = (float)BaseHeight.GetValue(op, o => o.Height);
+    }
+
     /// <summary>What a prompt asks for. 0 = nothing asked (the building keeps
     /// its auto-picked trim); colours are null when the prompt names none.</summary>
     public sealed record Wish(int Head, int Amount, int Skirting, int Frame,
@@ -172,7 +178,7 @@ public static class InteriorTrim {
         switch (head) {
             // A straight head clears every opening and cuts none.
             case 1:
-                foreach (var op in lay.Plan.Openings) { op.Shape = OpeningShape.Rectangle; op.Height = (float)BaseHeight.GetValue(op, o => o.Height); }
+                foreach (var op in lay.Plan.Openings) Straighten(op);
                 return 0;
             case 2: one = OpeningShape.Arch; mix = false; break;
             case 3: one = OpeningShape.Segmental; mix = false; break;
@@ -191,8 +197,7 @@ public static class InteriorTrim {
         foreach (var op in lay.Plan.Openings) {
             // Every opening is reset first, so an opening that is skipped below ends up straight,
             // never keeping an earlier shape or height.
-            op.Shape = OpeningShape.Rectangle;
-            op.Height = (float)BaseHeight.GetValue(op, o => o.Height);
+            Straighten(op);
             if (op.Window || hasDoor(op) || !InteriorTrim.Inner(lay, op)
                 || op.Width < 0.8f || op.Height < 1.9f) continue;
             var rooms = RoomsAt(lay, op);
