@@ -158,6 +158,14 @@ public class GtaExportTests
     }
 
     [Fact]
+    public void CollisionPresetsGiveTheirOwnMaterial()
+    {
+        // A preset whose name is not one of the game's materials would give the box DEFAULT.
+        foreach (var (_, material, _, _) in CollisionFlags.Presets.Where(p => p.Material != null))
+            Assert.Equal(material, CollisionMaterials.NameOf(CollisionMaterials.IndexOf(material!)));
+    }
+
+    [Fact]
     public void ExportRefusesWithoutFolderOrGeometry()
     {
         var scene = new Scene();

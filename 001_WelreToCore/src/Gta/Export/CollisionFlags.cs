@@ -125,7 +125,7 @@ public static class CollisionFlags
         ("Glass", "GLASS_SHOOT_THROUGH", SeeThrough | ShootThroughFx, "Windows: AI sees through, bullets pass with glass FX"),
         ("Foliage", "BUSHES", SeeThrough | ShootThrough | NotCover, "Bushes and hedges: soft, not cover"),
         ("Wall", null, NotClimbable, "Walls players should not climb"),
-        ("Fence", "METAL_CHAINLINK_FENCE", SeeThrough | ShootThrough, "Chain-link fences, grilles"),
+        ("Fence", "METAL_CHAINLINK_LARGE", SeeThrough | ShootThrough, "Chain-link fences, grilles"),
         ("No camera", null, NoCam, "The camera passes through (thin decor, curtains)"),
     };
 }
