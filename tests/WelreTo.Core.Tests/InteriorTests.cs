@@ -151,4 +151,21 @@ public class InteriorTests
         Assert.Equal(PropCategories.Decor, PropCategories.Classify("prop_wall_clock"));
         Assert.Equal(PropCategories.Decor, PropCategories.Classify("prop_floor_lamp"));
     }
+
+    [Fact]
+    public void OuterDoorUnderARoomUpstairsFitsItsFrame()
+    {
+        // A hall on the ground floor with its door in the front wall, and a bedroom on the floor
+        // above over the same plan: the doorway belongs to the hall alone, so it has no lining.
+        var lay = new InteriorLayoutResult();
+        var hall = new LaidRoom { Plan = new PlanRoom { Name = "hall", X1 = 4, Y1 = 4 } };
+        hall.Doors.Add((new Vector2(2, 0), Vector2.UnitY, 1f));
+        lay.Rooms.Add(hall);
+        lay.Rooms.Add(new LaidRoom { Plan = new PlanRoom { Name = "bedroom", X1 = 4, Y1 = 4, FloorZ = 3 } });
+        lay.Plan.Openings.Add(new PlanOpening { X = 2, Y = 0, Width = 1, FloorZ = 0 });
+        var door = Stat("v_ilev_door_01", "door", new(0.9f, 0.05f, 2.1f));
+        InteriorFurnisher.FitOpenings(lay, door);
+        var placed = new[] { new PropPlacement(door.Name, new Vector3(2, 0, 0), 0, null, true) };
+        Assert.Empty(InteriorFurnisher.CheckDoors(lay, placed, n => n == door.Name ? door : null));
+    }
 }

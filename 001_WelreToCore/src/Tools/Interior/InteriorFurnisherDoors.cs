@@ -148,8 +148,8 @@ public static partial class InteriorFurnisher {
       if (op == null) { notes.Add(p.Archetype + ": no doorway"); continue; }
       var at = new Vector2(op.X, op.Y);
       float doorZ = op.FloorZ ?? floor0;
-      var rooms = lay.Rooms.Where(r => r.Doors.Any(d => Vector2.Distance(d.pos, at) < 0.05f)).ToList();
-      bool shared = rooms.Count >= 2 || lay.Rooms.Count(r => OnBorder(r, at)) >= 2;
+      var rooms = lay.Rooms.Where(r => op.OnFloorOf(r.Plan) && r.Doors.Any(d => Vector2.Distance(d.pos, at) < 0.05f)).ToList();
+      bool shared = rooms.Count >= 2 || lay.Rooms.Count(r => op.OnFloorOf(r.Plan) && OnBorder(r, at)) >= 2;
       var line = rooms.SelectMany(r => r.Doors).FirstOrDefault(d => Vector2.Distance(d.pos, at) < 0.05f);
       Vector2 along = line.width > 0 ? line.dir : Vector2.UnitX;
       var side = new Vector2(-along.Y, along.X);
