@@ -147,7 +147,7 @@ public static partial class InteriorFurnisher {
         for (int attempt = 0; attempt < Math.Max(1, opt.Attempts); attempt++) {
           var tried = doorBusy.ToList();
           var c = new RoomComposer(room, mn, mx, opt.Book,
-              attempt == 0 ? rng : new System.Random(opt.Seed * 7919 + attempt * 104729 + room.Plan.Name.GetHashCode()),
+              attempt == 0 ? rng : new System.Random(opt.Seed * 7919 + attempt * 104729 + room.Plan.Name.Aggregate(0, (h, ch) => h * 31 + ch)),
               opt.Luxury, tried) {
             Profiles = opt.Profiles, Look = opt.Look ?? ""
           };
