@@ -120,13 +120,13 @@ public sealed partial class EditorApp
             yield return Frames(30);
 
             Note($"{set[0].GtaType}: 1st click {Ids(set)} selected {Selected.Count}");
-            Expect(set.All(o => Selected.Contains(o.Id)), $"{set[0].GtaType} rows: 1st eye click hides the 3 ({Ids(set)})");
+            Expect(set.All(o => Scene.Find(o.Id)?.Hidden == true), $"{set[0].GtaType} rows: 1st eye click hides the 3 ({Ids(set)})");
 
             foreach (object? push in ClickAt(TutCentre("eye:" + set[1].Id), right: false)) yield return push;
             yield return Frames(30);
 
             Note($"{set[0].GtaType}: 2nd click {Ids(set)} selected {Selected.Count}");
-            Expect(set.All(o => Selected.Contains(o.Id)), $"{set[0].GtaType} rows: 2nd click on the same eye shows the 3 ({Ids(set)})");
+            Expect(set.All(o => Scene.Find(o.Id)?.Hidden == false), $"{set[0].GtaType} rows: 2nd click on the same eye shows the 3 ({Ids(set)})");
 
             yield return Shot("mlo_eye_" + set[0].GtaType);
         }
