@@ -176,13 +176,13 @@ public sealed partial class PrecipitationRenderer: IDisposable {
         _blend =
           device.CreateBlendState(blend);
         // Tests depth without writing it, so particles are hidden by scenery but never hide each
-        // other; GreaterEqual assumes a reversed depth buffer where nearer is larger.
+        // other; the comparison follows the models' depth mode, as their translucent state does.
         _testDepth =
           device.CreateDepthStencilState(
             new DepthStencilDescription {
                 DepthEnable = true,
                 DepthWriteMask = DepthWriteMask.Zero,
-                DepthFunc = ComparisonFunction.GreaterEqual
+                DepthFunc = ModelRenderer.StandardDepth ? ComparisonFunction.LessEqual : ComparisonFunction.GreaterEqual
               });
         // No culling, since the quads face either way depending on the camera.
         _rasterizerState =
